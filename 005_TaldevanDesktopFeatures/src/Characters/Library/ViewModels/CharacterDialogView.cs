@@ -1,0 +1,14 @@
+namespace Taldevan.Desktop.Features.Characters.Library.ViewModels;
+
+/// <summary>
+/// Record equality compares all fields, including Character, so equal dialogs need the same tile.
+/// </summary>
+public sealed record CharacterDialogView(
+    string Title,
+    string Message,
+    string CancelText,
+    string ConfirmText,
+    bool HasConfirmAction,
+    bool IsDelete,
+    bool IsVrmAlert,
+    CharacterTileView Character);

@@ -1,0 +1,11 @@
+using System.Text.Json;
+
+namespace Taldevan.Desktop.Features.CodexAgent.Services;
+
+/// <summary>
+/// 生成されたキャラクター prompt と、その polish preview をまとめた検証結果
+/// </summary>
+public sealed record CharacterPromptValidationReport(
+    CharacterPromptBuilderResult Generated,
+    IReadOnlyList<CharacterPromptPolishPreview> Previews
+);

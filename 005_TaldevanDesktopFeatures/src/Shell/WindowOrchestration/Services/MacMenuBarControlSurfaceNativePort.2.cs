@@ -1,0 +1,21 @@
+namespace Taldevan.Desktop.Features.Shell.WindowOrchestration.Services;
+
+/// <summary>
+/// Commands a menu bar control surface can raise.
+/// </summary>
+internal enum MacMenuBarControlSurfaceAction
+{
+    ToggleMicrophone,
+    ToggleChat,
+    RestoreDock
+}
+
+/// <summary>
+/// Unavailable means no surface; MoveOnly offers a reduced set of actions.
+/// </summary>
+internal enum MacMenuBarControlSurfaceLayout
+{
+    Unavailable,
+    Full,
+    MoveOnly
+}

@@ -1,0 +1,153 @@
+using System;
+using Avalonia.Threading;
+using Taldevan.Desktop.Features.Voice.Models;
+using Taldevan.Desktop.Features.Voice.Services;
+using CommunityToolkit.Mvvm.ComponentModel;
+namespace Taldevan.Desktop.Features.Voice.ViewModels;
+public sealed partial class VoicepacketCreationViewModel : ObservableObject,
+    IDisposable,
+    IAsyncDisposable
+{
+    /// <summary>
+    /// Delay between status checks of a creation job; at this rate a one-minute job gets about
+    /// twelve checks.
+    /// </summary>
+    private static readonly TimeSpan VoicepacketJobPollingInterval = TimeSpan.FromSeconds(5);
+    /// <summary>
+    /// Frozen copy of the creation settings taken when the user submits, so a retry reuses them
+    /// even if the draft changes later.
+    /// </summary>
+    private sealed record VoicepacketCreationSnapshot(
+        bool IsRecordingMode,
+        string Name,
+        string TtsKind,
+        string ZipPath,
+        bool EnableVad,
+        float MinSec,
+        float MaxSec,
+        int MinSilenceDurMs,
+        int SpeechPadMs)
+    {
+        public static VoicepacketCreationSnapshot From(VoicepacketCreateDraftView draft)
+        {
+            // Recording mode has no archive, so ZipPath is null and VAD is off; the segment
+            // settings get fixed values (2.0 to 12.0 seconds, 700 ms silence, 200 ms pad) instead
+            // of the draft's.
+            return draft.IsRecordingMode
+                ? new VoicepacketCreationSnapshot(
+                    true,
+                    draft.Name.Trim(),
+                    draft.TtsKind,
+                    null,
+                    false,
+                    2.0f,
+                    12.0f,
+                    700,
+                    200)
+                : new VoicepacketCreationSnapshot(
+                    false,
+                    draft.Name.Trim(),
+                    draft.TtsKind,
+                    draft.ZipPath,
+                    draft.EnableVad,
+                    draft.MinSec,
+                    draft.MaxSec,
+                    draft.MinSilenceDurMs,
+                    draft.SpeechPadMs);
+        }
+    }
+
+    /// <summary>
+    /// Reset the recording state before closing so the next dialog starts without leftover takes.
+    /// </summary>
+    private void ColonCloseVoicepacketCreate()
+    {
+        _voiceRecording.ResetForNewDialog();
+        IsVoicepacketCreateOpen = false;
+    }
+
+    private void ColonChooseVoicepacketZip()
+    {
+        // An archive is chosen only after the voice source is acknowledged; None means nothing
+        // extra runs afterwards.
+        RequestVoiceSourceAcknowledgement(VoiceSourceAcknowledgementContinuation.None);
+    }
+
+    private void ColonChooseVoicepacketVoiceSample()
+    {
+        EnterVoicepacketRecordingReview(true);
+    }
+
+    private void ColonEnterVoicepacketSubmitting()
+    {
+        IsVoicepacketBusy = true;
+        VoicepacketCreateDraft.ClearError();
+        // Clear the last failure before a new attempt so an old message does not show beside the
+        // new progress.
+        ResetVoicepacketCreationFailure();
+        VoicepacketCreateProgressText = "アップロード先を準備しています。";
+        VoicepacketCreationStage = VoicepacketCreationStage.Creating;
+    }
+
+    private void ColonConfirmedVoicepacketUploadUrl()
+    {
+        VoicepacketCreateProgressText = "ZIPをアップロードしています。";
+    }
+
+    private void ColonFinishedVoicepacketUpload()
+    {
+        IsVoicepacketBusy = false;
+    }
+
+    private void ColonVoicepacketSaved()
+    {
+        VoicepacketCreateProgressText = "一覧を更新しています。";
+    }
+
+    private void ColonVoicepacketSubmitted()
+    {
+        VoicepacketCreateProgressText = "ボイスを作成しています。完了すると一覧へ反映されます。";
+    }
+
+    private void ColonRefreshingVoicepackets()
+    {
+        VoicepacketCreateProgressText = "一覧へ反映しています。";
+    }
+
+    private void ColonPrepareVoicepacketJobCheck()
+    {
+        // Preset the message shown if the login check fails before the job check begins; starting
+        // the check clears it.
+        VoicepacketCreationFailureMessage = "ログイン状態を確認できませんでした。";
+    }
+
+    private void ColonStartingVoicepacketJobCheck()
+    {
+        IsVoicepacketBusy = true;
+        VoicepacketCreationFailureMessage = string.Empty;
+        VoicepacketCreateProgressText = "作成状況を確認しています。";
+    }
+
+    private void ColonFinishingVoicepacketJobCheck()
+    {
+        IsVoicepacketBusy = false;
+    }
+
+    private void ColonPrepareVoicepacketListRefresh()
+    {
+        // Same preset as the job check, here for the list refresh.
+        VoicepacketCreationFailureMessage = "ログイン状態を確認できませんでした。";
+    }
+
+    private void ColonStartingVoicepacketListRefresh()
+    {
+        IsVoicepacketBusy = true;
+        VoicepacketCreationFailureMessage = string.Empty;
+        VoicepacketCreateProgressText = "一覧を更新しています。";
+    }
+
+    private void ColonFinishingVoicepacketListRefresh()
+    {
+        IsVoicepacketBusy = false;
+    }
+}

@@ -1,0 +1,15 @@
+using System.Net;
+using System.Net.Http;
+using Avalonia.Media.Imaging;
+using Taldevan.Desktop.Features.Vrm.Services;
+using Taldevan.Shared.BackendDesktop;
+
+namespace Taldevan.Desktop.Features.WorkChat.Markdown.Images;
+
+/// <summary>
+/// Resolves a host to addresses before a remote image is fetched.
+/// </summary>
+internal interface IWorkerMarkdownDnsResolver
+{
+    Task<IPAddress[]> ResolveAsync(string host, CancellationToken cancellationToken);
+}
