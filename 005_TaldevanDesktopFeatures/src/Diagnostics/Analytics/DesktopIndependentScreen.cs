@@ -1,0 +1,8 @@
+namespace Taldevan.Desktop.Features.Diagnostics.Analytics;
+
+internal enum DesktopIndependentScreen
+{
+    WorkChatWindow,
+    VoicepacketCreationWindow,
+    ConversationChatOverlay
+}
