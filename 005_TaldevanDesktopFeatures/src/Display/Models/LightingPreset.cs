@@ -12,7 +12,7 @@ public sealed record LightingSettings(
     float KeyElevationDegrees,
     float Warmth,
     float Fill,
-    int ProfileVersion = UnspecifiedProfileVersion)
+    int ProfileVersion = LightingSettings.UnspecifiedProfileVersion)
 {
     public const int UnspecifiedProfileVersion = 0;
     public const int LegacyProfileVersion = 1;

@@ -22,6 +22,8 @@ public sealed partial class CharacterWindowDragCoordinator
         _source = source;
     }
 
+    public bool IsActive => _startPointerScreenPoint is not null;
+
     public void Begin(PixelPoint pointerScreenPoint, PixelPoint windowScreenPosition)
     {
         Begin(new Point(pointerScreenPoint.X, pointerScreenPoint.Y), windowScreenPosition, pointerToWindowScale: 1.0);

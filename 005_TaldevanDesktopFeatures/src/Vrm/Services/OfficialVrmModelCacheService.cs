@@ -2,7 +2,6 @@ using System.IO;
 using System.Net.Http;
 using Taldevan.Desktop.Async;
 using Taldevan.Desktop.Features.Vrm.Models;
-using Taldevan.Desktop.Paths;
 
 namespace Taldevan.Desktop.Features.Vrm.Services;
 
@@ -90,7 +89,7 @@ public sealed class OfficialVrmModelCacheService : IOfficialVrmModelCacheService
                 modelId,
                 cachedSize,
                 cachedSize,
-                IsCompleted: true));
+                IsCacheHit: true));
             return cachePath;
         }
 
@@ -140,7 +139,7 @@ public sealed class OfficialVrmModelCacheService : IOfficialVrmModelCacheService
                     modelId,
                     expectedSizeBytes,
                     expectedSizeBytes,
-                    IsCompleted: true),
+                    IsCacheHit: true),
                 operationProgress);
             return cachePath;
         }
@@ -174,7 +173,7 @@ public sealed class OfficialVrmModelCacheService : IOfficialVrmModelCacheService
                 modelId,
                 cachedSize,
                 cachedSize,
-                IsCompleted: true));
+                IsCacheHit: true));
             return cachePath;
         }
 
@@ -246,7 +245,7 @@ public sealed class OfficialVrmModelCacheService : IOfficialVrmModelCacheService
                         modelId,
                         downloaded,
                         expectedSizeBytes,
-                        IsCompleted: false), operationProgress);
+                        IsCacheHit: false), operationProgress);
                 }
                 await target.FlushAsync(cancellationToken).ConfigureAwait(false);
             }
@@ -273,7 +272,7 @@ public sealed class OfficialVrmModelCacheService : IOfficialVrmModelCacheService
                 modelId,
                 downloaded,
                 expectedSizeBytes,
-                IsCompleted: false), operationProgress);
+                IsCacheHit: false), operationProgress);
         }
         finally
         {
@@ -344,7 +343,7 @@ public sealed class OfficialVrmModelCacheService : IOfficialVrmModelCacheService
                         modelId,
                         downloaded,
                         declaredSizeBytes.GetValueOrDefault(),
-                        IsCompleted: false));
+                        IsCacheHit: false));
                 }
                 await target.FlushAsync(cancellationToken).ConfigureAwait(false);
             }
@@ -371,7 +370,7 @@ public sealed class OfficialVrmModelCacheService : IOfficialVrmModelCacheService
                 modelId,
                 downloaded,
                 downloaded,
-                IsCompleted: false));
+                IsCacheHit: false));
         }
         finally
         {
