@@ -69,16 +69,16 @@ public sealed partial class PremiumGateViewModel : ObservableObject, IPremiumGat
     public string PricingActionText =>
         _entitlements.CheckoutMode switch
         {
-            PremiumCheckoutModes.StartNow => "プランに加入",
-            PremiumCheckoutModes.InviteRequired => "利用方法を見る",
+            DesktopBillingCheckoutModes.StartNow => "プランに加入",
+            DesktopBillingCheckoutModes.InviteRequired => "利用方法を見る",
             _ => "料金ページを見る"
         };
 
     public string EnrollmentNotice =>
         _entitlements.CheckoutMode switch
         {
-            PremiumCheckoutModes.InviteRequired => "現在、新規利用は招待制です。招待リンクからお申し込みください。",
-            PremiumCheckoutModes.StartNow => string.Empty,
+            DesktopBillingCheckoutModes.InviteRequired => "現在、新規利用は招待制です。招待リンクからお申し込みください。",
+            DesktopBillingCheckoutModes.StartNow => string.Empty,
             _ when _entitlements.Status == EntitlementStatus.Pending => string.Empty,
             _ => "アプリから加入可否を確認できません。Webの料金ページで最新の利用方法をご確認ください。"
         };
@@ -86,7 +86,7 @@ public sealed partial class PremiumGateViewModel : ObservableObject, IPremiumGat
     public bool HasEnrollmentNotice => !string.IsNullOrWhiteSpace(EnrollmentNotice);
 
     public string PricingHelpText =>
-        _entitlements.CheckoutMode == PremiumCheckoutModes.StartNow
+        _entitlements.CheckoutMode == DesktopBillingCheckoutModes.StartNow
             ? "ブラウザで決済ページが開きます。購入後アプリに戻ると自動で反映されます。"
             : "ブラウザで料金と現在の利用方法をご確認いただけます。";
 
@@ -140,9 +140,9 @@ public sealed partial class PremiumGateViewModel : ObservableObject, IPremiumGat
 
         // For any mode other than StartNow, only the pricing page opens. The extra notice appears
         // only for invite-only mode.
-        if (_entitlements.CheckoutMode != PremiumCheckoutModes.StartNow)
+        if (_entitlements.CheckoutMode != DesktopBillingCheckoutModes.StartNow)
         {
-            if (_entitlements.CheckoutMode == PremiumCheckoutModes.InviteRequired)
+            if (_entitlements.CheckoutMode == DesktopBillingCheckoutModes.InviteRequired)
             {
                 _notifications.SetStatus(
                     "現在は招待制です。Webで利用方法をご確認ください。",

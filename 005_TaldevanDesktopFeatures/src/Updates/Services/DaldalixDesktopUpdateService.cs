@@ -277,7 +277,7 @@ public sealed class DaldalixDesktopUpdateService : IDisposable, IAsyncDisposable
                     "update_download_ready",
                     "information",
                     source: "desktop_update_download",
-                    payloadJson: $"version={targetVersion}");
+                    message: $"version={targetVersion}");
             }
 
             PublishStatus(
