@@ -221,7 +221,7 @@ internal static class DesktopCrashImmediateUploader
                     request,
                     timeout.Token)
                 .ConfigureAwait(false);
-            if (result.Disposition != DesktopTelemetrySendDisposition.Accepted)
+            if (result.Disposition != DesktopTelemetryDeliveryDisposition.Accepted)
             {
                 await TryPersistCrashForRetryAsync(journal, entry, request, accountScope)
                     .ConfigureAwait(false);
@@ -330,8 +330,8 @@ internal static class DesktopCrashImmediateUploader
                 "crash",
                 durationMilliseconds,
                 CharacterDisplayDurationBuckets.Resolve(duration),
-                suspectedInterrupted: true,
-                stoppedAt: crashedAt);
+                durationKnown: true,
+                occurredAt: crashedAt);
             if (!DesktopTelemetryPayloadPolicy.IsAllowed(
                     analytics,
                     out _))
@@ -344,7 +344,7 @@ internal static class DesktopCrashImmediateUploader
                     analytics,
                     cancellationToken)
                 .ConfigureAwait(false);
-            if (result.Disposition == DesktopTelemetrySendDisposition.Accepted)
+            if (result.Disposition == DesktopTelemetryDeliveryDisposition.Accepted)
             {
                 resolvedLeaseStore.Clear();
                 return true;

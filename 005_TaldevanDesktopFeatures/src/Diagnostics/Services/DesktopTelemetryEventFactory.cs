@@ -683,7 +683,7 @@ internal static class DesktopTelemetryEventFactory
     /// Only "preview" or "dev" in any case are recognised; an unset or unknown value reports
     /// "stable".
     /// </summary>
-    private static string ResolveReleaseChannel()
+    internal static string ResolveReleaseChannel()
     {
         var environmentValue = Environment.GetEnvironmentVariable("DALDALIX_DESKTOP_RELEASE_CHANNEL");
         if (string.Equals(environmentValue, "preview", StringComparison.OrdinalIgnoreCase))

@@ -257,7 +257,7 @@ internal sealed class DiagnosticJournal
         }
     }
 
-    public DiagnosticJournalEntry? CaptureException(string source, Exception? exception, bool fatal)
+    public DiagnosticJournalEntry? CaptureException(string source, Exception? exception, bool fatal = false)
     {
         if (exception is null) return null;
         lock (_gate)

@@ -3,7 +3,6 @@ using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text.Json;
 using Avalonia;
-using Taldevan.Desktop.Features.RendererRuntime.Services;
 
 namespace Taldevan.Desktop.Features.Diagnostics.Services;
 
@@ -163,7 +162,7 @@ internal static class DiagnosticsBootstrap
         // The fatal exit is marked before the exception is captured, so the run is flagged
         // abnormal even if capture throws or returns null.
         JournalInstance.MarkFatalExit(source);
-        var fatal = JournalInstance.CaptureException(source, exception, isFatal: true);
+        var fatal = JournalInstance.CaptureException(source, exception, fatal: true);
         // Capture may return null. The upload is only attempted when an entry was actually
         // written.
         if (fatal is not null)

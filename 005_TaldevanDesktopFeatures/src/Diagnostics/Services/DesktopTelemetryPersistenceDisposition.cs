@@ -1,0 +1,7 @@
+namespace Taldevan.Desktop.Features.Diagnostics.Services;
+
+internal enum DesktopTelemetryPersistenceDisposition
+{
+    NotPersisted,
+    Persisted
+}

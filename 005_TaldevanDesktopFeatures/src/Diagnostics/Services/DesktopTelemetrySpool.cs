@@ -1,0 +1,78 @@
+using System.IO;
+using System.Text.Json;
+
+namespace Taldevan.Desktop.Features.Diagnostics.Services;
+
+/// <summary>
+/// The local outbox for telemetry that could not be sent yet: one JSON file per envelope, written
+/// under the signed-in account's scope. Nothing is written without an account scope or past the
+/// store's cap.
+/// </summary>
+internal sealed class DesktopTelemetrySpool
+{
+    internal const int MaximumEntries = 200;
+    private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
+    private readonly string _directory;
+    private readonly Func<DateTimeOffset> _clock;
+
+    public DesktopTelemetrySpool()
+        : this(DaldalixDesktopProduct.ResolveLocalAppDataPath("Telemetry", "outbox"))
+    {
+    }
+
+    internal DesktopTelemetrySpool(string directory, Func<DateTimeOffset>? clock = null)
+    {
+        _directory = Path.GetFullPath(directory);
+        _clock = clock ?? (() => DateTimeOffset.UtcNow);
+    }
+
+    internal async Task<DesktopTelemetryEnvelope> EnqueueAsync<TPayload>(
+        DesktopTelemetryKind kind,
+        Guid batchId,
+        TPayload payload,
+        CancellationToken cancellationToken)
+    {
+        var now = _clock();
+        var envelope = new DesktopTelemetryEnvelope(
+            Guid.CreateVersion7(),
+            kind,
+            batchId,
+            now,
+            AttemptCount: 0,
+            NextAttemptAt: now,
+            JsonSerializer.Serialize(payload, JsonOptions),
+            DesktopTelemetryIdentityContext.Current.RunId,
+            DesktopTelemetryRuntimeState.AccountScope);
+        if (string.IsNullOrWhiteSpace(envelope.AccountScope))
+        {
+            return envelope;
+        }
+
+        Directory.CreateDirectory(_directory);
+        if (Directory.EnumerateFiles(_directory, "*.json").Take(MaximumEntries).Count() >= MaximumEntries)
+        {
+            return envelope;
+        }
+
+        var path = Path.Combine(_directory, $"{envelope.EntryId:N}.json");
+        var temporaryPath = path + ".tmp";
+        try
+        {
+            await using (var stream = new FileStream(temporaryPath, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+            {
+                await JsonSerializer.SerializeAsync(stream, envelope, JsonOptions, cancellationToken).ConfigureAwait(false);
+            }
+
+            File.Move(temporaryPath, path);
+        }
+        finally
+        {
+            if (File.Exists(temporaryPath))
+            {
+                File.Delete(temporaryPath);
+            }
+        }
+
+        return envelope with { PersistenceDisposition = DesktopTelemetryPersistenceDisposition.Persisted };
+    }
+}
