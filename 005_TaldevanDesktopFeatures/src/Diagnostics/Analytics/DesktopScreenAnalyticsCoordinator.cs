@@ -305,9 +305,9 @@ internal sealed class DesktopScreenAnalyticsCoordinator : IDisposable
         var dwell = _lastResolution is null ? (TimeSpan?)null : now - _lastScreenEnteredAt;
         DesktopTelemetryRuntimeState.SetActiveScreen(resolution.ScreenName);
         var viewed = DesktopTelemetryEventFactory.CreateScreenViewed(
-            fromScreen: fromScreen,
-            toScreen: resolution.ScreenName,
-            source: ToToken(_pendingNavigationSource),
+            previousScreen: fromScreen,
+            screenName: resolution.ScreenName,
+            navigationSource: ToToken(_pendingNavigationSource),
             authoringMode: resolution.AuthoringMode,
             wizardFlowId: resolution.AuthoringMode == "create" ? _wizardFlowId : null,
             editSessionId: resolution.AuthoringMode == "edit" ? _editSessionId : null,

@@ -1,0 +1,7 @@
+namespace Taldevan.Desktop.Features.Diagnostics.Models;
+
+public enum DiagnosticsDataDeletionKind
+{
+    QueuedTelemetry,
+    LocalDiagnosticRecords
+}

@@ -1,0 +1,6 @@
+namespace Taldevan.Desktop.Features.Diagnostics.Models;
+
+public enum DiagnosticsUploadConsent
+{
+    Granted
+}
