@@ -3,5 +3,6 @@ namespace Taldevan.Desktop.Features.Diagnostics.Services;
 internal enum DesktopTelemetryKind
 {
     Crash,
-    Analytics
+    Analytics,
+    Diagnostics
 }

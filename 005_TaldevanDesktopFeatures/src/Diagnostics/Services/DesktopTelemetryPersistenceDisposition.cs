@@ -3,5 +3,7 @@ namespace Taldevan.Desktop.Features.Diagnostics.Services;
 internal enum DesktopTelemetryPersistenceDisposition
 {
     NotPersisted,
-    Persisted
+    Persisted,
+    SkippedNoAccountScope,
+    SkippedStoreFull
 }

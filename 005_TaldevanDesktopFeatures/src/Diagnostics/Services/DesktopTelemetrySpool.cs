@@ -45,15 +45,73 @@ internal sealed class DesktopTelemetrySpool
             DesktopTelemetryRuntimeState.AccountScope);
         if (string.IsNullOrWhiteSpace(envelope.AccountScope))
         {
-            return envelope;
+            return envelope with { PersistenceDisposition = DesktopTelemetryPersistenceDisposition.SkippedNoAccountScope };
         }
 
         Directory.CreateDirectory(_directory);
         if (Directory.EnumerateFiles(_directory, "*.json").Take(MaximumEntries).Count() >= MaximumEntries)
         {
-            return envelope;
+            return envelope with { PersistenceDisposition = DesktopTelemetryPersistenceDisposition.SkippedStoreFull };
         }
 
+        await WriteAsync(envelope, cancellationToken).ConfigureAwait(false);
+        return envelope with { PersistenceDisposition = DesktopTelemetryPersistenceDisposition.Persisted };
+    }
+
+    /// <summary>
+    /// The envelopes of one account, oldest first; damaged files are dropped.
+    /// </summary>
+    internal IReadOnlyList<DesktopTelemetryEnvelope> ReadAll(string accountScope)
+    {
+        if (!Directory.Exists(_directory))
+        {
+            return [];
+        }
+
+        var envelopes = new List<DesktopTelemetryEnvelope>();
+        foreach (var path in Directory.EnumerateFiles(_directory, "*.json"))
+        {
+            try
+            {
+                var envelope = JsonSerializer.Deserialize<DesktopTelemetryEnvelope>(File.ReadAllText(path), JsonOptions);
+                if (envelope is null)
+                {
+                    File.Delete(path);
+                    continue;
+                }
+
+                if (string.Equals(envelope.AccountScope, accountScope, StringComparison.Ordinal))
+                {
+                    envelopes.Add(envelope with { PersistenceDisposition = DesktopTelemetryPersistenceDisposition.Persisted });
+                }
+            }
+            catch (JsonException)
+            {
+                File.Delete(path);
+            }
+            catch (IOException)
+            {
+                // A file still being written is read on the next pass.
+            }
+        }
+
+        return envelopes.OrderBy(envelope => envelope.CreatedAt).ToArray();
+    }
+
+    internal Task ReplaceAsync(DesktopTelemetryEnvelope envelope, CancellationToken cancellationToken)
+        => WriteAsync(envelope, cancellationToken);
+
+    internal void Remove(Guid entryId)
+    {
+        var path = Path.Combine(_directory, $"{entryId:N}.json");
+        if (File.Exists(path))
+        {
+            File.Delete(path);
+        }
+    }
+
+    private async Task WriteAsync(DesktopTelemetryEnvelope envelope, CancellationToken cancellationToken)
+    {
         var path = Path.Combine(_directory, $"{envelope.EntryId:N}.json");
         var temporaryPath = path + ".tmp";
         try
@@ -63,7 +121,7 @@ internal sealed class DesktopTelemetrySpool
                 await JsonSerializer.SerializeAsync(stream, envelope, JsonOptions, cancellationToken).ConfigureAwait(false);
             }
 
-            File.Move(temporaryPath, path);
+            File.Move(temporaryPath, path, overwrite: true);
         }
         finally
         {
@@ -72,7 +130,5 @@ internal sealed class DesktopTelemetrySpool
                 File.Delete(temporaryPath);
             }
         }
-
-        return envelope with { PersistenceDisposition = DesktopTelemetryPersistenceDisposition.Persisted };
     }
 }

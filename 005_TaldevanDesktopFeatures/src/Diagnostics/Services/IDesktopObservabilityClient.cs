@@ -14,4 +14,9 @@ internal interface IDesktopObservabilityClient
         string accessToken,
         DesktopAnalyticsEventsRequest request,
         CancellationToken cancellationToken);
+
+    Task<DesktopTelemetryDeliveryResult> SendDiagnosticsAsync(
+        string accessToken,
+        DesktopDiagnosticsBatchRequest request,
+        CancellationToken cancellationToken);
 }
