@@ -3,15 +3,15 @@ using System.IO;
 namespace Taldevan.Desktop.Features.Diagnostics.Services;
 
 /// <summary>
-/// The ids every telemetry event carries: the run (the diagnostic journal's run), the session (one
-/// per process) and the installation (kept on disk across runs).
+/// The ids every telemetry event carries: the run (the diagnostic journal's run), the session (the
+/// same id as the run, as the payload policy requires) and the installation (kept on disk across
+/// runs).
 /// </summary>
 internal sealed record DesktopTelemetryIdentity(Guid RunId, Guid SessionId, string InstallationId);
 
 internal static class DesktopTelemetryIdentityContext
 {
     private static readonly object Gate = new();
-    private static readonly Guid SessionId = Guid.CreateVersion7();
     private static DesktopTelemetryIdentity? _current;
 
     /// <summary>
@@ -40,10 +40,10 @@ internal static class DesktopTelemetryIdentityContext
     }
 
     private static DesktopTelemetryIdentity Create(string? runId)
-        => new(
-            Guid.TryParse(runId, out var parsed) && parsed != Guid.Empty ? parsed : Guid.CreateVersion7(),
-            SessionId,
-            LoadOrCreateInstallationId());
+    {
+        var run = Guid.TryParse(runId, out var parsed) && parsed != Guid.Empty ? parsed : Guid.CreateVersion7();
+        return new DesktopTelemetryIdentity(run, run, LoadOrCreateInstallationId());
+    }
 
     private static string LoadOrCreateInstallationId()
     {
