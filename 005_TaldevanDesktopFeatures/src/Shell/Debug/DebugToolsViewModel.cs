@@ -246,7 +246,7 @@ public sealed partial class DebugToolsViewModel : ObservableObject, IDisposable
     [RelayCommand]
     private Task PlayStandingSpeakingMotionAsync()
     {
-        _bodyMotion.SetSignals(CharacterRendererTarget.Desktop, isSpeaking: true, isWebBrowsing: false, isAgentRunning: false);
+        _bodyMotion.SetSignals(CharacterRendererTarget.Desktop, isSpeaking: true, isListening: false, isWorking: false);
         return Task.CompletedTask;
     }
 
@@ -255,7 +255,7 @@ public sealed partial class DebugToolsViewModel : ObservableObject, IDisposable
     {
         // Speaking and other signals are cleared before requesting sitting, so a previous speaking
         // test does not carry over into the sitting idle pose.
-        _bodyMotion.SetSignals(CharacterRendererTarget.Desktop, isSpeaking: false, isWebBrowsing: false, isAgentRunning: false);
+        _bodyMotion.SetSignals(CharacterRendererTarget.Desktop, isSpeaking: false, isListening: false, isWorking: false);
         _bodyMotion.RequestPosture(CharacterRendererTarget.Desktop, MotionPosture.Sitting);
         return Task.CompletedTask;
     }
