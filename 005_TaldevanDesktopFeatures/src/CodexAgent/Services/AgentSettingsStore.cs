@@ -2,17 +2,6 @@ using Taldevan.Desktop.Features.CodexAgent.Models;
 
 namespace Taldevan.Desktop.Features.CodexAgent.Services;
 
-/// <summary>
-/// Missing, Corrupt and Unreadable still come with a Settings value in the load result.
-/// </summary>
-internal enum AgentSettingsLoadStatus
-{
-    Missing,
-    Loaded,
-    Corrupt,
-    Unreadable
-}
-
 internal sealed record AgentSettingsLoadResult(
     AgentSettings Settings,
     AgentSettingsLoadStatus Status);

@@ -61,6 +61,12 @@ internal sealed record AudioEngineRoutingResult(
 /// </summary>
 internal sealed class AudioEngineRoutingApplyException : InvalidOperationException
 {
+    internal AudioEngineRoutingApplyException(AudioEngineRoutingResult routingResult, Exception innerException)
+        : base("Audio device routing could not be applied.", innerException)
+    {
+        RoutingResult = routingResult;
+    }
+
     /// <summary>
     /// Holds the full outcome of the routing attempt, both chosen routes, their sources and which
     /// sides were applied, so a caller catching this failure can log or inspect why routing could

@@ -1,0 +1,8 @@
+namespace Taldevan.Desktop.Features.CodexAgent.Services;
+
+internal enum VoiceCaptureInterruptionOutcome
+{
+    Stopped,
+    AlreadyStopped,
+    CleanupWarning,
+}
