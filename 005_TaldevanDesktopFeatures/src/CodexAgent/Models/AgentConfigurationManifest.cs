@@ -58,8 +58,8 @@ public sealed record AgentConfigurationSnapshot(
         Array.Empty<AgentConfigurationOptionDescriptor>());
 
     /// <summary>True when a run may proceed, either with bound options or with Codex defaults.</summary>
-    public bool IsRunnable => State is AgentConfigurationPublicationState.Bound
-        or AgentConfigurationPublicationState.Empty;
+    public bool IsRunnable => State is AgentConfigurationPublicationState.Available
+        or AgentConfigurationPublicationState.NotPublished;
 }
 
 /// <summary>

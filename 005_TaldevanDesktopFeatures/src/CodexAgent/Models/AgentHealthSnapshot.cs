@@ -1,6 +1,4 @@
 using System;
-using FenmeTor.Desktop.Cli;
-using FenmeTor.Desktop.Cli.Worker;
 
 namespace Taldevan.Desktop.Features.CodexAgent.Models;
 

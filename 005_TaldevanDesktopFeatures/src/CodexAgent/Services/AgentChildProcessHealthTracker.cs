@@ -222,7 +222,7 @@ internal sealed class AgentChildProcessHealthTracker
 
         // These two outcomes are known from how the process was handled and override whatever exit
         // code was read.
-        if (fallback is AgentProcessExitCategory.StartupFailed or AgentProcessExitCategory.StdinShutdownRequested)
+        if (fallback is AgentProcessExitCategory.LaunchFailed or AgentProcessExitCategory.Stopped)
         {
             return fallback;
         }

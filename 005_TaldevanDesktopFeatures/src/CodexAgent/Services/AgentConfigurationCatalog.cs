@@ -74,7 +74,7 @@ public static class AgentConfigurationCatalog
                 "fast_mode",
                 "Fast",
                 "model_config",
-                AgentConfigurationOptionType.BooleanSwitch,
+                AgentConfigurationOptionType.Boolean,
                 null,
                 null,
                 null,

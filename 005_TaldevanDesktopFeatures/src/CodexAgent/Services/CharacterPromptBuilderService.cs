@@ -1,5 +1,6 @@
 using Taldevan.Desktop.Features.Characters.Models;
 using Taldevan.Desktop.Features.CodexAgent.Models;
+using Taldevan.Desktop.Features.CodexAgent.ViewModels;
 using System.Net;
 using System.Text;
 using System.Text.Json;

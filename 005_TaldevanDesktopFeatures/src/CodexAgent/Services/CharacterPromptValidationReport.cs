@@ -1,4 +1,5 @@
 using System.Text.Json;
+using Taldevan.Desktop.Features.CodexAgent.ViewModels;
 
 namespace Taldevan.Desktop.Features.CodexAgent.Services;
 

@@ -278,6 +278,25 @@ public sealed partial class CodexAppServerClient : IAsyncDisposable {
         }
     }
 
+    public async ValueTask DisposeAsync() {
+        // Stops the read loop first, then closes the socket within CloseTimeout; requests still
+        // pending fail as cancelled.
+        _readLoopCancellation?.Cancel();
+        if (_socket is { State: WebSocketState.Open }) {
+            using var closeCancellation = new CancellationTokenSource(CloseTimeout);
+            try {
+                await _socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "closing", closeCancellation.Token)
+                    .ConfigureAwait(false);
+            } catch (Exception exception) when (exception is OperationCanceledException or WebSocketException) {
+            }
+        }
+
+        _socket?.Dispose();
+        _readLoopCancellation?.Dispose();
+        FailPending(new OperationCanceledException("Codex App Serverとの接続を閉じました。"));
+        _sendLock.Dispose();
+    }
+
     private void ThrowIfDisconnected() {
         if (Volatile.Read(ref _isDisconnected) == 1) {
             throw new InvalidOperationException("Codex App Serverとの接続が切断されています。");

@@ -321,14 +321,14 @@ public sealed class CopilotProcessManager : IAsyncDisposable
                     AgentAvailabilityStatus.Available,
                     $"GitHub Copilot CLI を利用します: {resolved}",
                     ResolvedPath: resolved,
-                    SearchedCandidates: [resolved]);
+                    CandidatePaths: [resolved]);
             }
 
             return new AgentAvailabilityProbe(
                 AgentAvailabilityStatus.InvalidExplicitPath,
                 "GitHub Copilot CLI が見つかりません。copilot コマンドをインストールしてから再確認してください。",
                 ResolvedPath: resolved,
-                SearchedCandidates: [resolved]);
+                CandidatePaths: [resolved]);
         }
 
         var firstExisting = candidates.FirstOrDefault(fileExists);
@@ -338,13 +338,13 @@ public sealed class CopilotProcessManager : IAsyncDisposable
                 AgentAvailabilityStatus.Available,
                 $"GitHub Copilot CLI を利用します: {firstExisting}",
                 ResolvedPath: firstExisting,
-                SearchedCandidates: candidates);
+                CandidatePaths: candidates);
         }
 
         return new AgentAvailabilityProbe(
             AgentAvailabilityStatus.Missing,
             "GitHub Copilot CLI が見つかりません。copilot コマンドをインストールしてから再確認してください。",
-            SearchedCandidates: candidates);
+            CandidatePaths: candidates);
     }
 
     /// <summary>

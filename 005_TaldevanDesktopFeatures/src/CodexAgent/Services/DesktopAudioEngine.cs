@@ -4,7 +4,6 @@ using SoundFlow.Abstracts.Devices;
 using SoundFlow.Backends.MiniAudio;
 using SoundFlow.Backends.MiniAudio.Devices;
 using SoundFlow.Enums;
-using SoundFlow.Events;
 using SoundFlow.Interfaces;
 using SoundFlow.Structs;
 using System.Collections.Concurrent;

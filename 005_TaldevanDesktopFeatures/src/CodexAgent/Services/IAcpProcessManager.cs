@@ -1,5 +1,3 @@
-using Taldevan.Shared.BackendDesktop.Configuration;
-
 namespace Taldevan.Desktop.Features.CodexAgent.Services;
 
 // Internal stdio-child boundary used by the native Work runtime

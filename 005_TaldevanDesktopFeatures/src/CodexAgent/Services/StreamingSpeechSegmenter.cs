@@ -24,16 +24,16 @@ internal sealed class StreamingSpeechSegmenter
             // speech characters, so tiny fragments are not spoken alone.
             if (TtsStreamAudioAssembler.IsStrongSpeechSegmentBreak(character))
             {
-                TtsStreamAudioAssembler.FlushSpeechSegment(readySegments, _buffer, forceSplit: false);
+                TtsStreamAudioAssembler.FlushSpeechSegment(readySegments, _buffer, forceSentenceClosure: false);
             }
             else if (TtsStreamAudioAssembler.IsSoftSpeechSegmentBreak(character) &&
                      TtsStreamAudioAssembler.CountSpeechCharacters(_buffer) >= 3)
             {
-                TtsStreamAudioAssembler.FlushSpeechSegment(readySegments, _buffer, forceSplit: false);
+                TtsStreamAudioAssembler.FlushSpeechSegment(readySegments, _buffer, forceSentenceClosure: false);
             }
             else if (TtsStreamAudioAssembler.CountSpeechCharacters(_buffer) >= 24)
             {
-                TtsStreamAudioAssembler.FlushSpeechSegment(readySegments, _buffer, forceSplit: true);
+                TtsStreamAudioAssembler.FlushSpeechSegment(readySegments, _buffer, forceSentenceClosure: true);
             }
         }
 
@@ -51,7 +51,7 @@ internal sealed class StreamingSpeechSegmenter
         }
 
         List<string> readySegments = new();
-        TtsStreamAudioAssembler.FlushSpeechSegment(readySegments, _buffer, forceSplit: false);
+        TtsStreamAudioAssembler.FlushSpeechSegment(readySegments, _buffer, forceSentenceClosure: false);
         return readySegments;
     }
 }

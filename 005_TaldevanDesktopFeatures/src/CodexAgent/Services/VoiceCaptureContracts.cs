@@ -1,5 +1,3 @@
-using Taldevan.Brain.Core.Models;
-
 namespace Taldevan.Desktop.Features.CodexAgent.Services;
 
 /// <summary>
