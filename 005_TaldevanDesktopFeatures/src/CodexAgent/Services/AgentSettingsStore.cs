@@ -1,6 +1,72 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
 using Taldevan.Desktop.Features.CodexAgent.Models;
 
 namespace Taldevan.Desktop.Features.CodexAgent.Services;
+
+/// <summary>
+/// Reads the agent settings file. A missing file, or one that cannot be read or parsed, gives the
+/// default settings with a status that says so.
+/// </summary>
+public sealed class AgentSettingsStore
+{
+    private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web)
+    {
+        Converters = { new JsonStringEnumConverter() }
+    };
+
+    private readonly string _path;
+
+    public AgentSettingsStore()
+        : this(ResolveDefaultPath())
+    {
+    }
+
+    public AgentSettingsStore(string path)
+    {
+        _path = Path.GetFullPath(path);
+    }
+
+    public static string ResolveDefaultPath()
+    {
+        return DaldalixDesktopProduct.ResolveLocalAppDataPath("Settings", "agent-settings.json");
+    }
+
+    /// <summary>
+    /// The user's home folder; the current directory when the OS reports none.
+    /// </summary>
+    public static string ResolveDefaultWorkspace()
+    {
+        var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+        return string.IsNullOrWhiteSpace(home) ? Environment.CurrentDirectory : home;
+    }
+
+    public static WorkModelSettings NormalizeModelSettings(WorkModelSettings? settings, WorkModelSettings fallback)
+        => WorkModelSettingsNormalizer.Normalize(settings, fallback);
+
+    internal async Task<AgentSettingsLoadResult> LoadWithStatusAsync(CancellationToken cancellationToken)
+    {
+        var defaults = AgentSettings.Default(ResolveDefaultWorkspace());
+        if (!File.Exists(_path))
+        {
+            return new AgentSettingsLoadResult(defaults, AgentSettingsLoadStatus.Missing);
+        }
+
+        try
+        {
+            await using var stream = File.OpenRead(_path);
+            var settings = await JsonSerializer.DeserializeAsync<AgentSettings>(stream, JsonOptions, cancellationToken)
+                .ConfigureAwait(false);
+            return settings is null
+                ? new AgentSettingsLoadResult(defaults, AgentSettingsLoadStatus.RecoveredFromError)
+                : new AgentSettingsLoadResult(settings, AgentSettingsLoadStatus.Loaded);
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException)
+        {
+            return new AgentSettingsLoadResult(defaults, AgentSettingsLoadStatus.RecoveredFromError);
+        }
+    }
+}
 
 internal sealed record AgentSettingsLoadResult(
     AgentSettings Settings,

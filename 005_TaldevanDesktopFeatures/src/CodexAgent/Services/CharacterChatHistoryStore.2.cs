@@ -27,7 +27,7 @@ public sealed partial class CharacterChatHistoryStore
                 conversationId,
                 expectedProjectId: null,
                 NormalizeCharacterId(characterId),
-                createIfMissing: false,
+                requireActive: false,
                 cancellationToken)
             .ConfigureAwait(false);
         var lifecycle = await LoadConversationLifecycleAsync(
@@ -161,7 +161,7 @@ public sealed partial class CharacterChatHistoryStore
                     conversationId,
                     expectedProjectId: null,
                     expectedCharacterId: null,
-                    createIfMissing: false,
+                    requireActive: false,
                     cancellationToken)
                 .ConfigureAwait(false);
             var currentState = await LoadConversationLifecycleAsync(
@@ -182,7 +182,7 @@ public sealed partial class CharacterChatHistoryStore
                 return new WorkChatArchiveResult(
                     conversationId,
                     currentState.Value,
-                    Completed: true,
+                    ImagesPurged: true,
                     ErrorMessage: null);
             }
 
@@ -191,7 +191,7 @@ public sealed partial class CharacterChatHistoryStore
                 return new WorkChatArchiveResult(
                     conversationId,
                     currentState.Value,
-                    Completed: false,
+                    ImagesPurged: false,
                     ErrorMessage: "会話はアーカイブ待機状態ではありません。");
             }
         }
@@ -369,7 +369,7 @@ public sealed partial class CharacterChatHistoryStore
                     conversationId,
                     expectedProjectId: null,
                     expectedCharacterId: null,
-                    createIfMissing: true,
+                    requireActive: true,
                     cancellationToken)
                 .ConfigureAwait(false);
             if (imageAttachments is not null)
@@ -461,7 +461,7 @@ public sealed partial class CharacterChatHistoryStore
                 conversationId,
                 expectedProjectId: null,
                 expectedCharacterId: null,
-                createIfMissing: true,
+                requireActive: true,
                 cancellationToken)
             .ConfigureAwait(false);
         var existing = await LoadMessageAsync(connection, transaction, messageId, cancellationToken).ConfigureAwait(false);
@@ -561,7 +561,7 @@ public sealed partial class CharacterChatHistoryStore
                     conversation.Id,
                     conversation.ProjectId,
                     normalizedCharacterId,
-                    createIfMissing: false,
+                    requireActive: false,
                     cancellationToken)
                 .ConfigureAwait(false);
             await EnsureWorkChatTargetWorkspaceAsync(
@@ -574,7 +574,7 @@ public sealed partial class CharacterChatHistoryStore
             // The existing-submission check comes before the lifecycle check, so a retry of a
             // submission that was already saved still succeeds after the conversation has started
             // archiving.
-            var existing = await LoadSubmissionAsync(connection, transaction, envelope.MessageId, cancellationToken)
+            var existing = await TryLoadUserSubmissionAsync(connection, transaction, envelope.MessageId, cancellationToken)
                 .ConfigureAwait(false);
             if (existing is not null)
             {
@@ -677,6 +677,6 @@ public sealed partial class CharacterChatHistoryStore
         }
 
         await using var connection = await OpenAsync(cancellationToken).ConfigureAwait(false);
-        return await LoadSubmissionAsync(connection, null, messageId, cancellationToken).ConfigureAwait(false);
+        return await TryLoadUserSubmissionAsync(connection, null, messageId, cancellationToken).ConfigureAwait(false);
     }
 }

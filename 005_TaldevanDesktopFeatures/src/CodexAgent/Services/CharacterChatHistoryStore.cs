@@ -434,7 +434,7 @@ public sealed partial class CharacterChatHistoryStore
 
         // Only NormalChat targets with a fixed conversation are accepted; this method never
         // creates a conversation.
-        if (envelope.Target.SourceKind != ChatHistorySourceKind.NormalChat)
+        if (envelope.Target.SourceKind != ChatSourceKind.NormalChat)
         {
             throw new InvalidOperationException("A normal chat message requires a NormalChat target.");
         }

@@ -3,7 +3,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using Taldevan.Desktop.Features.Characters.Models;
 using Taldevan.Desktop.Features.CodexAgent.Models;
-using Taldevan.Shared.BackendDesktop.ConversationCompaction;
 using Taldevan.Shared.BackendDesktop.Llm;
 using System.Threading;
 

@@ -344,6 +344,7 @@ public sealed class CopilotProcessManager : IAsyncDisposable
         return new AgentAvailabilityProbe(
             AgentAvailabilityStatus.Missing,
             "GitHub Copilot CLI が見つかりません。copilot コマンドをインストールしてから再確認してください。",
+            ResolvedPath: null,
             CandidatePaths: candidates);
     }
 

@@ -12,6 +12,7 @@ public enum DesktopVoiceCaptureStatus
     Listening,
     Speaking,
     Processing,
+    Paused,
     Error
 }
 

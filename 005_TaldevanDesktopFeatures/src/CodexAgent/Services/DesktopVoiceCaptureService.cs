@@ -204,7 +204,7 @@ public sealed class DesktopVoiceCaptureService : IDesktopVoiceCaptureService
         }
 
         var beforeRouting = audioDeviceService.CurrentRoutingState;
-        var routing = audioDeviceService.ReconcileCurrentRouting(refresh: true);
+        var routing = audioDeviceService.ReconcileCurrentRouting(requireCaptureDevice: true);
         // Push-to-talk refuses to start if the refresh turned a specific-device choice into the
         // system default, meaning the selected microphone went away, rather than recording from a
         // different mic.
@@ -419,11 +419,11 @@ public sealed class DesktopVoiceCaptureService : IDesktopVoiceCaptureService
     /// <summary>
     /// Runs on the audio callback thread, so it only copies into the ring buffer and never blocks;
     /// VAD work happens on the worker task. Samples are ignored unless capture is running, not
-    /// paused, and the callback reports the Recording capability.
+    /// paused, and the callback reports the Record capability.
     /// </summary>
     private void ProcessSamples(Span<float> samples, SoundFlow.Enums.Capability capability)
     {
-        if (capability != SoundFlow.Enums.Capability.Recording
+        if (capability != SoundFlow.Enums.Capability.Record
             || Volatile.Read(ref _isRunning) == 0
             || Volatile.Read(ref _isPaused) != 0)
         {
@@ -522,7 +522,7 @@ public sealed class DesktopVoiceCaptureService : IDesktopVoiceCaptureService
                         sessionId,
                         purpose,
                         segmenter.IsSpeechActive
-                            ? DesktopVoiceCaptureStatus.Recording
+                            ? DesktopVoiceCaptureStatus.Speaking
                             : DesktopVoiceCaptureStatus.Listening,
                         segmenter.IsSpeechActive ? "検出中" : "待機中",
                         level: CalculateRms(samples.AsSpan(0, count)),
@@ -739,7 +739,7 @@ public sealed class DesktopVoiceCaptureService : IDesktopVoiceCaptureService
         return new DesktopVoiceSegment(
             sessionId,
             purpose,
-            segmentId: $"voice_{DateTimeOffset.UtcNow:yyyyMMddHHmmssfff}_ptt_{Guid.NewGuid():N}",
+            SegmentId: $"voice_{DateTimeOffset.UtcNow:yyyyMMddHHmmssfff}_ptt_{Guid.NewGuid():N}",
             deviceId,
             wav,
             metadata.DurationMs,
@@ -814,8 +814,8 @@ public sealed class DesktopVoiceCaptureService : IDesktopVoiceCaptureService
             status,
             message,
             Math.Clamp(level, 0, 1),
-            speechProbability: Math.Clamp(_segmenter?.LastSpeechProbability ?? 0, 0, 1),
-            waveformSamples: purpose is VoiceCapturePurpose.ChatInput or VoiceCapturePurpose.AgentMic
+            SpeechProbability: Math.Clamp(_segmenter?.LastSpeechProbability ?? 0, 0, 1),
+            WaveformSamples: purpose is VoiceCapturePurpose.ConversationMessage
                 ? CreateWaveformSamples(waveformSource)
                 : null);
         var callback = StateChanged;

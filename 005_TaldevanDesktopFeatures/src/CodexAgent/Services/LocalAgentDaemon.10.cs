@@ -310,7 +310,7 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
         {
             // A blank reply is stored as the same default text that route parsing falls back to.
             var assistantText = string.IsNullOrWhiteSpace(spokenText) ? "了解しました。" : spokenText;
-            if (context.Target.SourceKind == ChatHistorySourceKind.NormalChat)
+            if (context.Target.SourceKind == ChatSourceKind.NormalChat)
             {
                 await SaveNormalChatMessageAsync(context, "normal-chat-assistant-" + context.MessageId, TranscriptRole.Assistant, assistantText, metrics, DateTimeOffset.UtcNow, cancellationToken).ConfigureAwait(false);
                 return;
@@ -338,7 +338,7 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
                 var messageIdSuffix = string.IsNullOrWhiteSpace(errorKey)
                     ? context.MessageId
                     : NormalizeDeterministicIdPart(errorKey) + "-" + context.MessageId;
-                if (context.Target.SourceKind == ChatHistorySourceKind.NormalChat)
+                if (context.Target.SourceKind == ChatSourceKind.NormalChat)
                 {
                     await SaveNormalChatMessageAsync(context, "normal-chat-error-" + messageIdSuffix, TranscriptRole.Error, errorMessage, null, DateTimeOffset.UtcNow, cancellationToken).ConfigureAwait(false);
                     return;
@@ -377,7 +377,7 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
 
         private bool IsCurrentNormalChatTarget(ChatConversationTarget target)
         {
-            return target.SourceKind == ChatHistorySourceKind.NormalChat
+            return target.SourceKind == ChatSourceKind.NormalChat
                 && _normalChatSnapshot is { } snapshot
                 && string.Equals(snapshot.CharacterId, target.CharacterId, StringComparison.OrdinalIgnoreCase)
                 && string.Equals(snapshot.ActiveConversation.Id, target.ConversationId, StringComparison.Ordinal);
@@ -385,7 +385,7 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
 
         private bool IsCurrentNormalChatCharacter(ChatConversationTarget target)
         {
-            return target.SourceKind == ChatHistorySourceKind.NormalChat
+            return target.SourceKind == ChatSourceKind.NormalChat
                 && _normalChatSnapshot is { } snapshot
                 && string.Equals(snapshot.CharacterId, target.CharacterId, StringComparison.OrdinalIgnoreCase);
         }

@@ -442,7 +442,7 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
     VoiceCaptureStartRequest CreateConversationCaptureRequest(string deviceId)
         => new(
             deviceId,
-            VoiceCapturePurpose.Conversation,
+            VoiceCapturePurpose.ConversationMessage,
             _conversationVadProfileProvider());
 
     public async Task SendTextInstructionAsync(string text, CancellationToken cancellationToken)

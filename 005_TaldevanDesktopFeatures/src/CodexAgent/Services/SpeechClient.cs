@@ -84,12 +84,10 @@ public sealed class SpeechClient : ISpeechClient
     {
         // A marketplace reference with any empty id is discarded as if null. Only a valid
         // reference clears the voicepacket.
-        _selectedMarketplaceVoice = reference is
-        {
-            ProductId: not Guid.Empty,
-            ReleaseId: not Guid.Empty,
-            ItemId: not Guid.Empty,
-        }
+        _selectedMarketplaceVoice = reference is not null
+            && reference.ProductId != Guid.Empty
+            && reference.ReleaseId != Guid.Empty
+            && reference.ItemId != Guid.Empty
             ? reference
             : null;
         if (_selectedMarketplaceVoice is not null)
@@ -114,7 +112,7 @@ public sealed class SpeechClient : ISpeechClient
         // Empty audio returns empty text without calling the backend.
         if (wavBytes.Length == 0)
         {
-            return new TranscriptionResult(string.Empty);
+            return new TranscriptionResult(string.Empty, null, null);
         }
 
         using var form = new MultipartFormDataContent();

@@ -11,6 +11,7 @@ public enum VoiceCapturePurpose
     /// </summary>
     ConversationMessage,
     VoiceRecording,
+    VadTest,
 }
 
 /// <summary>現在の認証済み Session と Capture を結ぶ ID。</summary>

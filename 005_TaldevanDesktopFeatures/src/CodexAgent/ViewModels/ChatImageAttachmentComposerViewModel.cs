@@ -17,8 +17,8 @@ public abstract partial class ChatImageAttachmentComposerViewModel : ObservableO
     /// this much free is what "room for another image" means below.
     /// </summary>
     private static readonly long MinimumChatImagePayloadBytes = Math.Min(
-        LlmImageInputPolicy.GetCanonicalDataUriUtf8ByteCount(LlmImageInputPolicy.MediaTypePng, 0),
-        LlmImageInputPolicy.GetCanonicalDataUriUtf8ByteCount(LlmImageInputPolicy.MediaTypeJpeg, 0));
+        LlmImageInputPolicy.GetCanonicalDataUriUtf8ByteCount(LlmImageInputPolicy.PngMediaType, 0),
+        LlmImageInputPolicy.GetCanonicalDataUriUtf8ByteCount(LlmImageInputPolicy.JpegMediaType, 0));
 
     private const string DefaultAttachmentStatus = "現在のモデルでは画像添付できません。";
     private const int MaximumChatImageCount = 5;
@@ -363,7 +363,7 @@ public abstract partial class ChatImageAttachmentComposerViewModel : ObservableO
             var addResult = TryAddChatImageAttachment(
                 encodedPngBytes,
                 fileName,
-                LlmImageInputPolicy.MediaTypePng,
+                LlmImageInputPolicy.PngMediaType,
                 localPath: null,
                 createPreview: () => bitmapPreview);
             // After a successful add the preview belongs to the attachment view, so it must not be
@@ -719,8 +719,8 @@ public abstract partial class ChatImageAttachmentComposerViewModel : ObservableO
         // JPEG.
         return Path.GetExtension(path).ToLowerInvariant() switch
         {
-            ".png" => LlmImageInputPolicy.MediaTypePng,
-            ".jpg" or ".jpeg" => LlmImageInputPolicy.MediaTypeJpeg,
+            ".png" => LlmImageInputPolicy.PngMediaType,
+            ".jpg" or ".jpeg" => LlmImageInputPolicy.JpegMediaType,
             _ => null
         };
     }
