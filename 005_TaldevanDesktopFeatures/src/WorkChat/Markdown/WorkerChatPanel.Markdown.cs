@@ -10,6 +10,14 @@ namespace Taldevan.Desktop.Features.WorkChat.Markdown;
 
 internal sealed partial class WorkerMarkdownLinkButton : Button
 {
+    private Interactive? _trackingTopLevel;
+    private Window? _trackingWindow;
+    private IPointer? _trackingPointer;
+    private long _trackingEpoch;
+    private MouseButton _pressedMouseButton;
+    private Point _pressedPosition;
+    private bool _hasDragged;
+
     /// <summary>
     /// Link button that raises Click only for a left press released without dragging, tracking the
     /// pointer at the window level.

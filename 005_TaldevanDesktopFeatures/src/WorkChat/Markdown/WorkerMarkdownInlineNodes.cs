@@ -5,10 +5,10 @@ using Avalonia.Collections;
 using Avalonia.Controls.Documents;
 using Taldevan.Desktop.Features.WorkChat.Markdown.Images;
 using LiveMarkdown.Avalonia;
-using LiveMarkdown.Avalonia.HighlightedCodeGenerators;
 using Markdig.Syntax;
 using Markdig.Syntax.Inlines;
 using Inline = Avalonia.Controls.Documents.Inline;
+using CodeInline = Markdig.Syntax.Inlines.CodeInline;
 
 namespace Taldevan.Desktop.Features.WorkChat.Markdown;
 

@@ -14,6 +14,7 @@ internal sealed partial class WorkerMarkdownLinkPresenter
     /// </summary>
     private readonly LiveMarkdown.Avalonia.MarkdownTextBlock _textBlock;
     private readonly InlineUIContainer _buttonContainer;
+    private readonly WorkerMarkdownLinkButton _button;
     private Uri? _openableUri;
 
     internal WorkerMarkdownLinkPresenter()

@@ -2,7 +2,6 @@ using System.Net;
 using System.Net.Http;
 using Avalonia.Media.Imaging;
 using Taldevan.Desktop.Features.Vrm.Services;
-using Taldevan.Shared.BackendDesktop;
 
 namespace Taldevan.Desktop.Features.WorkChat.Markdown.Images;
 

@@ -166,7 +166,7 @@ internal sealed class WorkerMarkdownImageSourceResolver
     /// A relative path of "." means the candidate is the root itself; a rooted result (for example
     /// another drive) or one starting with ".." means it lies outside.
     /// </summary>
-    private static bool IsWithin(string root, string candidate)
+    internal static bool IsWithin(string root, string candidate)
     {
         var relative = Path.GetRelativePath(root, candidate);
         if (string.Equals(relative, ".", PathComparison))

@@ -179,7 +179,7 @@ internal sealed class WorkerMarkdownRemoteImageDownloader
 
                     // This rejects an advertised oversize body early. A missing length compares as
                     // false, so that case falls through to the bounded read.
-                    if (response.ContentLength > WorkerMarkdownImageValidator.MaximumCompressedBytes)
+                    if (response.ContentLength > WorkerMarkdownImageValidator.MaximumEncodedBytes)
                     {
                         throw WorkerMarkdownImageValidator.TooLarge();
                     }
@@ -290,7 +290,7 @@ internal sealed class WorkerMarkdownRemoteImageDownloader
                 // The cap is checked before each chunk is written. For example, with 9,990 bytes
                 // already kept and a read of 20, the total of 10,010 fails a 10,000-byte cap
                 // without storing those 20 bytes.
-                if (destination.Length + read > WorkerMarkdownImageValidator.MaximumCompressedBytes)
+                if (destination.Length + read > WorkerMarkdownImageValidator.MaximumEncodedBytes)
                 {
                     throw WorkerMarkdownImageValidator.TooLarge();
                 }

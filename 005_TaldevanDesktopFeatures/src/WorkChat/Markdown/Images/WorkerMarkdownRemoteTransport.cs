@@ -7,23 +7,12 @@ using System.Security.Cryptography.X509Certificates;
 
 namespace Taldevan.Desktop.Features.WorkChat.Markdown.Images;
 
-internal interface IWorkerMarkdownDnsResolver
-{
-    Task<IPAddress[]> ResolveAsync(string host, CancellationToken cancellationToken);
-}
-
 internal sealed class WorkerMarkdownDnsResolver : IWorkerMarkdownDnsResolver
 {
     public Task<IPAddress[]> ResolveAsync(string host, CancellationToken cancellationToken)
     {
         return Dns.GetHostAddressesAsync(host, cancellationToken);
     }
-}
-
-internal interface IWorkerMarkdownRemoteTransport
-{
-    Task<WorkerMarkdownRemoteResponse> GetAsync(
-        Uri uri, IPAddress pinnedAddress, TimeSpan connectTimeout, CancellationToken cancellationToken);
 }
 
 internal sealed class WorkerMarkdownRemoteResponse : IAsyncDisposable
