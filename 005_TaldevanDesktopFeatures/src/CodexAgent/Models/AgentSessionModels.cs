@@ -101,7 +101,8 @@ public enum TranscriptRole
     System,
     User,
     Assistant,
-    Error
+    Error,
+    Troubleshooting
 }
 
 /// <summary>

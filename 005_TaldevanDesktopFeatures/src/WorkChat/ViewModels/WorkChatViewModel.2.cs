@@ -458,19 +458,18 @@ public sealed partial class WorkChatViewModel : ChatImageAttachmentComposerViewM
         attachments = DetachChatImageAttachments(attachments);
         DraftMessage = string.Empty;
         // Keyed by the generated message id, which is unique per send, so a new submission never
-        // overwrites another pending one; IsRetry is false because this is the first attempt for
-        // this envelope.
+        // overwrites another pending one; IsPersisted is false because nothing has been saved for
+        // this envelope yet.
         _pendingWorkChatSubmissions[envelope.MessageId] = new PendingWorkChatSubmission(
             CreateLocalSubmission(
                 envelope,
                 WorkChatSubmissionState.Sending,
-                sentAtUtc: null,
-                sortOffset: null),
-            IsRetry: false,
+                errorMessage: null),
+            IsPersisted: false,
             envelope);
         // Rebuilding before the await shows the message in the Sending state immediately, rather
         // than only once the agent answers.
-        RebuildWorkChatMessages(scrollToLatest: true);
+        RebuildWorkChatMessages();
         DisposeChatImageAttachments(attachments);
 
         try

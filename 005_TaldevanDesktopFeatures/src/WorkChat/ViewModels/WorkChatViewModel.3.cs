@@ -223,11 +223,11 @@ public sealed partial class WorkChatViewModel : ChatImageAttachmentComposerViewM
                         live.Role,
                         "...",
                         live.CreatedAt),
-                    Submission: null,
-                    IsPersisted: true,
-                    IsRetrying: false,
-                    IsReadOnly: IsSelectedConversationReadOnly,
-                    IsLiveStreamingMessage: true)));
+                    submission: null,
+                    isPersisted: true,
+                    isRetrying: false,
+                    isReadOnly: IsSelectedConversationReadOnly,
+                    isPending: true)));
         }
 
         foreach (var pending in submissionLookup.Values)
@@ -240,10 +240,10 @@ public sealed partial class WorkChatViewModel : ChatImageAttachmentComposerViewM
                 ? string.IsNullOrWhiteSpace(submission.ConversationId) || _latestWorkChatWorkspace is null
                 : !string.IsNullOrWhiteSpace(submission.ConversationId)
                     && string.Equals(submission.ConversationId, selectedConversationId, StringComparison.Ordinal);
-            // Only submitting or failed submissions without a saved message become synthetic user
+            // Only sending or not-accepted submissions without a saved message become synthetic user
             // rows. Other states are assumed to appear as saved transcript messages.
             if (persistedMessageIds.Contains(submission.MessageId)
-                || submission.State is not (WorkChatSubmissionState.Submitting or WorkChatSubmissionState.Failed)
+                || submission.State is not (WorkChatSubmissionState.Sending or WorkChatSubmissionState.NotAccepted)
                 || !belongsToSelectedConversation)
             {
                 continue;

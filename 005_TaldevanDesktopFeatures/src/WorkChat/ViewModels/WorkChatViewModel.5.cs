@@ -7,9 +7,6 @@ namespace Taldevan.Desktop.Features.WorkChat.ViewModels;
 
 public sealed partial class WorkChatViewModel : ChatImageAttachmentComposerViewModel
 {
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(CodexPermissionModeToolTip))]
-    private CodexPermissionModeOptionView? _selectedCodexPermissionModeOption;
 
     /// <summary>
     /// Connecting is the initial state, so the UI shows the agent as connecting until the first
@@ -27,34 +24,6 @@ public sealed partial class WorkChatViewModel : ChatImageAttachmentComposerViewM
     [NotifyPropertyChangedFor(nameof(CanConfirmCodexPermissionModeConfirmation))]
     [NotifyPropertyChangedFor(nameof(CodexPermissionModeToolTip))]
     private AgentConnectionState _selectedAgentConnectionState = AgentConnectionState.Connecting;
-
-    /// <summary>
-    /// While the confirmation dialog is open, both permission mode changes and provider switching
-    /// depend on this flag, and that is why the dependent properties are notified.
-    /// </summary>
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(CanChangeCodexPermissionMode))]
-    [NotifyPropertyChangedFor(nameof(CanConfirmCodexPermissionModeConfirmation))]
-    [NotifyPropertyChangedFor(nameof(CodexPermissionModeToolTip))]
-    [NotifyPropertyChangedFor(nameof(CanSwitchAgentProvider))]
-    [NotifyPropertyChangedFor(nameof(IsAgentProviderSwitchBlocked))]
-    [NotifyPropertyChangedFor(nameof(IsAgentProviderStatusVisible))]
-    [NotifyPropertyChangedFor(nameof(IsWorkerAiDetailVisible))]
-    [NotifyPropertyChangedFor(nameof(AgentProviderSwitchToolTip))]
-    [NotifyPropertyChangedFor(nameof(AgentProviderSwitchBlockedMessage))]
-    private bool _isCodexPermissionModeConfirmationOpen;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(CanChangeCodexPermissionMode))]
-    [NotifyPropertyChangedFor(nameof(CanConfirmCodexPermissionModeConfirmation))]
-    [NotifyPropertyChangedFor(nameof(CodexPermissionModeToolTip))]
-    [NotifyPropertyChangedFor(nameof(CanSwitchAgentProvider))]
-    [NotifyPropertyChangedFor(nameof(IsAgentProviderSwitchBlocked))]
-    [NotifyPropertyChangedFor(nameof(IsAgentProviderStatusVisible))]
-    [NotifyPropertyChangedFor(nameof(IsWorkerAiDetailVisible))]
-    [NotifyPropertyChangedFor(nameof(AgentProviderSwitchToolTip))]
-    [NotifyPropertyChangedFor(nameof(AgentProviderSwitchBlockedMessage))]
-    private bool _isSavingCodexPermissionMode;
 
     /// <summary>
     /// The lifecycle state gates attachments, model switching and catalog refresh. The refresh
@@ -76,12 +45,6 @@ public sealed partial class WorkChatViewModel : ChatImageAttachmentComposerViewM
     [NotifyCanExecuteChangedFor(nameof(RefreshWorkerModelCatalogCommand))]
     private CharacterConversationLifecycleState _selectedConversationLifecycleState =
         CharacterConversationLifecycleState.Active;
-
-    [ObservableProperty]
-    private bool _isArchiveConfirmationOpen;
-
-    [ObservableProperty]
-    private string _archiveConfirmationTitle;
 
     /// <summary>
     /// True when any part of runtime readiness blocks the worker. A null RuntimeReadiness matches

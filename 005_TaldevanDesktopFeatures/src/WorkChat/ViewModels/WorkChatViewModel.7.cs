@@ -8,15 +8,11 @@ using Taldevan.Desktop.Features.CodexAgent.Services;
 using Taldevan.Desktop.Features.CodexAgent.ViewModels;
 using Taldevan.Desktop.Features.WorkChat.Models;
 using Taldevan.Desktop.Features.WorkChat.Services;
-using Taldevan.Desktop.Shell.Models;
 
 namespace Taldevan.Desktop.Features.WorkChat.ViewModels;
 
 public sealed partial class WorkChatViewModel : ChatImageAttachmentComposerViewModel
 {
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsWorkerConfigurationMessageVisible))]
-    private string _workerModelCatalogMessage = "";
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsWorkerModelCatalogUnavailable))]
@@ -31,55 +27,6 @@ public sealed partial class WorkChatViewModel : ChatImageAttachmentComposerViewM
     [NotifyCanExecuteChangedFor(nameof(RefreshWorkerModelCatalogCommand))]
     private AgentConfigurationPublicationState _workerConfigurationState =
         AgentConfigurationPublicationState.NotRequested;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(CanRefreshWorkerModelCatalog))]
-    [NotifyPropertyChangedFor(nameof(WorkerModelCatalogRefreshToolTip))]
-    [NotifyCanExecuteChangedFor(nameof(RefreshWorkerModelCatalogCommand))]
-    private bool _isRefreshingWorkerModelCatalog;
-
-    [ObservableProperty]
-    private bool _isWorkerPanelOpen;
-
-    [ObservableProperty]
-    private bool _canStopWorker;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(CanSwitchWorkerModel))]
-    [NotifyPropertyChangedFor(nameof(CanSelectWorkerModel))]
-    [NotifyPropertyChangedFor(nameof(CanRefreshWorkerModelCatalog))]
-    [NotifyPropertyChangedFor(nameof(WorkerModelSwitchToolTip))]
-    [NotifyPropertyChangedFor(nameof(WorkerModelCatalogRefreshToolTip))]
-    [NotifyCanExecuteChangedFor(nameof(RefreshWorkerModelCatalogCommand))]
-    private bool _isWorkerRunning;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(CanSwitchWorkerModel))]
-    [NotifyPropertyChangedFor(nameof(CanSelectWorkerModel))]
-    [NotifyPropertyChangedFor(nameof(CanRefreshWorkerModelCatalog))]
-    [NotifyPropertyChangedFor(nameof(WorkerModelSwitchToolTip))]
-    [NotifyPropertyChangedFor(nameof(WorkerModelCatalogRefreshToolTip))]
-    [NotifyCanExecuteChangedFor(nameof(RefreshWorkerModelCatalogCommand))]
-    private bool _isCharacterResponding;
-
-    [ObservableProperty]
-    private string _micButtonText = "マイク開始";
-
-    [ObservableProperty]
-    private FluentIcons.Common.Symbol _micButtonSymbol = FluentIcons.Common.Symbol.Mic;
-
-    [ObservableProperty]
-    private bool _isVoiceListening;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(CanApproveActive))]
-    [NotifyPropertyChangedFor(nameof(CanApproveActiveForSession))]
-    [NotifyPropertyChangedFor(nameof(CanDeclineActive))]
-    [NotifyPropertyChangedFor(nameof(CanCancelActiveApproval))]
-    private ApprovalRequestView? _activeApproval;
-
-    [ObservableProperty]
-    private bool _hasActiveApproval;
 
     partial void OnSelectedCodexPermissionModeOptionChanged(CodexPermissionModeOptionView? value)
     {

@@ -47,7 +47,7 @@ public sealed partial class WorkChatViewModel
                     // rebuilt.
                     if (result.LifecycleState == CharacterConversationLifecycleState.Active)
                     {
-                        RebuildWorkChatMessages(forceReload: true);
+                        RebuildWorkChatMessages(startImageLoading: true);
                     }
                 }
             }).ConfigureAwait(false);
@@ -76,7 +76,7 @@ public sealed partial class WorkChatViewModel
                 if (IsSelectedConversation(conversation.Id))
                 {
                     SelectedConversationLifecycleState = lifecycleStateBeforeArchive;
-                    RebuildWorkChatMessages(forceReload: true);
+                    RebuildWorkChatMessages(startImageLoading: true);
                 }
             }).ConfigureAwait(false);
             _notifications.SetStatus($"作業チャットをアーカイブできませんでした: {ex.Message}", NotificationType.Error);
@@ -607,7 +607,7 @@ public sealed partial class WorkChatViewModel
                 WorkChatProjectChats.Clear();
                 WorkChatProjects.Clear();
                 WorkChatInstantChats.Clear();
-                RebuildWorkChatMessages(forceReload: false);
+                RebuildWorkChatMessages(startImageLoading: false);
                 WorkChatWorkerRuns.Clear();
                 DisposeAndClear(WorkChatWorkerMessages);
                 _workerPanelHistoryCount = 0;
@@ -618,7 +618,7 @@ public sealed partial class WorkChatViewModel
             }
             else if (pendingRenderingChanged)
             {
-                RebuildWorkChatMessages(forceReload: false);
+                RebuildWorkChatMessages(startImageLoading: false);
             }
 
             return;
@@ -646,7 +646,7 @@ public sealed partial class WorkChatViewModel
         {
             if (pendingRenderingChanged)
             {
-                RebuildWorkChatMessages(forceReload: false);
+                RebuildWorkChatMessages(startImageLoading: false);
             }
             SyncWorkerPanelLiveSuffix(snapshot.Workspace, WorkerDetailText, IsWorkerRunning);
             return;
@@ -687,7 +687,7 @@ public sealed partial class WorkChatViewModel
                 snapshot.Workspace.Project.WorkspacePath,
                 ResolveConversationWorkerProviderDisplayName(conversation))).ToArray());
 
-        RebuildWorkChatMessages(forceReload: false);
+        RebuildWorkChatMessages(startImageLoading: false);
         SyncCollection(
             WorkChatWorkerRuns,
             snapshot.Workspace.WorkerRuns.Select(run =>
@@ -721,7 +721,7 @@ public sealed partial class WorkChatViewModel
         }
 
         // Rebuilt right away so that the message shows as retrying while the call is in flight.
-        RebuildWorkChatMessages(forceReload: true);
+        RebuildWorkChatMessages(startImageLoading: true);
         try
         {
             var result = retryResponse
@@ -736,7 +736,7 @@ public sealed partial class WorkChatViewModel
             ApplySubmissionResult(
                 retryEnvelope,
                 new WorkChatSubmissionResult(
-                    retryResponse ? WorkChatSubmissionState.AssistantFailed : WorkChatSubmissionState.Failed,
+                    retryResponse ? WorkChatSubmissionState.ProcessingFailed : WorkChatSubmissionState.NotAccepted,
                     submission.MessageId,
                     submission.ConversationId,
                     ex.Message,
@@ -748,7 +748,7 @@ public sealed partial class WorkChatViewModel
             if (userSessionGeneration == Volatile.Read(ref _userSessionGeneration))
             {
                 _ = _retryingWorkChatSubmissionIds.Remove(submission.MessageId);
-                RebuildWorkChatMessages(forceReload: true);
+                RebuildWorkChatMessages(startImageLoading: true);
             }
         }
     }

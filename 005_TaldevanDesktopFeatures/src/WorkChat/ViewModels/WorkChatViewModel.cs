@@ -14,23 +14,6 @@ public sealed partial class WorkChatViewModel : ChatImageAttachmentComposerViewM
     private CodexPermissionModeOptionView? _pendingCodexPermissionModeOption;
 
     /// <summary>
-    /// Connection state feeds CanElevate, so a disconnect re-evaluates both permission gates and
-    /// the tooltip at once.
-    /// </summary>
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsSelectedAgentConnected))]
-    [NotifyPropertyChangedFor(nameof(AgentProviderConnectionStatusText))]
-    [NotifyPropertyChangedFor(nameof(AgentProviderConnectionStatusSymbol))]
-    [NotifyPropertyChangedFor(nameof(IsAgentProviderConnectionConnected))]
-    [NotifyPropertyChangedFor(nameof(IsAgentProviderConnectionConnecting))]
-    [NotifyPropertyChangedFor(nameof(IsAgentProviderConnectionFailed))]
-    [NotifyPropertyChangedFor(nameof(IsAgentProviderConnectionDisconnected))]
-    [NotifyPropertyChangedFor(nameof(CanChangeCodexPermissionMode))]
-    [NotifyPropertyChangedFor(nameof(CanConfirmCodexPermissionModeConfirmation))]
-    [NotifyPropertyChangedFor(nameof(CodexPermissionModeToolTip))]
-    private AgentConnectionState _selectedAgentConnectionState;
-
-    /// <summary>
     /// The open dialog also blocks provider switching, so the selection cannot move to another
     /// provider under a pending confirmation.
     /// </summary>
@@ -83,32 +66,7 @@ public sealed partial class WorkChatViewModel : ChatImageAttachmentComposerViewM
     private string _workspacePath;
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsSelectedConversationReadOnly))]
-    [NotifyPropertyChangedFor(nameof(CanOperateSelectedConversation))]
-    [NotifyPropertyChangedFor(nameof(IsSelectedConversationArchiving))]
-    [NotifyPropertyChangedFor(nameof(IsSelectedConversationArchived))]
-    [NotifyPropertyChangedFor(nameof(SelectedConversationLifecycleMessage))]
-    [NotifyPropertyChangedFor(nameof(CanAddChatImageAttachments))]
-    [NotifyPropertyChangedFor(nameof(ChatImageAttachmentButtonToolTip))]
-    [NotifyPropertyChangedFor(nameof(CanSwitchWorkerModel))]
-    [NotifyPropertyChangedFor(nameof(CanSelectWorkerModel))]
-    [NotifyPropertyChangedFor(nameof(CanRefreshWorkerModelCatalog))]
-    [NotifyPropertyChangedFor(nameof(WorkerModelSwitchToolTip))]
-    [NotifyPropertyChangedFor(nameof(WorkerModelCatalogRefreshToolTip))]
-    [NotifyCanExecuteChangedFor(nameof(RefreshWorkerModelCatalogCommand))]
-    private CharacterConversationLifecycleState _selectedConversationLifecycleState;
-
-    [ObservableProperty]
     private bool _isArchiveConfirmationOpen;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsCodexPermissionModeApplicable))]
-    [NotifyPropertyChangedFor(nameof(CanChangeCodexPermissionMode))]
-    [NotifyPropertyChangedFor(nameof(CanConfirmCodexPermissionModeConfirmation))]
-    [NotifyPropertyChangedFor(nameof(IsCodexFullAccessEnabled))]
-    [NotifyPropertyChangedFor(nameof(CodexPermissionModeToolTip))]
-    [NotifyPropertyChangedFor(nameof(IsAgentProviderStatusVisible))]
-    private AgentProviderOptionView _selectedAgentProviderOption;
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(CanSwitchAgentProvider))]
@@ -138,12 +96,6 @@ public sealed partial class WorkChatViewModel : ChatImageAttachmentComposerViewM
     private bool _isRetryingAgentAvailability;
 
     [ObservableProperty]
-    private WorkerModelOptionView _selectedWorkerModelOption;
-
-    [ObservableProperty]
-    private WorkerEffortOptionView _selectedWorkerEffortOption;
-
-    [ObservableProperty]
     private bool _isWorkerFastMode;
 
     [ObservableProperty]
@@ -157,20 +109,6 @@ public sealed partial class WorkChatViewModel : ChatImageAttachmentComposerViewM
     [NotifyPropertyChangedFor(nameof(WorkerModelCatalogRefreshToolTip))]
     [NotifyCanExecuteChangedFor(nameof(RefreshWorkerModelCatalogCommand))]
     private bool _isWorkerModelCatalogAvailable;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsWorkerModelCatalogUnavailable))]
-    [NotifyPropertyChangedFor(nameof(CanSelectWorkerModel))]
-    [NotifyPropertyChangedFor(nameof(IsWorkerModelSelectorVisible))]
-    [NotifyPropertyChangedFor(nameof(IsWorkerConfigurationMessageVisible))]
-    [NotifyPropertyChangedFor(nameof(IsWorkerEffortVisible))]
-    [NotifyPropertyChangedFor(nameof(IsWorkerFastModeVisible))]
-    [NotifyPropertyChangedFor(nameof(IsWorkerConfigurationOptionsVisible))]
-    [NotifyPropertyChangedFor(nameof(CanRefreshWorkerModelCatalog))]
-    [NotifyPropertyChangedFor(nameof(WorkerModelCatalogRefreshToolTip))]
-    [NotifyCanExecuteChangedFor(nameof(RefreshWorkerModelCatalogCommand))]
-    private AgentConfigurationPublicationState _workerConfigurationState
-        = AgentConfigurationPublicationState.Unavailable;
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(CanRefreshWorkerModelCatalog))]

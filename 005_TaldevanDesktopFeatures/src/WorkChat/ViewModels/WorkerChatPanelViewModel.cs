@@ -1,12 +1,9 @@
 using Avalonia.Threading;
 using Taldevan.Desktop.Features.WorkChat.Markdown;
-using Taldevan.Desktop.Features.WorkChat.Markdown.Private;
 using Taldevan.Desktop.Features.WorkChat.Services;
-using Taldevan.Shared.BackendDesktop;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Taldevan.Desktop.Features.WorkChat.Markdown.Images;
-using Taldevan.Desktop.Features.WorkChat.Threads;
 
 namespace Taldevan.Desktop.Features.WorkChat.ViewModels;
 

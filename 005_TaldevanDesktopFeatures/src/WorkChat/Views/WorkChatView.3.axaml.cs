@@ -15,7 +15,7 @@ public partial class WorkChatView : UserControl
 {
     /// <summary>
     /// Builds one history row; its bindings resolve against the inherited DataContext, expected to
-    /// be a WorkChatMessage. Each button passes that same item as its CommandParameter through an
+    /// be a WorkChatConversationItemView. Each button passes that same item as its CommandParameter through an
     /// empty Binding.
     /// </summary>
     private Control RenderMessageHistoryRow()
@@ -27,7 +27,7 @@ public partial class WorkChatView : UserControl
         };
         // Toggles the "selected" style class with IsSelected, so the highlight follows the view
         // model without a style trigger.
-        row.BindClass("selected", new Binding(nameof(WorkChatMessage.IsSelected)), null);
+        row.BindClass("selected", new Binding(nameof(WorkChatConversationItemView.IsSelected)), null);
 
         // The star column takes the remaining width for title and time, and the two fixed 28
         // columns match the 28x28 icon buttons.
@@ -41,7 +41,7 @@ public partial class WorkChatView : UserControl
         {
             Classes = { "taldevan-chat-micro" },
             TextTrimming = TextTrimming.CharacterEllipsis,
-            [!TextBlock.TextProperty] = new Binding(nameof(WorkChatMessage.TimestampLabel))
+            [!TextBlock.TextProperty] = new Binding(nameof(WorkChatConversationItemView.Detail))
         };
         // A resource observable keeps the faint brush in step with theme changes; a one-time
         // lookup would stay on the old colour.
@@ -60,7 +60,7 @@ public partial class WorkChatView : UserControl
                     {
                         Classes = { "taldevan-chat-item-label" },
                         TextTrimming = TextTrimming.CharacterEllipsis,
-                        [!TextBlock.TextProperty] = new Binding(nameof(WorkChatMessage.Title))
+                        [!TextBlock.TextProperty] = new Binding(nameof(WorkChatConversationItemView.Title))
                     },
                     timestampText
                 }
@@ -75,7 +75,7 @@ public partial class WorkChatView : UserControl
             Theme = this.FindResource("TaldevanIconButton") as ControlTheme,
             Width = 28,
             Height = 28,
-            [!Visual.IsVisibleProperty] = new Binding(nameof(WorkChatMessage.CanArchive)),
+            [!Visual.IsVisibleProperty] = new Binding(nameof(WorkChatConversationItemView.CanArchive)),
             [!Button.CommandParameterProperty] = new Binding()
         };
         archiveButton.AddHandler(Button.ClickEvent, OnRequestArchiveWorkChatConversationClick, handledEventsToo: false);
@@ -105,7 +105,7 @@ public partial class WorkChatView : UserControl
             Height = 28,
             [!Button.CommandParameterProperty] = new Binding()
         };
-        deleteButton.AddHandler(Button.ClickEvent, OnDeleteWorkChatConversationClick, handledEventsToo: false);
+        deleteButton.AddHandler(Button.ClickEvent, OnDeleteWorkChatClick, handledEventsToo: false);
         ToolTip.SetTip(deleteButton, "チャット履歴を削除");
         var deleteIcon = new SymbolIcon
         {

@@ -13,11 +13,6 @@ namespace Taldevan.Desktop.Features.WorkChat.Views;
 
 public partial class WorkChatView : UserControl
 {
-    public WorkChatView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Builds one setting row whose bindings all resolve against the row's DataContext, so the row
     /// shows whichever setting item it is given.

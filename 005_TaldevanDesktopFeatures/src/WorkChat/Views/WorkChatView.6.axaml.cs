@@ -15,43 +15,6 @@ namespace Taldevan.Desktop.Features.WorkChat.Views;
 
 public partial class WorkChatView : UserControl
 {
-    public WorkChatView()
-    {
-        InitializeComponent();
-        ApplyThemeResources();
-    }
-
-    private void OnInputKeyDown(object? sender, KeyEventArgs e)
-    {
-        // Only a bare Enter sends; Shift+Enter falls through unhandled so the input box inserts a
-        // newline as usual.
-        if (e.Key != Key.Enter || (e.KeyModifiers & KeyModifiers.Shift) != 0)
-        {
-            return;
-        }
-
-        // Marked handled before the DataContext check, so a bare Enter never reaches the text box
-        // as a newline, even when no view model is attached.
-        e.Handled = true;
-        if (DataContext is WorkChatViewModel viewModel)
-        {
-            // The send task is discarded so key handling stays synchronous; any failure has to be
-            // dealt with inside SendAsync.
-            _ = viewModel.SendAsync();
-        }
-    }
-
-    private void OnImageRemoveClick(object? sender, RoutedEventArgs e)
-    {
-        // Each remove button's DataContext is the attachment it sits on, so the clicked item is
-        // read from the sender rather than from a selection.
-        if (sender is Button { DataContext: WorkChatImageAttachmentView attachment } &&
-            DataContext is WorkChatViewModel viewModel)
-        {
-            viewModel.RemoveAttachment(attachment);
-        }
-    }
-
     /// <summary>
     /// Builds one message row in code; every binding resolves against the message item set as the
     /// row's DataContext.
@@ -120,7 +83,7 @@ public partial class WorkChatView : UserControl
 
         var roleLabel = new TextBlock();
         content.Children.Add(roleLabel);
-        roleLabel.Bind(TextBlock.TextProperty, new Binding("RoleLabel"));
+        roleLabel.Bind(TextBlock.TextProperty, new Binding("Role"));
         roleLabel.Classes.Add("taldevan-chat-item-label");
         roleLabel.Classes.Add("worker-role-label");
         roleLabel.BindClass("worker", new Binding("IsWorker"), null);
@@ -134,7 +97,7 @@ public partial class WorkChatView : UserControl
         images.ItemTemplate = new FuncDataTemplate<WorkChatMessageImageAttachmentView>(
             (_, _) => BuildImageAttachmentContent());
 
-        // Markdown and loading dots share one grid cell and toggle on IsLoading, so exactly one of
+        // Markdown and loading dots share one grid cell and toggle on IsPending, so exactly one of
         // them shows and the bubble keeps its place while a reply is pending.
         var body = new Grid();
         content.Children.Add(body);
@@ -142,17 +105,17 @@ public partial class WorkChatView : UserControl
         var markdown = new WorkerMarkdownView();
         body.Children.Add(markdown);
         markdown.BindClass("progress", new Binding("IsProgress"), null);
-        markdown.Bind(Visual.IsVisibleProperty, new Binding("!IsLoading"));
+        markdown.Bind(Visual.IsVisibleProperty, new Binding("!IsPending"));
         markdown.Bind(WorkerMarkdownView.MarkdownTextProperty, new Binding("Text"));
         markdown.Bind(WorkerMarkdownView.WorkspaceRootProperty, new Binding("WorkspaceRoot"));
 
         var loadingDots = new ChatLoadingDots();
         body.Children.Add(loadingDots);
-        loadingDots.Bind(Visual.IsVisibleProperty, new Binding("IsLoading"));
+        loadingDots.Bind(Visual.IsVisibleProperty, new Binding("IsPending"));
 
         var caption = new SelectableTextBlock();
         content.Children.Add(caption);
-        caption.Bind(TextBlock.TextProperty, new Binding("TimestampText"));
+        caption.Bind(TextBlock.TextProperty, new Binding("Detail"));
         caption.Classes.Add("chat-selectable-text");
         caption.Classes.Add("taldevan-chat-micro");
         caption.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("TaldevanBrushTextFaint"));

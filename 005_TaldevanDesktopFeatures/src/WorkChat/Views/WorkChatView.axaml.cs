@@ -43,6 +43,13 @@ public partial class WorkChatView : UserControl
         // Leaving the visual tree unsubscribes from the worker list and clears the image caches,
         // so a detached view keeps no handler on the collections.
         DetachedFromVisualTree += (_, _) => DetachScrollCollections();
+        // Drops anywhere in the chat area are routed to the composer handlers, not just on the
+        // composer itself.
+        DragDrop.SetAllowDrop(this, true);
+        // handledEventsToo lets drops reach this view even when the composer's inner controls
+        // already marked them handled.
+        AddHandler(DragDrop.DropEvent, OnComposerDrop, RoutingStrategies.Bubble, handledEventsToo: true);
+        AddHandler(DragDrop.DragOverEvent, OnComposerDragOver, RoutingStrategies.Bubble, handledEventsToo: true);
     }
 
     private WorkChatViewModel? ViewModel => DataContext as WorkChatViewModel;
@@ -189,6 +196,36 @@ public partial class WorkChatView : UserControl
             .Where(path => path.Length > 0)
             .ToArray();
         await viewModel.AddChatImageAttachmentsFromFilesAsync(paths);
+    }
+
+    private void OnComposerDragOver(object? sender, DragEventArgs e)
+    {
+        // Only files are accepted, and only while the composer can take images.
+        e.DragEffects = ViewModel is { CanAttachChatImages: true } && e.DataTransfer.Contains(DataFormat.File)
+            ? DragDropEffects.Copy
+            : DragDropEffects.None;
+        e.Handled = true;
+    }
+
+    private async void OnComposerDrop(object? sender, DragEventArgs e)
+    {
+        if (ViewModel is not { CanAttachChatImages: true } viewModel)
+        {
+            return;
+        }
+
+        e.Handled = true;
+        // The same filter as the file picker applies; the view model validates the files' content.
+        var paths = (e.DataTransfer.TryGetFiles() ?? [])
+            .Select(file => file.TryGetLocalPath())
+            .OfType<string>()
+            .Where(path => ChatImageFileType.Patterns!.Any(pattern =>
+                path.EndsWith(pattern[1..], StringComparison.OrdinalIgnoreCase)))
+            .ToArray();
+        if (paths.Length > 0)
+        {
+            await viewModel.AddChatImageAttachmentsFromFilesAsync(paths);
+        }
     }
 
     private async void OnMessageTextBoxKeyDown(object? sender, KeyEventArgs e)

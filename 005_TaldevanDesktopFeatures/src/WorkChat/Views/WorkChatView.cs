@@ -10,7 +10,7 @@ public partial class WorkChatView : UserControl
 {
     /// <summary>
     /// Builds one history row; every binding is relative to the row's DataContext, which is
-    /// expected to be an archived conversation item exposing IsSelected, Title and Subtitle.
+    /// expected to be an archived conversation item exposing IsSelected, Title and Detail.
     /// </summary>
     private Control BuildArchivedConversationRow()
     {
@@ -44,7 +44,7 @@ public partial class WorkChatView : UserControl
 
         var detail = new TextBlock();
         content.Children.Add(detail);
-        detail.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
+        detail.Bind(TextBlock.TextProperty, new Binding("Detail"));
         detail.Classes.Add("taldevan-chat-micro");
         // Resource lookup is observed, so the faint brush follows theme changes instead of being
         // read once.
