@@ -269,67 +269,6 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
             isPersisted);
     }
 
-    /// <summary>
-    /// Returns an error message when the conversation cannot take new turns, or null when it can.
-    /// Checked from cheapest to costliest: the in-memory blocked set, the loaded snapshot, then the
-    /// store.
-    /// </summary>
-    private async Task<string?> ResolveConversationLifecycleErrorAsync(
-        string conversationId,
-        string characterId,
-        CancellationToken cancellationToken)
-    {
-        // The blocked set covers archives in progress that are not yet reflected in the snapshot
-        // or the store.
-        if (_blockedWorkConversationIds.ContainsKey(conversationId))
-            return "この作業チャットはアーカイブ処理中のため、送信や再試行はできません。";
-
-        var snapshotConversation = _workChatSnapshot?.SelectedConversation;
-        if (snapshotConversation is not null &&
-            snapshotConversation.Id == conversationId &&
-            !snapshotConversation.IsActive)
-        {
-            return ResolveConversationLifecycleError(snapshotConversation);
-        }
-
-        var conversation = await _chatHistoryStore.TryGetActiveConversationAsync(
-                conversationId,
-                characterId,
-                cancellationToken)
-            .ConfigureAwait(false);
-        // A conversation the store does not return as active yields null here. Only a returned
-        // conversation is turned into a lifecycle message.
-        return conversation is null ? null : ResolveConversationLifecycleError(conversation);
-    }
-
-    /// <summary>
-    /// Blocks sending when the conversation was saved under a different AI provider, or under none,
-    /// because its stored history and continuation state belong to that provider. Provider ids are
-    /// compared case-insensitively.
-    /// </summary>
-    private async Task<string?> ResolveConversationProviderMismatchErrorAsync(
-        string conversationId,
-        string characterId,
-        string providerId,
-        CancellationToken cancellationToken)
-    {
-        var conversation = await _chatHistoryStore.TryGetActiveConversationAsync(
-                conversationId,
-                characterId,
-                cancellationToken)
-            .ConfigureAwait(false);
-        // An unknown conversation is not treated as a mismatch; other checks decide whether it can
-        // be used.
-        if (conversation is null)
-            return null;
-        if (conversation.ProviderId is null)
-            return "この作業チャットの保存時点の AI サービスが未設定のため、送信・再試行できません。新規会話などの有効な会話に切り替えてください。";
-        if (string.Equals(conversation.ProviderId, providerId, StringComparison.OrdinalIgnoreCase))
-            return null;
-
-        return "この作業チャットは保存時点の AI サービスと現在の AI サービスが異なるため、送信・再試行できません。新規会話などの有効な会話に切り替えてください。";
-    }
-
     private static string ResolveConversationLifecycleError(DesktopCharacterChatConversation conversation)
     {
         return conversation.IsArchiving

@@ -135,7 +135,7 @@ public sealed partial class ConversationChatViewModel : ChatImageAttachmentCompo
                 _normalChatConversationId),
             text,
             Attachments: Array.AsReadOnly(sentAttachments),
-            SentAt: DateTimeOffset.UtcNow);
+            CreatedAt: DateTimeOffset.UtcNow);
         // The session generation is captured before the await so a failure arriving after
         // ResetForUserSessionStop can tell that the draft it would restore belongs to an ended
         // session.
