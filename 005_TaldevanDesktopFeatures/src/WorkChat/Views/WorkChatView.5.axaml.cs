@@ -37,17 +37,17 @@ public partial class WorkChatView : UserControl
             Theme = this.FindResource("TaldevanComboBox") as ControlTheme,
             MinWidth = 140
         };
-        // The drop-down and the switch are both always present; IsChoice and IsToggle decide which
+        // The drop-down and the switch are both always present; IsSelect and IsBoolean decide which
         // one is shown.
-        choices.Bind(IsVisibleProperty, new Binding("IsChoice"));
-        choices.Bind(IsEnabledProperty, new Binding("IsEditable"));
+        choices.Bind(IsVisibleProperty, new Binding("IsSelect"));
+        choices.Bind(IsEnabledProperty, new Binding("HasChoices"));
         // Screen readers announce the setting's Label, because the visible TextBlock is not linked
         // to the control.
         choices.Bind(AutomationProperties.NameProperty, new Binding("Label"));
         choices.Bind(ComboBox.ItemsSourceProperty, new Binding("Choices"));
         // TwoWay writes the user's pick back to SelectedChoice.
         choices.Bind(ComboBox.SelectedItemProperty, new Binding("SelectedChoice") { Mode = BindingMode.TwoWay });
-        // The template ignores its item argument; DisplayName binds through each choice's own
+        // The template ignores its item argument; Label binds through each choice's own
         // DataContext.
         choices.ItemTemplate = new FuncDataTemplate<WorkerConfigurationChoiceView>((_, _) => BuildWorkerChoiceItem());
         row.Children.Add(choices);
@@ -56,8 +56,8 @@ public partial class WorkChatView : UserControl
         {
             Theme = this.FindResource("TaldevanToggleSwitch") as ControlTheme
         };
-        toggle.Bind(IsVisibleProperty, new Binding("IsToggle"));
-        toggle.Bind(ToggleSwitch.IsCheckedProperty, new Binding("IsToggled") { Mode = BindingMode.TwoWay });
+        toggle.Bind(IsVisibleProperty, new Binding("IsBoolean"));
+        toggle.Bind(ToggleSwitch.IsCheckedProperty, new Binding("BooleanValue") { Mode = BindingMode.TwoWay });
         toggle.Bind(AutomationProperties.NameProperty, new Binding("Label"));
         row.Children.Add(toggle);
 
@@ -67,7 +67,7 @@ public partial class WorkChatView : UserControl
     private static Control BuildWorkerChoiceItem()
     {
         var text = new TextBlock();
-        text.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
+        text.Bind(TextBlock.TextProperty, new Binding("Label"));
         text.Classes.Add("taldevan-chat-item-label");
         // Long names are cut with an ellipsis instead of widening the drop-down.
         text.TextTrimming = TextTrimming.CharacterEllipsis;

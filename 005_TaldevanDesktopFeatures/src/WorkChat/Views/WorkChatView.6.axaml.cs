@@ -122,4 +122,41 @@ public partial class WorkChatView : UserControl
 
         return root;
     }
+
+    private static Panel BuildImageAttachmentsPanel() => new WrapPanel { Orientation = Orientation.Horizontal };
+
+    /// <summary>
+    /// One message image: the bitmap once it is loaded, else its placeholder text, with the file
+    /// name and size below.
+    /// </summary>
+    private static Control BuildImageAttachmentContent()
+    {
+        var root = new StackPanel
+        {
+            Spacing = 2,
+            Margin = new Thickness(0, 0, 6, 6),
+            MaxWidth = 180
+        };
+
+        var image = new Image { MaxHeight = 140 };
+        root.Children.Add(image);
+        image.Bind(Image.SourceProperty, new Binding("ImageSource"));
+        image.Bind(Visual.IsVisibleProperty, new Binding("HasImageSource"));
+
+        var placeholder = new TextBlock { TextWrapping = Avalonia.Media.TextWrapping.Wrap };
+        root.Children.Add(placeholder);
+        placeholder.Classes.Add("taldevan-chat-micro");
+        placeholder.Bind(TextBlock.TextProperty, new Binding("PlaceholderText"));
+        placeholder.Bind(Visual.IsVisibleProperty, new Binding("ShowsPlaceholder"));
+
+        var caption = new TextBlock { TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis };
+        root.Children.Add(caption);
+        caption.Classes.Add("taldevan-chat-micro");
+        caption.Bind(TextBlock.TextProperty, new MultiBinding
+        {
+            StringFormat = "{0} ({1})",
+            Bindings = { new Binding("FileName"), new Binding("SizeText") }
+        });
+        return root;
+    }
 }

@@ -3,6 +3,7 @@ using System.Collections.Specialized;
 using System.Linq;
 using System.Threading.Tasks;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
@@ -27,6 +28,12 @@ public partial class WorkChatView : UserControl
     public WorkChatView()
     {
         InitializeComponent();
+        // Rows built in code: archived chats get their own row, other chats the history row.
+        DataTemplates.Add(new FuncDataTemplate<WorkChatConversationItemView>(
+            conversation => conversation.IsArchived, (_, _) => BuildArchivedConversationRow()));
+        DataTemplates.Add(new FuncDataTemplate<WorkChatConversationItemView>((_, _) => RenderMessageHistoryRow()));
+        DataTemplates.Add(new FuncDataTemplate<WorkChatWorkerMessageView>((_, _) => BuildMessageItem()));
+        DataTemplates.Add(new FuncDataTemplate<WorkerConfigurationOptionView>((_, _) => BuildWorkerSettingRow()));
         // Tunnel routing lets this handler see key presses before the text box does, so the send
         // shortcut can be marked handled before the text box inserts a line break or other text.
         WorkChatDraftInput.AddHandler(KeyDownEvent, OnMessageTextBoxKeyDown, RoutingStrategies.Tunnel);
