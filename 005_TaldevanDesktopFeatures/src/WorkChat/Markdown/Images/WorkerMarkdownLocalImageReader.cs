@@ -12,19 +12,20 @@ internal static class WorkerMarkdownLocalImageReader
         CancellationToken cancellationToken)
     {
         var file = new FileInfo(path);
+        // Exists follows links, so a link whose target is gone counts as missing too.
+        if (!file.Exists)
+        {
+            throw new WorkerMarkdownImageLoadException(new WorkerMarkdownImageFailure(
+                WorkerMarkdownImageFailureKind.NotFound,
+                "画像ファイルが見つかりません。"));
+        }
+
         var target = file.ResolveLinkTarget(returnFinalTarget: true)?.FullName ?? file.FullName;
         if (!WorkerMarkdownImageSourceResolver.IsWithin(workspaceRoot, target))
         {
             throw new WorkerMarkdownImageLoadException(new WorkerMarkdownImageFailure(
                 WorkerMarkdownImageFailureKind.Rejected,
                 "Workspace外の画像は表示できません。"));
-        }
-
-        if (!File.Exists(target))
-        {
-            throw new WorkerMarkdownImageLoadException(new WorkerMarkdownImageFailure(
-                WorkerMarkdownImageFailureKind.NotFound,
-                "画像ファイルが見つかりません。"));
         }
 
         await using var stream = new FileStream(
