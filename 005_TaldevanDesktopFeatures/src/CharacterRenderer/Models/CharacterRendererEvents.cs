@@ -1,6 +1,3 @@
-using Taldevan.Desktop.Features.CaptureHistory.Models;
-using Taldevan.Desktop.Features.Display.Models;
-
 namespace Taldevan.Desktop.Features.CharacterRenderer.Models;
 
 /// <summary>

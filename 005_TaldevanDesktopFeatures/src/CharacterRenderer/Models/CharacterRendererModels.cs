@@ -161,4 +161,7 @@ public enum RendererModelContextCatchUpState
     Dispatched,
     Failed,
     Current,
+    CatchingUp,
+    ActivationCommitted,
+    ActivationFailed,
 }

@@ -50,13 +50,14 @@ public sealed record RendererPreviewPresentationDesiredState(
 public sealed record DurableRendererDesiredStateSeed
 {
     /// <summary>
-    /// Defaults to an unset frame mode at scale 1.0 and zero offsets when no snapshot is given.
+    /// Defaults to an unset window frame (no position or size) at scale 1.0 and zero offsets when
+    /// no snapshot is given.
     /// </summary>
     public RendererDisplaySettingsSnapshot DisplaySettings { get; init; }
-        = new(DisplayFrameMode.Unset, 1.0f, 1.0f, 0f, 0f);
+        = RendererDisplaySettingsSnapshot.Capture(new DisplaySettings { CameraFramingScale = 1.0f });
 
     public StableRendererInteractionBaseline StableInteractionBaseline { get; init; } =
-        new(MirrorWindowApplied: false);
+        new(ForceTopmost: false);
 
     /// <summary>
     /// Null means this part of the state has no desired value to restore; the same holds for the

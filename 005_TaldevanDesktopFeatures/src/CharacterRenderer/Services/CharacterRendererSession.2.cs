@@ -14,7 +14,7 @@ namespace Taldevan.Desktop.Features.CharacterRenderer.Services;
 public sealed partial class CharacterRendererSession : IAsyncDisposable, IRendererModelContextTransport
 {
     /// <summary>
-    /// A retained lease is handed back as Reused only while it is still the current Wizard owner.
+    /// A retained lease is handed back as retained only while it is still the current Wizard owner.
     /// Any other case opens a fresh lease, and that lease stays pending until
     /// CompleteOwnerActivation runs.
     /// </summary>
@@ -32,7 +32,7 @@ public sealed partial class CharacterRendererSession : IAsyncDisposable, IRender
                 retainedLease.Target == CharacterRendererTarget.Wizard &&
                 IsCurrentOwnerLeaseUnsafe(retainedLease))
             {
-                return new RendererOwnerAcquisition(retainedLease, Reused: true);
+                return new RendererOwnerAcquisition(retainedLease, WasRetained: true);
             }
 
             if (_targetStateStore.TryGetActiveLease(CharacterRendererTarget.Wizard, out var displacedLease))
@@ -50,7 +50,7 @@ public sealed partial class CharacterRendererSession : IAsyncDisposable, IRender
         if (transferredFromLease is { } previousLease)
             RendererOwnerDeactivated?.Invoke(previousLease);
         RendererOwnerActivated?.Invoke(ownerLease);
-        return new RendererOwnerAcquisition(ownerLease, Reused: false);
+        return new RendererOwnerAcquisition(ownerLease, WasRetained: false);
     }
 
     public void CompleteOwnerActivation(RendererOwnerLease ownerLease)
@@ -169,7 +169,6 @@ public sealed partial class CharacterRendererSession : IAsyncDisposable, IRender
         string? modelLoadRequestId,
         ICollection<string> cleanupCommands)
     {
-        endpoint.Pending.RemoveAll(command => command.IsPreviewCalibrationCleanup);
         // Rewrites only calibration clean-up commands that are still queued for this lease and
         // this endpoint incarnation, tagging them with the page-leave token so that clearing keeps
         // them.
@@ -189,7 +188,6 @@ public sealed partial class CharacterRendererSession : IAsyncDisposable, IRender
         var panelOff = JsonSerializer.Serialize(
             CreatePettingCalibrationPreviewCommand(new RendererPettingCalibrationPreviewDesiredState(false, false)),
             JsonOptions);
-        endpoint.Pending.RemoveAll(command => command.IsPreviewCalibrationCleanup);
         endpoint.Pending.Add(new PendingRendererCommand(
             endpoint.Lifecycle.CurrentEndpoint,
             ownerLease,
@@ -233,7 +231,7 @@ public sealed partial class CharacterRendererSession : IAsyncDisposable, IRender
             PreviewPageLeaveCleanupToken: cleanupToken));
         cleanupCommands.Add(clearMotion);
 
-        // The grounding reset to Center with 0 and no horizontal extent matches the state that
+        // The grounding reset to Center with 0 and no guide matches the state that
         // DeactivatePreviewOwnerForPageLeaveCore writes to the endpoint. The queued command and
         // the local state therefore agree after leaving the page.
         var groundingJson = CreateStageGroundingJsonUnsafe(
@@ -241,10 +239,9 @@ public sealed partial class CharacterRendererSession : IAsyncDisposable, IRender
             ownerLease,
             StageGroundingAnchor.Center,
             0,
-            supportsHorizontalExtent: false,
+            showGuide: false,
             projectionContext: null,
             generation: out _);
-        endpoint.Pending.RemoveAll(command => command.IsPreviewCalibrationCleanup);
         endpoint.Pending.Add(new PendingRendererCommand(
             endpoint.Lifecycle.CurrentEndpoint,
             ownerLease,
@@ -470,7 +467,7 @@ public sealed partial class CharacterRendererSession : IAsyncDisposable, IRender
             RendererModelContextTransportCommandKind.LoadVrm,
             requestId,
             json);
-        if (result == RendererModelContextTransportEnqueueOutcome.Accepted)
+        if (result == RendererModelContextTransportEnqueueOutcome.Enqueued)
             PublishStatus(
                 $"Queued correlated VRM load for {correlation.OwnerLease.Target}: {loadSpec.FileName}");
         return result;

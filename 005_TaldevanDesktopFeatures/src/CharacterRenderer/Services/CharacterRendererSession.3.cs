@@ -147,10 +147,10 @@ public sealed partial class CharacterRendererSession : IAsyncDisposable, IRender
         double groundingOffsetMeters)
     {
         RendererNormalMotionIssuanceToken? normalMotionIssuanceToken = null;
-        // Only the Desktop and MainWindowActivation targets take part in normal-motion issuance.
+        // Only the Desktop and Preview targets take part in normal-motion issuance.
         // If no token can be captured for them, nothing is queued. Other targets pass a null token
         // through.
-        if (ownerLease.Target is CharacterRendererTarget.Desktop or CharacterRendererTarget.MainWindowActivation)
+        if (ownerLease.Target is CharacterRendererTarget.Desktop or CharacterRendererTarget.Preview)
         {
             lock (_gate)
             {
@@ -190,7 +190,7 @@ public sealed partial class CharacterRendererSession : IAsyncDisposable, IRender
         double groundingOffsetMeters)
     {
         RendererNormalMotionIssuanceToken? normalMotionIssuanceToken = null;
-        if (ownerLease.Target is CharacterRendererTarget.Desktop or CharacterRendererTarget.MainWindowActivation)
+        if (ownerLease.Target is CharacterRendererTarget.Desktop or CharacterRendererTarget.Preview)
         {
             lock (_gate)
             {
@@ -576,7 +576,7 @@ public sealed partial class CharacterRendererSession : IAsyncDisposable, IRender
                 null,
                 null,
                 null,
-                IsPreviewCalibrationCleanupCancel: true));
+                IsPreviewCalibrationCleanup: true));
             // CanSend is read under the gate. The flush is requested after the lock is released,
             // so events and flushing never run while the gate is held.
             shouldFlush = endpoint.CanSend;

@@ -313,8 +313,8 @@ public sealed partial class CharacterRendererSession : IAsyncDisposable, IRender
             outcome = endpoint.Lifecycle.CompleteBridgeProbe(probe, isReady);
         }
 
-        if (outcome is BridgeProbeCompletionOutcome.ReadyAccepted
-            or BridgeProbeCompletionOutcome.ConfirmationRequired)
+        if (outcome is BridgeProbeCompletionOutcome.ProtocolReady
+            or BridgeProbeCompletionOutcome.ProtocolReadyAndResetCompleted)
         {
             CompleteEndpointReady(endpoint, probe.Endpoint, waitForRuntimeInitialized: true);
         }
@@ -343,7 +343,9 @@ public sealed partial class CharacterRendererSession : IAsyncDisposable, IRender
         }
 
         PublishTransportReset(endpoint, reset);
-        if (outcome is RealReadyOutcome.Accepted or RealReadyOutcome.ConfirmationRequired)
+        if (outcome is RealReadyOutcome.ProtocolReady
+            or RealReadyOutcome.ProtocolReadyAndResetCompleted
+            or RealReadyOutcome.ExpectedAcknowledgementAfterBridgeProbe)
         {
             CompleteEndpointReady(endpoint, endpointStamp, waitForRuntimeInitialized: true);
         }

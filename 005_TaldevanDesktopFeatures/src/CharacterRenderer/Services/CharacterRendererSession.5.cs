@@ -76,10 +76,10 @@ public sealed partial class CharacterRendererSession : IAsyncDisposable, IRender
                 else if (type is "characterClicked" or "characterContextMenuRequested" or "characterDisplayScaleRequested")
                 {
                     // A click is accepted from any target, but context-menu and display-scale
-                    // requests are accepted only from Preview. Every type in this branch must
+                    // requests are accepted only from Desktop. Every type in this branch must
                     // match the active endpoint event token, the lease and the current endpoint.
                     if ((type is "characterContextMenuRequested" or "characterDisplayScaleRequested" &&
-                         endpoint.Target != CharacterRendererTarget.Preview) ||
+                         endpoint.Target != CharacterRendererTarget.Desktop) ||
                         endpoint.DocumentEndpoint != endpoint.Lifecycle.CurrentEndpoint ||
                         !TryGetRendererEndpointEventToken(root, out var eventToken) ||
                         endpoint.ActiveRendererEndpointEventCorrelation is not { } activeEventCorrelation ||
@@ -108,7 +108,7 @@ public sealed partial class CharacterRendererSession : IAsyncDisposable, IRender
                 }
                 else if (type is "pointerHitState")
                 {
-                    if (endpoint.Target != CharacterRendererTarget.Preview)
+                    if (endpoint.Target != CharacterRendererTarget.Desktop)
                     {
                         return;
                     }
@@ -149,7 +149,7 @@ public sealed partial class CharacterRendererSession : IAsyncDisposable, IRender
                 }
                 else if (type is "pointerCaptureState")
                 {
-                    if (endpoint.Target != CharacterRendererTarget.Preview)
+                    if (endpoint.Target != CharacterRendererTarget.Desktop)
                     {
                         return;
                     }
@@ -278,7 +278,7 @@ public sealed partial class CharacterRendererSession : IAsyncDisposable, IRender
                 }
                 else if (type is "motionWindowPresentation")
                 {
-                    if (endpoint.Target != CharacterRendererTarget.Preview ||
+                    if (endpoint.Target != CharacterRendererTarget.Desktop ||
                         endpoint.DocumentEndpoint != endpoint.Lifecycle.CurrentEndpoint ||
                         !TryGetRendererEndpointEventToken(root, out var eventToken) ||
                         endpoint.ActiveRendererEndpointEventCorrelation is not { } activeEventCorrelation ||
@@ -387,7 +387,7 @@ public sealed partial class CharacterRendererSession : IAsyncDisposable, IRender
                 }
                 else if (type is "characterVisualTop")
                 {
-                    if (endpoint.Target != CharacterRendererTarget.Preview ||
+                    if (endpoint.Target != CharacterRendererTarget.Desktop ||
                         endpoint.DocumentEndpoint != endpoint.Lifecycle.CurrentEndpoint ||
                         !TryGetRendererEndpointEventToken(root, out var eventToken) ||
                         endpoint.ActiveRendererEndpointEventCorrelation is not { } activeEventCorrelation ||

@@ -16,14 +16,10 @@ using System.Text.RegularExpressions;
 using System.Threading.Channels;
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.WebView;
 using Avalonia.Threading;
-using Taldevan.Desktop.Composition;
 using Taldevan.Desktop.Features.CharacterRenderer.Models;
 using Taldevan.Desktop.Features.Characters.Models;
 using Taldevan.Desktop.Features.Display.Services;
-using Taldevan.Desktop.Features.ToolRuntime.Services;
-using Taldevan.Shared.Desktop;
 
 namespace Taldevan.Desktop.Features.CharacterRenderer.Services;
 

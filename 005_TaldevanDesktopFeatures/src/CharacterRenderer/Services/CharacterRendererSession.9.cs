@@ -4,7 +4,6 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.WebView;
 using Avalonia.Media.Imaging;
 using Taldevan.Desktop.Features.CharacterRenderer.Models;
 using System.Runtime.InteropServices;
@@ -13,36 +12,6 @@ namespace Taldevan.Desktop.Features.CharacterRenderer.Services;
 
 public sealed partial class CharacterRendererSession : IAsyncDisposable, IRendererModelContextTransport
 {
-    private readonly partial struct RendererDomDragCorrelation : IEquatable<RendererDomDragCorrelation>
-    {
-        /// <summary>
-        /// Equality needs all four parts to match, so an event from another owner lease, endpoint
-        /// lifecycle or drag session never matches the active drag, even when the token is the
-        /// same.
-        /// </summary>
-        public bool Equals(RendererDomDragCorrelation other) =>
-            EqualityComparer<RendererEndpointEventToken>.Default.Equals(Token, other.Token) &&
-            EqualityComparer<RendererOwnerLease>.Default.Equals(OwnerLease, other.OwnerLease) &&
-            EqualityComparer<RendererEndpointLifecycleStamp>.Default.Equals(Endpoint, other.Endpoint) &&
-            EqualityComparer<long>.Default.Equals(DragSessionId, other.DragSessionId);
-
-        /// <summary>
-        /// The out order is token, owner lease, endpoint, drag session id, and positional
-        /// deconstruction depends on it.
-        /// </summary>
-        public void Deconstruct(
-            out RendererEndpointEventToken token,
-            out RendererOwnerLease ownerLease,
-            out RendererEndpointLifecycleStamp endpoint,
-            out long dragSessionId)
-        {
-            token = Token;
-            ownerLease = OwnerLease;
-            endpoint = Endpoint;
-            dragSessionId = DragSessionId;
-        }
-    }
-
     /// <summary>
     /// Pointer capture is matched like a drag, but it is keyed by its own capture session id. A
     /// capture and a drag with the same number stay distinct types.
@@ -94,25 +63,25 @@ public sealed partial class CharacterRendererSession : IAsyncDisposable, IRender
     /// under, plus any tokens used to match the renderer's later replies.
     /// </summary>
     private sealed class PendingRendererCommand(
-        RendererEndpointLifecycleStamp endpoint,
-        RendererOwnerLease ownerLease,
-        string json,
-        WizardOverlayEventToken? overlayEventToken = null,
-        RendererNormalMotionIssuanceToken? normalMotionIssuanceToken = null,
-        RendererPreviewCalibrationIssuanceToken? previewCalibrationIssuanceToken = null,
-        PreviewPageLeaveCleanupToken? previewPageLeaveCleanupToken = null,
-        bool isPreviewCalibrationCleanup = false)
+        RendererEndpointLifecycleStamp Endpoint,
+        RendererOwnerLease OwnerLease,
+        string Json,
+        WizardOverlayEventToken? OverlayEventToken = null,
+        RendererNormalMotionIssuanceToken? NormalMotionIssuanceToken = null,
+        RendererPreviewCalibrationIssuanceToken? PreviewCalibrationIssuanceToken = null,
+        PreviewPageLeaveCleanupToken? PreviewPageLeaveCleanupToken = null,
+        bool IsPreviewCalibrationCleanup = false)
     {
-        public RendererEndpointLifecycleStamp Endpoint { get; } = endpoint;
-        public RendererOwnerLease OwnerLease { get; } = ownerLease;
-        public string Json { get; } = json;
-        public WizardOverlayEventToken? OverlayEventToken { get; } = overlayEventToken;
-        public RendererNormalMotionIssuanceToken? NormalMotionIssuanceToken { get; } = normalMotionIssuanceToken;
+        public RendererEndpointLifecycleStamp Endpoint { get; } = Endpoint;
+        public RendererOwnerLease OwnerLease { get; } = OwnerLease;
+        public string Json { get; } = Json;
+        public WizardOverlayEventToken? OverlayEventToken { get; } = OverlayEventToken;
+        public RendererNormalMotionIssuanceToken? NormalMotionIssuanceToken { get; } = NormalMotionIssuanceToken;
         public RendererPreviewCalibrationIssuanceToken? PreviewCalibrationIssuanceToken { get; } =
-            previewCalibrationIssuanceToken;
+            PreviewCalibrationIssuanceToken;
         public PreviewPageLeaveCleanupToken? PreviewPageLeaveCleanupToken { get; } =
-            previewPageLeaveCleanupToken;
-        public bool IsPreviewCalibrationCleanup { get; } = isPreviewCalibrationCleanup;
+            PreviewPageLeaveCleanupToken;
+        public bool IsPreviewCalibrationCleanup { get; } = IsPreviewCalibrationCleanup;
 
         /// <summary>
         /// Only the endpoint stamp changes. The owner, JSON and every token are carried over, so a
@@ -150,7 +119,7 @@ public sealed partial class CharacterRendererSession : IAsyncDisposable, IRender
     /// State for one renderer target. It holds the web view, the navigation lifecycle, queued
     /// commands and the active correlations that incoming events are checked against.
     /// </summary>
-    private sealed class RendererEndpoint(CharacterRendererTarget target)
+    private sealed partial class RendererEndpoint(CharacterRendererTarget target)
     {
         public CharacterRendererTarget Target { get; } = target;
         public NativeWebView? WebView { get; private set; }

@@ -395,7 +395,7 @@ public sealed class RendererModelContextCoordinator
             || attempted.OwnerLeaseGeneration != OwnerLeaseGeneration
             || !IsOwnerActive)
         {
-            return new ModelLoadCompletionResult(CoordinatorUpdated: false, NextStart: null);
+            return new ModelLoadCompletionResult(Accepted: false, NextLoad: null);
         }
 
         var queued = QueuedDesiredModelContext;
@@ -436,7 +436,7 @@ public sealed class RendererModelContextCoordinator
         var desired = CurrentDesiredModelContext;
         if (desired is null)
         {
-            return new ModelLoadCompletionResult(CoordinatorUpdated: true, NextStart: null);
+            return new ModelLoadCompletionResult(Accepted: true, NextLoad: null);
         }
 
         if (Equals(desired.Identity, attempted.Identity))
@@ -447,7 +447,7 @@ public sealed class RendererModelContextCoordinator
                 EnsurePendingMotionSourceActivation();
             }
 
-            return new ModelLoadCompletionResult(CoordinatorUpdated: true, NextStart: null);
+            return new ModelLoadCompletionResult(Accepted: true, NextLoad: null);
         }
 
         // A follow-up load starts only when the queued context is still the latest desired
@@ -458,15 +458,15 @@ public sealed class RendererModelContextCoordinator
             && !Equals(queued.Identity, attempted.Identity);
         if (!queuedDifferentIntent || !CanIssueWork)
         {
-            return new ModelLoadCompletionResult(CoordinatorUpdated: true, NextStart: null);
+            return new ModelLoadCompletionResult(Accepted: true, NextLoad: null);
         }
 
         // The barrier just set for the attempted intent does not apply to the different queued
         // intent, so it is cleared before starting that load.
         FailedModelIntentBarrier = null;
         return new ModelLoadCompletionResult(
-            CoordinatorUpdated: true,
-            NextStart: StartLoad(desired));
+            Accepted: true,
+            NextLoad: StartLoad(desired));
     }
 
     public ModelLoadCompletionResult FailLoadEnqueue(InFlightModelContext attemptedLoad)

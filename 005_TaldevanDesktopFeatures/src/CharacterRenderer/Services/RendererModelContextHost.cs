@@ -331,7 +331,7 @@ public sealed class RendererModelContextHost : IDisposable
                     ownerLease,
                     candidate,
                     expectedNormalMotionIssuance) !=
-                    CharacterRendererOwnerMutationStatus.Applied)
+                    RendererOwnerMutationOutcome.Applied)
             {
                 proof = null;
                 return false;
@@ -627,7 +627,7 @@ public sealed class RendererModelContextHost : IDisposable
         // nothing is retried.
         if (ownerLease.Target == CharacterRendererTarget.Preview &&
             _session.SuspendPreviewForModelContextPending(ownerLease) !=
-            CharacterRendererOwnerMutationStatus.Applied)
+            RendererOwnerMutationOutcome.Applied)
         {
             return false;
         }
@@ -653,7 +653,7 @@ public sealed class RendererModelContextHost : IDisposable
         // aborts it.
         if (ownerLease.Target == CharacterRendererTarget.Preview &&
             _session.SuspendPreviewForModelContextPending(ownerLease) !=
-            CharacterRendererOwnerMutationStatus.Applied)
+            RendererOwnerMutationOutcome.Applied)
         {
             return false;
         }
@@ -710,7 +710,7 @@ public sealed class RendererModelContextHost : IDisposable
         if (_session.RegisterPreviewResidentContextExpectation(
                 ownerLease,
                 endpointGeneration,
-                desired.Identity) != CharacterRendererOwnerMutationStatus.Applied)
+                desired.Identity) != RendererOwnerMutationOutcome.Applied)
         {
             return;
         }

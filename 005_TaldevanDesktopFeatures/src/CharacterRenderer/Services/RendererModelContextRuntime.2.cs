@@ -35,11 +35,6 @@ internal interface IRendererGroundingPresentationModeResolver
     RendererGroundingPresentationMode Resolve(CharacterRendererTarget target);
 }
 
-internal interface IRendererModelContextEffect
-{
-    void Publish();
-}
-
 /// <summary>
 /// Only Enqueued means the command was queued; a stale correlation and a transport failure are
 /// reported apart so callers can tell them apart.

@@ -849,7 +849,7 @@ public sealed class RendererModelContextRuntime : IRendererModelContextRuntime
             load = current;
             switch (enqueueOutcome)
             {
-                case RendererModelContextTransportEnqueueOutcome.Accepted:
+                case RendererModelContextTransportEnqueueOutcome.Enqueued:
                     _dispatchedLoads.Add(target, new DispatchedModelLoad(transportRequestId, load, correlation));
                     return;
                 case RendererModelContextTransportEnqueueOutcome.StaleCorrelation:
@@ -926,7 +926,7 @@ public sealed class RendererModelContextRuntime : IRendererModelContextRuntime
                 specDispatch.ExpressionOverridesSnapshot);
             // An accepted enqueue marks the spec applied at once; no transport terminal confirms
             // expression overrides.
-            if (enqueueOutcome == RendererModelContextTransportEnqueueOutcome.Accepted)
+            if (enqueueOutcome == RendererModelContextTransportEnqueueOutcome.Enqueued)
             {
                 coordinator.CompleteSpecApply(work, succeeded: true);
                 continue;
@@ -996,10 +996,10 @@ public sealed class RendererModelContextRuntime : IRendererModelContextRuntime
             // commit.
             var committedApplyMode = _motionSourceActivationSink.CompleteMotionSourceActivation(activationId, result.Committed);
             ValidateApplyMode(committedApplyMode);
-            // Recovery is acknowledged at once only in Rendered mode. In other modes it stays
+            // Recovery is acknowledged at once only in Synchronous mode. In other modes it stays
             // awaiting until AcknowledgeModelRecoveryStateCommitted is called externally.
             if (result.Committed &&
-                committedApplyMode == RendererMotionSourceActivationApplyMode.Rendered &&
+                committedApplyMode == RendererMotionSourceActivationApplyMode.Synchronous &&
                 recoveryActivation is not null)
             {
                 AcknowledgeModelRecoveryStateCommitted(target, activationId, recoveryActivation.OperationId);
@@ -1072,7 +1072,7 @@ public sealed class RendererModelContextRuntime : IRendererModelContextRuntime
         // activation is reported failed and no proof is stored.
         if (!TryResolveCurrentResidentActivationProof(coordinator, attemptedProof, out var currentProof))
         {
-            ValidateApplyMode(_motionSourceActivationSink.CompleteMotionSourceActivation(activationId, succeeded: false));
+            ValidateApplyMode(_motionSourceActivationSink.CompleteMotionSourceActivation(activationId, committed: false));
             return;
         }
 
@@ -1081,7 +1081,7 @@ public sealed class RendererModelContextRuntime : IRendererModelContextRuntime
         if (_sourceActivationProofs.TryGetValue(target, out var alreadyCommittedProof) &&
             alreadyCommittedProof.Equals(currentProof))
         {
-            ValidateApplyMode(_motionSourceActivationSink.CompleteMotionSourceActivation(activationId, succeeded: false));
+            ValidateApplyMode(_motionSourceActivationSink.CompleteMotionSourceActivation(activationId, committed: false));
             return;
         }
 
@@ -1091,9 +1091,9 @@ public sealed class RendererModelContextRuntime : IRendererModelContextRuntime
             activationId,
             activationCorrelation);
         RegisterAwaitingModelRecoveryActivation(target, activationId, recoveryActivation);
-        var applyMode = _motionSourceActivationSink.CompleteMotionSourceActivation(activationId, succeeded: true);
+        var applyMode = _motionSourceActivationSink.CompleteMotionSourceActivation(activationId, committed: true);
         ValidateApplyMode(applyMode);
-        if (applyMode == RendererMotionSourceActivationApplyMode.Rendered && recoveryActivation is not null)
+        if (applyMode == RendererMotionSourceActivationApplyMode.Synchronous && recoveryActivation is not null)
         {
             AcknowledgeModelRecoveryStateCommitted(target, activationId, recoveryActivation.OperationId);
         }
@@ -1105,9 +1105,9 @@ public sealed class RendererModelContextRuntime : IRendererModelContextRuntime
         RendererModelRecoveryCause cause = RendererModelRecoveryCause.ModelLoad,
         bool forceNew = false)
     {
-        // Recovery is only tracked for Character and Preview targets, and only while an owner is
+        // Recovery is only tracked for Desktop and Preview targets, and only while an owner is
         // active.
-        if (target != CharacterRendererTarget.Character && target != CharacterRendererTarget.Preview ||
+        if (target != CharacterRendererTarget.Desktop && target != CharacterRendererTarget.Preview ||
             !coordinator.IsOwnerActive)
         {
             return;
@@ -1179,8 +1179,8 @@ public sealed class RendererModelContextRuntime : IRendererModelContextRuntime
             request.EndpointLifecycleGeneration,
             request.Cause,
             recovery.HasCommittedModel
-                ? RendererModelRecoveryCommitMode.ModelCommittedSourceStateMayCommit
-                : RendererModelRecoveryCommitMode.ModelAndSourceMayCommit);
+                ? RendererModelRecoveryCommitMode.PreserveResidentSnapshot
+                : RendererModelRecoveryCommitMode.ResetResidentState);
     }
 
     private void RegisterAwaitingModelRecoveryActivation(

@@ -737,14 +737,14 @@ public sealed class RendererTargetStateStore
         {
             steps.Add(new ApplyWizardOverlayBootstrapStep(desiredState.WizardOverlay));
         }
-        // Desktop is given the WizardPreview anchor and the other targets the ModelControlPreview
-        // anchor. Offset calibration is never applied at bootstrap, with its offset fixed at 0.
+        // Desktop is given the Bottom anchor and the other targets the Center anchor. The safe
+        // stage starts with no floor inset and no guide.
         steps.Add(new ApplySafeStageBootstrapStep(
             target == CharacterRendererTarget.Desktop
-                ? StageGroundingAnchor.WizardPreview
-                : StageGroundingAnchor.ModelControlPreview,
-            offsetCalibrationYOffset: 0,
-            applyOffsetCalibration: false));
+                ? StageGroundingAnchor.Bottom
+                : StageGroundingAnchor.Center,
+            FloorInsetPx: 0,
+            ShowGuide: false));
         if (includeFreshModelLoad)
         {
             steps.Add(new FreshLatestModelContextBootstrapStep());

@@ -6,7 +6,7 @@ namespace Taldevan.Desktop.Features.CharacterRenderer.Services;
 /// Readers that never throw on a missing property or a wrong kind; each returns its fallback or
 /// zero instead.
 /// </summary>
-internal static class JsonElementExtensions
+internal static class RendererPayloadReader
 {
     public static string GetString(this JsonElement element, string propertyName, string fallback)
     {
