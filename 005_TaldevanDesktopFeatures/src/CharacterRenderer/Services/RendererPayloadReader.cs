@@ -24,6 +24,7 @@ internal static class RendererPayloadReader
     public static int GetInt32(this JsonElement element, string propertyName)
     {
         if (!element.TryGetProperty(propertyName, out var property) ||
+            property.ValueKind != JsonValueKind.Number ||
             !property.TryGetInt32(out var value))
         {
             return 0;
@@ -48,6 +49,7 @@ internal static class RendererPayloadReader
     public static long GetInt64OrDefault(this JsonElement element, string propertyName)
     {
         if (!element.TryGetProperty(propertyName, out var property) ||
+            property.ValueKind != JsonValueKind.Number ||
             !property.TryGetInt64(out var value))
         {
             return 0L;
@@ -59,6 +61,7 @@ internal static class RendererPayloadReader
     public static float GetSingleOrDefault(this JsonElement element, string propertyName)
     {
         if (!element.TryGetProperty(propertyName, out var property) ||
+            property.ValueKind != JsonValueKind.Number ||
             !property.TryGetSingle(out var value))
         {
             return 0f;
@@ -75,6 +78,7 @@ internal static class RendererPayloadReader
     public static int GetBoundedInt32(this JsonElement element, string propertyName, int minimum, int maximum)
     {
         if (!element.TryGetProperty(propertyName, out var property) ||
+            property.ValueKind != JsonValueKind.Number ||
             !property.TryGetInt32(out var value))
         {
             return 0;
@@ -95,6 +99,7 @@ internal static class RendererPayloadReader
     public static double GetBoundedDouble(this JsonElement element, string propertyName, double minimum, double maximum)
     {
         if (!element.TryGetProperty(propertyName, out var property) ||
+            property.ValueKind != JsonValueKind.Number ||
             !property.TryGetDouble(out var value) ||
             !double.IsFinite(value))
         {
