@@ -1515,6 +1515,82 @@ public sealed partial class CharacterRendererSession : IAsyncDisposable, IRender
     }
 
     /// <summary>
+    /// Routes commands that name no target to the Desktop renderer.
+    /// </summary>
+    public void ActivateDesktop()
+    {
+        lock (_gate)
+        {
+            _activeTarget = CharacterRendererTarget.Desktop;
+        }
+    }
+
+    /// <summary>
+    /// Routes commands that name no target to the Preview renderer.
+    /// </summary>
+    public void ActivatePreview()
+    {
+        lock (_gate)
+        {
+            _activeTarget = CharacterRendererTarget.Preview;
+        }
+    }
+
+    /// <summary>
+    /// The host's own window position becomes the anchor for later renderer drag deltas.
+    /// </summary>
+    public void UpdateDesktopWindowPosition(ScreenPoint position)
+    {
+        ArgumentNullException.ThrowIfNull(position);
+        _lastDesktopPosition = new ScreenPoint { X = position.X, Y = position.Y };
+    }
+
+    /// <summary>
+    /// A drag begun on the endpoint a reset lost can never end by a renderer event, so it is ended
+    /// here and the input revision moves on, which makes the drag's earlier events stale.
+    /// </summary>
+    public void ClearRendererDomDragForTransportReset(
+        CharacterRendererTarget target,
+        RendererEndpointLifecycleStamp lostEndpoint)
+    {
+        var endpoint = _endpoints[target];
+        lock (_gate)
+        {
+            if (endpoint.ActiveRendererDomDragCorrelation is not { } drag || drag.Endpoint != lostEndpoint)
+            {
+                return;
+            }
+
+            endpoint.ActiveRendererDomDragCorrelation = null;
+            endpoint.RendererDomDragInputRevision = GetNextRendererDomDragInputRevision(endpoint);
+        }
+
+        if (target == CharacterRendererTarget.Desktop)
+        {
+            _rendererDragCoordinator.Reset();
+        }
+    }
+
+    /// <summary>
+    /// Only the latest drag change is current: its input revision must still be the endpoint's, and
+    /// an active drag must still be the endpoint's active drag session.
+    /// </summary>
+    public bool IsCurrentRendererDomDragInput(RendererDomDragStateEvent state)
+    {
+        ArgumentNullException.ThrowIfNull(state);
+        lock (_gate)
+        {
+            var endpoint = _endpoints[state.Target];
+            return IsCurrentRendererEventUnsafe(state.Target, state.OwnerLease, state.Endpoint)
+                && endpoint.RendererDomDragInputRevision == state.InputRevision
+                && (state.Active
+                    ? endpoint.ActiveRendererDomDragCorrelation is { } drag
+                        && drag.DragSessionId == state.DragSessionId
+                    : endpoint.ActiveRendererDomDragCorrelation is null);
+        }
+    }
+
+    /// <summary>
     /// A scale request from the native window (for example a wheel the WebView never saw) is
     /// published like a renderer request, under the current Desktop owner and endpoint.
     /// </summary>
