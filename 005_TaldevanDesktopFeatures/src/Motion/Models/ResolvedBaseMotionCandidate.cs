@@ -19,7 +19,7 @@ public sealed record ResolvedBaseMotionCandidate
         ArgumentNullException.ThrowIfNull(assignment);
         // Only a base assignment may back a base candidate, and its state must be the resolved
         // state, not the requested one, since resolution may fall back to another state.
-        if (assignment.Kind != MotionAssignmentKind.Base)
+        if (assignment.Kind != MotionPlaybackRequestKind.Base)
         {
             throw new ArgumentException("base候補にはbase assignmentが必要です。", nameof(assignment));
         }

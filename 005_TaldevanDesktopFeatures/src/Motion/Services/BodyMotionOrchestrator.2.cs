@@ -180,10 +180,10 @@ public sealed partial class BodyMotionOrchestrator : IAsyncDisposable, IDisposab
 
         lock (_gate) {
             var state = GetState(target);
-            // Drag playback starts only for an active Body target whose motion issuance is not
+            // Drag playback starts only for an active Desktop target whose motion issuance is not
             // deferred. Other targets still record the session but get no drag animation.
             var shouldStartDrag =
-                target == CharacterRendererTarget.Body &&
+                target == CharacterRendererTarget.Desktop &&
                 state.IsActive &&
                 !state.IsMotionIssuanceDeferred;
             if (shouldStartDrag) {

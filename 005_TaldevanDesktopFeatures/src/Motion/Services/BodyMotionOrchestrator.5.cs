@@ -427,8 +427,8 @@ public sealed partial class BodyMotionOrchestrator
 
     public void SetDragActive(CharacterRendererTarget target, bool active)
     {
-        // Drag motion applies only to the Main target.
-        if (target != CharacterRendererTarget.Main) return;
+        // Drag motion applies only to the Desktop target.
+        if (target != CharacterRendererTarget.Desktop) return;
         var state = GetState(target);
         // Releasing a drag stops the drag playback and then resumes the desired posture, or the
         // base motion.

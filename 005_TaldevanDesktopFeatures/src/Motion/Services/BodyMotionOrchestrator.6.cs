@@ -391,9 +391,9 @@ public sealed partial class BodyMotionOrchestrator
             return;
         }
 
-        // Only the main target uses the reserved grounding profile. Preview playback always starts
+        // Only the desktop target uses the reserved grounding profile. Preview playback always starts
         // uncalibrated.
-        var playbackSnapshot = target == CharacterRendererTarget.Main
+        var playbackSnapshot = target == CharacterRendererTarget.Desktop
             ? reservedBase.PlaybackSnapshot
             : new MotionPlaybackSnapshot(
                 reservedBase.Assignment,

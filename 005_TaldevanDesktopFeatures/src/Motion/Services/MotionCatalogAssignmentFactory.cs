@@ -33,13 +33,13 @@ public static class MotionCatalogAssignmentFactory {
         var asset = marketplace
             ? new MotionAssetRef(
                 Source: "marketplace",
-                Cue: motion.Name,
+                Id: motion.Name,
                 ProductId: motion.MarketplaceProductId,
                 ReleaseId: motion.MarketplaceReleaseId,
                 ItemId: motion.MarketplaceItemId)
             : new MotionAssetRef(
                 Source: "catalog",
-                Cue: motion.Name,
+                Id: motion.Name,
                 Path: buildCachePath?.Invoke(motion.Id),
                 MotionId: motion.Id);
 

@@ -11,9 +11,9 @@ public sealed class MotionGroundingProfileResolver
 
     public MotionGroundingProfile Resolve(MotionAssignmentSpec assignment)
     {
-        // A null assignment, or any kind other than Persistent, gets no offset and stays
+        // A null assignment, or any kind other than Base, gets no offset and stays
         // uncalibrated.
-        if (assignment is null || assignment.Kind != MotionAssignmentKind.Persistent)
+        if (assignment is null || assignment.Kind != MotionPlaybackRequestKind.Base)
             return MotionGroundingProfile.Uncalibrated;
 
         // A missing policy override or offset passes null through to FromConfigured.

@@ -142,10 +142,10 @@ public sealed class MotionPlaybackService
                 RendererOwnerUnavailableMessage,
                 MotionPlaybackQueueFailureReason.RendererUnavailable);
 
-        // Desktop and WebUi targets always carry a normal-motion issuance token into the queue
+        // Desktop and Preview targets always carry a normal-motion issuance token into the queue
         // call; when the caller gave none, one is captured here against the same lease, and
         // failure to capture is reported as an unavailable renderer.
-        if (ownerLease.Target is CharacterRendererTarget.Desktop or CharacterRendererTarget.WebUi
+        if (ownerLease.Target is CharacterRendererTarget.Desktop or CharacterRendererTarget.Preview
             && normalMotionIssuanceToken is null)
         {
             if (!_session.TryCaptureNormalMotionIssuance(ownerLease, out var issuanceToken))
@@ -397,7 +397,7 @@ public sealed class MotionPlaybackService
             new MotionPlaybackTicket(
                 calibrationIssuanceToken.OwnerLease,
                 playbackId,
-                NormalMotionIssuanceToken: null));
+                normalMotionIssuanceToken: null));
     }
 
     private void NotifyProgressSafely(MotionPlaybackProgress progress)

@@ -1,0 +1,8 @@
+namespace Taldevan.Desktop.Features.Motion.Models;
+
+public enum MotionPlaybackQueueFailureReason
+{
+    RendererUnavailable,
+    AssetUnavailable,
+    InvalidAsset
+}

@@ -1,0 +1,7 @@
+namespace Taldevan.Desktop.Features.Motion.Models;
+
+public enum MotionPlaybackTerminalStatus
+{
+    Completed,
+    Failed
+}

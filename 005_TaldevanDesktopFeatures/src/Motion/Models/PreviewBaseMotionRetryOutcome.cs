@@ -1,0 +1,9 @@
+namespace Taldevan.Desktop.Features.Motion.Models;
+
+public enum PreviewBaseMotionRetryOutcome
+{
+    Accepted,
+    AlreadyPending,
+    NotRetryable,
+    StaleOrSuperseded
+}

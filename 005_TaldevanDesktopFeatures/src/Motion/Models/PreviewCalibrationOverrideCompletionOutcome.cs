@@ -1,0 +1,8 @@
+namespace Taldevan.Desktop.Features.Motion.Models;
+
+public enum PreviewCalibrationOverrideCompletionOutcome
+{
+    CompletedWithoutRecovery,
+    RecoveryScheduled,
+    StaleOrSuperseded
+}

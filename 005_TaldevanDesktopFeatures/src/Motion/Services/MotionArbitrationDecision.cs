@@ -1,0 +1,11 @@
+namespace Taldevan.Desktop.Features.Motion.Services;
+
+public enum MotionArbitrationDecision
+{
+    Allowed,
+    RejectedDuringSpeaking,
+    RejectedByPendingDrag,
+    RejectedByPendingTransition,
+    RejectedByPendingRequest,
+    RejectedByCurrentPlayback
+}
