@@ -182,7 +182,8 @@ public sealed partial class BodyMotionOrchestrator :
                 _stableConvergenceSink.RequestConvergence(new StableConvergenceRequest(
                     target,
                     SettleOrigin.InternalFailureRecovery,
-                    cleanup.Key.TargetGeneration));
+                    cleanup.Key.TargetGeneration,
+                    key: null));
             }
             catch
             {

@@ -2,8 +2,6 @@ using System.Diagnostics;
 using System.Runtime.ExceptionServices;
 using Taldevan.Desktop.Features.CharacterRenderer.Models;
 using Taldevan.Desktop.Features.CharacterRenderer.Services;
-using Taldevan.Desktop.Features.CharacterRenderer.ViewModels;
-using Taldevan.Desktop.Features.Conversation.Services;
 using Taldevan.Desktop.Features.Motion.Models;
 using Taldevan.Desktop.Features.Shell.WindowOrchestration.Docking;
 
@@ -73,12 +71,6 @@ public sealed partial class BodyMotionOrchestrator : IDisposable, IAsyncDisposab
         /// </summary>
         public DateTimeOffset? NextSpecialWaitingAt { get; set; } = DateTimeOffset.UtcNow + SpecialWaitingMinimumIdle;
     }
-
-    private sealed record MotionPlayAttempt(
-        MotionPlaybackStartAttempt Result,
-        bool IsStale,
-        long Generation,
-        bool CandidateResolved);
 
     /// <summary>
     /// Snapshot of one running playback. It records the generation and posture transition request

@@ -1,14 +1,6 @@
-using Taldevan.Desktop.Diagnostics.Crash;
-using Taldevan.Desktop.Features.Avatar.State;
-using Taldevan.Desktop.Features.CharacterAnimation.Catalog;
-using Taldevan.Desktop.Features.CharacterAnimation.Execution;
-using Taldevan.Desktop.Features.CharacterAnimation.Selection;
 using Taldevan.Desktop.Features.CharacterRenderer.Models;
 using Taldevan.Desktop.Features.CharacterRenderer.Services;
-using Taldevan.Desktop.Features.Motion.Catalog;
 using Taldevan.Desktop.Features.Motion.Models;
-using Taldevan.Desktop.Features.Motion.Observability;
-using Taldevan.Desktop.Features.Shell.State;
 using Taldevan.Desktop.Features.Shell.WindowOrchestration.Docking;
 
 namespace Taldevan.Desktop.Features.Motion.Services;

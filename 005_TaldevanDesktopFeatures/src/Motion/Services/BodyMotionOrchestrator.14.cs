@@ -3,9 +3,6 @@ using Taldevan.Desktop.Features.CharacterRenderer.Models;
 using Taldevan.Desktop.Features.CharacterRenderer.Services;
 using Taldevan.Desktop.Features.Motion.Models;
 using Taldevan.Desktop.Features.Shell.WindowOrchestration.Docking;
-using DesktopShellFactId = Taldevan.Desktop.Features.Shell.WindowOrchestration.Docking.ShellFactId;
-using DesktopShellOperationId = Taldevan.Desktop.Features.Shell.WindowOrchestration.Docking.ShellOperationId;
-using StableMotionScope = Taldevan.Desktop.Features.Shell.WindowOrchestration.Docking.StableMotionScope;
 
 namespace Taldevan.Desktop.Features.Motion.Services;
 
@@ -13,45 +10,6 @@ public sealed partial class BodyMotionOrchestrator : IDisposable, IAsyncDisposab
     IDragCompletionMotionPort, IStableConvergenceMotionPort,
     INativeWindowLandingPresentationMotionPort, IGroundingOperationCorrelationSource
 {
-    private sealed partial record BodyMotionSourceActivationOperation
-    {
-        // Present only for a startup forced reveal; null for normal motion sources.
-        public RendererModelRecoveryActivation? ModelRecovery
-        {
-            get => jpw;
-            init => jpw = value;
-        }
-
-        // True only when this source currently OWNS a normal-motion suspension reference
-        // taken against the renderer (the startup forced reveal acquires one).
-        public bool OwnsNormalMotionSuspension
-        {
-            get => jpx;
-            init => jpx = value;
-        }
-
-        /// <summary>
-        /// Positional order matches the six out parameters; a caller deconstructing by position
-        /// depends on this order, so adding or reordering fields breaks existing deconstruction
-        /// sites.
-        /// </summary>
-        public void Deconstruct(
-            out RendererMotionSourceActivationId ActivationId,
-            out RendererMotionSourceActivationKind Kind,
-            out long Generation,
-            out RendererOwnerLease OwnerLease,
-            out RendererModelRecoveryActivation? ModelRecovery,
-            out bool OwnsNormalMotionSuspension)
-        {
-            ActivationId = this.ActivationId;
-            Kind = this.Kind;
-            Generation = this.Generation;
-            OwnerLease = this.OwnerLease;
-            ModelRecovery = this.ModelRecovery;
-            OwnsNormalMotionSuspension = this.OwnsNormalMotionSuspension;
-        }
-    }
-
     private sealed record PreviewCalibrationOverrideOperation(
         PreviewCalibrationOverrideToken Token);
 

@@ -1,10 +1,8 @@
 using Taldevan.Desktop.Features.Motion.Models;
-using Taldevan.Desktop.Features.Motion.Runtime;
 using Taldevan.Desktop.Features.Shell.WindowOrchestration.Docking;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Threading;
-using static Taldevan.Shared.BackendDesktop.Commands.Body.BodyStateCommands;
 
 namespace Taldevan.Desktop.Features.Motion.Services;
 

@@ -1,8 +1,6 @@
 using System.Threading.Channels;
 using Taldevan.Desktop.Features.CharacterRenderer.Models;
 using Taldevan.Desktop.Features.CharacterRenderer.Services;
-using Taldevan.Desktop.Features.PerceptualMonitoring.Models;
-using Taldevan.Desktop.Features.PerceptualMonitoring.Services;
 using Taldevan.Desktop.Features.Motion.Models;
 using Taldevan.Desktop.Features.Shell.WindowOrchestration.Docking;
 
@@ -140,7 +138,7 @@ public sealed partial class BodyMotionOrchestrator : IAsyncDisposable, IDisposab
         ExecuteDragCompletionCleanup(
             target,
             displacedCompletion,
-            ownsDisplacedWindowMotionAdmission: true);
+            cancelPlayback: true);
         CancelPendingRequest(displacedPostureRequest);
         CancelPendingRequest(displacedDeadline);
         CancelPlayback(displacedPlaybackTicket);
@@ -265,7 +263,7 @@ public sealed partial class BodyMotionOrchestrator : IAsyncDisposable, IDisposab
                 ExecuteDragCompletionCleanup(
                     target,
                     displacedCompletion,
-                    ownsDisplacedWindowMotionAdmission: true);
+                    cancelPlayback: true);
                 CancelPendingRequest(displacedPostureRequest);
                 CancelPendingRequest(displacedDeadline);
                 CancelPlayback(displacedPlaybackTicket);

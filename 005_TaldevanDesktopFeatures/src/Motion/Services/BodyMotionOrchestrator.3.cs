@@ -68,7 +68,7 @@ public sealed partial class BodyMotionOrchestrator : IDisposable, IAsyncDisposab
         // the renderer.
         if (releaseFailedCleanup is not null)
         {
-            ExecuteDragCompletionCleanup(target, releaseFailedCleanup, releaseOperationGate: true);
+            ExecuteDragCompletionCleanup(target, releaseFailedCleanup, cancelPlayback: true);
             return false;
         }
 
@@ -128,7 +128,8 @@ public sealed partial class BodyMotionOrchestrator : IDisposable, IAsyncDisposab
                     plannedPosture,
                     terminal!,
                     successorIntent,
-                    plannedLease) { DragCompletion = operation, ReservedBase = reservedBase, TransitionDefinition = plannedMotion!.Count > 1 ? plannedMotion[0] : null };
+                    plannedLease,
+                    previewIssuanceToken: null) { DragCompletion = operation, ReservedBase = reservedBase, TransitionDefinition = plannedMotion!.Count > 1 ? plannedMotion[0] : null };
                 operation.Successor = transaction;
                 state.ActivePostureSuccessor = transaction;
                 state.TaggedPhysicalDragPhase = PhysicalDragPhase.SuccessorLoading;
@@ -144,14 +145,14 @@ public sealed partial class BodyMotionOrchestrator : IDisposable, IAsyncDisposab
 
         if (supersededCleanup is not null)
         {
-            ExecuteDragCompletionCleanup(target, supersededCleanup, releaseOperationGate: true);
+            ExecuteDragCompletionCleanup(target, supersededCleanup, cancelPlayback: true);
             return false;
         }
 
         // The drag playback's pending request is cancelled only after the lock is released, and
         // the transition then runs in the background.
         CancelPendingRequest(logicalRelease!.PlaybackCancellation);
-        StartTracked(() => ExecutePlannedTransitionAsync(target));
+        StartTracked(() => ExecutePostureSuccessorAsync(target));
         lock (_gate)
         {
             var state = GetState(target);
@@ -185,7 +186,7 @@ public sealed partial class BodyMotionOrchestrator : IDisposable, IAsyncDisposab
             cleanup = ConsumeDragCompletionLocked(state, operation, reason);
         }
 
-        ExecuteDragCompletionCleanup(target, cleanup, releaseOperationGate: true);
+        ExecuteDragCompletionCleanup(target, cleanup, cancelPlayback: true);
         return true;
     }
 
@@ -363,7 +364,7 @@ public sealed partial class BodyMotionOrchestrator : IDisposable, IAsyncDisposab
                 || state.PriorityMotionOperationOwner is not null
                 || state.PendingPriorityMotion is not null
                 || state.ActiveTemporary is not null
-                || state.CurrentPlayback is not { Kind: MotionPlaybackKind.Base, Role: MotionPlayerRole.Idle, Phase: ActivePlaybackPhase.Playing, PostureSuccessor: null } playback
+                || state.CurrentPlayback is not { Kind: MotionPlaybackRequestKind.Base, Role: ActivePlaybackRole.OrdinaryBase, Phase: ActivePlaybackPhase.Playing, PostureSuccessor: null } playback
                 || playback.Generation != state.Generation
                 || playback.Ticket.OwnerLease != lease
                 || playback.Ticket.NormalMotionIssuanceToken != displayedNormalMotionIssuanceToken)

@@ -193,9 +193,9 @@ public sealed partial class BodyMotionOrchestrator : IDisposable, IAsyncDisposab
         CancelPendingRequest(priorityCancellation);
         CancelPendingRequest(priorityOwner);
         CancelPendingRequest(retiredSuccessorTimer);
-        // Only a restart supersedes renderer-side playback here. An endpoint reset has no live
+        // Only a model load supersedes renderer-side playback here. An endpoint reset has no live
         // renderer playback to supersede.
-        if (request.Cause == RendererModelRecoveryCause.Restart)
+        if (request.Cause == RendererModelRecoveryCause.ModelLoad)
         {
             _rendererMotionPlayer.SupersedeForMotionSourceChange(ownerLease);
         }
@@ -206,7 +206,7 @@ public sealed partial class BodyMotionOrchestrator : IDisposable, IAsyncDisposab
         ExecuteDragCompletionCleanup(
             target,
             dragCompletionCleanup,
-            restoreSuspendedControl: false);
+            cancelPlayback: false);
     }
 
     /// <summary>
@@ -405,7 +405,7 @@ public sealed partial class BodyMotionOrchestrator : IDisposable, IAsyncDisposab
                 state.PendingPreviewIssuanceRecovery = null;
                 state.ActivePreviewCalibrationOverride = null;
                 state.OwnerLease = null;
-                if (kind == RendererMotionSourceActivationKind.ModelReplacement)
+                if (kind == RendererMotionSourceActivationKind.ResidentModelContext)
                 {
                     // A replaced model starts over in Standing while waiting.
                     if (state.CurrentPosture != MotionPosture.Standing)
@@ -441,7 +441,7 @@ public sealed partial class BodyMotionOrchestrator : IDisposable, IAsyncDisposab
                 state.PostureTransitionCancellation = null;
                 state.PriorityMotionOperationOwner = null;
                 state.TransitionTarget = MotionPosture.Unspecified;
-                if (kind == RendererMotionSourceActivationKind.ModelReplacement)
+                if (kind == RendererMotionSourceActivationKind.ResidentModelContext)
                 {
                     state.WaitingSince = DateTimeOffset.UtcNow;
                     state.NextSpecialWaitingAt = ResolveNextSpecialWaiting(
@@ -474,7 +474,7 @@ public sealed partial class BodyMotionOrchestrator : IDisposable, IAsyncDisposab
             _renderer.ResumeNormalMotionIssuance(ownedSuspension);
         }
         ExecuteDragCompletionCleanup(target, dragCompletionCleanup,
-            restoreSuspendedControl: false);
+            cancelPlayback: false);
     }
 
     /// <summary>

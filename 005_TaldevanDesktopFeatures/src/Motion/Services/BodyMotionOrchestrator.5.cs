@@ -250,7 +250,7 @@ public sealed partial class BodyMotionOrchestrator
         ExecuteDragCompletionCleanup(
             target,
             dragCompletionCleanup,
-            premotionEnabled: false);
+            cancelPlayback: false);
     }
 
     public void SetSignals(
@@ -328,7 +328,7 @@ public sealed partial class BodyMotionOrchestrator
                 state.TransitionTarget != MotionPosture.Unspecified &&
                 state.TransitionTarget != state.DesiredPosture &&
                 (state.ActivePostureSuccessor is null ||
-                    state.ActivePostureSuccessor.Phase == PostureSuccessorPhase.Inactive) &&
+                    state.ActivePostureSuccessor.Phase == PostureSuccessorPhase.ReservingBase) &&
                 state.CurrentPlayback?.Kind != MotionPlaybackRequestKind.Transition)
             {
                 cancellationToStop = state.PostureTransitionCancellation;
@@ -489,7 +489,7 @@ public sealed partial class BodyMotionOrchestrator
                 state.CurrentPosture));
         }
 
-        ExecuteDragCompletionCleanup(target, dragCompletionCleanup, premotionEnabled: true);
+        ExecuteDragCompletionCleanup(target, dragCompletionCleanup, cancelPlayback: true);
         CancelPendingRequest(cancellationToStop);
         CancelPendingRequest(detachedSuccessorDeadline);
         CancelPlayback(playbackToStop?.Ticket);
@@ -605,5 +605,30 @@ public sealed partial class BodyMotionOrchestrator
         foreach (var cancellation in shutdown.Cancellations)
             cancellation.Dispose();
         _lifetimeCancellation.Dispose();
+    }
+
+    /// <summary>
+    /// Lifts a deferral that was marked ready to resume under this lease and restarts the desired
+    /// posture or the base motion. A deferral still held by a pending model recovery or motion
+    /// source activation stays in place.
+    /// </summary>
+    private void ResumeDeferredMotionIssuanceIfAvailable(CharacterRendererTarget target, RendererOwnerLease ownerLease)
+    {
+        if (!_renderer.IsCurrentOwnerLease(ownerLease)) return;
+        long generation;
+        lock (_gate)
+        {
+            var state = GetState(target);
+            if (_stopping || !state.IsActive || state.OwnerLease != ownerLease
+                || !state.IsMotionIssuanceDeferred || !state.IsMotionIssuanceResumeReady
+                || state.PendingModelRecovery is not null || state.PendingMotionSourceActivation is not null)
+            {
+                return;
+            }
+            state.IsMotionIssuanceDeferred = false;
+            state.IsMotionIssuanceResumeReady = false;
+            generation = state.Generation;
+        }
+        StartTracked(() => ResumeDesiredPostureOrBaseAsync(target, generation));
     }
 }

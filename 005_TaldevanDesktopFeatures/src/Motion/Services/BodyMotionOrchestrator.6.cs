@@ -326,11 +326,11 @@ public sealed partial class BodyMotionOrchestrator
                 lock (_gate)
                 {
                     // The reservation is stored only while the transaction is current and still in
-                    // PendingTransitionStart. Otherwise a late resolution could overwrite a base
+                    // ReservingBase. Otherwise a late resolution could overwrite a base
                     // that a fallback or an abort has already moved past.
                     if (!IsCurrentPostureSuccessor(GetState(target), transaction)
                         || transaction.Phase !=
-                            PostureSuccessorPhase.PendingTransitionStart)
+                            PostureSuccessorPhase.ReservingBase)
                     {
                         return null;
                     }
@@ -350,12 +350,12 @@ public sealed partial class BodyMotionOrchestrator
     {
         lock (_gate)
         {
-            // Every phase except Completed and Aborted may move to BaseIssuing, including a
+            // Every phase except Committed and Aborted may move to BaseIssuing, including a
             // watchdog fallback. ExpectedTicket is cleared so that a ticket left from the
             // transition cannot match later checks.
             if (!IsCurrentPostureSuccessor(GetState(target), transaction)
                 || transaction.Phase is
-                    PostureSuccessorPhase.Completed
+                    PostureSuccessorPhase.Committed
                     or PostureSuccessorPhase.Aborted)
             {
                 return false;
@@ -684,7 +684,7 @@ public sealed partial class BodyMotionOrchestrator
             ExecuteDragCompletionCleanup(
                 target,
                 dragCleanup,
-                cancelExactTicketWhenStillCurrent: true);
+                cancelPlayback: true);
         }
         else if (stableConvergenceCleanup is not null)
         {
@@ -772,7 +772,7 @@ public sealed partial class BodyMotionOrchestrator
         ExecuteDragCompletionCleanup(
             target,
             dragCleanup,
-            cancelExactTicketWhenStillCurrent: true);
+            cancelPlayback: true);
         ExecuteStableConvergenceCleanup(target, stableConvergenceCleanup);
         CancelPendingRequest(deadline);
 
@@ -835,5 +835,26 @@ public sealed partial class BodyMotionOrchestrator
         // True means the stale issuance was handled here, whether or not recovery was queued, so
         // callers must not abort again.
         return true;
+    }
+
+    /// <summary>
+    /// Runs the posture successor that a drag completion or a stable convergence has just
+    /// installed, with the cancellation source installed beside it. Nothing runs when either has
+    /// already been taken off the target.
+    /// </summary>
+    private Task ExecutePostureSuccessorAsync(CharacterRendererTarget target)
+    {
+        PostureSuccessorTransaction? transaction;
+        CancellationTokenSource? cancellation;
+        lock (_gate)
+        {
+            var state = GetState(target);
+            transaction = state.ActivePostureSuccessor;
+            cancellation = state.PostureTransitionCancellation;
+        }
+
+        return transaction is null || cancellation is null
+            ? Task.CompletedTask
+            : PlayPostureTransitionAsync(target, transaction, cancellation);
     }
 }

@@ -164,11 +164,11 @@ public sealed partial class BodyMotionOrchestrator : global::System.IDisposable,
                 new MotionArbitrationState(
                     state.Activity,
                     state.IsDragActive,
-                    state.TransitionTarget != PostureState.DefaultBase,
+                    state.TransitionTarget != MotionPosture.Unspecified,
                     pendingArbitrationRequest,
                     activeArbitrationPlayback),
                 request);
-            if (decision != MotionArbitrationDecision.Play)
+            if (decision != MotionArbitrationDecision.Allowed)
             {
                 return;
             }
@@ -650,7 +650,7 @@ public sealed partial class BodyMotionOrchestrator : global::System.IDisposable,
             state.OwnerLease.HasValue &&
             state.ActiveDragCompletion is null &&
             (!expectedGeneration.HasValue || state.Generation == expectedGeneration.Value) &&
-            state.TransitionTarget == PostureState.DefaultBase &&
+            state.TransitionTarget == MotionPosture.Unspecified &&
             (!state.IsDragActive || state.PriorityMotionOperationOwner is null) &&
             state.ActiveTemporary is null &&
             state.CurrentPlayback?.Kind is not (

@@ -2,7 +2,6 @@ using Taldevan.Desktop.Features.CharacterRenderer.Models;
 using Taldevan.Desktop.Features.CharacterRenderer.Services;
 using Taldevan.Desktop.Features.Motion.Models;
 using Taldevan.Desktop.Features.Shell.WindowOrchestration.Docking;
-using Taldevan.Desktop.Features.Shell.WindowOrchestration.Units;
 using System.Diagnostics;
 using System.Threading;
 using System.Threading.Tasks;
@@ -225,7 +224,7 @@ public sealed partial class BodyMotionOrchestrator : IDisposable, IAsyncDisposab
         if (playback.Handle.Started.IsCompletedSuccessfully
             && playback.Handle.Started.Result is
             {
-                Status: RendererMotionPlaybackStatus.Playing,
+                Status: MotionStartStatus.Started,
                 Receipt: { } receipt
             })
         {
@@ -380,7 +379,7 @@ public sealed partial class BodyMotionOrchestrator : IDisposable, IAsyncDisposab
                 // not arm waiting here; the successor commit handles that with its own reset rule.
                 if (playback.Role == ActivePlaybackRole.OrdinaryBase)
                 {
-                    EnsureSpecialWaitingScheduleLocked(state, reset: false);
+                    EnsureSpecialWaitingScheduleLocked(state, restart: false);
                 }
                 // Deadlines are detached inside the lock but cancelled only after it is released,
                 // below.
@@ -640,7 +639,7 @@ public sealed partial class BodyMotionOrchestrator : IDisposable, IAsyncDisposab
             state.CurrentPosture = successor.TargetPosture;
             EnqueuePostureChangedLocked(target, successor.TargetPosture);
         }
-        EnsureSpecialWaitingScheduleLocked(state, reset: postureChanged);
+        EnsureSpecialWaitingScheduleLocked(state, restart: postureChanged);
         return new SuccessorBaseCommitEffects(
             successor,
             dragCompletionCommit,

@@ -5,7 +5,6 @@ using Taldevan.Desktop.Features.CharacterRenderer.Models;
 using Taldevan.Desktop.Features.CharacterRenderer.Services;
 using Taldevan.Desktop.Features.Motion.Models;
 using Taldevan.Desktop.Features.Shell.WindowOrchestration.Docking;
-using Taldevan.Desktop.Services.Actions.Runtime;
 
 namespace Taldevan.Desktop.Features.Motion.Services;
 
@@ -300,7 +299,7 @@ public sealed partial class BodyMotionOrchestrator
     {
         return state.Activity == MotionActivity.Waiting
                && state.CurrentPlayback is { Kind: MotionPlaybackRequestKind.Base } playback
-               && playback.Role == MotionAssetRole.IdleA
+               && playback.Role == ActivePlaybackRole.OrdinaryBase
                && playback.Phase == ActivePlaybackPhase.Playing
                && playback.PostureSuccessor is null
                && playback.Generation == state.Generation
@@ -398,7 +397,7 @@ public sealed partial class BodyMotionOrchestrator
                 state.TransitionTarget != MotionPosture.Unspecified,
                 pendingSnapshot,
                 playback),
-            arbitrationRequest) != MotionArbitrationDecision.Proceed;
+            arbitrationRequest) != MotionArbitrationDecision.Allowed;
     }
 
     private static bool IsSamePendingPriorityMotion(

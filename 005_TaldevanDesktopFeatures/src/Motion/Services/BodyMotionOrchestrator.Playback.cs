@@ -366,9 +366,9 @@ public sealed partial class BodyMotionOrchestrator
                 }
             }
 
-            // A Loading playback from a stale issuance is cancelled whatever its role. A Playing
-            // one is cancelled only if it is a plain normal base with no successor.
-            if (state.CurrentPlayback is { Phase: ActivePlaybackPhase.Loading
+            // A PendingPlaying playback from a stale issuance is cancelled whatever its role. A Playing
+            // one is cancelled only if it is a plain ordinary base with no successor.
+            if (state.CurrentPlayback is { Phase: ActivePlaybackPhase.PendingPlaying
                 } published && published.Ticket.NormalMotionIssuanceToken is { } publishedToken
                 && IsSupersededPreviewIssuance(publishedToken, readyIssuance)) {
                 ticketToCancel = published.Ticket;
@@ -383,7 +383,7 @@ public sealed partial class BodyMotionOrchestrator
                 retrySuspendedMotion = true;
             }
 
-            if (state.CurrentPlayback is { Phase: ActivePlaybackPhase.Playing, Role: ActivePlaybackRole.NormalBase, PostureSuccessor: null
+            if (state.CurrentPlayback is { Phase: ActivePlaybackPhase.Playing, Role: ActivePlaybackRole.OrdinaryBase, PostureSuccessor: null
                 } basePlayback && basePlayback.Ticket.NormalMotionIssuanceToken is { } playbackToken
                 && IsSupersededPreviewIssuance(playbackToken, readyIssuance)) {
                 ticketToCancel = basePlayback.Ticket;

@@ -167,7 +167,7 @@ public sealed partial class BodyMotionOrchestrator : IDisposable, IAsyncDisposab
             if (_stopping || !state.IsActive || state.Generation != expectedGeneration || !state.OwnerLease.HasValue
                 || state.ActiveStableConvergence != null || state.ActiveDragCompletion != null
                 || state.ActivePostureSuccessor != null || state.IsDragActive
-                || state.TaggedPhysicalDragPhase != TaggedPhysicalDragPhase.Idle)
+                || state.TaggedPhysicalDragPhase != PhysicalDragPhase.Inactive)
             {
                 return null;
             }
@@ -265,7 +265,7 @@ public sealed partial class BodyMotionOrchestrator : IDisposable, IAsyncDisposab
             var intent = new PostureSuccessorIntent(state.Generation, state.MotionIntentRevision, desiredPosture);
             var cancellation = new CancellationTokenSource();
             var transaction = new PostureSuccessorTransaction(++state.NextPostureSuccessorId, state.Generation,
-                requestId, state.CurrentPosture, desiredPosture, definition, intent, lease)
+                requestId, state.CurrentPosture, desiredPosture, definition, intent, lease, previewIssuanceToken: null)
             {
                 ReservedBase = reservedBase,
                 StableConvergence = active,
@@ -394,7 +394,7 @@ public sealed partial class BodyMotionOrchestrator : IDisposable, IAsyncDisposab
         {
             // A rejected landing after a drag restarts the off-screen release so the character is
             // not left where the window was refused.
-            ExecuteDragCompletionCleanup(pending.Target, dragCleanup, restartOffScreenRelease: true);
+            ExecuteDragCompletionCleanup(pending.Target, dragCleanup, cancelPlayback: true);
             return true;
         }
         if (stableCleanup != null)
