@@ -16,7 +16,7 @@ public sealed record CharacterLlmSettings(
     /// Fallback used when no character-specific model settings are configured.
     /// </summary>
     public static CharacterLlmSettings Default { get; } = new(
-        Character: new WorkModelSettings("cerebras-latest-model", ReasoningEffort: "none", ServiceTier: "fast"),
+        Character: new WorkModelSettings("cerebras-latest-model", Effort: "none", ServiceTier: "fast"),
         CharacterProvider: CharacterLlmProviderKind.Cerebras);
 }
 

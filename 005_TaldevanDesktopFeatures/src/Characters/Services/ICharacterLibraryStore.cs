@@ -1,13 +1,6 @@
-using Taldevan.Desktop.Features.Authentication.Services;
 using Taldevan.Desktop.Features.Characters.Models;
 using Taldevan.Desktop.Features.CodexAgent.Services;
 using Taldevan.Shared.BackendDesktop;
-using Taldevan.Shared.BackendDesktop.Account;
-using Taldevan.Shared.BackendDesktop.Configuration;
-using Taldevan.Shared.BackendDesktop.Conversation;
-using Taldevan.Shared.BackendDesktop.ConversationCompaction;
-using Taldevan.Shared.BackendDesktop.Emotion;
-using Taldevan.Shared.BackendDesktop.Shell;
 using System.Collections.Frozen;
 using System.Security.Cryptography;
 using System.Threading;

@@ -46,8 +46,8 @@ public sealed class CharacterEditorDraftSaveService
         ArgumentNullException.ThrowIfNull(draft);
 
         var request = draft.ToSaveRequest();
-        // Any mode other than Update falls through to create.
-        return draft.Mode == CharacterEditorMode.Update
+        // Any mode other than Edit falls through to create.
+        return draft.Mode == CharacterEditorMode.Edit
             ? _characterLibraryStore.UpdateCharacterAsync(request, cancellationToken)
             : _characterLibraryStore.CreateCharacterAsync(request, cancellationToken);
     }

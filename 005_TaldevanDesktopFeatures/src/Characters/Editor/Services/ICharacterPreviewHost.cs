@@ -1,25 +1,11 @@
-using Taldevan.Desktop.Features.Assistant.ViewModels;
-using Taldevan.Desktop.Features.AppShell.Services;
-using Taldevan.Desktop.Features.Authentication.Services;
 using Taldevan.Desktop.Features.CharacterPreview.Models;
 using Taldevan.Desktop.Features.CharacterPreview.Services;
-using Taldevan.Desktop.Features.CharacterPreview.ViewModels;
 using Taldevan.Desktop.Features.Characters.Models;
 using Taldevan.Desktop.Features.CharacterRenderer.Models;
 using Taldevan.Desktop.Features.CharacterRenderer.Services;
 using Taldevan.Desktop.Features.Characters.Services;
-using Taldevan.Desktop.Features.CharacterSettings.Services;
-using Taldevan.Desktop.Features.CharacterSettings.ViewModels;
-using Taldevan.Desktop.Features.DisplaySelection.ViewModels;
-using Taldevan.Desktop.Features.DisplaySelection.Services;
 using Taldevan.Desktop.Features.Characters.Editor.ViewModels;
-using Taldevan.Desktop.Features.Settings.Backends.Services;
-using Taldevan.Desktop.Features.Settings.ViewModels;
 using Taldevan.Desktop.Features.CodexAgent.Services;
-using Taldevan.Desktop.Features.Connections.Services;
-using Taldevan.Desktop.Features.Assistant.Views;
-using Taldevan.Desktop.Features.Security.Services;
-using Taldevan.Desktop.Features.SecureAccess.Services;
 using System.Collections.Frozen;
 
 namespace Taldevan.Desktop.Features.Characters.Editor.Services;

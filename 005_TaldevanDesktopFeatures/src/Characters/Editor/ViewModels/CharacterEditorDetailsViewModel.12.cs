@@ -1,4 +1,3 @@
-using Taldevan.Desktop.Shared.Audio;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using System;
@@ -12,11 +11,7 @@ using Avalonia.Platform.Storage;
 using Avalonia.Styling;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using Taldevan.Desktop.Services;
-using Taldevan.Desktop.Features.Update;
-using Taldevan.Desktop.Shared.VRM;
 using FluentIcons.Common;
-using LiveMarkdown.AST;
 using Microsoft.Extensions.DependencyInjection;
 using SkiaSharp;
 

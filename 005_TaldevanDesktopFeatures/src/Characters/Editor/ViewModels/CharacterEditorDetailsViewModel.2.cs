@@ -8,7 +8,6 @@ using Taldevan.Desktop.Async;
 using Taldevan.Desktop.Features.Characters.Authoring;
 using Taldevan.Desktop.Features.Characters.Editor.Services;
 using Taldevan.Desktop.Features.Characters.ExpressionEditor.ViewModels;
-using Taldevan.Desktop.Features.CharacterForge.Appearance;
 using Taldevan.Desktop.Features.Marketplace.Services;
 using Taldevan.Desktop.Features.CharacterPreview.Services;
 using Taldevan.Desktop.Features.CharacterRenderer.Models;
@@ -16,20 +15,16 @@ using Taldevan.Desktop.Features.CharacterRenderer.Services;
 using Taldevan.Desktop.Features.CharacterRenderer.ViewModels;
 using Taldevan.Desktop.Features.Characters.Models;
 using Taldevan.Desktop.Features.CodexAgent.Models;
-using Taldevan.Desktop.Features.CodexAgent.Protocol;
 using Taldevan.Desktop.Features.CodexAgent.Services;
 using Taldevan.Desktop.Features.Motion.Models;
 using Taldevan.Desktop.Features.Motion.Services;
 using Taldevan.Desktop.Features.Shell.Ports;
-using Taldevan.Desktop.Features.Shell.State.Models;
 using Taldevan.Desktop.Features.Vrm.Models;
 using Taldevan.Desktop.Features.Voice.ViewModels;
 using Taldevan.Desktop.Features.Voice.Services;
 using Taldevan.Desktop.Features.Vrm.Services;
 using Taldevan.Desktop.Features.Vrm.ViewModels;
-using Taldevan.Shared.BackendDesktop.LocalApi;
 using Taldevan.Shared.BackendDesktop.Memory;
-using Taldevan.Shared.BackendDesktop.VoicepacketApi;
 
 namespace Taldevan.Desktop.Features.Characters.Editor.ViewModels;
 

@@ -2,7 +2,6 @@ using System.Globalization;
 using Avalonia.Controls.Notifications;
 using Taldevan.Desktop.Features.Characters.Editor.Services;
 using Taldevan.Desktop.Features.Characters.Models;
-using Taldevan.Desktop.Features.Characters.Ports;
 using Taldevan.Desktop.Features.CharacterPreview.Models;
 using Taldevan.Desktop.Features.CharacterRenderer.Models;
 using Taldevan.Desktop.Features.CharacterRenderer.Services;

@@ -5,8 +5,6 @@ using Taldevan.Desktop.Features.CharacterRenderer.Services;
 using Taldevan.Desktop.Features.CodexAgent.Models;
 using Taldevan.Desktop.Features.Motion.Models;
 using Taldevan.Desktop.Features.Motion.Services;
-using Taldevan.Desktop.IO.DesktopUnity.Models;
-using Taldevan.Desktop.IO.DesktopUnity.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
 using System;
 using System.IO;

@@ -1,5 +1,4 @@
 using Avalonia.Controls.Notifications;
-using Taldevan.Desktop.Features.Characters.Data;
 using Taldevan.Desktop.Features.Characters.Models;
 using Taldevan.Desktop.Features.CharacterRenderer.Models;
 using Taldevan.Desktop.Features.CharacterRenderer.Services;

@@ -4,7 +4,6 @@ using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Taldevan.Desktop.Features.Characters.Editor.ViewModels;
-using Taldevan.Desktop.Features.Shell.Controls;
 using Taldevan.Desktop.Features.Shell.Ports;
 using Taldevan.Desktop.Features.Shell.WindowOrchestration.Services;
 

@@ -1,16 +1,11 @@
-using Taldevan.Desktop.Features.Authentication.Services;
 using Taldevan.Desktop.Features.CharacterPreview.Services;
-using Taldevan.Desktop.Features.CharacterPreview.ViewModels;
 using Taldevan.Desktop.Features.Characters.Authoring;
 using Taldevan.Desktop.Features.CharacterRenderer.Services;
 using Taldevan.Desktop.Features.Characters.Models;
 using Taldevan.Desktop.Features.Characters.Library.Services;
-using Taldevan.Desktop.Features.CharacterSettings.Services;
-using Taldevan.Desktop.Features.CharacterSettings.ViewModels;
 using Taldevan.Desktop.Features.Characters.Editor.Services;
 using Taldevan.Desktop.Features.Characters.Editor.ViewModels;
 using Taldevan.Desktop.Features.Characters.Library.ViewModels;
-using Taldevan.Desktop.Features.Connections.Services;
 using Taldevan.Desktop.Features.CodexAgent.Models;
 using Taldevan.Desktop.Features.CodexAgent.Services;
 

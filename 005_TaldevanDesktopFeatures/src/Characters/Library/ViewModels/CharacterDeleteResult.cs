@@ -1,23 +1,15 @@
 using Avalonia;
-using Taldevan.Desktop.Features.Assistant.ViewModels;
-using Taldevan.Desktop.Features.Authentication.Services;
 using Taldevan.Desktop.Features.CharacterPreview.Services;
-using Taldevan.Desktop.Features.CharacterPreview.ViewModels;
 using Taldevan.Desktop.Features.Characters.Authoring;
 using Taldevan.Desktop.Features.Characters.Models;
 using Taldevan.Desktop.Features.Characters.Services;
 using Taldevan.Desktop.Features.Characters.Wizard.ViewModels;
 using Taldevan.Desktop.Features.CharacterRenderer.Services;
-using Taldevan.Desktop.Features.CharacterSettings.ViewModels;
 using Taldevan.Desktop.Features.CodexAgent.Services;
-using Taldevan.Desktop.Features.Connections.Services;
-using Taldevan.Desktop.Features.DisplaySelection.ViewModels;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Avalonia.Threading;
 using Taldevan.Desktop.Features.Characters.Library.Services;
-using Taldevan.Desktop.Features.Settings.Backends.Services;
-using Taldevan.Desktop.Features.Overlay.ViewModels;
 
 namespace Taldevan.Desktop.Features.Characters.Library.ViewModels;
 

@@ -8,7 +8,7 @@ public sealed record CharacterDialogView(
     string Message,
     string CancelText,
     string ConfirmText,
-    bool HasConfirmAction,
-    bool IsDelete,
-    bool IsVrmAlert,
-    CharacterTileView Character);
+    bool ShowPrimaryAction,
+    bool IsDanger,
+    bool IsVrmAlert = false,
+    CharacterTileView? Character = null);

@@ -78,7 +78,7 @@ public sealed partial class CharacterTileView : ObservableObject
     /// </summary>
     public bool HasVrm => HasMarketplaceVrm || (!string.IsNullOrWhiteSpace(VrmPath) && System.IO.File.Exists(VrmPath));
     public bool IsVrmMissing => !HasVrm;
-    public Symbol PurposeSymbol => IsWorkAssistant ? Symbol.WindowApps : Symbol.ChatBubbles;
+    public Symbol PurposeSymbol => IsWorkAssistant ? Symbol.WindowApps : Symbol.ChatMultiple;
     public string PurposeToolTip => IsWorkAssistant ? "作業支援" : "会話専用";
 
     public Symbol ActionSymbol => IsRunning ? Symbol.Dismiss : Symbol.Play;
