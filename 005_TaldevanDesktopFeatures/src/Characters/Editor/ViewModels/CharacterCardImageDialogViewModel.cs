@@ -10,14 +10,6 @@ using CommunityToolkit.Mvvm.Input;
 
 namespace Taldevan.Desktop.Features.Characters.Editor.ViewModels;
 
-public enum CharacterCardImageDialogState
-{
-    Idle,
-    Generating,
-    ResultReady,
-    QuotaExceeded,
-}
-
 public sealed partial class CharacterCardImageDialogViewModel : ObservableObject, IDisposable
 {
     private readonly ICharacterCardImageGenerationService generationService;

@@ -31,16 +31,6 @@ public sealed partial class CharacterEditorDetailsViewModel : ObservableObject, 
     [ObservableProperty]
     private bool _isCharacterEditorDetailsEntering;
 
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsCharacterEditorDialogOpen))]
-    [NotifyPropertyChangedFor(nameof(IsCharacterEditorDialogVisible))]
-    [NotifyPropertyChangedFor(nameof(HasOpenLocalAuthoringModal))]
-    [NotifyPropertyChangedFor(nameof(HasPendingLocalAuthoringWork))]
-    [NotifyPropertyChangedFor(nameof(IsCharacterEditorPreviewRendererVisible))]
-    [NotifyPropertyChangedFor(nameof(IsCharacterEditorPreviewVisible))]
-    [NotifyPropertyChangedFor(nameof(CharacterEditorPreviewRendererOpacity))]
-    private CharacterEditorDialogView _activeCharacterEditorDialog;
-
     /// <summary>
     /// Idempotent: only the first call does the teardown, and the flags are decided under the lock.
     /// The flags live outside the try so the finally block knows whether this call owns the

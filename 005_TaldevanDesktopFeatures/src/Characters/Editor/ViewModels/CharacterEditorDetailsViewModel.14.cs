@@ -24,9 +24,6 @@ namespace Taldevan.Desktop.Features.Characters.Editor.ViewModels
 {
     public sealed partial class CharacterEditorDetailsViewModel : ObservableObject, IDisposable
     {
-        [ObservableProperty]
-        private double groundingCalibrationWorkingOffsetMeters;
-
         partial void OnGroundingCalibrationWorkingOffsetMetersChanged(double value)
         {
             // Set while the value is written back internally, so the write does not trigger
@@ -83,9 +80,6 @@ namespace Taldevan.Desktop.Features.Characters.Editor.ViewModels
             }
         }
 
-        [ObservableProperty]
-        private string groundingCalibrationWorkingOffsetText = "0.00";
-
         partial void OnGroundingCalibrationWorkingOffsetTextChanged(string value)
         {
             // Set while the text is reformatted internally, so the reformatted text is not parsed
@@ -134,12 +128,6 @@ namespace Taldevan.Desktop.Features.Characters.Editor.ViewModels
         }
 
         [ObservableProperty]
-        private bool isGroundingCalibrationWorkingOffsetValid = true;
-
-        [ObservableProperty]
-        private string groundingCalibrationStatusText = string.Empty;
-
-        [ObservableProperty]
         private Bitmap? characterCardImage;
 
         [ObservableProperty]
@@ -147,9 +135,6 @@ namespace Taldevan.Desktop.Features.Characters.Editor.ViewModels
 
         [ObservableProperty]
         private Bitmap? previewCharacterCardImage;
-
-        [ObservableProperty]
-        private VoicepacketOptionView? selectedCharacterVoicepacketOption;
 
         partial void OnSelectedCharacterVoicepacketOptionChanged(VoicepacketOptionView? value)
         {
@@ -162,9 +147,6 @@ namespace Taldevan.Desktop.Features.Characters.Editor.ViewModels
 
             CharacterEditorDraft?.SetVoicepacketId(value?.Id);
         }
-
-        [ObservableProperty]
-        private bool isAgenticMemoryEnabled;
 
         partial void OnIsAgenticMemoryEnabledChanged(bool value)
         {
@@ -191,9 +173,6 @@ namespace Taldevan.Desktop.Features.Characters.Editor.ViewModels
             ExpressionBlendShapeSearchSource.Current;
         public ObservableCollection<NamedCharacterBlendShapeValueView> FilteredCharacterBlendShapeBindingOptions { get; } = new();
 
-        [ObservableProperty]
-        private CharacterExpressionEditorItemView? selectedCharacterExpression;
-
         partial void OnSelectedCharacterExpressionChanged(CharacterExpressionEditorItemView? value)
         {
             SyncSelectedCharacterExpressionFlags();
@@ -205,9 +184,6 @@ namespace Taldevan.Desktop.Features.Characters.Editor.ViewModels
 
         [ObservableProperty]
         private string expressionBindingSaveStatusText = string.Empty;
-
-        [ObservableProperty]
-        private string expressionBlendShapeFilterText = string.Empty;
 
         partial void OnExpressionBlendShapeFilterTextChanged(string value)
             => RefreshFilteredCharacterBlendShapeOptions();
@@ -260,9 +236,6 @@ namespace Taldevan.Desktop.Features.Characters.Editor.ViewModels
         [ObservableProperty]
         private string characterVoicepacketSaveStatusText = string.Empty;
 
-        [ObservableProperty]
-        private bool isSystemPromptAssistantBusy;
-
         /// <summary>
         /// HasPendingLocalAuthoringWork depends on this flag, so bindings to it must be told when
         /// it changes.
@@ -272,9 +245,6 @@ namespace Taldevan.Desktop.Features.Characters.Editor.ViewModels
 
         [ObservableProperty]
         private bool isAiContextRecentLetterDraftActive;
-
-        [ObservableProperty]
-        private bool isResponseTestBusy;
 
         partial void OnIsResponseTestBusyChanged(bool value)
         {
@@ -301,9 +271,6 @@ namespace Taldevan.Desktop.Features.Characters.Editor.ViewModels
 
         [ObservableProperty]
         private bool isDeletingCharacter;
-
-        [ObservableProperty]
-        private bool isMotionSetDeleteConfirmationVisible;
 
         partial void OnIsMotionSetDeleteConfirmationVisibleChanged(bool value)
         {

@@ -37,13 +37,4 @@ public sealed partial class CharacterEditorDetailsViewModel : ObservableObject, 
     private readonly record struct PreviewOperationToken(
         RendererOwnerLease OwnerLease,
         long LifecycleVersion);
-
-    /// <summary>
-    /// Same lease and lifecycle pairing as PreviewOperationToken, plus the PresentationId the
-    /// reservation is for.
-    /// </summary>
-    private readonly record struct PreviewPresentationReservation(
-        RendererOwnerLease OwnerLease,
-        long LifecycleVersion,
-        string PresentationId);
 }

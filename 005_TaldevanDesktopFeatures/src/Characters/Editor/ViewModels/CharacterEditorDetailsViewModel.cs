@@ -67,8 +67,6 @@ public sealed partial class CharacterEditorDetailsViewModel : ObservableObject, 
     private bool _suppressCharacterVoicepacketOptionUpdates;
     private bool _suppressAgenticMemorySettingUpdates;
     [ObservableProperty]
-    private bool _isCharacterEditorDetailsEntering;
-    [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsCharacterEditorDialogOpen))]
     [NotifyPropertyChangedFor(nameof(IsCharacterEditorDialogVisible))]
     [NotifyPropertyChangedFor(nameof(HasOpenLocalAuthoringModal))]
@@ -100,7 +98,7 @@ public sealed partial class CharacterEditorDetailsViewModel : ObservableObject, 
     [NotifyPropertyChangedFor(nameof(IsCharacterIntegrationTab))]
     [NotifyPropertyChangedFor(nameof(IsCharacterConversationTestPaneVisible))]
     [NotifyPropertyChangedFor(nameof(IsCharacterLivePreviewPaneVisible))]
-    private CharacterEditorTab _selectedCharacterEditorTab = CharacterEditorTab.CharacterProfile;
+    private CharacterEditorTab _selectedCharacterEditorTab = CharacterEditorTab.Profile;
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsPreviewWaitingForVrm))]
     [NotifyPropertyChangedFor(nameof(IsCharacterEditorPreviewRendererVisible))]
@@ -203,24 +201,6 @@ public sealed partial class CharacterEditorDetailsViewModel : ObservableObject, 
     private bool _isMotionSetDeleteConfirmationVisible;
     private TaskCompletionSource<CharacterEditorDialogResult>? _characterEditorDialogCompletion;
 
-    [RelayCommand]
-    private void OpenCharacterCardImageDialog()
-    {
-        RequestCharacterEditorDialog(CharacterEditorDialogKind.CharacterCardImage);
-    }
-
-    [RelayCommand]
-    private async Task RetryCharacterOfficialVrmModelsAsync(CancellationToken cancellationToken)
-    {
-        await LoadCharacterOfficialVrmModelsAsync(forceRefresh: true, cancellationToken);
-    }
-
-    [RelayCommand]
-    private void SelectCharacterOfficialVrmModel(VrmModelPickerItemView? item)
-    {
-        _ = SelectCharacterOfficialVrmModelAsync(item, _shutdownToken);
-    }
-
     private async Task SelectCharacterOfficialVrmModelAsync(
         VrmModelPickerItemView? item,
         CancellationToken cancellationToken)
@@ -322,12 +302,6 @@ public sealed partial class CharacterEditorDetailsViewModel : ObservableObject, 
     }
 
     [RelayCommand]
-    private void CancelCharacterOfficialVrmPicker()
-    {
-        CloseCharacterOfficialVrmPicker();
-    }
-
-    [RelayCommand]
     private async Task ConfirmCharacterOfficialVrmPickerAsync(
         CancellationToken cancellationToken)
     {
@@ -340,186 +314,10 @@ public sealed partial class CharacterEditorDetailsViewModel : ObservableObject, 
         await SelectCharacterOfficialVrmModelAsync(selectedItem, cancellationToken);
     }
 
-    [RelayCommand]
-    private void SelectCharacterProfileTab()
-    {
-        if (IsCharacterEditorDetailsEntering
-            || SelectedCharacterEditorTab == CharacterEditorTab.CharacterProfile)
-        {
-            return;
-        }
-
-        SelectedCharacterEditorTab = CharacterEditorTab.CharacterProfile;
-        SignalCharacterEditorTabChanged("基本設定タブを表示");
-    }
-
-    [RelayCommand]
-    private void SelectCharacterAppearanceTab()
-    {
-        if (IsCharacterEditorDetailsEntering
-            || SelectedCharacterEditorTab == CharacterEditorTab.Appearance)
-        {
-            return;
-        }
-
-        SelectedCharacterEditorTab = CharacterEditorTab.Appearance;
-        SignalCharacterEditorTabChanged("外観設定タブを表示");
-    }
-
-    [RelayCommand]
-    private void SelectCharacterExpressionTab()
-    {
-        if (IsCharacterEditorDetailsEntering
-            || SelectedCharacterEditorTab == CharacterEditorTab.Expressions)
-        {
-            return;
-        }
-
-        SelectedCharacterEditorTab = CharacterEditorTab.Expressions;
-        SignalCharacterEditorTabChanged("表情設定タブを表示");
-    }
-
-    [RelayCommand]
-    private void SelectCharacterMotionTab()
-    {
-        if (IsCharacterEditorDetailsEntering
-            || SelectedCharacterEditorTab == CharacterEditorTab.Motion)
-        {
-            return;
-        }
-
-        SelectedCharacterEditorTab = CharacterEditorTab.Motion;
-        SignalCharacterEditorTabChanged("モーション設定タブを表示");
-    }
-
-    [RelayCommand]
-    private void ResetPettingSettings()
-    {
-        if (IsCharacterEditorDetailsEntering)
-        {
-            return;
-        }
-
-        _session.ResetPetting();
-        SignalCharacterEditorTabChanged("撫でられたときの設定を初期値へ戻しました");
-    }
-
-    [RelayCommand]
-    private void SelectCharacterConversationTab()
-    {
-        if (IsCharacterEditorDetailsEntering
-            || SelectedCharacterEditorTab == CharacterEditorTab.Conversation)
-        {
-            return;
-        }
-
-        SelectedCharacterEditorTab = CharacterEditorTab.Conversation;
-        SignalCharacterEditorTabChanged("会話設定タブを表示");
-    }
-
-    [RelayCommand]
-    private void SelectCharacterVoiceTab()
-    {
-        if (IsCharacterEditorDetailsEntering
-            || SelectedCharacterEditorTab == CharacterEditorTab.Voice)
-        {
-            return;
-        }
-
-        SelectedCharacterEditorTab = CharacterEditorTab.Voice;
-        SignalCharacterEditorTabChanged("音声設定タブを表示");
-    }
-
-    [RelayCommand]
-    private void SelectCharacterIntegrationTab()
-    {
-        if (!_marketplaceUiEnabled
-            || IsCharacterEditorDetailsEntering
-            || SelectedCharacterEditorTab == CharacterEditorTab.Integration)
-        {
-            return;
-        }
-
-        SelectedCharacterEditorTab = CharacterEditorTab.Integration;
-        SignalCharacterEditorTabChanged("連携タブを表示");
-    }
-
-    [RelayCommand]
-    private async Task SaveCharacterEditorAsync(CancellationToken cancellationToken)
-    {
-        await RunCustomSkinDownloadFollowUpActionAsync(
-            "キャラクター保存",
-            preventFocusTransfer: false,
-            cancellationToken,
-            () => SaveCharacterEditorCoreAsync(invokedFromDialog: false, cancellationToken));
-    }
-
-    [RelayCommand]
-    private void CancelCharacterEditorDialog()
-    {
-        _agent?.CancelWorkAssistantRegeneration();
-        CompleteCharacterEditorDialog(CharacterEditorDialogResult.Cancel);
-    }
-
-    [RelayCommand]
-    private void ConfirmCharacterEditorDialog()
-    {
-        CompleteCharacterEditorDialog(CharacterEditorDialogResult.Confirm);
-    }
-
-    [RelayCommand]
-    private void SaveCharacterEditorDialog()
-    {
-        _ = SaveCharacterEditorDialogAsync(_shutdownToken);
-    }
-
-    private async Task SaveCharacterEditorDialogAsync(CancellationToken cancellationToken)
-    {
-        var result = await _session.TrySaveAsync(preventFocusTransfer: true, cancellationToken);
-        if (!result.Succeeded || result.Character is null)
-        {
-            _notifications.Notify("キャラクターの保存に失敗しました。");
-            return;
-        }
-
-        AuthoredCharacterId = result.Character.Id;
-        ResetDraftOriginalFromSession();
-        CompleteCharacterEditorDialog(CharacterEditorDialogResult.Save);
-        NotifyDraftObservableCommandsChanged();
-    }
-
-    private void CompleteCharacterEditorDialog(CharacterEditorDialogResult result)
-    {
-        if (ActiveCharacterEditorDialog is not null)
-        {
-            _motionPlaybackController?.Cancel();
-            _bodyMotion?.StopAll();
-        }
-
-        _session.EditTarget = new CharacterAuthoringEditTarget.None();
-        ActiveCharacterEditorDialog = null;
-        _characterEditorDialogCompletion?.TrySetResult(result);
-        _characterEditorDialogCompletion = null;
-        FocusCurrentCharacterEditorSurface();
-        NotifyDraftObservableCommandsChanged();
-    }
-
-    private void RequestCharacterEditorDialog(CharacterEditorDialogKind kind)
-    {
-        ActiveCharacterEditorDialog = new CharacterEditorDialogView(kind.ToString());
-        FocusCurrentCharacterEditorSurface();
-        NotifyDraftObservableCommandsChanged();
-    }
-
     private void CompleteCharacterEditorDetailsEntering()
     {
         IsCharacterEditorDetailsEntering = false;
         NotifyDraftObservableCommandsChanged();
-    }
-
-    private void SignalCharacterEditorTabChanged(string message)
-    {
-        _notifications.Notify(message);
     }
 
     private void SignalCharacterEditorStateChanged(string message)

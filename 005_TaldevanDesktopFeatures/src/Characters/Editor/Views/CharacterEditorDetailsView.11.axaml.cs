@@ -12,11 +12,6 @@ namespace Taldevan.Desktop.Features.Characters.Editor.Views;
 
 public partial class CharacterEditorDetailsView : UserControl
 {
-    public CharacterEditorDetailsView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Builds one row of the character list; all bindings are relative to the row's DataContext, so
     /// the caller must set it to a single character item.

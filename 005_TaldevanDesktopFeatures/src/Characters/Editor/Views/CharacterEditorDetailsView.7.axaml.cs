@@ -11,11 +11,6 @@ namespace Taldevan.Desktop.Features.Characters.Editor.Views;
 
 public partial class CharacterEditorDetailsView : UserControl
 {
-    public CharacterEditorDetailsView()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
     private partial class XamlClosure_1
     {
         // Segment option button: highlighted when its option is active,

@@ -9,11 +9,6 @@ namespace Taldevan.Desktop.Features.Characters.Editor.Views;
 
 public partial class CharacterEditorDetailsView : UserControl
 {
-    public CharacterEditorDetailsView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>サンプル会話 1 組分（ユーザー発話とキャラクター応答）の入力カードを組み立てる。</summary>
     private static Control CreateSampleExchangeCard()
     {
