@@ -215,7 +215,8 @@ internal sealed class MarketplaceAssetRuntimeService : IMarketplaceAssetRuntimeS
             accessToken,
             productId,
             releaseId,
-            cancellationToken: cancellationToken).ConfigureAwait(false);
+            new Progress<MarketplaceDownloadProgress>(),
+            cancellationToken).ConfigureAwait(false);
         // The download may return a different release than the one asked for; that result is
         // refused so callers never get files for another version.
         if (restored.ReleaseId != releaseId)

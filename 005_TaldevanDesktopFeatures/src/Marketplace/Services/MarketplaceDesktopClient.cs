@@ -3,7 +3,6 @@ using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Taldevan.Desktop.Contracts.Marketplace;
 using Taldevan.Desktop.Features.Auth.Services;
 using Taldevan.Desktop.Features.Marketplace.Models;
 using Taldevan.Desktop.Features.Updates.Services;

@@ -60,24 +60,6 @@ public partial class MarketplaceHomeView : UserControl
             release).ConfigureAwait(true);
     }
 
-    private async void OnReleaseSelectionClick(
-        object? sender,
-        RoutedEventArgs e)
-    {
-        // The release comes from the button's Tag; clicks from any other sender or tag are
-        // ignored.
-        if (sender is not Button button ||
-            button.Tag is not MarketplaceProductReleaseView release ||
-            DataContext is not MarketplaceHomeViewModel viewModel)
-        {
-            return;
-        }
-
-        e.Handled = true;
-        await ExecuteAsync(viewModel.SelectReleaseCommand, release)
-            .ConfigureAwait(true);
-    }
-
     /// <summary>
     /// Checks CanExecute before running, so a product the command currently disallows is skipped
     /// and a completed task is returned instead of invoking the command.
