@@ -55,7 +55,7 @@ public partial class OnboardingViewModel : ObservableObject, IDisposable
             "STEP 6 / 7",
             "キャラクターの声を作ろう",
             "ボイスを作成してキャラクターへ設定すると、会話をそのキャラクターらしい声で楽しめます。",
-            Symbol.MicVoice),
+            Symbol.Mic),
         new(
             OnboardingStep.Community,
             "STEP 7 / 7",
