@@ -5,8 +5,6 @@ using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Taldevan.Desktop;
-using Taldevan.Desktop.Features.TalkDesktop;
-using Taldevan.Desktop.Features.VoiceDesktop;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 

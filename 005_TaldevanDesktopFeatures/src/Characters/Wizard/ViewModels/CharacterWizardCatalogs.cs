@@ -108,7 +108,7 @@ public static class CharacterWizardCatalogFactory
                 new CharacterWizardOptionView("modern", "現代日常", "学校・職場・家など現実ベース"),
                 new CharacterWizardOptionView("fantasy", "魔法と剣の異世界", "魔法・剣・異種族が息づく世界"),
                 new CharacterWizardOptionView("scifi", "AIや宇宙技術のある近未来", "AI・宇宙・サイバー技術が発達した世界"),
-                new CharacterWizardOptionView("other", "その他(自由入力)", "", HasFreeTextInput: true)}));
+                new CharacterWizardOptionView("other", "その他(自由入力)", "", isOther: true)}));
         CharacterWizardQuestions.Add(new CharacterWizardQuestionView(
             "race",
             "世界観",
@@ -119,9 +119,9 @@ public static class CharacterWizardCatalogFactory
                 new CharacterWizardOptionView("elf", "自然とともに生きるエルフ"),
                 new CharacterWizardOptionView("beast", "動物の特徴を持つ獣人"),
                 new CharacterWizardOptionView("demon", "闇の力を宿す魔族"),
-                new CharacterWizardOptionView("other", "その他(自由入力)", "", HasFreeTextInput: true)},
-            DependsOnQuestionId: "world",
-            DependsOnValue: "fantasy"));
+                new CharacterWizardOptionView("other", "その他(自由入力)", "", isOther: true)},
+            dependsOnQuestionId: "world",
+            dependsOnValue: "fantasy"));
         CharacterWizardQuestions.Add(new CharacterWizardQuestionView(
             "ai_nature",
             "世界観",
@@ -132,9 +132,9 @@ public static class CharacterWizardCatalogFactory
                 new CharacterWizardOptionView("android", "機械の身体を持つアンドロイド"),
                 new CharacterWizardOptionView("ai", "身体を持たないデジタルAI"),
                 new CharacterWizardOptionView("cyborg", "身体を機械化したサイボーグ"),
-                new CharacterWizardOptionView("other", "その他(自由入力)", "", HasFreeTextInput: true)},
-            DependsOnQuestionId: "world",
-            DependsOnValue: "scifi"));
+                new CharacterWizardOptionView("other", "その他(自由入力)", "", isOther: true)},
+            dependsOnQuestionId: "world",
+            dependsOnValue: "scifi"));
         CharacterWizardQuestions.Add(new CharacterWizardQuestionView(
             "modern_role",
             "世界観",
@@ -145,9 +145,9 @@ public static class CharacterWizardCatalogFactory
                 new CharacterWizardOptionView("coworker", "同じ職場で働く同僚"),
                 new CharacterWizardOptionView("teacher", "学校や講座で教える先生"),
                 new CharacterWizardOptionView("creator", "作品づくりに打ち込むクリエイター"),
-                new CharacterWizardOptionView("other", "その他(自由入力)", "", HasFreeTextInput: true)},
-            DependsOnQuestionId: "world",
-            DependsOnValue: "modern"));
+                new CharacterWizardOptionView("other", "その他(自由入力)", "", isOther: true)},
+            dependsOnQuestionId: "world",
+            dependsOnValue: "modern"));
 
         CharacterWizardQuestions.Add(new CharacterWizardQuestionView(
             "gender",
@@ -158,7 +158,7 @@ public static class CharacterWizardCatalogFactory
                 new CharacterWizardOptionView("male", "男性的な印象"),
                 new CharacterWizardOptionView("female", "女性的な印象"),
                 new CharacterWizardOptionView("neutral", "中性的な印象"),
-                new CharacterWizardOptionView("other", "その他(自由入力)", "", HasFreeTextInput: true)}));
+                new CharacterWizardOptionView("other", "その他(自由入力)", "", isOther: true)}));
         CharacterWizardQuestions.Add(new CharacterWizardQuestionView(
             "position",
             "関係性",
@@ -170,15 +170,15 @@ public static class CharacterWizardCatalogFactory
                 new CharacterWizardOptionView("senior", "あなたを導く先輩"),
                 new CharacterWizardOptionView("secretary", "あなたを支える秘書"),
                 new CharacterWizardOptionView("master", "技や知識を授ける師匠"),
-                new CharacterWizardOptionView("other", "その他(自由入力)", "", HasFreeTextInput: true)}));
+                new CharacterWizardOptionView("other", "その他(自由入力)", "", isOther: true)}));
         CharacterWizardQuestions.Add(new CharacterWizardQuestionView(
             "distance",
             "関係性",
             "あなたとの距離感は？",
             CharacterWizardQuestionKind.Slider,
             Array.Empty<CharacterWizardOptionView>(),
-            MinLabel: "丁寧・よそよそしい",
-            MaxLabel: "近い・馴れ馴れしい"));
+            leftLabel: "丁寧・よそよそしい",
+            rightLabel: "近い・馴れ馴れしい"));
 
         CharacterWizardQuestions.Add(new CharacterWizardQuestionView(
             "personality_core",
@@ -191,7 +191,7 @@ public static class CharacterWizardCatalogFactory
                 new CharacterWizardOptionView("bright", "明るく場を盛り上げる"),
                 new CharacterWizardOptionView("caring", "あなたを気にかける世話焼き"),
                 new CharacterWizardOptionView("noble", "気品を崩さない高貴な振る舞い"),
-                new CharacterWizardOptionView("other", "その他(自由入力)", "", HasFreeTextInput: true)}));
+                new CharacterWizardOptionView("other", "その他(自由入力)", "", isOther: true)}));
         CharacterWizardQuestions.Add(new CharacterWizardQuestionView(
             "first_person",
             "話し方",
@@ -203,7 +203,7 @@ public static class CharacterWizardCatalogFactory
                 new CharacterWizardOptionView("boku", "僕"),
                 new CharacterWizardOptionView("ore", "俺"),
                 new CharacterWizardOptionView("name", "自分の名前で呼ぶ"),
-                new CharacterWizardOptionView("other", "その他(自由入力)", "", HasFreeTextInput: true)}));
+                new CharacterWizardOptionView("other", "その他(自由入力)", "", isOther: true)}));
         CharacterWizardQuestions.Add(new CharacterWizardQuestionView(
             "second_person",
             "話し方",
@@ -221,29 +221,29 @@ public static class CharacterWizardCatalogFactory
                     true,
                     "呼んでほしい名前を入力"),
                 new CharacterWizardOptionView("master", "ご主人様"),
-                new CharacterWizardOptionView("other", "その他(自由入力)", "", HasFreeTextInput: true)}));
+                new CharacterWizardOptionView("other", "その他(自由入力)", "", isOther: true)}));
         CharacterWizardQuestions.Add(new CharacterWizardQuestionView(
             "speech_habit",
             "話し方",
             "口癖はある？",
             CharacterWizardQuestionKind.FreeText,
             Array.Empty<CharacterWizardOptionView>(),
-            Placeholder: "例: 「なるほど」「了解」「ふふっ」"));
+            placeholder: "例: 「なるほど」「了解」「ふふっ」"));
         CharacterWizardQuestions.Add(new CharacterWizardQuestionView(
             "sentence_ending",
             "話し方",
             "語尾に特徴はある？",
             CharacterWizardQuestionKind.FreeText,
             Array.Empty<CharacterWizardOptionView>(),
-            Placeholder: "例: 「〜なのだ」「〜っす」「〜だにゃ」"));
+            placeholder: "例: 「〜なのだ」「〜っす」「〜だにゃ」"));
         CharacterWizardQuestions.Add(new CharacterWizardQuestionView(
             "formality",
             "話し方",
             "話し方のフォーマル度は？",
             CharacterWizardQuestionKind.Slider,
             Array.Empty<CharacterWizardOptionView>(),
-            MinLabel: "かしこまった丁寧語",
-            MaxLabel: "くだけたタメ口"));
+            leftLabel: "かしこまった丁寧語",
+            rightLabel: "くだけたタメ口"));
 
         // This is the only multi-select question. Its value ids are the keys that
         // CharacterWizardOptionRules uses for mutual exclusion.
@@ -259,7 +259,7 @@ public static class CharacterWizardCatalogFactory
                 new CharacterWizardOptionView("no_negative", "ネガティブ・弱音NG"),
                 new CharacterWizardOptionView("no_emoji", "絵文字・顔文字NG"),
                 new CharacterWizardOptionView("no_meta", "AIだとバラすのNG")},
-            GroupLabel: "全体像ができたところで、禁止事項を足しておきます"));
+            help: "全体像ができたところで、禁止事項を足しておきます"));
 
         // Both sliders start at 3, the midpoint. That value makes BuildFormalityInstruction emit
         // the "switch by situation" line and BuildSampleGreeting take its middle branch, so

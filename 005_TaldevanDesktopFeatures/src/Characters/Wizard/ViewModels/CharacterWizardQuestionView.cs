@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Text.Json;
 using Taldevan.Desktop;
-using Taldevan.Desktop.Features.TalkDesktop;
-using Taldevan.Desktop.Features.VoiceDesktop;
 using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace Taldevan.Desktop.Features.Characters.Wizard.ViewModels;
