@@ -24,7 +24,11 @@ public enum CharacterWizardScreen
     WorkerEngineSelection,
     Naming,
     FewShotCalibration,
-    Birth
+    Birth,
+    Review,
+    ManualEntry,
+    Completed,
+    Finished
 }
 
 /// <summary>

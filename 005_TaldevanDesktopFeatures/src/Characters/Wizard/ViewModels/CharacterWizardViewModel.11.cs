@@ -1,10 +1,6 @@
 using Avalonia;
 using Avalonia.Platform.Storage;
-using Taldevan.Desktop.Features.Foundation;
-using Taldevan.Desktop.Features.Foundation.Shell.Text;
-using Taldevan.Desktop.Features.Profiles;
 using Taldevan.Desktop.Features.Vrm;
-using Taldevan.Desktop.Features.Vrm.Sources;
 using Taldevan.Desktop.Features.Vrm.ViewModels;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -15,7 +11,6 @@ using SoundFlow.Components;
 using SoundFlow.Interfaces;
 using SoundFlow.Providers;
 using Taldevan.Desktop.Features.Voice;
-using Taldevan.Desktop.Features.Voice.Playback;
 
 namespace Taldevan.Desktop.Features.Characters.Wizard.ViewModels
 {
@@ -68,7 +63,7 @@ namespace Taldevan.Desktop.Features.Characters.Wizard.ViewModels
                 EnterCharacterWizardVoiceSelection();
             }
 
-            if (value is CharacterWizardScreen.PersonalitySelection or CharacterWizardScreen.WorkerEngineSelection)
+            if (value is CharacterWizardScreen.Purpose or CharacterWizardScreen.WorkerEngineSelection)
             {
                 RefreshCharacterWizardAgentAvailability();
             }

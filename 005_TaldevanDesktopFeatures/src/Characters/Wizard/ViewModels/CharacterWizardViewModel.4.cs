@@ -5,6 +5,7 @@ using Taldevan.Desktop.Features.Voice.ViewModels;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using LipSyncSharp;
+using Taldevan.Desktop.Features.CodexAgent.ViewModels;
 
 namespace Taldevan.Desktop.Features.Characters.Wizard.ViewModels;
 

@@ -7,12 +7,8 @@ using Taldevan.Desktop.Features.CharacterRenderer.Services;
 using Taldevan.Desktop.Features.Characters.Editor.Services;
 using Taldevan.Desktop.Features.Characters.Editor.ViewModels;
 using Taldevan.Desktop.Features.Characters.Authoring;
-using Taldevan.Desktop.Features.Characters.Marketplace.Models;
-using Taldevan.Desktop.Features.Characters.Marketplace.Services;
 using Taldevan.Desktop.Features.Characters.Models;
 using Taldevan.Desktop.Features.CodexAgent.Services;
-using Taldevan.Desktop.Features.Gacha.Models;
-using Taldevan.Desktop.Features.Gacha.Services;
 using Taldevan.Desktop.Features.Motion.Models;
 using Taldevan.Desktop.Features.Motion.Services;
 using Taldevan.Shared.BackendDesktop.Characters;
@@ -306,8 +302,8 @@ public sealed partial class CharacterWizardViewModel : ObservableObject, IDispos
                 CharacterWizardBirthSaveState = CharacterWizardBirthSaveState.Failed;
             }).ConfigureAwait(false);
             RaiseCharacterCreationSaveCompleted(validationFailure
-                ? CharacterCreationSaveResult.ValidationFailure
-                : CharacterCreationSaveResult.Failure);
+                ? CharacterCreationSaveResult.ValidationFailed
+                : CharacterCreationSaveResult.Failed);
             SetStatus($"キャラクター保存に失敗しました: {ex.Message}", NotificationType.Error);
         }
         finally
@@ -552,7 +548,7 @@ public sealed partial class CharacterWizardViewModel : ObservableObject, IDispos
     /// Clearing the cache makes the next replay synthesize again. disablePlayback also turns later
     /// Begin calls into no-ops until playback is enabled again.
     /// </summary>
-    private void InvalidateCharacterWizardBirthGreetingAudio(bool disablePlayback)
+    private void InvalidateCharacterWizardBirthGreetingAudio(bool disablePlayback = false)
     {
         CancellationTokenSource? playback;
         CancellationTokenSource? synthesis;

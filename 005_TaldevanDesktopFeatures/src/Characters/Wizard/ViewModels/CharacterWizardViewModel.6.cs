@@ -10,8 +10,6 @@ using Taldevan.Desktop.Features.CharacterRenderer.Services;
 using Taldevan.Desktop.Features.Display.Models;
 using Taldevan.Desktop.Features.Marketplace.Services;
 using Taldevan.Desktop.Features.Motion.Models;
-using Taldevan.Desktop.Features.Settings.Models;
-using Taldevan.Desktop.Features.Settings.Services;
 using Taldevan.Desktop.Features.Shell.Services;
 using Taldevan.Desktop.Features.Vrm.Models;
 using Taldevan.Desktop.Features.Vrm.Services;
@@ -499,7 +497,7 @@ public sealed partial class CharacterWizardViewModel : ObservableObject, IDispos
             {
                 // Synchronous ownership is required because the queued overlay, display and
                 // publish calls act on the renderer immediately under this lock.
-                if (!IsCurrentPreviewOperationUnsafe(ownerLease, lifecycleVersion, requireSynchronousOwner: true))
+                if (!IsCurrentPreviewOperationUnsafe(ownerLease, lifecycleVersion, requirePreviewMode: true))
                 {
                     return;
                 }
@@ -515,7 +513,7 @@ public sealed partial class CharacterWizardViewModel : ObservableObject, IDispos
                         publishCause));
                 }
 
-                SetCharacterWizardSummonCoverRaised(raised: false);
+                SetCharacterWizardSummonCoverRaised(false);
             }
 
             await DispatchAsync(() =>
@@ -535,7 +533,7 @@ public sealed partial class CharacterWizardViewModel : ObservableObject, IDispos
 
         lock (_previewLifecycleGate)
         {
-            if (!IsCurrentPreviewOperationUnsafe(ownerLease, lifecycleVersion, requireSynchronousOwner: false))
+            if (!IsCurrentPreviewOperationUnsafe(ownerLease, lifecycleVersion, requirePreviewMode: false))
             {
                 return;
             }
@@ -544,7 +542,7 @@ public sealed partial class CharacterWizardViewModel : ObservableObject, IDispos
             // comparing paths sees this operation as the owner in progress.
             Session.IsCharacterWizardPreviewMode = true;
             _characterWizardPreviewVrmPath = fullPath;
-            SetCharacterWizardSummonCoverRaised(raised: true);
+            SetCharacterWizardSummonCoverRaised(true);
         }
 
         try
@@ -564,7 +562,7 @@ public sealed partial class CharacterWizardViewModel : ObservableObject, IDispos
 
             lock (_previewLifecycleGate)
             {
-                if (!IsCurrentPreviewOperationUnsafe(ownerLease, lifecycleVersion, requireSynchronousOwner: true))
+                if (!IsCurrentPreviewOperationUnsafe(ownerLease, lifecycleVersion, requirePreviewMode: true))
                 {
                     return;
                 }
@@ -693,7 +691,7 @@ public sealed partial class CharacterWizardViewModel : ObservableObject, IDispos
             _previewOwnerLease = null;
             _previewOwnerActivationCompleted = false;
             _characterWizardPreviewVrmPath = string.Empty;
-            SetCharacterWizardSummonCoverRaised(raised: false);
+            SetCharacterWizardSummonCoverRaised(false);
             if (priorLease is { } ownerLease)
             {
                 // Preview mode is cleared through the renderer's callback rather than here, so

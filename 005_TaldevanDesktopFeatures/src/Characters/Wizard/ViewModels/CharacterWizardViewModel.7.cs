@@ -5,20 +5,17 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using Avalonia.Controls.Notifications;
 using Avalonia.Media;
-using Taldevan.Desktop.Features.Assets.Models;
 using Taldevan.Desktop.Features.Characters.Editor.Services;
 using Taldevan.Desktop.Features.Characters.Editor.ViewModels;
 using Taldevan.Desktop.Features.CharacterRenderer.Models;
-using Taldevan.Desktop.Features.Models.ViewModels;
-using Taldevan.Desktop.Features.Settings.Models;
 using Taldevan.Desktop.Features.Shell.Services;
-using Taldevan.Desktop.Features.Users.Services;
 using Taldevan.Desktop.Features.Voice.Models;
 using Taldevan.Desktop.Features.Vrm.Models;
-using Taldevan.Desktop.Features.Worker.Models;
 using Taldevan.Shared.DesktopUnity.Models;
 using CommunityToolkit.Mvvm.ComponentModel;
 using SkiaSharp;
+using Taldevan.Desktop.Features.Characters.Authoring;
+using Taldevan.Desktop.Features.Voice.ViewModels;
 
 namespace Taldevan.Desktop.Features.Characters.Wizard.ViewModels;
 
@@ -401,7 +398,7 @@ public sealed partial class CharacterWizardViewModel : ObservableObject, IDispos
 
     private void OnSessionPropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
-        if (e.PropertyName == nameof(CharacterWizardSessionState.Draft))
+        if (e.PropertyName == nameof(CharacterAuthoringSession.Draft))
         {
             ObserveDraft(Session.Draft);
             OnPropertyChanged(nameof(CharacterEditorDraft));
@@ -467,10 +464,10 @@ public sealed partial class CharacterWizardViewModel : ObservableObject, IDispos
         PropertyChangedEventArgs e)
     {
         if (e.PropertyName is
-            nameof(CreatePageVoicepacketPickerViewModel.SelectedVoicepacketId) or
-            nameof(CreatePageVoicepacketPickerViewModel.IsListEmpty) or
-            nameof(CreatePageVoicepacketPickerViewModel.IsDefaultScope) or
-            nameof(CreatePageVoicepacketPickerViewModel.IsMineScope))
+            nameof(VoicepacketPickerViewModel.SelectedVoicepacketId) or
+            nameof(VoicepacketPickerViewModel.IsListEmpty) or
+            nameof(VoicepacketPickerViewModel.IsDefaultScope) or
+            nameof(VoicepacketPickerViewModel.IsMineScope))
         {
             NotifyCharacterWizardVoicepacketPickerStateChanged();
         }

@@ -9,19 +9,11 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using Avalonia.Threading;
 using Taldevan.Desktop;
-using Taldevan.Desktop.Layout;
 using Taldevan.Desktop.Features.Characters;
 using Taldevan.Desktop.Features.Characters.Authoring;
-using Taldevan.Desktop.Features.Characters.Catalog.Models;
 using Taldevan.Desktop.Features.Characters.Models;
-using Taldevan.Desktop.Features.Characters.Official;
-using Taldevan.Desktop.Features.Characters.Buddy.ViewModels;
 using Taldevan.Desktop.Features.Characters.Editor.ViewModels;
-using Taldevan.Desktop.Features.Characters.Owned;
-using Taldevan.Desktop.Features.Characters.Wizard.Models;
 using Taldevan.Desktop.Features.CodexAgent.Services;
-using Taldevan.Desktop.Features.Voices;
-using Taldevan.Desktop.Features.Voices.AI;
 using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace Taldevan.Desktop.Features.Characters.Wizard.ViewModels;
@@ -470,7 +462,7 @@ public sealed partial class CharacterWizardViewModel : ObservableObject, IDispos
         var sentenceEnding = GetWizardAnswerLabel("sentence_ending", "なし");
 
         return CharacterWizardPromptRules.BuildConversationExamples(secondPersonValue, secondPersonLabel, formality, role, sentenceEnding)
-            .Select(example => new CharacterFewShotExample(example.User, example.Assistant))
+            .Select(example => new CharacterFewShotExample(example.Prompt, example.Reply))
             .ToArray();
     }
 

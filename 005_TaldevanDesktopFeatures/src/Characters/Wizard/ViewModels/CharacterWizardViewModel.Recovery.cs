@@ -6,6 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Taldevan.Desktop.Features.Characters.Authoring;
 using Taldevan.Desktop.Features.CodexAgent.Services;
+using Taldevan.Desktop.Features.CodexAgent.ViewModels;
 
 namespace Taldevan.Desktop.Features.Characters.Wizard.ViewModels;
 

@@ -2,7 +2,6 @@ using System.Net.Http;
 using System.Text.Json;
 using Avalonia.Threading;
 using Taldevan.Desktop.Features.Characters.Authoring;
-using Taldevan.Desktop.Features.Characters.Editor.Models;
 using Taldevan.Desktop.Features.Characters.Editor.Services;
 using Taldevan.Desktop.Features.Characters.Editor.ViewModels;
 using Taldevan.Desktop.Features.Characters.Library.ViewModels;
@@ -10,12 +9,9 @@ using Taldevan.Desktop.Features.CharacterPreview.Services;
 using Taldevan.Desktop.Features.CharacterRenderer.Models;
 using Taldevan.Desktop.Features.CharacterRenderer.Services;
 using Taldevan.Desktop.Features.CodexAgent.Services;
-using Taldevan.Desktop.Features.Communication.Protocol;
 using Taldevan.Desktop.Features.Display.Models;
 using Taldevan.Desktop.Features.Marketplace.Models;
 using Taldevan.Desktop.Features.Marketplace.Services;
-using Taldevan.Desktop.Features.Master.Models;
-using Taldevan.Desktop.Features.Master.Services;
 using Taldevan.Desktop.Features.Motion.Models;
 using Taldevan.Desktop.Features.Motion.Services;
 using Taldevan.Desktop.Features.Shell.Ports;
@@ -26,6 +22,7 @@ using Taldevan.Desktop.Features.Voice.Services;
 using Taldevan.Desktop.Features.Voice.ViewModels;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using Taldevan.Desktop.Features.CodexAgent.ViewModels;
 
 namespace Taldevan.Desktop.Features.Characters.Wizard.ViewModels;
 

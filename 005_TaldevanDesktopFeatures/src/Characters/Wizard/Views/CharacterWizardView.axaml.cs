@@ -11,7 +11,6 @@ using Avalonia.Threading;
 using Taldevan.Desktop.Features.CharacterRenderer.Models;
 using Taldevan.Desktop.Features.CharacterRenderer.Services;
 using Taldevan.Desktop.Features.Characters.Wizard.ViewModels;
-using Taldevan.Desktop.Theme;
 using System.Collections.Generic;
 namespace Taldevan.Desktop.Features.Characters.Wizard.Views;
 
