@@ -14,11 +14,11 @@ public sealed record DesktopVoiceTtsKind(
     [property: JsonPropertyName("updated_at")] DateTimeOffset UpdatedAt)
 {
     /// <summary>
-    /// The himawari label applies whenever DesktopVoiceTtsKinds.IsSyvemex accepts Kind, whatever
+    /// The himawari label applies whenever DesktopVoiceTtsKinds.IsLivetoon accepts Kind, whatever
     /// DisplayName holds; any other kind shows its DisplayName unchanged.
     /// </summary>
-    public string DisplayLabel => DesktopVoiceTtsKinds.IsSyvemex(Kind)
-        ? "🌻 himawari (syvemex)"
+    public string DisplayLabel => DesktopVoiceTtsKinds.IsLivetoon(Kind)
+        ? DesktopVoiceTtsKinds.LivetoonDisplayLabel
         : DisplayName;
 
     /// <summary>

@@ -357,7 +357,7 @@ internal sealed class MacGlobalPushToTalkShortcutNativeRegistrar
         }
 
         var kind = eventKind == EventHotKeyPressed
-            ? GlobalPushToTalkShortcutEdgeKind.Activated
+            ? GlobalPushToTalkShortcutEdgeKind.Pressed
             : GlobalPushToTalkShortcutEdgeKind.Released;
         PublishEdge(new GlobalPushToTalkShortcutNativeEdge(
             registration.Generation,

@@ -174,7 +174,7 @@ public sealed partial class VadSettingsViewModel : ObservableObject, IDisposable
 
         try
         {
-            await _store.SaveAsync(next).ConfigureAwait(false);
+            await _store.SaveAsync(next, CancellationToken.None).ConfigureAwait(false);
             // The confirmed state moves only after SaveAsync succeeds, and CurrentProfile reads
             // only that state, so the test panel never sees an unsaved profile.
             lock (_stateGate)
