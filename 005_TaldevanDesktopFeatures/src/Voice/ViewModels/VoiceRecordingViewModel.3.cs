@@ -95,7 +95,7 @@ public sealed partial class VoiceRecordingViewModel : ObservableObject, IDisposa
                     sentence.Reading,
                     validationToken).ConfigureAwait(false);
                 await MarkValidationAsync(sentence, result, validationToken).ConfigureAwait(false);
-                if (result.Outcome != VoiceRecordingValidationOutcome.Accepted)
+                if (result.Outcome != VoiceRecordingValidationOutcome.Passed)
                 {
                     var message = result.Outcome == VoiceRecordingValidationOutcome.Unavailable
                         ? "音声確認サービスを利用できないため作成できません。録音データは保持されています。通信状態を確認して再試行してください。"
@@ -323,7 +323,7 @@ public sealed partial class VoiceRecordingViewModel : ObservableObject, IDisposa
                 validationToken).ConfigureAwait(false);
             // The trimmed audio must pass before anything is written. On rejection or an
             // unavailable service the original file stays untouched.
-            if (validation.Outcome != VoiceRecordingValidationOutcome.Accepted)
+            if (validation.Outcome != VoiceRecordingValidationOutcome.Passed)
             {
                 var message = validation.Outcome == VoiceRecordingValidationOutcome.Unavailable
                     ? "通信の問題でカット後の音声を確認できなかったため、カットは適用せず元の録音を維持しました。通信状態を確認して、後でもう一度お試しください。"

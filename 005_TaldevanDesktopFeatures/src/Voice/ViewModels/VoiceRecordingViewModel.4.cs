@@ -25,41 +25,6 @@ namespace Taldevan.Desktop.Features.Voice.ViewModels;
 
 public sealed partial class VoiceRecordingViewModel : ObservableObject, IDisposable, IAsyncDisposable
 {
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(CanSelectSavedSession))]
-    [NotifyPropertyChangedFor(nameof(CloseDialogTitle))]
-    [NotifyPropertyChangedFor(nameof(CloseDialogMessage))]
-    [NotifyPropertyChangedFor(nameof(CloseDiscardButtonLabel))]
-    [NotifyPropertyChangedFor(nameof(CloseSaveButtonLabel))]
-    private bool _isResumedSession;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(CanUseCurrentSentenceAudio))]
-    [NotifyPropertyChangedFor(nameof(CanToggleCurrentSentencePlayback))]
-    [NotifyPropertyChangedFor(nameof(IsCurrentSentenceRecorded))]
-    [NotifyPropertyChangedFor(nameof(StartRecordingButtonLabel))]
-    [NotifyPropertyChangedFor(nameof(CurrentAudioPlaybackHelpText))]
-    [NotifyPropertyChangedFor(nameof(ShouldShowRecordedWaveform))]
-    [NotifyPropertyChangedFor(nameof(ShouldShowWaveformHint))]
-    private VoiceRecordingSentenceView? _currentSentence;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(CanStartRecording))]
-    [NotifyPropertyChangedFor(nameof(CanResumeSavedSession))]
-    [NotifyPropertyChangedFor(nameof(CanUseCurrentSentenceAudio))]
-    [NotifyPropertyChangedFor(nameof(CanToggleCurrentSentencePlayback))]
-    [NotifyPropertyChangedFor(nameof(CanSelectSentence))]
-    [NotifyPropertyChangedFor(nameof(CanSelectSavedSession))]
-    [NotifyPropertyChangedFor(nameof(CurrentAudioPlaybackHelpText))]
-    [NotifyPropertyChangedFor(nameof(ShouldShowLiveWaveform))]
-    [NotifyPropertyChangedFor(nameof(ShouldShowRecordedWaveform))]
-    [NotifyPropertyChangedFor(nameof(ShouldShowWaveformHint))]
-    private bool _isRecording;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(CanStartRecording))]
-    private bool _isPaused;
-
     private void QueueLiveWaveformUpdate(LiveWaveformUpdate update)
     {
         lock (_liveWaveformGate)

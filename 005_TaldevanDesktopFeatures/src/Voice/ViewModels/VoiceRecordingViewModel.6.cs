@@ -8,10 +8,6 @@ namespace Taldevan.Desktop.Features.Voice.ViewModels;
 
 public sealed partial class VoiceRecordingViewModel : ObservableObject, IDisposable, IAsyncDisposable
 {
-    private sealed partial class UnavailableAudioDeviceService : IDesktopAudioDeviceService
-    {
-    }
-
     private sealed class UnavailableSpeechPlaybackService : IDesktopSpeechPlaybackService
     {
         public Task PlayAsync(byte[] wavBytes, SpeechPlaybackTiming timing, CancellationToken cancellationToken)

@@ -14,52 +14,6 @@ namespace Taldevan.Desktop.Features.Voice.ViewModels;
 
 public sealed partial class VoicepacketCreationViewModel : ObservableObject, IDisposable, IAsyncDisposable
 {
-    [ObservableProperty]
-    private bool _isAuthenticated;
-
-    [ObservableProperty]
-    private bool _isVoicepacketBusy;
-
-    [ObservableProperty]
-    private bool _isVoicepacketCreateOpen;
-
-    [ObservableProperty]
-    private VoicepacketCreationMethod _selectedVoicepacketCreationMethod;
-
-    [ObservableProperty]
-    private VoicepacketCreationStage _voicepacketCreationStage;
-
-    [ObservableProperty]
-    private bool _isVoicepacketRecordingRetake;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(CanAdvanceSequentialRecording))]
-    private bool _isSequentialRecordingCompletionPending;
-
-    [ObservableProperty]
-    private bool _isReviewAdditionalPromptVisible;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsVoicepacketCreationStep1))]
-    [NotifyPropertyChangedFor(nameof(IsVoicepacketCreationStep2))]
-    [NotifyPropertyChangedFor(nameof(IsVoicepacketCreationStep3))]
-    [NotifyPropertyChangedFor(nameof(VoicepacketCreationHeaderTitle))]
-    private int _voicepacketCreationStep;
-
-    [ObservableProperty]
-    private bool _isVoicepacketCreateCloseConfirmOpen;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(CanConfirmVoiceSourceAcknowledgement))]
-    private bool _isVoiceSourceAcknowledgementChecked;
-
-    [ObservableProperty]
-    private bool _isVoiceSourceAcknowledgementOpen;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(CanConfirmVoiceSourceAcknowledgement))]
-    private bool _isSavingVoiceSourceAcknowledgement;
-
     /// <summary>
     /// Concurrent executions are allowed, so a second play request does not wait for the first to
     /// finish.

@@ -22,7 +22,7 @@ public sealed partial class VoicepacketCreationViewModel : ObservableObject, IDi
     /// at the first failed check without touching IsVoicepacketBusy. Cancellation at any step ends
     /// quietly with no error shown.
     /// </summary>
-    private async Task CreateVoicepacketAsync(CancellationToken operationToken)
+    private async Task CreateVoicepacketCoreAsync(CancellationToken operationToken)
     {
         AuthSession? session;
         try
