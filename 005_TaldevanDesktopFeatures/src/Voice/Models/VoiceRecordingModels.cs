@@ -16,7 +16,10 @@ public sealed record VoiceRecordingSentenceState(
     string? ValidationReasonCode = null,
     string? ValidationAudioHash = null,
     string? ValidationVersion = null,
-    string? RecordingCorpusKey = null);
+    string? RecordingCorpusKey = null)
+{
+    public bool IsRecorded => !string.IsNullOrWhiteSpace(WavPath);
+}
 
 public sealed record VoiceRecordingSessionState(
     Guid SessionId,
@@ -27,7 +30,14 @@ public sealed record VoiceRecordingSessionState(
     DateTimeOffset CreatedAt,
     DateTimeOffset UpdatedAt,
     IReadOnlyList<VoiceRecordingSentenceState> Sentences,
-    string? CorpusVersion = null);
+    string? CorpusVersion = null)
+{
+    public bool BasicAndSupplementCompleted { get; init; }
+
+    public bool ExtendedAllRecorded { get; init; }
+
+    public bool HasRecordedSentences => Sentences.Any(sentence => sentence.IsRecorded);
+}
 
 public sealed record VoiceRecordingSessionSummary(
     Guid SessionId,

@@ -6,9 +6,6 @@ using Taldevan.Desktop.Features.CodexAgent.Services;
 using Taldevan.Desktop.Features.Shell.Ports;
 using Taldevan.Desktop.Features.Voice.Models;
 using Taldevan.Desktop.Features.Voice.Services;
-using Taldevan.DesktopUnity.Commands;
-using Taldevan.DesktopUnity.Lifetime;
-using Taldevan.DesktopUnity.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 
@@ -248,7 +245,7 @@ public sealed partial class VoiceRecordingViewModel : ObservableObject, IAsyncDi
         var progressKey = $"voice-edit-{selected.SessionId:N}";
         // Placeholder state with an empty id and no sentences, used only to draw a loading view
         // until the edit session is created.
-        var loading = new VoiceRecordingSessionState(Guid.Empty, selected.Name, Array.Empty<VoiceRecordingSentenceState>(), selected.TargetSentenceCount, false, selected.TtsKind, true, VoiceRecordingStore.CorpusVersion, "");
+        var loading = new VoiceRecordingSessionState(Guid.Empty, Guid.Empty, selected.Name, selected.TtsKind, selected.TargetSentenceCount, selected.UpdatedAt, selected.UpdatedAt, Array.Empty<VoiceRecordingSentenceState>(), selected.CorpusVersion);
         await _uiDispatcher.DispatchAsync(() => { ReplaceSentenceCollection(BuildSentences(loading)); SetStatus("録音済みデータを編集用に読み込んでいます。"); AppProgressReporter.Start(progressKey, "録音編集を開始しています", 0); }).ConfigureAwait(false);
         try
         {
@@ -480,7 +477,7 @@ public sealed partial class VoiceRecordingViewModel : ObservableObject, IAsyncDi
 
         if (CanCreateBasicVoice)
         {
-            var safeName = VoiceRecordingStore.SanitizeName(name);
+            var safeName = VoiceRecordingSessionStore.SanitizeName(name);
             // With nothing recorded, the draft is saved and then deleted, so no empty session is
             // left in the store.
             if (!_session.HasRecordedSentences)

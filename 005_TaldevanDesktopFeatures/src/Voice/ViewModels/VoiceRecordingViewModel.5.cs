@@ -3,7 +3,6 @@ using Avalonia.Threading;
 using Taldevan.Desktop.Features.CodexAgent.Models;
 using Taldevan.Desktop.Features.CodexAgent.Services;
 using Taldevan.Desktop.Features.Voice.Models;
-using Taldevan.Desktop.Shell.Abstractions;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 

@@ -4,7 +4,6 @@ using Taldevan.Desktop.Features.Voice.Services;
 using Taldevan.Shared.BackendDesktop;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Taldevan.Desktop.Features.Auth.ViewModels;
 using Taldevan.Desktop.Features.Shell.ViewModels;
 
 namespace Taldevan.Desktop.Features.Voice.ViewModels;

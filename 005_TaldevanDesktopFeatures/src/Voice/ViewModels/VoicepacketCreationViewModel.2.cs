@@ -1,8 +1,5 @@
 using Avalonia.Controls.Notifications;
-using Taldevan.Desktop.Features.Auth.Ports;
-using Taldevan.Desktop.Features.Auth.ViewModels;
 using Taldevan.Desktop.Features.Characters.Wizard.ViewModels;
-using Taldevan.Desktop.Features.Settings.Ports;
 using Taldevan.Desktop.Features.Shell.Ports;
 using Taldevan.Desktop.Features.Voice.Models;
 using Taldevan.Desktop.Features.Voice.Services;

@@ -10,13 +10,9 @@ using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls.Notifications;
 using Avalonia.Media.Imaging;
-using Taldevan.Shared.Api.MioVolume;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Taldevan.Desktop.Backend;
 using Taldevan.Desktop.Features.Voice.Models;
-using Taldevan.Desktop.Runtime;
-using Taldevan.Desktop.Voice;
 
 namespace Taldevan.Desktop.Features.Voice.ViewModels;
 

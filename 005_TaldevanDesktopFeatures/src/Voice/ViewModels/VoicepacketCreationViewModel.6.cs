@@ -2,11 +2,6 @@ using Avalonia.Controls.Notifications;
 using Taldevan.Desktop.Features.Auth.Models;
 using Taldevan.Desktop.Features.Voice.Models;
 using Taldevan.Desktop.Features.Voice.Services;
-using Taldevan.Desktop.Features.Voice.VoiceRecording;
-using Taldevan.Desktop.Features.Voice.VoiceRecording.Services;
-using Taldevan.Desktop.Services.DesktopShell;
-using Taldevan.Desktop.Services.Notifications;
-using Taldevan.Desktop.Shell.ViewModels;
 using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace Taldevan.Desktop.Features.Voice.ViewModels;

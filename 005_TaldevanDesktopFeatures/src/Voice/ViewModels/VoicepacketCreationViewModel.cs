@@ -207,7 +207,8 @@ public sealed partial class VoicepacketCreationViewModel : ObservableObject, IDi
             _recordingSessionStore,
             microphoneCaptureCoordinator,
             recordingAvailability,
-            recordingValidationService: recordingValidationService,
+            savedSessionDeletionService: null,
+            validationService: recordingValidationService,
             selectedMicrophoneDeviceIdProvider: selectedMicrophoneDeviceIdProvider);
         // Step numbers 1 to 3 must match the VoicepacketCreationStep values tested by the
         // IsVoicepacketCreationStepN properties and the header title switch. Only step 1 is passed

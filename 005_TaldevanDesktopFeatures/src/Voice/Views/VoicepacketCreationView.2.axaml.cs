@@ -13,7 +13,6 @@ using Taldevan.Desktop.Features.Voice.ViewModels;
 using CommunityToolkit.Mvvm.Input;
 using FluentIcons.Common;
 using System.Text.Json;
-using Taldevan.Desktop.Asset;
 
 namespace Taldevan.Desktop.Features.Voice.Views;
 
