@@ -255,6 +255,18 @@ public sealed partial class VoicepacketsHomeViewModel : ObservableObject, IDispo
         NotifyVoicepacketCommandsCanExecuteChanged();
     }
 
+    private void NotifyVoicepacketCommandsCanExecuteChanged()
+    {
+        RefreshVoicepacketsCommand.NotifyCanExecuteChanged();
+        PreviewVoicepacketCommand.NotifyCanExecuteChanged();
+        OpenVoicepacketDeleteCommand.NotifyCanExecuteChanged();
+        CancelVoicepacketDeleteCommand.NotifyCanExecuteChanged();
+        DeleteVoicepacketCommand.NotifyCanExecuteChanged();
+        DismissFailedVoicepacketJobCommand.NotifyCanExecuteChanged();
+        RetryFailedVoicepacketJobCommand.NotifyCanExecuteChanged();
+        ResumeRecordingSessionCommand.NotifyCanExecuteChanged();
+    }
+
     /// <summary>ShellView の選択ページとVM表示状態を同期する。</summary>
     public void SetVisible(bool isVisible)
     {
@@ -370,10 +382,10 @@ public sealed partial class VoicepacketsHomeViewModel : ObservableObject, IDispo
                     voicepacket.Id,
                     _shutdownToken)
                 .ConfigureAwait(false);
-            // The sample is normalized before playback with unsafe playback rates turned off.
+            // The sample is normalized before playback, keeping its internal silences.
             wavBytes = SpeechPlaybackCoordinator.NormalizeWavForPlayback(
                 wavBytes,
-                allowUnsafePlaybackRate: false);
+                cutLongInternalSilence: false);
 
             await _voicePreviewPlaybackService.PlayAsync(
                     wavBytes,

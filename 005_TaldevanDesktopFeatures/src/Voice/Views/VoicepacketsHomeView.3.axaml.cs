@@ -89,7 +89,7 @@ public partial class VoicepacketsHomeView
 
             header.Children.Add(CreateIconSurface("CanNotPlay", Symbol.HeadphonesSoundWave, "TaldevanBrushTextSoft"));
             header.Children.Add(CreateIconSurface("IsBadge", Symbol.ErrorCircle, "TaldevanBrushDanger"));
-            header.Children.Add(CreateIconSurface("IsActiveSession", Symbol.RedRecord, "TaldevanBrushMain"));
+            header.Children.Add(CreateIconSurface("IsActiveSession", Symbol.MicRecord, "TaldevanBrushMain"));
 
             // Column 1 is star-sized, so long titles wrap to two lines and then trim, leaving room
             // for the delete button in column 2.

@@ -34,27 +34,6 @@ public partial class VoicepacketsHomeView : UserControl
             value.Right * scale,
             value.Bottom * scale);
 
-    private void OnVoicepacketMineFilterMenuItemClick(object? sender, RoutedEventArgs e)
-    {
-        // A menu item whose data context is a MineRecordFilterOption is routed to the typed filter
-        // first; only when that does not match does the handler fall back to the item's string
-        // Tag.
-        if (sender is MenuItem { DataContext: MineRecordFilterOption option } &&
-            DataContext is VoicepacketsHomeViewModel viewModel)
-        {
-            viewModel.SelectMineRecordFilter(option);
-            return;
-        }
-
-        // Items with no Tag, an empty Tag, or no VoicepacketsHomeViewModel as data context are
-        // ignored, so the view model never receives an empty filter key.
-        if (sender is not MenuItem { Tag: string { Length: > 0 } tag } ||
-            DataContext is not VoicepacketsHomeViewModel viewModelFromTag)
-            return;
-
-        viewModelFromTag.SelectMineFilter(tag);
-    }
-
     private void InitializeLayout()
     {
         // Controls created in code do not get a XAML name scope, so one is built here and filled
@@ -232,7 +211,7 @@ public partial class VoicepacketsHomeView : UserControl
         var cards = new ItemsControl
         {
             ClipToBounds = false,
-            ItemsPanel = new FuncTemplate<Panel?>(CreateVoicepacketCardsPanel)
+            ItemsPanel = WrapItemsPanel
         };
         cards.Bind(ItemsControl.ItemsSourceProperty, new Binding("VoicepacketCards"));
         // Items are matched by type, so each VoicepacketCardView and each
@@ -288,6 +267,57 @@ public partial class VoicepacketsHomeView : UserControl
         nameScope.Complete();
     }
 
+    /// <summary>
+    /// Builds a voice card with the same builder the card template uses, with this view as the
+    /// root so taps and keys reach its handlers.
+    /// </summary>
+    private Control CreateVoicepacketCard(VoicepacketCardView card) =>
+        (Control)XamlClosure_16.Build_2(new RootObjectServiceProvider(this));
+
+    private Control CreateAddVoicepacketCard(AddVoicepacketGridCardView card)
+    {
+        var icon = CreateIcon(Symbol.Add, 16);
+        BindToButtonForeground(icon, TemplatedControl.ForegroundProperty);
+        var label = new TextBlock { Text = "ボイスを作成" };
+        label.Classes.Add("taldevan-card-action-label");
+        BindToButtonForeground(label, TextBlock.ForegroundProperty);
+        var content = new StackPanel
+        {
+            Spacing = 8,
+            HorizontalAlignment = HorizontalAlignment.Center,
+            VerticalAlignment = VerticalAlignment.Center
+        };
+        content.Children.Add(icon);
+        content.Children.Add(label);
+        var button = new Button
+        {
+            HorizontalAlignment = HorizontalAlignment.Stretch,
+            VerticalAlignment = VerticalAlignment.Stretch,
+            HorizontalContentAlignment = HorizontalAlignment.Center,
+            VerticalContentAlignment = VerticalAlignment.Center,
+            Content = content
+        };
+        button.Bind(Button.CommandProperty, new Binding("DataContext.OpenVoicepacketCreateCommand")
+        {
+            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) }
+        });
+        AutomationProperties.SetName(button, "ボイスを作成");
+        var surface = new Border { Child = button };
+        surface.Classes.Add("taldevan-panel");
+        surface.Classes.Add("voice-card");
+        return surface;
+    }
+
+    private sealed class RootObjectServiceProvider(object root) : IServiceProvider, IRootObjectProvider
+    {
+        public object RootObject => root;
+
+        public object IntermediateRootObject => root;
+
+        public object? GetService(Type serviceType) =>
+            serviceType == typeof(IRootObjectProvider) ? this : null;
+    }
+
     private Button CreateSegmentButton(string activePath, string commandPath, string text)
     {
         var label = new TextBlock
@@ -334,9 +364,8 @@ public partial class VoicepacketsHomeView : UserControl
         };
         button.BindClass("checked", new Binding(checkedPath), null!);
         button.Bind(Button.CommandProperty, new Binding(commandPath));
-        // The command binding and this Click handler both fire on a click. Buttons in the flyout
-        // are not MenuItems, so the handler returns without acting for them, and the bound command
-        // alone selects the filter.
+        // The Click handler runs the bound command itself and marks the click handled, so the
+        // button does not run it a second time; it then closes the flyout.
         button.Click += OnVoicepacketMineFilterMenuItemClick;
         return button;
     }

@@ -11,14 +11,6 @@ namespace Taldevan.Desktop.Features.Voice.Views;
 /// </summary>
 public partial class VoicepacketsHomeView : UserControl
 {
-    /// <summary>
-    /// Initializes a new instance of <see cref="VoicepacketsHomeView" />.
-    /// </summary>
-    public VoicepacketsHomeView()
-    {
-        InitializeComponent();
-    }
-
     private void OnVoicepacketCardTapped(object? sender, TappedEventArgs e)
     {
         // Taps that land on a button inside the card, or on anything nested in one, are left to
