@@ -117,6 +117,11 @@ public sealed partial class VadTestViewModel : ObservableObject, IDisposable
         (_captureCoordinator?.CurrentState.IsAcquired != true) &&
         !_isLeavingScreen && !_disposed;
 
+    /// <summary>
+    /// Stop is offered while a test records or a capture session is still installed.
+    /// </summary>
+    public bool CanStop => IsRecording || GetInstalledSessionId() is not null;
+
     public string MicrophoneUnavailableMessage
     {
         get
