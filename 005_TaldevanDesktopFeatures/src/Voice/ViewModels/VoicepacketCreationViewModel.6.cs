@@ -2,11 +2,6 @@ using Avalonia.Controls.Notifications;
 using Taldevan.Desktop.Features.Auth.Models;
 using Taldevan.Desktop.Features.Voice.Models;
 using Taldevan.Desktop.Features.Voice.Services;
-using Taldevan.Desktop.Features.Voice.VoiceRecording;
-using Taldevan.Desktop.Features.Voice.VoiceRecording.Services;
-using Taldevan.Desktop.Services.DesktopShell;
-using Taldevan.Desktop.Services.Notifications;
-using Taldevan.Desktop.Shell.ViewModels;
 using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace Taldevan.Desktop.Features.Voice.ViewModels;
@@ -22,7 +17,7 @@ public sealed partial class VoicepacketCreationViewModel : ObservableObject, IDi
     /// at the first failed check without touching IsVoicepacketBusy. Cancellation at any step ends
     /// quietly with no error shown.
     /// </summary>
-    private async Task CreateVoicepacketAsync(CancellationToken operationToken)
+    private async Task CreateVoicepacketCoreAsync(CancellationToken operationToken)
     {
         AuthSession? session;
         try
