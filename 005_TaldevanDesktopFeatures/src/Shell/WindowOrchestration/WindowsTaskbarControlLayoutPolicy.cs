@@ -1,5 +1,6 @@
 using System;
 using Avalonia;
+using Taldevan.Desktop.Features.Shell.WindowOrchestration.Services;
 
 namespace Taldevan.Desktop.Features.Shell.WindowOrchestration;
 

@@ -1,3 +1,4 @@
+using Avalonia;
 using Taldevan.Desktop.Features.CharacterRenderer.Services;
 
 namespace Taldevan.Desktop.Features.Shell.WindowOrchestration.Docking;
@@ -271,8 +272,8 @@ public sealed class CharacterPostureDockingController
             _nonDragOwnershipRevision);
         return new CharacterPostureDockingTransition(
             CharacterPostureDockingTransitionOutcome.CandidateProjectionRequested,
-            RequestedProjectionRevision: acceptedProjectionRevision,
-            CandidateProjectionKey: candidateKey);
+            projectionRevision: acceptedProjectionRevision,
+            candidateProjectionKey: candidateKey);
     }
 
     public CharacterPostureDockingTransition ObserveCandidateProjection(
@@ -436,8 +437,8 @@ public sealed class CharacterPostureDockingController
         {
             return new CharacterPostureDockingTransition(
                 CharacterPostureDockingTransitionOutcome.SafeStageProjectionReady,
-                RequestedProjectionRevision: safeStageProjectionKey.RequestedProjectionRevision,
-                SafeStageProjectionKey: safeStageProjectionKey);
+                projectionRevision: safeStageProjectionKey.RequestedProjectionRevision,
+                safeStageProjectionKey: safeStageProjectionKey);
         }
 
         // EvaluateSettle is entered with preserve set to false, so a failed candidate issue does
@@ -515,9 +516,9 @@ public sealed class CharacterPostureDockingController
         };
         return new CharacterPostureDockingTransition(
             CharacterPostureDockingTransitionOutcome.ProvisionalSnapAuthorized,
-            LandingPlan: landingPlan,
-            CandidateProjectionKey: candidateProjectionKey,
-            ProvisionalSnapOperation: authorization);
+            landingPlan: landingPlan,
+            candidateProjectionKey: candidateProjectionKey,
+            provisionalSnapAuthorization: authorization);
     }
 
     public CharacterPostureDockingTransition AcceptProvisionalLanding(
@@ -574,7 +575,7 @@ public sealed class CharacterPostureDockingController
             snapshot.Window);
         return new CharacterPostureDockingTransition(
             CharacterPostureDockingTransitionOutcome.ProvisionalLandingAccepted,
-            LandingPlan: landingPlan);
+            landingPlan: landingPlan);
     }
 
     public CharacterPostureDockingTransition CommitSeated(
@@ -619,7 +620,7 @@ public sealed class CharacterPostureDockingController
         _landingPendingOwnershipRevision = null;
         return new CharacterPostureDockingTransition(
             CharacterPostureDockingTransitionOutcome.Seated,
-            LandingPlan: pending.LandingPlan);
+            landingPlan: pending.LandingPlan);
     }
 
     public CharacterPostureDockingTransition CompleteLandingFailure(
@@ -664,7 +665,7 @@ public sealed class CharacterPostureDockingController
         _landingPendingOwnershipRevision = null;
         return new CharacterPostureDockingTransition(
             CharacterPostureDockingTransitionOutcome.LandingFailed,
-            LandingPlan: pending.LandingPlan);
+            landingPlan: pending.LandingPlan);
     }
 
     public CharacterPostureDockingTransition EnterReDrag(
@@ -776,7 +777,7 @@ public sealed class CharacterPostureDockingController
         _pendingStandingOwnershipRevision = _nonDragOwnershipRevision;
         return new CharacterPostureDockingTransition(
             CharacterPostureDockingTransitionOutcome.StandingConvergencePending,
-            StandingConvergenceKey: key);
+            standingConvergenceKey: key);
     }
 
     public CharacterPostureDockingTransition ConvergeToStanding(
@@ -813,7 +814,7 @@ public sealed class CharacterPostureDockingController
         {
             return new CharacterPostureDockingTransition(
                 CharacterPostureDockingTransitionOutcome.StateMaintained,
-                LandingPlan: failure.LandingPlan);
+                landingPlan: failure.LandingPlan);
         }
 
         if (State is ReDragPostureDockingState reDrag
@@ -895,8 +896,8 @@ public sealed class CharacterPostureDockingController
             }
             return new CharacterPostureDockingTransition(
                 CharacterPostureDockingTransitionOutcome.StateMaintained,
-                RequestedProjectionRevision: pendingCandidate.Key.RequestedProjectionRevision,
-                CandidateProjectionKey: pendingCandidate.Key);
+                projectionRevision: pendingCandidate.Key.RequestedProjectionRevision,
+                candidateProjectionKey: pendingCandidate.Key);
         }
 
         if (_preparedLanding is { } preparedLanding)
@@ -908,7 +909,7 @@ public sealed class CharacterPostureDockingController
             }
             return new CharacterPostureDockingTransition(
                 CharacterPostureDockingTransitionOutcome.StateMaintained,
-                LandingPlan: preparedLanding.LandingPlan);
+                landingPlan: preparedLanding.LandingPlan);
         }
 
         if (!IsCurrentStateBoundToSnapshot(snapshot))
@@ -1381,8 +1382,8 @@ public sealed class CharacterPostureDockingController
             safeStageProjection.Identity);
         return new CharacterPostureDockingTransition(
             CharacterPostureDockingTransitionOutcome.SafeStageProjectionReady,
-            RequestedProjectionRevision: pending.Key.RequestedProjectionRevision,
-            SafeStageProjectionKey: pending.Key);
+            projectionRevision: pending.Key.RequestedProjectionRevision,
+            safeStageProjectionKey: pending.Key);
     }
 
     private CharacterPostureDockingTransition HandleInvalidatedReDragSafeStage(
@@ -1478,8 +1479,8 @@ public sealed class CharacterPostureDockingController
         }
         return new CharacterPostureDockingTransition(
             CharacterPostureDockingTransitionOutcome.SafeStageProjectionReady,
-            RequestedProjectionRevision: pending.Key.RequestedProjectionRevision,
-            SafeStageProjectionKey: pending.Key);
+            projectionRevision: pending.Key.RequestedProjectionRevision,
+            safeStageProjectionKey: pending.Key);
     }
 
     private bool HasDragOwnedSafeStage()
@@ -1642,12 +1643,12 @@ public sealed class CharacterPostureDockingController
                 requirement.NonDragOwnershipRevision);
             return new CharacterPostureDockingTransition(
                 successOutcome,
-                RequestedProjectionRevision: acceptedProjectionRevision,
-                SafeStageProjectionKey: safeStageKey);
+                projectionRevision: acceptedProjectionRevision,
+                safeStageProjectionKey: safeStageKey);
         }
         return new CharacterPostureDockingTransition(
             CharacterPostureDockingTransitionOutcome.SafeStageIssueFailed,
-            RequestedProjectionRevision: requestedProjectionRevision);
+            projectionRevision: requestedProjectionRevision);
     }
 
     private CharacterPostureDockingTransition TryIssueReplacementSafeStageOrFail()
@@ -1770,8 +1771,8 @@ public sealed class CharacterPostureDockingController
     {
         return new CharacterPostureDockingTransition(
             CharacterPostureDockingTransitionOutcome.SafeStagePending,
-            RequestedProjectionRevision: key.RequestedProjectionRevision,
-            SafeStageProjectionKey: key);
+            projectionRevision: key.RequestedProjectionRevision,
+            safeStageProjectionKey: key);
     }
 
     private static bool SafeStageKeyMatchesSnapshotContext(

@@ -15,7 +15,23 @@ public enum CharacterPostureDockingTransitionOutcome
     /// </summary>
     SafeStageAwaitingCandidateConfirmation,
     OccupiedRelocationAuthorized,
-    Refusal
+    Refusal,
+    IgnoredInternalOrigin,
+    IgnoredStaleOperation,
+    IgnoredStaleProjection,
+    StateMaintained,
+    NormalizedFree,
+    CandidateProjectionRequested,
+    CandidateProjectionIssueFailed,
+    LandingPrepared,
+    ProvisionalLandingAccepted,
+    Seated,
+    LandingFailed,
+    ReDragEntered,
+    StandingConvergencePending,
+    SafeStagePending,
+    SafeStageIssueFailed,
+    SafeStageProjectionReady
 }
 
 /// <summary>Context for an authorized or rejected posture/docking transition.</summary>

@@ -8,20 +8,3 @@ internal readonly record struct MotionContactProjectionSnapshot {
     public double WorldZeroCssY { get; init; }
     public double CssPixelsPerMeter { get; init; }
 }
-/// <summary>
-/// Canvas and viewport measurements in CSS pixels, with flags for transforms, borders or padding
-/// that can make the client and rect sizes differ.
-/// </summary>
-internal readonly record struct MotionCanvasMetricsSnapshot {
-    public double ViewportWidthCssPx { get; init; }
-    public double ViewportHeightCssPx { get; init; }
-    public double CanvasClientWidthCssPx { get; init; }
-    public double CanvasClientHeightCssPx { get; init; }
-    public double CanvasRectLeftCssPx { get; init; }
-    public double CanvasRectTopCssPx { get; init; }
-    public double CanvasRectWidthCssPx { get; init; }
-    public double CanvasRectHeightCssPx { get; init; }
-    public bool HasCssTransform { get; init; }
-    public bool HasCssBorder { get; init; }
-    public bool HasCssPadding { get; init; }
-}

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Threading;
 using Avalonia;
 using Avalonia.Controls;
-using Taldevan.Desktop.Windows.Mascot;
+using Taldevan.Desktop.Features.CharacterRenderer.Services;
 
 namespace Taldevan.Desktop.Features.Shell.WindowOrchestration.Docking;
 
@@ -297,7 +297,7 @@ public sealed class DesktopStableConvergenceRelay : IStableConvergenceSink
         request.Validate();
         // Only resting-pose requests from model recovery or motion-source activation, carrying a
         // key, are relayed; anything else is refused without becoming pending.
-        if (request.Target != StableConvergenceTarget.MascotRestingPose
+        if (request.Target != CharacterRendererTarget.Desktop
             || request.Origin is not
                 (SettleOrigin.ModelRecovered or SettleOrigin.MotionSourceActivated)
             || request.Key is null)
@@ -329,7 +329,7 @@ public sealed class DesktopStableConvergenceRelay : IStableConvergenceSink
     public bool RequestStandingRecovery(StableStandingRecoveryRequest request)
     {
         request.Validate();
-        if (request.Target != StableConvergenceTarget.MascotRestingPose)
+        if (request.Target != CharacterRendererTarget.Desktop)
         {
             return false;
         }

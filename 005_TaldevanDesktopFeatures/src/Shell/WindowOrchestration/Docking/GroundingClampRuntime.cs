@@ -1,7 +1,5 @@
 using Avalonia;
-using Taldevan.Desktop.Features.CharacterRenderer.Stage;
 using Taldevan.Desktop.Features.CharacterRenderer.Models;
-using Taldevan.Desktop.Features.Shell.WindowOrchestration.Persistence;
 
 namespace Taldevan.Desktop.Features.Shell.WindowOrchestration.Docking;
 

@@ -119,9 +119,9 @@ public sealed class CharacterRendererGroundingStageProjectionPort
         lock (_gate)
         {
             ObjectDisposedException.ThrowIf(_disposed, this);
-            // Non-renderer targets are not handled by this port and return null without touching
+            // Targets other than the desktop character are not handled by this port and return null without touching
             // state.
-            if (request.Correlation.Target != GroundingOperationTarget.Renderer)
+            if (request.Correlation.Target != Taldevan.Desktop.Features.CharacterRenderer.Services.CharacterRendererTarget.Desktop)
             {
                 return null;
             }
@@ -300,7 +300,7 @@ public sealed class CharacterRendererGroundingStageProjectionPort
         Taldevan.Desktop.Features.CharacterRenderer.Services.CharacterRendererTarget target,
         StageGroundingProjection projection)
     {
-        if (target != Taldevan.Desktop.Features.CharacterRenderer.Services.CharacterRendererTarget.Avatar)
+        if (target != Taldevan.Desktop.Features.CharacterRenderer.Services.CharacterRendererTarget.Desktop)
         {
             return;
         }

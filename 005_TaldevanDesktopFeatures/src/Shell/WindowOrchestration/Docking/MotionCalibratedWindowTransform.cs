@@ -163,25 +163,6 @@ internal readonly record struct MotionCalibratedWindowTransformResult
     }
 }
 
-/// <summary>Reason a calibrated window transform could not be calculated.</summary>
-internal enum MotionCalibratedWindowTransformFailure
-{
-    /// <summary>
-    /// None is reported only on success; every false return sets exactly one of the other values.
-    /// </summary>
-    None,
-    InvalidCalibration,
-    InvalidProjection,
-    InvalidCanvasMetrics,
-    InvalidNativeMetrics,
-    InvalidLogicalPlacement,
-    InvalidScale,
-    UnsupportedCanvasLayout,
-    ContactOutsideCanvas,
-    ContactOutsideNativeFrame,
-    ArithmeticOverflow
-}
-
 /// <summary>
 /// Computes Cnative and V from the co-contact Y to the native frame Y.
 /// <para>

@@ -98,7 +98,7 @@ internal readonly record struct NativePhysicalDragBeginResult(
     long? DragSessionId)
 {
     /// <summary>
-    /// Only Accepted counts; ClosedAfterPhysicalCommit still carries a session id because the
+    /// Only Accepted counts; SupersededAfterCommit still carries a session id because the
     /// physical drag had already begun.
     /// </summary>
     internal bool Accepted => Outcome == NativePhysicalDragBeginOutcome.Accepted;
@@ -119,7 +119,7 @@ internal readonly record struct NativePhysicalDragBeginResult(
         return new NativePhysicalDragBeginResult(
             accepted
                 ? NativePhysicalDragBeginOutcome.Accepted
-                : NativePhysicalDragBeginOutcome.ClosedAfterPhysicalCommit,
+                : NativePhysicalDragBeginOutcome.SupersededAfterCommit,
             session.DragSessionId);
     }
 }

@@ -1,9 +1,5 @@
 namespace Taldevan.Desktop.Features.Shell.WindowOrchestration.Docking;
 
-using Taldevan.Desktop.Features.Windowing;
-using Taldevan.Desktop.Infrastructure.Diagnostics;
-using Taldevan.Desktop.ViewModels;
-
 /// <summary>
 /// Body-side view of physical drag state: the phase, the tagged active session,
 /// and whether a logical drag is active. Only the active physical-drag phase may

@@ -175,9 +175,9 @@ public static class SettleOriginExtensions
     /// Any origin not listed here, including values added later, counts as not external.
     /// </summary>
     public static bool IsExternal(this SettleOrigin origin)
-        => origin is SettleOrigin.Forwarded
-            or SettleOrigin.Platform
-            or SettleOrigin.Provider
-            or SettleOrigin.DragFallback
-            or SettleOrigin.AnchorXrPlane;
+        => origin is SettleOrigin.ExternalProgrammaticMove
+            or SettleOrigin.ScreensChanged
+            or SettleOrigin.SurfaceChanged
+            or SettleOrigin.ModelRecovered
+            or SettleOrigin.MotionSourceActivated;
 }

@@ -1,3 +1,5 @@
+using Taldevan.Desktop.Features.Shell.WindowOrchestration.Models;
+
 namespace Taldevan.Desktop.Features.Shell.WindowOrchestration.Services;
 
 /// <summary>

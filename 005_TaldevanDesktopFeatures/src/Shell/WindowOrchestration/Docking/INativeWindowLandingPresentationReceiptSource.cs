@@ -1,0 +1,8 @@
+namespace Taldevan.Desktop.Features.Shell.WindowOrchestration.Docking;
+
+/// <summary>
+/// Source of the native window's landing presentation receipts.
+/// </summary>
+internal interface INativeWindowLandingPresentationReceiptSource
+{
+}
