@@ -65,7 +65,7 @@ internal static class NativeWindowLandingPresentationReceiptEvaluator
             return Failed(NativeWindowLandingPresentationEvaluationFailure.InvalidInput);
         }
 
-        if (request.Target != NativeWindowLandingPresentationTarget.Desktop)
+        if (request.Target != Taldevan.Desktop.Features.CharacterRenderer.Services.CharacterRendererTarget.Desktop)
         {
             return Failed(NativeWindowLandingPresentationEvaluationFailure.TargetMismatch);
         }

@@ -206,9 +206,9 @@ public static class OverlayPositioningService
             characterWindowHeight,
             visibleBounds,
             new GroundingWindowClampInput(
-                AutoGroundingEnabled: false,
-                Context: null,
-                CurrentState: null),
+                autoGroundingEnabled: false,
+                context: null,
+                currentState: null),
             NormalizeScaling(scaling),
             boundary: null,
             dockWidthDip);
@@ -233,9 +233,9 @@ public static class OverlayPositioningService
             characterWindowHeight,
             workingArea,
             new GroundingWindowClampInput(
-                AutoGroundingEnabled: true,
-                Context: null,
-                CurrentState: null),
+                autoGroundingEnabled: true,
+                context: null,
+                currentState: null),
             NormalizeScaling(scaling),
             boundary: null,
             dockWidthDip);

@@ -60,10 +60,10 @@ internal sealed class WindowsCharacterZOrderCoordinator
                     if (state.IsParticipating)
                     {
                         // A thrown exception is reported as NativeCallFailed. A plain false return
-                        // from the enumeration is reported as ZOrderReadFailed.
+                        // from the enumeration is reported as ZOrderEnumerationFailed.
                         state.Failure |= nativeZOrderReadFailed
                             ? WindowsDaldalixWindowZOrderFailure.NativeCallFailed
-                            : WindowsDaldalixWindowZOrderFailure.ZOrderReadFailed;
+                            : WindowsDaldalixWindowZOrderFailure.ZOrderEnumerationFailed;
                     }
                 }
             }

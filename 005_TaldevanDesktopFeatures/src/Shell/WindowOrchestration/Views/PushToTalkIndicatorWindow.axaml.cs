@@ -72,7 +72,7 @@ public partial class PushToTalkIndicatorWindow : Window
             if (previousSourceWindowHandle != IntPtr.Zero)
             {
                 MacWindowInputInterop.ReleaseFollowActiveDesktop(
-                    sourceWindowHandle: previousSourceWindowHandle);
+                    null, previousSourceWindowHandle);
             }
         }
         // On macOS a failed follow request throws, but only after any returned source handle has
