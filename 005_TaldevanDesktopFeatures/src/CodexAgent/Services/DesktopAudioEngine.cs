@@ -69,4 +69,8 @@ internal interface IDesktopAudioOperationHost : IDisposable
     /// Passing null gives no specific capture device.
     /// </summary>
     void SetCaptureDevice(string? deviceId);
+    /// <summary>
+    /// The engine's active capture device, which a recorder listens to.
+    /// </summary>
+    SoundFlow.Abstracts.Devices.AudioCaptureDevice GetCaptureDevice();
 }

@@ -156,6 +156,18 @@ public sealed class DesktopAudioEngineHost : IDesktopAudioOperationHost, IDispos
         });
     }
 
+    public SoundFlow.Abstracts.Devices.AudioCaptureDevice GetCaptureDevice()
+    {
+        return _engineThread.Invoke(() =>
+        {
+            lock (_gate)
+            {
+                return GetRequiredEngine().GetCaptureDevice()
+                    ?? throw new InvalidOperationException("The audio engine has no capture device; Mixed capability is required.");
+            }
+        });
+    }
+
     public void SetCaptureDevice(string deviceId)
     {
         if (string.IsNullOrWhiteSpace(deviceId))
@@ -1149,7 +1161,7 @@ public sealed class DesktopAudioEngineHost : IDesktopAudioOperationHost, IDispos
         string? preferredPlaybackDeviceName,
         int? preferredPlaybackDeviceNameOrdinal)
     {
-        var engine = new MiniAudioEngine(SampleRate, capability, SampleFormat.F32, Channels);
+        var engine = MiniAudioEngineDevices.Create(SampleRate, capability, SampleFormat.F32, Channels);
         try
         {
             SwitchPreferredPlaybackDevice(engine, capability, preferredPlaybackDeviceName, preferredPlaybackDeviceNameOrdinal);
@@ -1574,7 +1586,7 @@ public sealed class DesktopAudioEngineHost : IDesktopAudioOperationHost, IDispos
     private static bool UsesCaptureDevice(Capability capability)
     {
         // Loopback uses a playback device and is not treated as capture.
-        return capability == Capability.Recording ||
+        return capability == Capability.Record ||
             capability == Capability.Mixed;
     }
 

@@ -104,11 +104,8 @@ public sealed class DesktopVoiceCaptureService : IDesktopVoiceCaptureService
             var sampleBuffer = new RealtimeAudioSampleBuffer(BufferedCaptureCapacitySamples);
             var processingCancellation = new CancellationTokenSource();
             var recorder = new SoundFlow.Components.Recorder(
-                ProcessSamples,
-                SoundFlow.Enums.SampleFormat.F32,
-                SoundFlow.Enums.EncodingFormat.Wav,
-                sampleRate: 16000,
-                channels: 1);
+                _host.GetCaptureDevice(),
+                ProcessSamples);
             var didStart = false;
             try
             {
