@@ -1,17 +1,6 @@
 using System.Net.WebSockets;
-using Taldevan.Desktop.Features.AudioDevices.Services;
-using Taldevan.Desktop.Features.Call.Services;
 using Taldevan.Desktop.Features.Characters.Models;
 using Taldevan.Desktop.Features.CodexAgent.Models;
-using Taldevan.Desktop.Features.Delegation.Services;
-using Taldevan.Desktop.Features.Hologram.Services;
-using Taldevan.Desktop.Features.Memory.Models;
-using Taldevan.Desktop.Features.Memory.Services;
-using Taldevan.Desktop.Features.Models.Services;
-using Taldevan.Desktop.Features.PushToTalk.Services;
-using Taldevan.Desktop.Features.SelfChat.Services;
-using Taldevan.Desktop.Features.SelfChat.ViewModels;
-using Taldevan.Desktop.Features.VoiceGeneration.Services;
 using Taldevan.Shared.BackendDesktop;
 using Taldevan.Shared.BackendDesktop.Observability;
 using FluentIcons.Common;

@@ -16,11 +16,8 @@ using System.Threading.Channels;
 using System.Threading.Tasks;
 using Avalonia.Media;
 using Avalonia.Threading;
-using Taldevan.Desktop.Features.CharacterDisplay.Models;
-using Taldevan.Shared.Protocol;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Taldevan.Desktop.Features.CodexAgent.Models;
-using Taldevan.Desktop.Features.SpeechSynthesis.Models;
 using LiveMarkdown.Avalonia;
 
 namespace Taldevan.Desktop.Features.CodexAgent.Services;

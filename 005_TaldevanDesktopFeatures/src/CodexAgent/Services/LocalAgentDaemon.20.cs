@@ -5,15 +5,10 @@ using Taldevan.Desktop.Features.Motion.Models;
 using Taldevan.Desktop.Features.Motion.Services;
 using System.Threading;
 using Taldevan.Shared.BackendDesktop.Llm;
-using Taldevan.Shared.BackendDesktop.Audio;
 using Taldevan.Shared.BackendDesktop.Observability;
-using Taldevan.Shared.BackendDesktop.SpeechIntent;
 using Taldevan.Desktop.Features.Characters.Models;
 using Taldevan.Desktop.Features.Characters.Services;
-using Taldevan.Desktop.Infrastructure;
 using Taldevan.Shared.BackendDesktop.Memory;
-using Taldevan.Shared.BackendDesktop.VoiceProfiles;
-using Taldevan.Shared.BackendDesktop.Runtime;
 
 namespace Taldevan.Desktop.Features.CodexAgent.Services;
 

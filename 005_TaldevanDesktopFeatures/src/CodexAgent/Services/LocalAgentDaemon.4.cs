@@ -10,12 +10,7 @@ using System.Text.Json.Nodes;
 using Avalonia.Threading;
 using Taldevan.Desktop.Features.CodexAgent.Models;
 using Taldevan.Desktop.Features.CodexAgent.Services;
-using Taldevan.Desktop.Assets;
-using Taldevan.Desktop.Runtime;
-using Taldevan.Desktop.Features.UnityInterop.Services;
 using Taldevan.Shared.BackendDesktop;
-using Taldevan.Shared.BackendDesktop.Codex;
-using Taldevan.Shared.DesktopUnity.Scenario;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.StaticFiles;
@@ -23,7 +18,6 @@ using Microsoft.AspNetCore.WebSockets;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 
-using Taldevan.Desktop.Features.CodexAgent.Narration;
 
 namespace Taldevan.Desktop.Features.CodexAgent.Services;
 

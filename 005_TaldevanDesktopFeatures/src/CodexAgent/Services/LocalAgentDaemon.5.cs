@@ -3,7 +3,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Taldevan.Desktop.Features.CodexAgent.Models;
-using Taldevan.Shared.Protocol;
 
 namespace Taldevan.Desktop.Features.CodexAgent.Services;
 

@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Text.Json;
 using Taldevan.Desktop.Features.CodexAgent.Models;
 using Taldevan.Desktop.Features.Characters.Models;
-using Taldevan.Desktop.Features.CharacterDisplay.Models;
 using Taldevan.Desktop.Features.Updates.Services;
 
 namespace Taldevan.Desktop.Features.CodexAgent.Services;
