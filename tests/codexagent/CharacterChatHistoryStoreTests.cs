@@ -102,34 +102,75 @@ public sealed class CharacterChatHistoryStoreTests : IDisposable
             () => store.LoadConversationCompactionSourceAsync(conversationId, "alice", "missing", None));
     }
 
+    private static AgentImageAttachment PngAttachment(string id)
+    {
+        var bytes = new byte[] { 0x89, 0x50, 0x4E, 0x47, 1, 2, 3 };
+        return new AgentImageAttachment(
+            id, "shot.png", "image/png", "data:image/png;base64," + Convert.ToBase64String(bytes), bytes.Length);
+    }
+
     [Fact]
     public async Task WorkChatImages_AreStoredMaterializedAndPurgedWithTheConversation()
     {
         var store = new CharacterChatHistoryStore(DatabasePath);
-        var project = await store.UpsertProjectAsync(_directory, None);
-        Assert.Equal(project.Id, (await store.UpsertProjectAsync(_directory, None)).Id);
-        InsertWorkChatConversation("conversation-1", project.Id);
-        var bytes = new byte[] { 0x89, 0x50, 0x4E, 0x47, 1, 2, 3 };
-        var attachment = new AgentImageAttachment(
-            "image-1", "shot.png", "image/png", "data:image/png;base64," + Convert.ToBase64String(bytes), bytes.Length);
+        var conversation = await store.CreateConversationAsync(
+            _directory, "alice", CharacterConversationKind.ProjectChat, " ", "Codex", None);
+        var attachment = PngAttachment("image-1");
 
         var message = await store.AddMessageAsync(
-            "conversation-1", TranscriptRole.User, "見て", null, None, [attachment]);
+            conversation.Id, TranscriptRole.User, "見て", null, None, [attachment]);
         var stored = Assert.Single(message.ImageAttachments!);
         var materialized = await store.MaterializeAttachmentAsync(stored, includeDataUri: true, None);
 
+        Assert.Equal("openai-codex", conversation.WorkerProvider);
+        Assert.Equal("新規チャット", conversation.Title);
         Assert.Null(stored.DataUri);
         Assert.NotNull(stored.StorageKey);
         Assert.Equal(attachment.DataUri, materialized.DataUri);
-        Assert.True(await store.ImageStore.HasConversationImagesAsync("conversation-1", None));
+        Assert.True(await store.ImageStore.HasConversationImagesAsync(conversation.Id, None));
 
-        await store.DeleteConversationAsync("conversation-1", None);
+        await store.DeleteConversationAsync(conversation.Id, None);
 
-        Assert.False(await store.ImageStore.HasConversationImagesAsync("conversation-1", None));
-        Assert.Equal(0L, Count("SELECT COUNT(*) FROM conversations WHERE id = 'conversation-1'"));
+        Assert.False(await store.ImageStore.HasConversationImagesAsync(conversation.Id, None));
+        Assert.Null(await store.FindConversationAsync(conversation.Id, "alice", None));
         Assert.Equal(0L, Count("SELECT COUNT(*) FROM image_purge_operations"));
         await Assert.ThrowsAsync<InvalidOperationException>(
             () => store.MaterializeAttachmentAsync(stored, includeDataUri: true, None));
+    }
+
+    [Fact]
+    public async Task WorkChatSubmission_IsSavedOnceAcceptedAsAMessageAndRecoveredWhenInterrupted()
+    {
+        var store = new CharacterChatHistoryStore(DatabasePath);
+        var conversation = await store.CreateConversationAsync(
+            _directory, "alice", CharacterConversationKind.ProjectChat, "作業", "openai-codex", None);
+        var location = await store.FindConversationAsync(conversation.Id, "alice", None);
+        Assert.Equal(Path.GetFullPath(_directory), location!.Project.WorkspacePath);
+        Assert.Null(await store.FindConversationAsync(conversation.Id, "bob", None));
+
+        var target = new ChatConversationTarget(ChatSourceKind.WorkChat, "alice", conversation.Id);
+        var envelope = new WorkChatSendEnvelope("submission-1", "直して", [PngAttachment("image-1")], DateTimeOffset.UtcNow, target);
+        var saved = await store.SaveSubmissionAsync(conversation, "alice", envelope, None);
+        var replayed = await store.SaveSubmissionAsync(conversation, "alice", envelope, None);
+        await Assert.ThrowsAsync<InvalidOperationException>(
+            () => store.SaveSubmissionAsync(conversation, "alice", envelope with { Text = "別件" }, None));
+
+        await store.AcceptSubmissionAsync("submission-1", "alice", conversation.Id, "直して [画像1枚]", None);
+        var second = await store.SaveSubmissionAsync(
+            conversation, "alice", envelope with { MessageId = "submission-2", ImageAttachments = [] }, None);
+        var recovered = await store.RecoverInterruptedSubmissionsAsync(None);
+
+        Assert.Equal(WorkChatSubmissionState.Sending, saved.State);
+        Assert.Equal(saved.ImageAttachments[0].StorageKey, replayed.ImageAttachments[0].StorageKey);
+        Assert.Equal(2, recovered);
+        Assert.Equal(WorkChatSubmissionState.Interrupted, (await store.LoadSubmissionAsync("submission-2", None))!.State);
+        Assert.Equal(1L, Count("SELECT COUNT(*) FROM messages WHERE id = 'submission-1' AND text = '直して [画像1枚]'"));
+        Assert.Equal(1L, Count("SELECT COUNT(*) FROM work_chat_message_attachment_metadata WHERE message_id = 'submission-1'"));
+        var failed = await store.MarkSubmissionStateAsync(
+            second.MessageId, "alice", conversation.Id, WorkChatSubmissionState.ProcessingFailed, "失敗", None);
+        Assert.Equal("失敗", failed.ErrorMessage);
+        await Assert.ThrowsAsync<InvalidOperationException>(
+            () => store.AcceptSubmissionAsync("submission-2", "alice", conversation.Id, "text", None));
     }
 
     [Fact]
@@ -147,21 +188,6 @@ public sealed class CharacterChatHistoryStoreTests : IDisposable
         var store = new CharacterChatHistoryStore(DatabasePath);
 
         await Assert.ThrowsAsync<NotSupportedException>(() => store.LoadNormalChatAsync("alice", None));
-    }
-
-    private void InsertWorkChatConversation(string conversationId, string projectId)
-    {
-        using var connection = new SqliteConnection($"Data Source={DatabasePath};Pooling=False");
-        connection.Open();
-        using var command = connection.CreateCommand();
-        command.CommandText = """
-            INSERT INTO conversations (id, project_id, character_id, kind, title, created_at, updated_at)
-            VALUES ($id, $project_id, 'alice', 'ProjectChat', 'work', $now, $now)
-            """;
-        command.Parameters.AddWithValue("$id", conversationId);
-        command.Parameters.AddWithValue("$project_id", projectId);
-        command.Parameters.AddWithValue("$now", DateTimeOffset.UtcNow.ToString("O"));
-        command.ExecuteNonQuery();
     }
 
     private long Count(string sql)
