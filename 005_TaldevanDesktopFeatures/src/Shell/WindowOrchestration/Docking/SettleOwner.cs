@@ -42,7 +42,13 @@ public enum StableConvergenceAbortReason
     TransportReset,
     SurfaceInvalidated,
     GroundingDisabled,
-    Deactivated
+    Deactivated,
+    AnimationFailed,
+    DesktopBackendFailed,
+    MotionMapChanged,
+    NoViableBase,
+    RendererFailure,
+    GeneratorFailure
 }
 
 /// <summary>
