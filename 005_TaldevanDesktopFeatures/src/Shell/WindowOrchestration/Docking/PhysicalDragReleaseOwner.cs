@@ -8,6 +8,7 @@ public enum PhysicalDragPhase
     Inactive,
     PhysicalDragActive,
     ReleasePreparing,
+    ReleaseExecuting,
     SuccessorLoading
 }
 

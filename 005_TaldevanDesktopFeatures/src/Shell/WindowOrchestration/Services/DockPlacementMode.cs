@@ -7,5 +7,7 @@ namespace Taldevan.Desktop.Features.Shell.WindowOrchestration.Services;
 public enum DockPlacementMode
 {
     LegacyBelow,
-    FitBelowOtherwiseAbove
+    FitBelowOtherwiseAbove,
+    ReleaseWarmWorkArea,
+    TransientWarmScreen
 }

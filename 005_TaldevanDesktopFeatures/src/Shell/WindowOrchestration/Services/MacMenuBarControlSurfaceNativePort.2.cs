@@ -17,5 +17,9 @@ internal enum MacMenuBarControlSurfaceLayout
 {
     Unavailable,
     Full,
-    MoveOnly
+    MoveOnly,
+    /// <summary>The full layout, named for the shell: the controls live in the menu bar.</summary>
+    MenuBar = Full,
+    /// <summary>The move-only layout, named for the shell: the item only brings the dock back.</summary>
+    OffScreenRecovery = MoveOnly
 }
