@@ -1,4 +1,5 @@
 using Avalonia;
+using Taldevan.Desktop.Features.Shell.WindowOrchestration;
 using Taldevan.Desktop.Features.Shell.WindowOrchestration.Services;
 
 namespace Taldevan.Tests.WindowOrchestration;
@@ -100,5 +101,40 @@ public sealed class WindowsZOrderTests
             new WindowsDaldalixWindowHandles(Character, 0, 0));
         Assert.False(below.Windows[0].IsAboveTaskbar);
         Assert.True(below.Windows[0].Failure.HasFlag(WindowsDaldalixWindowZOrderFailure.NotAboveTaskbar));
+    }
+
+    [Fact]
+    public void TaskbarLayout_FallsBackFromThreeButtonsToTheMoveButtonToNothing()
+    {
+        var taskbar = new PixelRect(0, 1032, 1920, 48);
+
+        var full = WindowsTaskbarControlLayoutPolicy.Calculate(taskbar, 1700, 1000, 1.25);
+        Assert.Equal(WindowsTaskbarControlLayout.Full, full.Layout);
+        Assert.Equal(new PixelRect(1700 - 5 - 135, 1033, 135, 45), full.Bounds);
+
+        var moveOnly = WindowsTaskbarControlLayoutPolicy.Calculate(taskbar, 1700, 1600, 1);
+        Assert.Equal(WindowsTaskbarControlLayout.MoveOnly, moveOnly.Layout);
+        Assert.Equal(36, moveOnly.Bounds.Width);
+
+        Assert.False(WindowsTaskbarControlLayoutPolicy.Calculate(taskbar, 1700, 1670, 1).IsAvailable);
+        Assert.False(WindowsTaskbarControlLayoutPolicy.Calculate(new PixelRect(0, 0, 48, 1080), 40, 10, 1).IsAvailable);
+    }
+
+    [Fact]
+    public void PointerProjection_FlipsNativeYAndSendsOnlyMeaningfulChanges()
+    {
+        var top = PointerStateProjector.ProjectFromNativePoints(150, 300, 100, 100, 200, 200);
+        Assert.Equal(0.25, top.X);
+        Assert.Equal(0, top.Y);
+        Assert.True(top.Inside);
+
+        var far = PointerStateProjector.ProjectFromTopLeftPixels(700, 100, 100, 100, 200, 200);
+        Assert.False(far.Inside);
+
+        Assert.False(PointerStateProjector.ShouldSend(null, far, 0.01));
+        Assert.True(PointerStateProjector.ShouldSend(null, top, 0.01));
+        Assert.False(PointerStateProjector.ShouldSend(top, top with { X = 0.255 }, 0.01));
+        Assert.True(PointerStateProjector.ShouldSend(top, top with { FrameRevision = 1 }, 0.01));
+        Assert.True(PointerStateProjector.ShouldSend(top, far, 0.01));
     }
 }
