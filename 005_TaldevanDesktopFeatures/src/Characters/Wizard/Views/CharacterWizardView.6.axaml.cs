@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
@@ -13,16 +14,6 @@ namespace Taldevan.Desktop.Features.Characters.Wizard.Views;
 
 public partial class CharacterWizardView : UserControl
 {
-    public CharacterWizardView()
-    {
-        InitializeComponent();
-    }
-
-    private void InitializeComponent()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
     /// <summary>
     /// Builds one wizard step card; every binding is relative to the card's DataContext, which is
     /// expected to be a step item exposing Title, Summary, StatusLabel, ErrorMessage, IsSaved and

@@ -22,13 +22,14 @@ namespace Taldevan.Desktop.Features.Characters.Wizard.Views
             // CommandParameter through the "." binding.
             var chip = new Button
             {
-                Theme = TryFindResource("TaldevanListItemButton", out var theme) ? theme as ControlTheme : null,
+                Theme = this.TryFindResource("TaldevanListItemButton", out var theme) ? theme as ControlTheme : null,
                 Width = 220,
                 Height = 196,
                 Padding = new Thickness(10),
                 Margin = new Thickness(6),
-                [!Button.CommandProperty] = new Avalonia.Data.Binding("DataContext.PickRowCommand", Avalonia.Data.BindingMode.OneWay)
+                [!Button.CommandProperty] = new Avalonia.Data.Binding("DataContext.PickRowCommand")
                 {
+                    Mode = Avalonia.Data.BindingMode.OneWay,
                     RelativeSource = new Avalonia.Data.RelativeSource(Avalonia.Data.RelativeSourceMode.FindAncestor)
                     {
                         AncestorType = typeof(UserControl),

@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -294,7 +295,7 @@ public partial class CharacterWizardView : UserControl
             _attachedViewModel.Renderer.Attach(CharacterRendererTarget.Wizard, _characterWizardVrmWebView);
             // A forced publish makes sure the freshly attached web view receives the current model
             // even if nothing about it has changed.
-            _attachedViewModel.RefreshCharacterWizardPreview(forcePublish: true, RendererModelContextPublishCause.ContinueCurrent);
+            _attachedViewModel.RefreshCharacterWizardPreview(forceReload: true, RendererModelContextPublishCause.ContinueCurrent);
         }
 
         MoveWizardVrmWebViewToActiveHost();
