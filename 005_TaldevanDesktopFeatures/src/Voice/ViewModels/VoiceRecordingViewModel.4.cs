@@ -7,13 +7,10 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Timers;
-using Taldevan.Desktop.Dialog;
 using Taldevan.Desktop.Features.Voice.Services;
-using Taldevan.Desktop.Services;
 using Avalonia.Platform;
 using Avalonia.Platform.Storage;
 using Taldevan.Desktop.Features.CodexAgent.Services;
-using Taldevan.Desktop.Features.SpeechSynthesis.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using SoundFlow.Abstracts;
@@ -25,41 +22,6 @@ namespace Taldevan.Desktop.Features.Voice.ViewModels;
 
 public sealed partial class VoiceRecordingViewModel : ObservableObject, IDisposable, IAsyncDisposable
 {
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(CanSelectSavedSession))]
-    [NotifyPropertyChangedFor(nameof(CloseDialogTitle))]
-    [NotifyPropertyChangedFor(nameof(CloseDialogMessage))]
-    [NotifyPropertyChangedFor(nameof(CloseDiscardButtonLabel))]
-    [NotifyPropertyChangedFor(nameof(CloseSaveButtonLabel))]
-    private bool _isResumedSession;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(CanUseCurrentSentenceAudio))]
-    [NotifyPropertyChangedFor(nameof(CanToggleCurrentSentencePlayback))]
-    [NotifyPropertyChangedFor(nameof(IsCurrentSentenceRecorded))]
-    [NotifyPropertyChangedFor(nameof(StartRecordingButtonLabel))]
-    [NotifyPropertyChangedFor(nameof(CurrentAudioPlaybackHelpText))]
-    [NotifyPropertyChangedFor(nameof(ShouldShowRecordedWaveform))]
-    [NotifyPropertyChangedFor(nameof(ShouldShowWaveformHint))]
-    private VoiceRecordingSentenceView? _currentSentence;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(CanStartRecording))]
-    [NotifyPropertyChangedFor(nameof(CanResumeSavedSession))]
-    [NotifyPropertyChangedFor(nameof(CanUseCurrentSentenceAudio))]
-    [NotifyPropertyChangedFor(nameof(CanToggleCurrentSentencePlayback))]
-    [NotifyPropertyChangedFor(nameof(CanSelectSentence))]
-    [NotifyPropertyChangedFor(nameof(CanSelectSavedSession))]
-    [NotifyPropertyChangedFor(nameof(CurrentAudioPlaybackHelpText))]
-    [NotifyPropertyChangedFor(nameof(ShouldShowLiveWaveform))]
-    [NotifyPropertyChangedFor(nameof(ShouldShowRecordedWaveform))]
-    [NotifyPropertyChangedFor(nameof(ShouldShowWaveformHint))]
-    private bool _isRecording;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(CanStartRecording))]
-    private bool _isPaused;
-
     private void QueueLiveWaveformUpdate(LiveWaveformUpdate update)
     {
         lock (_liveWaveformGate)
