@@ -1,5 +1,7 @@
 using System.Collections.Immutable;
 using Taldevan.Desktop.Features.Marketplace.Models;
+using Taldevan.Desktop.Features.Voice.Models;
+using Taldevan.Shared.BackendDesktop.Characters;
 
 namespace Taldevan.Desktop.Features.Marketplace.Services;
 
@@ -51,6 +53,33 @@ public sealed record MarketplaceInstalledRelease(
     /// Sums the SizeBytes of every asset, so an empty asset list gives 0.
     /// </summary>
     public long TotalSizeBytes => Assets.Sum(asset => asset.SizeBytes);
+
+    /// <summary>
+    /// The installed "voicepacket" assets as voicepackets of the account, named with the release's
+    /// version label and carrying their marketplace reference.
+    /// </summary>
+    public IReadOnlyList<DesktopVoicepacket> Voicepackets => Assets
+        .Where(asset => string.Equals(asset.Kind, "voicepacket", StringComparison.Ordinal))
+        .Select(asset => new DesktopVoicepacket(
+            asset.ItemId,
+            AccountId,
+            "MARKET",
+            $"{asset.DisplayName}（{VersionLabel}）",
+            asset.TtsKind ?? string.Empty,
+            asset.SizeBytes,
+            string.Empty,
+            string.Empty,
+            null,
+            null,
+            null,
+            null,
+            null,
+            null,
+            string.Empty,
+            InstalledAt,
+            InstalledAt,
+            MarketplaceReference: new MarketplaceCharacterVoiceReferenceDto(ProductId, ReleaseId, asset.ItemId, asset.TtsKind ?? string.Empty)))
+        .ToArray();
 }
 
 public interface IMarketplaceDownloadService : IDisposable

@@ -89,7 +89,7 @@ public sealed partial class CharacterWizardViewModel : ObservableObject, IDispos
         CharacterWizardVoicepacketPicker.Open(
             draft?.DisplayName ?? CharacterWizardName,
             draft?.VoicepacketId,
-            requireVoicepacket: false,
+            includeUnsetOption: true,
             draft?.MarketplaceVoice);
         // Loading is fire-and-forget. Failures are reported through FailLoad and status rather
         // than the caller.

@@ -179,15 +179,15 @@ public sealed partial class CharacterWizardViewModel : ObservableObject, IDispos
                 $"{asset.DisplayName}（{release.VersionLabel}）",
                 $"Marketplace・{release.VersionLabel}",
                 "Marketplace",
-                Thumbnail: null,
-                PublishedAt: null,
-                AuthorName: null,
+                LicenseName: string.Empty,
+                LicenseUrl: string.Empty,
+                ThumbnailUrl: string.Empty,
                 asset.SizeBytes,
-                OrderIndex: int.MaxValue,
+                SortOrder: int.MaxValue,
                 Status: "available",
                 CreatedAt: release.InstalledAt,
                 UpdatedAt: release.InstalledAt,
-                Marketplace: new MarketplaceCharacterAssetReferenceDto(
+                MarketplaceReference: new MarketplaceCharacterAssetReferenceDto(
                     release.ProductId,
                     release.ReleaseId,
                     asset.ItemId)))));
@@ -274,7 +274,7 @@ public sealed partial class CharacterWizardViewModel : ObservableObject, IDispos
         _dispatcher.Dispatch(() => CharacterWizardVrmModelPicker.SetDownloadState(
             isDownloading: true,
             percent: progress.Percent,
-            message: progress.IsCacheHit
+            statusText: progress.IsCacheHit
                 ? "キャッシュから読み込みました"
                 : $"ダウンロード中 {progress.Percent:0}%"));
     }
@@ -570,7 +570,7 @@ public sealed partial class CharacterWizardViewModel : ObservableObject, IDispos
                 QueueCharacterWizardOverlayState(ownerLease);
                 // Motion from any earlier owner is cancelled before display settings and
                 // activation, so the new model does not start mid-motion.
-                _renderer.QueueCancelMotionPlayback(ownerLease, queueId: null);
+                _renderer.QueueCancelMotionPlayback(ownerLease, playbackId: null);
                 QueueWizardDisplaySettings(ownerLease, draft);
                 _renderer.CompleteOwnerActivation(ownerLease);
                 // Marked complete only after CompleteOwnerActivation, so a later start treats this
@@ -698,7 +698,7 @@ public sealed partial class CharacterWizardViewModel : ObservableObject, IDispos
                 // home runtime restoration happens in the renderer's order.
                 _renderer.CloseWizardOwnerForPageLeave(
                     ownerLease,
-                    restoreHomeRuntime: () => Session.IsCharacterWizardPreviewMode = false);
+                    releaseCurrentOwner: () => Session.IsCharacterWizardPreviewMode = false);
             }
         }
 

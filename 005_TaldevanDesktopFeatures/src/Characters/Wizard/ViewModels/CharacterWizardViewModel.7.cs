@@ -8,6 +8,7 @@ using Avalonia.Media;
 using Taldevan.Desktop.Features.Characters.Editor.Services;
 using Taldevan.Desktop.Features.Characters.Editor.ViewModels;
 using Taldevan.Desktop.Features.CharacterRenderer.Models;
+using Taldevan.Desktop.Features.CharacterRenderer.Services;
 using Taldevan.Desktop.Features.Shell.Services;
 using Taldevan.Desktop.Features.Voice.Models;
 using Taldevan.Desktop.Features.Vrm.Models;
