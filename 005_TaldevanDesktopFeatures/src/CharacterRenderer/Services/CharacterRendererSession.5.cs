@@ -535,7 +535,7 @@ public sealed partial class CharacterRendererSession : IAsyncDisposable, IRender
                 VrmLoadStateChanged?.Invoke(vrmLoadState);
                 break;
             case "characterPresented":
-                if (endpoint.Target != CharacterRendererTarget.Preview)
+                if (endpoint.Target != CharacterRendererTarget.Desktop)
                 {
                     break;
                 }
