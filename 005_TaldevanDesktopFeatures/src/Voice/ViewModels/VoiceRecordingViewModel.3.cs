@@ -188,7 +188,7 @@ public sealed partial class VoiceRecordingViewModel : ObservableObject, IDisposa
     {
         try
         {
-            await PlayCurrentCoreAsync().ConfigureAwait(false);
+            await ConfirmTailReviewCompletionAsync().ConfigureAwait(false);
         }
         catch (OperationCanceledException)
         {
@@ -458,6 +458,12 @@ public sealed partial class VoiceRecordingViewModel : ObservableObject, IDisposa
             OnPropertyChanged(nameof(CurrentSentenceText));
         }).ConfigureAwait(false);
     }
+
+    /// <summary>
+    /// One view per stored sentence, in the stored order.
+    /// </summary>
+    private static IEnumerable<VoiceRecordingSentenceView> BuildSentences(VoiceRecordingSessionState session) =>
+        session.Sentences.Select(state => new VoiceRecordingSentenceView(state)).ToArray();
 
     private static string BuildSentenceSelectionStatusText(VoiceRecordingSentenceView? sentence)
     {

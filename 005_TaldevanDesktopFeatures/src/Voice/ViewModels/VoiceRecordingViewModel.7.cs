@@ -72,7 +72,7 @@ public sealed partial class VoiceRecordingViewModel : ObservableObject, IDisposa
                 {
                     _discardCancellation?.Cancel();
                     IsValidating = false;
-                    ClearPartialRecordingBuffer();
+                    ClearCapturedSegments();
                     IsRecording = false;
                     RecordingStatusText = "録音が必要です";
                     StatusText = "録音が異なります。もう一度録音してください。";
@@ -88,7 +88,7 @@ public sealed partial class VoiceRecordingViewModel : ObservableObject, IDisposa
                 {
                     _discardCancellation?.Cancel();
                     IsValidating = false;
-                    ClearPartialRecordingBuffer();
+                    ClearCapturedSegments();
                     IsRecording = false;
                     RecordingStatusText = "STTに接続できません";
                     StatusText = "既存の録音は保持しています。";
@@ -102,7 +102,7 @@ public sealed partial class VoiceRecordingViewModel : ObservableObject, IDisposa
                 $"sentence-{recordingSentence.Number:00}.wav");
             var updatedSession = session with
             {
-                Sentences = Sentences.Select(sentence => CreateSentenceState(sentence)).ToArray(),
+                Sentences = Sentences.Select(sentence => sentence.ToState()).ToArray(),
                 UpdatedAt = DateTimeOffset.UtcNow,
             };
             // An unchecked take is saved without the caller's token, so cancellation cannot drop
@@ -116,7 +116,7 @@ public sealed partial class VoiceRecordingViewModel : ObservableObject, IDisposa
                     : cancellationToken)
                 .ConfigureAwait(false);
             await _uiDispatcher.DispatchAsync(() =>
-                ClearPartialRecordingBuffer()).ConfigureAwait(false);
+                ClearCapturedSegments()).ConfigureAwait(false);
             // The session may have changed while saving; the file is stored, but the on-screen
             // list belongs to another session and is left alone.
             if (_session is null || _session.SessionId != session.SessionId)
@@ -126,7 +126,7 @@ public sealed partial class VoiceRecordingViewModel : ObservableObject, IDisposa
             await _uiDispatcher.DispatchAsync(() =>
             {
                 MarkRecorded(recordingSentence.Number, duration);
-                SetCommittedStatus(recordingSentence.Number, updatedSession.Sentences.Length);
+                SetCommittedStatus(recordingSentence.Number, updatedSession.Sentences.Count);
             }).ConfigureAwait(false);
             return true;
         }
@@ -141,6 +141,40 @@ public sealed partial class VoiceRecordingViewModel : ObservableObject, IDisposa
                 IsValidating = false;
             }).ConfigureAwait(false);
         }
+    }
+
+    /// <summary>
+    /// Short state of the last take, shown beside the record button.
+    /// </summary>
+    [ObservableProperty]
+    private string _recordingStatusText = string.Empty;
+
+    /// <summary>
+    /// Cancels a pending discard of the take; cancelled when a take is rejected or kept.
+    /// </summary>
+    private CancellationTokenSource? _discardCancellation;
+
+    /// <summary>
+    /// Points the sentence at the file the store wrote for it and refreshes the progress.
+    /// </summary>
+    private void MarkRecorded(int sentenceNumber, int durationMs)
+    {
+        var sentence = _sentences.FirstOrDefault(item => item.Number == sentenceNumber);
+        if (sentence is null || _session is null)
+            return;
+        sentence.ApplyRecording(
+            Path.Combine(_store.GetSessionDirectory(_session.SessionId), $"sentence-{sentenceNumber:00}.wav"),
+            durationMs,
+            reviewed: false);
+        NotifyRecordingProgressChanged();
+        OnPropertyChanged(nameof(HasRecordedSentences));
+        OnPropertyChanged(nameof(IsCurrentSentenceRecorded));
+    }
+
+    private void SetCommittedStatus(int sentenceNumber, int sentenceCount)
+    {
+        RecordingStatusText = "録音済み";
+        SetStatus($"文 {sentenceNumber} / {sentenceCount} を保存しました。", StatusKind.Information);
     }
 
     private enum StatusKind

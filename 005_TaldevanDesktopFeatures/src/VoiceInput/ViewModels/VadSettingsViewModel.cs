@@ -165,7 +165,7 @@ public sealed partial class VadSettingsViewModel : ObservableObject, IDisposable
 
         // The new values show at once, before the store answers. If saving fails, the catch below
         // puts the previous values back.
-        _dispatcher.InvokeAsync(() =>
+        _dispatcher.Dispatch(() =>
         {
             IsSaving = true;
             HasSaveError = false;
@@ -179,7 +179,7 @@ public sealed partial class VadSettingsViewModel : ObservableObject, IDisposable
             // only that state, so the test panel never sees an unsaved profile.
             lock (_stateGate)
                 _confirmed = next;
-            _dispatcher.InvokeAsync(() =>
+            _dispatcher.Dispatch(() =>
             {
                 IsSaving = false;
                 StatusMessage = "保存しました。会話入力はマイクを一度OFFにしてから"
@@ -188,7 +188,7 @@ public sealed partial class VadSettingsViewModel : ObservableObject, IDisposable
         }
         catch (Exception exception)
         {
-            _dispatcher.InvokeAsync(() =>
+            _dispatcher.Dispatch(() =>
             {
                 // The rollback goes to the state this mutation started from. Saves run one at a
                 // time, so that is also the last saved state.
