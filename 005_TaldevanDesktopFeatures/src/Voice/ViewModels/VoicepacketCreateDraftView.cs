@@ -388,6 +388,12 @@ public sealed partial class VoicepacketCreateDraftView : ObservableObject
         ErrorMessage = message!;
     }
 
+    /// <summary>
+    /// Shows why the last creation failed as a general error of the draft.
+    /// </summary>
+    public void MarkCreationFailed(string message) =>
+        SetError(message, VoicepacketCreateDraftErrorTarget.General);
+
     public void ClearError()
     {
         ErrorMessage = string.Empty;

@@ -107,7 +107,7 @@ public sealed partial class VoicepacketCreationViewModel : ObservableObject, IDi
             // An explicit userId takes precedence; otherwise the session service's current user is
             // used.
             var effectiveUserId = userId ?? _auth.CurrentUserId;
-            if (effectiveUserId is null or Guid.Empty)
+            if (effectiveUserId is null || effectiveUserId == Guid.Empty)
             {
                 // Do not silently treat an authenticated client as signed out after its
                 // session service has forgotten which account it represents.
@@ -322,6 +322,18 @@ public sealed partial class VoicepacketCreationViewModel : ObservableObject, IDi
             _creationDispatcher.Dispatch(NotifyVoiceRecordingExitDialogPropertiesChanged);
         }
     }
+
+    private bool IsRecordingCreationStageActive =>
+        VoicepacketCreateDraft.IsRecordingMode && IsVoicepacketSequentialRecordingVisible;
+
+    /// <summary>
+    /// A recording run is in progress while its session is open and not paused.
+    /// </summary>
+    private bool IsVoicepacketRecordingInProgress => VoiceRecording.HasSession && !VoiceRecording.IsPaused;
+
+    private int? CurrentSequentialRecordingSentenceNumber => VoiceRecording.CurrentSentence?.Number;
+
+    private bool IsSequentialRecordingPlaybackActive => VoiceRecording.IsPlaying;
 
     private void OnVoiceRecordingSaved(int sentenceNumber)
     {

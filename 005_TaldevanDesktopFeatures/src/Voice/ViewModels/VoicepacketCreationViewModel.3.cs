@@ -336,8 +336,8 @@ public sealed partial class VoicepacketCreationViewModel : ObservableObject, IDi
 
     private static bool IsExternalVoicepacketExitIntent(VoiceRecordingExitIntent intent)
     {
-        return intent is VoiceRecordingExitIntent.CloseWizardForAppExit
-            or VoiceRecordingExitIntent.CloseWizardForLogout;
+        return intent is VoiceRecordingExitIntent.AppExit
+            or VoiceRecordingExitIntent.Logout;
     }
 
     internal async Task<bool> PrepareForAuthenticatedUserChangeAsync(
@@ -431,6 +431,38 @@ public sealed partial class VoicepacketCreationViewModel : ObservableObject, IDi
         _notifications.SetStatus(
             "認証の有効期限が切れましたが、収録を安全に停止または保存できなかったため、ボイス作成画面を保持しています。",
             NotificationType.Error);
+    }
+
+    /// <summary>
+    /// Closes the wizard after sign-out. A running creation is cancelled first. An open recording
+    /// is stopped and saved, never discarded; when that fails the wizard stays open so the user can
+    /// still save or discard. Only a completed close lets a pending exit go ahead.
+    /// </summary>
+    private async Task HandleAuthenticationLostAsync()
+    {
+        await CancelAndWaitForVoicepacketCreationOperationAsync().ConfigureAwait(false);
+        if (VoiceRecording.HasSession)
+        {
+            var stopped = await VoiceRecording.SuspendForCloseConfirmationAsync(_shutdownToken).ConfigureAwait(false);
+            if (!stopped || !await SaveVoicepacketRecordingAsync().ConfigureAwait(false))
+            {
+                await KeepVoicepacketRecordingOpenAfterAuthenticationLossAsync().ConfigureAwait(false);
+                CompleteAppExitConfirmation(false);
+                return;
+            }
+        }
+
+        await _creationDispatcher.DispatchAsync(() =>
+        {
+            _voiceRecording.ResetForNewDialog();
+            IsVoicepacketCreateCloseConfirmOpen = false;
+            IsVoicepacketCloseBusy = false;
+            VoicepacketCloseErrorMessage = string.Empty;
+            VoicepacketCreateProgressText = string.Empty;
+            IsVoicepacketCreateOpen = false;
+        }).ConfigureAwait(false);
+        RecordingSessionsChanged?.Invoke();
+        CompleteAppExitConfirmation(true);
     }
 
     private async Task HandleAuthenticationLostSafelyAsync()
@@ -599,7 +631,7 @@ public sealed partial class VoicepacketCreationViewModel : ObservableObject, IDi
         {
             VoiceRecording.SelectSentenceByNumber(1);
             VoicepacketCreationStep = 3;
-            EnterSequentialVoicepacketRecording(resetCompleted: false, returnToStart: true);
+            EnterSequentialVoicepacketRecording(returnToReview: false, requireSuccessfulRecording: true);
         }).ConfigureAwait(false);
     }
 
@@ -791,7 +823,7 @@ public sealed partial class VoicepacketCreationViewModel : ObservableObject, IDi
             if (_voiceRecording.CurrentSentence is null)
                 EnterVoicepacketRecordingReview(startReviewValidation);
             else
-                EnterSequentialVoicepacketRecording(resetCompleted: false, returnToStart: !_voiceRecording.CurrentSentence.IsRecorded);
+                EnterSequentialVoicepacketRecording(returnToReview: false, requireSuccessfulRecording: !_voiceRecording.CurrentSentence.IsRecorded);
         }).ConfigureAwait(false);
     }
 
@@ -839,8 +871,8 @@ public sealed partial class VoicepacketCreationViewModel : ObservableObject, IDi
 
         VoiceRecording.SelectSentenceByNumber(previous.Number);
         EnterSequentialVoicepacketRecording(
-            resetCompleted: IsVoicepacketRecordingRetake,
-            returnToStart: IsVoicepacketRecordingRetake || !previous.IsRecorded);
+            returnToReview: IsVoicepacketRecordingRetake,
+            requireSuccessfulRecording: IsVoicepacketRecordingRetake || !previous.IsRecorded);
     }
 
     [RelayCommand]
@@ -854,7 +886,7 @@ public sealed partial class VoicepacketCreationViewModel : ObservableObject, IDi
         if (IsVoicepacketRecordingRetake)
         {
             IsVoicepacketRecordingRetake = false;
-            EnterVoicepacketRecordingReview(resetCompleted: true);
+            EnterVoicepacketRecordingReview(startValidation: true);
             return;
         }
 
@@ -865,12 +897,12 @@ public sealed partial class VoicepacketCreationViewModel : ObservableObject, IDi
         // Advancing past the highest-numbered sentence finishes the sequence and opens review.
         if (next is null)
         {
-            EnterVoicepacketRecordingReview(resetCompleted: true);
+            EnterVoicepacketRecordingReview(startValidation: true);
             return;
         }
 
         VoiceRecording.SelectSentenceByNumber(next.Number);
-        EnterSequentialVoicepacketRecording(resetCompleted: false, returnToStart: !next.IsRecorded);
+        EnterSequentialVoicepacketRecording(returnToReview: false, requireSuccessfulRecording: !next.IsRecorded);
     }
 
     [RelayCommand]
@@ -882,6 +914,6 @@ public sealed partial class VoicepacketCreationViewModel : ObservableObject, IDi
         VoiceRecording.SelectSentenceByNumber(sentence.Number);
         // A retake always restarts the chosen sentence from its start and resets the completed
         // state, even if it was already recorded.
-        EnterSequentialVoicepacketRecording(resetCompleted: true, returnToStart: true);
+        EnterSequentialVoicepacketRecording(returnToReview: true, requireSuccessfulRecording: true);
     }
 }

@@ -316,6 +316,191 @@ public sealed partial class VoicepacketCreationViewModel : ObservableObject, IDi
             cancellationToken).ConfigureAwait(false);
     }
 
+    /// <summary>
+    /// Reads the voice list after a Mio create and hands it on with the new voice pinned, then
+    /// closes the dialog. When the list cannot be read, the voice already exists, so the failure
+    /// offers a retry that only reads the list again.
+    /// </summary>
+    private async Task<bool> RefreshCompletedMioVoicepacketAsync(
+        string accessToken,
+        CancellationToken cancellationToken)
+    {
+        var createdId = _pendingMioVoicepacketId;
+        var createdName = _pendingMioVoicepacketName;
+        await _creationDispatcher.DispatchAsync(ColonRefreshingVoicepackets).ConfigureAwait(false);
+        IReadOnlyList<DesktopVoicepacket> voicepackets;
+        try
+        {
+            voicepackets = await _voicepacketClient.ListAsync(accessToken, cancellationToken).ConfigureAwait(false);
+        }
+        catch (Exception exception) when (exception is not OperationCanceledException)
+        {
+            await _creationDispatcher.DispatchAsync(() => SetVoicepacketCreationFailure(
+                    $"ボイスは作成されましたが、一覧を更新できませんでした: {exception.Message}",
+                    "一覧を再取得",
+                    pendingJobId: null,
+                    retryCreatesNewJob: false))
+                .ConfigureAwait(false);
+            return false;
+        }
+
+        _pendingMioVoicepacketId = null;
+        _pendingMioVoicepacketName = null;
+        _mioVoicepacketRequestId = null;
+        _mioVoicepacketContentFingerprint = null;
+        await _creationDispatcher.DispatchAsync(() =>
+        {
+            ResetVoicepacketCreationFailure();
+            VoicepacketCreateProgressText = string.Empty;
+            VoicepacketsCreated?.Invoke(voicepackets, createdId);
+            _notifications.SetStatus($"{createdName} を作成しました。", NotificationType.Success);
+            ColonCloseVoicepacketCreate();
+        }).ConfigureAwait(false);
+        return true;
+    }
+
+    /// <summary>
+    /// Hands the submitted job on so its card shows at once, then checks it every polling interval
+    /// until it leaves the queued and processing states. A finished job refreshes the list and
+    /// closes the dialog; a failed one offers a retry as a new job when the server allows it; a
+    /// check that fails offers to check the same job again.
+    /// </summary>
+    private async Task<bool> WaitForLivetoonVoicepacketJobAsync(
+        string accessToken,
+        DesktopVoicepacketJob initialJob,
+        CancellationToken cancellationToken)
+    {
+        await _creationDispatcher.DispatchAsync(() =>
+        {
+            JobsSubmitted?.Invoke([initialJob]);
+            ColonVoicepacketSubmitted();
+        }).ConfigureAwait(false);
+
+        var job = initialJob;
+        try
+        {
+            while (DesktopVoicepacketJobStatuses.IsActive(job.Status))
+            {
+                await _delayAsync(VoicepacketJobPollingInterval, cancellationToken).ConfigureAwait(false);
+                job = await _voicepacketClient.GetJobAsync(accessToken, job.Id, cancellationToken).ConfigureAwait(false);
+            }
+        }
+        catch (Exception exception) when (exception is not OperationCanceledException)
+        {
+            var pendingJobId = job.Id;
+            await _creationDispatcher.DispatchAsync(() => SetVoicepacketCreationFailure(
+                    $"作成状況を確認できませんでした: {exception.Message}",
+                    "状況を再確認",
+                    pendingJobId,
+                    retryCreatesNewJob: false))
+                .ConfigureAwait(false);
+            return false;
+        }
+
+        if (!DesktopVoicepacketJobStatuses.IsSucceeded(job.Status))
+        {
+            var failedJob = job;
+            var message = !string.IsNullOrWhiteSpace(failedJob.ErrorMessage)
+                ? failedJob.ErrorMessage
+                : !string.IsNullOrWhiteSpace(failedJob.ErrorSummary)
+                    ? failedJob.ErrorSummary
+                    : "ボイスを作成できませんでした。";
+            await _creationDispatcher.DispatchAsync(() => SetVoicepacketCreationFailure(
+                    message,
+                    "再試行",
+                    failedJob.Id,
+                    retryCreatesNewJob: true,
+                    canRetry: failedJob.Retryable))
+                .ConfigureAwait(false);
+            return false;
+        }
+
+        var voicepackets = await _voicepacketClient.ListAsync(accessToken, cancellationToken).ConfigureAwait(false);
+        var completedJob = job;
+        await _creationDispatcher.DispatchAsync(() =>
+        {
+            ResetVoicepacketCreationFailure();
+            VoicepacketCreateProgressText = string.Empty;
+            VoicepacketsCreated?.Invoke(voicepackets, completedJob.VoicepacketId);
+            _notifications.SetStatus($"{completedJob.Name} を作成しました。", NotificationType.Success);
+            ColonCloseVoicepacketCreate();
+        }).ConfigureAwait(false);
+        return true;
+    }
+
+    /// <summary>
+    /// Picks up where the failed attempt stopped: a Mio voice that was created but not listed is
+    /// only listed again; a job is checked again or, when it failed, retried as a new job; with
+    /// neither pending, the whole creation runs again.
+    /// </summary>
+    private async Task RetryVoicepacketCreationCoreAsync(CancellationToken operationToken)
+    {
+        var pendingMioVoicepacketId = _pendingMioVoicepacketId;
+        var pendingJobId = _pendingVoicepacketJobId;
+        var retryCreatesNewJob = _retryCreatesNewVoicepacketJob;
+        if (pendingMioVoicepacketId is null && pendingJobId is null)
+        {
+            await CreateVoicepacketCoreAsync(operationToken).ConfigureAwait(false);
+            return;
+        }
+
+        var isListRefresh = pendingMioVoicepacketId is not null;
+        // The preset failure text stays when the login check below does not get a session.
+        await _creationDispatcher.DispatchAsync(isListRefresh
+                ? ColonPrepareVoicepacketListRefresh
+                : ColonPrepareVoicepacketJobCheck)
+            .ConfigureAwait(false);
+        string accessToken;
+        try
+        {
+            var session = await _auth.GetValidSessionAsync(operationToken).ConfigureAwait(false);
+            if (session is null)
+                return;
+            accessToken = session.AccessToken;
+        }
+        catch (Exception)
+        {
+            return;
+        }
+
+        await _creationDispatcher.DispatchAsync(isListRefresh
+                ? ColonStartingVoicepacketListRefresh
+                : ColonStartingVoicepacketJobCheck)
+            .ConfigureAwait(false);
+        try
+        {
+            if (isListRefresh)
+            {
+                await RefreshCompletedMioVoicepacketAsync(accessToken, operationToken).ConfigureAwait(false);
+                return;
+            }
+
+            var job = retryCreatesNewJob
+                ? await _voicepacketClient.RetryJobAsync(accessToken, pendingJobId!.Value, operationToken).ConfigureAwait(false)
+                : await _voicepacketClient.GetJobAsync(accessToken, pendingJobId!.Value, operationToken).ConfigureAwait(false);
+            await WaitForLivetoonVoicepacketJobAsync(accessToken, job, operationToken).ConfigureAwait(false);
+        }
+        catch (OperationCanceledException)
+        {
+        }
+        catch (Exception exception)
+        {
+            await _creationDispatcher.DispatchAsync(() => SetVoicepacketCreationFailure(
+                    $"ボイス作成を再試行できませんでした: {exception.Message}",
+                    VoicepacketCreationRetryLabel,
+                    pendingJobId,
+                    retryCreatesNewJob))
+                .ConfigureAwait(false);
+        }
+        finally
+        {
+            await _creationDispatcher.DispatchAsync(isListRefresh
+                    ? ColonFinishingVoicepacketListRefresh
+                    : ColonFinishingVoicepacketJobCheck)
+                .ConfigureAwait(false);
+        }
+    }
+
     [RelayCommand(CanExecute = nameof(CanRetryVoicepacketCreation))]
     private Task RetryVoicepacketCreationAsync()
     {

@@ -103,7 +103,7 @@ public sealed partial class VoicepacketCreationViewModel : ObservableObject, IDi
                     {
                         // When validation throws, opens the review screen just as an incomplete
                         // result does, then shows the exception text in the recording status.
-                        EnterVoicepacketRecordingReview(approveSourceAudio: true);
+                        EnterVoicepacketRecordingReview(startValidation: false);
                         _voiceRecording.SetErrorStatus($"録音内容を確認できませんでした: {exception.Message}");
                     }).ConfigureAwait(false);
                 }
@@ -118,7 +118,7 @@ public sealed partial class VoicepacketCreationViewModel : ObservableObject, IDi
             if (!isReviewValidationComplete)
             {
                 await _creationDispatcher.DispatchAsync(
-                        () => EnterVoicepacketRecordingReview(approveSourceAudio: true))
+                        () => EnterVoicepacketRecordingReview(startValidation: false))
                     .ConfigureAwait(false);
                 return;
             }
