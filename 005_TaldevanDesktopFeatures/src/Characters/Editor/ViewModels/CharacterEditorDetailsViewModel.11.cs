@@ -16,16 +16,9 @@ using Taldevan.Desktop.Features.Characters.Editor.Services;
 using Taldevan.Desktop.Features.Characters.ExpressionEditor.ViewModels;
 using Taldevan.Desktop.Features.Characters.Models;
 using Taldevan.Desktop.Features.Characters.Services;
-using Taldevan.Desktop.Features.CharacterVoice.Models;
-using Taldevan.Desktop.Features.CodexAgent.Draft;
 using Taldevan.Desktop.Features.Motion.Models;
 using Taldevan.Desktop.Features.Motion.Services;
 using Taldevan.Desktop.Features.Motion.ViewModels;
-using Taldevan.Desktop.Features.Tts.Services;
-using Taldevan.Desktop.Helpers;
-using Taldevan.Desktop.I18nResources;
-using Taldevan.Desktop.Navigation;
-using Taldevan.Desktop.Session;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using FluentIcons.Common;
@@ -37,16 +30,6 @@ public sealed partial class CharacterEditorDetailsViewModel : ObservableObject, 
 {
     [ObservableProperty]
     private bool _isCharacterEditorDetailsEntering;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsCharacterEditorDialogOpen))]
-    [NotifyPropertyChangedFor(nameof(IsCharacterEditorDialogVisible))]
-    [NotifyPropertyChangedFor(nameof(HasOpenLocalAuthoringModal))]
-    [NotifyPropertyChangedFor(nameof(HasPendingLocalAuthoringWork))]
-    [NotifyPropertyChangedFor(nameof(IsCharacterEditorPreviewRendererVisible))]
-    [NotifyPropertyChangedFor(nameof(IsCharacterEditorPreviewVisible))]
-    [NotifyPropertyChangedFor(nameof(CharacterEditorPreviewRendererOpacity))]
-    private CharacterEditorDialogView _activeCharacterEditorDialog;
 
     /// <summary>
     /// Idempotent: only the first call does the teardown, and the flags are decided under the lock.
