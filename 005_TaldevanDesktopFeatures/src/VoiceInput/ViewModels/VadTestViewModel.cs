@@ -209,7 +209,7 @@ public sealed partial class VadTestViewModel : ObservableObject, IDisposable
             IDisposable? scopedCaptureLease = null;
             // Another feature can take the microphone between the check above and this call, so a
             // refused acquire gets the same busy display.
-            if (_captureCoordinator is not null && !_captureCoordinator.TryAcquire(MicrophoneCaptureOwnerKind.VadTest, out scopedCaptureLease))
+            if (_captureCoordinator is not null && (scopedCaptureLease = _captureCoordinator.TryAcquire(MicrophoneCaptureOwnerKind.VadTest, "VADテスト")) is null)
             {
                 SetLeavingScreen(false);
                 await _dispatcher.DispatchAsync(() =>
