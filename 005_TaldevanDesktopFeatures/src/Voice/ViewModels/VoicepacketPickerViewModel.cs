@@ -38,6 +38,15 @@ public sealed partial class VoicepacketPickerViewModel : ObservableObject
     [NotifyPropertyChangedFor(nameof(CharacterSubtitle))]
     private string _characterName = string.Empty;
 
+    /// <summary>
+    /// True while the voice list is being loaded.
+    /// </summary>
+    [ObservableProperty]
+    private bool _isBusy;
+
+    [ObservableProperty]
+    private string _loadErrorMessage = string.Empty;
+
     public bool IsMineScope => Scope == VoicepacketCatalogScope.Mine;
 
     public bool IsDefaultScope => Scope == VoicepacketCatalogScope.Default;
@@ -130,6 +139,44 @@ public sealed partial class VoicepacketPickerViewModel : ObservableObject
         OnPropertyChanged(nameof(SelectedVoicepacketId));
         OnPropertyChanged(nameof(SelectedMarketplaceVoice));
     }
+
+    public void BeginLoad()
+    {
+        LoadErrorMessage = string.Empty;
+        IsBusy = true;
+    }
+
+    /// <summary>
+    /// Shows the loaded list with the given selection; a marketplace voice chosen in Open stays
+    /// selected.
+    /// </summary>
+    public void ApplyLoaded(IReadOnlyList<DesktopVoicepacket> voicepackets, Guid? selectedVoicepacketId)
+    {
+        SyncVoicepackets(voicepackets, _currentUserId, selectedVoicepacketId, _selectedMarketplaceVoice);
+        LoadErrorMessage = string.Empty;
+        IsBusy = false;
+    }
+
+    /// <summary>
+    /// Ends a load that failed; the list shown before stays as it is.
+    /// </summary>
+    public void FailLoad(string message)
+    {
+        LoadErrorMessage = message;
+        IsBusy = false;
+    }
+
+    /// <summary>
+    /// Replaces the listed voices and keeps the current selection.
+    /// </summary>
+    public void ApplyOptions(IReadOnlyList<DesktopVoicepacket> voicepackets) =>
+        SyncVoicepackets(voicepackets, _currentUserId, _selectedVoicepacketId, _selectedMarketplaceVoice);
+
+    /// <summary>
+    /// Selects a voicepacket by id, which also clears a marketplace voice selection.
+    /// </summary>
+    public void SelectVoicepacketId(Guid? voicepacketId) =>
+        SyncVoicepackets(_sourceVoicepackets, _currentUserId, voicepacketId);
 
     [RelayCommand]
     private void SelectMineScope()
