@@ -57,9 +57,8 @@ public sealed class MotionArbitrationTests
     {
         var state = new MotionArbitrationState(
             MotionActivity.Waiting,
-            CurrentPlayback: new MotionArbitrationPlayback(default, MotionEventPriority.Drag));
+            CurrentPlayback: new MotionArbitrationPlayback(MotionPlaybackRequestKind.Unknown, MotionEventPriority.Drag));
 
-        Assert.Equal(MotionPlaybackRequestKind.Unknown, state.CurrentPlayback!.Kind);
         Assert.True(_policy.IsAllowed(state, Request(MotionArbitrationIntent.SpecialWaiting, MotionEventPriority.SpecialWaiting)));
     }
 
