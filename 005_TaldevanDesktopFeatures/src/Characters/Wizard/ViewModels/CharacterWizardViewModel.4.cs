@@ -5,6 +5,7 @@ using Taldevan.Desktop.Features.Voice.ViewModels;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using LipSyncSharp;
+using Taldevan.Desktop.Features.CodexAgent.ViewModels;
 
 namespace Taldevan.Desktop.Features.Characters.Wizard.ViewModels;
 
@@ -88,7 +89,7 @@ public sealed partial class CharacterWizardViewModel : ObservableObject, IDispos
         CharacterWizardVoicepacketPicker.Open(
             draft?.DisplayName ?? CharacterWizardName,
             draft?.VoicepacketId,
-            requireVoicepacket: false,
+            includeUnsetOption: true,
             draft?.MarketplaceVoice);
         // Loading is fire-and-forget. Failures are reported through FailLoad and status rather
         // than the caller.

@@ -10,8 +10,6 @@ using Taldevan.Desktop.Features.CharacterRenderer.Services;
 using Taldevan.Desktop.Features.Display.Models;
 using Taldevan.Desktop.Features.Marketplace.Services;
 using Taldevan.Desktop.Features.Motion.Models;
-using Taldevan.Desktop.Features.Settings.Models;
-using Taldevan.Desktop.Features.Settings.Services;
 using Taldevan.Desktop.Features.Shell.Services;
 using Taldevan.Desktop.Features.Vrm.Models;
 using Taldevan.Desktop.Features.Vrm.Services;
@@ -181,15 +179,15 @@ public sealed partial class CharacterWizardViewModel : ObservableObject, IDispos
                 $"{asset.DisplayName}（{release.VersionLabel}）",
                 $"Marketplace・{release.VersionLabel}",
                 "Marketplace",
-                Thumbnail: null,
-                PublishedAt: null,
-                AuthorName: null,
+                LicenseName: string.Empty,
+                LicenseUrl: string.Empty,
+                ThumbnailUrl: string.Empty,
                 asset.SizeBytes,
-                OrderIndex: int.MaxValue,
+                SortOrder: int.MaxValue,
                 Status: "available",
                 CreatedAt: release.InstalledAt,
                 UpdatedAt: release.InstalledAt,
-                Marketplace: new MarketplaceCharacterAssetReferenceDto(
+                MarketplaceReference: new MarketplaceCharacterAssetReferenceDto(
                     release.ProductId,
                     release.ReleaseId,
                     asset.ItemId)))));
@@ -276,7 +274,7 @@ public sealed partial class CharacterWizardViewModel : ObservableObject, IDispos
         _dispatcher.Dispatch(() => CharacterWizardVrmModelPicker.SetDownloadState(
             isDownloading: true,
             percent: progress.Percent,
-            message: progress.IsCacheHit
+            statusText: progress.IsCacheHit
                 ? "キャッシュから読み込みました"
                 : $"ダウンロード中 {progress.Percent:0}%"));
     }
@@ -499,7 +497,7 @@ public sealed partial class CharacterWizardViewModel : ObservableObject, IDispos
             {
                 // Synchronous ownership is required because the queued overlay, display and
                 // publish calls act on the renderer immediately under this lock.
-                if (!IsCurrentPreviewOperationUnsafe(ownerLease, lifecycleVersion, requireSynchronousOwner: true))
+                if (!IsCurrentPreviewOperationUnsafe(ownerLease, lifecycleVersion, requirePreviewMode: true))
                 {
                     return;
                 }
@@ -515,7 +513,7 @@ public sealed partial class CharacterWizardViewModel : ObservableObject, IDispos
                         publishCause));
                 }
 
-                SetCharacterWizardSummonCoverRaised(raised: false);
+                SetCharacterWizardSummonCoverRaised(false);
             }
 
             await DispatchAsync(() =>
@@ -535,7 +533,7 @@ public sealed partial class CharacterWizardViewModel : ObservableObject, IDispos
 
         lock (_previewLifecycleGate)
         {
-            if (!IsCurrentPreviewOperationUnsafe(ownerLease, lifecycleVersion, requireSynchronousOwner: false))
+            if (!IsCurrentPreviewOperationUnsafe(ownerLease, lifecycleVersion, requirePreviewMode: false))
             {
                 return;
             }
@@ -544,7 +542,7 @@ public sealed partial class CharacterWizardViewModel : ObservableObject, IDispos
             // comparing paths sees this operation as the owner in progress.
             Session.IsCharacterWizardPreviewMode = true;
             _characterWizardPreviewVrmPath = fullPath;
-            SetCharacterWizardSummonCoverRaised(raised: true);
+            SetCharacterWizardSummonCoverRaised(true);
         }
 
         try
@@ -564,7 +562,7 @@ public sealed partial class CharacterWizardViewModel : ObservableObject, IDispos
 
             lock (_previewLifecycleGate)
             {
-                if (!IsCurrentPreviewOperationUnsafe(ownerLease, lifecycleVersion, requireSynchronousOwner: true))
+                if (!IsCurrentPreviewOperationUnsafe(ownerLease, lifecycleVersion, requirePreviewMode: true))
                 {
                     return;
                 }
@@ -572,7 +570,7 @@ public sealed partial class CharacterWizardViewModel : ObservableObject, IDispos
                 QueueCharacterWizardOverlayState(ownerLease);
                 // Motion from any earlier owner is cancelled before display settings and
                 // activation, so the new model does not start mid-motion.
-                _renderer.QueueCancelMotionPlayback(ownerLease, queueId: null);
+                _renderer.QueueCancelMotionPlayback(ownerLease, playbackId: null);
                 QueueWizardDisplaySettings(ownerLease, draft);
                 _renderer.CompleteOwnerActivation(ownerLease);
                 // Marked complete only after CompleteOwnerActivation, so a later start treats this
@@ -693,14 +691,14 @@ public sealed partial class CharacterWizardViewModel : ObservableObject, IDispos
             _previewOwnerLease = null;
             _previewOwnerActivationCompleted = false;
             _characterWizardPreviewVrmPath = string.Empty;
-            SetCharacterWizardSummonCoverRaised(raised: false);
+            SetCharacterWizardSummonCoverRaised(false);
             if (priorLease is { } ownerLease)
             {
                 // Preview mode is cleared through the renderer's callback rather than here, so
                 // home runtime restoration happens in the renderer's order.
                 _renderer.CloseWizardOwnerForPageLeave(
                     ownerLease,
-                    restoreHomeRuntime: () => Session.IsCharacterWizardPreviewMode = false);
+                    releaseCurrentOwner: () => Session.IsCharacterWizardPreviewMode = false);
             }
         }
 
