@@ -256,7 +256,7 @@ public sealed partial class VoiceRecordingViewModel : ObservableObject, IAsyncDi
             _session = session;
             // A resumed session starts paused with no sentence selected, so nothing records until
             // the user picks a phrase.
-            await _uiDispatcher.DispatchAsync(() => { CurrentSentence = null; IsResumedSession = true; IsPaused = true; GenerateTtsAgainCommand.NotifyCanExecuteChanged(); }).ConfigureAwait(false);
+            await _uiDispatcher.DispatchAsync(() => { CurrentSentence = null; IsResumedSession = true; IsPaused = true; }).ConfigureAwait(false);
             await RebuildViewsAsync(_shutdownToken).ConfigureAwait(false);
             await _uiDispatcher.DispatchAsync(() => { AppProgressReporter.Finish(progressKey); SetStatus("編集中です。録音したフレーズを選択し、再生または再録音できます。別名保存で確定します。"); }).ConfigureAwait(false);
         }
@@ -382,8 +382,6 @@ public sealed partial class VoiceRecordingViewModel : ObservableObject, IAsyncDi
             return;
         }
 
-        await _uiDispatcher.DispatchAsync(() => SetStatus($"この文のフレーズを再生しています… {CurrentSentence.Number} / {_session?.Sentences.Count}")).ConfigureAwait(false);
-        await PlayReferenceAudioAsync(CurrentSentence).ConfigureAwait(false);
         await _uiDispatcher.DispatchAsync(() => SetStatus($"録音中です。文 {CurrentSentence.Number} / {_session?.Sentences.Count}")).ConfigureAwait(false);
     }
 
@@ -450,7 +448,7 @@ public sealed partial class VoiceRecordingViewModel : ObservableObject, IAsyncDi
     [RelayCommand]
     private async Task PauseRecordingAsync()
     {
-        FeatureLog.Warning($"Unity voice recording web ui pause command executed: SessionKey=(hidden), HadSession={_session is not null}, IsRecording={IsRecording}, IsPaused={IsPaused}, CurrentSentencePresent={CurrentSentence is not null}, CurrentSentenceNumber={CurrentSentence?.Number ?? -1}, CurrentSentenceIsRecorded={CurrentSentence?.IsRecorded ?? false}, LivewaveformRunning={CurrentSentence?.LiveWaveform.IsRunning ?? false}, ProcessorTicking={CurrentSentence?.IsAudioProcessorTicking() ?? false}, MonitorActive={CurrentSentence?.IsMonitorActive() ?? false}, MonitorRunning={CurrentSentence?.IsMonitorRunning() ?? false}.");
+        FeatureLog.Warning($"Unity voice recording web ui pause command executed: SessionKey=(hidden), HadSession={_session is not null}, IsRecording={IsRecording}, IsPaused={IsPaused}, CurrentSentencePresent={CurrentSentence is not null}, CurrentSentenceNumber={CurrentSentence?.Number ?? -1}, CurrentSentenceIsRecorded={CurrentSentence?.IsRecorded ?? false}.");
         CancelRecordingDurationLimit();
         // Preserve mode keeps the segments captured so far, and the flag below makes the next
         // start append to them and not start over.
