@@ -4,7 +4,6 @@ using SoundFlow.Abstracts.Devices;
 using SoundFlow.Backends.MiniAudio;
 using SoundFlow.Backends.MiniAudio.Devices;
 using SoundFlow.Enums;
-using SoundFlow.Events;
 using SoundFlow.Interfaces;
 using SoundFlow.Structs;
 using System.Collections.Concurrent;
@@ -70,4 +69,8 @@ internal interface IDesktopAudioOperationHost : IDisposable
     /// Passing null gives no specific capture device.
     /// </summary>
     void SetCaptureDevice(string? deviceId);
+    /// <summary>
+    /// The engine's active capture device, which a recorder listens to.
+    /// </summary>
+    SoundFlow.Abstracts.Devices.AudioCaptureDevice GetCaptureDevice();
 }

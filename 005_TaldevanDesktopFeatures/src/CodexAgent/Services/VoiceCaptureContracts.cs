@@ -1,5 +1,3 @@
-using Taldevan.Brain.Core.Models;
-
 namespace Taldevan.Desktop.Features.CodexAgent.Services;
 
 /// <summary>
@@ -13,6 +11,7 @@ public enum VoiceCapturePurpose
     /// </summary>
     ConversationMessage,
     VoiceRecording,
+    VadTest,
 }
 
 /// <summary>現在の認証済み Session と Capture を結ぶ ID。</summary>

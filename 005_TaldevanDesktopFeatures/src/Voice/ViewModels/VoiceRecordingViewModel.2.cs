@@ -6,9 +6,6 @@ using Taldevan.Desktop.Features.CodexAgent.Services;
 using Taldevan.Desktop.Features.Shell.Ports;
 using Taldevan.Desktop.Features.Voice.Models;
 using Taldevan.Desktop.Features.Voice.Services;
-using Taldevan.DesktopUnity.Commands;
-using Taldevan.DesktopUnity.Lifetime;
-using Taldevan.DesktopUnity.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 
@@ -248,7 +245,7 @@ public sealed partial class VoiceRecordingViewModel : ObservableObject, IAsyncDi
         var progressKey = $"voice-edit-{selected.SessionId:N}";
         // Placeholder state with an empty id and no sentences, used only to draw a loading view
         // until the edit session is created.
-        var loading = new VoiceRecordingSessionState(Guid.Empty, selected.Name, Array.Empty<VoiceRecordingSentenceState>(), selected.TargetSentenceCount, false, selected.TtsKind, true, VoiceRecordingStore.CorpusVersion, "");
+        var loading = new VoiceRecordingSessionState(Guid.Empty, Guid.Empty, selected.Name, selected.TtsKind, selected.TargetSentenceCount, selected.UpdatedAt, selected.UpdatedAt, Array.Empty<VoiceRecordingSentenceState>(), selected.CorpusVersion);
         await _uiDispatcher.DispatchAsync(() => { ReplaceSentenceCollection(BuildSentences(loading)); SetStatus("録音済みデータを編集用に読み込んでいます。"); AppProgressReporter.Start(progressKey, "録音編集を開始しています", 0); }).ConfigureAwait(false);
         try
         {
@@ -259,7 +256,7 @@ public sealed partial class VoiceRecordingViewModel : ObservableObject, IAsyncDi
             _session = session;
             // A resumed session starts paused with no sentence selected, so nothing records until
             // the user picks a phrase.
-            await _uiDispatcher.DispatchAsync(() => { CurrentSentence = null; IsResumedSession = true; IsPaused = true; GenerateTtsAgainCommand.NotifyCanExecuteChanged(); }).ConfigureAwait(false);
+            await _uiDispatcher.DispatchAsync(() => { CurrentSentence = null; IsResumedSession = true; IsPaused = true; }).ConfigureAwait(false);
             await RebuildViewsAsync(_shutdownToken).ConfigureAwait(false);
             await _uiDispatcher.DispatchAsync(() => { AppProgressReporter.Finish(progressKey); SetStatus("編集中です。録音したフレーズを選択し、再生または再録音できます。別名保存で確定します。"); }).ConfigureAwait(false);
         }
@@ -385,8 +382,6 @@ public sealed partial class VoiceRecordingViewModel : ObservableObject, IAsyncDi
             return;
         }
 
-        await _uiDispatcher.DispatchAsync(() => SetStatus($"この文のフレーズを再生しています… {CurrentSentence.Number} / {_session?.Sentences.Count}")).ConfigureAwait(false);
-        await PlayReferenceAudioAsync(CurrentSentence).ConfigureAwait(false);
         await _uiDispatcher.DispatchAsync(() => SetStatus($"録音中です。文 {CurrentSentence.Number} / {_session?.Sentences.Count}")).ConfigureAwait(false);
     }
 
@@ -453,7 +448,7 @@ public sealed partial class VoiceRecordingViewModel : ObservableObject, IAsyncDi
     [RelayCommand]
     private async Task PauseRecordingAsync()
     {
-        FeatureLog.Warning($"Unity voice recording web ui pause command executed: SessionKey=(hidden), HadSession={_session is not null}, IsRecording={IsRecording}, IsPaused={IsPaused}, CurrentSentencePresent={CurrentSentence is not null}, CurrentSentenceNumber={CurrentSentence?.Number ?? -1}, CurrentSentenceIsRecorded={CurrentSentence?.IsRecorded ?? false}, LivewaveformRunning={CurrentSentence?.LiveWaveform.IsRunning ?? false}, ProcessorTicking={CurrentSentence?.IsAudioProcessorTicking() ?? false}, MonitorActive={CurrentSentence?.IsMonitorActive() ?? false}, MonitorRunning={CurrentSentence?.IsMonitorRunning() ?? false}.");
+        FeatureLog.Warning($"Unity voice recording web ui pause command executed: SessionKey=(hidden), HadSession={_session is not null}, IsRecording={IsRecording}, IsPaused={IsPaused}, CurrentSentencePresent={CurrentSentence is not null}, CurrentSentenceNumber={CurrentSentence?.Number ?? -1}, CurrentSentenceIsRecorded={CurrentSentence?.IsRecorded ?? false}.");
         CancelRecordingDurationLimit();
         // Preserve mode keeps the segments captured so far, and the flag below makes the next
         // start append to them and not start over.
@@ -480,7 +475,7 @@ public sealed partial class VoiceRecordingViewModel : ObservableObject, IAsyncDi
 
         if (CanCreateBasicVoice)
         {
-            var safeName = VoiceRecordingStore.SanitizeName(name);
+            var safeName = VoiceRecordingSessionStore.SanitizeName(name);
             // With nothing recorded, the draft is saved and then deleted, so no empty session is
             // left in the store.
             if (!_session.HasRecordedSentences)

@@ -1,8 +1,5 @@
 using Avalonia.Controls.Notifications;
-using Taldevan.Desktop.Features.Auth.Ports;
-using Taldevan.Desktop.Features.Auth.ViewModels;
 using Taldevan.Desktop.Features.Characters.Wizard.ViewModels;
-using Taldevan.Desktop.Features.Settings.Ports;
 using Taldevan.Desktop.Features.Shell.Ports;
 using Taldevan.Desktop.Features.Voice.Models;
 using Taldevan.Desktop.Features.Voice.Services;
@@ -110,7 +107,7 @@ public sealed partial class VoicepacketCreationViewModel : ObservableObject, IDi
             // An explicit userId takes precedence; otherwise the session service's current user is
             // used.
             var effectiveUserId = userId ?? _auth.CurrentUserId;
-            if (effectiveUserId is null or Guid.Empty)
+            if (effectiveUserId is null || effectiveUserId == Guid.Empty)
             {
                 // Do not silently treat an authenticated client as signed out after its
                 // session service has forgotten which account it represents.
@@ -325,6 +322,18 @@ public sealed partial class VoicepacketCreationViewModel : ObservableObject, IDi
             _creationDispatcher.Dispatch(NotifyVoiceRecordingExitDialogPropertiesChanged);
         }
     }
+
+    private bool IsRecordingCreationStageActive =>
+        VoicepacketCreateDraft.IsRecordingMode && IsVoicepacketSequentialRecordingVisible;
+
+    /// <summary>
+    /// A recording run is in progress while its session is open and not paused.
+    /// </summary>
+    private bool IsVoicepacketRecordingInProgress => VoiceRecording.HasSession && !VoiceRecording.IsPaused;
+
+    private int? CurrentSequentialRecordingSentenceNumber => VoiceRecording.CurrentSentence?.Number;
+
+    private bool IsSequentialRecordingPlaybackActive => VoiceRecording.IsPlaying;
 
     private void OnVoiceRecordingSaved(int sentenceNumber)
     {

@@ -6,31 +6,14 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
-using Taldevan.Desktop.Features.AgenticMemory.NativeMemory;
-using Taldevan.Desktop.Features.Agents;
-using Taldevan.Desktop.Features.AI.Models;
-using Taldevan.Desktop.Features.AI.Services;
-using Taldevan.Desktop.Features.Avatar.Models;
-using Taldevan.Desktop.Features.Avatar.ViewModels;
 using Taldevan.Desktop.Features.CharacterRenderer.Models;
 using Taldevan.Desktop.Features.Characters.ExpressionEditor.ViewModels;
-using Taldevan.Desktop.Features.Desktop.Models;
-using Taldevan.Desktop.Features.Dialogs.ViewModels;
 using Taldevan.Desktop.Features.Motion.Models;
 using Taldevan.Desktop.Features.Motion.ViewModels;
-using Taldevan.Desktop.Features.Texts;
-using Taldevan.Desktop.Features.Voice.AivisCloud;
 using Taldevan.Desktop.Features.Voice.ViewModels;
 using Taldevan.Desktop.Features.Vrm;
-using Taldevan.Desktop.Features.Vrm.VRChat;
 using Taldevan.Desktop.Features.Vrm.ViewModels;
 using System.Threading.Channels;
-using Taldevan.Desktop.Infrastructure.Files;
-using Taldevan.Desktop.Infrastructure.Http;
-using Taldevan.Desktop.Infrastructure.Logging;
-using Taldevan.Desktop.Infrastructure.Pipeline;
-using Taldevan.Desktop.Infrastructure.Platform;
-using Taldevan.Desktop.Infrastructure.Shell;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Avalonia.Controls;
@@ -41,9 +24,6 @@ namespace Taldevan.Desktop.Features.Characters.Editor.ViewModels
 {
     public sealed partial class CharacterEditorDetailsViewModel : ObservableObject, IDisposable
     {
-        [ObservableProperty]
-        private double groundingCalibrationWorkingOffsetMeters;
-
         partial void OnGroundingCalibrationWorkingOffsetMetersChanged(double value)
         {
             // Set while the value is written back internally, so the write does not trigger
@@ -100,9 +80,6 @@ namespace Taldevan.Desktop.Features.Characters.Editor.ViewModels
             }
         }
 
-        [ObservableProperty]
-        private string groundingCalibrationWorkingOffsetText = "0.00";
-
         partial void OnGroundingCalibrationWorkingOffsetTextChanged(string value)
         {
             // Set while the text is reformatted internally, so the reformatted text is not parsed
@@ -151,12 +128,6 @@ namespace Taldevan.Desktop.Features.Characters.Editor.ViewModels
         }
 
         [ObservableProperty]
-        private bool isGroundingCalibrationWorkingOffsetValid = true;
-
-        [ObservableProperty]
-        private string groundingCalibrationStatusText = string.Empty;
-
-        [ObservableProperty]
         private Bitmap? characterCardImage;
 
         [ObservableProperty]
@@ -164,9 +135,6 @@ namespace Taldevan.Desktop.Features.Characters.Editor.ViewModels
 
         [ObservableProperty]
         private Bitmap? previewCharacterCardImage;
-
-        [ObservableProperty]
-        private VoicepacketOptionView? selectedCharacterVoicepacketOption;
 
         partial void OnSelectedCharacterVoicepacketOptionChanged(VoicepacketOptionView? value)
         {
@@ -179,9 +147,6 @@ namespace Taldevan.Desktop.Features.Characters.Editor.ViewModels
 
             CharacterEditorDraft?.SetVoicepacketId(value?.Id);
         }
-
-        [ObservableProperty]
-        private bool isAgenticMemoryEnabled;
 
         partial void OnIsAgenticMemoryEnabledChanged(bool value)
         {
@@ -208,9 +173,6 @@ namespace Taldevan.Desktop.Features.Characters.Editor.ViewModels
             ExpressionBlendShapeSearchSource.Current;
         public ObservableCollection<NamedCharacterBlendShapeValueView> FilteredCharacterBlendShapeBindingOptions { get; } = new();
 
-        [ObservableProperty]
-        private CharacterExpressionEditorItemView? selectedCharacterExpression;
-
         partial void OnSelectedCharacterExpressionChanged(CharacterExpressionEditorItemView? value)
         {
             SyncSelectedCharacterExpressionFlags();
@@ -222,9 +184,6 @@ namespace Taldevan.Desktop.Features.Characters.Editor.ViewModels
 
         [ObservableProperty]
         private string expressionBindingSaveStatusText = string.Empty;
-
-        [ObservableProperty]
-        private string expressionBlendShapeFilterText = string.Empty;
 
         partial void OnExpressionBlendShapeFilterTextChanged(string value)
             => RefreshFilteredCharacterBlendShapeOptions();
@@ -277,9 +236,6 @@ namespace Taldevan.Desktop.Features.Characters.Editor.ViewModels
         [ObservableProperty]
         private string characterVoicepacketSaveStatusText = string.Empty;
 
-        [ObservableProperty]
-        private bool isSystemPromptAssistantBusy;
-
         /// <summary>
         /// HasPendingLocalAuthoringWork depends on this flag, so bindings to it must be told when
         /// it changes.
@@ -289,9 +245,6 @@ namespace Taldevan.Desktop.Features.Characters.Editor.ViewModels
 
         [ObservableProperty]
         private bool isAiContextRecentLetterDraftActive;
-
-        [ObservableProperty]
-        private bool isResponseTestBusy;
 
         partial void OnIsResponseTestBusyChanged(bool value)
         {
@@ -318,9 +271,6 @@ namespace Taldevan.Desktop.Features.Characters.Editor.ViewModels
 
         [ObservableProperty]
         private bool isDeletingCharacter;
-
-        [ObservableProperty]
-        private bool isMotionSetDeleteConfirmationVisible;
 
         partial void OnIsMotionSetDeleteConfirmationVisibleChanged(bool value)
         {

@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -11,7 +12,6 @@ using Avalonia.Threading;
 using Taldevan.Desktop.Features.CharacterRenderer.Models;
 using Taldevan.Desktop.Features.CharacterRenderer.Services;
 using Taldevan.Desktop.Features.Characters.Wizard.ViewModels;
-using Taldevan.Desktop.Theme;
 using System.Collections.Generic;
 namespace Taldevan.Desktop.Features.Characters.Wizard.Views;
 
@@ -295,7 +295,7 @@ public partial class CharacterWizardView : UserControl
             _attachedViewModel.Renderer.Attach(CharacterRendererTarget.Wizard, _characterWizardVrmWebView);
             // A forced publish makes sure the freshly attached web view receives the current model
             // even if nothing about it has changed.
-            _attachedViewModel.RefreshCharacterWizardPreview(forcePublish: true, RendererModelContextPublishCause.ContinueCurrent);
+            _attachedViewModel.RefreshCharacterWizardPreview(forceReload: true, RendererModelContextPublishCause.ContinueCurrent);
         }
 
         MoveWizardVrmWebViewToActiveHost();
