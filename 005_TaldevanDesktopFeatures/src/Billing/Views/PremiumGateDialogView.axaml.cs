@@ -8,7 +8,7 @@ namespace Taldevan.Desktop.Features.Billing.Views;
 public partial class PremiumGateDialogView : UserControl
 {
     /// <summary>
-    /// View for the paid-plan dialog; the bindings come from PremiumGateDialogViewModel.
+    /// View for the paid-plan dialog; the bindings come from PremiumGateViewModel.
     /// </summary>
     public PremiumGateDialogView()
     {
