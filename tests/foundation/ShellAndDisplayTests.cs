@@ -1,10 +1,13 @@
 using Avalonia;
 using Avalonia.Styling;
+using Taldevan.Desktop.Features.CharacterPreview.Services;
+using Taldevan.Desktop.Features.CodexAgent.Services;
 using Taldevan.Desktop.Features.Display.Services;
 using Taldevan.Desktop.Features.Shell.Models;
 using Taldevan.Desktop.Features.Shell.Services;
 using Taldevan.Desktop.Features.Vrm.Models;
 using Taldevan.Desktop.Features.Vrm.Services;
+using Taldevan.Shared.BackendDesktop.Llm;
 
 namespace Taldevan.Tests.Foundation;
 
@@ -60,5 +63,44 @@ public sealed class ShellAndDisplayTests
         var report = Assert.Single(reports);
         Assert.True(report.IsCacheHit);
         Assert.Equal(100, report.Percent);
+    }
+
+    private sealed class CardImageClient : IDesktopCharacterAiClient
+    {
+        public List<CharacterCardImageRequest> Requests { get; } = [];
+
+        public Task<CharacterAiCompletionResponse> GeneratePromptAsync(string accessToken, CharacterAiCompletionRequest request, CancellationToken cancellationToken)
+            => throw new NotSupportedException();
+
+        public Task<CharacterAiCompletionResponse> PreviewAsync(string accessToken, CharacterAiCompletionRequest request, CancellationToken cancellationToken)
+            => throw new NotSupportedException();
+
+        public Task<CharacterCardImageResponse> GenerateCardImageAsync(string accessToken, CharacterCardImageRequest request, CancellationToken cancellationToken)
+        {
+            Requests.Add(request);
+            return Task.FromResult(new CharacterCardImageResponse { ImageBase64 = Convert.ToBase64String([1, 2, 3]), MimeType = "image/webp" });
+        }
+    }
+
+    [Fact]
+    public async Task CardImage_RefinesTheGivenImageIntoANewFile_AndNeedsASignedInUser()
+    {
+        using var directory = new TemporaryDirectory();
+        var basePath = Path.Combine(directory.Path, "base.png");
+        await File.WriteAllBytesAsync(basePath, [9, 9]);
+        var client = new CardImageClient();
+        string? token = "token";
+        var service = new CharacterCardImageGenerationService(null!, client, _ => Task.FromResult(token), directory.Path);
+
+        var refined = await service.RefineAsync(basePath, "笑顔に", "ミク", CancellationToken.None);
+        token = null;
+
+        Assert.EndsWith(".webp", refined);
+        Assert.Equal([1, 2, 3], await File.ReadAllBytesAsync(refined));
+        var request = Assert.Single(client.Requests);
+        Assert.Equal(CharacterCardImageOperations.Refinement, request.Operation);
+        Assert.Equal(Convert.ToBase64String([9, 9]), request.BaseImageBase64);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => service.RefineAsync(basePath, "x", null, CancellationToken.None));
+        Assert.Single(client.Requests);
     }
 }
