@@ -394,18 +394,16 @@ public sealed class DesktopRuntimeServices
         var motionCatalogCache = new MotionCatalogCacheService(motionCatalogClient);
         var vrmModelClient = new DesktopVrmModelClient(auth.BackendBaseUri);
         var officialVrmModelCache = new OfficialVrmModelCacheService(vrmModelClient);
-        // The null arguments leave those optional caches and services unset. The session provider
-        // is passed as a method group so each lookup reads the current session.
+        // The session provider is passed as a method group so each lookup reads the current
+        // session.
         var characterLibraryStore = new BackendCharacterLibraryStore(
             characterClient,
             async cancellationToken =>
                 (await auth.GetValidSessionAsync(cancellationToken).ConfigureAwait(false))?.AccessToken,
-            cachedCharacterLibraryStore: null,
             motionCatalogCache: motionCatalogCache,
             officialVrmModelCache: officialVrmModelCache,
-            cacheIdentityService: null,
-            appStateContext: updates.Context,
-            authSessionProvider: auth.GetValidSessionAsync);
+            updateContext: updates.Context,
+            updateSessionProvider: auth.GetValidSessionAsync);
         var previewRenderCapture = new CharacterPreviewRenderCaptureService(renderer);
         // Created before the audio services and passed to both them and the runtime surface, so
         // capture and the shell share one arbiter.
@@ -496,17 +494,17 @@ public sealed class DesktopRuntimeServices
             characterLibraryStore: CharacterLibraryStore,
             audioDeviceService: AudioDeviceService,
             voiceCaptureService: VoiceCaptureService,
-            voicePreviewPlaybackService: VoicePreviewPlaybackService,
+            speechPlaybackService: VoicePreviewPlaybackService,
             llmChatClient: LlmChatClient,
             characterAiClient: CharacterAiClient,
             memoryClient: MemoryClient,
             llmObservabilityClient: LlmObservabilityClient,
-            emotionClient: emotionClient,
+            emotionAnalysisClient: emotionClient,
             backendAccessTokenProvider: backendAccessTokenProvider,
             microphoneCaptureCoordinator: MicrophoneCaptureCoordinator,
             conversationVadProfileProvider: conversationVadProfileProvider,
             audioHost: AudioHost,
-            appStateContext: Updates.Context);
+            updateContext: Updates.Context);
     }
 
     /// <summary>
