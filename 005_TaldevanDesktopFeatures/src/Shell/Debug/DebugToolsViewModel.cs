@@ -539,7 +539,7 @@ public sealed partial class DebugToolsViewModel : ObservableObject, IDisposable
             MotionPlaybackText = FormatMotionPlaybackState(state);
             // Only terminal states reset the bar to zero; Receiving, Loading and Playing keep the
             // last progress percentage.
-            if (state.State is MotionPlaybackState.Completed or MotionPlaybackState.Failed or MotionPlaybackState.Canceled or MotionPlaybackState.Skipped)
+            if (state.State is MotionPlaybackState.Completed or MotionPlaybackState.Failed or MotionPlaybackState.Canceled)
             {
                 IsMotionPlaybackInProgress = false;
                 MotionPlaybackPercent = 0;
