@@ -64,4 +64,21 @@ public sealed class UpdatesTests
         Assert.Equal(7, context.Policy!.Revision);
         Assert.Contains(DesktopUpdateContract.RequiredError, await response.Content.ReadAsStringAsync());
     }
+
+    [Fact]
+    public void UpdateService_AppliesOnlyVersionsNewerThanTheRunningOneAndAtTheMinimum()
+    {
+        using var directory = new TemporaryDirectory();
+        var context = DesktopUpdateContext.For(UniqueBackend());
+        context.ApplyPolicy(Policy(1, minimum: "999.0.0"));
+        using var service = new DaldalixDesktopUpdateService(
+            new UpdateSettingsStore(Path.Combine(directory.Path, "update.json")),
+            context: context);
+
+        Assert.True(service.CanApplyVersion("999.1.0"));
+        Assert.False(service.CanApplyVersion("998.9.0"));
+        Assert.False(service.CanApplyVersion(context.CurrentVersion));
+        Assert.False(service.CanApplyVersion("not a version"));
+        Assert.True(service.CurrentSnapshot.IsRestricted);
+    }
 }
