@@ -103,6 +103,17 @@ public sealed class AuthAndBillingTests
         Assert.Null(await auth.GetValidSessionAsync(CancellationToken.None));
     }
 
+    [Fact]
+    public async Task RestoreSession_WithTheBackendUnreachable_StartsSignedOutAndKeepsTheTokens()
+    {
+        var store = new MemorySecretStore(new AuthTokenSecrets("access-1", "refresh-1"));
+        var handler = new ScriptedHandler(_ => throw new HttpRequestException("offline"));
+        using var auth = CreateAuth(store, handler, new ManualTimeProvider(DateTimeOffset.UtcNow));
+
+        Assert.Null(await auth.RestoreSessionAsync());
+        Assert.Equal("refresh-1", store.Secrets!.RefreshToken);
+    }
+
     private static (EntitlementsStore Store, TemporaryDirectory Directory) CreateEntitlements(
         ScriptedHandler handler,
         Guid? signedInUser,
