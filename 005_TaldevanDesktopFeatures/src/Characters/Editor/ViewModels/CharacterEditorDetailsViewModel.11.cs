@@ -18,7 +18,6 @@ using Taldevan.Desktop.Features.Characters.Models;
 using Taldevan.Desktop.Features.Characters.Services;
 using Taldevan.Desktop.Features.Motion.Models;
 using Taldevan.Desktop.Features.Motion.Services;
-using Taldevan.Desktop.Features.Motion.ViewModels;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using FluentIcons.Common;

@@ -9,7 +9,6 @@ using System.Threading.Tasks;
 using Taldevan.Desktop.Features.CharacterRenderer.Models;
 using Taldevan.Desktop.Features.Characters.ExpressionEditor.ViewModels;
 using Taldevan.Desktop.Features.Motion.Models;
-using Taldevan.Desktop.Features.Motion.ViewModels;
 using Taldevan.Desktop.Features.Voice.ViewModels;
 using Taldevan.Desktop.Features.Vrm;
 using Taldevan.Desktop.Features.Vrm.ViewModels;

@@ -11,7 +11,6 @@ using Taldevan.Desktop.Features.Characters.ExpressionEditor.ViewModels;
 using Taldevan.Desktop.Features.Characters.Services;
 using Taldevan.Desktop.Features.Characters.Models;
 using Taldevan.Desktop.Features.CharacterRenderer.Models;
-using Taldevan.Desktop.Features.CharacterRenderer.ViewModels;
 using Taldevan.Desktop.Features.CharacterRenderer.Services;
 using Taldevan.Desktop.Features.CodexAgent.Services;
 using Taldevan.Desktop.Features.Marketplace.Services;

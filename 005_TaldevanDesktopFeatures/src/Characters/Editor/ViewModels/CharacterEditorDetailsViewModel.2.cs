@@ -12,7 +12,6 @@ using Taldevan.Desktop.Features.Marketplace.Services;
 using Taldevan.Desktop.Features.CharacterPreview.Services;
 using Taldevan.Desktop.Features.CharacterRenderer.Models;
 using Taldevan.Desktop.Features.CharacterRenderer.Services;
-using Taldevan.Desktop.Features.CharacterRenderer.ViewModels;
 using Taldevan.Desktop.Features.Characters.Models;
 using Taldevan.Desktop.Features.CodexAgent.Models;
 using Taldevan.Desktop.Features.CodexAgent.Services;

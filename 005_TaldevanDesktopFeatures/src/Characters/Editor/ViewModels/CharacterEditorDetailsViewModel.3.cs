@@ -481,7 +481,7 @@ public sealed partial class CharacterEditorDetailsViewModel : ObservableObject, 
             RaiseCharacterEditSaveCompleted(CharacterEditSaveResult.Success);
             RaiseCharacterEditEnded(new CharacterEditEndAnalytics(CharacterEditEndResult.Saved, false));
             await StopCharacterEditorPreviewAsync().ConfigureAwait(false);
-            await _agent.SetSelectedCharacterAsync(snapshot.SelectedCharacter.Id, _shutdownToken).ConfigureAwait(false);
+            await _agent.SelectCharacterAsync(snapshot.SelectedCharacter.Id, _shutdownToken).ConfigureAwait(false);
 
             var resetCurrentDraft = false;
             await _dispatcher.DispatchAsync(() =>

@@ -2,7 +2,6 @@ using System.Collections.ObjectModel;
 using Taldevan.Desktop.Async;
 using Taldevan.Desktop.Features.Motion.Models;
 using Taldevan.Desktop.Features.Motion.Services;
-using Taldevan.Desktop.Features.Motion.ViewModels;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.ComponentModel;
 
@@ -606,12 +605,12 @@ public sealed partial class MotionSetApplyDialogViewModel : ObservableObject, ID
         {
             return new MotionSetCoverageChipView(
                 label + "(なし)",
-                IsMissing: true);
+                isMissing: true);
         }
 
         return new MotionSetCoverageChipView(
             matchingItemCount > 1 ? $"{label} ×{matchingItemCount}" : label,
-            IsMissing: false);
+            isMissing: false);
     }
 
     /// <summary>

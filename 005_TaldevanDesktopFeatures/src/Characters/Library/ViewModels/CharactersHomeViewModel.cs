@@ -364,7 +364,7 @@ public sealed partial class CharactersHomeViewModel : ObservableObject
             // The store's snapshot is applied right away with its revision, so the tile disappears
             // without waiting for another notification, and older snapshots are then ignored.
             ApplyCharacterLibrarySnapshot(snapshot);
-            await _agent.SetSelectedCharacterAsync(snapshot.SelectedCharacter.Id, _shutdownToken).ConfigureAwait(false);
+            await _agent.SelectCharacterAsync(snapshot.SelectedCharacter.Id, _shutdownToken).ConfigureAwait(false);
             RaiseCharacterDeleteCompleted(CharacterDeleteResult.Success);
             _notifications.SetStatus(character.Name + " を削除しました。", Avalonia.Controls.Notifications.NotificationType.Success);
         }
