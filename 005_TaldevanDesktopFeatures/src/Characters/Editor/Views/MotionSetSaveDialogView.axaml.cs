@@ -6,7 +6,7 @@ public partial class MotionSetSaveDialogView : UserControl
 {
     public MotionSetSaveDialogView()
     {
-        // Loads the paired XAML; bindings expect an inherited CharacterEditorViewModel
+        // Loads the paired XAML; bindings expect an inherited CharacterEditorDetailsViewModel
         // DataContext.
         InitializeComponent();
     }
