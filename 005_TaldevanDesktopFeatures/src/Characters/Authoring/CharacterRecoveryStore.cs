@@ -8,6 +8,8 @@ namespace Taldevan.Desktop.Features.Characters.Authoring;
 
 public sealed class CharacterRecoveryStore
 {
+    public const int SchemaVersion = 1;
+
     private readonly string _root;
     private readonly SemaphoreSlim _gate = new(1, 1);
 
@@ -110,7 +112,7 @@ public sealed class CharacterRecoveryStore
             await File.ReadAllTextAsync(Path.Combine(root, checkpoint, "snapshot.json"), cancellationToken).ConfigureAwait(false));
         // Only schema version 1 is accepted, and the stored scope must match the one it was loaded
         // under.
-        if (snapshot is null || snapshot.SchemaVersion != 1 || snapshot.Scope != scope)
+        if (snapshot is null || snapshot.SchemaVersion != SchemaVersion || snapshot.Scope != scope)
             throw new IOException("一時保存の形式またはアカウントが一致しません。");
         return snapshot;
     }

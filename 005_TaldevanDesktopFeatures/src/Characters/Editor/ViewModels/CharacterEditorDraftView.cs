@@ -136,8 +136,8 @@ public sealed partial class CharacterEditorDraftView : ObservableObject
 
     private CharacterEditorDraftView(CharacterEditorMode mode, string? characterId, LightingSettings inheritedLighting)
     {
-        _mode = mode;
-        _characterId = characterId;
+        Mode = mode;
+        CharacterId = characterId;
         _inheritedLighting = (inheritedLighting ?? LightingSettings.Default).Normalize();
         foreach (var definition in MotionStateCatalog.KnownAssignableStates)
         {
@@ -188,23 +188,23 @@ public sealed partial class CharacterEditorDraftView : ObservableObject
         {
             OriginalServerUpdatedAt = profile.UpdatedAt,
         };
-        draft._displayName = profile.DisplayName;
-        draft._description = profile.Description ?? string.Empty;
-        draft._promptText = profile.PromptText;
-        draft._purpose = profile.Purpose;
+        draft.DisplayName = profile.DisplayName;
+        draft.Description = profile.Description ?? string.Empty;
+        draft.PromptText = profile.PromptText;
+        draft.Purpose = profile.Purpose;
         draft.LoadLlm(profile.Llm ?? CharacterLlmSettings.Default);
-        draft._voicepacketId = profile.VoicepacketId;
-        draft._marketplaceVoice = profile.MarketplaceVoice;
-        draft._previewImagePath = profile.ResolvePreviewImagePath();
-        draft._vrmPath = profile.ResolveVrmPath();
-        draft._vrmAssetId = profile.VrmAssetId;
-        draft._officialVrmModelId = profile.OfficialVrmModelId;
-        draft._marketplaceVrm = profile.MarketplaceVrm;
-        draft._expressionMap = profile.ExpressionMap;
+        draft.VoicepacketId = profile.VoicepacketId;
+        draft.MarketplaceVoice = profile.MarketplaceVoice;
+        draft.PreviewImagePath = profile.ResolvePreviewImagePath();
+        draft.VrmPath = profile.ResolveVrmPath();
+        draft.VrmAssetId = profile.VrmAssetId;
+        draft.OfficialVrmModelId = profile.OfficialVrmModelId;
+        draft.MarketplaceVrm = profile.MarketplaceVrm;
+        draft.ExpressionMap = profile.ExpressionMap;
         var camera = (profile.Camera ?? CameraFramingSettings.Default).Normalize();
-        draft._cameraFramingScale = camera.FramingScale;
-        draft._cameraOffsetX = camera.OffsetX;
-        draft._cameraOffsetY = camera.OffsetY;
+        draft.CameraFramingScale = camera.FramingScale;
+        draft.CameraOffsetX = camera.OffsetX;
+        draft.CameraOffsetY = camera.OffsetY;
         var lighting = (profile.Lighting ?? CharacterLightingSettings.Inherit).Normalize();
         var inherited = lighting.Mode == CharacterLightingSettings.InheritMode;
         draft.LoadLighting(lighting.Resolve(draft._inheritedLighting), inherited);
