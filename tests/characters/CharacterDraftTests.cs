@@ -150,6 +150,10 @@ public sealed class CharacterDraftTests
         Assert.False(draft.TryNormalizeMotionDisplayNames());
         Assert.Equal("  手を振る ", motion.DisplayName);
 
+        motion.ApplyGroundingCalibration(0.05);
+        draft.ClearBaseGroundingCalibrations();
+        Assert.False(motion.IsGroundingCalibrated);
+
         draft.RemoveMotion(unknown);
         Assert.True(draft.TryNormalizeMotionDisplayNames());
         Assert.Equal("手を振る", Assert.Single(draft.BuildMotionAssignments()).Asset.Id);

@@ -255,7 +255,7 @@ public sealed partial class CharacterEditorDetailsViewModel : ObservableObject, 
             lock (_previewLifecycleGate)
             {
                 return _groundingCalibrationOperation is not null ||
-                    GroundingCalibrationState != GroundingCalibrationState.Inactive;
+                    GroundingCalibrationState != GroundingCalibrationState.Closed;
             }
         }
     }

@@ -534,7 +534,7 @@ public sealed partial class CharacterEditorDetailsViewModel : ObservableObject, 
         var hadUnsavedChanges = HasUnsavedCharacterEditorChanges();
         _hasUnsavedExplicitModelReplacement = false;
         RaiseCharacterEditEnded(new CharacterEditEndAnalytics(
-            hadUnsavedChanges ? CharacterEditEndResult.Abandoned : CharacterEditEndResult.Cancelled,
+            hadUnsavedChanges ? CharacterEditEndResult.DiscardedChanges : CharacterEditEndResult.CancelNoChanges,
             hadUnsavedChanges));
         await StopCharacterEditorPreviewAsync().ConfigureAwait(false);
         // Cancelled after the preview stops and before the session reset, so pending work can no

@@ -351,6 +351,17 @@ public sealed partial class CharacterEditorDraftView : ObservableObject
         return true;
     }
 
+    /// <summary>
+    /// Calibrations belong to one model, so a model change clears those of the base motions.
+    /// </summary>
+    public void ClearBaseGroundingCalibrations()
+    {
+        foreach (var motion in MotionGroups.SelectMany(group => group.Motions))
+        {
+            motion.ClearGroundingCalibration();
+        }
+    }
+
     public void ApplyLightingPreset(string presetId) =>
         LoadLighting(LightingSettings.FromPreset(presetId), inherited: false);
 
