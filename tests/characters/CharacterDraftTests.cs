@@ -170,4 +170,35 @@ public sealed class CharacterDraftTests
         Assert.Equal(CharacterEditorDraftFingerprint.Create(draft), CharacterEditorDraftFingerprint.Create(draft, CharacterExpressionMap.Empty));
         Assert.NotEqual(CharacterEditorDraftFingerprint.Create(draft), CharacterEditorDraftFingerprint.Create(draft, other));
     }
+
+    private static DesktopMotion Motion(string name) =>
+        new(Guid.NewGuid(), null, "official", name, null, MotionStateKey.StandingBaseWaiting.Value, "model/gltf-binary", 10, 1.5, "available", DateTimeOffset.UnixEpoch, DateTimeOffset.UnixEpoch);
+
+    [Fact]
+    public async Task MotionPicker_LoadsTheGroupsMotions_AndAddsTheSelectedOnes()
+    {
+        MotionLibraryPickerQuery? query = null;
+        var listed = Motion("wave");
+        var uploaded = Motion("mine");
+        using var picker = new MotionLibraryPickerViewModel(
+            (q, _) => { query = q; return Task.FromResult(new DesktopMotionListPage([listed], null)); },
+            (_, _, _) => Task.FromResult(uploaded),
+            CancellationToken.None);
+        var group = new CharacterMotionGroupView(MotionStateCatalog.Get(MotionStateKey.StandingBaseWaiting), 0);
+
+        await picker.OpenAsync(group);
+        Assert.Equal(group.Target, query!.MotionKey);
+        Assert.False(picker.HasSelection);
+
+        var revision = picker.CaptureOpenDialogRevision()!.Value;
+        await picker.UploadMotionFileAsync("/tmp/mine.vrma", revision);
+        var assignment = Assert.Single(picker.BuildSelectedAssignments(id => "/cache/" + id));
+        Assert.Equal(group.Target, assignment.Target);
+        Assert.Equal("/cache/" + uploaded.Id, assignment.Asset.Path);
+
+        picker.Close();
+        await picker.UploadMotionFileAsync("/tmp/late.vrma", revision);
+        Assert.Empty(picker.Items);
+        Assert.Null(picker.CaptureOpenDialogRevision());
+    }
 }

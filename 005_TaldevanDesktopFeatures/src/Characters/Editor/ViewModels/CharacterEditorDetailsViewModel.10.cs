@@ -768,14 +768,14 @@ public sealed partial class CharacterEditorDetailsViewModel : ObservableObject, 
 
     private void OnMotionLibraryPickerPropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
-        if (e.PropertyName is nameof(MotionLibraryPickerView.SelectedCount) or
-            nameof(MotionLibraryPickerView.IsBusy) or
-            nameof(MotionLibraryPickerView.IsOpen))
+        if (e.PropertyName is nameof(MotionLibraryPickerViewModel.SelectedCount) or
+            nameof(MotionLibraryPickerViewModel.IsBusy) or
+            nameof(MotionLibraryPickerViewModel.IsOpen))
         {
             AddSelectedMotionLibraryItemsCommand.NotifyCanExecuteChanged();
         }
 
-        if (e.PropertyName is nameof(MotionLibraryPickerView.IsOpen) or nameof(MotionLibraryPickerView.IsBusy))
+        if (e.PropertyName is nameof(MotionLibraryPickerViewModel.IsOpen) or nameof(MotionLibraryPickerViewModel.IsBusy))
         {
             NotifyLocalAuthoringModalStateChanged();
         }
@@ -783,12 +783,12 @@ public sealed partial class CharacterEditorDetailsViewModel : ObservableObject, 
 
     private void OnMotionSetDialogPropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
-        if (e.PropertyName is nameof(MotionSetDialogView.SelectedSet) or
-            nameof(MotionSetDialogView.CanApplySelectedSet) or
-            nameof(MotionSetDialogView.IsSelectedSetDetailsLoading) or
-            nameof(MotionSetDialogView.IsBusy) or
-            nameof(MotionSetDialogView.IsOpen) or
-            nameof(MotionSetDialogView.Scope))
+        if (e.PropertyName is nameof(MotionSetApplyDialogViewModel.SelectedSet) or
+            nameof(MotionSetApplyDialogViewModel.CanApplySelectedSet) or
+            nameof(MotionSetApplyDialogViewModel.IsSelectedSetDetailsLoading) or
+            nameof(MotionSetApplyDialogViewModel.IsBusy) or
+            nameof(MotionSetApplyDialogViewModel.IsOpen) or
+            nameof(MotionSetApplyDialogViewModel.Scope))
         {
             ApplySelectedMotionSetCommand.NotifyCanExecuteChanged();
             OnPropertyChanged(nameof(CanManageSelectedMotionSet));
@@ -798,7 +798,7 @@ public sealed partial class CharacterEditorDetailsViewModel : ObservableObject, 
             OpenSelectedMotionSetDuplicateCommand.NotifyCanExecuteChanged();
         }
 
-        if (e.PropertyName is nameof(MotionSetDialogView.IsOpen) or nameof(MotionSetDialogView.IsBusy))
+        if (e.PropertyName is nameof(MotionSetApplyDialogViewModel.IsOpen) or nameof(MotionSetApplyDialogViewModel.IsBusy))
         {
             NotifyLocalAuthoringModalStateChanged();
         }
