@@ -4,6 +4,7 @@ using Taldevan.Desktop.Features.Characters.Editor.Services;
 using Taldevan.Desktop.Features.Characters.Editor.ViewModels;
 using Taldevan.Desktop.Features.Characters.Models;
 using Taldevan.Desktop.Features.Characters.Services;
+using Taldevan.Desktop.Features.CodexAgent.Models;
 using Taldevan.Desktop.Features.Display.Models;
 using Taldevan.Desktop.Features.Motion.Models;
 
@@ -112,6 +113,59 @@ public sealed class CharacterAuthoringTests : IDisposable
         await store.CompleteAsync(scope, null, operation, CancellationToken.None);
         Assert.Null(await store.LoadAsync(scope, CancellationToken.None));
         await Assert.ThrowsAsync<ArgumentException>(() => store.LoadAsync("../x", CancellationToken.None));
+    }
+
+    [Fact]
+    public async Task LocalLibrary_StartsWithTheDefaultCharacter_AndKeepsCreatedOnesOnDisk()
+    {
+        var root = Path.Combine(_root, "library");
+        var store = new CharacterLibraryStore(root);
+
+        var first = await store.LoadAsync(CancellationToken.None);
+        Assert.Equal(CharacterDefaults.DefaultCharacterId, first.SelectedCharacter.Id);
+        Assert.Equal(LocalAgentDefaults.CharacterSystemPrompt, first.SelectedCharacter.PromptText);
+
+        var vrm = Path.Combine(_root, "mine.vrm");
+        await File.WriteAllTextAsync(vrm, "vrm");
+        var draft = NewDraft();
+        draft.DisplayName = "ミナ";
+        draft.PromptText = "あなたはミナです。";
+        draft.SetVrmPath(vrm);
+        var created = await store.CreateCharacterAsync(draft.ToSaveRequest(), CancellationToken.None);
+
+        var reloaded = await new CharacterLibraryStore(root).LoadAsync(CancellationToken.None);
+        var mina = reloaded.SelectedCharacter;
+        Assert.Equal(created.SelectedCharacter.Id, mina.Id);
+        Assert.Equal(["default", mina.Id], reloaded.State.Order);
+        Assert.Equal("あなたはミナです。", mina.PromptText);
+        Assert.Equal("vrm/character.vrm", mina.Vrm);
+        Assert.Equal("vrm", await File.ReadAllTextAsync(mina.ResolveVrmPath()!));
+
+        var edit = CharacterEditorDraftView.FromProfile(mina, LightingSettings.Default);
+        edit.DisplayName = "ミナ改";
+        var updated = await store.UpdateCharacterAsync(edit.ToSaveRequest(), CancellationToken.None);
+        Assert.Equal("ミナ改", updated.SelectedCharacter.DisplayName);
+        Assert.Equal("vrm/character.vrm", updated.SelectedCharacter.Vrm);
+    }
+
+    [Fact]
+    public async Task LocalLibrary_MovesTheSelectionOnDelete_AndRefusesUnknownIds()
+    {
+        var store = new CharacterLibraryStore(Path.Combine(_root, "library"));
+        var draft = NewDraft();
+        draft.DisplayName = "ミナ";
+        var created = await store.CreateCharacterAsync(draft.ToSaveRequest(), CancellationToken.None);
+        var id = created.SelectedCharacter.Id;
+
+        var voice = Guid.NewGuid();
+        var voiced = await store.SetCharacterVoicepacketAsync(id, voice, CancellationToken.None);
+        Assert.Equal(voice, voiced.SelectedCharacter.VoicepacketId);
+        var afterDelete = await store.DeleteCharacterAsync(id, CancellationToken.None);
+        Assert.Equal(CharacterDefaults.DefaultCharacterId, afterDelete.SelectedCharacter.Id);
+        await Assert.ThrowsAsync<DesktopCharacterException>(() => store.SetSelectedCharacterAsync(id, CancellationToken.None));
+
+        var emptied = await store.DeleteCharacterAsync(CharacterDefaults.DefaultCharacterId, CancellationToken.None);
+        Assert.Equal(CharacterDefaults.DefaultCharacterId, Assert.Single(emptied.Characters).Id);
     }
 
     [Theory]
