@@ -203,7 +203,7 @@ public sealed partial class CharacterEditorDetailsViewModel :
 
         // The preview runs under this motion request's token, so cancelling the request also stops
         // the start.
-        authoring.CancellationToken = motionOperation.Cancellation.Token;
+        authoring = authoring with { CancellationToken = motionOperation.Cancellation.Token };
         var result = await StartCharacterEditorPreviewAsync(
                 vrmPath,
                 RendererModelContextPublishCause.ContinueCurrent,

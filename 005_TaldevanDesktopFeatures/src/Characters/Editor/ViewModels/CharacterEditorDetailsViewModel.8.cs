@@ -505,7 +505,7 @@ public sealed partial class CharacterEditorDetailsViewModel : ObservableObject, 
                     MotionLibraryPicker.MarkPlaying(playingMotionId);
                 }).ConfigureAwait(false);
 
-                var previewOperation = await EnsureCharacterEditorPreviewAsync(motionOperation)
+                var previewOperation = await PlayMotionAsync(motionOperation)
                     .ConfigureAwait(false);
                 if (previewOperation is null)
                 {
