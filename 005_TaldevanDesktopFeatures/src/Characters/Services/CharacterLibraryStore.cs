@@ -127,7 +127,10 @@ public sealed class CharacterLibraryStore : ICharacterLibraryStore
                 profiles.Add(ReadProfile(CharacterDefaults.DefaultCharacterId, warnings)!);
             }
 
-            var selected = profiles.FirstOrDefault(profile => profile.Id == selectedId) ?? profiles[0];
+            // An id that no longer exists falls back to the stored selection, then to the first.
+            var selected = profiles.FirstOrDefault(profile => profile.Id == selectedId)
+                ?? profiles.FirstOrDefault(profile => profile.Id == state.SelectedCharacterId)
+                ?? profiles[0];
             if (state.SelectedCharacterId != selected.Id)
             {
                 state = state with { SelectedCharacterId = selected.Id };
