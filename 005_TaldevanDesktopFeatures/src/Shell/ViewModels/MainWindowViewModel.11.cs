@@ -8,30 +8,17 @@ using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
-using Taldevan.Desktop.Features.AppUpdate;
-using Taldevan.Desktop.Features.AppUpdate.ViewModels;
 using Taldevan.Desktop.Features.Auth.Models;
 using Taldevan.Desktop.Features.Auth.Services;
-using Taldevan.Desktop.Features.Auth.ViewModels;
 using Taldevan.Desktop.Features.Characters.Authoring;
 using Taldevan.Desktop.Features.Characters.Editor.Services;
 using Taldevan.Desktop.Features.Characters.Editor.ViewModels;
-using Taldevan.Desktop.Features.Characters.Inventory.Services;
-using Taldevan.Desktop.Features.Characters.Inventory.Models;
-using Taldevan.Desktop.Features.Characters.Inventory.ViewModels;
-using Taldevan.Desktop.Features.Characters.Library.Models;
 using Taldevan.Desktop.Features.Characters.Library.Services;
 using Taldevan.Desktop.Features.Characters.Library.ViewModels;
-using Taldevan.Desktop.Features.Settings.Backend;
 using Taldevan.Desktop.Features.Characters.Library.Views;
-using Taldevan.Desktop.Features.Characters.Wizard.Services;
 using Taldevan.Desktop.Features.Characters.Wizard.ViewModels;
-using Taldevan.Desktop.Features.CharacterRenderer;
 using Taldevan.Desktop.Features.CharacterRenderer.Models;
 using Taldevan.Desktop.Features.CharacterRenderer.Services;
-using Taldevan.Desktop.Features.CharacterRenderer.ViewModels;
-using Taldevan.Desktop.Features.CharacterRenderer.Views;
-using Taldevan.Desktop.Features.Diagnostics.ViewModels;
 using Taldevan.Desktop.Features.Marketplace.Services;
 using Taldevan.Desktop.Features.Marketplace.ViewModels;
 using Taldevan.Desktop.Features.Marketplace.Views;
@@ -41,11 +28,7 @@ using Taldevan.Desktop.Features.Shell.Views;
 using Taldevan.Desktop.Features.Voice.Services;
 using Taldevan.Desktop.Features.Voice.ViewModels;
 using Taldevan.Desktop.Features.Voice.Views;
-using Taldevan.Desktop.Features.Wizard.Services;
-using Taldevan.Desktop.Features.Wizard.ViewModels;
 using Taldevan.Desktop.Features.Motion.Models;
-using Taldevan.Desktop.Features.WindowAvatar.ViewModels;
-using Taldevan.Desktop.Features.WindowAvatar.Views;
 using FluentIcons.Common;
 using System.Collections.Generic;
 using System.Collections.Concurrent;
@@ -248,15 +231,6 @@ public partial class MainWindowViewModel : ObservableObject, IShellNavigator, IU
         return DaldalixDesktopProduct.AreDebugToolsEnabled();
     }
 
-    [ObservableProperty]
-    public partial AppThemeModeOptionView SelectedAppThemeModeOption { get; set; }
-
-    [ObservableProperty]
-    public partial string AppThemeModeDescription { get; set; }
-
-    [ObservableProperty]
-    public partial bool ReduceMotion { get; set; }
-
     /// <summary>
     /// Each Is*Screen flag derives from this value, so they are re-notified whenever the selected
     /// settings screen changes.
@@ -269,22 +243,7 @@ public partial class MainWindowViewModel : ObservableObject, IShellNavigator, IU
     public partial SettingsScreenKind SelectedSettingsScreen { get; set; } = SettingsScreenKind.Top;
 
     [ObservableProperty]
-    public partial bool IsCharacterWizardLayerEntering { get; set; }
-
-    [ObservableProperty]
-    public partial string EndpointText { get; set; }
-
-    [ObservableProperty]
-    public partial string StatusMessage { get; set; } = "接続先は未設定です。";
-
-    [ObservableProperty]
     public partial NotificationType StatusType { get; set; } = NotificationType.Information;
-
-    [ObservableProperty]
-    public partial string AuthoringInterruptionToastMessage { get; set; } = "保存前の設定があります。";
-
-    [ObservableProperty]
-    public partial bool IsAuthoringInterruptionToastVisible { get; set; }
 
     /// <summary>
     /// A non-null dialog both opens the interruption dialog and turns on the character dialog blur,
@@ -295,21 +254,6 @@ public partial class MainWindowViewModel : ObservableObject, IShellNavigator, IU
     [NotifyPropertyChangedFor(nameof(IsCharacterDialogBlurActive))]
     public partial CharacterEditorDialogView? ActiveAuthoringInterruptionDialog { get; set; }
 
-    [ObservableProperty]
-    public partial bool IsAuthoringInterruptionDialogBusy { get; set; }
-
-    [ObservableProperty]
-    public partial string AuthStatusText { get; set; }
-
-    [ObservableProperty]
-    public partial string AuthUserText { get; set; }
-
-    [ObservableProperty]
-    public partial string AuthDisplayName { get; set; } = "未ログイン";
-
-    [ObservableProperty]
-    public partial string AuthAvatarInitials { get; set; } = "?";
-
     /// <summary>
     /// The image and fallback flags derive from this value. Setting it to null shows the initials
     /// again.
@@ -318,27 +262,4 @@ public partial class MainWindowViewModel : ObservableObject, IShellNavigator, IU
     [NotifyPropertyChangedFor(nameof(HasAuthAvatarImage))]
     [NotifyPropertyChangedFor(nameof(IsAuthAvatarFallbackVisible))]
     public partial Bitmap? AuthAvatarImageSource { get; set; }
-
-    [ObservableProperty]
-    public partial string AuthActionText { get; set; }
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsLoginActionVisible))]
-    public partial bool IsAuthenticated { get; set; }
-
-    [ObservableProperty]
-    public partial bool IsAuthSessionRestoring { get; set; }
-
-    [ObservableProperty]
-    public partial bool IsLoginInProgress { get; set; }
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsWelcomeNoticeVisible))]
-    public partial string WelcomeNoticeText { get; set; }
-
-    [ObservableProperty]
-    public partial bool IsAccountMenuOpen { get; set; }
-
-    [ObservableProperty]
-    public partial bool IsAuthActionEnabled { get; set; }
 }

@@ -10,67 +10,25 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
-using Taldevan.Desktop.Features.Settings;
-using Taldevan.Desktop.Features.Accounts.Application;
 using Taldevan.Desktop.Features.Characters.Authoring;
-using Taldevan.Desktop.Features.Characters.Editor.Dtos;
-using Taldevan.Desktop.Features.Characters.Editor.Models;
 using Taldevan.Desktop.Features.Characters.Editor.ViewModels;
 using Taldevan.Desktop.Features.Characters.Editor.Services;
-using Taldevan.Desktop.Features.Characters.Library.Services.LocalImport;
-using Taldevan.Desktop.Features.Characters.Library.Services.Catalog;
 using Taldevan.Desktop.Features.Characters.Library.ViewModels;
-using Taldevan.Desktop.Features.Characters.Library.Models;
 using Taldevan.Desktop.Features.Characters.Library.Services;
-using Taldevan.Desktop.Features.Characters.Shared.ViewModels;
 using Taldevan.Desktop.Features.Diagnostics.Models;
 using Taldevan.Desktop.Features.Diagnostics.Services;
-using Taldevan.Desktop.Features.Diagnostics.ViewModels;
-using Taldevan.Desktop.Features.Shell.ViewModels.Hierarchy;
-using Taldevan.Desktop.Features.Shell.ViewModels.Insights;
-using Taldevan.Desktop.Features.Shell.ViewModels.Onboarding;
-using Taldevan.Desktop.Features.Shell.ViewModels.Settings;
-using Taldevan.Desktop.Features.Shell.ViewModels.Dashboard;
-using Taldevan.Desktop.Features.Shell.ViewModels.WorkChat;
 using Taldevan.Desktop.Features.Shell.Models;
 using Taldevan.Desktop.Features.Shell.Ports;
 using Taldevan.Desktop.Features.Shell.Services;
-using Taldevan.Desktop.Features.Shell.Services.Dashboard;
-using Taldevan.Desktop.Features.Shell.Services.Insights;
-using Taldevan.Desktop.Features.Shell.Services.Onboarding;
-using Taldevan.Desktop.Features.Shell.Services.Voicepacket;
-using Taldevan.Desktop.Features.Shell.Services.Updates;
 using Taldevan.Desktop.Features.Shell.WindowOrchestration.Docking;
-using Taldevan.Desktop.Services.Diagnostics;
-using Taldevan.Desktop.Services.Settings;
-using Taldevan.Desktop.Features.ToolCalling;
-using Taldevan.Desktop.Features.Shell.Voicepackets.Application;
-using Taldevan.Desktop.Features.Shell.Voicepackets.Domain;
 using Taldevan.Desktop.Features.Voice.Models;
 using Taldevan.Desktop.Features.Voice.Services;
-using Taldevan.Desktop.Features.CharacterCreation.Models;
-using Taldevan.Desktop.Features.CharacterCreation.Services;
-using Taldevan.Desktop.Gui.Services;
-using Taldevan.Desktop.Gui.UnityBridge;
-using Taldevan.Desktop.Services;
-using Taldevan.Desktop.Services.Updates;
-using Taldevan.Desktop.Services.VoiceInput;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using LiveMarkdown.Avalonia;
 using Microsoft.Win32;
 using FluentIcons.Avalonia;
 using FluentIcons.Common;
-using Taldevan.Shared.Characters;
-using Taldevan.Desktop.Features.Shell.WorkChat.Application;
-using Taldevan.Shared.BackendDesktop.Contracts;
-using Taldevan.Shared.BackendDesktop.Http;
-using Taldevan.Shared.BackendDesktop.Models;
-using Taldevan.Shared.BackendDesktop.Services;
-using Taldevan.Shared.DesktopUnity.Runtime;
-using Taldevan.Desktop.Features.Shell.ViewModels.WorkspaceHierarchy;
-using Taldevan.Desktop.Features.Shell.WorkspaceHistory.Infrastructure;
-using Taldevan.Desktop.Features.Shell.WorkspaceHistory.ViewModels;
 
 namespace Taldevan.Desktop.Features.Shell.ViewModels;
 
@@ -84,27 +42,6 @@ public partial class MainWindowViewModel : ObservableObject,
     IAuthoringInterruptionGuard,
     IAsyncDisposable
 {
-    [ObservableProperty]
-    private double _lightingKeyElevationDegrees;
-
-    [ObservableProperty]
-    private double _lightingWarmth;
-
-    [ObservableProperty]
-    private double _lightingFill;
-
-    [ObservableProperty]
-    private double _lightingSkyStrength;
-
-    [ObservableProperty]
-    private double _lightingGroundStrength;
-
-    [ObservableProperty]
-    private double _lightingSkyWarmthOffset;
-
-    [ObservableProperty]
-    private double _lightingGroundWarmthOffset;
-
     /// <summary>
     /// Upload consent feeds whether the analytics toggle is enabled and the external delivery
     /// status text.
@@ -114,10 +51,6 @@ public partial class MainWindowViewModel : ObservableObject,
     [NotifyPropertyChangedFor(nameof(DiagnosticsExternalDeliveryStatusText))]
     private bool _isDiagnosticsUploadEnabled;
 
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(DiagnosticsExternalDeliveryStatusText))]
-    private bool _isProductAnalyticsEnabled;
-
     /// <summary>
     /// While a save is in progress, the analytics setting reports itself as unavailable through its
     /// dependent property.
@@ -126,9 +59,6 @@ public partial class MainWindowViewModel : ObservableObject,
     [NotifyPropertyChangedFor(nameof(IsProductAnalyticsSettingEnabled))]
     private bool _isDiagnosticsSettingsSaving;
 
-    [ObservableProperty]
-    private bool _isNativeDumpPromptEnabled;
-
     /// <summary>
     /// An open deletion confirmation also turns on the character dialog blur.
     /// </summary>
@@ -136,33 +66,6 @@ public partial class MainWindowViewModel : ObservableObject,
     [NotifyPropertyChangedFor(nameof(IsDiagnosticsDataDeletionConfirmationOpen))]
     [NotifyPropertyChangedFor(nameof(IsCharacterDialogBlurActive))]
     private DiagnosticsDataDeletionConfirmationView? _activeDiagnosticsDataDeletionConfirmation;
-
-    [ObservableProperty]
-    private bool _isDiagnosticsDataDeletionConfirmationBusy;
-
-    /// <summary>
-    /// Text and error flag together decide which feedback line shows, so each of them raises both
-    /// visibility properties.
-    /// </summary>
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsQueuedTelemetryClearFeedbackSuccessVisible))]
-    [NotifyPropertyChangedFor(nameof(IsQueuedTelemetryClearFeedbackErrorVisible))]
-    private string _queuedTelemetryClearFeedbackText;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsQueuedTelemetryClearFeedbackSuccessVisible))]
-    [NotifyPropertyChangedFor(nameof(IsQueuedTelemetryClearFeedbackErrorVisible))]
-    private bool _queuedTelemetryClearFeedbackIsError;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsLocalDiagnosticRecordsClearFeedbackSuccessVisible))]
-    [NotifyPropertyChangedFor(nameof(IsLocalDiagnosticRecordsClearFeedbackErrorVisible))]
-    private string _localDiagnosticRecordsClearFeedbackText;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsLocalDiagnosticRecordsClearFeedbackSuccessVisible))]
-    [NotifyPropertyChangedFor(nameof(IsLocalDiagnosticRecordsClearFeedbackErrorVisible))]
-    private bool _localDiagnosticRecordsClearFeedbackIsError;
 
     partial void OnSelectedAppThemeModeOptionChanged(AppThemeModeOptionView value)
     {

@@ -7,8 +7,6 @@ using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Taldevan.Shared.Protocol;
-using Taldevan.Desktop.Constants;
 using Taldevan.Desktop.Features.Auth.Models;
 using Taldevan.Desktop.Features.CharacterRenderer.Models;
 using Taldevan.Desktop.Features.CharacterRenderer.Services;
@@ -20,53 +18,13 @@ using Taldevan.Desktop.Features.Characters.Library.ViewModels;
 using Taldevan.Desktop.Features.Characters.Models;
 using Taldevan.Desktop.Features.Diagnostics.Models;
 using Taldevan.Desktop.Features.Diagnostics.Services;
-using Taldevan.Desktop.Features.Chat.Models;
-using Taldevan.Desktop.Features.Chat.Services;
-using Taldevan.Desktop.Features.ChatTargets.Models;
-using Taldevan.Desktop.Features.ChatTargets.ViewModels;
-using Taldevan.Desktop.Features.Desktop.Services;
-using Taldevan.Desktop.Features.Desktop.ViewModels;
 using Taldevan.Desktop.Features.Motion.Models;
 using Taldevan.Desktop.Features.Motion.Services;
-using Taldevan.Desktop.Features.Network.Models;
-using Taldevan.Desktop.Features.Network.Services;
 using Taldevan.Desktop.Features.Shell.Ports;
-using Taldevan.Desktop.Features.SoundEditor.ViewModels;
-using Taldevan.Desktop.Features.Support.ViewModels;
-using Taldevan.Desktop.Features.Support.Services;
-using Taldevan.Desktop.Features.Tts.Models;
-using Taldevan.Desktop.Features.Tts.Services;
-using Taldevan.Desktop.Features.Updates;
 using Taldevan.Desktop.Features.Updates.Models;
 using Taldevan.Desktop.Features.Voice.Services;
-using Taldevan.Desktop.Features.Workspace.Models;
-using Taldevan.Desktop.Features.Support.Models;
-using Taldevan.Desktop.Features.Expressions.Models;
-using Taldevan.Desktop.Features.Expressions.Services;
-using Taldevan.Desktop.Features.Expressions.Template;
-using Taldevan.Desktop.Features.Expressions.ViewModels;
-using Taldevan.Desktop.Features.Accounts.Services;
-using Taldevan.Desktop.Features.AutonomousWork.Models;
-using Taldevan.Desktop.Features.AutonomousWork.Services;
-using Taldevan.Desktop.Features.AutonomousWork.Services.CharacterControl;
-using Taldevan.Desktop.Features.AutonomousWork.Services.Tools;
-using Taldevan.Desktop.Features.AutonomousWork.Services.Workspace;
-using Taldevan.Desktop.Features.AutonomousWork.ViewModels;
-using Taldevan.Desktop.Features.Shell.WindowOrchestration.Display;
 using Taldevan.Desktop.Features.Shell.WindowOrchestration.Docking;
 using Taldevan.Desktop.Features.Shell.Models;
-using Taldevan.Desktop.Features.Workspace.ViewModels;
-using Taldevan.Desktop.Presentation.Assets;
-using Taldevan.Desktop.Features.Characters.Transfer.Models;
-using Taldevan.Desktop.Features.Characters.Transfer.Services;
-using Taldevan.Desktop.Features.Voicepackets.Services;
-using Taldevan.Desktop.Features.TextToSpeech.ViewModels;
-using Taldevan.Desktop.Features.SoundEditor.Composer.Project;
-using Taldevan.Desktop.Features.SoundEditor.Composer.SoundFlow;
-using Taldevan.Desktop.Features.SoundEditor.Models;
-using Taldevan.Desktop.Platform.Clipboard;
-using Taldevan.Desktop.Platform.Windowing;
-using Taldevan.Desktop.Features.WorkbenchOperations.ViewModels;
 
 namespace Taldevan.Desktop.Features.Shell.ViewModels;
 
@@ -79,7 +37,6 @@ public partial class MainWindowViewModel : ObservableObject, IShellNavigator,
     IAuthoringInterruptionGuard,
     IAsyncDisposable
 {
-    private readonly partial record struct PhysicalDragPresentationChange;
 
     private sealed class RendererDomCaptureLease : IPhysicalDragCaptureLease
     {

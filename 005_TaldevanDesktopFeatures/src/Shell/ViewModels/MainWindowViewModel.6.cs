@@ -8,61 +8,25 @@ using Avalonia.Controls.Shapes;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
-using Taldevan.Desktop.Features.Backend;
-using Taldevan.Desktop.Features.Backend.Auth.Models;
-using Taldevan.Desktop.Features.Characters.Library;
-using Taldevan.Desktop.Features.Characters.Library.Contracts;
-using Taldevan.Desktop.Features.Characters.Library.Models;
 using Taldevan.Desktop.Features.Characters.Library.Services;
 using Taldevan.Desktop.Features.CharacterRenderer.Services;
 using Taldevan.Desktop.Features.CharacterRenderer.Models;
-using Taldevan.Desktop.Features.Chat.Controls;
-using Taldevan.Desktop.Features.Chat.Models;
-using Taldevan.Desktop.Features.Chat.Models.UiPatch;
-using Taldevan.Desktop.Features.Chat.Services;
-using Taldevan.Desktop.Features.Chat.ViewModels;
 using Taldevan.Desktop.Features.Characters.Editor.ViewModels;
 using Taldevan.Desktop.Features.Characters.Editor.Services;
 using Taldevan.Desktop.Features.Characters.Authoring;
-using Taldevan.Desktop.Features.Characters.Pickup.Services;
-using Taldevan.Desktop.Features.Characters.Preview.Services;
-using Taldevan.Desktop.Features.Characters.Storage;
-using Taldevan.Desktop.Features.Display;
 using Taldevan.Desktop.Features.Display.Models;
 using Taldevan.Desktop.Features.Display.Services;
-using Taldevan.Desktop.Features.DesktopCapture.Models;
-using Taldevan.Desktop.Features.DesktopCapture.Services;
-using Taldevan.Desktop.Features.ProactiveDecision.Models;
-using Taldevan.Desktop.Features.ProactiveDecision.Services;
-using Taldevan.Desktop.Features.PostTurnAgent.Diagnostics;
-using Taldevan.Desktop.Features.PostTurnAgent.Services;
-using Taldevan.Desktop.Features.IncrementalVoiceContext.Diagnostics;
-using Taldevan.Desktop.Features.RollingVoiceMemory.Services;
-using Taldevan.Desktop.Features.Scrapbook.Capture;
-using Taldevan.Desktop.Features.Scrapbook.Services;
-using Taldevan.Desktop.Features.Scrapbook.ViewModels;
 using FluentIcons.Avalonia.Fluent;
 using Taldevan.Desktop.Features.Shell.Ports;
 using Taldevan.Desktop.Features.Shell.Services;
-using Taldevan.Desktop.Features.Shell.WindowOrchestration.Observers;
-using Taldevan.Desktop.Features.Shell.WindowOrchestration.Os;
-using Taldevan.Desktop.Features.Shell.WindowOrchestration.Diagnostics;
 using Taldevan.Desktop.Features.Shell.WindowOrchestration.Docking;
-using Taldevan.Desktop.Features.Shell.WindowOrchestration.Layout;
 using Taldevan.Desktop.Features.Shell.WindowOrchestration.Services;
 using Taldevan.Desktop.Features.Motion.Models;
 using Taldevan.Desktop.Features.Motion.Services;
-using Taldevan.Desktop.Features.Voice.Playback;
 using Taldevan.Desktop.Features.Voice.Services;
-using Taldevan.Desktop.Features.WakeWord.Models;
-using Taldevan.Desktop.Features.WakeWord.Services;
 using Taldevan.Desktop.Features.Characters.Models;
-using Taldevan.Desktop.Features.Desktop;
 using DesktopUnity = Taldevan.Shared.DesktopUnity;
 using Taldevan.Shared.DesktopUnity.Models;
-using Taldevan.Shared.Character.Models;
-using Taldevan.Shared.StructuredJson;
-using Taldevan.Shared.Vrm;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using System;
@@ -82,36 +46,6 @@ namespace Taldevan.Desktop.Features.Shell.ViewModels;
 
 public partial class MainWindowViewModel : ObservableObject, IShellNavigator, IUserNotificationService, IVoicepacketAuthService, ICharacterPreviewHost, ICharacterStageService, ICharacterAuthoringCoordinator, IAuthoringInterruptionGuard, IAsyncDisposable
 {
-    private readonly IUiDispatcher _uiDispatcher;
-    private readonly CharacterRendererSession _renderer;
-    private readonly BodyMotionOrchestrator _bodyMotion;
-    private readonly DragReleaseTransactionCoordinator _dragReleaseTransactions;
-    private readonly RendererModelContextHost _modelContextHost;
-    private MainWindowViewModel.PhysicalDragPresentation _physicalDragPresentation;
-    private MainWindowViewModel.PendingDesktopStableConvergence _pendingDesktopStableConvergence;
-    private bool _isDesktopGroundingWindowReady;
-    private int _playIdleWhenVrmLoaded;
-    private long? _pendingDesktopModelContextLifecycleVersion;
-    private long _desktopDisplayAttemptVersion;
-    private long _latestClaimedDesktopDisplayAttemptVersion;
-    private long _desktopDisplayClosureVersion;
-    private long _desktopDisplayLifecycleVersion;
-    private long _desktopDisplayLaunchVersion;
-    private RendererMotionSourceActivation _latestDesktopMotionSourceActivation;
-    private RendererMotionSourceActivationId? _lastCommittedDesktopMotionSourceActivationId;
-    private long? _lastCommittedDesktopMotionSourceLifecycleVersion;
-    private readonly PhysicalDragSessionCoordinator _physicalDragSessions;
-    private readonly object _physicalDragBeginGate;
-    private readonly object _desktopModelContextGate;
-    private readonly object _desktopActivationLifecycleGate;
-    private readonly ChatPresentationRequestCoordinator _chatPresentationRequests;
-    private int _desktopDisplayIntentActive;
-    private CameraFramingSettings _activeCameraSettings;
-    private CharacterLightingSettings _activeLightingSettings;
-    private CharacterPettingSettings _activePettingSettings;
-
-    public CharacterEditorDetailsViewModel CharacterEditor { get; }
-
     private void ApplyRendererTransportReset(CharacterRendererTarget target, EndpointResetOperationSnapshot reset, DragCompletionKey? expectedReleaseKey, StableConvergenceKey? expectedStableKey)
     {
         if (expectedReleaseKey is { } releaseKey)

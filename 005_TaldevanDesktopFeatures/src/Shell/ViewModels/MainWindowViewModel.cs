@@ -1,10 +1,8 @@
 using Taldevan.Desktop.Features.CharacterPreview.Models;
-using Taldevan.Desktop.Features.CharacterPreview.ViewModels;
 using Taldevan.Desktop.Features.Characters.Editor.ViewModels;
 using Taldevan.Desktop.Features.CharacterRenderer.Models;
 using Taldevan.Desktop.Features.CodexAgent.Models;
 using Taldevan.Desktop.Features.Diagnostics.Models;
-using Taldevan.Desktop.Features.Diagnostics.ViewModels;
 using Taldevan.Desktop.Features.Shell.Debug;
 using Taldevan.Desktop.Features.Shell.ViewModels;
 using Taldevan.Desktop.Features.Updates.ViewModels;
@@ -137,34 +135,16 @@ public partial class MainWindowViewModel : ObservableObject, Taldevan.Desktop.Fe
     private CharacterPreviewBounds? _previewBounds;
 
     private HomeScreenKind _selectedHomeScreen;
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsSettingsTopScreen))]
-    [NotifyPropertyChangedFor(nameof(IsVadSettingsScreen))]
-    [NotifyPropertyChangedFor(nameof(IsUpdateSettingsScreen))]
-    [NotifyPropertyChangedFor(nameof(IsDiagnosticsSettingsScreen))]
-    private SettingsScreenKind _selectedSettingsScreen;
     [ObservableProperty] private bool _isCharacterWizardLayerEntering;
     [ObservableProperty] private string _endpointText;
-    [ObservableProperty] private NotificationType _statusType;
     [ObservableProperty] private bool _isAuthoringInterruptionToastVisible;
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsAuthoringInterruptionDialogOpen))]
-    [NotifyPropertyChangedFor(nameof(IsCharacterDialogBlurActive))]
-    private CharacterEditorDialogView? _activeAuthoringInterruptionDialog;
     [ObservableProperty] private bool _isAuthoringInterruptionDialogBusy;
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(HasAuthAvatarImage))]
-    [NotifyPropertyChangedFor(nameof(IsAuthAvatarFallbackVisible))]
-    private Bitmap? _authAvatarImageSource;
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsLoginActionVisible))]
     private bool _isAuthenticated;
     [ObservableProperty] private bool _isLoginInProgress;
     [ObservableProperty] private bool _isAccountMenuOpen;
     [ObservableProperty] private bool _isDebugUpdateNoticeVisible;
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsActiveChatSurfaceVisible))]
-    private bool _isWorkAssistantCharacter;
     [ObservableProperty] private double _voiceInputLevel;
     [ObservableProperty] private double _voiceInputMeterValue;
     [ObservableProperty] private bool _isVoiceListening;
@@ -173,9 +153,6 @@ public partial class MainWindowViewModel : ObservableObject, Taldevan.Desktop.Fe
     [ObservableProperty] private bool _isVoiceInterruptAvailable;
     [ObservableProperty] private bool _isCharacterResponding;
     [ObservableProperty] private bool _isWorkRunning;
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsActiveChatSurfaceVisible))]
-    private bool _isChatOverlayVisible;
     private bool _isWorkChatWindowVisible;
     [ObservableProperty] private bool _isCharacterDisplayActive;
     [ObservableProperty] private string? _activeCharacterId;
@@ -184,29 +161,13 @@ public partial class MainWindowViewModel : ObservableObject, Taldevan.Desktop.Fe
     [ObservableProperty] private double _windowWidth;
     [ObservableProperty] private double _windowHeight;
     [ObservableProperty] private bool _isMoveWindowArmed;
-    [ObservableProperty] private double _cameraDistance;
-    [ObservableProperty] private double _cameraTargetHeight;
 
     private bool _isLoadingDiagnosticsSettings;
     private NativeDumpConsentPreference _nativeDumpPreference;
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsProductAnalyticsSettingEnabled))]
-    [NotifyPropertyChangedFor(nameof(DiagnosticsExternalDeliveryStatusText))]
-    private bool _isDiagnosticsUploadEnabled;
-
-    [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(DiagnosticsExternalDeliveryStatusText))]
     private bool _isProductAnalyticsEnabled;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsProductAnalyticsSettingEnabled))]
-    private bool _isDiagnosticsSettingsSaving;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsDiagnosticsDataDeletionConfirmationOpen))]
-    [NotifyPropertyChangedFor(nameof(IsCharacterDialogBlurActive))]
-    private DiagnosticsDataDeletionConfirmationView? _activeDiagnosticsDataDeletionConfirmation;
 
     [ObservableProperty]
     private bool _isDiagnosticsDataDeletionConfirmationBusy;

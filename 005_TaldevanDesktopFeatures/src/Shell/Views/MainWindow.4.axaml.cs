@@ -9,24 +9,18 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using Taldevan.Desktop.Features.Account.Models;
-using Taldevan.Desktop.Features.Async;
 using Taldevan.Desktop.Features.Shell.Models;
 using Taldevan.Desktop.Features.Shell.Services;
 using Taldevan.Desktop.Features.Shell.ViewModels;
 using Taldevan.Desktop.Features.Shell.WindowOrchestration.Services;
 using Taldevan.Desktop.Features.Shell.WindowOrchestration.Views;
-using Taldevan.Desktop.Features.Ui.Localization;
-using Taldevan.Desktop.Features.VersionUpload.Views;
 using Taldevan.Desktop.Features.Voice.Models;
 using Taldevan.Desktop.Features.Voice.Services;
-using Taldevan.Shared.Shell;
 
 namespace Taldevan.Desktop.Features.Shell.Views;
 
 public partial class MainWindow : Window
 {
-    private static readonly TimeSpan NativeWindowLandingReadbackRetryDelay = TimeSpan.FromMilliseconds(16);
     private static readonly TimeSpan ApplicationShutdownTimeout = TimeSpan.FromSeconds(5);
     private static readonly TimeSpan TaskbarControlsRefreshInterval = TimeSpan.FromSeconds(1);
     private static readonly TimeSpan TaskbarControlsRefreshTimeout = TimeSpan.FromSeconds(2);

@@ -10,8 +10,6 @@ namespace Taldevan.Desktop.Features.Shell.Views;
 
 public partial class SettingsTopView : UserControl
 {
-    public SettingsTopView() { InitializeComponent(); }
-
     private static readonly IDataTemplate LabelItemTemplate = CenteredTextTemplate("Label", trim: false);
 
     private static readonly IDataTemplate DisplayNameItemTemplate = CenteredTextTemplate("DisplayName", trim: false);
