@@ -200,10 +200,10 @@ public sealed partial class AudioDeviceSettingsViewModel : ObservableObject
         // possible disconnected placeholder. The system default entry is always first.
         var options = new List<AudioDeviceOptionView>(snapshot.Microphones.Count + 2)
         {
-            new(AudioDeviceSelectionMode.SystemDefault, SystemDefaultOptionLabel, string.Empty, string.Empty, null, isAvailable: true)
+            new(AudioDeviceSelectionMode.SystemDefault, SystemDefaultOptionLabel, string.Empty, string.Empty, null, IsAvailable: true)
         };
         options.AddRange(snapshot.Microphones.Select(device =>
-            new AudioDeviceOptionView(AudioDeviceSelectionMode.SpecificDevice, FormatPhysicalDeviceLabel(device.Label, device.IsDefault), device.DeviceId, string.Empty, null, isAvailable: true)));
+            new AudioDeviceOptionView(AudioDeviceSelectionMode.SpecificDevice, FormatPhysicalDeviceLabel(device.Label, device.IsDefault), device.DeviceId, string.Empty, null, IsAvailable: true)));
 
         // A specific device that is configured but absent from the list gets a placeholder marked
         // unavailable. This keeps the combo box showing the saved choice instead of null, and a
@@ -218,7 +218,7 @@ public sealed partial class AudioDeviceSettingsViewModel : ObservableObject
                 snapshot.SelectedMicrophoneDeviceId,
                 string.Empty,
                 null,
-                isAvailable: false));
+                IsAvailable: false));
         }
 
         IncrementalCollectionSync.Apply(_microphoneOptions, options);
@@ -228,7 +228,7 @@ public sealed partial class AudioDeviceSettingsViewModel : ObservableObject
     {
         var options = new List<AudioDeviceOptionView>(snapshot.Speakers.Count + 2)
         {
-            new(AudioDeviceSelectionMode.SystemDefault, SystemDefaultOptionLabel, string.Empty, string.Empty, null, isAvailable: true)
+            new(AudioDeviceSelectionMode.SystemDefault, SystemDefaultOptionLabel, string.Empty, string.Empty, null, IsAvailable: true)
         };
         options.AddRange(snapshot.Speakers.Select(device =>
             new AudioDeviceOptionView(
@@ -237,7 +237,7 @@ public sealed partial class AudioDeviceSettingsViewModel : ObservableObject
                 string.Empty,
                 device.DeviceName,
                 device.NameOrdinal,
-                isAvailable: true)));
+                IsAvailable: true)));
 
         // With no configured ordinal, any option with the same name counts as present. With an
         // ordinal, it must match too; otherwise a placeholder is added.
@@ -251,7 +251,7 @@ public sealed partial class AudioDeviceSettingsViewModel : ObservableObject
                 string.Empty,
                 snapshot.SelectedSpeakerDeviceName,
                 snapshot.SelectedSpeakerDeviceNameOrdinal,
-                isAvailable: false));
+                IsAvailable: false));
         }
 
         IncrementalCollectionSync.Apply(_speakerOptions, options);

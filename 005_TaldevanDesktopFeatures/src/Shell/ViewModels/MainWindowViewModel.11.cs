@@ -75,7 +75,7 @@ public partial class MainWindowViewModel : ObservableObject, IShellNavigator, IU
         {
             // Index 2 places the marketplace entry after characters and voices and before
             // settings, so settings always stays last.
-            navigationItems.Insert(2, new HomeNavigationItemView("マーケット", Symbol.Storefront, HomeScreenKind.Marketplace));
+            navigationItems.Insert(2, new HomeNavigationItemView("マーケット", Symbol.BuildingShop, HomeScreenKind.Marketplace));
         }
 
         return navigationItems;

@@ -67,6 +67,32 @@ public partial class MainWindowViewModel : ObservableObject,
     [NotifyPropertyChangedFor(nameof(IsCharacterDialogBlurActive))]
     private DiagnosticsDataDeletionConfirmationView? _activeDiagnosticsDataDeletionConfirmation;
 
+    /// <summary>
+    /// The analytics toggle can be changed only while upload consent is on and no save is running.
+    /// </summary>
+    public bool IsProductAnalyticsSettingEnabled => IsDiagnosticsUploadEnabled && !IsDiagnosticsSettingsSaving;
+
+    public string DiagnosticsExternalDeliveryStatusText => (IsDiagnosticsUploadEnabled, IsProductAnalyticsEnabled) switch
+    {
+        (true, true) => "診断データと利用状況データを送信します。",
+        (true, false) => "診断データのみ送信します。",
+        _ => "外部への送信は行いません。"
+    };
+
+    public bool IsDiagnosticsDataDeletionConfirmationOpen => ActiveDiagnosticsDataDeletionConfirmation is not null;
+
+    public bool IsQueuedTelemetryClearFeedbackSuccessVisible =>
+        !string.IsNullOrEmpty(QueuedTelemetryClearFeedbackText) && !QueuedTelemetryClearFeedbackIsError;
+
+    public bool IsQueuedTelemetryClearFeedbackErrorVisible =>
+        !string.IsNullOrEmpty(QueuedTelemetryClearFeedbackText) && QueuedTelemetryClearFeedbackIsError;
+
+    public bool IsLocalDiagnosticRecordsClearFeedbackSuccessVisible =>
+        !string.IsNullOrEmpty(LocalDiagnosticRecordsClearFeedbackText) && !LocalDiagnosticRecordsClearFeedbackIsError;
+
+    public bool IsLocalDiagnosticRecordsClearFeedbackErrorVisible =>
+        !string.IsNullOrEmpty(LocalDiagnosticRecordsClearFeedbackText) && LocalDiagnosticRecordsClearFeedbackIsError;
+
     partial void OnSelectedAppThemeModeOptionChanged(AppThemeModeOptionView value)
     {
         // Nothing is saved while settings are being applied from storage, when the selection is

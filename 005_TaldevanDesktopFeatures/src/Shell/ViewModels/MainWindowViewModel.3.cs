@@ -674,6 +674,14 @@ public partial class MainWindowViewModel : ObservableObject,
         }
     }
 
+    private void UpdateNavigationSelection()
+    {
+        foreach (var item in NavigationItems)
+        {
+            item.IsSelected = item.Target == SelectedHomeScreen;
+        }
+    }
+
     public bool IsCharactersScreen => SelectedHomeScreen == HomeScreenKind.Characters;
 
     public bool IsWorkChatScreen => SelectedHomeScreen == HomeScreenKind.WorkChat;

@@ -1,0 +1,3 @@
+namespace Taldevan.Desktop.Features.Shell.ViewModels;
+
+public sealed record AppThemeModeOptionView(string DisplayName, string Description, string Mode);

@@ -1,0 +1,7 @@
+namespace Taldevan.Desktop.Features.Shell.ViewModels;
+
+public enum DesktopModelContextSubmissionOutcome
+{
+    Accepted,
+    Rejected
+}

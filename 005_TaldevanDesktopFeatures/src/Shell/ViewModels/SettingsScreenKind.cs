@@ -1,0 +1,9 @@
+namespace Taldevan.Desktop.Features.Shell.ViewModels;
+
+public enum SettingsScreenKind
+{
+    Top,
+    Vad,
+    Update,
+    Diagnostics
+}
