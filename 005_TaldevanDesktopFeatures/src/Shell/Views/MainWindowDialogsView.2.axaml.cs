@@ -42,14 +42,14 @@ public partial class MainWindowDialogsView : UserControl
         };
         title.Classes.Add("taldevan-section-title");
         // Bindings use string paths against an untyped object context, so Label, IsAssistant,
-        // RoleLabel and Text are resolved by reflection at runtime.
+        // Speaker and Text are resolved by reflection at runtime.
         title.Bind(TextBlock.TextProperty, new Binding("Label"));
         border.Child = title;
 
         return border;
     });
 
-    internal static readonly FuncDataTemplate<object> SystemPromptPreviewMessageTemplate = new((_, _) =>
+    public static readonly FuncDataTemplate<object> SystemPromptPreviewMessageTemplate = new((_, _) =>
     {
         var bubble = new ChatBubble
         {
@@ -69,7 +69,7 @@ public partial class MainWindowDialogsView : UserControl
 
         var roleLabel = new TextBlock();
         panel.Children.Add(roleLabel);
-        roleLabel.Bind(TextBlock.TextProperty, new Binding("RoleLabel"));
+        roleLabel.Bind(TextBlock.TextProperty, new Binding("Speaker"));
         roleLabel.Classes.Add("taldevan-chat-item-label");
         roleLabel.Bind(TextBlock.ForegroundProperty, roleLabel.GetResourceObservable("TaldevanBrushTextSoft"));
 
