@@ -5,19 +5,19 @@ namespace Taldevan.Desktop.Features.Shell.ViewModels;
 
 public sealed partial class HomeNavigationItemView : ObservableObject
 {
-    public HomeNavigationItemView(string label, Symbol icon, HomeScreenKind target)
+    public HomeNavigationItemView(string label, Symbol symbol, HomeScreenKind target)
     {
         Label = label;
-        Icon = icon;
+        Symbol = symbol;
         Target = target;
     }
 
     public string Label { get; }
 
-    public Symbol Icon { get; }
+    public Symbol Symbol { get; }
 
     public HomeScreenKind Target { get; }
 
     [ObservableProperty]
-    private bool isSelected;
+    private bool active;
 }

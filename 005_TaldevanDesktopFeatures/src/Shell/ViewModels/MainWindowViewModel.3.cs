@@ -678,7 +678,7 @@ public partial class MainWindowViewModel : ObservableObject,
     {
         foreach (var item in NavigationItems)
         {
-            item.IsSelected = item.Target == SelectedHomeScreen;
+            item.Active = item.Target == SelectedHomeScreen;
         }
     }
 

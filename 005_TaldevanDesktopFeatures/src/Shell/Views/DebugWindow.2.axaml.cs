@@ -80,15 +80,15 @@ public partial class DebugWindow : Window
     {
         var button = new Button { Margin = new Thickness(0, 0, 8, 8) };
         button.Classes.Add("lighting-preset");
-        // The "active" class follows IsActive, so styles for lighting-preset can highlight the
+        // The "active" class follows IsSelected, so styles for lighting-preset can highlight the
         // current preset.
-        button.BindClass("active", new Binding("IsActive"), null!);
+        button.BindClass("active", new Binding("IsSelected"), null!);
         // One instance handler serves every preset button, which is why this builder is not
         // static.
         button.Click += OnLightingPresetClick;
 
         var label = new TextBlock();
-        label.Bind(TextBlock.TextProperty, new Binding("Label"));
+        label.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
         button.Content = label;
 
         return button;

@@ -28,7 +28,7 @@ public partial class MainWindow : Window
         button.BindClass("active", new Binding("Active"), null);
         // The command is found by element name on the window's DataContext, because the button's
         // own DataContext is the nav item; this needs a window named "ShellWindow".
-        button.Bind(Button.CommandProperty, new Binding("DataContext.SelectSidebarItemCommand") { ElementName = "ShellWindow" });
+        button.Bind(Button.CommandProperty, new Binding("DataContext.NavigateHomeCommand") { ElementName = "ShellWindow" });
         // An empty binding passes the whole nav item as the parameter, so one shared command knows
         // which entry was chosen.
         button.Bind(Button.CommandParameterProperty, new Binding());

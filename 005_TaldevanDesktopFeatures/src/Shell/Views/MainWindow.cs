@@ -3,6 +3,7 @@ using System.CodeDom.Compiler;
 using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Threading;
 using Taldevan.Desktop.Features.CharacterRenderer.Models;
 using Taldevan.Desktop.Features.Diagnostics.Analytics;
@@ -102,6 +103,51 @@ public partial class MainWindow : Window
     private string _observedVoiceInputMode = VoiceInputModes.Hold;
     private bool _observedGlobalShortcutEnabled;
     private int _pushToTalkUiShutdown;
+
+    public MainWindow()
+        : this(new MainWindowViewModel())
+    {
+    }
+
+    internal MainWindow(MainWindowViewModel viewModel)
+    {
+        InitializeComponent();
+        _viewModel = viewModel;
+        DataContext = viewModel;
+        SidebarNavItems.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildSidebarNavItemButton());
+        _shutdownGate = new ApplicationShutdownGate(ApplicationShutdownTimeout);
+        _closeFlowGate = new ApplicationCloseFlowGate();
+        _characterControlSurfaceState = new CharacterControlSurfaceState();
+        _taskbarControlsRefreshGate = new WindowsTaskbarControlPlacementRefreshGate();
+        _nativeWindowPresentationHost = NativeWindowPresentationHostFactory.CreateForCurrentPlatform();
+        _dockOverlayCapabilityRefreshGate = new DockOverlayCapabilityRefreshGate();
+        _taskbarControlsRefreshTimer = new DispatcherTimer { Interval = TaskbarControlsRefreshInterval };
+        _macMenuBarControlSurfaceService = OperatingSystem.IsMacOS() ? new MacMenuBarControlSurfaceService() : null;
+
+        // Every handler attached here is detached again in CompleteWindowShutdownUi.
+        _viewModel.DebugWindowRequested += OpenDebugWindow;
+        _viewModel.CharacterWindowsRequested += ShowCharacterWindows;
+        _viewModel.CharacterWindowsCloseRequested += CloseCharacterWindows;
+        _viewModel.CharacterWindowBehaviorChanged += ApplyCharacterWindowBehavior;
+        _viewModel.DockOverlayCapability.Changed += OnDockOverlayCapabilityChanged;
+        _viewModel.WorkChatWindowRequested += OpenWorkChatWindow;
+        _viewModel.Voicepackets.Creation.WindowRequested += PresentVoicepacketCreationWindow;
+        _viewModel.UserAlertRequested += ShowUserAlert;
+        _viewModel.WorkerAttentionRequested += PresentWorkerAttention;
+        _viewModel.PropertyChanged += OnViewModelPropertyChanged;
+        _viewModel.WorkerAttention.PropertyChanged += OnWorkerAttentionSettingsChanged;
+        _viewModel.Renderer.MotionWindowPresentationChanged += OnMotionWindowPresentationChanged;
+        _viewModel.Renderer.CharacterVisualTopChanged += OnCharacterVisualTopChanged;
+        _viewModel.Renderer.CharacterContextMenuRequested += OnCharacterContextMenuRequested;
+        _viewModel.NativeWindowLandingPresentationReceiptBridge.ReceiptRequested +=
+            OnNativeWindowLandingPresentationReceiptRequested;
+        Activated += OnWindowActivated;
+        _taskbarControlsRefreshTimer.Tick += OnTaskbarControlsRefreshTick;
+        if (_macMenuBarControlSurfaceService is not null)
+        {
+            _macMenuBarControlSurfaceService.LayoutChanged += OnMacMenuBarControlSurfaceLayoutChanged;
+        }
+    }
 
     /// <summary>
     /// Opens the native shell once Avalonia exposes platform screen information.
