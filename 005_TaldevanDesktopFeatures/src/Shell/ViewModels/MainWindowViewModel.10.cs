@@ -492,7 +492,7 @@ public partial class MainWindowViewModel
             await BestEffortStopAsync(
                     "character-display",
                     () => ClearCharacterDisplayStateAsync(
-                        activateDefaultCharacter: true,
+                        closeWindows: true,
                         "logout"))
                 .ConfigureAwait(false);
             // The agent stop is awaited late so local UI teardown is not held up by a slow remote

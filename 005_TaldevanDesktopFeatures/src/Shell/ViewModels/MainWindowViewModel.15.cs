@@ -89,7 +89,7 @@ public partial class MainWindowViewModel : ObservableObject, IShellNavigator, IU
     /// </summary>
     private readonly record struct PhysicalDragBeginReservation(
         long Epoch,
-        long? RendererDomInputRevision)
+        long? RendererDomInputRevision = null)
     {
         public long Epoch { get; init; } = Epoch;
 

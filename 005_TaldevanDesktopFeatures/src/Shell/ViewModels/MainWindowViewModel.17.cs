@@ -16,7 +16,7 @@ using Taldevan.Desktop.Features.Diagnostics.Services;
 using Taldevan.Desktop.Features.Shell.Ports;
 using Taldevan.Desktop.Features.Voice.Services;
 using Taldevan.Shared.DesktopUnity.Models;
-using CharacterModel = Taldevan.Desktop.Features.Characters.Models.CharacterProfile;
+using CharacterModel = Taldevan.Desktop.Features.Characters.Library.ViewModels.CharacterTileView;
 using CharacterPurpose = Taldevan.Desktop.Features.Characters.Models.CharacterPurpose;
 using CharacterPettingSettings = Taldevan.Desktop.Features.Characters.Models.CharacterPettingSettings;
 using CharacterLightingSettings = Taldevan.Desktop.Features.Display.Models.CharacterLightingSettings;
@@ -30,7 +30,7 @@ public partial class MainWindowViewModel : ObservableObject, IShellNavigator, IU
     /// followed by a check that displayAttempt is still the latest, so a newer start request wins
     /// and an older one returns silently.
     /// </summary>
-    private async Task RunCharacterDisplayLifecycleAsync(CharacterModel character, long displayAttempt, string startReason)
+    private async Task StartCharacterCoreAsync(CharacterModel character, DesktopDisplayAttempt displayAttempt, string startReason)
     {
         TraceCharacterDisplayLaunch($"start-request tile={character.Id} name={character.Name} hasVrm={character.HasVrm} vrm={character.VrmPath}");
         if (character.IsRunning || CharactersHome.IsRunningCharacter(character))
@@ -193,7 +193,7 @@ public partial class MainWindowViewModel : ObservableObject, IShellNavigator, IU
             var modelContextOutcome = await LoadVrmAsync(
                 profile,
                 vrmPath,
-                revealPresentation: true,
+                markDesktopLoadPending: true,
                 displayLaunch).ConfigureAwait(false);
 
             // If the model context is rejected, the launch is aborted and rolled back before

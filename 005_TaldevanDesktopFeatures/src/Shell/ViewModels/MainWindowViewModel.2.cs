@@ -507,7 +507,7 @@ public partial class MainWindowViewModel : ObservableObject, IShellNavigator, IU
         _renderer.QueueApplyWindowInteraction(
             CharacterRendererTarget.Desktop,
             WindowInteractionMode.ClickThrough,
-            armed: true);
+            forceTopmost: true);
     }
 
     private DisplaySettings ToProto(DisplaySettingsState settings)
@@ -538,7 +538,7 @@ public partial class MainWindowViewModel : ObservableObject, IShellNavigator, IU
         _renderer.QueueApplyWindowInteraction(
             CharacterRendererTarget.Preview,
             WindowInteractionMode.ClickThrough,
-            armed: OperatingSystem.IsMacOS());
+            forceTopmost: OperatingSystem.IsMacOS());
     }
 
     private void QueuePreviewWindowInteraction(RendererOwnerLease ownerLease)
@@ -546,7 +546,7 @@ public partial class MainWindowViewModel : ObservableObject, IShellNavigator, IU
         _renderer.QueueApplyWindowInteraction(
             ownerLease,
             WindowInteractionMode.ClickThrough,
-            armed: OperatingSystem.IsMacOS());
+            forceTopmost: OperatingSystem.IsMacOS());
     }
 
     private DisplaySettingsState ToDisplaySettings()
@@ -633,7 +633,7 @@ public partial class MainWindowViewModel : ObservableObject, IShellNavigator, IU
         {
             RaiseOverlayPlacementChanged(
                 SettleOrigin.ExternalProgrammaticMove,
-                keepConvergenceActive: true);
+                observeSettleOrigin: true);
         }
     }
 
@@ -797,7 +797,7 @@ public partial class MainWindowViewModel : ObservableObject, IShellNavigator, IU
             {
                 RaiseOverlayPlacementChanged(
                     SettleOrigin.ExternalProgrammaticMove,
-                    keepConvergenceActive: true);
+                    observeSettleOrigin: true);
             }
         });
     }

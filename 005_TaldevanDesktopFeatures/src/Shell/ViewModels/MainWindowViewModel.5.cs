@@ -308,13 +308,13 @@ public partial class MainWindowViewModel : ObservableObject, IShellNavigator, IU
         if (!startedCurrentAfterCommit
             || !IsCurrentPhysicalDragBegin(reservation, session))
         {
-            return NativePhysicalDragBeginResult.Committed(session, owned: false);
+            return NativePhysicalDragBeginResult.Committed(session, accepted: false);
         }
 
         if (!PublishPhysicalDragPresentation(presentationChange)
             || !IsCurrentPhysicalDragBegin(reservation, session))
         {
-            return NativePhysicalDragBeginResult.Committed(session, owned: false);
+            return NativePhysicalDragBeginResult.Committed(session, accepted: false);
         }
 
         RunPhysicalDragBeginEffect(
@@ -331,7 +331,7 @@ public partial class MainWindowViewModel : ObservableObject, IShellNavigator, IU
         // newer begin take over.
         return NativePhysicalDragBeginResult.Committed(
             session,
-            owned: IsCurrentPhysicalDragBegin(reservation, session));
+            accepted: IsCurrentPhysicalDragBegin(reservation, session));
     }
 
     private PhysicalDragBeginReservation ReservePhysicalDragBegin()
@@ -438,7 +438,7 @@ public partial class MainWindowViewModel : ObservableObject, IShellNavigator, IU
 
     private PhysicalDragPresentationChange? TryCommitPhysicalDragPresentation(
         long expectedDragSessionId,
-        PhysicalDragPresentation presentation,
+        PhysicalDragPresentation? presentation = null,
         long? expectedRendererDomInputRevision = null)
     {
         lock (_physicalDragBeginGate)

@@ -70,7 +70,7 @@ public partial class MainWindowViewModel : ObservableObject, IShellNavigator, IU
         {
             // Placement is re-raised only when a physical drag was actually cleared for the
             // Desktop target.
-            RaiseOverlayPlacementChanged(SettleOrigin.InternalFailureRecovery, published: true);
+            RaiseOverlayPlacementChanged(SettleOrigin.InternalFailureRecovery, observeSettleOrigin: true);
         }
     }
 
@@ -95,7 +95,7 @@ public partial class MainWindowViewModel : ObservableObject, IShellNavigator, IU
         _bodyMotion.AbortPhysicalDragSession(
             CharacterRendererTarget.Desktop,
             presentation.Session.DragSessionId,
-            releaseCapture: true);
+            cancelPlayback: true);
         // The session is re-checked after the abort, since it can change in between. If another
         // session took over, or the clear fails, nothing is published.
         if (_physicalDragSessions.CaptureState().ActiveSession != presentation.Session
@@ -150,6 +150,7 @@ public partial class MainWindowViewModel : ObservableObject, IShellNavigator, IU
                 onStateCommitted => _bodyMotion.CompleteMotionSourceActivation(
                     target,
                     activation.ActivationId,
+                    rebindSession: null,
                     onStateCommitted: onStateCommitted));
             return;
         }
@@ -460,7 +461,7 @@ public partial class MainWindowViewModel : ObservableObject, IShellNavigator, IU
             _bodyMotion.AbortPhysicalDragSession(
                 CharacterRendererTarget.Desktop,
                 session.DragSessionId,
-                releaseCapture: true);
+                cancelPlayback: true);
             _physicalDragSessions.TryClear(session.DragSessionId);
         }
         // The presentation captured before the abort is cleared by its own session id, so a
@@ -525,13 +526,13 @@ public partial class MainWindowViewModel : ObservableObject, IShellNavigator, IU
 
     private bool IsCurrentDesktopDisplayLaunch(
         DesktopDisplayLaunchLease launch,
-        bool requireActiveLifecycle = false)
+        bool committed = false)
     {
         lock (_desktopActivationLifecycleGate)
         {
             return _desktopDisplayClosureVersion == launch.ClosureVersion
                 && _desktopDisplayLaunchVersion == launch.LaunchVersion
-                && (!requireActiveLifecycle || _desktopDisplayIntentActive != 0);
+                && (!committed || _desktopDisplayIntentActive != 0);
         }
     }
 

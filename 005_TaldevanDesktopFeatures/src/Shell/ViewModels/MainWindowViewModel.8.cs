@@ -403,7 +403,7 @@ public partial class MainWindowViewModel : IShellNavigator, IUserNotificationSer
             {
                 if (await StopAuthenticatedUserSessionAsync(
                         UserSessionStopReason.Logout,
-                        persistStoppedStates: true).ConfigureAwait(false))
+                        clearCredentials: true).ConfigureAwait(false))
                 {
                     SetStatus("ログアウトしました。", Avalonia.Controls.Notifications.NotificationType.Information);
                 }

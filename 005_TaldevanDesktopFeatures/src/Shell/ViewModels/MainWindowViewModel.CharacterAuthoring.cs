@@ -336,7 +336,8 @@ public partial class MainWindowViewModel : ObservableObject,
 
     Task IShellNavigator.ShowSettingsTopAsync() => ShowSettingsTopAsync();
     Task IShellNavigator.OpenUpdateSettingsAsync() => OpenUpdateSettingsAsync();
-    Task IShellNavigator.NavigateHomeAsync() => NavigateHomeAsync();
+    Task IShellNavigator.NavigateHomeAsync() =>
+        NavigateHomeAsync(NavigationItems.First(item => item.Target == HomeScreenKind.Characters));
     void IUserNotificationService.SetStatus(string message) => SetStatus(message);
     void IUserNotificationService.SetStatus(string message, NotificationType type) => SetStatus(message, type);
     void IUserNotificationService.RequestUserAlert(UserAlertView alert) =>
@@ -580,7 +581,7 @@ public partial class MainWindowViewModel : ObservableObject,
             request.Dialog = AuthoringInterruptionMessages.BuildConfirmDialog(
                 request.Kind,
                 decision,
-                allowSave: !CharacterEditor.IsGroundingCalibrationOpen);
+                allowSaveAction: !CharacterEditor.IsGroundingCalibrationOpen);
             await ShowAuthoringInterruptionDialogAsync(request).ConfigureAwait(false);
             var result = await request.DialogCompletion.Task.ConfigureAwait(false);
 
