@@ -897,6 +897,22 @@ public partial class MainWindowViewModel
         return Math.Clamp(inputLevel / fullScaleLevel, 0, 1) * 100;
     }
 
+    /// <summary>
+    /// A stop that throws before returning its task is turned into a faulted task, so the caller
+    /// can start every stop first and collect the failures when awaiting them.
+    /// </summary>
+    private static Task StartStopTaskSafely(Func<Task> stop)
+    {
+        try
+        {
+            return stop();
+        }
+        catch (Exception ex)
+        {
+            return Task.FromException(ex);
+        }
+    }
+
     private Task DispatchAsync(Action action)
     {
         return _uiDispatcher.DispatchAsync(action);

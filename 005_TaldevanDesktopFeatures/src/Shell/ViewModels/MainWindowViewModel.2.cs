@@ -903,7 +903,7 @@ public partial class MainWindowViewModel : ObservableObject, IShellNavigator, IU
     private void PrepareNextCharacterDisplayPresentation(
         string startReason,
         string? characterId,
-        DesktopDisplayLaunchLease? launch)
+        DesktopDisplayLaunchLease launch)
     {
         InitializeCharacterDisplayAnalytics();
         // The pending launch and the tracker's pending presentation are set together under one

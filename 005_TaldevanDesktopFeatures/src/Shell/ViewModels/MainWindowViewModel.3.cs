@@ -63,7 +63,7 @@ public partial class MainWindowViewModel : ObservableObject,
     IAuthoringInterruptionGuard,
     IAsyncDisposable
 {
-    private void HandleCharacterDisplayVrmLoadState(VrmLoadStateEvent state)
+    private void OnVrmLoadStateChanged(VrmLoadStateEvent state)
     {
         // Load-state events for other renderer targets, such as preview, never affect desktop
         // display sessions.

@@ -16,7 +16,6 @@ using Taldevan.Desktop.Features.Characters.Editor.Services;
 using Taldevan.Desktop.Features.Characters.Authoring;
 using Taldevan.Desktop.Features.Display.Models;
 using Taldevan.Desktop.Features.Display.Services;
-using FluentIcons.Avalonia.Fluent;
 using Taldevan.Desktop.Features.Shell.Ports;
 using Taldevan.Desktop.Features.Shell.Services;
 using Taldevan.Desktop.Features.Shell.WindowOrchestration.Docking;
@@ -38,9 +37,6 @@ using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
 using System.Threading;
 using MarkdigMarkdown = Markdig.Markdown;
-using Markdown = LiveMarkdown.Avalonia.Markdown;
-using VrmMaterial = Taldevan.Shared.Vrm.VrmMaterial;
-using SharedVector3 = Taldevan.Shared.Character.Models.Vector3;
 
 namespace Taldevan.Desktop.Features.Shell.ViewModels;
 

@@ -549,8 +549,8 @@ public partial class MainWindowViewModel : ObservableObject
         boundary = null;
         grounding = new(
             IsAutoGroundingEnabledForPlacement,
-            Context: null,
-            Current: null);
+            context: null,
+            currentState: null);
         if (_dragReleaseDockingRuntime is not IDesktopGroundingWorkAreaClampSource source
             || !source.TryCaptureWorkAreaClampSnapshot(screenIdentity, out boundary))
         {

@@ -763,6 +763,125 @@ public partial class MainWindowViewModel : IShellNavigator, IUserNotificationSer
         }
     }
 
+    /// <summary>
+    /// Wheel input over the character scales the display; the new scale is saved and sent to the
+    /// renderer through the change handler of CharacterDisplayScale.
+    /// </summary>
+    private void OnCharacterDisplayScaleRequested(RendererCharacterDisplayScaleRequestEvent request)
+    {
+        _uiDispatcher.Dispatch(() =>
+        {
+            if (!IsCharacterDisplayActive)
+            {
+                return;
+            }
+
+            CharacterDisplayScale = CharacterDisplayScaleController.ApplyWheelDelta(
+                (float)CharacterDisplayScale,
+                request.WheelDelta);
+        });
+    }
+
+    /// <summary>
+    /// A value the renderer shows changed: unless the change comes from applying stored settings,
+    /// it is saved and sent to the renderer after the debounce.
+    /// </summary>
+    private void OnDisplayValueChanged()
+    {
+        if (_suppressDisplayUpdates)
+        {
+            return;
+        }
+
+        SchedulePersistAndQueueDisplaySettings();
+    }
+
+    /// <summary>
+    /// Only the last request within the debounce window runs; earlier ones see a newer version and
+    /// stop.
+    /// </summary>
+    private async void SchedulePersistAndQueueDisplaySettings()
+    {
+        var version = Interlocked.Increment(ref _displaySettingsVersion);
+        try
+        {
+            await Task.Delay(DisplaySettingsDebounceMilliseconds, _shutdown.Token).ConfigureAwait(false);
+        }
+        catch (OperationCanceledException)
+        {
+            return;
+        }
+
+        if (version != Volatile.Read(ref _displaySettingsVersion))
+        {
+            return;
+        }
+
+        await DispatchAsync(() => _ = PersistAndQueueDisplaySettingsAsync()).ConfigureAwait(false);
+    }
+
+    private async void SchedulePersistDisplaySettingsOnly()
+    {
+        var version = Interlocked.Increment(ref _displaySettingsSaveOnlyVersion);
+        try
+        {
+            await Task.Delay(DisplaySettingsDebounceMilliseconds, _shutdown.Token).ConfigureAwait(false);
+        }
+        catch (OperationCanceledException)
+        {
+            return;
+        }
+
+        if (version != Volatile.Read(ref _displaySettingsSaveOnlyVersion))
+        {
+            return;
+        }
+
+        await DispatchAsync(() => _ = PersistDisplaySettingsOnlyAsync()).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// The renderer gets the current values at once; the save follows.
+    /// </summary>
+    private Task PersistAndQueueDisplaySettingsAsync()
+    {
+        QueueDisplaySettings();
+        return PersistDisplaySettingsOnlyAsync();
+    }
+
+    /// <summary>
+    /// The values are read on the calling thread; saves run one at a time, and a failed save is
+    /// recorded, not thrown.
+    /// </summary>
+    private async Task PersistDisplaySettingsOnlyAsync()
+    {
+        var settings = ToDisplaySettings();
+        try
+        {
+            await _displaySettingsSaveGate.WaitAsync(_shutdown.Token).ConfigureAwait(false);
+        }
+        catch (OperationCanceledException)
+        {
+            return;
+        }
+
+        try
+        {
+            await _displaySettingsStore.SaveAsync(settings, _shutdown.Token).ConfigureAwait(false);
+        }
+        catch (OperationCanceledException) when (_shutdown.IsCancellationRequested)
+        {
+        }
+        catch (Exception ex)
+        {
+            DiagnosticsBootstrap.CaptureHandledException("display_settings_save", ex);
+        }
+        finally
+        {
+            _displaySettingsSaveGate.Release();
+        }
+    }
+
     private void OnGlobalLightingValueChanged()
     {
         // Programmatic updates, such as applying saved settings, do not mark lighting as changed

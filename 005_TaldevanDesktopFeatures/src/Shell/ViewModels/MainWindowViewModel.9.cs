@@ -38,8 +38,6 @@ using Taldevan.Shared.BackendDesktop.Characters;
 using Taldevan.Shared.BackendDesktop.Observability;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using CodexCpr = Taldevan.Desktop.Features.CodexAgent.Services.CharacterPromptResources;
-using AppendCharacterInstructionDialogCodexPolicy = Taldevan.Desktop.Features.CodexAgent.Services.StateExportPromptPolicy;
 using FluentIcons.Common;
 using LiveMarkdown.Avalonia;
 using Markdig;

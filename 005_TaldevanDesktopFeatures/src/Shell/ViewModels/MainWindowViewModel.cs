@@ -12,8 +12,6 @@ using CommunityToolkit.Mvvm.Input;
 using LiveMarkdown.Avalonia;
 using Taldevan.Desktop.Features.Characters.Authoring;
 using Taldevan.Desktop.Features.Characters.Library.Services;
-using OfficialPackageModels = Taldevan.Desktop.Features.Characters.Services.OfficialPackageModels;
-using OfficialCharacterPackageInstaller = Taldevan.Desktop.Features.Characters.Services.OfficialCharacterPackageInstaller;
 using FluentIcons.Common;
 using Avalonia.Media.Imaging;
 using Avalonia.Controls.Notifications;
