@@ -4,11 +4,6 @@ using Taldevan.Desktop.Features.Billing.ViewModels;
 using Taldevan.Desktop.Features.CharacterRenderer.Models;
 using Taldevan.Desktop.Features.CharacterRenderer.Services;
 using Taldevan.Desktop.Features.Characters.Authoring;
-using Taldevan.Desktop.Features.Characters.Advanced.Services;
-using Taldevan.Desktop.Features.Characters.Advanced.ViewModels;
-using Taldevan.Desktop.Features.Characters.Diagnostics.Models;
-using Taldevan.Desktop.Features.Characters.Diagnostics.Services;
-using Taldevan.Desktop.Features.Characters.Diagnostics.ViewModels;
 using Taldevan.Desktop.Features.Characters.Editor.Services;
 using Taldevan.Desktop.Features.Characters.Editor.ViewModels;
 using Taldevan.Desktop.Features.Characters.Library.Services;
@@ -17,24 +12,16 @@ using Taldevan.Desktop.Features.Characters.Wizard.ViewModels;
 using Taldevan.Desktop.Features.CodexAgent.Models;
 using Taldevan.Desktop.Features.CodexAgent.Services;
 using Taldevan.Desktop.Features.CodexAgent.ViewModels;
-using Taldevan.Desktop.Features.ElevenLabs.Services;
 using Taldevan.Desktop.Features.Marketplace.Services;
 using Taldevan.Desktop.Features.Marketplace.ViewModels;
 using Taldevan.Desktop.Features.Diagnostics.Services;
 using Taldevan.Desktop.Features.Onboarding.ViewModels;
-using Taldevan.Desktop.Features.Shell.Diagnostics;
 using Taldevan.Desktop.Features.Shell.Ports;
 using Taldevan.Desktop.Features.Shell.Services;
 using Taldevan.Desktop.Features.Shell.Debug;
-using Taldevan.Desktop.Features.Shell.Startup;
 using Taldevan.Desktop.Features.Shell.WindowOrchestration;
 using Taldevan.Desktop.Features.Shell.WindowOrchestration.Docking;
-using Taldevan.Desktop.Features.Shell.WindowOrchestration.Docking.Geometry;
-using Taldevan.Desktop.Features.Characters.PostureControl.Http;
-using Taldevan.Desktop.Features.Characters.PostureControl.Models;
-using Taldevan.Desktop.Features.Characters.PostureControl.Services;
 using Taldevan.Desktop.Features.Updates.ViewModels;
-using Taldevan.Desktop.Features.Updates.Service;
 using Taldevan.Desktop.Features.Voice.Services;
 using Taldevan.Desktop.Features.Voice.ViewModels;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -57,26 +44,11 @@ using System.Threading;
 using System.Threading.Channels;
 using System.Threading.Tasks;
 using Taldevan.Desktop.Features.WorkChat.Models;
-using Taldevan.Desktop.Features.WorkChat.Parsing;
 using Taldevan.Desktop.Features.WorkChat.Services;
 using Taldevan.Desktop.Features.WorkChat.ViewModels;
 using Taldevan.Desktop.Features.VoiceInput.Services;
 using Taldevan.Desktop.Features.VoiceInput.ViewModels;
-using Taldevan.Shared.BackendDesktop.Auth;
-using Taldevan.Shared.BackendDesktop.CodexAgent;
-using Taldevan.Shared.BackendDesktop.ConversationRuns;
-using Taldevan.Shared.BackendDesktop.Assistant;
-using Taldevan.Shared.BackendDesktop.Assistant.Transport.WebSocket;
-using Taldevan.Shared.BackendDesktop.DesktopUnity;
-using Taldevan.Shared.BackendDesktop.ElevenLabs;
-using Taldevan.Shared.BackendDesktop.Exploration;
-using Taldevan.Shared.BackendDesktop.Generation;
-using Taldevan.Shared.BackendDesktop.Marketplace;
 using Taldevan.Shared.BackendDesktop.Observability;
-using Taldevan.Shared.BackendDesktop.Persona;
-using Taldevan.Shared.BackendDesktop.Review;
-using Taldevan.Shared.BackendDesktop.Voicepackets;
-using Taldevan.Shared.BackendDesktop.WorkSessions;
 using LiveMarkdown.Avalonia;
 
 namespace Taldevan.Desktop.Features.Shell.ViewModels;
@@ -91,7 +63,7 @@ public partial class MainWindowViewModel : ObservableObject,
     IAuthoringInterruptionGuard,
     IAsyncDisposable
 {
-    private void HandleCharacterDisplayVrmLoadState(VrmLoadStateEvent state)
+    private void OnVrmLoadStateChanged(VrmLoadStateEvent state)
     {
         // Load-state events for other renderer targets, such as preview, never affect desktop
         // display sessions.
@@ -699,6 +671,14 @@ public partial class MainWindowViewModel : ObservableObject,
             {
                 OnSelectedHomeScreenChanged(screen);
             }
+        }
+    }
+
+    private void UpdateNavigationSelection()
+    {
+        foreach (var item in NavigationItems)
+        {
+            item.Active = item.Target == SelectedHomeScreen;
         }
     }
 

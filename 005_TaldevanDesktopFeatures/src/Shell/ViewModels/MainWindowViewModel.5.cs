@@ -1,34 +1,20 @@
 using System.Text.Json;
 using Avalonia.Controls.Notifications;
 using Avalonia.Media;
-using Taldevan.Desktop.Features.AppUpdate.Models;
-using Taldevan.Desktop.Features.Authentication.Models;
-using Taldevan.Desktop.Features.Authentication.Services;
 using Taldevan.Desktop.Features.Characters.Authoring;
 using Taldevan.Desktop.Features.Characters.Editor.Services;
-using Taldevan.Desktop.Features.Characters.Library.Filtering;
-using Taldevan.Desktop.Features.Characters.Import.Services;
-using Taldevan.Desktop.Features.Characters.Libraries.Services;
-using Taldevan.Desktop.Features.Characters.Library.Models;
 using Taldevan.Desktop.Features.Characters.Library.Services;
 using Taldevan.Desktop.Features.Characters.Models;
-using Taldevan.Desktop.Features.Licensing.Models;
 using Taldevan.Desktop.Features.CharacterRenderer.Models;
 using Taldevan.Desktop.Features.CharacterRenderer.Services;
-using Taldevan.Desktop.Features.CharacterText.ViewModels;
 using Taldevan.Desktop.Features.Diagnostics.Services;
 using Taldevan.Desktop.Features.Display.Models;
-using Taldevan.Desktop.Features.LoginBonus.Services;
-using Taldevan.Desktop.Features.Models.Models;
-using Taldevan.Desktop.Features.Models.Services;
 using Taldevan.Desktop.Features.Motion.Models;
 using Taldevan.Desktop.Features.Motion.Services;
-using Taldevan.Desktop.Features.Recording.Services;
 using Taldevan.Desktop.Features.Shell.Models;
 using Taldevan.Desktop.Features.Shell.Ports;
 using Taldevan.Desktop.Features.Shell.Services;
 using Taldevan.Desktop.Features.Shell.WindowOrchestration.Docking;
-using Taldevan.Desktop.Features.Talk;
 using Taldevan.Desktop.Features.Voice.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -322,13 +308,13 @@ public partial class MainWindowViewModel : ObservableObject, IShellNavigator, IU
         if (!startedCurrentAfterCommit
             || !IsCurrentPhysicalDragBegin(reservation, session))
         {
-            return NativePhysicalDragBeginResult.Committed(session, owned: false);
+            return NativePhysicalDragBeginResult.Committed(session, accepted: false);
         }
 
         if (!PublishPhysicalDragPresentation(presentationChange)
             || !IsCurrentPhysicalDragBegin(reservation, session))
         {
-            return NativePhysicalDragBeginResult.Committed(session, owned: false);
+            return NativePhysicalDragBeginResult.Committed(session, accepted: false);
         }
 
         RunPhysicalDragBeginEffect(
@@ -345,7 +331,7 @@ public partial class MainWindowViewModel : ObservableObject, IShellNavigator, IU
         // newer begin take over.
         return NativePhysicalDragBeginResult.Committed(
             session,
-            owned: IsCurrentPhysicalDragBegin(reservation, session));
+            accepted: IsCurrentPhysicalDragBegin(reservation, session));
     }
 
     private PhysicalDragBeginReservation ReservePhysicalDragBegin()
@@ -452,7 +438,7 @@ public partial class MainWindowViewModel : ObservableObject, IShellNavigator, IU
 
     private PhysicalDragPresentationChange? TryCommitPhysicalDragPresentation(
         long expectedDragSessionId,
-        PhysicalDragPresentation presentation,
+        PhysicalDragPresentation? presentation = null,
         long? expectedRendererDomInputRevision = null)
     {
         lock (_physicalDragBeginGate)

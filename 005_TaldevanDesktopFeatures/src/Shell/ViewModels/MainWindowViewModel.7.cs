@@ -1,48 +1,18 @@
 using Avalonia;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
-using Taldevan.Desktop.Features.Characters.Cards.Services;
-using Taldevan.Desktop.Features.Characters.CharacterDisplay.Application;
-using Taldevan.Desktop.Features.Characters.CharacterDisplay.Models;
 using Taldevan.Desktop.Features.CharacterRenderer.Services;
 using Taldevan.Desktop.Features.Characters.Library.Services;
-using Taldevan.Desktop.Features.Characters.CharacterOrchestration.Services;
 using Taldevan.Desktop.Features.Characters.Editor.Services;
 using Taldevan.Desktop.Features.Characters.Models;
 using Taldevan.Desktop.Features.Characters.Authoring;
-using Taldevan.Desktop.Features.Characters.Persistence;
-using Taldevan.Desktop.Features.Characters.VrmModels.Services;
 using Taldevan.Desktop.Features.CharacterRenderer.Models;
-using Taldevan.Desktop.Features.Desktop.Accessibility.Services;
-using Taldevan.Desktop.Features.Desktop.AppUpdate.Models;
-using Taldevan.Desktop.Features.Desktop.AppUpdate.Services;
-using Taldevan.Desktop.Features.Desktop.Diagnostics.Models;
-using Taldevan.Desktop.Features.Desktop.Diagnostics.Services;
-using Taldevan.Desktop.Features.Desktop.LocalHttpSurface;
-using Taldevan.Desktop.Features.Desktop.LocalSmtpSurface.Models;
-using Taldevan.Desktop.Features.Debug;
-using Taldevan.Desktop.Features.Desktop.LocalSmtpSurface.Services;
-using Taldevan.Desktop.Features.Login.Models;
-using Taldevan.Desktop.Features.Login.Services;
-using Taldevan.Desktop.Features.Physics.Services;
-using Taldevan.Desktop.Features.Pose.Services;
 using Taldevan.Desktop.Features.Shell.WindowOrchestration.Docking;
 using Taldevan.Desktop.Features.Shell.WindowOrchestration.Services;
-using Taldevan.Desktop.Features.Settings.Models;
-using Taldevan.Desktop.Features.Settings.Services;
 using Taldevan.Desktop.Features.Shell.Debug;
-using Taldevan.Desktop.Features.CharacterRenderer.Bridge;
 using Taldevan.Desktop.Features.Shell.Services;
-using Taldevan.Desktop.Features.Lifecycle.Ports;
-using Taldevan.Desktop.Features.Lifecycle.Services;
-using Taldevan.Desktop.Features.Lifecycle.Supervision;
 using Taldevan.Desktop.Features.Shell.WindowOrchestration.Models;
 using Taldevan.Desktop.Features.Shell.Ports;
-using Taldevan.Desktop.Features.Identity.Services;
-using Taldevan.Desktop.Features.UrlDownloads.Models;
-using Taldevan.Desktop.Features.UrlDownloads.Services;
-using Taldevan.Desktop.Features.LifeEngine.Services;
-using Taldevan.Desktop.Features.Logging.Services;
 using Taldevan.Desktop.Features.Voice.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -579,8 +549,8 @@ public partial class MainWindowViewModel : ObservableObject
         boundary = null;
         grounding = new(
             IsAutoGroundingEnabledForPlacement,
-            Context: null,
-            Current: null);
+            context: null,
+            currentState: null);
         if (_dragReleaseDockingRuntime is not IDesktopGroundingWorkAreaClampSource source
             || !source.TryCaptureWorkAreaClampSnapshot(screenIdentity, out boundary))
         {
