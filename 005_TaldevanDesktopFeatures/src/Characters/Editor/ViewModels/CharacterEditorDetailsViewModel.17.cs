@@ -203,7 +203,7 @@ public sealed partial class CharacterEditorDetailsViewModel :
 
         // The preview runs under this motion request's token, so cancelling the request also stops
         // the start.
-        authoring.CancellationToken = motionOperation.Cancellation.Token;
+        authoring = authoring with { CancellationToken = motionOperation.Cancellation.Token };
         var result = await StartCharacterEditorPreviewAsync(
                 vrmPath,
                 RendererModelContextPublishCause.ContinueCurrent,
@@ -268,18 +268,4 @@ public sealed partial class CharacterEditorDetailsViewModel :
             }
         }
     }
-}
-
-public sealed record CharacterEditorDialogView(
-    string Title,
-    string Message,
-    string CancelText,
-    string ConfirmText,
-    string? SaveText = null)
-{
-    /// <summary>
-    /// Dialogs show a third save button only when save text is given; otherwise they offer just
-    /// cancel and confirm.
-    /// </summary>
-    public bool HasSaveAction => SaveText is not null;
 }
