@@ -5,6 +5,7 @@ using Taldevan.Desktop.Features.CodexAgent.Services;
 using Taldevan.Desktop.Features.Display.Services;
 using Taldevan.Desktop.Features.Shell.Models;
 using Taldevan.Desktop.Features.Shell.Services;
+using Taldevan.Desktop.Features.Shell.ViewModels;
 using Taldevan.Desktop.Features.Vrm.Models;
 using Taldevan.Desktop.Features.Vrm.Services;
 using Taldevan.Shared.BackendDesktop.Llm;
@@ -102,5 +103,29 @@ public sealed class ShellAndDisplayTests
         Assert.Equal(Convert.ToBase64String([9, 9]), request.BaseImageBase64);
         await Assert.ThrowsAsync<InvalidOperationException>(() => service.RefineAsync(basePath, "x", null, CancellationToken.None));
         Assert.Single(client.Requests);
+    }
+
+    [Fact]
+    public void ChatPresentation_MatchesOnlyALaterSnapshotOfTheSameSessionAndDisplay()
+    {
+        var requests = new ChatPresentationRequestCoordinator();
+        var token = requests.Begin(true, CharacterControlInvocationOrigin.RecoverySurface, 3, 7, latestSnapshotRevision: 10);
+
+        Assert.False(requests.TryConsume(true, 3, 7, snapshotSequence: 10, out _));
+        Assert.False(requests.TryConsume(false, 3, 7, snapshotSequence: 11, out _));
+        Assert.False(requests.TryConsume(true, 4, 7, snapshotSequence: 11, out _));
+        Assert.True(requests.TryConsume(true, 3, 7, snapshotSequence: 11, out var matched));
+        Assert.Equal(new ChatWindowPresentationRequest(true, ActivateWindow: false), matched);
+        Assert.False(requests.TryConsume(true, 3, 7, snapshotSequence: 12, out _));
+
+        var stale = requests.Begin(false, CharacterControlInvocationOrigin.Default, 3, 7, 12);
+        var newer = requests.Begin(true, CharacterControlInvocationOrigin.Default, 3, 7, 12);
+        requests.Cancel(stale);
+        Assert.True(requests.TryConsume(true, 3, 7, 13, out var activated));
+        Assert.True(activated.ActivateWindow);
+        requests.Begin(true, CharacterControlInvocationOrigin.Default, 3, 7, 13);
+        requests.Invalidate();
+        Assert.False(requests.TryConsume(true, 3, 7, 14, out _));
+        Assert.NotEqual(token.Id, newer.Id);
     }
 }
