@@ -171,6 +171,12 @@ public sealed partial class VrmModelPickerViewModel : ObservableObject, IDisposa
     }
 
     /// <summary>
+    /// Ends the download state and shows why the chosen model could not be applied; the list stays
+    /// visible so another model can be picked.
+    /// </summary>
+    public void ShowLocalApplyFailure(string message) => SetDownloadState(false, 0, message);
+
+    /// <summary>
     /// Dispose bumps the revision and cancels inside the same locked decision, so every in-flight
     /// load sees itself as stale. Repeated calls return early.
     /// </summary>
