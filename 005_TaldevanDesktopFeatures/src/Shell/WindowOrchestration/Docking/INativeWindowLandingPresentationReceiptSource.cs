@@ -5,4 +5,9 @@ namespace Taldevan.Desktop.Features.Shell.WindowOrchestration.Docking;
 /// </summary>
 internal interface INativeWindowLandingPresentationReceiptSource
 {
+    event Action<NativeWindowLandingPresentationReceipt>? ReceiptReported;
+
+    bool RequestReceipt(NativeWindowLandingPresentationRequest request);
+
+    void CancelReceipt(NativeWindowLandingPresentationRequest request);
 }
