@@ -631,7 +631,15 @@ internal sealed class DragReleaseTransactionCoordinator : IDisposable
         }
     }
 
+    /// <summary>
+    /// The body reports its terminal results from its own tasks; they are taken on the UI thread.
+    /// </summary>
     private void OnDragCompletionCommitted(CharacterRendererTarget target, DragCompletionKey key, DragReleasePlan plan)
+    {
+        _uiDispatcher.Dispatch(() => CommitRelease(target, key, plan));
+    }
+
+    private void CommitRelease(CharacterRendererTarget target, DragCompletionKey key, DragReleasePlan plan)
     {
         if (target != _target || _release is not { } release || release.Key != key)
         {
@@ -649,6 +657,11 @@ internal sealed class DragReleaseTransactionCoordinator : IDisposable
         DragReleasePlan plan,
         DragCompletionAbortReason reason)
     {
+        _uiDispatcher.Dispatch(() => AbortedRelease(target, key));
+    }
+
+    private void AbortedRelease(CharacterRendererTarget target, DragCompletionKey key)
+    {
         if (target != _target || _release is not { } release || release.Key != key)
         {
             return;
@@ -664,6 +677,11 @@ internal sealed class DragReleaseTransactionCoordinator : IDisposable
         StableConvergenceKey key,
         StableConvergencePlan plan)
     {
+        _uiDispatcher.Dispatch(() => CommitConvergence(target, key, plan));
+    }
+
+    private void CommitConvergence(CharacterRendererTarget target, StableConvergenceKey key, StableConvergencePlan plan)
+    {
         if (target != _target || _convergence is not { } convergence || convergence.Key != key)
         {
             return;
@@ -678,6 +696,11 @@ internal sealed class DragReleaseTransactionCoordinator : IDisposable
         StableConvergenceKey key,
         StableConvergencePlan plan,
         StableConvergenceAbortReason reason)
+    {
+        _uiDispatcher.Dispatch(() => AbortedConvergence(target, key));
+    }
+
+    private void AbortedConvergence(CharacterRendererTarget target, StableConvergenceKey key)
     {
         if (target != _target || _convergence is not { } convergence || convergence.Key != key)
         {
@@ -794,6 +817,11 @@ internal sealed class DragReleaseTransactionCoordinator : IDisposable
     }
 
     private void OnReceiptReported(NativeWindowLandingPresentationReceipt receipt)
+    {
+        _uiDispatcher.Dispatch(() => ApplyReceipt(receipt));
+    }
+
+    private void ApplyReceipt(NativeWindowLandingPresentationReceipt receipt)
     {
         var transaction = FindWaiting(candidate => ReferenceEquals(candidate.ReceiptRequest, receipt.Request));
         if (transaction is null)
