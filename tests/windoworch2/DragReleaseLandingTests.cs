@@ -2,7 +2,6 @@ using System.Diagnostics.CodeAnalysis;
 using Avalonia;
 using Taldevan.Desktop.Features.CharacterRenderer.Models;
 using Taldevan.Desktop.Features.CharacterRenderer.Services;
-using Taldevan.Desktop.Features.Shell.Ports;
 using Taldevan.Desktop.Features.Shell.WindowOrchestration.Docking;
 
 namespace Taldevan.Tests.WindowOrchestration2;
@@ -79,69 +78,6 @@ public sealed class DragReleaseLandingTests
             ProvisionalSnapAuthorization authorization, ProvisionalSnapApplyReceipt receipt, SettleOrigin origin) => false;
     }
 
-    private sealed class Lease : IPhysicalDragCaptureLease
-    {
-        public bool IsCaptureActive { get; private set; } = true;
-
-        public bool TryReleaseCapture()
-        {
-            IsCaptureActive = false;
-            return true;
-        }
-    }
-
-    private sealed class InlineDispatcher : IUiDispatcher
-    {
-        public void Dispatch(Action action) => action();
-
-        public Task DispatchAsync(Action action)
-        {
-            action();
-            return Task.CompletedTask;
-        }
-    }
-
-    private sealed class ManualTimeouts : IDragReleaseTimeoutScheduler
-    {
-        public Action? Pending { get; private set; }
-
-        public IDisposable Schedule(TimeSpan dueTime, Action callback)
-        {
-            Pending = callback;
-            return new CancellationTokenSource();
-        }
-    }
-
-    private sealed class Body : IDragCompletionMotionPort
-    {
-        public List<DragReleasePlan> Plans { get; } = [];
-
-        public event Action<CharacterRendererTarget, DragCompletionKey, DragReleasePlan>? DragCompletionCommitted;
-        public event Action<CharacterRendererTarget, DragCompletionKey, DragReleasePlan, DragCompletionAbortReason>? DragCompletionAborted;
-
-        public BeginDragCompletionResult BeginDragCompletion(CharacterRendererTarget target, long dragSessionId) =>
-            BeginDragCompletionResult.Accepted(new DragCompletionKey(dragSessionId, 1, 1));
-
-        public bool CompleteDrag(CharacterRendererTarget target, DragCompletionKey key, DragReleasePlan plan)
-        {
-            Plans.Add(plan);
-            return true;
-        }
-
-        public bool AbortDragCompletion(CharacterRendererTarget target, DragCompletionKey key, DragCompletionAbortReason reason)
-        {
-            DragCompletionAborted?.Invoke(target, key, new StandingPlan(key.DragSessionId), reason);
-            return true;
-        }
-
-        public void RequestStandingConvergence(CharacterRendererTarget target)
-        {
-        }
-
-        public void Commit(DragCompletionKey key) =>
-            DragCompletionCommitted?.Invoke(CharacterRendererTarget.Desktop, key, Plans[^1]);
-    }
-
     private readonly Stage _stage = new();
     private readonly Body _body = new();
     private readonly ManualTimeouts _timeouts = new();
@@ -169,11 +105,11 @@ public sealed class DragReleaseLandingTests
     {
         var key = Release();
         Assert.NotNull(_stage.Queued);
-        Assert.Empty(_body.Plans);
+        Assert.Empty(_body.DragPlans);
 
         _stage.ShowQueuedProjection();
 
-        var landing = Assert.IsType<LandingPlan>(Assert.Single(_body.Plans));
+        var landing = Assert.IsType<LandingPlan>(Assert.Single(_body.DragPlans));
         Assert.Equal(new PixelPoint(100, 400), landing.SnapWindowPosition);
         Assert.Equal(new PixelPoint(100, 400), _stage.Window.Position);
         Assert.Equal(PhysicalDragPhase.SuccessorLoading, _sessions.Phase);
@@ -191,7 +127,7 @@ public sealed class DragReleaseLandingTests
 
         _timeouts.Pending!();
 
-        Assert.Equal(new StandingPlan(1), Assert.Single(_body.Plans));
+        Assert.Equal(new StandingPlan(1), Assert.Single(_body.DragPlans));
         Assert.Equal(new PixelPoint(100, 420), _stage.Window.Position);
     }
 
@@ -203,6 +139,6 @@ public sealed class DragReleaseLandingTests
         Release();
 
         Assert.Null(_stage.Queued);
-        Assert.IsType<StandingPlan>(Assert.Single(_body.Plans));
+        Assert.IsType<StandingPlan>(Assert.Single(_body.DragPlans));
     }
 }
