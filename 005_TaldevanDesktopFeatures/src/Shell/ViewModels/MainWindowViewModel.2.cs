@@ -15,42 +15,19 @@ using Avalonia.Styling;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Taldevan.Desktop.Features.Auth.Models;
 using Taldevan.Desktop.Features.Auth.Services;
-using Taldevan.Desktop.Features.Auth.ViewModels;
-using Taldevan.Desktop.Features.Agentic.Models;
-using Taldevan.Desktop.Features.Agentic.Services;
-using Taldevan.Desktop.Features.Agentic.ViewModels;
 using Taldevan.Desktop.Features.CharacterRenderer.Models;
 using Taldevan.Desktop.Features.CharacterRenderer.Services;
 using Taldevan.Desktop.Features.Characters.Authoring;
-using Taldevan.Desktop.Features.Characters.Editor.Models;
 using Taldevan.Desktop.Features.Characters.Editor.Services;
 using Taldevan.Desktop.Features.Characters.Editor.ViewModels;
-using Taldevan.Desktop.Features.Characters.Library.Models;
 using Taldevan.Desktop.Features.Characters.Library.Services;
 using Taldevan.Desktop.Features.Characters.Library.ViewModels;
-using Taldevan.Desktop.Features.App.Models;
-using Taldevan.Desktop.Features.App.Services;
-using Taldevan.Desktop.Features.Entitlements.Models;
-using Taldevan.Desktop.Features.Entitlements.Services;
-using Taldevan.Desktop.Features.Displays.Models;
-using Taldevan.Desktop.Features.Displays.Services;
 using Taldevan.Desktop.Features.CodexAgent.Models;
 using Taldevan.Desktop.Features.CodexAgent.Services;
 using Taldevan.Desktop.Features.CodexAgent.ViewModels;
-using Taldevan.Desktop.Features.CharacterSearch.Models;
-using Taldevan.Desktop.Features.CharacterSearch.Services;
-using Taldevan.Desktop.Features.CharacterSearch.ViewModels;
 using Taldevan.Desktop.Features.CharacterPreview.Models;
-using Taldevan.Desktop.Features.CharacterPreview.ViewModels;
-using Taldevan.Desktop.Features.Desktop.Models;
-using Taldevan.Desktop.Features.Desktop.Services;
-using Taldevan.Desktop.Features.Desktop.ViewModels;
 using Taldevan.Desktop.Features.Diagnostics.Models;
 using Taldevan.Desktop.Features.Diagnostics.Services;
-using Taldevan.Desktop.Features.Artifacts.Models;
-using Taldevan.Desktop.Features.Artifacts.Services;
-using Taldevan.Desktop.Features.HomeSlots.Models;
-using Taldevan.Desktop.Features.HomeSlots.Services;
 using Taldevan.Desktop.Features.Display.Models;
 using Taldevan.Desktop.Features.Display.Services;
 using Taldevan.Desktop.Features.Marketplace.Models;
@@ -64,12 +41,7 @@ using Taldevan.Desktop.Features.Updates.ViewModels;
 using Taldevan.Shared.DesktopUnity.Models;
 using Taldevan.Desktop.Features.Voice.Models;
 using Taldevan.Desktop.Features.Voice.Services;
-using Taldevan.Desktop.Features.Voice.Runtime;
 using Taldevan.Desktop.Features.Voice.ViewModels;
-using Taldevan.Desktop.Features.TurnOverlay.Models;
-using Taldevan.Desktop.Features.TurnOverlay.Services;
-using Taldevan.Desktop.Features.TurnOverlay.ViewModels;
-using Taldevan.Desktop.Features.BodyMotion;
 using Velopack;
 using Taldevan.Desktop.Features.Shell.WindowOrchestration;
 using Taldevan.Desktop.Features.Shell.WindowOrchestration.Docking;
@@ -535,7 +507,7 @@ public partial class MainWindowViewModel : ObservableObject, IShellNavigator, IU
         _renderer.QueueApplyWindowInteraction(
             CharacterRendererTarget.Desktop,
             WindowInteractionMode.ClickThrough,
-            armed: true);
+            forceTopmost: true);
     }
 
     private DisplaySettings ToProto(DisplaySettingsState settings)
@@ -566,7 +538,7 @@ public partial class MainWindowViewModel : ObservableObject, IShellNavigator, IU
         _renderer.QueueApplyWindowInteraction(
             CharacterRendererTarget.Preview,
             WindowInteractionMode.ClickThrough,
-            armed: OperatingSystem.IsMacOS());
+            forceTopmost: OperatingSystem.IsMacOS());
     }
 
     private void QueuePreviewWindowInteraction(RendererOwnerLease ownerLease)
@@ -574,7 +546,7 @@ public partial class MainWindowViewModel : ObservableObject, IShellNavigator, IU
         _renderer.QueueApplyWindowInteraction(
             ownerLease,
             WindowInteractionMode.ClickThrough,
-            armed: OperatingSystem.IsMacOS());
+            forceTopmost: OperatingSystem.IsMacOS());
     }
 
     private DisplaySettingsState ToDisplaySettings()
@@ -661,7 +633,7 @@ public partial class MainWindowViewModel : ObservableObject, IShellNavigator, IU
         {
             RaiseOverlayPlacementChanged(
                 SettleOrigin.ExternalProgrammaticMove,
-                keepConvergenceActive: true);
+                observeSettleOrigin: true);
         }
     }
 
@@ -825,7 +797,7 @@ public partial class MainWindowViewModel : ObservableObject, IShellNavigator, IU
             {
                 RaiseOverlayPlacementChanged(
                     SettleOrigin.ExternalProgrammaticMove,
-                    keepConvergenceActive: true);
+                    observeSettleOrigin: true);
             }
         });
     }
@@ -931,7 +903,7 @@ public partial class MainWindowViewModel : ObservableObject, IShellNavigator, IU
     private void PrepareNextCharacterDisplayPresentation(
         string startReason,
         string? characterId,
-        DesktopDisplayLaunchLease? launch)
+        DesktopDisplayLaunchLease launch)
     {
         InitializeCharacterDisplayAnalytics();
         // The pending launch and the tracker's pending presentation are set together under one
