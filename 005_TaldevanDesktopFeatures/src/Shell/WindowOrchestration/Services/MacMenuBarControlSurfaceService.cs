@@ -1,3 +1,6 @@
+using Avalonia.Threading;
+using Taldevan.Desktop.Features.Diagnostics.Services;
+
 namespace Taldevan.Desktop.Features.Shell.WindowOrchestration.Services;
 
 /// <summary>
@@ -13,6 +16,17 @@ internal sealed class MacMenuBarControlSurfaceService : IDisposable
     private MacMenuBarControlSurfaceLayout _layout = MacMenuBarControlSurfaceLayout.Unavailable;
     private long _sessionGeneration;
     private bool _disposed;
+
+    /// <summary>
+    /// Uses the AppKit status bar, driven from the UI thread; native faults are reported as handled
+    /// errors.
+    /// </summary>
+    public MacMenuBarControlSurfaceService()
+        : this(new MacMenuBarControlSurfaceNativePort(
+            Dispatcher.UIThread.CheckAccess,
+            DiagnosticsBootstrap.CaptureHandledException))
+    {
+    }
 
     internal MacMenuBarControlSurfaceService(IMacMenuBarControlSurfaceNativePort nativePort)
     {
