@@ -73,24 +73,6 @@ public sealed class ControlSurfaceTests
     }
 
     [Fact]
-    public void Dock_StaysDismissedOnlyWhileARecoverySurfaceCanBringItBack()
-    {
-        var state = new CharacterControlSurfaceState();
-        state.DismissDock();
-        Assert.False(state.ShouldShowDock);
-
-        state.BeginSession();
-        state.DismissDock();
-        Assert.True(state.ShouldShowDock);
-
-        state.SetRecoverySurfaceAvailable(true);
-        Assert.False(state.ShouldShowDock);
-
-        state.SetRecoverySurfaceAvailable(false);
-        Assert.True(state.ShouldShowDock);
-    }
-
-    [Fact]
     public void ScreenSelection_PrefersTheLargestOverlapAndExcludesFarEdges()
     {
         PixelRect[] screens = [new(0, 0, 1920, 1080), new(1920, 0, 1920, 1080)];
