@@ -481,7 +481,7 @@ public sealed partial class CharacterEditorDetailsViewModel : ObservableObject, 
             RaiseCharacterEditSaveCompleted(CharacterEditSaveResult.Success);
             RaiseCharacterEditEnded(new CharacterEditEndAnalytics(CharacterEditEndResult.Saved, false));
             await StopCharacterEditorPreviewAsync().ConfigureAwait(false);
-            await _agent.SetSelectedCharacterAsync(snapshot.SelectedCharacter.Id, _shutdownToken).ConfigureAwait(false);
+            await _agent.SelectCharacterAsync(snapshot.SelectedCharacter.Id, _shutdownToken).ConfigureAwait(false);
 
             var resetCurrentDraft = false;
             await _dispatcher.DispatchAsync(() =>
@@ -534,7 +534,7 @@ public sealed partial class CharacterEditorDetailsViewModel : ObservableObject, 
         var hadUnsavedChanges = HasUnsavedCharacterEditorChanges();
         _hasUnsavedExplicitModelReplacement = false;
         RaiseCharacterEditEnded(new CharacterEditEndAnalytics(
-            hadUnsavedChanges ? CharacterEditEndResult.Abandoned : CharacterEditEndResult.Cancelled,
+            hadUnsavedChanges ? CharacterEditEndResult.DiscardedChanges : CharacterEditEndResult.CancelNoChanges,
             hadUnsavedChanges));
         await StopCharacterEditorPreviewAsync().ConfigureAwait(false);
         // Cancelled after the preview stops and before the session reset, so pending work can no
