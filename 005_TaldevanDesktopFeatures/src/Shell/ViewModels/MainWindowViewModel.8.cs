@@ -903,9 +903,9 @@ public partial class MainWindowViewModel : IShellNavigator, IUserNotificationSer
     {
         // Only changes to the dialog-open properties affect the background blur, so other property
         // changes do not raise a notification.
-        if (e.PropertyName is nameof(CharacterDialogViewModel.IsCharacterDialogOpen)
-            or nameof(CharacterEditorViewModel.IsCharacterEditorDialogOpen)
-            or nameof(PushToTalkSettingsViewModel.IsCodexPermissionModeConfirmationOpen)
+        if (e.PropertyName is nameof(CharactersHomeViewModel.IsCharacterDialogOpen)
+            or nameof(CharacterEditorDetailsViewModel.IsCharacterEditorDialogOpen)
+            or nameof(Taldevan.Desktop.Features.WorkChat.ViewModels.WorkChatViewModel.IsCodexPermissionModeConfirmationOpen)
             or nameof(PushToTalkSettingsViewModel.IsShortcutCaptureOpen))
         {
             OnPropertyChanged(nameof(IsCharacterDialogBlurActive));
