@@ -610,6 +610,8 @@ public partial class MainWindowViewModel : ObservableObject,
 
     public event Action<WorkerAttentionCue>? WorkerAttentionRequested;
 
+    public event EventHandler<CharacterRendererPresentationState>? RendererPresentationStateChanged;
+
     public UpdatesViewModel Updates { get; }
 
     public DebugToolsViewModel Debug { get; }

@@ -547,7 +547,7 @@ public partial class MainWindowViewModel : ObservableObject, IShellNavigator, IU
         {
             effectsSucceeded &= RunPhysicalDragBeginEffect(
                 "property_changed",
-                () => OnPropertyChanged(nameof(IsPhysicalCharacterDragActive)));
+                () => OnPropertyChanged(nameof(IsCharacterWindowDragActive)));
             if (!IsCurrentPhysicalDragPresentation(change))
             {
                 return false;

@@ -34,7 +34,7 @@ public partial class MainWindowViewModel : ObservableObject,
 {
     private void OnCharacterAuthoringSessionPropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
-        if (e.PropertyName == nameof(CharacterAuthoringSessionViewModel.Draft))
+        if (e.PropertyName == nameof(CharacterAuthoringSession.Draft))
         {
             OnCharacterEditorDraftChanged(CharacterAuthoring.Draft);
             OnPropertyChanged(nameof(CharacterEditorDraft));
@@ -42,7 +42,7 @@ public partial class MainWindowViewModel : ObservableObject,
             return;
         }
 
-        if (e.PropertyName == nameof(CharacterAuthoringSessionViewModel.IsCharacterWizardCompleted))
+        if (e.PropertyName == nameof(CharacterAuthoringSession.IsCharacterWizardCompleted))
         {
             BeginCharacterWizardLayerEnterIfVisible();
             OnPropertyChanged(nameof(IsCharacterWizardVisible));

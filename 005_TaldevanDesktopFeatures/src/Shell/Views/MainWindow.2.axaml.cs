@@ -643,7 +643,7 @@ public partial class MainWindow : Window
                 _viewModel.NotifyIndependentScreenShown(DesktopIndependentScreen.ConversationChatOverlay);
             }
 
-            PositionOverlayWindows(animate: true);
+            PositionOverlayWindows(initializeChatPosition: true);
             StartCharacterControlRecoverySurface();
             if (request.ActivateWindow)
             {

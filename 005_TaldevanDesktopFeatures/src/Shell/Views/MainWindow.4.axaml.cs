@@ -196,7 +196,7 @@ public partial class MainWindow : Window
 
     private void PreparePushToTalkUiForShutdown()
     {
-        TerminatePushToTalkHold(cancelPending: false, releaseKeyboard: true);
+        TerminatePushToTalkHold(waitForPhysicalRelease: false, cancelCapture: false);
     }
 
     private void ShutdownPushToTalkUi()
@@ -210,7 +210,7 @@ public partial class MainWindow : Window
 
         // The active hold is ended before the event handlers are detached, so its release still
         // reaches the view model while the subscriptions exist.
-        TerminatePushToTalkHold(cancelPending: false, releaseKeyboard: true);
+        TerminatePushToTalkHold(waitForPhysicalRelease: false, cancelCapture: false);
         _viewModel.PushToTalk.StateChanged -= OnPushToTalkSettingsStateChanged;
         _viewModel.PushToTalk.DetachShortcutApplyHandler();
         _viewModel.PropertyChanged -= OnPushToTalkHostViewModelPropertyChanged;

@@ -333,7 +333,7 @@ public partial class MainWindow
         if (!_viewModel.IsCharacterDisplayActive)
         {
             EndCharacterControlSurfaceSession();
-            HideCharacterOverlayWindows(dismissCharacterDisplay: false);
+            HideCharacterOverlayWindows(hideWorkChat: false);
             return;
         }
 
@@ -362,7 +362,7 @@ public partial class MainWindow
 
         // Positioning is forced after visibility changes so the windows are placed even when the
         // placement has not changed.
-        PositionOverlayWindows(forcePosition: true);
+        PositionOverlayWindows(initializeChatPosition: true);
 
         // Never publish before visibility.
         if (_characterDisplay?.IsVisible == true)
@@ -494,7 +494,7 @@ public partial class MainWindow
         if (ownsDisplayReference)
         {
             EndCharacterControlSurfaceSession();
-            HideCharacterOverlayWindows(dismissCharacterDisplay: false);
+            HideCharacterOverlayWindows(hideWorkChat: false);
         }
     }
 

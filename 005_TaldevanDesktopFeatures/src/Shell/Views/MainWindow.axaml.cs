@@ -878,7 +878,7 @@ public partial class MainWindow : AvaloniaWindow
         if (UsesMacFollowActiveDesktopPanel())
         {
             _controlDock.SyncFollowActiveDesktopFrame(
-                followsDuringDrag: hasLiveDragHoldState);
+                liveDrag: hasLiveDragHoldState);
         }
     }
 

@@ -100,7 +100,7 @@ public partial class MainWindow : Window
     private long _pushToTalkPressedScreenGeneration;
     private PixelRect? _pushToTalkPressedScreenBounds;
     private PushToTalkShortcut? _pushToTalkPressedShortcut;
-    private string _observedVoiceInputMode = VoiceInputModes.Hold;
+    private string _observedVoiceInputMode = VoiceInputModes.ClickToggle;
     private bool _observedGlobalShortcutEnabled;
     private int _pushToTalkUiShutdown;
 
