@@ -71,7 +71,7 @@ public partial class MainWindow : Window
         return button;
     }
 
-    private async Task ShowUserAlertDialogAsync(UserAlertView alert)
+    private async Task ShowWindowAlertAsync(UserAlertView alert)
     {
         var dialog = new Window
         {

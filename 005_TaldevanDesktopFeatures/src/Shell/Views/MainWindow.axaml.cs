@@ -7,6 +7,7 @@ using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 using Avalonia.Threading;
 using AvaloniaWindow = Avalonia.Controls.Window;
+using Taldevan.Desktop.Features.Shell.WindowOrchestration;
 using Taldevan.Desktop.Features.Shell.WindowOrchestration.Docking;
 using Taldevan.Desktop.Features.Shell.WindowOrchestration.Services;
 using Taldevan.Desktop.Features.Shell.WindowOrchestration.Views;
@@ -15,7 +16,6 @@ using Taldevan.Desktop.Features.CharacterRenderer.Models;
 using Taldevan.Desktop.Features.Shell.Models;
 using Taldevan.Desktop.Features.Diagnostics.Analytics;
 using Taldevan.Desktop.Features.Diagnostics.Services;
-using AvalonDialogs = Taldevan.Desktop.Features.Shared.Helpers.AvaloniaDialogs;
 using System;
 using System.Buffers;
 using System.Collections.Concurrent;
@@ -28,8 +28,6 @@ using System.Text.Json;
 using System.Threading.Channels;
 using System.Threading.Tasks;
 using Velopack;
-using VelopackReleaseCheckResult = Taldevan.Desktop.Features.Shell.Services.VelopackReleaseCheckResult;
-using VelopackReleaseUpdateService = Taldevan.Desktop.Features.Shell.Services.VelopackReleaseUpdateService;
 
 namespace Taldevan.Desktop.Features.Shell.Views;
 

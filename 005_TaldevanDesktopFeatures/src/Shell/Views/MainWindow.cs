@@ -9,6 +9,7 @@ using Taldevan.Desktop.Features.CharacterRenderer.Models;
 using Taldevan.Desktop.Features.Diagnostics.Analytics;
 using Taldevan.Desktop.Features.Diagnostics.Services;
 using Taldevan.Desktop.Features.Shell.ViewModels;
+using Taldevan.Desktop.Features.Shell.WindowOrchestration;
 using Taldevan.Desktop.Features.Shell.WindowOrchestration.Docking;
 using Taldevan.Desktop.Features.Shell.WindowOrchestration.Services;
 using Taldevan.Desktop.Features.Shell.WindowOrchestration.Views;
