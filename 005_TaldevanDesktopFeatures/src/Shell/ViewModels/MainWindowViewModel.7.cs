@@ -780,6 +780,75 @@ public partial class MainWindowViewModel : ObservableObject
         }
     }
 
+    /// <summary>
+    /// Publishes the model context for the desktop renderer and returns the status text. A rejected
+    /// publish, or a display launch that is no longer current, throws, so callers report the
+    /// submission as rejected.
+    /// </summary>
+    private string PublishModelContext(
+        RendererOwnerLease ownerLease,
+        string? profileId,
+        Guid? vrmAssetId,
+        string path,
+        CharacterExpressionMap? expressionOverrides,
+        RendererMotionSourceSnapshot? motionSource,
+        bool markDesktopLoadPending,
+        DesktopDisplayLaunchLease? desktopDisplayLaunch,
+        RendererModelContextPublishCause publishCause)
+    {
+        var fullPath = Path.GetFullPath(path);
+        var fileName = Path.GetFileName(fullPath);
+        // A plain path load has no profile, so the request names the character shown now.
+        var request = new RendererModelContextPublishRequest(
+            ownerLease,
+            profileId ?? ActiveCharacterId ?? string.Empty,
+            new VrmIdentity(vrmAssetId, fullPath),
+            VrmLoadSpec.FromExpressionMap(fullPath, fileName, expressionOverrides),
+            motionSource!,
+            publishCause);
+        lock (_desktopModelContextGate)
+        {
+            if (desktopDisplayLaunch is { } launch && !IsCurrentDesktopDisplayLaunch(launch))
+            {
+                throw new InvalidOperationException("The character display launch was superseded.");
+            }
+
+            if (!_modelContextHost.Publish(request))
+            {
+                throw new InvalidOperationException("The desktop renderer rejected the model context.");
+            }
+
+            if (markDesktopLoadPending)
+            {
+                lock (_desktopActivationLifecycleGate)
+                {
+                    _pendingDesktopModelContextLifecycleVersion = _desktopDisplayLifecycleVersion;
+                }
+            }
+
+            // The terminal handler shows the success notice once for this load.
+            Interlocked.Exchange(ref _playIdleWhenVrmLoaded, 1);
+        }
+
+        return $"{fileName} を読み込んでいます。";
+    }
+
+    /// <summary>
+    /// A saved model replacement is consumed by the first load of that character after the save;
+    /// every other load continues the current context.
+    /// </summary>
+    private RendererModelContextPublishCause ResolveDesktopModelContextPublishCause(
+        CharacterProfile profile,
+        string path)
+    {
+        lock (_desktopModelContextGate)
+        {
+            return _pendingExplicitModelReplacementCharacterIds.Remove(profile.Id)
+                ? RendererModelContextPublishCause.ExplicitModelReplacement
+                : RendererModelContextPublishCause.ContinueCurrent;
+        }
+    }
+
     private Task LoadVrmAsync(string path, CharacterExpressionMap expressionOverrides)
     {
         // Every BeginVrmTransfer ends with exactly one of Complete, Cancel or Fail on each path
