@@ -260,7 +260,7 @@ public partial class MainWindowViewModel
 
         // Session loss during an explicit logout is dropped only when the reason is Logout; expiry
         // raised at the same time is still handled.
-        if (eventArgs.Reason == AuthSessionLossReason.Logout &&
+        if (eventArgs.Reason == AuthSessionLossReason.ExplicitLogout &&
             Volatile.Read(ref _suppressExplicitAuthSessionLost) != 0)
         {
             // An explicit logout already owns this transition and resets the UI itself.
@@ -320,8 +320,8 @@ public partial class MainWindowViewModel
                     clearCredentials: false)
                 .ConfigureAwait(false);
             if (eventArgs.Reason is
-                    AuthSessionLossReason.AccessExpired or
-                    AuthSessionLossReason.RefreshFailed)
+                    AuthSessionLossReason.MissingRefreshToken or
+                    AuthSessionLossReason.RefreshRejected)
             {
                 SetStatus(
                     "ログインセッションの有効期限が切れました。"
@@ -634,8 +634,8 @@ public partial class MainWindowViewModel
     private static UserSessionStopReason ToUserSessionStopReason(
         AuthSessionLossReason reason)
     {
-        return reason is AuthSessionLossReason.AccessExpired
-            or AuthSessionLossReason.RefreshFailed
+        return reason is AuthSessionLossReason.MissingRefreshToken
+            or AuthSessionLossReason.RefreshRejected
                 ? UserSessionStopReason.AuthenticationExpired
                 : UserSessionStopReason.Logout;
     }

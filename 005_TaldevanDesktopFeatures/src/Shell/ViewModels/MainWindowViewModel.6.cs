@@ -366,9 +366,7 @@ public partial class MainWindowViewModel : ObservableObject, IShellNavigator, IU
                                         NotificationType.Success);
                                 }
                                 break;
-                            case RendererLoadTerminalOutcome.AcceptedCurrentDesiredFailed
-                                or RendererLoadTerminalOutcome.AcceptedCurrentCloseFailed
-                                or RendererLoadTerminalOutcome.AcceptedCurrentPreemptFailed:
+                            case RendererLoadTerminalOutcome.AcceptedFailedBarrier:
                                 _pendingDesktopModelContextLifecycleVersion = null;
                                 // A failure also consumes the idle flag, so a later successful
                                 // terminal does not show a stale success notice.

@@ -202,8 +202,8 @@ public partial class MainWindowViewModel : ObservableObject,
         }
 
         await _agent.ToggleVoiceCaptureAsync(IsWorkAssistantCharacter
-            ? Taldevan.Desktop.Features.CodexAgent.Models.ChatSourceKind.WorkAssistant
-            : Taldevan.Desktop.Features.CodexAgent.Models.ChatSourceKind.Conversation);
+            ? Taldevan.Desktop.Features.CodexAgent.Models.ChatSourceKind.WorkChat
+            : Taldevan.Desktop.Features.CodexAgent.Models.ChatSourceKind.NormalChat);
     }
 
     /// <summary>
@@ -221,8 +221,8 @@ public partial class MainWindowViewModel : ObservableObject,
             return false;
         }
         return await _agent.BeginPushToTalkAsync(IsWorkAssistantCharacter
-            ? Taldevan.Desktop.Features.CodexAgent.Models.ChatSourceKind.WorkAssistant
-            : Taldevan.Desktop.Features.CodexAgent.Models.ChatSourceKind.Conversation,
+            ? Taldevan.Desktop.Features.CodexAgent.Models.ChatSourceKind.WorkChat
+            : Taldevan.Desktop.Features.CodexAgent.Models.ChatSourceKind.NormalChat,
             holdGeneration);
     }
 
