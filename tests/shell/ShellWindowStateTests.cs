@@ -70,4 +70,23 @@ public sealed class ShellWindowStateTests
         Assert.True(request.Visible);
         Assert.Equal(activates, request.ActivateWindow);
     }
+
+    [Fact]
+    public async Task ChatVisibilityGate_RunsOneAtATime_AndSkipsActionsNoLongerCurrent()
+    {
+        using var gate = new CorrelatedAsyncActionGate();
+        var release = new TaskCompletionSource();
+        var order = new List<string>();
+
+        var first = gate.TryApplyAsync(() => true, async () => { order.Add("first"); await release.Task; }, CancellationToken.None);
+        var stale = gate.TryApplyAsync(() => false, () => { order.Add("stale"); return Task.CompletedTask; }, CancellationToken.None);
+        var second = gate.TryApplyAsync(() => true, () => { order.Add("second"); return Task.CompletedTask; }, CancellationToken.None);
+
+        Assert.Equal(["first"], order);
+        release.SetResult();
+        Assert.True(await first);
+        Assert.False(await stale);
+        Assert.True(await second);
+        Assert.Equal(["first", "second"], order);
+    }
 }
