@@ -119,7 +119,7 @@ public partial class MainWindowViewModel
 
     private void TrackUpdateDraftOwner(object? sender, System.ComponentModel.PropertyChangedEventArgs args)
     {
-        if (args.PropertyName != nameof(ICharacterAuthoringCoordinator.Draft))
+        if (args.PropertyName != nameof(CharacterAuthoringSession.Draft))
         {
             return;
         }

@@ -554,7 +554,7 @@ public partial class MainWindowViewModel : ObservableObject,
                 !CharacterAuthoring.IsCharacterWizardCompleted,
                 CharacterEditor.HasUnsavedCharacterEditorChanges());
 
-            if (decision == AuthoringInterruptionDecision.SilentReset)
+            if (decision == AuthoringInterruptionDecision.Proceed)
             {
                 await CharacterWizard.StopCharacterWizardPreviewAsync().ConfigureAwait(false);
                 await CharacterEditor.StopCharacterEditorPreviewAsync().ConfigureAwait(false);
