@@ -9,6 +9,7 @@ using Taldevan.Desktop.Features.CharacterRenderer.Models;
 using Taldevan.Desktop.Features.Diagnostics.Analytics;
 using Taldevan.Desktop.Features.Diagnostics.Services;
 using Taldevan.Desktop.Features.Shell.ViewModels;
+using Taldevan.Desktop.Features.Shell.WindowOrchestration;
 using Taldevan.Desktop.Features.Shell.WindowOrchestration.Docking;
 using Taldevan.Desktop.Features.Shell.WindowOrchestration.Services;
 using Taldevan.Desktop.Features.Shell.WindowOrchestration.Views;
@@ -100,7 +101,7 @@ public partial class MainWindow : Window
     private long _pushToTalkPressedScreenGeneration;
     private PixelRect? _pushToTalkPressedScreenBounds;
     private PushToTalkShortcut? _pushToTalkPressedShortcut;
-    private string _observedVoiceInputMode = VoiceInputModes.Hold;
+    private string _observedVoiceInputMode = VoiceInputModes.ClickToggle;
     private bool _observedGlobalShortcutEnabled;
     private int _pushToTalkUiShutdown;
 
