@@ -120,7 +120,8 @@ public enum UserSessionStopReason
 {
     Logout,
     AuthenticationExpired,
-    ApplicationShutdown
+    ApplicationShutdown,
+    StartFailed
 }
 
 /// <summary>

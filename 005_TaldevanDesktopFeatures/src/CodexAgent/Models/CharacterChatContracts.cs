@@ -41,15 +41,22 @@ public sealed record NormalChatSnapshot(
     CharacterChatConversation ActiveConversation,
 #pragma warning disable TALDEVAN0007
     IReadOnlyList<CharacterChatMessage> DisplayMessages,
-    IReadOnlyList<CharacterChatMessage> ContextMessages);
+    IReadOnlyList<CharacterChatMessage> ContextMessages)
 #pragma warning restore TALDEVAN0007
+{
+    /// <summary>
+    /// The id of the newest context message, the boundary of the current context window; null
+    /// when the context is empty.
+    /// </summary>
+    public string? CurrentContextMaxMessageId => ContextMessages.Count > 0 ? ContextMessages[^1].Id : null;
+}
 
 public sealed record WorkChatSubmissionResult(
     WorkChatSubmissionState State,
     string MessageId,
-    string? ConversationId,
-    string? ErrorMessage,
-    bool IsPersisted);
+    string? ConversationId = null,
+    string? ErrorMessage = null,
+    bool IsPersisted = false);
 
 /// <summary>
 /// ErrorMessage defaults to null, so a caller can leave it out when no error occurred.

@@ -66,6 +66,23 @@ public sealed class AgentSettingsStore
             return new AgentSettingsLoadResult(defaults, AgentSettingsLoadStatus.RecoveredFromError);
         }
     }
+
+    /// <summary>
+    /// Writes to a temporary file beside the settings file and moves it into place, so a failed
+    /// write leaves the previous settings readable.
+    /// </summary>
+    public async Task SaveAsync(AgentSettings settings, CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(settings);
+        Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
+        var temporaryPath = _path + ".tmp";
+        await using (var stream = File.Create(temporaryPath))
+        {
+            await JsonSerializer.SerializeAsync(stream, settings, JsonOptions, cancellationToken).ConfigureAwait(false);
+        }
+
+        File.Move(temporaryPath, _path, overwrite: true);
+    }
 }
 
 internal sealed record AgentSettingsLoadResult(

@@ -623,8 +623,7 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
                                 cancellationToken,
                                 relay.Trace,
                                 "work_relay",
-                                workerRunId: null,
-                                chatSourceMessageId: null).ConfigureAwait(false);
+                                sourceMessageId: null).ConfigureAwait(false);
                         }
                         EnsureExpectedUserSessionGeneration(expectedUserSessionGeneration, cancellationToken);
                     }

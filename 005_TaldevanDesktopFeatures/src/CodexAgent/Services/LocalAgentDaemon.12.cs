@@ -665,14 +665,14 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
     private AgentRuntimeReadinessSnapshot BuildRuntimeReadinessSnapshot()
     {
         // Connected wins. A "starting" daemon is Connecting. A recorded connection failure is
-        // Failed. Anything else is Unknown.
+        // Failed. Anything else is Disconnected.
         var connection = _codexConnected
             ? AgentConnectionState.Connected
             : string.Equals(_daemonStatus, "starting", StringComparison.OrdinalIgnoreCase)
                 ? AgentConnectionState.Connecting
                 : _providerUnavailableIsConnectionFailure
                     ? AgentConnectionState.Failed
-                    : AgentConnectionState.Unknown;
+                    : AgentConnectionState.Disconnected;
         // The auth status text is matched case-insensitively. Unrecognized values map to Unknown,
         // which does not block running.
         var normalizedAuthentication = _authStatus.ToLowerInvariant() switch
@@ -693,9 +693,9 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
         // The message reports the first blocking cause in the same order: install, then
         // connection, then auth, then configuration.
         var message = _providerInstallationState is AgentInstallationState.Missing or
-            AgentInstallationState.Incompatible
+            AgentInstallationState.Invalid
             ? _providerUnavailableMessage
-            : connection is AgentConnectionState.Unknown or AgentConnectionState.Failed
+            : connection is AgentConnectionState.Disconnected or AgentConnectionState.Failed
                 ? _providerUnavailableMessage
                 : normalizedAuthentication is AgentAuthenticationState.Required or
                     AgentAuthenticationState.Failed

@@ -20,7 +20,6 @@ using Taldevan.Desktop.Features.CodexAgent.Models;
 using Taldevan.Desktop.Features.CodexAgent.ViewModels;
 using Taldevan.Desktop.Features.Voice.Services;
 using Velopack;
-using BackendProcess = Taldevan.BackendDesktop.Process;
 
 
 namespace Taldevan.Desktop.Features.CodexAgent.Services;

@@ -648,8 +648,7 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
                         return true;
                     }
 
-                    reconciledState = _audioDeviceService.ReconcileCurrentRouting(
-                        persistChanges: false);
+                    reconciledState = _audioDeviceService.ReconcileCurrentRouting();
                     return false;
                 });
             if (captureStillActive || reconciledState is null)
@@ -1079,7 +1078,8 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
         CancellationToken cancellationToken,
         bool acquireMicrophoneDeviceGate = true,
         PushToTalkVoiceTurn? pendingPushToTalkTurnToPreserve = null,
-        VoiceCaptureSessionId? captureSessionId = null)
+        VoiceCaptureSessionId? captureSessionId = null,
+        bool emitSnapshot = false)
     {
         // The counter is raised before the gate and lowered in the outer finally, so other code
         // can see a stop is in progress even while it waits for the gate.
@@ -1125,6 +1125,11 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
             {
                 ReleaseMicrophoneCaptureLease();
                 SetVoiceCaptureStoppedState();
+            }
+
+            if (emitSnapshot)
+            {
+                EmitSnapshot();
             }
         }
         finally

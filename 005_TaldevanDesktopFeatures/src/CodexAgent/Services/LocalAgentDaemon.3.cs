@@ -130,14 +130,14 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
     }
 
     /// <summary>
-    /// Unlike TryCaptureActiveUserSession, this also accepts ShuttingDown and an already-cancelled
+    /// Unlike TryCaptureActiveUserSession, this also accepts Stopping and an already-cancelled
     /// session token. It suits work that must finish or clean up during shutdown.
     /// </summary>
     private bool TryCaptureRunningUserSession(out long generation, out CancellationToken cancellationToken)
     {
         lock (_userSessionLock)
         {
-            if ((_userSessionState is UserSessionState.Active or UserSessionState.ShuttingDown)
+            if ((_userSessionState is UserSessionState.Active or UserSessionState.Stopping)
                 && _userSessionCancellation is not null)
             {
                 generation = _userSessionGeneration;
@@ -180,7 +180,7 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
         lock (_userSessionLock)
         {
             return _userSessionGeneration == generation
-                && (_userSessionState is UserSessionState.Active or UserSessionState.ShuttingDown);
+                && (_userSessionState is UserSessionState.Active or UserSessionState.Stopping);
         }
     }
 
@@ -206,9 +206,9 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
                     _settings.ProviderSettings,
                     migratedProviderId,
                     normalizedLegacy,
-                    hasDesiredModel: true,
-                    hasDesiredEffort: true,
-                    hasFastMode: true),
+                    updateModel: true,
+                    updateEffort: true,
+                    updateFastMode: true),
             };
         }
         // The model catalog from any earlier runtime is discarded. It has to be fetched again
@@ -375,9 +375,9 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
                         current.ProviderSettings,
                         expectedProviderId,
                         normalized,
-                        hasDesiredModel: true,
-                        hasDesiredEffort: true,
-                        hasFastMode: true),
+                        updateModel: true,
+                        updateEffort: true,
+                        updateFastMode: true),
                 };
             }, cancellationToken).ConfigureAwait(false);
             // The saved desired values are overlaid on the published configuration so the

@@ -182,7 +182,7 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
             throw new ArgumentOutOfRangeException(nameof(selectionMode));
         }
 
-        if (selectionMode == AudioDeviceSelectionMode.OperatingSystemDefault)
+        if (selectionMode == AudioDeviceSelectionMode.SystemDefault)
         {
             return string.Empty;
         }
@@ -209,7 +209,7 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
             throw new ArgumentOutOfRangeException(nameof(selectionMode));
         }
 
-        if (selectionMode == AudioDeviceSelectionMode.OperatingSystemDefault)
+        if (selectionMode == AudioDeviceSelectionMode.SystemDefault)
         {
             deviceNameOrdinal = null;
             return string.Empty;
@@ -392,8 +392,7 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
 
         await StopVoiceCaptureCoreAsync(
                 CancellationToken.None,
-                playCue: false,
-                pendingPushToTalkTurnToPreserve)
+                pendingPushToTalkTurnToPreserve: pendingPushToTalkTurnToPreserve)
             .ConfigureAwait(false);
         return true;
     }
@@ -635,7 +634,7 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
         {
             try
             {
-                await StopVoiceCaptureCoreAsync(CancellationToken.None, playCue: false).ConfigureAwait(false);
+                await StopVoiceCaptureCoreAsync(CancellationToken.None).ConfigureAwait(false);
             }
             catch (Exception cleanupException)
             {

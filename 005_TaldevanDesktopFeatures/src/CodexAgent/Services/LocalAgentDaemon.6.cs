@@ -127,7 +127,7 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
                 await StopVoiceCaptureCoreAsync(
                         CancellationToken.None,
                         emitSnapshot: false,
-                        expectedConversationCaptureSessionId: null)
+                        captureSessionId: null)
                     .ConfigureAwait(false);
             }
             finally
@@ -223,7 +223,7 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
             await StopVoiceCaptureCoreAsync(
                     CancellationToken.None,
                     emitSnapshot: true,
-                    expectedConversationCaptureSessionId: captureSessionId)
+                    captureSessionId: captureSessionId)
                 .ConfigureAwait(false);
             if (maximumHoldExpired)
             {
@@ -300,8 +300,7 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
 
             var refreshFailure = await RefreshMicrophonesCoreAsync(
                     cancellationToken,
-                    emitSnapshotOnSuccess: true,
-                    startupRecoverSilentStopped: false)
+                    emitSnapshot: true)
                 .ConfigureAwait(false);
             // A failed device refresh is surfaced as an error instead of starting on a possibly
             // stale device id.
@@ -456,16 +455,16 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
         var attachments = NormalizeImageAttachments(imageAttachments);
         var sourceKind = _selectedCharacter.Purpose == CharacterPurpose.WorkAssistant
             ? ChatSourceKind.WorkChat
-            : ChatSourceKind.StaticNormalChat;
+            : ChatSourceKind.NormalChat;
         var capturedTarget = CaptureCurrentChatTarget(sourceKind);
         // The target and a fresh message id are captured before any await, so a character switch
         // during the send does not retarget this message.
         var context = CaptureInitialChatTurnContext(
             capturedTarget,
-            CreateId(sourceKind == ChatSourceKind.StaticNormalChat
+            CreateId(sourceKind == ChatSourceKind.NormalChat
                 ? "normal-chat-message"
                 : "work-chat-message"),
-            authorizeSelection: true);
+            persistUserMessage: true);
         using var operationCancellation = await CreateUserSessionOperationCancellationAsync(
                 cancellationToken)
             .ConfigureAwait(false);
@@ -489,7 +488,7 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
         var context = CaptureChatTurnContext(
             envelope.Target,
             envelope.MessageId,
-            authorizeSelection: true);
+            persistUserMessage: true);
         var attachments = NormalizeImageAttachments(envelope.Attachments);
         using var operationCancellation = await CreateUserSessionOperationCancellationAsync(
                 cancellationToken)
@@ -511,14 +510,14 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
         ArgumentNullException.ThrowIfNull(envelope);
         var target = envelope.Target
             ?? throw new InvalidOperationException("WorkChatの送信先が指定されていません。");
-        ValidateWorkChatTarget(target, requireConversation: true);
+        ValidateWorkChatTarget(target, allowMissingConversation: false);
 
         // Capture the locked pet and outgoing runtime at send start. A subsequent
         // user selection changes mutable state but must not retarget this request.
         var context = CaptureInitialChatTurnContext(
             target,
             envelope.MessageId,
-            authorizeSelection: true);
+            persistUserMessage: true);
         using var operationCancellation = await CreateUserSessionOperationCancellationAsync(
                 cancellationToken)
             .ConfigureAwait(false);
@@ -541,7 +540,7 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
             .ConfigureAwait(false);
         return await _chatHistoryStore.MaterializeAttachmentAsync(
                 attachment,
-                createIfMissing: false,
+                includeDataUri: false,
                 operationCancellation.Token)
             .ConfigureAwait(false);
     }
@@ -615,11 +614,11 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
             // These states mean the submission already went out, so a repeated send returns the
             // stored outcome and does not submit again.
             if (submission.State is
-                WorkChatSubmissionState.Submitted or
-                WorkChatSubmissionState.NeedsAttention or
+                WorkChatSubmissionState.Accepted or
+                WorkChatSubmissionState.ProcessingFailed or
                 WorkChatSubmissionState.Interrupted)
             {
-                return ToSubmissionResult(submission, sideEffectsApplied: true);
+                return ToSubmissionResult(submission, isPersisted: true);
             }
 
             return await ContinueWorkChatSubmissionAsync(
@@ -693,7 +692,7 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
         {
             throw new InvalidOperationException("再送対象のMessageIdが指定されていません。");
         }
-        ValidateWorkChatTarget(envelope.Target, requireConversation: false);
+        ValidateWorkChatTarget(envelope.Target, allowMissingConversation: true);
         // Retry needs the fixed workspace from the original send; the trimmed path is stored back
         // so later comparisons use the same value.
         var workspacePath = envelope.Target.WorkspacePath?.Trim();
@@ -710,7 +709,7 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
         var context = CaptureChatTurnContext(
             capturedEnvelope.Target,
             capturedEnvelope.MessageId,
-            authorizeSelection: true);
+            persistUserMessage: true);
         return (capturedEnvelope, context);
     }
 

@@ -280,12 +280,11 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
                     _lastStatus = "WorkerAI連携は無効です。";
                     MarkProviderUnavailable(
                         "WorkerAI連携は無効です。設定の「はじめてガイド」から有効にできます。",
-                        createRecoverySession: false);
+                        isConnectionFailure: false);
                 }
 
                 await RefreshAudioDevicesCoreAsync(
-                    cancellationToken,
-                    keepDaemonStatus: false).ConfigureAwait(false);
+                    cancellationToken).ConfigureAwait(false);
                 EnsureRunningUserSessionGeneration(userSessionGeneration, cancellationToken);
                 return;
             }
@@ -299,13 +298,12 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
                     _providerInstallationState = AgentInstallationState.Invalid;
                     MarkProviderUnavailable(
                         "未登録のWorkerAI providerは実行できません: " + providerId,
-                        createRecoverySession: false);
+                        isConnectionFailure: false);
                     _daemonStatus = "ready";
                 }
 
                 await RefreshAudioDevicesCoreAsync(
-                    cancellationToken,
-                    keepDaemonStatus: false).ConfigureAwait(false);
+                    cancellationToken).ConfigureAwait(false);
                 EnsureRunningUserSessionGeneration(userSessionGeneration, cancellationToken);
                 return;
             }
@@ -320,13 +318,12 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
                         == AgentAvailabilityStatus.InvalidExplicitPath
                         ? AgentInstallationState.Invalid
                         : AgentInstallationState.Missing;
-                    MarkProviderUnavailable(availability.Message, createRecoverySession: false);
+                    MarkProviderUnavailable(availability.Message, isConnectionFailure: false);
                     _daemonStatus = "ready";
                 }
 
                 await RefreshAudioDevicesCoreAsync(
-                    cancellationToken,
-                    keepDaemonStatus: false).ConfigureAwait(false);
+                    cancellationToken).ConfigureAwait(false);
                 EnsureRunningUserSessionGeneration(userSessionGeneration, cancellationToken);
                 return;
             }
@@ -400,7 +397,7 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
             await RefreshWorkModelOptionsAsync(runtime, cancellationToken).ConfigureAwait(false);
             lock (_userSessionLock)
                 EnsureRunningUserSessionGenerationLocked(userSessionGeneration, cancellationToken);
-            await RefreshAudioDevicesCoreAsync(cancellationToken, keepDaemonStatus: false).ConfigureAwait(false);
+            await RefreshAudioDevicesCoreAsync(cancellationToken).ConfigureAwait(false);
             EnsureRunningUserSessionGeneration(userSessionGeneration, cancellationToken);
         }
         catch (OperationCanceledException)
@@ -448,9 +445,9 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
                 _lastError = exception.Message;
                 MarkProviderUnavailable(
                     CreateProviderConnectionFailureMessage(_settings.ResolvedRuntime.ProviderId),
-                    createRecoverySession: true);
+                    isConnectionFailure: true);
             }
-            await RefreshAudioDevicesCoreAsync(cancellationToken, keepDaemonStatus: false).ConfigureAwait(false);
+            await RefreshAudioDevicesCoreAsync(cancellationToken).ConfigureAwait(false);
             EnsureRunningUserSessionGeneration(userSessionGeneration, cancellationToken);
         }
         finally
@@ -477,9 +474,9 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
         lock (_userSessionLock)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            // Unknown counts as running alongside Authenticated, so work can start before
-            // authentication has been confirmed.
-            if (_userSessionState is not (UserSessionState.Unknown or UserSessionState.Authenticated)
+            // Starting counts as running alongside Active, so work can start before the session
+            // start has completed.
+            if (_userSessionState is not (UserSessionState.Starting or UserSessionState.Active)
                 || _userSessionCancellation is null
                 || _userSessionCancellation.IsCancellationRequested)
             {
@@ -515,7 +512,7 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
         // generation to match, so work from an older session is cancelled even while the new
         // session is valid.
         if (_userSessionGeneration != userSessionGeneration
-            || _userSessionState is not (UserSessionState.Unknown or UserSessionState.Authenticated)
+            || _userSessionState is not (UserSessionState.Starting or UserSessionState.Active)
             || _userSessionCancellation is null
             || _userSessionCancellation.IsCancellationRequested)
         {
@@ -530,7 +527,7 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
         lock (_userSessionLock)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            if (_userSessionState is not (UserSessionState.Unknown or UserSessionState.Authenticated)
+            if (_userSessionState is not (UserSessionState.Starting or UserSessionState.Active)
                 || _userSessionCancellation is null
                 || _userSessionCancellation.IsCancellationRequested)
             {

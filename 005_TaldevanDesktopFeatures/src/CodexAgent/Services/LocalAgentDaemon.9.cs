@@ -10,9 +10,6 @@ using DesktopCharacterChatHistoryStore = Taldevan.Desktop.Features.CodexAgent.Se
 using DesktopCharacterChatConversation = Taldevan.Desktop.Features.CodexAgent.Models.CharacterChatConversation;
 using DesktopCharacterChatMessage = Taldevan.Desktop.Features.CodexAgent.Models.CharacterChatMessage;
 using DesktopCharacterChatWorkspaceSnapshot = Taldevan.Desktop.Features.CodexAgent.Models.CharacterChatWorkspaceSnapshot;
-using DesktopImportCompletedCharacter = Taldevan.Desktop.Features.CharacterPacks.Managing.ImportCompletedCharacter;
-using ProviderSecretResolution = Taldevan.Desktop.Features.CharacterPacks.Providers.ProviderSecretResolution;
-using SpeechAudioMixProfile = Taldevan.Desktop.Features.CodexAgent.Models.SpeechAudioMixProfile;
 
 namespace Taldevan.Desktop.Features.CodexAgent.Services;
 
@@ -70,11 +67,11 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
                 .ConfigureAwait(false);
 
             // ProcessAcceptedWorkChatSubmissionAsync reports turn failures as a returned exception
-            // rather than throwing, so a failed model reply still reaches a persisted Failed state
+            // rather than throwing, so a failed model reply still reaches a persisted ProcessingFailed state
             // here.
             var completedState = failure is null
-                ? WorkChatSubmissionState.Completed
-                : WorkChatSubmissionState.Failed;
+                ? WorkChatSubmissionState.Accepted
+                : WorkChatSubmissionState.ProcessingFailed;
             return await CompleteWorkChatSubmissionStateAsync(
                     submission.MessageId,
                     context,
@@ -98,10 +95,10 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
         catch (Exception exception)
         {
             // Cancellation propagates instead of being recorded as a failure; any other exception
-            // becomes a stored Failed or NotAccepted state.
+            // becomes a stored ProcessingFailed or NotAccepted state.
             cancellationToken.ThrowIfCancellationRequested();
             var failedState = accepted
-                ? WorkChatSubmissionState.Failed
+                ? WorkChatSubmissionState.ProcessingFailed
                 : WorkChatSubmissionState.NotAccepted;
             return await CompleteWorkChatSubmissionStateAsync(
                     submission.MessageId,
@@ -1072,8 +1069,8 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
             var observationContext = parentObservation?.Context;
             var chatTarget = observationContext?.Target ?? CaptureCurrentChatTarget(
                 _selectedCharacter.Purpose == CharacterPurpose.WorkAssistant
-                    ? ChatSourceKind.Work
-                    : ChatSourceKind.CharacterChat);
+                    ? ChatSourceKind.WorkChat
+                    : ChatSourceKind.NormalChat);
             var context = observationContext ?? CaptureInitialChatTurnContext(chatTarget, CreateId("work-dispatch"));
             return await StartOrSteerWorkCoreAsync(
                     route,

@@ -355,8 +355,7 @@ public sealed partial class LocalAgentDaemon
             true,
             null).ConfigureAwait(false);
         var speakerFailure = await RefreshSpeakersCoreAsync(
-            cancellationToken,
-            throwOnEnumerationFailure: false).ConfigureAwait(false);
+            cancellationToken).ConfigureAwait(false);
         EmitSnapshot();
         // Both refreshes always run and the snapshot is emitted even when one fails; the failures
         // are wrapped only after both have been tried.

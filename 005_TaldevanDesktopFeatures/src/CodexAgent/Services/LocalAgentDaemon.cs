@@ -243,7 +243,7 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
     private string _workerStatus = "待機中";
     private string _workerDetailText = string.Empty;
     private readonly ConsecutiveWorkerProgressAggregator _workerProgressAggregator = new();
-    private UserSessionState? _userSessionState;
+    private UserSessionState _userSessionState;
     private long _userSessionGeneration;
     private AgentSettings _settings = AgentSettings.Default(AgentSettingsStore.ResolveDefaultWorkspace());
     private CharacterLibrarySnapshot? _characterLibrary;
@@ -282,7 +282,7 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
     private string? _activeWorkConversationId;
     private long _workChatSelectionGeneration;
     private string? _activeWorkerRunId;
-    private ChatSourceKind _voiceInputSourceKind = ChatSourceKind.CharacterChat;
+    private ChatSourceKind _voiceInputSourceKind = ChatSourceKind.NormalChat;
     private AgentWorkerResultView? _latestWorkerResult;
     private string? _startingWorkerTurnThreadId;
     private PendingWorkOperation? _pendingWorkOperation;
@@ -433,15 +433,15 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
     }
 
     internal static DesktopVoiceCaptureService CreateDefaultVoiceCaptureService(
-        Taldevan.Desktop.Features.Audio.Services.IDesktopAudioOperationHost audioHost,
+        IDesktopAudioOperationHost audioHost,
         IDesktopAudioDeviceService audioDeviceService)
     {
         // Both arguments are checked here because this internal factory may be called directly,
         // not only from the constructor.
         ArgumentNullException.ThrowIfNull(audioHost);
         ArgumentNullException.ThrowIfNull(audioDeviceService);
-        // ownAudioEngine is false because the engine belongs to the passed host; the capture
+        // ownsHost is false because the engine belongs to the passed host; the capture
         // service shares it with the device and playback services rather than starting its own.
-        return new DesktopVoiceCaptureService(audioHost, healthCollector: null, ownAudioEngine: false, audioDeviceService);
+        return new DesktopVoiceCaptureService(audioHost, health: null, ownsHost: false, audioDeviceService);
     }
 }
