@@ -523,13 +523,13 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
                 recordingSegment = await _voiceCaptureService.CompletePushToTalkAsync(
                     turn.CaptureSessionId.GetValueOrDefault(),
                     turn.CancellationToken).ConfigureAwait(false);
-                // A segment from another session or stopped for a purpose other than Submit is
+                // A segment from another session or of a purpose other than a conversation message is
                 // dropped and treated as a failure, so stale audio is never submitted for this
                 // turn.
                 if (recordingSegment is not null &&
                     (!turn.CaptureSessionId.HasValue ||
                      recordingSegment.SessionId != turn.CaptureSessionId.Value ||
-                     recordingSegment.Purpose != VoiceCaptureStopPurpose.Submit))
+                     recordingSegment.Purpose != VoiceCapturePurpose.ConversationMessage))
                 {
                     recordingSegment = null;
                     completionFailure = new InvalidOperationException(

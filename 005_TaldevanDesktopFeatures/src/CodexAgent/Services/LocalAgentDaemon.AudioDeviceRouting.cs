@@ -146,8 +146,7 @@ public sealed partial class LocalAgentDaemon
 
         try
         {
-            await BeginHistoryBackfillSkipAsync(cancellationToken).ConfigureAwait(false);
-            return true;
+            return await ResetNormalChatContextForFutureTurnsAsync(cancellationToken).ConfigureAwait(false);
         }
         catch (OperationCanceledException)
         {
