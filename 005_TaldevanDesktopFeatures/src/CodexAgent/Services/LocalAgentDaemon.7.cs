@@ -379,6 +379,7 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
                 // Handlers are stored before they are attached, which lets a later capture detach
                 // exactly these delegates.
                 _runtime = runtime;
+                _runtimeEventHandler = ownedRuntimeEventHandler;
                 _runtimeStatusHandler = ownedRuntimeStatusHandler;
                 _runtimeApprovalHandler = ownedRuntimeApprovalHandler;
                 runtime.StatusChanged += ownedRuntimeStatusHandler;
