@@ -299,7 +299,7 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
             StartRenderer();
             _daemonStatus = "Codex VM を準備中";
             PublishUserSessionSnapshot(generation);
-            await TryStartOpenAiRuntimeAsync(cancellationToken).ConfigureAwait(false);
+            await RunUserSessionStartAsync(generation, sessionCancellation, cancellationToken).ConfigureAwait(false);
             FailIfUserSessionStopping(cancellationToken);
         }
         catch (OperationCanceledException) when (

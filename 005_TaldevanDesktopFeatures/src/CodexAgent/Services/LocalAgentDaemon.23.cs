@@ -49,7 +49,8 @@ public sealed partial class LocalAgentDaemon : System.IAsyncDisposable
     {
         NotRequired = 0,
         Deferred = 1,
-        Failed = 2
+        Failed = 2,
+        Stopped = 3
     }
 
     private async Task RunBackendCharacterTurnAsync(
