@@ -92,8 +92,7 @@ public sealed partial class VadTestViewModel : ObservableObject, IDisposable
         _captureService = captureService;
         _audioDeviceService = audioDeviceService;
         _captureCoordinator = captureCoordinator;
-        // A null device id is passed on to ResolveInputDevice, which chooses among the listed
-        // input devices.
+        // A null device id lets the start choose among the listed input devices.
         _selectedMicrophoneDeviceIdProvider = selectedMicrophoneDeviceIdProvider ?? (() => null);
         WaveformSamples = CreateEmptyWaveform();
 
@@ -247,24 +246,27 @@ public sealed partial class VadTestViewModel : ObservableObject, IDisposable
                         // cancellation handler, which runs the usual stop.
                         _shutdownToken.ThrowIfCancellationRequested();
                     }
-                    var inputDevices = await _audioDeviceService.GetInputDevicesAsync(CancellationToken.None).ConfigureAwait(false);
-                    var selectedMicrophoneDeviceId = DesktopVoiceInputPreferenceResolver.ResolveInputDevice(
-                        _selectedMicrophoneDeviceIdProvider(),
-                        inputDevices);
-                    var result = await _captureService.StartVadTestAsync(new VoiceCaptureRequest(
-                        DeviceId: selectedMicrophoneDeviceId,
-                        Format: DesktopVoiceAudioFormat.SpeechAnalysis,
-                        VadProfile: profile), CancellationToken.None).ConfigureAwait(false);
-                    if (!result.IsAccepted)
+                    var inputDevices = _audioDeviceService.GetCaptureDevices();
+                    var requestedMicrophoneDeviceId = _selectedMicrophoneDeviceIdProvider();
+                    // The chosen device while it is listed, else the default device, else the first.
+                    var selectedMicrophone = inputDevices.FirstOrDefault(device => device.DeviceId == requestedMicrophoneDeviceId)
+                        ?? inputDevices.FirstOrDefault(device => device.IsDefault)
+                        ?? inputDevices.FirstOrDefault();
+                    VoiceCaptureSessionId sessionId;
+                    try
                     {
-                        // A busy owner in the result gets the coordinator's wording. Otherwise the
-                        // unsupported reason or message is used, with a generic text last.
-                        throw new VadCaptureStartException(result.BusyOwner is not null
-                            ? MicrophoneUnavailableMessage
-                            : result.UnsupportedReason ?? result.Message ?? "マイクを使用できません。");
+                        sessionId = await _captureService.StartAsync(new VoiceCaptureStartRequest(
+                            selectedMicrophone?.DeviceId ?? string.Empty,
+                            VoiceCapturePurpose.VadTest,
+                            profile), CancellationToken.None).ConfigureAwait(false);
+                    }
+                    catch (InvalidOperationException refusal)
+                    {
+                        // The capture service refuses a start (another capture running, no usable
+                        // device) with its own user-facing text.
+                        throw new VadCaptureStartException(refusal.Message);
                     }
 
-                    var sessionId = result.State.SessionId;
                     var abandonInstalledSession = false;
                     // The screen may have been left or disposed while the start was awaited. The
                     // new session is then discarded instead of installed, so no capture keeps
