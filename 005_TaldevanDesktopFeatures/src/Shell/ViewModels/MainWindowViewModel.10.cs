@@ -11,25 +11,18 @@ using Taldevan.Desktop.Collections;
 using Taldevan.Desktop.Features.Auth.Models;
 using Taldevan.Desktop.Features.Auth.Services;
 using Taldevan.Desktop.Features.Characters.Authoring;
-using Taldevan.Desktop.Features.Characters.Authoring.Models;
-using Taldevan.Desktop.Features.Characters.Contracts;
 using Taldevan.Desktop.Features.Characters.Editor.Services;
 using Taldevan.Desktop.Features.Characters.Editor.ViewModels;
 using Taldevan.Desktop.Features.Characters.Library.Services;
-using Taldevan.Desktop.Features.Characters.Security;
 using Taldevan.Desktop.Features.CodexAgent.Models;
 using Taldevan.Desktop.Features.CodexAgent.Services;
 using Taldevan.Desktop.Features.Diagnostics.Models;
 using Taldevan.Desktop.Features.Diagnostics.Services;
-using Taldevan.Desktop.Features.Discovery.Services;
 using Taldevan.Desktop.Features.Marketplace.Services;
 using Taldevan.Desktop.Features.Marketplace.ViewModels;
 using Taldevan.Desktop.Features.Onboarding.ViewModels;
 using Taldevan.Desktop.Features.Shell.WindowOrchestration.Services;
-using Taldevan.Desktop.Features.Shell.Routing;
 using Taldevan.Desktop.Features.Shell.Ports;
-using Taldevan.Desktop.Features.Shell.ViewModels.Custom;
-using Taldevan.Desktop.Features.Conversation.ViewModels;
 using Taldevan.Desktop.Features.Voice.Models;
 using Taldevan.Desktop.Features.Voice.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -499,7 +492,7 @@ public partial class MainWindowViewModel
             await BestEffortStopAsync(
                     "character-display",
                     () => ClearCharacterDisplayStateAsync(
-                        activateDefaultCharacter: true,
+                        closeWindows: true,
                         "logout"))
                 .ConfigureAwait(false);
             // The agent stop is awaited late so local UI teardown is not held up by a slow remote
@@ -902,6 +895,22 @@ public partial class MainWindowViewModel
         // negative level gives 0.
         const double fullScaleLevel = 0.12;
         return Math.Clamp(inputLevel / fullScaleLevel, 0, 1) * 100;
+    }
+
+    /// <summary>
+    /// A stop that throws before returning its task is turned into a faulted task, so the caller
+    /// can start every stop first and collect the failures when awaiting them.
+    /// </summary>
+    private static Task StartStopTaskSafely(Func<Task> stop)
+    {
+        try
+        {
+            return stop();
+        }
+        catch (Exception ex)
+        {
+            return Task.FromException(ex);
+        }
     }
 
     private Task DispatchAsync(Action action)

@@ -14,70 +14,40 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Styling;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.Input;
-using Taldevan.Desktop.Features.Appearance.Models;
-using Taldevan.Desktop.Features.Appearance.Services;
 using Taldevan.Desktop.Features.Auth.Models;
 using Taldevan.Desktop.Features.Auth.Services;
 using Taldevan.Desktop.Features.CharacterRenderer.Models;
 using Taldevan.Desktop.Features.CharacterRenderer.Services;
 using Taldevan.Desktop.Features.Characters.Authoring;
-using Taldevan.Desktop.Features.Characters.Editor.Models;
 using Taldevan.Desktop.Features.Characters.Editor.Services;
 using Taldevan.Desktop.Features.Characters.Editor.ViewModels;
 using Taldevan.Desktop.Features.Characters.Library.Services;
 using Taldevan.Desktop.Features.Characters.Library.ViewModels;
 using Taldevan.Desktop.Features.Characters.Models;
-using Taldevan.Desktop.Features.Characters.Theme.Models;
-using Taldevan.Desktop.Features.Characters.Wizard.Services;
 using Taldevan.Desktop.Features.Characters.Wizard.ViewModels;
 using Taldevan.Desktop.Features.CodexAgent.Models;
 using Taldevan.Desktop.Features.CodexAgent.Services;
-using Taldevan.Desktop.Features.Conversation.Models;
-using Taldevan.Desktop.Features.Conversation.ViewModels;
-using Taldevan.Desktop.Features.Debugging.ViewModels;
 using Taldevan.Desktop.Features.Diagnostics.Models;
 using Taldevan.Desktop.Features.Diagnostics.Services;
 using Taldevan.Desktop.Features.Display.Models;
 using Taldevan.Desktop.Features.Display.Services;
-using Taldevan.Desktop.Features.Grounding.Models;
-using Taldevan.Desktop.Features.Grounding.Ports;
 using Taldevan.Desktop.Features.Marketplace.Models;
 using Taldevan.Desktop.Features.Marketplace.Services;
 using Taldevan.Desktop.Features.Marketplace.ViewModels;
-using Taldevan.Desktop.Features.Memory.Models;
 using Taldevan.Desktop.Features.Motion.Services;
 using Taldevan.Desktop.Features.Onboarding.Models;
 using Taldevan.Desktop.Features.Onboarding.Services;
 using Taldevan.Desktop.Features.Onboarding.ViewModels;
-using Taldevan.Desktop.Features.ProgramWork.Models;
-using Taldevan.Desktop.Features.ProgramWork.ViewModels;
-using Taldevan.Desktop.Features.Screen.Models;
 using Taldevan.Desktop.Features.Shell.Ports;
-using Taldevan.Desktop.Features.Settings.Services;
-using Taldevan.Desktop.Features.Shortcuts.Models;
-using Taldevan.Desktop.Features.Shortcuts.Services;
 using Taldevan.Desktop.Features.Updates.Models;
 using Taldevan.Desktop.Features.Updates.ViewModels;
 using Taldevan.Desktop.Features.Voice.Models;
 using Taldevan.Desktop.Features.Voice.Services;
 using Taldevan.Desktop.Features.Voice.ViewModels;
-using Taldevan.Desktop.Features.Voicepackets;
-using Taldevan.Desktop.Features.Voicepackets.Models;
-using Taldevan.Desktop.Features.Work.Models;
 using SoundFlow.Providers;
 using SoundFlow.Structs;
 using SoundFlow.Enums;
-using Taldevan.Desktop.Features.Work.Services.WorkContext;
-using Taldevan.Desktop.Features.Work.Services.WorkContextReferences;
-using Taldevan.Desktop.Features.Work.Services.WorkSetup;
-using Taldevan.Desktop.Features.Work.Services.WorkWorker;
-using Taldevan.Desktop.Features.Work.Tasks.Models;
-using Taldevan.Desktop.Features.Work.Tasks.Services;
-using Taldevan.Desktop.Features.Work.Tasks.ViewModels;
-using Taldevan.Desktop.Features.Worker.Models;
-using Taldevan.Desktop.Features.Worker.Services;
 using Taldevan.Shared.BackendDesktop.Observability;
-using Taldevan.Shared.DesktopUnity.NativeWindow;
 using LipSyncSharp;
 using SileroVadSharp;
 
@@ -433,7 +403,7 @@ public partial class MainWindowViewModel : IShellNavigator, IUserNotificationSer
             {
                 if (await StopAuthenticatedUserSessionAsync(
                         UserSessionStopReason.Logout,
-                        persistStoppedStates: true).ConfigureAwait(false))
+                        clearCredentials: true).ConfigureAwait(false))
                 {
                     SetStatus("ログアウトしました。", Avalonia.Controls.Notifications.NotificationType.Information);
                 }
@@ -790,6 +760,125 @@ public partial class MainWindowViewModel : IShellNavigator, IUserNotificationSer
         {
             DiagnosticsBootstrap.CaptureHandledException("desktop_analytics_enqueue", ex);
             return false;
+        }
+    }
+
+    /// <summary>
+    /// Wheel input over the character scales the display; the new scale is saved and sent to the
+    /// renderer through the change handler of CharacterDisplayScale.
+    /// </summary>
+    private void OnCharacterDisplayScaleRequested(RendererCharacterDisplayScaleRequestEvent request)
+    {
+        _uiDispatcher.Dispatch(() =>
+        {
+            if (!IsCharacterDisplayActive)
+            {
+                return;
+            }
+
+            CharacterDisplayScale = CharacterDisplayScaleController.ApplyWheelDelta(
+                (float)CharacterDisplayScale,
+                request.WheelDelta);
+        });
+    }
+
+    /// <summary>
+    /// A value the renderer shows changed: unless the change comes from applying stored settings,
+    /// it is saved and sent to the renderer after the debounce.
+    /// </summary>
+    private void OnDisplayValueChanged()
+    {
+        if (_suppressDisplayUpdates)
+        {
+            return;
+        }
+
+        SchedulePersistAndQueueDisplaySettings();
+    }
+
+    /// <summary>
+    /// Only the last request within the debounce window runs; earlier ones see a newer version and
+    /// stop.
+    /// </summary>
+    private async void SchedulePersistAndQueueDisplaySettings()
+    {
+        var version = Interlocked.Increment(ref _displaySettingsVersion);
+        try
+        {
+            await Task.Delay(DisplaySettingsDebounceMilliseconds, _shutdown.Token).ConfigureAwait(false);
+        }
+        catch (OperationCanceledException)
+        {
+            return;
+        }
+
+        if (version != Volatile.Read(ref _displaySettingsVersion))
+        {
+            return;
+        }
+
+        await DispatchAsync(() => _ = PersistAndQueueDisplaySettingsAsync()).ConfigureAwait(false);
+    }
+
+    private async void SchedulePersistDisplaySettingsOnly()
+    {
+        var version = Interlocked.Increment(ref _displaySettingsSaveOnlyVersion);
+        try
+        {
+            await Task.Delay(DisplaySettingsDebounceMilliseconds, _shutdown.Token).ConfigureAwait(false);
+        }
+        catch (OperationCanceledException)
+        {
+            return;
+        }
+
+        if (version != Volatile.Read(ref _displaySettingsSaveOnlyVersion))
+        {
+            return;
+        }
+
+        await DispatchAsync(() => _ = PersistDisplaySettingsOnlyAsync()).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// The renderer gets the current values at once; the save follows.
+    /// </summary>
+    private Task PersistAndQueueDisplaySettingsAsync()
+    {
+        QueueDisplaySettings();
+        return PersistDisplaySettingsOnlyAsync();
+    }
+
+    /// <summary>
+    /// The values are read on the calling thread; saves run one at a time, and a failed save is
+    /// recorded, not thrown.
+    /// </summary>
+    private async Task PersistDisplaySettingsOnlyAsync()
+    {
+        var settings = ToDisplaySettings();
+        try
+        {
+            await _displaySettingsSaveGate.WaitAsync(_shutdown.Token).ConfigureAwait(false);
+        }
+        catch (OperationCanceledException)
+        {
+            return;
+        }
+
+        try
+        {
+            await _displaySettingsStore.SaveAsync(settings, _shutdown.Token).ConfigureAwait(false);
+        }
+        catch (OperationCanceledException) when (_shutdown.IsCancellationRequested)
+        {
+        }
+        catch (Exception ex)
+        {
+            DiagnosticsBootstrap.CaptureHandledException("display_settings_save", ex);
+        }
+        finally
+        {
+            _displaySettingsSaveGate.Release();
         }
     }
 
