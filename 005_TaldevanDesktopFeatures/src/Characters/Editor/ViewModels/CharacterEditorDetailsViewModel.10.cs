@@ -10,6 +10,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Avalonia.Controls.Notifications;
 using Avalonia.Input.Platform;
+using Taldevan.Desktop.Features.Characters.Authoring;
 using Taldevan.Desktop.Features.CharacterRenderer.Models;
 using Taldevan.Desktop.Features.CharacterRenderer.Services;
 using Taldevan.Desktop.Features.CodexAgent.Models;
@@ -19,6 +20,7 @@ using Taldevan.Desktop.Features.Characters.Editor.Services;
 using Taldevan.Desktop.Features.Characters.ExpressionEditor.ViewModels;
 using Taldevan.Desktop.Features.Characters.Models;
 using Taldevan.Desktop.Features.Motion.Models;
+using Taldevan.Desktop.Features.Vrm.ViewModels;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using FluentIcons.Common;
@@ -229,26 +231,10 @@ public sealed partial class CharacterEditorDetailsViewModel : ObservableObject, 
             return;
         }
 
-        // A preview that is still running is cancelled first. If that cancellation does not
-        // succeed, the new message is not sent.
-        if (ResponseTestPreviewWork is not null)
-        {
-            if (!await CancelResponseTestPreviewAsync().ConfigureAwait(false))
-            {
-                return;
-            }
-        }
-
         // Input made only of whitespace is ignored and stays in the box.
-        string message = ResponseTestInput.Trim();
+        string message = ResponseTestMessage.Trim();
         if (message.Length == 0)
         {
-            return;
-        }
-
-        if (!_revengerDigitalStage.IsConfigured)
-        {
-            _notifications.SetStatus("Digital Stageが未設定です。先に接続設定を完了してください。", NotificationType.Warning);
             return;
         }
 
@@ -258,84 +244,40 @@ public sealed partial class CharacterEditorDetailsViewModel : ObservableObject, 
             return;
         }
 
-        // The user message and a pending assistant placeholder are added before the busy flag is
-        // set. BuildResponseTestConversationHistory skips the pending placeholder, so it is not
-        // sent as history.
-        ResponseTestMessages.Add(ResponseTestMessageView.CreateUser(message));
-        ResponseTestInput = string.Empty;
-        ResponseTestMessageView assistant = ResponseTestMessageView.CreatePending();
+        // The history is taken before the new turn is added, because the user message is sent on
+        // its own and the pending assistant placeholder must not be sent at all.
+        CharacterPreviewChatMessage[] history = BuildResponseTestConversationHistory();
+        ResponseTestMessages.Add(new ResponseTestMessageView(PreviewUserSpeaker, message, isAssistant: false));
+        ResponseTestMessage = string.Empty;
+        ResponseTestMessageView assistant = new(
+            string.IsNullOrWhiteSpace(draft.DisplayName) ? ResponseTestAssistantFallbackSpeaker : draft.DisplayName,
+            string.Empty,
+            isAssistant: true,
+            isPending: true);
         ResponseTestMessages.Add(assistant);
 
         IsResponseTestBusy = true;
         try
         {
-            // The token is linked to shutdown and limited to ResponseTimeout, so either shutdown
-            // or the timeout ends the request. It is disposed in the finally block only by the
-            // turn that still owns it.
-            CancellationTokenSource timeoutCancellation = CancellationTokenSource.CreateLinkedTokenSource(_shutdownToken);
-            timeoutCancellation.CancelAfter(DigitalStageCharacterPreviewRunner.ResponseTimeout);
-            ResponseTestPreviewWork = new ResponseTestPreviewWork(
-                assistant,
-                new DigitalStageCharacterPreviewRunner(_revengerDigitalStage),
-                timeoutCancellation);
-
-            try
-            {
-                string editorPrompt = await BuildCharacterResponseTestPromptAsync(draft).ConfigureAwait(false);
-                _ = await ResponseTestPreviewWork.Runner.RespondAsync(
-                    editorPrompt,
-                    BuildResponseTestConversationHistory(),
-                    onPartialText: text => _dispatcher.Dispatch(() =>
-                    {
-                        // A partial chunk is applied only while this turn is still the active one.
-                        // Once the work has been cancelled or replaced, late chunks from the
-                        // runner are dropped.
-                        if (ReferenceEquals(ResponseTestPreviewWork?.Assistant, assistant))
-                        {
-                            assistant.ApplyPartial(text);
-                        }
-                    }),
-                    onToolCallRequest: request => ApproveCharacterResponseTestToolCallAsync(
-                        timeoutCancellation.Token,
-                        () => ReferenceEquals(ResponseTestPreviewWork?.Assistant, assistant) &&
-                            DigitalStageCharacterPreviewRunner.LiveTurnStates.Contains(assistant.State)),
-                    cancellationToken: timeoutCancellation.Token).ConfigureAwait(false);
-                if (ReferenceEquals(ResponseTestPreviewWork?.Assistant, assistant))
-                {
-                    assistant.Complete();
-                }
-            }
-            catch (Exception exception) when (exception is not OperationCanceledException)
-            {
-                TaldevanDesktopApp.TraceCaughtBackgroundFailure(
-                    exception,
-                    "キャラクター対話テストの応答取得に失敗したため、テスト会話を失敗状態に更新します。");
-                if (ReferenceEquals(ResponseTestPreviewWork?.Assistant, assistant))
-                {
-                    assistant.Fail(exception.Message);
-                }
-            }
+            string currentPrompt = string.IsNullOrWhiteSpace(draft.PromptText)
+                ? LocalAgentDefaults.CharacterSystemPrompt
+                : draft.PromptText;
+            assistant.Text = await _agent.PreviewCharacterResponseAsync(
+                currentPrompt,
+                draft.BuildFewShotExamples(),
+                history,
+                message,
+                ResolveCharacterEditorLlmSettings(draft),
+                _shutdownToken).ConfigureAwait(true);
         }
         catch (Exception exception) when (exception is not OperationCanceledException)
         {
-            TaldevanDesktopApp.TraceCaughtBackgroundFailure(
-                exception,
-                "キャラクター対話テストの送信操作に失敗したため、テスト会話を失敗状態に更新します。");
-            if (ReferenceEquals(ResponseTestPreviewWork?.Assistant, assistant))
-            {
-                assistant.Fail(exception.Message);
-            }
+            assistant.Text = exception.Message;
+            assistant.IsFailed = true;
         }
         finally
         {
-            // Only the turn that still owns the work clears it. A newer send that replaced it
-            // keeps its own work and token.
-            if (ReferenceEquals(ResponseTestPreviewWork?.Assistant, assistant))
-            {
-                ResponseTestPreviewWork!.TimeoutCancellation.Dispose();
-                ResponseTestPreviewWork = null;
-            }
-
+            assistant.IsPending = false;
             IsResponseTestBusy = false;
         }
     }
@@ -547,7 +489,7 @@ public sealed partial class CharacterEditorDetailsViewModel : ObservableObject, 
 
     private void OnSessionPropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
-        if (e.PropertyName == nameof(TaldevanDesktopSession.Draft))
+        if (e.PropertyName == nameof(CharacterAuthoringSession.Draft))
         {
             ObserveDraft(Session.Draft);
             OnPropertyChanged(nameof(CharacterEditorDraft));
@@ -562,7 +504,7 @@ public sealed partial class CharacterEditorDetailsViewModel : ObservableObject, 
             OpenSelectedMotionSetMetadataEditorCommand.NotifyCanExecuteChanged();
             OpenSelectedMotionSetDuplicateCommand.NotifyCanExecuteChanged();
         }
-        if (e.PropertyName == nameof(TaldevanDesktopSession.IsSaving))
+        if (e.PropertyName == nameof(CharacterAuthoringSession.IsSaving))
         {
             OnPropertyChanged(nameof(CanUseCharacterEditorOuterActions));
             SaveCharacterEditorCommand.NotifyCanExecuteChanged();
@@ -808,7 +750,7 @@ public sealed partial class CharacterEditorDetailsViewModel : ObservableObject, 
     {
         // Two of these names are matched as string literals; renaming those properties would
         // silently stop these notifications.
-        if (e.PropertyName is nameof(CharacterLocalAuthoringModalView.IsOpen) or
+        if (e.PropertyName is nameof(VrmModelPickerViewModel.IsOpen) or
             "IsDownloading" or
             "State")
         {

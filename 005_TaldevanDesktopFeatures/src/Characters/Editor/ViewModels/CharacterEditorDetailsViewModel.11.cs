@@ -75,7 +75,7 @@ public sealed partial class CharacterEditorDetailsViewModel : ObservableObject, 
                 // Grounding calibration is detached while the lock is held. Its cancellation and
                 // completion then run outside the lock, below.
                 var pageLeaveGroundingState = DetachGroundingCalibrationForPageLeaveUnsafe();
-                restoreGrounding = pageLeaveGroundingState.RestoreRenderer;
+                restoreGrounding = pageLeaveGroundingState.Detached;
                 detachedGroundingCalibrationUnsafe = pageLeaveGroundingState.Calibration;
                 // Interlocked keeps these counters consistent with readers that do not take
                 // _previewLifecycleGate. Any expression or motion library preview that is still in
@@ -89,7 +89,7 @@ public sealed partial class CharacterEditorDetailsViewModel : ObservableObject, 
                     // motion source only at that point, not at once.
                     _previewOwnerDeactivationTask = DeactivatePreviewOwnerAfterHostTransitionAsync(
                         capturedPreviewOwnerLeaseForDeactivation,
-                        pageLeaveGroundingState.HostCommand,
+                        pageLeaveGroundingState.PlaybackId,
                         staleLoadRequestId,
                         () =>
                         {
@@ -97,7 +97,7 @@ public sealed partial class CharacterEditorDetailsViewModel : ObservableObject, 
                             _bodyMotion.DeactivateTarget(CharacterRendererTarget.Preview);
                             _motionPlaybackController.SetCharacterMotionSource(
                                 CharacterRendererTarget.Preview,
-                                motionSource: null);
+                                source: null);
                         });
                 }
             }
@@ -564,7 +564,7 @@ public sealed partial class CharacterEditorDetailsViewModel : ObservableObject, 
         BuildExpressionMapFromEditor();
 
     /// <summary>
-    /// The key names written here must match those read in RestoreUpdateRecoveryAsync. The motion
+    /// The key names written here must match those read in RestorePersistedInputStateAsync. The motion
     /// set and grounding entries are written only while their UI is open, so restore treats them as
     /// optional.
     /// </summary>
@@ -594,106 +594,5 @@ public sealed partial class CharacterEditorDetailsViewModel : ObservableObject, 
         }
 
         return values;
-    }
-
-    public async Task RestoreUpdateRecoveryAsync(
-        Dictionary<string, JsonElement> values)
-    {
-        ArgumentNullException.ThrowIfNull(values);
-
-        // The appearance id must parse as a Uri. Restore throws if it does not, or if the editor
-        // reopens on a different appearance.
-        var appearanceId = FieldValue(values, nameof(CharacterAppearanceId));
-        await OpenEditorForAppearanceAsync(new Uri(appearanceId)).ConfigureAwait(true);
-        if (!IsEditorOpen || !string.Equals(
-                CharacterAppearanceId,
-                appearanceId,
-                StringComparison.OrdinalIgnoreCase))
-        {
-            throw new InvalidOperationException("Failed to reopen the update draft.");
-        }
-
-        // Inputs are restored only after the editor has reopened, because opening loads the
-        // appearance and would overwrite them.
-        RecoveryInputValues.Restore(this, RecoveryInputs, values);
-        // The selection is re-resolved from the restored Preset and CustomName. It falls back to
-        // neutral and then the first item, and is skipped when there are no expressions.
-        if (Expressions.Count > 0)
-        {
-            var selectedExpression = CharacterEditorControllerService.FindExpression(
-                Expressions,
-                Preset,
-                CustomName);
-            SelectedExpression = selectedExpression
-                                 ?? SelectInitialCharacterExpression(Expressions)
-                                 ?? Expressions[0];
-        }
-
-        CharacterCardImageDialog.RestoreInstruction(
-            FieldValue(values, "CardImageInstruction"));
-        CharacterCardImageDialog.SetResultImagePath(
-            FieldValue(values, "CardImageResultPath", string.Empty));
-        if (values.TryGetValue("MotionSetDialog", out var motionSetDialog))
-        {
-            await MotionSetSaveDialog.RestoreUpdateRecoveryAsync(
-                    motionSetDialog.Deserialize<MotionSetDialogRecovery>()
-                    ?? throw new JsonException("Motion set dialog recovery was empty."))
-                .ConfigureAwait(true);
-        }
-        // The preview is rebuilt before grounding is restored, because restoring grounding reads
-        // the preview's current motion source.
-        await RebuildPreviewCommand.ExecuteAsync(null).ConfigureAwait(true);
-        if (values.TryGetValue("Grounding", out var groundingValue))
-        {
-            var grounding = groundingValue.Deserialize<GroundingRecovery>()
-                            ?? throw new JsonException("Grounding recovery was empty.");
-            if (!_motionPlaybackController.TryGetCurrentCharacterStateSource(
-                    CharacterRendererTarget.Preview,
-                    out var currentCharacterSource,
-                    out var currentSourceStatus))
-            {
-                throw new InvalidOperationException(
-                    "The character's current motion could not be restored. " +
-                    currentSourceStatus.ToDiagnosticString());
-            }
-            // Grounding is restored only if the preview is still in the recorded state. Otherwise
-            // it throws instead of calibrating a different motion.
-            if (currentCharacterSource?.CurrentState.Value != grounding.State)
-            {
-                throw new InvalidOperationException(
-                    $"Calibration motion '{grounding.State}' is no longer current on the preview.");
-            }
-
-            var restoredTarget = CharacterMotionStates.FirstOrDefault(state =>
-                string.Equals(state.State, currentCharacterSource.CurrentState.Value, StringComparison.OrdinalIgnoreCase));
-            if (restoredTarget is null)
-            {
-                throw new InvalidOperationException(
-                    $"Calibration motion '{grounding.State}' cannot be reopened.");
-            }
-
-            await StartGroundingCalibrationAsync(restoredTarget).ConfigureAwait(true);
-            // Start may decline to open a calibration. In that case the rest of the grounding
-            // recovery is skipped without an error.
-            if (GroundingCalibrationOperation is not { } operation)
-            {
-                return;
-            }
-
-            // While loading or waiting for the first motion, the settled offset is not applied
-            // yet, so the full saved offset is used as the adjustment. Once settled, only the
-            // difference is applied: saved 0.05 with settled 0.02 gives an adjustment of 0.03.
-            var awaitingInitialMotion = operation.State is GroundingCalibrationState.Loading
-                or GroundingCalibrationState.WaitingForInitialMotion;
-            await AdjustGroundingCalibrationAsync(
-                    grounding.WorkingOffsetMeters
-                    - (awaitingInitialMotion ? 0 : operation.SettledWorkingOffsetMeters))
-                .ConfigureAwait(true);
-            // The user's text is restored after the numeric adjustment, so the field shows exactly
-            // what was typed rather than the formatted value.
-            SetGroundingCalibrationWorkingOffsetTextFromUser(
-                FieldValue(values, "GroundingWorkingOffsetText"));
-            Session.IsInspectorOpen = true;
-        }
     }
 }

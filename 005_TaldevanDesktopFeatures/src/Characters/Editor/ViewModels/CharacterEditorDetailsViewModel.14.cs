@@ -164,13 +164,7 @@ namespace Taldevan.Desktop.Features.Characters.Editor.ViewModels
         private string agenticMemorySaveStatusText = string.Empty;
 
         public ObservableCollection<MotionLibraryMotionItemView> CharacterMotionLibraryItems { get; } = new();
-        public ObservableCollection<MotionSetSummaryView> CharacterMotionSetOptions { get; } = new();
         public ObservableCollection<CharacterExpressionEditorItemView> CharacterExpressions { get; } = new();
-        public ObservableCollection<NamedCharacterBlendShapeValueView> SelectedCharacterExpressionBlendShapes { get; } = new();
-        public ObservableCollection<NamedCharacterBlendShapeValueView> CharacterBlendShapeBindingOptions { get; } = new();
-        public IReadOnlyList<NamedCharacterBlendShapeValueView> SelectedCharacterExpressionBlendShapeOptions =>
-            ExpressionBlendShapeSearchSource.Current;
-        public ObservableCollection<NamedCharacterBlendShapeValueView> FilteredCharacterBlendShapeBindingOptions { get; } = new();
 
         partial void OnSelectedCharacterExpressionChanged(CharacterExpressionEditorItemView? value)
         {
@@ -189,9 +183,6 @@ namespace Taldevan.Desktop.Features.Characters.Editor.ViewModels
 
         [ObservableProperty]
         private string selectedCharacterMotionSetName = string.Empty;
-
-        [ObservableProperty]
-        private MotionSetSummaryView? selectedCharacterMotionSet;
 
         [ObservableProperty]
         private bool isCharacterMotionLibraryPickerVisible;
@@ -221,13 +212,7 @@ namespace Taldevan.Desktop.Features.Characters.Editor.ViewModels
         private string motionSetDialogStatusText = string.Empty;
 
         [ObservableProperty]
-        private MotionSetSummaryView? selectedCharacterMotionSetDialogItem;
-
-        [ObservableProperty]
         private string characterMotionSetSearchText = string.Empty;
-
-        [ObservableProperty]
-        private CharacterLightingPresetOptionView? selectedCharacterLightingPresetOption;
 
         [ObservableProperty]
         private string characterIntegrationSaveStatusText = string.Empty;
@@ -257,12 +242,6 @@ namespace Taldevan.Desktop.Features.Characters.Editor.ViewModels
         private bool hasPreparedResponse;
 
         [ObservableProperty]
-        private ChatRequest? preparedResponseTestRequest;
-
-        [ObservableProperty]
-        private AiContextPromptPreview? preparedResponsePromptPreview;
-
-        [ObservableProperty]
         private string preparedResponseTestApiKey = string.Empty;
 
         [ObservableProperty]
@@ -278,17 +257,5 @@ namespace Taldevan.Desktop.Features.Characters.Editor.ViewModels
             RequestMotionSetDeleteCommand.NotifyCanExecuteChanged();
             ConfirmMotionSetDeleteCommand.NotifyCanExecuteChanged();
         }
-
-        /// <summary>
-        /// IncludeCancelCommand also generates a cancel command that cancels the token passed to a
-        /// running refresh.
-        /// </summary>
-        [RelayCommand(IncludeCancelCommand = true)]
-        private Task RefreshBlendShapesAsync(CancellationToken cancellationToken)
-            => RefreshCurrentCharacterBlendShapesAsync(forceReload: true, cancellationToken);
-
-        [RelayCommand]
-        private Task DeleteCharacterAsync()
-            => RequestDeleteCharacterAsync();
     }
 }

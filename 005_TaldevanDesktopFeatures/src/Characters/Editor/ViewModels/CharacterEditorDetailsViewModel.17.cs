@@ -34,6 +34,7 @@ public sealed partial class CharacterEditorDetailsViewModel :
         Accepted,
     }
 
+    [CommunityToolkit.Mvvm.Input.RelayCommand]
     private async Task ApplySelectedMarketplaceModelAsync()
     {
         var item = VrmModelPicker.SelectedItem;
@@ -249,12 +250,12 @@ public sealed partial class CharacterEditorDetailsViewModel :
             var grounding = JsonSerializer.Deserialize<GroundingRecovery>(groundingJson);
             if (grounding is not null)
             {
-                // When no motion in the current draft has the saved asset id, grounding recovery
-                // is skipped silently.
+                // When no motion in the current draft has the saved state and path, grounding
+                // recovery is skipped silently.
                 var motion = CharacterEditorDraft?.MotionGroups
                     .SelectMany(group => group.Motions)
                     .FirstOrDefault(item =>
-                        item.MotionAssetId == grounding.MotionAssetId);
+                        item.State == grounding.State && item.Path == grounding.Path);
                 if (motion is not null)
                 {
                     // The calibration opens before the saved offsets are applied, so the restored

@@ -363,7 +363,7 @@ public sealed partial class CharacterEditorDetailsViewModel : ObservableObject, 
             _previewLifecycleVersion = lifecycleVersion;
             // The presentation id is reserved in the same locked section as the version bump, so
             // the id and the version always describe the same start attempt.
-            presentationId = ReservePreviewPresentationUnsafe(registerExpectedIdentity: true);
+            presentationId = ReservePreviewPresentationUnsafe(clearBaseMotionRecovery: true);
 
             // If the current lease is still valid and accepts the prepare request, it is
             // remembered so the same presentation is not queued a second time after the owner is
@@ -563,7 +563,7 @@ public sealed partial class CharacterEditorDetailsViewModel : ObservableObject, 
                     lifecycleVersion,
                     presentationId,
                     publishedModelContextIdentity,
-                    applyDisplaySettings: true))
+                    allowCurrentMotion: true))
             {
                 throw new InvalidOperationException("Preview presentation commit was rejected.");
             }

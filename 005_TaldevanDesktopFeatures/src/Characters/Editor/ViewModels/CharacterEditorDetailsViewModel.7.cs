@@ -484,7 +484,7 @@ public sealed partial class CharacterEditorDetailsViewModel
                                             _previewLifecycleVersion,
                                             presentationId,
                                             correlation.Identity,
-                                            retryPendingModelContextWhenBlocked: false);
+                                            allowCurrentMotion: false);
                                     }
                                 }
                                 return;
@@ -679,7 +679,7 @@ public sealed partial class CharacterEditorDetailsViewModel
                         ownerLease,
                         _previewLifecycleVersion,
                         out var reservation,
-                        scheduleRetry: false))
+                        preserveBaseMotionRecovery: false))
                     {
                         return false;
                     }

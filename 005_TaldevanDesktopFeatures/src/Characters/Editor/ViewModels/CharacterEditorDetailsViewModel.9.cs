@@ -80,15 +80,15 @@ public sealed partial class CharacterEditorDetailsViewModel : ObservableObject, 
             else
             {
                 failure = recordedFailure;
-                // Three steps are chained here: reserve a presentation with an advanced commit
-                // fence, then bind it to the expected model, then queue a commit. The commit is
+                // Three steps are chained here: reserve a presentation that keeps the recorded
+                // base-motion failure, then bind it to the expected model, then queue a commit. The commit is
                 // skipped for a model-context reload, because the reload decides when the model
                 // becomes resident. If any step fails, retryPresentation stays null.
                 if (TryReserveAndPreparePreviewPresentationUnsafe(
                         expectedOwnerLease,
                         _previewLifecycleVersion,
                         out var retryReservation,
-                        advanceCommitFence: true) &&
+                        preserveBaseMotionRecovery: true) &&
                     TryBindPreviewPresentationToModelIntentUnsafe(
                         retryReservation.OwnerLease,
                         retryReservation.LifecycleVersion,
@@ -100,7 +100,7 @@ public sealed partial class CharacterEditorDetailsViewModel : ObservableObject, 
                          retryReservation.LifecycleVersion,
                          retryReservation.PresentationId,
                          expectedModel,
-                         allowCommittedReentry: false)))
+                         allowCurrentMotion: false)))
                 {
                     retryPresentation = retryReservation;
                 }
@@ -127,7 +127,8 @@ public sealed partial class CharacterEditorDetailsViewModel : ObservableObject, 
 
         MarkPreviewPresentationPending(
             retryPresentation.Value,
-            requiresModelContextRecovery ? "VRMを再読み込み中" : "初期モーションを再読み込み中");
+            requiresModelContextRecovery ? "VRMを再読み込み中" : "初期モーションを再読み込み中",
+            retryAvailable: false);
         // A model-context reload goes through the host rather than the body-motion service.
         if (requiresModelContextRecovery)
         {
@@ -288,7 +289,7 @@ public sealed partial class CharacterEditorDetailsViewModel : ObservableObject, 
                         currentOperation.OwnerLease,
                         currentOperation.LifecycleVersion,
                         out var reservation,
-                        advanceCommitFence: false))
+                        preserveBaseMotionRecovery: false))
                 {
                     return PreviewRetryAttemptOutcome.Unavailable;
                 }
@@ -325,7 +326,7 @@ public sealed partial class CharacterEditorDetailsViewModel : ObservableObject, 
                         reservation.LifecycleVersion,
                         reservation.PresentationId,
                         noResidentModelIdentity,
-                        allowCommittedReentry: false))
+                        allowCurrentMotion: false))
                 {
                     return PreviewRetryAttemptOutcome.Unavailable;
                 }
@@ -343,14 +344,14 @@ public sealed partial class CharacterEditorDetailsViewModel : ObservableObject, 
                 MarkPreviewPresentationPending(
                     storedRetryReservation,
                     reloadStarted ? "VRMを再読み込み中" : "VRMの読み込みに失敗しました",
-                    retryFailure: ownsUnpublishedRetryPresentation);
+                    retryAvailable: ownsUnpublishedRetryPresentation);
             }
             else if (isNoResidentSuspension)
             {
                 MarkPreviewRetryState(
                     currentOperation,
                     "VRMの読み込みに失敗しました",
-                    retryFailure: ownsUnpublishedRetryPresentation);
+                    retryAvailable: ownsUnpublishedRetryPresentation);
             }
         }
     }
