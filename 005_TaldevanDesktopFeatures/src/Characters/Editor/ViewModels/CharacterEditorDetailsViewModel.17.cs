@@ -103,11 +103,11 @@ public sealed partial class CharacterEditorDetailsViewModel :
                     item.Id,
                     item.SizeBytes,
                     downloadCancellation.Token,
-                    progress => _dispatcher.DispatchAndForget(() =>
-                        VrmModelPicker.SetDownloadState(
-                            true,
-                            progress.ProgressFraction ?? 0,
-                            "公式モデルをダウンロードしています…")))
+                    progress => OnOfficialVrmModelDownloadProgressChanged(
+                        progress,
+                        operation,
+                        downloadRevision,
+                        downloadCancellation))
                 .ConfigureAwait(false);
             if (!IsCurrentOfficialVrmDownloadOperation(
                     operation, downloadRevision, downloadCancellation))

@@ -43,7 +43,7 @@ public sealed partial class CharacterEditorDetailsViewModel : ObservableObject, 
         return HasCharacterExpressionOverrides() ||
                draft.ToCharacterPettingSettings() != CharacterPettingSettings.Default ||
                draft.MotionGroups.SelectMany(group => group.Motions)
-                   .Any(motion => motion.Kind == CharacterMotionKind.Vrma && motion.IsGroundingCalibrated);
+                   .Any(motion => motion.IsGroundingCalibrated);
     }
 
     public Task SetCharacterEditorVrmPathAsync(

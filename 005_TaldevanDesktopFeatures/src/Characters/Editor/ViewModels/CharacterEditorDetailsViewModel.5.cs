@@ -321,7 +321,7 @@ public sealed partial class CharacterEditorDetailsViewModel : ObservableObject, 
         await PlayPreviewMotionAssignmentAsync(
                 assignment,
                 item.Name,
-                motionLibraryMotionId: item.Motion.Id)
+                playingMotionId: item.Motion.Id)
             .ConfigureAwait(false);
     }
 
@@ -390,7 +390,7 @@ public sealed partial class CharacterEditorDetailsViewModel : ObservableObject, 
         {
             var result = MotionSetDialog.ApplyToDraft(
                 draft,
-                motionCachePathResolver: _motionCatalogCache.BuildCachePath);
+                buildCachePath: _motionCatalogCache.BuildCachePath);
             SyncCharacterEditorPreviewMotionSource();
             MotionSetDialog.Close();
             // The warning suffix is appended only when warnings exist, for example " (2件の警告)" for
@@ -467,8 +467,8 @@ public sealed partial class CharacterEditorDetailsViewModel : ObservableObject, 
         VoicepacketPicker.Open(
             draft.DisplayName,
             draft.VoicepacketId,
-            allowDefault: true,
-            initialMarketplaceVoice: draft.MarketplaceVoice);
+            includeUnsetOption: true,
+            selectedMarketplaceVoice: draft.MarketplaceVoice);
         await LoadCharacterVoicepacketOptionsAsync(draft.VoicepacketId).ConfigureAwait(true);
     }
 
@@ -570,43 +570,9 @@ public sealed partial class CharacterEditorDetailsViewModel : ObservableObject, 
                     var installed = await _marketplaceDownloads.ListInstalledReleasesAsync(
                         session.User.Id,
                         _shutdownToken).ConfigureAwait(false);
-                    // Only voicepack releases whose format exactly matches this one identifier,
-                    // compared ordinally, are listed. Other formats are skipped, not converted.
-                    voicepackets.AddRange(installed
-                        .Where(release =>
-                            release.ProductType == MarketplaceProductType.Voicepack &&
-                            string.Equals(
-                                release.VoicepackFormat,
-                                MarketplaceVoiceFormat.Voicepack20260602,
-                                StringComparison.Ordinal))
-                        .Select(release => new DesktopVoicepacket(
-                            release.ProductId,
-                            release.PublisherUserId,
-                            release.Visibility,
-                            release.ProductName,
-                            null,
-                            release.PublisherName,
-                            null,
-                            null,
-                            MarketplaceVoicepackFormats.FromMarketplace(
-                                release.VoicepackFormat),
-                            MarketplaceVoicepackEngines.FromMarketplace(
-                                release.VoicepackEngine),
-                            release.MotionKey,
-                            Array.Empty<DesktopVoicepackMotion>(),
-                            null,
-                            null,
-                            null,
-                            DesktopVoicepackUploadStatus.Available,
-                            false,
-                            1,
-                            release.InstalledAt,
-                            release.InstalledAt,
-                            scope: "mine",
-                            productId: release.ProductId,
-                            releaseId: release.ReleaseId,
-                            marketplaceForkedFromProductId:
-                                release.ForkedFromProductId)));
+                    // Each installed release contributes its voicepacket assets, carrying their
+                    // marketplace reference.
+                    voicepackets.AddRange(installed.SelectMany(release => release.Voicepackets));
                 }
             }
 
@@ -695,10 +661,10 @@ public sealed partial class CharacterEditorDetailsViewModel : ObservableObject, 
                     asset.GroundingOffsetMicrometers is { } grounding
                         ? grounding / 1_000_000d
                         : null,
-                    ProductId: release.ProductId,
-                    ReleaseId: release.ReleaseId,
-                    AssetId: asset.ItemId,
-                    GroupName: asset.GroupName)))
+                    MarketplaceProductId: release.ProductId,
+                    MarketplaceReleaseId: release.ReleaseId,
+                    MarketplaceItemId: asset.ItemId,
+                    MarketplaceGroupName: asset.GroupName)))
             .Where(motion =>
                 (string.IsNullOrWhiteSpace(query.MotionKey) ||
                     string.Equals(
@@ -744,7 +710,8 @@ public sealed partial class CharacterEditorDetailsViewModel : ObservableObject, 
                     Path.GetFileNameWithoutExtension(fileName),
                     motionKey,
                     null,
-                    target.ObjectKey),
+                    target.ObjectKey,
+                    null),
                 cancellationToken)
             .ConfigureAwait(false);
     }
