@@ -304,7 +304,7 @@ internal sealed class MarketplaceMotionPlaybackBridge : IMarketplaceMotionPlayba
             return;
         }
 
-        if (state.State is MotionPlaybackState.Completed or MotionPlaybackState.Failed or MotionPlaybackState.Cancelled)
+        if (state.State is MotionPlaybackState.Completed or MotionPlaybackState.Failed or MotionPlaybackState.Canceled)
         {
             Release(state.PlaybackId);
         }

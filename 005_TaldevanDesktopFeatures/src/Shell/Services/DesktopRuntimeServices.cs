@@ -164,13 +164,11 @@ public sealed class DesktopRuntimeServices
         // One usage registry is created per service surface and passed only to the download
         // service built here.
         var marketplaceUsageRegistry = new MarketplaceAssetUsageRegistry();
-        // The store is always created fresh, and the lifecycle and activity owners are null, so
-        // the drain flag alone decides whether this service drains checkout work.
+        // The store is always created fresh, and the drain flag alone decides whether this service
+        // drains checkout work.
         MarketplaceDownloads = new MarketplaceDownloadService(
             MarketplaceClient,
             new MarketplaceEncryptedAssetStore(),
-            clientLifecycleOwner: null,
-            checkoutActivityOwner: null,
             ownsCheckoutActivityDrain: marketplaceClientFallbackOwned,
             usageRegistry: marketplaceUsageRegistry);
         MarketplaceAssets = new MarketplaceAssetRuntimeService(
