@@ -165,7 +165,7 @@ public partial class CharacterEditorDetailsView : UserControl
         }
         catch (Exception exception)
         {
-            await ShowWindowAlertAsync(new UserAlertView("カスタム画像の読み込みに失敗しました", exception.Message)).ConfigureAwait(true);
+            await ShowGenerationAlertAsync(new UserAlertView("カスタム画像の読み込みに失敗しました", exception.Message)).ConfigureAwait(true);
         }
     }
 
@@ -184,7 +184,7 @@ public partial class CharacterEditorDetailsView : UserControl
         }
         catch (Exception exception)
         {
-            await ShowWindowAlertAsync(new UserAlertView("VRMファイルを表示できません", exception.Message)).ConfigureAwait(true);
+            await ShowGenerationAlertAsync(new UserAlertView("VRMファイルを表示できません", exception.Message)).ConfigureAwait(true);
         }
     }
 
