@@ -118,7 +118,7 @@ public sealed partial class CharacterEditorDetailsViewModel :
             // also abandons the local apply.
             await SetCharacterEditorVrmPathAsync(
                     vrmPath,
-                    showStatus: true,
+                    resetExpressionMap: true,
                     officialVrmModelId: item.Id,
                     operation with { CancellationToken = downloadCancellation.Token })
                 .ConfigureAwait(false);
