@@ -34,7 +34,7 @@ public partial class MainWindowViewModel : ObservableObject,
 {
     private void OnCharacterAuthoringSessionPropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
-        if (e.PropertyName == nameof(CharacterAuthoringSessionViewModel.Draft))
+        if (e.PropertyName == nameof(CharacterAuthoringSession.Draft))
         {
             OnCharacterEditorDraftChanged(CharacterAuthoring.Draft);
             OnPropertyChanged(nameof(CharacterEditorDraft));
@@ -42,7 +42,7 @@ public partial class MainWindowViewModel : ObservableObject,
             return;
         }
 
-        if (e.PropertyName == nameof(CharacterAuthoringSessionViewModel.IsCharacterWizardCompleted))
+        if (e.PropertyName == nameof(CharacterAuthoringSession.IsCharacterWizardCompleted))
         {
             BeginCharacterWizardLayerEnterIfVisible();
             OnPropertyChanged(nameof(IsCharacterWizardVisible));
@@ -202,8 +202,8 @@ public partial class MainWindowViewModel : ObservableObject,
         }
 
         await _agent.ToggleVoiceCaptureAsync(IsWorkAssistantCharacter
-            ? Taldevan.Desktop.Features.CodexAgent.Models.ChatSourceKind.WorkAssistant
-            : Taldevan.Desktop.Features.CodexAgent.Models.ChatSourceKind.Conversation);
+            ? Taldevan.Desktop.Features.CodexAgent.Models.ChatSourceKind.WorkChat
+            : Taldevan.Desktop.Features.CodexAgent.Models.ChatSourceKind.NormalChat);
     }
 
     /// <summary>
@@ -221,8 +221,8 @@ public partial class MainWindowViewModel : ObservableObject,
             return false;
         }
         return await _agent.BeginPushToTalkAsync(IsWorkAssistantCharacter
-            ? Taldevan.Desktop.Features.CodexAgent.Models.ChatSourceKind.WorkAssistant
-            : Taldevan.Desktop.Features.CodexAgent.Models.ChatSourceKind.Conversation,
+            ? Taldevan.Desktop.Features.CodexAgent.Models.ChatSourceKind.WorkChat
+            : Taldevan.Desktop.Features.CodexAgent.Models.ChatSourceKind.NormalChat,
             holdGeneration);
     }
 
@@ -554,7 +554,7 @@ public partial class MainWindowViewModel : ObservableObject,
                 !CharacterAuthoring.IsCharacterWizardCompleted,
                 CharacterEditor.HasUnsavedCharacterEditorChanges());
 
-            if (decision == AuthoringInterruptionDecision.SilentReset)
+            if (decision == AuthoringInterruptionDecision.Proceed)
             {
                 await CharacterWizard.StopCharacterWizardPreviewAsync().ConfigureAwait(false);
                 await CharacterEditor.StopCharacterEditorPreviewAsync().ConfigureAwait(false);
