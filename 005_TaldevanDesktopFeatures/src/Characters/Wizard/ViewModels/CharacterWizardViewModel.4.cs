@@ -47,7 +47,7 @@ public sealed partial class CharacterWizardViewModel : ObservableObject, IDispos
                 $"wizard-voice-{Guid.NewGuid():N}",
                 wavBytes,
                 lipSyncTrack,
-                segmentId: null,
+                expressionName: null,
                 SpeechPlaybackCoordinator.DefaultTiming,
                 _shutdownToken).ConfigureAwait(false);
             SetStatus(item.Name + " を試聴しました。", NotificationType.Success);
