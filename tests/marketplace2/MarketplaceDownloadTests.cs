@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text.Json;
+using Taldevan.Desktop.Features.CharacterRenderer.Services;
 using Taldevan.Desktop.Features.Marketplace.Models;
 using Taldevan.Desktop.Features.Marketplace.Services;
 
@@ -80,6 +81,24 @@ public sealed class MarketplaceDownloadTests : IDisposable
         usage.Dispose();
         await downloads.DeleteInstalledReleaseAsync(Account, backend.ProductId, default);
         Assert.Null(await downloads.GetInstalledReleaseAsync(Account, backend.ProductId, default));
+    }
+
+    [Fact]
+    public async Task The_runtime_restores_a_release_whose_files_are_gone_from_disk()
+    {
+        using var backend = new Backend(RandomNumberGenerator.GetBytes(500), RandomNumberGenerator.GetBytes(10));
+        using var downloads = backend.CreateDownloads(_root, new MarketplaceAssetUsageRegistry());
+        await downloads.DownloadAsync(Account, "token", backend.ProductId, backend.ReleaseId, new SyncProgress(_ => { }), default);
+        foreach (var file in Directory.GetFiles(Path.Combine(_root, "releases"), "*.asset", SearchOption.AllDirectories)) File.Delete(file);
+        var signedOut = new MarketplaceAssetRuntimeService(downloads, new CharacterRendererSession(), _ => Task.FromResult<string>(null!));
+        var signedIn = new MarketplaceAssetRuntimeService(downloads, new CharacterRendererSession(), _ => Task.FromResult("token"));
+
+        await Assert.ThrowsAsync<MarketplaceDownloadException>(() =>
+            signedOut.AcquireUsageAsync(Account, backend.ProductId, backend.ReleaseId, backend.VrmId, default));
+        using var usage = await signedIn.AcquireUsageAsync(Account, backend.ProductId, backend.ReleaseId, backend.VrmId, default);
+
+        Assert.Equal(4, backend.FileRequests);
+        Assert.NotNull(await downloads.GetInstalledReleaseAsync(Account, backend.ProductId, backend.ReleaseId, default));
     }
 
     [Fact]
