@@ -17,7 +17,13 @@ internal sealed class MarketplaceDownloadService : IMarketplaceDownloadService
 {
     private const int CurrentSchemaVersion = 1;
     private const string ReleaseFileName = "release.json";
-    private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
+    /// <summary>
+    /// Get-only members (the computed TotalSizeBytes and Voicepackets) are not kept in the record.
+    /// </summary>
+    private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web)
+    {
+        IgnoreReadOnlyProperties = true
+    };
 
     private readonly IMarketplaceDesktopClient _client;
     private readonly MarketplaceEncryptedAssetStore _store;
@@ -169,7 +175,7 @@ internal sealed class MarketplaceDownloadService : IMarketplaceDownloadService
             {
                 // The record is written last, so a release counts as installed only once every
                 // file is in place.
-                using var record = new MemoryStream(JsonSerializer.SerializeToUtf8Bytes(ToRecord(installed), JsonOptions));
+                using var record = new MemoryStream(JsonSerializer.SerializeToUtf8Bytes(installed, JsonOptions));
                 await _store.WriteAsync($"{releaseFolder}/{ReleaseFileName}", record, long.MaxValue, null, token).ConfigureAwait(false);
             }
             finally
@@ -376,11 +382,11 @@ internal sealed class MarketplaceDownloadService : IMarketplaceDownloadService
             return null;
         }
 
-        InstalledReleaseRecord? record;
+        MarketplaceInstalledRelease? release;
         try
         {
             await using var stream = await _store.OpenReadAsync(path, cancellationToken).ConfigureAwait(false);
-            record = await JsonSerializer.DeserializeAsync<InstalledReleaseRecord>(stream, JsonOptions, cancellationToken)
+            release = await JsonSerializer.DeserializeAsync<MarketplaceInstalledRelease>(stream, JsonOptions, cancellationToken)
                 .ConfigureAwait(false);
         }
         catch (Exception exception) when (exception is CryptographicException or InvalidDataException or IOException or JsonException)
@@ -388,22 +394,13 @@ internal sealed class MarketplaceDownloadService : IMarketplaceDownloadService
             return null;
         }
 
-        return record is not null &&
-            record.SchemaVersion == CurrentSchemaVersion &&
-            record.AccountId == accountId &&
-            record.ProductId == productId &&
-            record.ReleaseId == releaseId &&
-            record.Assets is not null
-            ? new MarketplaceInstalledRelease(
-                record.SchemaVersion,
-                record.AccountId,
-                record.ProductId,
-                record.ReleaseId,
-                record.VersionNumber,
-                record.VersionLabel,
-                record.ManifestSha256Hex,
-                record.InstalledAt,
-                record.Assets)
+        return release is not null &&
+            release.SchemaVersion == CurrentSchemaVersion &&
+            release.AccountId == accountId &&
+            release.ProductId == productId &&
+            release.ReleaseId == releaseId &&
+            release.Assets is not null
+            ? release
             : null;
     }
 
@@ -426,17 +423,6 @@ internal sealed class MarketplaceDownloadService : IMarketplaceDownloadService
             item.Id, "vrmModel", item.DisplayName, item.ContentType, written.SizeBytes, written.ChecksumSha256Hex, relativePath),
     };
 
-    private static InstalledReleaseRecord ToRecord(MarketplaceInstalledRelease release) => new(
-        release.SchemaVersion,
-        release.AccountId,
-        release.ProductId,
-        release.ReleaseId,
-        release.VersionNumber,
-        release.VersionLabel,
-        release.ManifestSha256Hex,
-        release.InstalledAt,
-        release.Assets);
-
     private void TryDeleteFolder(string relativePath)
     {
         try
@@ -447,21 +433,6 @@ internal sealed class MarketplaceDownloadService : IMarketplaceDownloadService
         {
         }
     }
-
-    /// <summary>
-    /// What is kept of an installed release; the computed members of MarketplaceInstalledRelease
-    /// are left out.
-    /// </summary>
-    private sealed record InstalledReleaseRecord(
-        int SchemaVersion,
-        Guid AccountId,
-        Guid ProductId,
-        Guid ReleaseId,
-        long VersionNumber,
-        string VersionLabel,
-        string ManifestSha256Hex,
-        DateTimeOffset InstalledAt,
-        IReadOnlyList<MarketplaceInstalledAsset> Assets);
 
     /// <summary>
     /// Reports on the writing thread, so byte counts reach the caller's progress in order.
