@@ -118,6 +118,11 @@ public enum RendererLoadTerminalOutcome
     AcceptedResidentFallback,
     AcceptedFailedBarrier,
     AcceptedCatchUpBlocked,
+    AcceptedFailureInterrupted,
+    AcceptedFailurePublicationUnavailable,
+    DestroyedAfterPublicationAttempt,
+    StaleDestroyedAfterPublicationAttempt,
+    TransportFailure,
 }
 
 /// <summary>

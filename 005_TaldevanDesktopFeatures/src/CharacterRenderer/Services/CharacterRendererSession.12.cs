@@ -1515,6 +1515,71 @@ public sealed partial class CharacterRendererSession : IAsyncDisposable, IRender
     }
 
     /// <summary>
+    /// The sample is registered on the endpoint before it is sent, so only a pointerHitState that
+    /// echoes this sample and frame revision is accepted. A newer sample replaces one still queued.
+    /// </summary>
+    public bool UpdatePointerState(
+        CharacterRendererTarget target,
+        double x,
+        double y,
+        bool inside,
+        long frameRevision,
+        double? pointerScreenX = null,
+        double? pointerScreenY = null)
+    {
+        var endpoint = _endpoints[target];
+        string json;
+        bool shouldFlush;
+        lock (_gate)
+        {
+            if (!_targetStateStore.TryGetActiveLease(target, out var ownerLease))
+            {
+                return false;
+            }
+
+            var pointerSampleRevision = endpoint.RegisterPointerSample(frameRevision, pointerScreenX, pointerScreenY);
+            json = JsonSerializer.Serialize(new
+            {
+                type = "setPointerState",
+                x,
+                y,
+                inside,
+                pointerSampleRevision,
+                frameRevision
+            }, JsonOptions);
+            endpoint.Pending.RemoveAll(command => IsPointerStateCommandJson(command.Json));
+            endpoint.Pending.Add(new PendingRendererCommand(
+                endpoint.Lifecycle.CurrentEndpoint,
+                ownerLease,
+                json));
+            shouldFlush = endpoint.CanSend;
+        }
+
+        PublishCommandQueued(target, json);
+        if (shouldFlush)
+        {
+            RequestFlush(endpoint);
+        }
+
+        return true;
+    }
+
+    /// <summary>
+    /// Hands the renderer a left click made while the window let clicks through, at the pointer
+    /// position of the given frame.
+    /// </summary>
+    public void ForwardGlobalClick(CharacterRendererTarget target, double x, double y, long frameRevision)
+    {
+        QueueCommand(target, new
+        {
+            type = "globalClick",
+            x,
+            y,
+            frameRevision
+        });
+    }
+
+    /// <summary>
     /// Routes commands that name no target to the Desktop renderer.
     /// </summary>
     public void ActivateDesktop()

@@ -312,16 +312,16 @@ public sealed partial class DebugToolsViewModel : ObservableObject, IDisposable
     [RelayCommand]
     private void ApplyDebugAutoBlink()
     {
-        // Blink timing is fixed here: 2 to 5 seconds between blinks, eyes closed 0.06 to 0.10
-        // seconds, and a 3% chance of a double blink.
+        // Blink timing is fixed here: 2 to 5 seconds between blinks; the eyes close over 0.06
+        // seconds, stay closed 0.04 seconds and open over 0.06 seconds.
         _renderer.QueueSetAutoBlink(
             CharacterRendererTarget.Desktop,
             DebugAutoBlinkEnabled,
             minIntervalSeconds: 2f,
             maxIntervalSeconds: 5f,
-            minClosedSeconds: 0.06f,
-            maxClosedSeconds: 0.10f,
-            doubleBlinkChance: 0.03f);
+            closeSeconds: 0.06f,
+            holdSeconds: 0.04f,
+            openSeconds: 0.06f);
         DebugExpressionStatus = DebugAutoBlinkEnabled ? "Queued AutoBlink enable." : "Queued AutoBlink disable.";
     }
 
