@@ -19,7 +19,7 @@
     stage: { anchor: 'center', floorInsetPx: 0, showGuide: false, projectionRevision: null },
     viewportRevision: 0, visualRevision: 0, windowRevision: 0,
     displayScale: 1, interaction: 'clickThrough', expression: '', lip: null, lipTracks: new Map(),
-    overlay: null, drag: null, dragSessionId: 0,
+    overlay: null, drag: null, dragSessionId: 0, pointer: null, pointerHitRevision: 0, pointerHit: null,
     errors: 0, rejections: 0, afterFrame: [],
   };
 
@@ -117,6 +117,7 @@
       viewportRevision: s.viewportRevision, canvasHeightCssPx: h, effectiveFloorInsetPx: g.inset });
   }
   function reportVisualTop() {
+    reportPointerHit(false);
     if (s.target !== 'desktop' || !s.endpointToken) return;
     const w = window.innerWidth, h = window.innerHeight, g = layout(w, h), active = !!visible() && w > 0 && h > 0;
     post(withToken({ type: 'characterVisualTop', active, visualRevision: ++s.visualRevision,
@@ -341,6 +342,18 @@
     const g = layout(window.innerWidth, window.innerHeight), halfW = g.height * 0.2;
     return e.clientY >= g.top && e.clientY <= g.bottom && Math.abs(e.clientX - g.cx) <= halfW;
   }
+  // The host samples the global pointer (window-relative 0..1, top-left origin) and sends it with
+  // setPointerState; each answer echoes the sample and frame revisions it was computed against.
+  // After a layout change the same sample is answered again only when the hit changed.
+  function reportPointerHit(always) {
+    const p = s.pointer;
+    if (!p || s.target !== 'desktop' || !s.endpointToken) return;
+    const hit = p.inside && onFigure({ clientX: p.x * window.innerWidth, clientY: p.y * window.innerHeight });
+    if (!always && hit === s.pointerHit) return;
+    s.pointerHit = hit;
+    post(withToken({ type: 'pointerHitState', hit, pointerHitRevision: ++s.pointerHitRevision,
+      pointerSampleRevision: p.sample, frameRevision: p.frame }));
+  }
   const screenPoint = (e) => ({ screenX: e.screenX, screenY: e.screenY, devicePixelRatio: window.devicePixelRatio || 1 });
   canvas.addEventListener('click', (e) => { if (onFigure(e) && !s.dragMoved && s.endpointToken) post(withToken({ type: 'characterClicked' })); });
   canvas.addEventListener('contextmenu', (e) => {
@@ -356,6 +369,7 @@
     if (e.button !== 0 || s.interaction !== 'moveArmed' || !onFigure(e) || !s.endpointToken) return;
     try { canvas.setPointerCapture(e.pointerId); } catch (err) { /* the drag still works without capture */ }
     s.drag = { id: ++s.dragSessionId, pointerId: e.pointerId };
+    post(withToken({ type: 'pointerCaptureState', active: true, pointerCaptureSessionId: s.drag.id }));
     post(withToken(Object.assign({ type: 'dragState', active: true, dragSessionId: s.drag.id }, screenPoint(e))));
   });
   canvas.addEventListener('pointermove', (e) => {
@@ -366,6 +380,7 @@
   const endDrag = (e) => {
     if (!s.drag || e.pointerId !== s.drag.pointerId) return;
     post(withToken(Object.assign({ type: 'dragState', active: false, dragSessionId: s.drag.id }, screenPoint(e))));
+    post(withToken({ type: 'pointerCaptureState', active: false, pointerCaptureSessionId: s.drag.id }));
     s.drag = null;
   };
   canvas.addEventListener('pointerup', endDrag);
@@ -431,6 +446,18 @@
       if (t) { s.lipTracks.delete(m.speechId); s.lip = Object.assign({ id: m.speechId, start: performance.now() + (Number(m.startDelayMs) || 0) }, t); }
     },
     stopLipSync(m) { if (s.lip && (!m.speechId || m.speechId === s.lip.id)) s.lip = null; },
+    setPointerState(m) {
+      if (!(m.pointerSampleRevision > 0)) return;
+      s.pointer = { x: Number(m.x), y: Number(m.y), inside: !!m.inside, sample: m.pointerSampleRevision, frame: Number(m.frameRevision) || 0 };
+      reportPointerHit(true);
+    },
+    // A left click the host saw while its window let clicks through: a click on the figure counts
+    // as a click on the character.
+    globalClick(m) {
+      if (s.endpointToken && onFigure({ clientX: Number(m.x) * window.innerWidth, clientY: Number(m.y) * window.innerHeight })) {
+        post(withToken({ type: 'characterClicked' }));
+      }
+    },
     // Accepted; the flat placeholder has nothing to show for them.
     setAutoBlink: ignored, setGazeDebug: ignored, setPettingSettings: ignored, setPettingCalibrationPreview: ignored,
     setExpressionOverrides: ignored, ackPreviewFramePresented: ignored,
