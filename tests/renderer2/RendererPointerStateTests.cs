@@ -49,6 +49,21 @@ public sealed class RendererPointerStateTests
     }
 
     [Fact]
+    public void ARepeatedHitRevisionForTheCurrentSampleIsDropped()
+    {
+        var session = new CharacterRendererSession();
+        var hits = new List<RendererPointerHitStateEvent>();
+        session.PointerHitStateChanged += hits.Add;
+        session.UpdatePointerState(Desktop, 0.5, 0.5, true, 0, 100, 200);
+
+        session.HandleRendererEventForTesting(Desktop, HitJson(5, 1, 0));
+        session.HandleRendererEventForTesting(Desktop, HitJson(5, 1, 0));
+        session.HandleRendererEventForTesting(Desktop, HitJson(4, 1, 0));
+
+        Assert.Single(hits);
+    }
+
+    [Fact]
     public void PointerStateIsNotSentForATargetWithoutAnOwner()
     {
         var session = new CharacterRendererSession();
