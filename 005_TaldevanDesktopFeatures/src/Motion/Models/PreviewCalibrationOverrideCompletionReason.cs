@@ -14,5 +14,6 @@ public enum PreviewCalibrationOverrideCompletionReason
     ModelContextFailed,
     Failed,
     UploadUnreconciled,
-    RuntimeUnreconciled
+    RuntimeUnreconciled,
+    ModelIntentSuperseded
 }

@@ -490,7 +490,7 @@ public sealed partial class CharacterEditorDetailsViewModel
                                 return;
                             }
                             if (terminal.Outcome
-                                is RendererLoadTerminalOutcome.AcceptedCurrentDesiredFailed
+                                is RendererLoadTerminalOutcome.AcceptedFailedBarrier
                                     or RendererLoadTerminalOutcome
                                         .AcceptedFailurePublicationUnavailable
                                     or RendererLoadTerminalOutcome
@@ -531,7 +531,7 @@ public sealed partial class CharacterEditorDetailsViewModel
                         is { } staleExpected)
                 {
                     if (terminal.Outcome
-                        is RendererLoadTerminalOutcome.AcceptedCurrentDesiredFailed
+                        is RendererLoadTerminalOutcome.AcceptedFailedBarrier
                             or RendererLoadTerminalOutcome.AcceptedFailureInterrupted
                             or RendererLoadTerminalOutcome
                                 .AcceptedFailurePublicationUnavailable)
