@@ -47,12 +47,25 @@ internal sealed class DesktopBackendJsonClient
         using var response = await SendCoreAsync(method, path, accessToken, body, cancellationToken).ConfigureAwait(false);
     }
 
-    private async Task<HttpResponseMessage> SendCoreAsync(
+    /// <summary>
+    /// Returns as soon as the headers of a successful reply arrive; the caller reads the body as it
+    /// streams in and disposes the response.
+    /// </summary>
+    public Task<HttpResponseMessage> OpenStreamAsync(
         HttpMethod method,
         string path,
         string accessToken,
         object? body,
         CancellationToken cancellationToken)
+        => SendCoreAsync(method, path, accessToken, body, cancellationToken, HttpCompletionOption.ResponseHeadersRead);
+
+    private async Task<HttpResponseMessage> SendCoreAsync(
+        HttpMethod method,
+        string path,
+        string accessToken,
+        object? body,
+        CancellationToken cancellationToken,
+        HttpCompletionOption completionOption = HttpCompletionOption.ResponseContentRead)
     {
         using var request = new HttpRequestMessage(method, path);
         if (!string.IsNullOrWhiteSpace(accessToken))
@@ -65,7 +78,7 @@ internal sealed class DesktopBackendJsonClient
             request.Content = JsonContent.Create(body, body.GetType(), options: JsonOptions);
         }
 
-        var response = await _httpClient.SendAsync(request, cancellationToken).ConfigureAwait(false);
+        var response = await _httpClient.SendAsync(request, completionOption, cancellationToken).ConfigureAwait(false);
         if (response.IsSuccessStatusCode)
         {
             return response;
