@@ -1,0 +1,72 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+
+namespace Taldevan.Tests.Clients;
+
+/// <summary>
+/// A backend on 127.0.0.1 that answers every request with one fixed reply and keeps what it got.
+/// </summary>
+internal sealed class LocalBackend : IDisposable
+{
+    private readonly HttpListener _listener = new();
+    private readonly Task _serving;
+
+    public LocalBackend(int status, string body, string contentType = "application/json")
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        BaseUri = new Uri($"http://127.0.0.1:{port}/");
+        _listener.Prefixes.Add(BaseUri.ToString());
+        _listener.Start();
+        _serving = ServeAsync(status, body, contentType);
+    }
+
+    public Uri BaseUri { get; }
+
+    public List<ReceivedRequest> Requests { get; } = [];
+
+    private async Task ServeAsync(int status, string body, string contentType)
+    {
+        while (_listener.IsListening)
+        {
+            HttpListenerContext context;
+            try
+            {
+                context = await _listener.GetContextAsync();
+            }
+            catch (Exception exception) when (exception is HttpListenerException or ObjectDisposedException)
+            {
+                return;
+            }
+
+            using var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8);
+            lock (Requests)
+            {
+                Requests.Add(new ReceivedRequest(
+                    context.Request.HttpMethod,
+                    context.Request.Url!.PathAndQuery,
+                    context.Request.Headers["Authorization"],
+                    context.Request.Headers["X-Daldalix-Desktop-Version"],
+                    reader.ReadToEnd()));
+            }
+
+            var bytes = Encoding.UTF8.GetBytes(body);
+            context.Response.StatusCode = status;
+            context.Response.ContentType = contentType;
+            context.Response.ContentLength64 = bytes.Length;
+            await context.Response.OutputStream.WriteAsync(bytes);
+            context.Response.Close();
+        }
+    }
+
+    public void Dispose()
+    {
+        _listener.Stop();
+        _listener.Close();
+    }
+}
+
+internal sealed record ReceivedRequest(string Method, string Path, string? Authorization, string? Version, string Body);
