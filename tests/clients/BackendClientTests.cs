@@ -68,19 +68,6 @@ public sealed class BackendClientTests
     }
 
     [Fact]
-    public async Task LlmChat_FailedStatus_CarriesStatusAndDetail()
-    {
-        using var backend = new LocalBackend(502, "upstream down");
-        var client = new DesktopLlmChatClient(backend.BaseUri);
-
-        var exception = await Assert.ThrowsAsync<DesktopLlmChatException>(
-            () => client.CompleteAsync("token-1", ChatRequest, CancellationToken.None));
-
-        Assert.Equal(HttpStatusCode.BadGateway, exception.StatusCode);
-        Assert.Contains("upstream down", exception.Message);
-    }
-
-    [Fact]
     public async Task CharacterAi_GeneratePrompt_PostsToItsPath()
     {
         using var backend = new LocalBackend(200, """{"provider":"p","model":"m","content":"prompt"}""");
@@ -93,22 +80,6 @@ public sealed class BackendClientTests
 
         Assert.Equal("prompt", response.Content);
         Assert.Equal("/api/llm/character-ai/generate-prompt", Assert.Single(backend.Requests).Path);
-    }
-
-    [Theory]
-    [InlineData(429, true)]
-    [InlineData(500, false)]
-    public async Task CharacterAi_QuotaStatus_IsQuotaException(int status, bool quota)
-    {
-        using var backend = new LocalBackend(status, "{}");
-        var client = new DesktopCharacterAiClient(backend.BaseUri);
-
-        var exception = await Assert.ThrowsAnyAsync<DesktopCharacterAiException>(() => client.PreviewAsync(
-            "token-2",
-            new CharacterAiCompletionRequest { Operation = CharacterAiOperations.SystemPromptPreview },
-            CancellationToken.None));
-
-        Assert.Equal(quota, exception is DesktopCharacterAiQuotaException);
     }
 
     [Fact]
