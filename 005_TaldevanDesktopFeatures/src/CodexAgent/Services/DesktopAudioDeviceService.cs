@@ -128,3 +128,192 @@ public interface IDesktopAudioDeviceService : IDisposable
     {
     }
 }
+
+/// <summary>
+/// Device lists and routing over the shared engine host, which it does not own. Every routing
+/// state it publishes carries the next revision; a staged preference leaves both routes pending
+/// until the next reconcile applies it.
+/// </summary>
+internal sealed class DesktopAudioDeviceService : IDesktopAudioDeviceService
+{
+    private readonly DesktopAudioEngineHost _host;
+    private readonly object _routingGate = new();
+    private IDesktopAudioDeviceChangeMonitor? _deviceChangeMonitor;
+    private AudioDeviceRoutingState _routingState = AudioDeviceRoutingState.Empty;
+
+    /// <summary>
+    /// Without a monitor, DevicesChanged is never raised.
+    /// </summary>
+    public DesktopAudioDeviceService(
+        DesktopAudioEngineHost host,
+        IDesktopAudioDeviceChangeMonitor? deviceChangeMonitor = null)
+    {
+        _host = host ?? throw new ArgumentNullException(nameof(host));
+        _deviceChangeMonitor = deviceChangeMonitor;
+        if (_deviceChangeMonitor is not null)
+            _deviceChangeMonitor.DevicesChanged += OnDevicesChanged;
+    }
+
+    public event Action? DevicesChanged;
+
+    public event Action<AudioDeviceRoutingState>? RoutingStateChanged;
+
+    public string? ExplicitPlaybackDeviceName => _host.ExplicitPlaybackDeviceName;
+
+    public string? PreferredPlaybackDeviceName => _host.PreferredPlaybackDeviceName;
+
+    public int? PreferredPlaybackDeviceNameOrdinal => _host.PreferredPlaybackDeviceNameOrdinal;
+
+    public AudioDeviceRoutingState CurrentRoutingState
+    {
+        get
+        {
+            lock (_routingGate)
+            {
+                return _routingState;
+            }
+        }
+    }
+
+    public IReadOnlyList<MicrophoneDeviceView> GetCaptureDevices()
+        => ((IDesktopAudioEngineRoutingHost)_host).GetDeviceInventory().CaptureDevices
+            .Select(device => new MicrophoneDeviceView(device.DeviceId, CreateLabel(device), device.IsDefault))
+            .ToArray();
+
+    public IReadOnlyList<SpeakerDeviceView> GetPlaybackDevices()
+        => ((IDesktopAudioEngineRoutingHost)_host).GetDeviceInventory().PlaybackDevices
+            .Select(device => new SpeakerDeviceView(
+                device.DeviceName,
+                CreateLabel(device),
+                device.IsDefault,
+                device.DeviceNameOrdinal))
+            .ToArray();
+
+    public void SetPlaybackDevice(string? deviceName, int? deviceNameOrdinal = null)
+        => _host.SetPreferredPlaybackDevice(deviceName, deviceNameOrdinal);
+
+    public AudioDeviceRoutingState ReconcileRouting(
+        AudioDeviceRoutingPreference preference,
+        bool requireCaptureDevice = false)
+    {
+        ArgumentNullException.ThrowIfNull(preference);
+        AudioDeviceRoutingState state;
+        lock (_routingGate)
+        {
+            state = ReconcileLocked(preference, requireCaptureDevice);
+        }
+
+        RoutingStateChanged?.Invoke(state);
+        return state;
+    }
+
+    /// <summary>
+    /// The revision check and the reconcile run under one lock, so no other reconcile or stage
+    /// can come between them.
+    /// </summary>
+    public bool TryReconcileRouting(
+        AudioDeviceRoutingPreference preference,
+        long expectedRevision,
+        bool requireCaptureDevice,
+        out AudioDeviceRoutingState state)
+    {
+        ArgumentNullException.ThrowIfNull(preference);
+        lock (_routingGate)
+        {
+            if (_routingState.Revision != expectedRevision)
+            {
+                state = _routingState;
+                return false;
+            }
+
+            state = ReconcileLocked(preference, requireCaptureDevice);
+        }
+
+        RoutingStateChanged?.Invoke(state);
+        return true;
+    }
+
+    /// <summary>
+    /// Records the preference without touching the devices; the next ReconcileCurrentRouting
+    /// applies it.
+    /// </summary>
+    public bool TryStageRoutingPreference(
+        AudioDeviceRoutingPreference preference,
+        long expectedRevision,
+        out AudioDeviceRoutingState state)
+    {
+        ArgumentNullException.ThrowIfNull(preference);
+        lock (_routingGate)
+        {
+            if (_routingState.Revision != expectedRevision)
+            {
+                state = _routingState;
+                return false;
+            }
+
+            _routingState = _routingState with
+            {
+                Revision = _routingState.Revision + 1,
+                Preference = preference,
+                IsMicrophoneRoutePending = true,
+                IsSpeakerRoutePending = true
+            };
+            state = _routingState;
+        }
+
+        RoutingStateChanged?.Invoke(state);
+        return true;
+    }
+
+    public void StopMonitoring()
+    {
+        var monitor = Interlocked.Exchange(ref _deviceChangeMonitor, null);
+        if (monitor is null)
+            return;
+
+        monitor.DevicesChanged -= OnDevicesChanged;
+        monitor.Dispose();
+    }
+
+    public void Dispose() => StopMonitoring();
+
+    private AudioDeviceRoutingState ReconcileLocked(AudioDeviceRoutingPreference preference, bool requireCaptureDevice)
+    {
+        var result = ((IDesktopAudioEngineRoutingHost)_host).ReconcileRouting(
+            new AudioEngineRoutingRequest(preference, requireCaptureDevice, ForceDeviceRoutes: false));
+        _routingState = new AudioDeviceRoutingState(
+            _routingState.Revision + 1,
+            result.Preference,
+            result.Inventory.CaptureDevices
+                .Select(device => new MicrophoneDeviceView(device.DeviceId, CreateLabel(device), device.IsDefault))
+                .ToArray(),
+            result.Inventory.PlaybackDevices
+                .Select(device => new SpeakerDeviceView(device.DeviceName, CreateLabel(device), device.IsDefault, device.DeviceNameOrdinal))
+                .ToArray(),
+            CreateEffectiveRoute(result.CaptureRoute),
+            CreateEffectiveRoute(result.PlaybackRoute),
+            IsMicrophoneRoutePending: result.IsCaptureDeviceRequired && !result.CaptureDeviceApplied,
+            IsSpeakerRoutePending: !result.PlaybackDeviceApplied,
+            result.IsExplicitPlaybackDeviceOverrideActive);
+        return _routingState;
+    }
+
+    private static EffectiveAudioDeviceRoute? CreateEffectiveRoute(AudioEngineResolvedRoute? route)
+        => route?.Device is not { } device
+            ? null
+            : new EffectiveAudioDeviceRoute(
+                device.DeviceId,
+                device.DeviceName,
+                CreateLabel(device),
+                device.DeviceNameOrdinal,
+                device.IsDefault,
+                route.Source);
+
+    /// <summary>
+    /// Devices sharing a name are told apart by their place among them, counted from 1.
+    /// </summary>
+    private static string CreateLabel(AudioEngineDeviceSnapshot device)
+        => device.DeviceNameOrdinal == 0 ? device.DeviceName : $"{device.DeviceName} ({device.DeviceNameOrdinal + 1})";
+
+    private void OnDevicesChanged() => DevicesChanged?.Invoke();
+}

@@ -9,7 +9,7 @@ internal sealed class UnavailableDesktopAudioDeviceService : IDesktopAudioDevice
 {
     public bool IsAudioBackendAvailable => false;
 
-    public string PreferredPlaybackDeviceName => string.Empty;
+    public string? PreferredPlaybackDeviceName => null;
 
     public IReadOnlyList<MicrophoneDeviceView> GetCaptureDevices() => [];
 
