@@ -10,7 +10,7 @@ namespace Taldevan.Desktop.Features.CodexAgent.Services;
 /// Sends one JSON request with the caller's bearer token to the desktop backend and reads the JSON
 /// reply. A failed status becomes the exception the error factory builds from the status and body.
 /// </summary>
-internal sealed class DesktopBackendJsonClient
+internal sealed class DesktopBackendJsonClient : IDisposable
 {
     private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
 
@@ -24,6 +24,11 @@ internal sealed class DesktopBackendJsonClient
     }
 
     public static HttpClient CreateHttpClient(Uri backendBaseUri) => DesktopBackendHttpClient.Create(backendBaseUri);
+
+    /// <summary>
+    /// Disposes the HttpClient it was given; repeated calls are harmless.
+    /// </summary>
+    public void Dispose() => _httpClient.Dispose();
 
     public async Task<TResponse> SendAsync<TResponse>(
         HttpMethod method,

@@ -5,7 +5,7 @@ namespace Taldevan.Desktop.Features.CodexAgent.Services;
 /// <summary>
 /// Sends LLM spans to the backend's observability ledger (POST api/observability/llm-spans).
 /// </summary>
-public sealed class DesktopLlmObservabilityClient : IDesktopLlmObservabilityClient
+public sealed class DesktopLlmObservabilityClient : IDesktopLlmObservabilityClient, IDisposable
 {
     internal const string SpansPath = "api/observability/llm-spans";
 
@@ -34,4 +34,6 @@ public sealed class DesktopLlmObservabilityClient : IDesktopLlmObservabilityClie
         ArgumentNullException.ThrowIfNull(request);
         return _client.SendAsync(HttpMethod.Post, SpansPath, accessToken, request, cancellationToken);
     }
+
+    public void Dispose() => _client.Dispose();
 }

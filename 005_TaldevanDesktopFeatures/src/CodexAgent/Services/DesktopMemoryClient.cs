@@ -5,7 +5,7 @@ namespace Taldevan.Desktop.Features.CodexAgent.Services;
 /// <summary>
 /// Character memory through the desktop backend, under api/characters/{characterId}/memory.
 /// </summary>
-public sealed class DesktopMemoryClient : IDesktopMemoryClient
+public sealed class DesktopMemoryClient : IDesktopMemoryClient, IDisposable
 {
     private readonly DesktopBackendJsonClient _client;
 
@@ -73,4 +73,6 @@ public sealed class DesktopMemoryClient : IDesktopMemoryClient
 
     internal static string MemoryPath(Guid characterId, string resource)
         => $"api/characters/{characterId:D}/memory/{resource}";
+
+    public void Dispose() => _client.Dispose();
 }
