@@ -246,7 +246,7 @@ public sealed partial class DebugToolsViewModel : ObservableObject, IDisposable
     [RelayCommand]
     private Task PlayStandingSpeakingMotionAsync()
     {
-        _bodyMotion.SetSignals(CharacterRendererTarget.Desktop, isSpeaking: true, isWebBrowsing: false, isAgentRunning: false);
+        _bodyMotion.SetSignals(CharacterRendererTarget.Desktop, isSpeaking: true, isListening: false, isWorking: false);
         return Task.CompletedTask;
     }
 
@@ -255,7 +255,7 @@ public sealed partial class DebugToolsViewModel : ObservableObject, IDisposable
     {
         // Speaking and other signals are cleared before requesting sitting, so a previous speaking
         // test does not carry over into the sitting idle pose.
-        _bodyMotion.SetSignals(CharacterRendererTarget.Desktop, isSpeaking: false, isWebBrowsing: false, isAgentRunning: false);
+        _bodyMotion.SetSignals(CharacterRendererTarget.Desktop, isSpeaking: false, isListening: false, isWorking: false);
         _bodyMotion.RequestPosture(CharacterRendererTarget.Desktop, MotionPosture.Sitting);
         return Task.CompletedTask;
     }
@@ -539,7 +539,7 @@ public sealed partial class DebugToolsViewModel : ObservableObject, IDisposable
             MotionPlaybackText = FormatMotionPlaybackState(state);
             // Only terminal states reset the bar to zero; Receiving, Loading and Playing keep the
             // last progress percentage.
-            if (state.State is MotionPlaybackState.Completed or MotionPlaybackState.Failed or MotionPlaybackState.Canceled or MotionPlaybackState.Skipped)
+            if (state.State is MotionPlaybackState.Completed or MotionPlaybackState.Failed or MotionPlaybackState.Canceled)
             {
                 IsMotionPlaybackInProgress = false;
                 MotionPlaybackPercent = 0;

@@ -11,25 +11,18 @@ using Taldevan.Desktop.Collections;
 using Taldevan.Desktop.Features.Auth.Models;
 using Taldevan.Desktop.Features.Auth.Services;
 using Taldevan.Desktop.Features.Characters.Authoring;
-using Taldevan.Desktop.Features.Characters.Authoring.Models;
-using Taldevan.Desktop.Features.Characters.Contracts;
 using Taldevan.Desktop.Features.Characters.Editor.Services;
 using Taldevan.Desktop.Features.Characters.Editor.ViewModels;
 using Taldevan.Desktop.Features.Characters.Library.Services;
-using Taldevan.Desktop.Features.Characters.Security;
 using Taldevan.Desktop.Features.CodexAgent.Models;
 using Taldevan.Desktop.Features.CodexAgent.Services;
 using Taldevan.Desktop.Features.Diagnostics.Models;
 using Taldevan.Desktop.Features.Diagnostics.Services;
-using Taldevan.Desktop.Features.Discovery.Services;
 using Taldevan.Desktop.Features.Marketplace.Services;
 using Taldevan.Desktop.Features.Marketplace.ViewModels;
 using Taldevan.Desktop.Features.Onboarding.ViewModels;
 using Taldevan.Desktop.Features.Shell.WindowOrchestration.Services;
-using Taldevan.Desktop.Features.Shell.Routing;
 using Taldevan.Desktop.Features.Shell.Ports;
-using Taldevan.Desktop.Features.Shell.ViewModels.Custom;
-using Taldevan.Desktop.Features.Conversation.ViewModels;
 using Taldevan.Desktop.Features.Voice.Models;
 using Taldevan.Desktop.Features.Voice.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -126,7 +119,7 @@ public partial class MainWindowViewModel
 
     private void TrackUpdateDraftOwner(object? sender, System.ComponentModel.PropertyChangedEventArgs args)
     {
-        if (args.PropertyName != nameof(ICharacterAuthoringCoordinator.Draft))
+        if (args.PropertyName != nameof(CharacterAuthoringSession.Draft))
         {
             return;
         }
@@ -267,7 +260,7 @@ public partial class MainWindowViewModel
 
         // Session loss during an explicit logout is dropped only when the reason is Logout; expiry
         // raised at the same time is still handled.
-        if (eventArgs.Reason == AuthSessionLossReason.Logout &&
+        if (eventArgs.Reason == AuthSessionLossReason.ExplicitLogout &&
             Volatile.Read(ref _suppressExplicitAuthSessionLost) != 0)
         {
             // An explicit logout already owns this transition and resets the UI itself.
@@ -327,8 +320,8 @@ public partial class MainWindowViewModel
                     clearCredentials: false)
                 .ConfigureAwait(false);
             if (eventArgs.Reason is
-                    AuthSessionLossReason.AccessExpired or
-                    AuthSessionLossReason.RefreshFailed)
+                    AuthSessionLossReason.MissingRefreshToken or
+                    AuthSessionLossReason.RefreshRejected)
             {
                 SetStatus(
                     "ログインセッションの有効期限が切れました。"
@@ -499,7 +492,7 @@ public partial class MainWindowViewModel
             await BestEffortStopAsync(
                     "character-display",
                     () => ClearCharacterDisplayStateAsync(
-                        activateDefaultCharacter: true,
+                        closeWindows: true,
                         "logout"))
                 .ConfigureAwait(false);
             // The agent stop is awaited late so local UI teardown is not held up by a slow remote
@@ -641,8 +634,8 @@ public partial class MainWindowViewModel
     private static UserSessionStopReason ToUserSessionStopReason(
         AuthSessionLossReason reason)
     {
-        return reason is AuthSessionLossReason.AccessExpired
-            or AuthSessionLossReason.RefreshFailed
+        return reason is AuthSessionLossReason.MissingRefreshToken
+            or AuthSessionLossReason.RefreshRejected
                 ? UserSessionStopReason.AuthenticationExpired
                 : UserSessionStopReason.Logout;
     }
@@ -902,6 +895,22 @@ public partial class MainWindowViewModel
         // negative level gives 0.
         const double fullScaleLevel = 0.12;
         return Math.Clamp(inputLevel / fullScaleLevel, 0, 1) * 100;
+    }
+
+    /// <summary>
+    /// A stop that throws before returning its task is turned into a faulted task, so the caller
+    /// can start every stop first and collect the failures when awaiting them.
+    /// </summary>
+    private static Task StartStopTaskSafely(Func<Task> stop)
+    {
+        try
+        {
+            return stop();
+        }
+        catch (Exception ex)
+        {
+            return Task.FromException(ex);
+        }
     }
 
     private Task DispatchAsync(Action action)

@@ -7,7 +7,6 @@ using Taldevan.Desktop.Features.CharacterPreview.Models;
 using Taldevan.Desktop.Features.CharacterRenderer.Models;
 using Taldevan.Desktop.Features.CharacterRenderer.Services;
 using Taldevan.Desktop.Features.Characters.Authoring;
-using Taldevan.Desktop.Features.Characters.Authoring.ViewModels;
 using Taldevan.Desktop.Features.Characters.Editor.Services;
 using Taldevan.Desktop.Features.Characters.Editor.ViewModels;
 using Taldevan.Desktop.Features.Characters.Library.Services;
@@ -35,7 +34,7 @@ public partial class MainWindowViewModel : ObservableObject,
 {
     private void OnCharacterAuthoringSessionPropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
-        if (e.PropertyName == nameof(CharacterAuthoringSessionViewModel.Draft))
+        if (e.PropertyName == nameof(CharacterAuthoringSession.Draft))
         {
             OnCharacterEditorDraftChanged(CharacterAuthoring.Draft);
             OnPropertyChanged(nameof(CharacterEditorDraft));
@@ -43,7 +42,7 @@ public partial class MainWindowViewModel : ObservableObject,
             return;
         }
 
-        if (e.PropertyName == nameof(CharacterAuthoringSessionViewModel.IsCharacterWizardCompleted))
+        if (e.PropertyName == nameof(CharacterAuthoringSession.IsCharacterWizardCompleted))
         {
             BeginCharacterWizardLayerEnterIfVisible();
             OnPropertyChanged(nameof(IsCharacterWizardVisible));
@@ -203,8 +202,8 @@ public partial class MainWindowViewModel : ObservableObject,
         }
 
         await _agent.ToggleVoiceCaptureAsync(IsWorkAssistantCharacter
-            ? Taldevan.Desktop.Features.CodexAgent.Models.ChatSourceKind.WorkAssistant
-            : Taldevan.Desktop.Features.CodexAgent.Models.ChatSourceKind.Conversation);
+            ? Taldevan.Desktop.Features.CodexAgent.Models.ChatSourceKind.WorkChat
+            : Taldevan.Desktop.Features.CodexAgent.Models.ChatSourceKind.NormalChat);
     }
 
     /// <summary>
@@ -222,8 +221,8 @@ public partial class MainWindowViewModel : ObservableObject,
             return false;
         }
         return await _agent.BeginPushToTalkAsync(IsWorkAssistantCharacter
-            ? Taldevan.Desktop.Features.CodexAgent.Models.ChatSourceKind.WorkAssistant
-            : Taldevan.Desktop.Features.CodexAgent.Models.ChatSourceKind.Conversation,
+            ? Taldevan.Desktop.Features.CodexAgent.Models.ChatSourceKind.WorkChat
+            : Taldevan.Desktop.Features.CodexAgent.Models.ChatSourceKind.NormalChat,
             holdGeneration);
     }
 
@@ -337,7 +336,8 @@ public partial class MainWindowViewModel : ObservableObject,
 
     Task IShellNavigator.ShowSettingsTopAsync() => ShowSettingsTopAsync();
     Task IShellNavigator.OpenUpdateSettingsAsync() => OpenUpdateSettingsAsync();
-    Task IShellNavigator.NavigateHomeAsync() => NavigateHomeAsync();
+    Task IShellNavigator.NavigateHomeAsync() =>
+        NavigateHomeAsync(NavigationItems.First(item => item.Target == HomeScreenKind.Characters));
     void IUserNotificationService.SetStatus(string message) => SetStatus(message);
     void IUserNotificationService.SetStatus(string message, NotificationType type) => SetStatus(message, type);
     void IUserNotificationService.RequestUserAlert(UserAlertView alert) =>
@@ -554,7 +554,7 @@ public partial class MainWindowViewModel : ObservableObject,
                 !CharacterAuthoring.IsCharacterWizardCompleted,
                 CharacterEditor.HasUnsavedCharacterEditorChanges());
 
-            if (decision == AuthoringInterruptionDecision.SilentReset)
+            if (decision == AuthoringInterruptionDecision.Proceed)
             {
                 await CharacterWizard.StopCharacterWizardPreviewAsync().ConfigureAwait(false);
                 await CharacterEditor.StopCharacterEditorPreviewAsync().ConfigureAwait(false);
@@ -581,7 +581,7 @@ public partial class MainWindowViewModel : ObservableObject,
             request.Dialog = AuthoringInterruptionMessages.BuildConfirmDialog(
                 request.Kind,
                 decision,
-                allowSave: !CharacterEditor.IsGroundingCalibrationOpen);
+                allowSaveAction: !CharacterEditor.IsGroundingCalibrationOpen);
             await ShowAuthoringInterruptionDialogAsync(request).ConfigureAwait(false);
             var result = await request.DialogCompletion.Task.ConfigureAwait(false);
 

@@ -4,25 +4,17 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Platform;
 using Avalonia.VisualTree;
-using Taldevan.Desktop.Features.Browser;
 using Taldevan.Desktop.Features.CharacterRenderer.Models;
 using Taldevan.Desktop.Features.CharacterRenderer.Services;
 using Taldevan.Desktop.Features.Diagnostics.Analytics;
 using Taldevan.Desktop.Features.Diagnostics.Services;
-using Taldevan.Desktop.Features.Characters.ImportExport.Services;
 using Taldevan.Desktop.Features.Characters.Library.Services;
 using Taldevan.Desktop.Features.Characters.Library.ViewModels;
 using Taldevan.Desktop.Features.Characters.Library.Views;
-using Taldevan.Desktop.Features.Chat.ClientTools;
-using Taldevan.Desktop.Features.Chat.Protocol;
-using Taldevan.Desktop.Features.Chat.Services;
-using Taldevan.Desktop.Features.SimpleClientConfigurator.Services;
-using Taldevan.Desktop.Features.Shell.Diagnostics;
 using Taldevan.Desktop.Features.Shell.ViewModels;
 using Taldevan.Desktop.Features.Shell.WindowOrchestration.Docking;
 using Taldevan.Desktop.Features.Shell.WindowOrchestration.Services;
 using Taldevan.Desktop.Features.Shell.WindowOrchestration.Views;
-using Taldevan.Desktop.Features.UserAccountAccess.Services;
 using Taldevan.Desktop.Features.Updates.Services;
 using System.ComponentModel;
 using System;
@@ -651,7 +643,7 @@ public partial class MainWindow : Window
                 _viewModel.NotifyIndependentScreenShown(DesktopIndependentScreen.ConversationChatOverlay);
             }
 
-            PositionOverlayWindows(animate: true);
+            PositionOverlayWindows(initializeChatPosition: true);
             StartCharacterControlRecoverySurface();
             if (request.ActivateWindow)
             {

@@ -7,27 +7,15 @@ using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 using Avalonia.Threading;
 using AvaloniaWindow = Avalonia.Controls.Window;
-using Taldevan.Desktop.Features.Artifacts.Services;
-using Taldevan.Desktop.Features.Chat.Cli;
-using Taldevan.Desktop.Features.Conversation.Services;
+using Taldevan.Desktop.Features.Shell.WindowOrchestration;
 using Taldevan.Desktop.Features.Shell.WindowOrchestration.Docking;
 using Taldevan.Desktop.Features.Shell.WindowOrchestration.Services;
 using Taldevan.Desktop.Features.Shell.WindowOrchestration.Views;
 using Taldevan.Desktop.Features.Shell.ViewModels;
 using Taldevan.Desktop.Features.CharacterRenderer.Models;
-using Taldevan.Desktop.Features.Desktop.Services;
-using Taldevan.Desktop.Features.Tools.InputAutomation.Models;
-using Taldevan.Desktop.Features.Tools.InputAutomation.Services;
-using Taldevan.Desktop.Features.Tools.VoiceTranscription.Models;
-using Taldevan.Desktop.Features.Tools.VoiceTranscription.Services;
 using Taldevan.Desktop.Features.Shell.Models;
 using Taldevan.Desktop.Features.Diagnostics.Analytics;
 using Taldevan.Desktop.Features.Diagnostics.Services;
-using Taldevan.Desktop.Features.WebApp.Api;
-using Taldevan.Desktop.Features.WebApp.Services;
-using Taldevan.Desktop.Features.AgentProtocol.Models;
-using AvalonDialogs = Taldevan.Desktop.Features.Shared.Helpers.AvaloniaDialogs;
-using Taldevan.Desktop.Features.Shared.Models;
 using System;
 using System.Buffers;
 using System.Collections.Concurrent;
@@ -40,8 +28,6 @@ using System.Text.Json;
 using System.Threading.Channels;
 using System.Threading.Tasks;
 using Velopack;
-using VelopackReleaseCheckResult = Taldevan.Desktop.Features.Shell.Services.VelopackReleaseCheckResult;
-using VelopackReleaseUpdateService = Taldevan.Desktop.Features.Shell.Services.VelopackReleaseUpdateService;
 
 namespace Taldevan.Desktop.Features.Shell.Views;
 
@@ -890,7 +876,7 @@ public partial class MainWindow : AvaloniaWindow
         if (UsesMacFollowActiveDesktopPanel())
         {
             _controlDock.SyncFollowActiveDesktopFrame(
-                followsDuringDrag: hasLiveDragHoldState);
+                liveDrag: hasLiveDragHoldState);
         }
     }
 

@@ -34,6 +34,7 @@ public sealed partial class CharacterEditorDetailsViewModel :
         Accepted,
     }
 
+    [CommunityToolkit.Mvvm.Input.RelayCommand]
     private async Task ApplySelectedMarketplaceModelAsync()
     {
         var item = VrmModelPicker.SelectedItem;
@@ -102,11 +103,11 @@ public sealed partial class CharacterEditorDetailsViewModel :
                     item.Id,
                     item.SizeBytes,
                     downloadCancellation.Token,
-                    progress => _dispatcher.DispatchAndForget(() =>
-                        VrmModelPicker.SetDownloadState(
-                            true,
-                            progress.ProgressFraction ?? 0,
-                            "公式モデルをダウンロードしています…")))
+                    progress => OnOfficialVrmModelDownloadProgressChanged(
+                        progress,
+                        operation,
+                        downloadRevision,
+                        downloadCancellation))
                 .ConfigureAwait(false);
             if (!IsCurrentOfficialVrmDownloadOperation(
                     operation, downloadRevision, downloadCancellation))
@@ -203,7 +204,7 @@ public sealed partial class CharacterEditorDetailsViewModel :
 
         // The preview runs under this motion request's token, so cancelling the request also stops
         // the start.
-        authoring.CancellationToken = motionOperation.Cancellation.Token;
+        authoring = authoring with { CancellationToken = motionOperation.Cancellation.Token };
         var result = await StartCharacterEditorPreviewAsync(
                 vrmPath,
                 RendererModelContextPublishCause.ContinueCurrent,
@@ -249,12 +250,12 @@ public sealed partial class CharacterEditorDetailsViewModel :
             var grounding = JsonSerializer.Deserialize<GroundingRecovery>(groundingJson);
             if (grounding is not null)
             {
-                // When no motion in the current draft has the saved asset id, grounding recovery
-                // is skipped silently.
+                // When no motion in the current draft has the saved state and path, grounding
+                // recovery is skipped silently.
                 var motion = CharacterEditorDraft?.MotionGroups
                     .SelectMany(group => group.Motions)
                     .FirstOrDefault(item =>
-                        item.MotionAssetId == grounding.MotionAssetId);
+                        item.State == grounding.State && item.Path == grounding.Path);
                 if (motion is not null)
                 {
                     // The calibration opens before the saved offsets are applied, so the restored
@@ -268,18 +269,4 @@ public sealed partial class CharacterEditorDetailsViewModel :
             }
         }
     }
-}
-
-public sealed record CharacterEditorDialogView(
-    string Title,
-    string Message,
-    string CancelText,
-    string ConfirmText,
-    string? SaveText = null)
-{
-    /// <summary>
-    /// Dialogs show a third save button only when save text is given; otherwise they offer just
-    /// cancel and confirm.
-    /// </summary>
-    public bool HasSaveAction => SaveText is not null;
 }

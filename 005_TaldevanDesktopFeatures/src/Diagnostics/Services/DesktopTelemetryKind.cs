@@ -1,0 +1,8 @@
+namespace Taldevan.Desktop.Features.Diagnostics.Services;
+
+internal enum DesktopTelemetryKind
+{
+    Crash,
+    Analytics,
+    Diagnostics
+}
