@@ -1,5 +1,6 @@
 using Taldevan.Desktop.Features.Characters.Models;
 using Taldevan.Desktop.Features.CodexAgent.Models;
+using Taldevan.Desktop.Features.CodexAgent.ViewModels;
 using Taldevan.Shared.BackendDesktop.Llm;
 using Taldevan.Shared.BackendDesktop.Observability;
 

@@ -12,6 +12,7 @@ using System.Threading.Tasks;
 using Taldevan.Desktop.Features.Characters.Models;
 using Taldevan.Desktop.Features.Characters.Services;
 using Taldevan.Desktop.Features.CodexAgent.Models;
+using Taldevan.Desktop.Features.CodexAgent.ViewModels;
 using Taldevan.Shared.BackendDesktop;
 using Taldevan.Shared.BackendDesktop.Llm;
 using Microsoft.AspNetCore.Builder;
