@@ -12,10 +12,10 @@ namespace Taldevan.Desktop.Features.CodexAgent.Models;
 public sealed record AgentWorkChatSnapshot(
     CharacterChatWorkspaceSnapshot Workspace,
     string WorkerTitle,
-    string WorkerStatus,
-    string WorkerDetailText,
-    bool CanStopWorker,
-    bool IsWorkerRunning)
+    string WorkerStatus = "",
+    string WorkerDetailText = "",
+    bool CanStopWorker = false,
+    bool IsWorkerRunning = false)
 {
     /// <summary>表示状態スナップショットが選択中Conversationに属する既存のWorker結果を返す。</summary>
     public AgentWorkerResultView? LatestWorkerResult { get; init; }

@@ -285,9 +285,8 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
 
         private TranscriptMetrics CreateCharacterTranscriptMetrics(string turnId, ChatTurnContext context) =>
             new(
-                FirstTokenLatencyMs: null,
-                TotalLatencyMs: _characterQueuedAt.TryGetValue(turnId, out var queuedAt) ? (long?)(DateTimeOffset.UtcNow - queuedAt).TotalMilliseconds : null,
-                OutputCharacters: null,
+                FirstTokenMs: null,
+                ResponseMs: _characterQueuedAt.TryGetValue(turnId, out var queuedAt) ? (long?)(DateTimeOffset.UtcNow - queuedAt).TotalMilliseconds : null,
                 Model: context.Character.Llm.Character.Model,
                 Effort: context.Character.Llm.Character.Effort,
                 ServiceTier: context.Character.Llm.Character.ServiceTier);
@@ -638,7 +637,7 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
                             await SaveAssistantMessageAsync(
                                 relay.Context,
                                 relay.FinalText,
-                                new TranscriptMetrics(FirstTokenLatencyMs: null, TotalLatencyMs: null, OutputCharacters: null),
+                                new TranscriptMetrics(),
                                 cancellationToken,
                                 "worker-relay-" + relay.WorkerRunId).ConfigureAwait(false);
                             EmitSnapshot(expectedUserSessionGeneration);

@@ -76,8 +76,7 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
         // An attachment without a data URI fails the whole message build. It is not silently
         // dropped.
         return new LlmChatImage(
-            attachment.DataUri ?? throw new InvalidOperationException("画像添付のdata URIを読み込めませんでした。"),
-            MediaType: null);
+            attachment.DataUri ?? throw new InvalidOperationException("画像添付のdata URIを読み込めませんでした。"));
     }
 
     private static string BuildCharacterAiResponseTestPrompt(

@@ -90,7 +90,15 @@ public sealed partial class LocalAgentDaemon : System.IAsyncDisposable
         {
             Provider = backendProvider,
             Model = requestModel,
-            Messages = BuildBackendCharacterMessages(backendPrompt, imageAttachments, memoryBlock, context),
+            Messages = BuildBackendCharacterMessages(
+                context.Character.PromptText,
+                memoryBlock,
+                context.Character.FewShotExamples,
+                context.RecentMessages,
+                backendPrompt,
+                imageAttachments,
+                context.CanUseWorkerAi,
+                context.ConversationContinuationStateJson),
             ResponseSchema = ToJsonElement(CharacterResponseSchema()),
             ReasoningEffort = NormalizeBackendCharacterReasoningEffort(
                 providerKind,
@@ -189,7 +197,7 @@ public sealed partial class LocalAgentDaemon : System.IAsyncDisposable
             _characterMemoryIngestByTurn[turnId] = new PendingMemoryTurnIngest(
                 ingestCharacterId, trace.ConversationId, trace.UserInput, trace.StartedAt);
         }
-        await CompleteCharacterTurnAsync(turnId, "completed", cancellationToken: cancellationToken).ConfigureAwait(false);
+        await CompleteCharacterTurnAsync(turnId, "completed", errorMessage: null, cancellationToken: cancellationToken).ConfigureAwait(false);
     }
 
     private async Task RunUserSessionStartAsync(

@@ -1071,7 +1071,7 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
                 _selectedCharacter.Purpose == CharacterPurpose.WorkAssistant
                     ? ChatSourceKind.WorkChat
                     : ChatSourceKind.NormalChat);
-            var context = observationContext ?? CaptureInitialChatTurnContext(chatTarget, CreateId("work-dispatch"));
+            var context = observationContext ?? CaptureInitialChatTurnContext(chatTarget, CreateId("work-dispatch"), persistUserMessage: false);
             return await StartOrSteerWorkCoreAsync(
                     route,
                     sourceText,

@@ -299,4 +299,15 @@ public sealed partial class LocalAgentDaemon
             ? -1
             : _transcript.FindIndex(entry => string.Equals(entry.Id, pendingId, StringComparison.Ordinal));
     }
+
+    /// <summary>
+    /// A copy of the transcript, oldest first, taken under the normal chat gate.
+    /// </summary>
+    private IReadOnlyList<TranscriptEntry> BuildRecentConversationHistory()
+    {
+        lock (_normalChatContextGate)
+        {
+            return _transcript.ToArray();
+        }
+    }
 }
