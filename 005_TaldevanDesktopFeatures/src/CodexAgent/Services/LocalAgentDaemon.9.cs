@@ -1126,24 +1126,16 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
         
         // The source message is appended without awaiting, so dispatch does not wait for storage,
         // and a storage failure is not seen here.
-        _ = _chatHistoryStore.AppendMessageAsync(
+        _ = _chatHistoryStore.AddMessageOnceAsync(
                 sourceMessageId,
-                sessionChatTarget.CharacterId,
-                "user",
+                sessionChatTarget.ConversationId!,
+                TranscriptRole.User,
                 sourceText,
-                route,
-                sessionChatTarget.ConversationId,
-                route.ReasoningEffortOverrides,
-                cancellationToken: cancellationToken);
+                null,
+                cancellationToken);
         
         SetStatus("作業指示を受け取りましたが、キャラクター本体は即答モードです。");
-        // Always accepted: in this mode the character answers directly and no worker is started
-        // here.
-        return WorkDispatchResult.Accepted(
-            "backend-character",
-            "作業",
-            scope: "work",
-            ownerKind: "local-agent-supervisor",
-            ownerLabel: "キャラクター本体（即答モード）");
+        // In this mode the character answers directly and no worker is started here.
+        return WorkDispatchResult.None;
     }
 }
