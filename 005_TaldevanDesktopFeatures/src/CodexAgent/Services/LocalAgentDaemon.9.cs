@@ -411,203 +411,33 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
         // A trace is created only when the caller did not supply one. Submissions pass their own
         // trace so the turn index matches.
         trace ??= CodexLlmObservationFactory.StartTrace(
-            GetLlmLogInput(fallbackTitle, context.Model),
+            fallbackTitle,
             DateTimeOffset.UtcNow,
             context.Target.ConversationId,
             _conversationTurnIndex);
-        await TryAppendLlmLogAsync(CodexLlmObservationFactory.CreateTraceLog(trace)).ConfigureAwait(false);
-        var requestPayload = BuildCharacterTurnRequestPayload(
-            sourceText: fallbackTitle,
-            context: context,
-            sourceMessageId: sourceMessageId,
-            imageAttachments: imageAttachments);
-        var spanContext = CodexLlmObservationFactory.StartSpan(trace, requestPayload, nowUtc: DateTimeOffset.UtcNow);
-        await TryAppendLlmLogAsync(CodexLlmObservationFactory.CreateSpanRequestLog(spanContext)).ConfigureAwait(false);
         var queuedAt = DateTimeOffset.UtcNow;
-        var inputMessages = CodexLlmObservationFactory.CreateInputMessages(prompt, imageAttachments);
-        
-        await StartBackendLlmCharacterTurnAsync(
-            prompt,
-            fallbackTitle,
-            context,
-            cancellationToken,
-            trace,
-            spanContext.SpanId,
-            queuedAt,
-            inputMessages,
-            trigger,
-            imageAttachments,
-            memoryBlock: null,
-            memoryCharacterId: null,
-            sourceMessageId: sourceMessageId).ConfigureAwait(false);
-    }
-
-    /// <summary>
-    /// Resolves provider and model, builds the routing request, compacts history, then streams the
-    /// reply, or uses a blocking call when streaming is turned off for this model. Failures are
-    /// saved to chat, recorded against the source message and shown in the status instead of being
-    /// rethrown.
-    /// </summary>
-    private async Task StartBackendLlmCharacterTurnAsync(
-        string prompt,
-        string fallbackTitle,
-        ChatTurnContext context,
-        CancellationToken cancellationToken,
-        CodexLlmObservationTrace trace,
-        string spanId,
-        DateTimeOffset queuedAt,
-        IReadOnlyList<LlmObservabilityMessage> inputMessages,
-        string trigger,
-        IReadOnlyList<AgentImageAttachment>? imageAttachments,
-        string? memoryBlock,
-        Guid? memoryCharacterId,
-        string? sourceMessageId)
-    {
-        var providerKind = ResolveBackendCharacterProviderKind(context.Character.Llm.CharacterProvider);
-        var provider = ResolveBackendCharacterProvider(providerKind);
-        var configuredModel = ResolveBackendCharacterModel(providerKind);
-        // A model set on the character overrides the model configured for the provider.
-        var model = string.IsNullOrWhiteSpace(context.Character.Llm.Character.Model)
-            ? configuredModel
-            : context.Character.Llm.Character.Model;
-        var requestModel = NormalizeBackendCharacterRequestModel(providerKind, model);
-        memoryCharacterId ??= ResolveBackendMemoryCharacterId(context);
-        var backendPrompt = await BuildPromptWithMemoryBlockAsync(
-            prompt,
-            context,
-            cancellationToken,
-            memoryCharacterId,
-            memoryBlock).ConfigureAwait(false);
-        var chatRequest = await CreateRoutingChatRequestAsync(
-                backendPrompt,
-                requestModel,
+        var inputMessages = new[] { new LlmObservabilityMessage("user", prompt) };
+        await RunBackendCharacterTurnAsync(
+                context,
+                trigger,
+                prompt,
+                fallbackTitle,
+                memoryBlock: null,
+                sourceMessageId,
                 cancellationToken,
-                imageAttachments,
-                characterRenderType: context.RenderType,
-                characterPrompt: context.Character.PromptText,
-                fewShotExamples: context.Character.FewShotExamples,
-                recentMessages: context.RecentMessages,
-                continuationStateJson: context.ConversationContinuationStateJson)
+                trace,
+                imageAttachments ?? Array.Empty<AgentImageAttachment>(),
+                CodexLlmObservationFactory.CreateSpanId(),
+                queuedAt,
+                inputMessages,
+                memoryCharacterId: null)
             .ConfigureAwait(false);
-        // With a history boundary the request's output limit is passed on; without one, the extra
-        // context size is worked out from the request itself instead. Each path sets exactly one
-        // of the two values.
-        var maxOutputTokens = context.HistoryBoundaryMessageId is not null
-            ? chatRequest.MaxOutputTokens
-            : null;
-        var additionalContextTokens = context.HistoryBoundaryMessageId is null
-            ? CalculateAdditionalContextTokensWithoutHistoryBoundary(chatRequest)
-            : null;
-        try
-        {
-            // Compaction already falls back internally. This second catch keeps any preflight
-            // failure from stopping the turn.
-            context = await PrepareConversationCompactionAsync(
-                    context,
-                    currentUserInput: prompt,
-                    memoryBlock,
-                    imageAttachments?.Count ?? 0,
-                    cancellationToken)
-                .ConfigureAwait(false);
-        }
-        catch (OperationCanceledException)
-        {
-            throw;
-        }
-        catch (Exception exception)
-        {
-            Trace.TraceWarning("[conversation-compaction] Falling back to recent raw messages after preflight failure: " + exception.Message);
-        }
-        var backendProviderLabel = BackendLlmProviderCatalog.GetProviderLabel(provider);
-
-        try
-        {
-            var accessToken = await ResolveBackendAccessTokenAsync(cancellationToken).ConfigureAwait(false);
-            if (IsBackendLlmStreamingDisabled(requestModel))
-            {
-                Trace.TraceInformation(
-                    "[backend-llm-stream] fallback_blocking provider={0} model={1} request_id={2}",
-                    provider,
-                    requestModel,
-                    chatRequest.RequestId ?? "(backend)");
-                await RunBlockingBackendLlmCharacterTurnAsync(
-                    accessToken,
-                    chatRequest,
-                    context,
-                    providerKind,
-                    provider,
-                    requestModel,
-                    backendPrompt,
-                    trace,
-                    spanId,
-                    queuedAt,
-                    inputMessages,
-                    trigger,
-                    imageAttachments,
-                    maxOutputTokens,
-                    additionalContextTokens,
-                    memoryCharacterId,
-                    sourceMessageId,
-                    cancellationToken).ConfigureAwait(false);
-                return;
-            }
-
-            await TryRunStreamingBackendLlmCharacterTurnAsync(
-                    accessToken,
-                    chatRequest,
-                    context,
-                    providerKind,
-                    provider,
-                    requestModel,
-                    backendPrompt,
-                    cancellationToken,
-                    trace,
-                    spanId,
-                    queuedAt,
-                    inputMessages,
-                    trigger,
-                    imageAttachments,
-                    memoryCharacterId,
-                    sourceMessageId)
-                .ConfigureAwait(false);
-            return;
-        }
-        catch (InvalidOperationException exception) when (exception.Message == BackendLocalAgentSignInRequiredMessage)
-        {
-            const string failureMessage = "Taldevan にサインインしてください。";
-            _lastError = failureMessage;
-            RemovePendingAssistantTranscriptForContext(context);
-            await SaveChatErrorAsync(context, failureMessage, cancellationToken).ConfigureAwait(false);
-            _workerStatus = "エラー";
-            _workerDetailText = failureMessage;
-            RecordWorkChatTurnFailure(context, sourceMessageId, failureMessage);
-            SetStatus("Taldevan にサインインしてください。", showBubble: true);
-            return;
-        }
-        catch (Exception exception) when (exception is not OperationCanceledException)
-        {
-            var failureMessage = BuildBackendLlmChatErrorMessage(exception);
-            _lastError = failureMessage;
-            RemovePendingAssistantTranscriptForContext(context);
-            await SaveChatErrorAsync(context, failureMessage, cancellationToken).ConfigureAwait(false);
-            _workerStatus = "エラー";
-            _workerDetailText = failureMessage;
-            RecordWorkChatTurnFailure(context, sourceMessageId, failureMessage);
-            SetStatus($"{backendProviderLabel} 応答に失敗しました。", showBubble: true);
-        }
-        finally
-        {
-            // Per-turn state is cleared in every outcome. A null request id clears the entry keyed
-            // by the empty string.
-            ClearCharacterTurnState(chatRequest.RequestId ?? string.Empty);
-        }
     }
 
     /// <summary>
-    /// Streams the reply, showing the spoken part as it arrives. An empty stream marks the model as
-    /// not streaming-capable and reruns the turn as a blocking call, returning false. Work routes
-    /// are handed to the worker; other replies are logged, saved to memory and recorded as
-    /// completed.
+    /// Streams the reply, showing the spoken part as it arrives, then completes the turn like a
+    /// blocking reply. An empty stream marks the model as not streaming-capable and returns false,
+    /// so the caller makes one blocking call instead.
     /// </summary>
     private async Task<bool> TryRunStreamingBackendLlmCharacterTurnAsync(
         string accessToken,
@@ -627,232 +457,56 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
         Guid? memoryCharacterId,
         string? sourceMessageId)
     {
-        var backendProviderLabel = BackendLlmProviderCatalog.GetProviderLabel(provider);
-        var observationOperation = ResolveCharacterObservationOperation(providerKind);
-        var observationSpanName = ResolveCharacterObservationSpanName(providerKind);
-        var observationResource = ResolveCharacterObservationResource(providerKind);
-        var observationKind = ResolveCharacterObservationKind(providerKind);
-        var responseText = string.Empty;
-        var routingCloser = CharacterRouteStreamParser.BuildClosingTag();
-        var usageObserved = false;
-
-        await foreach (var chunk in _authService!.ChatCompletionStreamAsync(
-                           accessToken,
-                           chatRequest,
-                           cancellationToken).ConfigureAwait(false))
+        var turnId = CreateId($"{provider}-turn");
+        RegisterStreamingBackendCharacterTurn(
+            turnId,
+            context,
+            providerKind,
+            provider,
+            requestModel,
+            backendPrompt,
+            trace,
+            spanId,
+            queuedAt,
+            inputMessages,
+            trigger,
+            imageAttachments ?? Array.Empty<AgentImageAttachment>(),
+            memoryCharacterId);
+        if (!string.IsNullOrWhiteSpace(sourceMessageId))
         {
-            // Usage is recorded once per stream, from the first chunk that carries it. A recording
-            // failure is only traced, so it never ends the reply.
-            if (!usageObserved && chunk.Usage is not null)
-            {
-                usageObserved = true;
-                try
-                {
-                    SetStatus("AI利用量を記録しています。");
-                    await RecordBackendLlmUsageEventAsync(
-                            provider,
-                            requestModel,
-                            chunk.Usage,
-                            observationOperation,
-                            observationResource,
-                            context.Target.ConversationId,
-                            cancellationToken,
-                            providerId: ResolveContextProviderId(context))
-                        .ConfigureAwait(false);
-                }
-                catch (Exception exception) when (exception is not OperationCanceledException)
-                {
-                    Trace.TraceWarning("[backend-llm-usage] " + exception);
-                }
-            }
-
-            var delta = chunk.TextDelta ?? string.Empty;
-            if (delta.Length == 0)
-                continue;
-
-            // Only the spoken part before the routing closing tag is shown, so routing markup is
-            // never displayed. The pending text is updated only when the visible spoken part grew.
-            var displayedText = CharacterRouteStreamParser.ExtractSpokenPrefix(responseText + delta, routingCloser);
-            if (displayedText.Length > responseText.Length)
-            {
-                SetStatus($"{backendProviderLabel} から応答を受信しています。");
-                if (IsTranscriptAssistantVisible())
-                    SetPendingAssistantTranscriptText(displayedText);
-            }
-
-            responseText += delta;
+            _workChatSourceMessageIdByCharacterTurn[turnId] = sourceMessageId;
         }
 
-        if (string.IsNullOrWhiteSpace(responseText))
+        var parser = new CharacterRouteStreamParser();
+        await foreach (var chunk in _llmChatClient.StreamAsync(accessToken, chatRequest, cancellationToken)
+                           .ConfigureAwait(false))
+        {
+            // A stream without deltas carries the whole reply in its completed chunk.
+            var delta = chunk.Delta
+                ?? (string.IsNullOrEmpty(_characterTextByTurn.GetValueOrDefault(turnId)) ? chunk.Content : null)
+                ?? string.Empty;
+            if (delta.Length > 0)
+            {
+                _characterTextByTurn[turnId] = (_characterTextByTurn.GetValueOrDefault(turnId) ?? string.Empty) + delta;
+                if (parser.Feed(delta).Length > 0)
+                {
+                    SetPendingAssistantTranscriptForContext(parser.SpokenTextSoFar, context);
+                }
+            }
+
+            UpdateStreamingObservationFromCompletedChunk(turnId, chunk, requestModel);
+        }
+
+        if (string.IsNullOrWhiteSpace(_characterTextByTurn.GetValueOrDefault(turnId)))
         {
             // The model stays marked as unsupported for the rest of this instance's life, so later
             // turns go straight to the blocking call.
             MarkBackendLlmStreamingUnsupported(requestModel);
-            Trace.TraceInformation(
-                "[backend-llm-stream] fallback_blocking_after_empty_stream provider={0} model={1} request_id={2}",
-                provider,
-                requestModel,
-                chatRequest.RequestId ?? "(backend)");
-            await RunBlockingBackendLlmCharacterTurnAsync(
-                accessToken,
-                chatRequest,
-                context,
-                providerKind,
-                provider,
-                requestModel,
-                backendPrompt,
-                trace,
-                spanId,
-                queuedAt,
-                inputMessages,
-                trigger,
-                imageAttachments,
-                maxOutputTokens: null,
-                additionalContextTokens: null,
-                memoryCharacterId,
-                sourceMessageId,
-                cancellationToken).ConfigureAwait(false);
+            ClearCharacterTurnState(turnId);
             return false;
         }
 
-        var route = CharacterProtocolParser.ParseRoute(responseText);
-        // Elapsed time since queuing, clamped so clock skew never gives a negative value.
-        var t5Ms = (long)Math.Clamp(DateTimeOffset.UtcNow.Subtract(queuedAt).TotalMilliseconds, 0, long.MaxValue);
-        var speech = CreateCharacterSpeechText(route.SpokenText);
-        var spokenText = speech.SpokenText;
-        SetStatus("キャラクターが答えを整えています。");
-        SetPendingAssistantTranscriptForContext(spokenText, context);
-        // Work requests are dispatched before the transcript is saved, and the pending bubble is
-        // settled before completion is published.
-        if (route.WorkerId == "work" || route.RequestType == "work_survey")
-        {
-            await DispatchWorkerSubmissionAsync(route, prompt: null, context, cancellationToken).ConfigureAwait(false);
-            await _chatHistoryStore.AppendTranscriptAsync(
-                    context.Target.CharacterId,
-                    spokenText,
-                    route,
-                    context.Target.ConversationId,
-                    route.ReasoningEffortOverrides,
-                    cancellationToken: cancellationToken)
-                .ConfigureAwait(false);
-            await _chatHistoryStore.SetLastCharacterTurnAsync(
-                    context.Target.CharacterId,
-                    error: null,
-                    cancellationToken)
-                .ConfigureAwait(false);
-            UpdatePendingAssistantTranscriptForContext(spokenText, context);
-            ClearPendingAssistantTranscriptForContext(context);
-            try
-            {
-                RecordWorkChatTurnCompletion(context, sourceMessageId);
-                await PublishCharacterCompletedEventAsync(context, spokenText, route, trace, cancellationToken)
-                    .ConfigureAwait(false);
-                PublishMascotSpeechCompleted(context.RenderType, spokenText);
-                _workerStatus = "作業ワーカーへ指示しました";
-                _workerDetailText = route.WorkBrief.Length > 0
-                    ? "完了通知が届いたら入室中のアクターが報告します。"
-                    : "作業ワーカーが作業の依頼に対応中です。";
-                SetStatus("作業を作業ワーカーへ受け渡しました。");
-            }
-            finally
-            {
-                // The trace log is written in finally, so it is recorded even when publishing
-                // completion throws.
-                TryAppendLlmLog(CodexLlmObservationFactory.CreateTraceLog(trace, responseText));
-            }
-
-            return true;
-        }
-
-        var response = CharacterProtocolParser.BuildCharacterResponseText(route);
-        var completedSpanContext = CodexLlmObservationFactory.CompleteSpan(new CodexLlmSpanContext(
-            trace,
-            spanId,
-            ParentSpanId: null,
-            DateTimeOffset.UtcNow,
-            observationSpanName,
-            observationResource,
-            observationKind,
-            BuildCharacterTurnRequestPayload(
-                sourceText: trace.UserInput,
-                context: context,
-                sourceMessageId: sourceMessageId,
-                imageAttachments: imageAttachments),
-            EndedAtUtc: null,
-            ThreadId: trace.ConversationId,
-            TurnId: null,
-            provider,
-            requestModel,
-            context.Character.Llm.Character.Effort,
-            context.Character.Llm.Character.ServiceTier,
-            observationOperation), responseText);
-        await TryAppendLlmLogAsync(CodexLlmObservationFactory.CreateSpanResponseLog(completedSpanContext))
-            .ConfigureAwait(false);
-        await TryAppendLlmLogAsync(CodexLlmObservationFactory.CreateTraceLog(trace, responseText))
-            .ConfigureAwait(false);
-        var payload = new JsonObject
-        {
-            ["method"] = "chat/completion",
-            ["requestId"] = chatRequest.RequestId ?? string.Empty,
-            ["response"] = new JsonObject
-            {
-                ["text"] = responseText
-            }
-        };
-        SaveMemoryIngestForCompletedTurn(new CodexTurnObservation(
-            context,
-            trace,
-            spanId,
-            queuedAt,
-            backendPrompt,
-            inputMessages,
-            trigger,
-            trace.ConversationId,
-            chatRequest.RequestId ?? string.Empty,
-            provider,
-            requestModel,
-            context.Character.Llm.Character.Effort,
-            trace.ServiceTier,
-            observationOperation,
-            observationSpanName,
-            observationResource,
-            observationKind,
-            null,
-            responseText));
-        await RecordCharacterTurnCompletedAsync(
-                new CharacterTurnCompletionRequest(
-                    chatRequest.RequestId ?? string.Empty,
-                    context.Target.CharacterId,
-                    context.Target.ConversationId,
-                    context.RenderType ?? context.Character.Character.ShapeId,
-                    context.Character.Character.DisplayName,
-                    response,
-                    spokenText,
-                    "chat.completion",
-                    BuildHistoryEntries(
-                        new Dictionary<string, string>
-                        {
-                            [chatRequest.RequestId ?? string.Empty] = responseText
-                        },
-                        persistedContext: context),
-                    CreateCharacterEvents(payload),
-                    route.Id,
-                    route.RequestType,
-                    route.WorkerId,
-                    route.WorkBrief,
-                    route.ValidationStatus,
-                    route.ReasoningEffortOverrides,
-                    Behavior: Taldevan.Desktop.Features.CodexAgent.Models.CharacterSourceBehavior.FromRoute(route),
-                    Persona: context.Character.Character.DisplayName,
-                    SourceMessageId: sourceMessageId),
-                trace,
-                cancellationToken)
-            .ConfigureAwait(false);
-        // The status is set only after the completion is recorded, so a failure above leaves the
-        // error status from the caller's catch in place.
-        _workerStatus = "待機中";
-        _workerDetailText = "完了通知が届いたら入室中のアクターがフキダシで報告します。";
-        SetStatus("キャラクター応答を安全に受信しました。", showBubble: true);
+        await CompleteCharacterTurnAsync(turnId, "completed", errorMessage: null, cancellationToken).ConfigureAwait(false);
         return true;
     }
 
@@ -998,10 +652,9 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
             : parser.SpokenTextSoFar;
         return new CharacterRoute(
             SpokenText: spokenText,
-            HasSpokenText: false,
-            WorkerId: string.Empty,
-            WorkBrief: string.Empty,
-            HasWorkBrief: false);
+            ShouldStartWork: false,
+            WorkPrompt: string.Empty,
+            Title: string.Empty);
     }
 
     private void UpdateStreamingObservationFromCompletedChunk(
