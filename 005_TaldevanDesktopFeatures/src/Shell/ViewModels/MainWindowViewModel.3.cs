@@ -590,6 +590,39 @@ public partial class MainWindowViewModel : ObservableObject,
         SetStatus("新しいキャラクターを作成します。", NotificationType.Information);
     }
 
+    /// <summary>
+    /// Opens the editor on the stored character; the draft starts from the saved profile, so its
+    /// fingerprint marks it as unchanged.
+    /// </summary>
+    private async Task BeginEditCharacterAsync(string characterId, CharacterEditorTab? initialTab)
+    {
+        var snapshot = await _characterLibraryStore.LoadAsync(characterId, _shutdown.Token).ConfigureAwait(false);
+        var profile = snapshot.Characters.FirstOrDefault(character => character.Id == characterId);
+        if (profile is null)
+        {
+            SetStatus("編集するキャラクターが見つかりませんでした。", NotificationType.Warning);
+            return;
+        }
+
+        if (!await NavigateAfterVadTestStoppedAsync(() =>
+            {
+                var draft = CharacterEditorDraftView.FromProfile(profile, ToGlobalLightingSettings());
+                CharacterAuthoring.BeginEditor(draft, CharacterEditorDraftFingerprint.Create(draft));
+                CharactersHome.SetSelectedCharacterById(profile.Id);
+                CharactersHome.ApplySelectedCharacterDetails(draft.DisplayName, draft.Description);
+                CharacterEditor.PrepareForDraft(initialTab ?? CharacterEditorTab.Profile);
+                SelectedHomeScreen = HomeScreenKind.EditCharacter;
+            }).ConfigureAwait(false))
+        {
+            return;
+        }
+
+        await CharacterEditor.LoadCharacterVoicepacketOptionsAsync(
+            CharacterEditorDraft?.VoicepacketId)
+            .ConfigureAwait(false);
+        SetStatus($"{profile.DisplayName} を編集します。", NotificationType.Information);
+    }
+
     public event Action? OverlayPlacementChanged;
 
     public event Action<SettleOrigin>? OverlayPlacementChangedWithOrigin;
