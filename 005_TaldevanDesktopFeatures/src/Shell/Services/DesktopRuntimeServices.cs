@@ -394,18 +394,15 @@ public sealed class DesktopRuntimeServices
         var motionCatalogCache = new MotionCatalogCacheService(motionCatalogClient);
         var vrmModelClient = new DesktopVrmModelClient(auth.BackendBaseUri);
         var officialVrmModelCache = new OfficialVrmModelCacheService(vrmModelClient);
-        // The null arguments leave those optional caches and services unset. The session provider
-        // is passed as a method group so each lookup reads the current session.
+        // The session provider is passed as a method group so each lookup reads the current session.
         var characterLibraryStore = new BackendCharacterLibraryStore(
             characterClient,
             async cancellationToken =>
                 (await auth.GetValidSessionAsync(cancellationToken).ConfigureAwait(false))?.AccessToken,
-            cachedCharacterLibraryStore: null,
             motionCatalogCache: motionCatalogCache,
             officialVrmModelCache: officialVrmModelCache,
-            cacheIdentityService: null,
-            appStateContext: updates.Context,
-            authSessionProvider: auth.GetValidSessionAsync);
+            updateContext: updates.Context,
+            updateSessionProvider: auth.GetValidSessionAsync);
         var previewRenderCapture = new CharacterPreviewRenderCaptureService(renderer);
         // Created before the audio services and passed to both them and the runtime surface, so
         // capture and the shell share one arbiter.
