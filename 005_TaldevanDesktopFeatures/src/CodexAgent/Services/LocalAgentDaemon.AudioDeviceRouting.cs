@@ -146,8 +146,7 @@ public sealed partial class LocalAgentDaemon
 
         try
         {
-            await BeginHistoryBackfillSkipAsync(cancellationToken).ConfigureAwait(false);
-            return true;
+            return await ResetNormalChatContextForFutureTurnsAsync(cancellationToken).ConfigureAwait(false);
         }
         catch (OperationCanceledException)
         {
@@ -355,8 +354,7 @@ public sealed partial class LocalAgentDaemon
             true,
             null).ConfigureAwait(false);
         var speakerFailure = await RefreshSpeakersCoreAsync(
-            cancellationToken,
-            throwOnEnumerationFailure: false).ConfigureAwait(false);
+            cancellationToken).ConfigureAwait(false);
         EmitSnapshot();
         // Both refreshes always run and the snapshot is emitted even when one fails; the failures
         // are wrapped only after both have been tried.

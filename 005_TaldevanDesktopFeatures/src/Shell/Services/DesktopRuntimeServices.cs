@@ -394,7 +394,8 @@ public sealed class DesktopRuntimeServices
         var motionCatalogCache = new MotionCatalogCacheService(motionCatalogClient);
         var vrmModelClient = new DesktopVrmModelClient(auth.BackendBaseUri);
         var officialVrmModelCache = new OfficialVrmModelCacheService(vrmModelClient);
-        // The session provider is passed as a method group so each lookup reads the current session.
+        // The session provider is passed as a method group so each lookup reads the current
+        // session.
         var characterLibraryStore = new BackendCharacterLibraryStore(
             characterClient,
             async cancellationToken =>
@@ -493,17 +494,17 @@ public sealed class DesktopRuntimeServices
             characterLibraryStore: CharacterLibraryStore,
             audioDeviceService: AudioDeviceService,
             voiceCaptureService: VoiceCaptureService,
-            voicePreviewPlaybackService: VoicePreviewPlaybackService,
+            speechPlaybackService: VoicePreviewPlaybackService,
             llmChatClient: LlmChatClient,
             characterAiClient: CharacterAiClient,
             memoryClient: MemoryClient,
             llmObservabilityClient: LlmObservabilityClient,
-            emotionClient: emotionClient,
+            emotionAnalysisClient: emotionClient,
             backendAccessTokenProvider: backendAccessTokenProvider,
             microphoneCaptureCoordinator: MicrophoneCaptureCoordinator,
             conversationVadProfileProvider: conversationVadProfileProvider,
             audioHost: AudioHost,
-            appStateContext: Updates.Context);
+            updateContext: Updates.Context);
     }
 
     /// <summary>
