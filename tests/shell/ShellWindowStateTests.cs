@@ -89,4 +89,23 @@ public sealed class ShellWindowStateTests
         Assert.True(await second);
         Assert.Equal(["first", "second"], order);
     }
+
+    [Fact]
+    public void PushToTalkWaveform_ShiftsLeft_ClampsLevels_AndResets()
+    {
+        var indicator = new PushToTalkIndicatorViewModel();
+
+        indicator.Sample(1);
+        indicator.Sample(7);
+        indicator.Sample(double.NaN);
+
+        var heights = indicator.WaveformBars.Select(bar => bar.Height).TakeLast(3).ToArray();
+        Assert.Equal(
+            [PushToTalkIndicatorViewModel.MaximumBarHeight, PushToTalkIndicatorViewModel.MaximumBarHeight, PushToTalkIndicatorViewModel.MinimumBarHeight],
+            heights);
+
+        indicator.Reset();
+        Assert.All(indicator.WaveformBars, bar => Assert.Equal(PushToTalkIndicatorViewModel.MinimumBarHeight, bar.Height));
+    }
 }
+

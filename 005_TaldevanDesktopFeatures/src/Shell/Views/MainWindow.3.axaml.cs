@@ -202,7 +202,7 @@ public partial class MainWindow : Window
 
         _pushToTalkIndicatorViewModel = new PushToTalkIndicatorViewModel
         {
-            ReduceMotion = _viewModel.ReduceMotion
+            ReduceMotionEnabled = _viewModel.ReduceMotion
         };
         _pushToTalkIndicatorTimer = new DispatcherTimer { Interval = PushToTalkIndicatorSampleInterval };
         _pushToTalkIndicatorTimer.Tick += OnPushToTalkIndicatorTimerTick;
@@ -560,7 +560,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        _pushToTalkIndicatorViewModel.ReduceMotion = _viewModel.ReduceMotion;
+        _pushToTalkIndicatorViewModel.ReduceMotionEnabled = _viewModel.ReduceMotion;
         _pushToTalkIndicatorViewModel.Reset();
         _pushToTalkIndicatorWindow ??= new PushToTalkIndicatorWindow
         {
