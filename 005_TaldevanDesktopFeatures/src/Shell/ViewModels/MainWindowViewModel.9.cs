@@ -458,8 +458,8 @@ public partial class MainWindowViewModel
                 Owner = _authSession.User,
                 BackendBaseUri = _auth.BackendBaseUri,
                 DraftSummary = draft.Mode == CharacterEditorMode.Edit
-                    ? $"{draft.Name} の編集"
-                    : string.IsNullOrWhiteSpace(draft.Name) ? "新規キャラクター" : draft.Name,
+                    ? $"{draft.DisplayName} の編集"
+                    : string.IsNullOrWhiteSpace(draft.DisplayName) ? "新規キャラクター" : draft.DisplayName,
                 SavedAt = DateTimeOffset.UtcNow,
                 UpdateVersionRequired = _updates.Context.PolicyVersion,
                 PendingGenerationOperationId = CharacterWizard.GenerationOperationId,
