@@ -13,6 +13,7 @@ using Taldevan.Desktop.Features.Shell.WindowOrchestration.Services;
 using Taldevan.Desktop.Features.Shell.WindowOrchestration.Views;
 using Taldevan.Desktop.Features.Shell.ViewModels;
 using Taldevan.Desktop.Features.CharacterRenderer.Models;
+using Taldevan.Desktop.Features.CharacterRenderer.Services;
 using Taldevan.Desktop.Features.Shell.Models;
 using Taldevan.Desktop.Features.Diagnostics.Analytics;
 using Taldevan.Desktop.Features.Diagnostics.Services;
@@ -152,7 +153,7 @@ public partial class MainWindow : AvaloniaWindow
     private void OnCharacterContextMenuRequested(
         RendererCharacterContextMenuRequestEvent request)
     {
-        if (request.Target != RendererCharacterContextMenuTarget.Sprite)
+        if (request.Target != CharacterRendererTarget.Desktop)
         {
             return;
         }
