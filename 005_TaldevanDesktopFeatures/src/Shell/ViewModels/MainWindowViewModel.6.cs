@@ -82,7 +82,7 @@ public partial class MainWindowViewModel : ObservableObject, IShellNavigator, IU
         // cleared. Drags on other endpoints or from other sources survive the reset.
         if (presentation?.RendererDom is not { } binding
             || binding.Endpoint != reset.LostEndpoint
-            || presentation.Session.Source != PhysicalDragSource.RendererDom
+            || presentation.Session.Source != DragSource.RendererDom
             || _physicalDragSessions.CaptureState().ActiveSession != presentation.Session)
         {
             return false;

@@ -239,7 +239,7 @@ public partial class MainWindowViewModel : ObservableObject
         request.Validate();
         // Only desktop requests from a model recovery or a motion source activation, and with a
         // key, are acted on. Anything else is dropped without invalidation.
-        if (request.Target != StableRestrictionTarget.Desktop
+        if (request.Target != CharacterRendererTarget.Desktop
             || request.Origin is not (SettleOrigin.ModelRecovered or SettleOrigin.MotionSourceActivated)
             || request.Key is not { } key)
         {
@@ -324,7 +324,7 @@ public partial class MainWindowViewModel : ObservableObject
         StableStandingRecoveryRequest request)
     {
         request.Validate();
-        if (request.Target != StableRestrictionTarget.Desktop)
+        if (request.Target != CharacterRendererTarget.Desktop)
         {
             return;
         }
