@@ -6,6 +6,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Threading;
 using Taldevan.Desktop.Features.CharacterRenderer.Models;
+using Taldevan.Desktop.Features.CharacterRenderer.Services;
 using Taldevan.Desktop.Features.Diagnostics.Analytics;
 using Taldevan.Desktop.Features.Diagnostics.Services;
 using Taldevan.Desktop.Features.Shell.ViewModels;
@@ -537,7 +538,7 @@ public partial class MainWindow : Window
 
         if (_windowShutdownUiCompleted ||
             !UsesNativeWindowPresentation() ||
-            request.Target != DesktopWindowLandingTarget.Character)
+            request.Target != CharacterRendererTarget.Desktop)
         {
             // Requests that cannot be served are answered right away as unavailable instead of
             // being left pending.
