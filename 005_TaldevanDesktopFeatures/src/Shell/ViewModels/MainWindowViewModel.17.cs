@@ -223,7 +223,7 @@ public partial class MainWindowViewModel : ObservableObject, IShellNavigator, IU
                 return;
             }
 
-            await _agent.SetSelectedCharacterAsync(profile.Id, _shutdown.Token).ConfigureAwait(false);
+            await _agent.SelectCharacterAsync(profile.Id, _shutdown.Token).ConfigureAwait(false);
             if (!IsCurrentDesktopDisplayLaunch(displayLaunch.Value, committed: true))
             {
                 return;

@@ -193,7 +193,7 @@ public partial class MainWindowViewModel : ObservableObject,
                 if (!string.IsNullOrWhiteSpace(pending.PreviousCharacterId)
                     && IsCurrentRolledBackDesktopDisplayLaunch(pending.Launch))
                 {
-                    await _agent.SetSelectedCharacterAsync(
+                    await _agent.SelectCharacterAsync(
                         pending.PreviousCharacterId,
                         _shutdown.Token).ConfigureAwait(false);
                 }
