@@ -24,6 +24,16 @@ public sealed class WorkerAttentionCoordinator
         _shutdownToken = shutdownToken;
     }
 
+    /// <summary>
+    /// Forgets what earlier snapshots showed, so the next session starts with no approval seen and
+    /// no run in progress.
+    /// </summary>
+    public void Reset()
+    {
+        _seenApprovalIds.Clear();
+        _wasWorkRunning = false;
+    }
+
     public WorkerAttentionCue? Observe(AgentSnapshot snapshot, WorkerAttentionSettingsState settings)
     {
         var newApproval = snapshot.Approvals.FirstOrDefault(approval => !_seenApprovalIds.Contains(approval.Id));

@@ -567,6 +567,69 @@ public sealed partial class WorkChatViewModel
                 : Task.CompletedTask;
     }
 
+    /// <summary>
+    /// Takes in one agent snapshot: the provider, connection and runtime warning, the worker model
+    /// and configuration, approvals, voice state, then the work chat itself. Selections are set with
+    /// the change handlers suppressed, so mirroring the agent's state sends nothing back to it.
+    /// </summary>
+    public void ApplyAgentSnapshot(AgentSnapshot snapshot, string workspaceLabel)
+    {
+        if (IsDisposed)
+        {
+            return;
+        }
+
+        _selectedCharacterId = snapshot.SelectedCharacterId;
+        _workspacePath = snapshot.Workspace;
+        ApplyChatImageAttachmentCapability(snapshot.CanPassImagesToWorker, snapshot.ImageAttachmentStatus);
+        var configuration = ResolveWorkerConfiguration(snapshot);
+        var suppressAgentUpdates = _suppressAgentUpdates;
+        _suppressAgentUpdates = true;
+        _suppressAgentProviderOptionUpdates = true;
+        _suppressWorkerModelOptionUpdates = true;
+        try
+        {
+            SelectedAgentProviderOption = FindAgentProviderOption(snapshot.ProviderId, snapshot.ProviderDisplayName);
+            SelectedAgentConnectionState = ResolveAgentConnectionState(snapshot);
+            SelectedAgentProviderAvailable = snapshot.ProviderAvailable;
+            SelectedAgentUnavailableMessage = snapshot.ProviderAvailable
+                ? string.Empty
+                : ResolveAgentUnavailableMessage(snapshot);
+            IsWorkerRuntimeWarningVisible = ShouldShowWorkerRuntimeWarning(snapshot, configuration);
+            WorkerRuntimeWarningSeverity = ResolveWorkerRuntimeWarningSeverity(snapshot, configuration);
+            WorkerRuntimeWarningMessage = IsWorkerRuntimeWarningVisible
+                ? ResolveWorkerRuntimeWarningMessage(snapshot, configuration)
+                : string.Empty;
+            CanRunWorker = snapshot.ProviderAvailable && !IsWorkerRuntimeWarningVisible;
+            WorkerConfigurationState = configuration.State;
+            IsWorkerModelCatalogAvailable = snapshot.WorkModelCatalogAvailable;
+            WorkerModelCatalogMessage = ResolveWorkerConfigurationMessage(snapshot, configuration);
+            SyncWorkerModelOptions(snapshot.WorkModelOptions, snapshot.WorkModel, includeCurrentFallback: true);
+            SelectedWorkerModelOption = FindOrCreateWorkerModelOption(snapshot.WorkModel);
+            SyncWorkerEffortOptions(SelectedWorkerModelOption.Model, snapshot.WorkModel.Effort);
+            IsWorkerFastMode = SelectedWorkerModelOption.Model.SupportsFastMode &&
+                string.Equals(snapshot.WorkModel.ServiceTier, "fast", StringComparison.OrdinalIgnoreCase);
+            SyncWorkerConfigurationOptions(configuration);
+            UpdateCurrentWorkerModelLabel();
+            NotifyWorkerModelCapabilityStateChanged();
+        }
+        finally
+        {
+            _suppressWorkerModelOptionUpdates = false;
+            _suppressAgentProviderOptionUpdates = false;
+            _suppressAgentUpdates = suppressAgentUpdates;
+        }
+
+        SyncCodexPermissionMode(snapshot.CodexPermissionMode);
+        IsCharacterResponding = snapshot.IsCharacterResponding;
+        IsVoiceListening = snapshot.IsVoiceListening;
+        MicButtonText = snapshot.IsVoiceListening ? "マイクをオフ" : "Mic";
+        MicButtonSymbol = snapshot.IsVoiceListening ? Symbol.MicOff : Symbol.Mic;
+        ActiveApproval = snapshot.Approvals.FirstOrDefault();
+        HasActiveApproval = ActiveApproval is not null;
+        ApplyWorkChatSnapshot(snapshot.WorkChat, string.IsNullOrWhiteSpace(snapshot.Workspace) ? workspaceLabel : snapshot.Workspace);
+    }
+
     private void ApplyWorkChatSnapshot(AgentWorkChatSnapshot snapshot, string workspacePath)
     {
         WorkerTitle = snapshot.WorkerTitle;
