@@ -565,16 +565,8 @@ public partial class MainWindowViewModel
             {
                 failures.Add(exception);
                 DiagnosticsBootstrap.CaptureHandledException(
-                    "desktop_signout_teardown_failure",
-                    exception,
-                    new TelemetryContext
-                    {
-                        Metadata = new Dictionary<string, string?>
-                        {
-                            ["taldevan.cleanup_boundary"] = boundary,
-                            ["taldevan.user_session_stop_reason"] = reason.ToString(),
-                        },
-                    });
+                    "desktop_signout_teardown_failure_" + boundary,
+                    exception);
             }
         }
     }

@@ -243,20 +243,13 @@ public partial class MainWindowViewModel : ObservableObject, IShellNavigator, IU
                 return;
             }
 
-            // A work assistant starts with the chat overlay hidden and switches to companion mode.
-            // Companion mode is entered only if hiding the overlay succeeded for this launch.
+            // A work assistant starts with the chat overlay hidden; its chat is the work chat
+            // window.
             if (profile.Purpose == CharacterPurpose.WorkAssistant)
             {
-                if (await SetChatOverlayVisibleForLaunchAsync(
+                await SetChatOverlayVisibleForLaunchAsync(
                         displayLaunch.Value,
-                        false).ConfigureAwait(false))
-                {
-                    await DispatchAsync(() =>
-                    {
-                        EnterCharacterCompanion();
-                        ActivateFavoriteDisplaySurface();
-                    }).ConfigureAwait(false);
-                }
+                        false).ConfigureAwait(false);
             }
             else
             {

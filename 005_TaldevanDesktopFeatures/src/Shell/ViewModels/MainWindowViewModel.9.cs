@@ -441,33 +441,18 @@ public partial class MainWindowViewModel
         await DispatchAsync(() =>
         {
             var draft = CharacterAuthoring.Draft;
-            // Wizard operations are detached even when there is no pending draft to save.
-            if (CharacterWizard.IsCharacterWizardVisible)
-                CharacterWizard.DetachOwnedOperationsForUpdateRecovery();
             // Without pending changes or a signed-in owner, no snapshot is written and the success
             // status is not shown.
             if (draft?.HasPendingChanges != true || _authSession is null) return;
-            // The portrait ids come from the wizard while it is visible and otherwise from the
-            // draft; the same array goes to the snapshot and into the recovery draft.
-            var portraitAssetIds = CharacterWizard.IsCharacterWizardVisible
-                ? CharacterWizard.CurrentCharacterPortraitAssets.Select(asset => asset.AssetId).ToArray()
-                : draft.CharacterPortraitAssets.Select(asset => asset.AssetId).ToArray();
-            snapshot = new CharacterRecoverySnapshot
-            {
-                SchemaVersion = CharacterRecoveryStore.SchemaVersion,
-                Owner = _authSession.User,
-                BackendBaseUri = _auth.BackendBaseUri,
-                DraftSummary = draft.Mode == CharacterEditorMode.Edit
-                    ? $"{draft.DisplayName} の編集"
-                    : string.IsNullOrWhiteSpace(draft.DisplayName) ? "新規キャラクター" : draft.DisplayName,
-                SavedAt = DateTimeOffset.UtcNow,
-                UpdateVersionRequired = _updates.Context.PolicyVersion,
-                PendingGenerationOperationId = CharacterWizard.GenerationOperationId,
-                PendingSaveOperationId = CharacterWizard.SaveOperationId,
-                PendingPortraitAssetIds = portraitAssetIds,
-                PendingVoicepacketId = CharacterWizard.PendingVoicepacketSelection,
-                Draft = CreateCharacterRecoveryDraft(draft, portraitAssetIds)
-            };
+            snapshot = new CharacterRecoverySnapshot(
+                CharacterRecoveryStore.SchemaVersion,
+                CharacterRecoveryStore.ScopeKey(_auth.BackendBaseUri, _authSession.User.Id),
+                DateTimeOffset.UtcNow,
+                draft.ToRecoveryData(CharacterEditor.CaptureRecoveryExpressions()),
+                CharacterAuthoring.SavedFingerprint,
+                CharacterAuthoring.IsCharacterWizardCompleted,
+                CharacterWizard.CaptureUpdateRecovery(),
+                CharacterEditor.CaptureUpdateRecovery());
         }).ConfigureAwait(false);
         if (snapshot is null) return;
         await _updateRecoveryStore.SaveAsync(snapshot, _shutdown.Token).ConfigureAwait(false);
@@ -550,8 +535,18 @@ public partial class MainWindowViewModel
             // the two always agree.
             _updateRecoveryCandidate = candidate;
             Updates.HasRecoveryDraft = candidate is not null;
-            if (candidate is not null) Updates.RecoveryStatus = $"前回の変更を発見: {candidate.DraftSummary}";
+            if (candidate is not null) Updates.RecoveryStatus = $"前回の変更を発見: {DescribeRecoveryDraft(candidate.Draft)}";
         }).ConfigureAwait(false);
+    }
+
+    private static string DescribeRecoveryDraft(CharacterDraftRecoveryData draft)
+    {
+        var displayName = draft.Inputs.TryGetValue(nameof(CharacterEditorDraftView.DisplayName), out var value)
+            ? value.GetString()
+            : null;
+        return draft.Mode == CharacterEditorMode.Edit
+            ? $"{displayName} の編集"
+            : string.IsNullOrWhiteSpace(displayName) ? "新規キャラクター" : displayName;
     }
 
     private async Task RestoreUpdateRecoveryAsync()
@@ -582,20 +577,19 @@ public partial class MainWindowViewModel
             if (!candidate.MatchesServerVersion(original?.Id, original?.UpdatedAt, originalFingerprint))
                 throw new InvalidOperationException("サーバー側のキャラクターが変更または削除されています。一時保存は保持しています。自動で上書きはしません。");
         }
+        // A restored edit of the character on screen stops its display first, as opening the
+        // editor does.
+        if (candidate.Draft.Mode == CharacterEditorMode.Edit &&
+            CharactersHome.SelectedCharacterTile?.Id == candidate.Draft.CharacterId)
+        {
+            await CloseCharacterDisplayAsync("authoring_opened").ConfigureAwait(false);
+        }
         await DispatchAsync(() =>
         {
-            if (candidate.Draft.Mode == CharacterEditorMode.Edit &&
-                _selectedCharacterTile?.Id == candidate.Draft.CharacterId)
-            {
-                CharactersHome.StopDisplayForWizardEntry(CharacterEditorNavigationSource.UpdateRecovery);
-            }
             // The candidate is cleared before the editor restores it, so the offer cannot be used
             // twice.
             _updateRecoveryCandidate = null;
             Updates.HasRecoveryDraft = false;
-            IsDashboardFullscreenOpen = false;
-            SelectedHomeScreen = HomeScreenKind.Characters;
-            IsCharacterWizardVisible = false;
         }).ConfigureAwait(false);
         var restoreEditor = Task.CompletedTask;
         await DispatchAsync(() =>
@@ -604,30 +598,30 @@ public partial class MainWindowViewModel
             // of the stored copy.
             _restoredUpdateRecoveryCharacterId = candidate.Draft.CharacterId;
             _restoredUpdateRecoveryScope = candidate.Scope;
-            _restoredUpdateRecoveryOperationId = candidate.PendingSaveOperationId;
-            CharacterAvatarObservationService.ClearDiagnostics();
-            CharacterExpressionVerificationService.ClearDiagnostics();
-            CharacterPoseDesignerService.ClearDiagnostics();
-            if (candidate.Draft.Mode == CharacterEditorMode.Edit)
+            _restoredUpdateRecoveryOperationId = candidate.Draft.CreateOperationId;
+            var draft = CharacterEditorDraftView.FromRecoveryData(candidate.Draft, candidate.SavedFingerprint);
+            // A draft past the wizard reopens in the editor; otherwise the wizard takes it back
+            // where it stood.
+            if (candidate.WizardCompleted)
             {
-                CharacterAuthoring.BeginEdit();
-                restoreEditor = CharacterEditor.RestoreDraftAsync(
-                    candidate.Draft,
-                    async _ => await _updateRecoveryStore.DeleteAsync(candidate.Scope, _shutdown.Token));
+                CharacterAuthoring.BeginEditor(draft, candidate.SavedFingerprint ?? string.Empty);
+                if (draft.CharacterId is not null) CharactersHome.SetSelectedCharacterById(draft.CharacterId);
+                CharactersHome.ApplySelectedCharacterDetails(draft.DisplayName, draft.Description);
+                CharacterEditor.PrepareForDraft(CharacterEditorTab.Profile);
+                SelectedHomeScreen = draft.Mode == CharacterEditorMode.Edit
+                    ? HomeScreenKind.EditCharacter
+                    : HomeScreenKind.CreateCharacter;
+                restoreEditor = CharacterEditor.RestorePersistedInputStateAsync(candidate.Editor);
             }
             else
             {
-                CharacterAuthoring.RestoreDraft();
-                CharacterWizard.RestoreDraft(candidate.Draft);
-                // A pending save operation is handed back to the wizard so it can pick up the
-                // interrupted save with the same portraits and voicepacket.
-                if (candidate.PendingSaveOperationId is not null)
-                {
-                    CharacterWizard.RestoreRecoveredSaveIntent(
-                        candidate.PendingSaveOperationId.Value,
-                        candidate.PendingPortraitAssetIds,
-                        candidate.PendingVoicepacketId);
-                }
+                CharacterAuthoring.BeginWizard(draft);
+                CharactersHome.ApplySelectedCharacterDetails(draft.DisplayName, draft.Description);
+                CharactersHome.SetSelectedCharacter(null);
+                CharacterEditor.PrepareForDraft(CharacterEditorTab.Profile);
+                CharacterWizard.PrepareForNewDraft();
+                CharacterWizard.RestoreUpdateRecovery(candidate.Wizard);
+                SelectedHomeScreen = HomeScreenKind.CreateCharacter;
             }
             Updates.IsRecoverySaveFailed = false;
             Updates.RecoveryStatus = "作成・編集・生成途中の作業を復元しました。";

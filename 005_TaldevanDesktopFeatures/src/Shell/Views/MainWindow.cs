@@ -16,6 +16,7 @@ using Taldevan.Desktop.Features.Shell.WindowOrchestration.Services;
 using Taldevan.Desktop.Features.Shell.WindowOrchestration.Views;
 using Taldevan.Desktop.Features.Voice.Models;
 using Taldevan.Desktop.Features.Voice.Services;
+using Taldevan.Desktop.Features.Voice.Views;
 using Taldevan.Desktop.Features.WorkChat.Services;
 using Taldevan.Desktop.Features.WorkChat.Views;
 using CommunityToolkit.Mvvm.Input;
@@ -87,7 +88,7 @@ public partial class MainWindow : Window
     private double _lastLogicalCharacterWindowHeight;
     private IGlobalPushToTalkShortcutService? _globalPushToTalkShortcutService;
     private LocalPushToTalkWindowInputRouter? _localPushToTalkInputRouter;
-    private GlobalPushToTalkShortcutRegistrationResult? _globalPushToTalkAttachResult;
+    private GlobalPushToTalkShortcutRegistrationResult _globalPushToTalkAttachResult;
     private DispatcherTimer? _pushToTalkIndicatorTimer;
     private PushToTalkIndicatorViewModel? _pushToTalkIndicatorViewModel;
     private PushToTalkIndicatorWindow? _pushToTalkIndicatorWindow;

@@ -216,7 +216,7 @@ public sealed partial class CharacterEditorDetailsViewModel :
                 : null;
     }
 
-    private async Task RestorePersistedInputStateAsync(
+    internal async Task RestorePersistedInputStateAsync(
         Dictionary<string, JsonElement> values)
     {
         // Plain inputs are restored first, and the dialogs below are reopened afterwards on top of

@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using System.ComponentModel;
+using Taldevan.Desktop.Features.Characters.Authoring;
 using Taldevan.Desktop.Features.Characters.Models;
 using Taldevan.Desktop.Features.Characters.Editor.Services;
 using Taldevan.Desktop.Features.CodexAgent.Models;
@@ -19,6 +20,15 @@ public sealed partial class CharacterEditorDraftView : ObservableObject
 {
     private static readonly string[] OpenAiEffortOptions = ["none", "low", "medium", "high", "xhigh", "max"];
     private static readonly string[] StandardEffortOptions = ["none", "low", "medium", "high"];
+    private static readonly string[] RecoveryInputs =
+    [
+        nameof(DisplayName), nameof(Description), nameof(PromptText), nameof(Purpose),
+        nameof(CharacterProvider), nameof(CharacterModel), nameof(CharacterEffort), nameof(CharacterServiceTier),
+        nameof(VoicepacketId), nameof(MarketplaceVoice), nameof(PreviewImagePath), nameof(VrmPath),
+        nameof(OfficialVrmModelId), nameof(MarketplaceVrm), nameof(CameraFramingScale), nameof(CameraOffsetX),
+        nameof(CameraOffsetY), nameof(PettingCenterOffsetXCentimeters), nameof(PettingCenterOffsetYCentimeters),
+        nameof(PettingWidthCentimeters), nameof(PettingHeightCentimeters),
+    ];
 
     private readonly LightingSettings _inheritedLighting;
     private AppliedMotionSetMetadata? _appliedMotionSet;
@@ -213,6 +223,61 @@ public sealed partial class CharacterEditorDraftView : ObservableObject
         draft.ReplaceMotionAssignments(profile.MotionMap.Assignments, profile.MotionMap.AppliedSet);
         draft._baselineFingerprint = CharacterEditorDraftFingerprint.Create(draft);
         return draft;
+    }
+
+    /// <summary>
+    /// Rebuilds a draft kept for update recovery. The baseline is the fingerprint saved before the
+    /// draft was kept (empty when it was never saved), so the restored edits count as pending.
+    /// </summary>
+    public static CharacterEditorDraftView FromRecoveryData(CharacterDraftRecoveryData data, string? savedFingerprint)
+    {
+        ArgumentNullException.ThrowIfNull(data);
+        var draft = new CharacterEditorDraftView(data.Mode, data.CharacterId, data.InheritedLighting)
+        {
+            CreateOperationId = data.CreateOperationId,
+            OriginalServerUpdatedAt = data.OriginalServerUpdatedAt,
+        };
+        RecoveryInputValues.Restore(draft, data.Inputs, RecoveryInputs);
+        draft.VrmAssetId = data.VrmAssetId;
+        draft.ExpressionMap = data.ExpressionMap;
+        draft.SetFewShotExamples(data.FewShotExamples);
+        draft.ReplaceMotionAssignments(data.Motions, null);
+        var motions = draft.MotionGroups.SelectMany(group => group.Motions).ToArray();
+        for (var i = 0; i < motions.Length && i < data.MotionDisplayNames.Length; i++)
+        {
+            motions[i].DisplayName = data.MotionDisplayNames[i];
+        }
+
+        draft.LoadLighting(data.AppliedLighting, data.LightingMode == CharacterLightingSettings.InheritMode);
+        draft._baselineFingerprint = savedFingerprint ?? string.Empty;
+        return draft;
+    }
+
+    /// <summary>
+    /// The draft as kept for update recovery; expressions come from the editor, which may hold
+    /// changes not yet written into the draft.
+    /// </summary>
+    public CharacterDraftRecoveryData ToRecoveryData(CharacterExpressionMap expressionMap)
+    {
+        var motions = MotionGroups.SelectMany(group => group.Motions).ToArray();
+        var lighting = ToCharacterLightingSettings();
+        return new CharacterDraftRecoveryData(
+            Mode,
+            CharacterId,
+            CreateOperationId,
+            VrmAssetId,
+            RecoveryInputValues.Capture(this, RecoveryInputs),
+            motions.Select(motion => motion.BuildAssignment()).ToArray(),
+            motions.Select(motion => motion.Path).ToArray(),
+            BuildFewShotExamples().ToArray(),
+            expressionMap,
+            lighting.Mode,
+            LightingSettings.CurrentProfileVersion,
+            lighting.Settings,
+            _inheritedLighting,
+            lighting.Settings != _inheritedLighting,
+            motions.Select(motion => motion.DisplayName).ToArray(),
+            OriginalServerUpdatedAt);
     }
 
     public static IReadOnlyList<string> GetEffortOptions(CharacterLlmProviderKind provider) =>
