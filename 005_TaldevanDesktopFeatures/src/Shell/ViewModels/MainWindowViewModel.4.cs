@@ -234,7 +234,7 @@ public partial class MainWindowViewModel
             new LocalAgentOnboardingWorkerAiService(_agent),
             services.OnboardingSettingsStore,
             _uiDispatcher,
-            _auth.FrontendBaseUri,
+            _auth.FrontendBaseUri ?? _auth.BackendBaseUri,
             _shutdown.Token,
             null,
             null);
@@ -285,7 +285,7 @@ public partial class MainWindowViewModel
             services.MarketplaceDownloads,
             _auth.GetValidSessionAsync,
             _browserLauncher,
-            _auth.FrontendBaseUri,
+            _auth.FrontendBaseUri ?? _auth.BackendBaseUri,
             _uiDispatcher,
             _shutdown.Token,
             _marketplaceUiEnabled);

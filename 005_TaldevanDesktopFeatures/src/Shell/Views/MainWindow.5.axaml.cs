@@ -26,9 +26,9 @@ public partial class MainWindow : Window
         // The "active" class follows the item's Active flag, so the theme can highlight the
         // current entry.
         button.BindClass("active", new Binding("Active"), null);
-        // The command is found by element name on the window's DataContext, because the button's
-        // own DataContext is the nav item; this needs a window named "ShellWindow".
-        button.Bind(Button.CommandProperty, new Binding("DataContext.NavigateHomeCommand") { ElementName = "ShellWindow" });
+        // The command is found on the window's DataContext, because the button's own DataContext
+        // is the nav item; a button built in code has no name scope to look the window up by name.
+        button.Bind(Button.CommandProperty, new Binding("DataContext.NavigateHomeCommand") { Source = this });
         // An empty binding passes the whole nav item as the parameter, so one shared command knows
         // which entry was chosen.
         button.Bind(Button.CommandParameterProperty, new Binding());
