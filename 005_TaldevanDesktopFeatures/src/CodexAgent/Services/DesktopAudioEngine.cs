@@ -73,4 +73,8 @@ internal interface IDesktopAudioOperationHost : IDisposable
     /// The engine's active capture device, which a recorder listens to.
     /// </summary>
     SoundFlow.Abstracts.Devices.AudioCaptureDevice GetCaptureDevice();
+    /// <summary>
+    /// The engine's active playback device, whose mixer plays speech.
+    /// </summary>
+    SoundFlow.Abstracts.Devices.AudioPlaybackDevice GetPlaybackDevice();
 }

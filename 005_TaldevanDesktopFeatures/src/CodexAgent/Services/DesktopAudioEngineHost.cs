@@ -168,6 +168,18 @@ public sealed class DesktopAudioEngineHost : IDesktopAudioOperationHost, IDispos
         });
     }
 
+    public SoundFlow.Abstracts.Devices.AudioPlaybackDevice GetPlaybackDevice()
+    {
+        return _engineThread.Invoke(() =>
+        {
+            lock (_gate)
+            {
+                return GetRequiredEngine().GetPlaybackDevice()
+                    ?? throw new InvalidOperationException("The audio engine has no playback device.");
+            }
+        });
+    }
+
     public void SetCaptureDevice(string deviceId)
     {
         if (string.IsNullOrWhiteSpace(deviceId))

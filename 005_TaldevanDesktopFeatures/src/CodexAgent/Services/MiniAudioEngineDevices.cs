@@ -107,6 +107,15 @@ internal static class MiniAudioEngineDevices
         return devices.Duplex?.CaptureDevice ?? devices.Capture;
     }
 
+    /// <summary>
+    /// The active playback device: the full-duplex device's playback side, or the playback device.
+    /// </summary>
+    public static AudioPlaybackDevice? GetPlaybackDevice(this MiniAudioEngine engine)
+    {
+        var devices = GetDevices(engine);
+        return devices.Duplex?.PlaybackDevice ?? devices.Playback;
+    }
+
     private static ActiveDevices GetDevices(MiniAudioEngine engine)
         => Devices.TryGetValue(engine, out var devices)
             ? devices
