@@ -130,37 +130,37 @@ public interface IDesktopAudioDeviceService : IDisposable
 }
 
 /// <summary>
-/// The audio device service over the audio engine host: device lists come from the engine's
-/// inventory, and every routing change is reconciled on the engine and published as a new state
-/// revision. The OS device-change monitor is chosen at run time by platform.
+/// Device lists and routing over the shared engine host, which it does not own. Every routing
+/// state it publishes carries the next revision; a staged preference leaves both routes pending
+/// until the next reconcile applies it.
 /// </summary>
-public sealed class DesktopAudioDeviceService : IDesktopAudioDeviceService
+internal sealed class DesktopAudioDeviceService : IDesktopAudioDeviceService
 {
-    private readonly IDesktopAudioEngineRoutingHost _host;
-    private readonly IDesktopAudioDeviceChangeMonitor _monitor;
-    private readonly object _stateLock = new();
-    private AudioDeviceRoutingState _state = AudioDeviceRoutingState.Empty;
-    private bool _monitoring = true;
-    private int _disposed;
+    private readonly DesktopAudioEngineHost _host;
+    private readonly object _routingGate = new();
+    private IDesktopAudioDeviceChangeMonitor? _deviceChangeMonitor;
+    private AudioDeviceRoutingState _routingState = AudioDeviceRoutingState.Empty;
 
-    public DesktopAudioDeviceService(DesktopAudioEngineHost host)
-        : this(host, CreateMonitor(host))
-    {
-    }
-
-    internal DesktopAudioDeviceService(IDesktopAudioEngineRoutingHost host, IDesktopAudioDeviceChangeMonitor monitor)
+    /// <summary>
+    /// Without a monitor, DevicesChanged is never raised.
+    /// </summary>
+    public DesktopAudioDeviceService(
+        DesktopAudioEngineHost host,
+        IDesktopAudioDeviceChangeMonitor? deviceChangeMonitor = null)
     {
         _host = host ?? throw new ArgumentNullException(nameof(host));
-        _monitor = monitor ?? throw new ArgumentNullException(nameof(monitor));
-        _monitor.DevicesChanged += OnDevicesChanged;
+        _deviceChangeMonitor = deviceChangeMonitor;
+        if (_deviceChangeMonitor is not null)
+            _deviceChangeMonitor.DevicesChanged += OnDevicesChanged;
     }
 
     public event Action? DevicesChanged;
+
     public event Action<AudioDeviceRoutingState>? RoutingStateChanged;
 
-    public string PreferredPlaybackDeviceName => _host.PreferredPlaybackDeviceName ?? string.Empty;
-
     public string? ExplicitPlaybackDeviceName => _host.ExplicitPlaybackDeviceName;
+
+    public string? PreferredPlaybackDeviceName => _host.PreferredPlaybackDeviceName;
 
     public int? PreferredPlaybackDeviceNameOrdinal => _host.PreferredPlaybackDeviceNameOrdinal;
 
@@ -168,76 +168,97 @@ public sealed class DesktopAudioDeviceService : IDesktopAudioDeviceService
     {
         get
         {
-            lock (_stateLock)
+            lock (_routingGate)
             {
-                return _state;
+                return _routingState;
             }
         }
     }
 
     public IReadOnlyList<MicrophoneDeviceView> GetCaptureDevices()
-        => _host.GetDeviceInventory().CaptureDevices.Select(ToMicrophone).ToArray();
+        => ((IDesktopAudioEngineRoutingHost)_host).GetDeviceInventory().CaptureDevices
+            .Select(device => new MicrophoneDeviceView(device.DeviceId, CreateLabel(device), device.IsDefault))
+            .ToArray();
 
     public IReadOnlyList<SpeakerDeviceView> GetPlaybackDevices()
-        => _host.GetDeviceInventory().PlaybackDevices.Select(ToSpeaker).ToArray();
+        => ((IDesktopAudioEngineRoutingHost)_host).GetDeviceInventory().PlaybackDevices
+            .Select(device => new SpeakerDeviceView(
+                device.DeviceName,
+                CreateLabel(device),
+                device.IsDefault,
+                device.DeviceNameOrdinal))
+            .ToArray();
 
     public void SetPlaybackDevice(string? deviceName, int? deviceNameOrdinal = null)
         => _host.SetPreferredPlaybackDevice(deviceName, deviceNameOrdinal);
 
-    /// <summary>
-    /// Applies the preference on the engine and publishes the result. When the engine could not
-    /// apply it, the routes it did resolve are still published before the failure is rethrown.
-    /// </summary>
-    public AudioDeviceRoutingState ReconcileRouting(AudioDeviceRoutingPreference preference, bool requireCaptureDevice = false)
+    public AudioDeviceRoutingState ReconcileRouting(
+        AudioDeviceRoutingPreference preference,
+        bool requireCaptureDevice = false)
     {
-        lock (_stateLock)
+        ArgumentNullException.ThrowIfNull(preference);
+        AudioDeviceRoutingState state;
+        lock (_routingGate)
         {
-            return ReconcileLocked(preference, requireCaptureDevice);
+            state = ReconcileLocked(preference, requireCaptureDevice);
         }
+
+        RoutingStateChanged?.Invoke(state);
+        return state;
     }
 
+    /// <summary>
+    /// The revision check and the reconcile run under one lock, so no other reconcile or stage
+    /// can come between them.
+    /// </summary>
     public bool TryReconcileRouting(
         AudioDeviceRoutingPreference preference,
         long expectedRevision,
         bool requireCaptureDevice,
         out AudioDeviceRoutingState state)
     {
-        lock (_stateLock)
+        ArgumentNullException.ThrowIfNull(preference);
+        lock (_routingGate)
         {
-            if (_state.Revision != expectedRevision)
+            if (_routingState.Revision != expectedRevision)
             {
-                state = _state;
+                state = _routingState;
                 return false;
             }
 
             state = ReconcileLocked(preference, requireCaptureDevice);
-            return true;
         }
+
+        RoutingStateChanged?.Invoke(state);
+        return true;
     }
 
     /// <summary>
-    /// Records the preference without touching the engine, with both routes pending, for when the
-    /// microphone is held and the route can only change once it is released.
+    /// Records the preference without touching the devices; the next ReconcileCurrentRouting
+    /// applies it.
     /// </summary>
     public bool TryStageRoutingPreference(
         AudioDeviceRoutingPreference preference,
         long expectedRevision,
         out AudioDeviceRoutingState state)
     {
-        lock (_stateLock)
+        ArgumentNullException.ThrowIfNull(preference);
+        lock (_routingGate)
         {
-            if (_state.Revision != expectedRevision)
+            if (_routingState.Revision != expectedRevision)
             {
-                state = _state;
+                state = _routingState;
                 return false;
             }
 
-            state = Publish(_state with
+            _routingState = _routingState with
             {
+                Revision = _routingState.Revision + 1,
                 Preference = preference,
                 IsMicrophoneRoutePending = true,
                 IsSpeakerRoutePending = true
-            });
+            };
+            state = _routingState;
         }
 
         RoutingStateChanged?.Invoke(state);
@@ -246,118 +267,53 @@ public sealed class DesktopAudioDeviceService : IDesktopAudioDeviceService
 
     public void StopMonitoring()
     {
-        lock (_stateLock)
-        {
-            if (!_monitoring)
-            {
-                return;
-            }
-
-            _monitoring = false;
-        }
-
-        _monitor.DevicesChanged -= OnDevicesChanged;
-    }
-
-    public void Dispose()
-    {
-        if (Interlocked.Exchange(ref _disposed, 1) != 0)
-        {
+        var monitor = Interlocked.Exchange(ref _deviceChangeMonitor, null);
+        if (monitor is null)
             return;
-        }
 
-        StopMonitoring();
-        _monitor.Dispose();
+        monitor.DevicesChanged -= OnDevicesChanged;
+        monitor.Dispose();
     }
+
+    public void Dispose() => StopMonitoring();
 
     private AudioDeviceRoutingState ReconcileLocked(AudioDeviceRoutingPreference preference, bool requireCaptureDevice)
     {
-        AudioDeviceRoutingState published;
-        try
-        {
-            var result = _host.ReconcileRouting(new AudioEngineRoutingRequest(preference, requireCaptureDevice, ForceDeviceRoutes: false));
-            published = Publish(ToState(result));
-        }
-        catch (AudioEngineRoutingApplyException exception)
-        {
-            var failed = Publish(ToState(exception.RoutingResult));
-            RaiseRoutingStateChanged(failed);
-            throw;
-        }
-
-        RaiseRoutingStateChanged(published);
-        return published;
-    }
-
-    private AudioDeviceRoutingState Publish(AudioDeviceRoutingState state)
-    {
-        _state = state with { Revision = _state.Revision + 1 };
-        return _state;
-    }
-
-    private void RaiseRoutingStateChanged(AudioDeviceRoutingState state)
-    {
-        // Raised on a thread-pool thread, so listeners never run inside the state lock.
-        var handler = RoutingStateChanged;
-        if (handler is not null)
-        {
-            _ = Task.Run(() => handler(state));
-        }
-    }
-
-    private void OnDevicesChanged()
-    {
-        if (Volatile.Read(ref _disposed) == 0)
-        {
-            DevicesChanged?.Invoke();
-        }
-    }
-
-    private static AudioDeviceRoutingState ToState(AudioEngineRoutingResult result)
-    {
-        return new AudioDeviceRoutingState(
-            Revision: 0,
+        var result = ((IDesktopAudioEngineRoutingHost)_host).ReconcileRouting(
+            new AudioEngineRoutingRequest(preference, requireCaptureDevice, ForceDeviceRoutes: false));
+        _routingState = new AudioDeviceRoutingState(
+            _routingState.Revision + 1,
             result.Preference,
-            result.Inventory.CaptureDevices.Select(ToMicrophone).ToArray(),
-            result.Inventory.PlaybackDevices.Select(ToSpeaker).ToArray(),
-            ToRoute(result.CaptureRoute),
-            ToRoute(result.PlaybackRoute),
+            result.Inventory.CaptureDevices
+                .Select(device => new MicrophoneDeviceView(device.DeviceId, CreateLabel(device), device.IsDefault))
+                .ToArray(),
+            result.Inventory.PlaybackDevices
+                .Select(device => new SpeakerDeviceView(device.DeviceName, CreateLabel(device), device.IsDefault, device.DeviceNameOrdinal))
+                .ToArray(),
+            CreateEffectiveRoute(result.CaptureRoute),
+            CreateEffectiveRoute(result.PlaybackRoute),
             IsMicrophoneRoutePending: result.IsCaptureDeviceRequired && !result.CaptureDeviceApplied,
             IsSpeakerRoutePending: !result.PlaybackDeviceApplied,
             result.IsExplicitPlaybackDeviceOverrideActive);
+        return _routingState;
     }
 
-    private static EffectiveAudioDeviceRoute? ToRoute(AudioEngineResolvedRoute route)
-    {
-        return route.Device is not { } device
+    private static EffectiveAudioDeviceRoute? CreateEffectiveRoute(AudioEngineResolvedRoute? route)
+        => route?.Device is not { } device
             ? null
             : new EffectiveAudioDeviceRoute(
                 device.DeviceId,
                 device.DeviceName,
-                device.DeviceName,
+                CreateLabel(device),
                 device.DeviceNameOrdinal,
                 device.IsDefault,
                 route.Source);
-    }
 
-    private static MicrophoneDeviceView ToMicrophone(AudioEngineDeviceSnapshot device)
-        => new(device.DeviceId, device.DeviceName, device.IsDefault);
+    /// <summary>
+    /// Devices sharing a name are told apart by their place among them, counted from 1.
+    /// </summary>
+    private static string CreateLabel(AudioEngineDeviceSnapshot device)
+        => device.DeviceNameOrdinal == 0 ? device.DeviceName : $"{device.DeviceName} ({device.DeviceNameOrdinal + 1})";
 
-    private static SpeakerDeviceView ToSpeaker(AudioEngineDeviceSnapshot device)
-        => new(device.DeviceName, device.DeviceName, device.IsDefault, device.DeviceNameOrdinal);
-
-    private static IDesktopAudioDeviceChangeMonitor CreateMonitor(DesktopAudioEngineHost host)
-    {
-        if (OperatingSystem.IsWindows())
-        {
-            return new WindowsDesktopAudioDeviceChangeMonitor(host.InvokeOnEngineThread, host.TryEnqueueOnEngineThread);
-        }
-
-        if (OperatingSystem.IsMacOS())
-        {
-            return new MacDesktopAudioDeviceChangeMonitor();
-        }
-
-        return NoopDesktopAudioDeviceChangeMonitor.Instance;
-    }
+    private void OnDevicesChanged() => DevicesChanged?.Invoke();
 }

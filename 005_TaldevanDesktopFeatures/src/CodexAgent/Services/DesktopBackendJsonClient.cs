@@ -10,7 +10,7 @@ namespace Taldevan.Desktop.Features.CodexAgent.Services;
 /// Sends one JSON request with the caller's bearer token to the desktop backend and reads the JSON
 /// reply. A failed status becomes the exception the error factory builds from the status and body.
 /// </summary>
-internal sealed class DesktopBackendJsonClient
+internal sealed class DesktopBackendJsonClient : IDisposable
 {
     private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
 
@@ -24,6 +24,11 @@ internal sealed class DesktopBackendJsonClient
     }
 
     public static HttpClient CreateHttpClient(Uri backendBaseUri) => DesktopBackendHttpClient.Create(backendBaseUri);
+
+    /// <summary>
+    /// Disposes the HttpClient it was given; repeated calls are harmless.
+    /// </summary>
+    public void Dispose() => _httpClient.Dispose();
 
     public async Task<TResponse> SendAsync<TResponse>(
         HttpMethod method,
@@ -47,12 +52,25 @@ internal sealed class DesktopBackendJsonClient
         using var response = await SendCoreAsync(method, path, accessToken, body, cancellationToken).ConfigureAwait(false);
     }
 
-    private async Task<HttpResponseMessage> SendCoreAsync(
+    /// <summary>
+    /// Returns as soon as the headers of a successful reply arrive; the caller reads the body as it
+    /// streams in and disposes the response.
+    /// </summary>
+    public Task<HttpResponseMessage> OpenStreamAsync(
         HttpMethod method,
         string path,
         string accessToken,
         object? body,
         CancellationToken cancellationToken)
+        => SendCoreAsync(method, path, accessToken, body, cancellationToken, HttpCompletionOption.ResponseHeadersRead);
+
+    private async Task<HttpResponseMessage> SendCoreAsync(
+        HttpMethod method,
+        string path,
+        string accessToken,
+        object? body,
+        CancellationToken cancellationToken,
+        HttpCompletionOption completionOption = HttpCompletionOption.ResponseContentRead)
     {
         using var request = new HttpRequestMessage(method, path);
         if (!string.IsNullOrWhiteSpace(accessToken))
@@ -65,7 +83,7 @@ internal sealed class DesktopBackendJsonClient
             request.Content = JsonContent.Create(body, body.GetType(), options: JsonOptions);
         }
 
-        var response = await _httpClient.SendAsync(request, cancellationToken).ConfigureAwait(false);
+        var response = await _httpClient.SendAsync(request, completionOption, cancellationToken).ConfigureAwait(false);
         if (response.IsSuccessStatusCode)
         {
             return response;
