@@ -787,8 +787,12 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
                 null,
                 cancellationToken);
         
-        SetStatus("作業指示を受け取りましたが、キャラクター本体は即答モードです。");
-        // In this mode the character answers directly and no worker is started here.
-        return WorkDispatchResult.None;
+        return await DispatchWorkerTurnAsync(
+                route,
+                sourceImageAttachments,
+                parentObservation,
+                context,
+                cancellationToken)
+            .ConfigureAwait(false);
     }
 }

@@ -215,6 +215,12 @@ public sealed partial class LocalAgentDaemon
         switch (runtimeEvent.Kind)
         {
             case AgentRuntimeEventKind.TurnStarted:
+                // A turn announced while a start is pending is a candidate of that start.
+                if (!string.IsNullOrEmpty(turnId))
+                {
+                    TryRegisterStartingWorkerTurnCandidate(runtimeEvent.SessionId, turnId);
+                }
+
                 if (IsWorkThread(runtimeEvent.SessionId))
                 {
                     _workerStatus = "実行中";
@@ -272,6 +278,7 @@ public sealed partial class LocalAgentDaemon
 
                 break;
             case AgentRuntimeEventKind.Disconnected:
+                TryRecordStartingWorkerDisconnect(runtimeEvent.Message);
                 lock (_userSessionLock)
                 {
                     EnsureRunningUserSessionGenerationLocked(userSessionGeneration, cancellationToken);

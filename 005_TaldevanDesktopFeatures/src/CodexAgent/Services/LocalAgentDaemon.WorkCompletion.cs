@@ -74,4 +74,128 @@ public sealed partial class LocalAgentDaemon
             workerRunId,
             finalText));
     }
+
+    /// <summary>
+    /// Hands the routed work to the WorkerAI. A running turn takes it as an added instruction when
+    /// the runtime can steer; otherwise a turn starts on the conversation's worker thread (resumed,
+    /// or a new thread when there is none or it belongs to another provider). The run remembers the
+    /// chat it came from, so its result is relayed back there.
+    /// </summary>
+    private async Task<WorkDispatchResult> DispatchWorkerTurnAsync(
+        CharacterRoute route,
+        IReadOnlyList<AgentImageAttachment>? sourceImageAttachments,
+        CodexTurnObservation? parentObservation,
+        ChatTurnContext context,
+        CancellationToken cancellationToken)
+    {
+        var runtime = _runtime ?? throw new InvalidOperationException("WorkerAIに接続していません。");
+        var imageAttachments = route.ShouldPassImagesToWork ? sourceImageAttachments : null;
+        if (HasActiveWorkTurn() &&
+            _workThreadId is { Length: > 0 } runningThreadId &&
+            _workTurnId is { Length: > 0 } runningTurnId)
+        {
+            if (!runtime.Capabilities.SupportsInFlightSteering)
+            {
+                throw new InvalidOperationException("WorkerAIの作業中は新しい作業を依頼できません。完了後に依頼してください。");
+            }
+
+            await runtime.SteerWorkTurnAsync(
+                    new AgentTurnSteerRequest(runningThreadId, runningTurnId, route.WorkPrompt, imageAttachments),
+                    cancellationToken)
+                .ConfigureAwait(false);
+            SetStatus("作業中のWorkerAIに指示を追加しました。");
+            return WorkDispatchResult.SteeredExistingWork;
+        }
+
+        Interlocked.Increment(ref _workerTurnStartInProgress);
+        string? startingThreadId = null;
+        try
+        {
+            var threadId = await ResolveWorkerThreadAsync(runtime, context, cancellationToken).ConfigureAwait(false);
+            BeginStartingWorkerTurn(threadId);
+            startingThreadId = threadId;
+            var turn = await runtime.StartWorkTurnAsync(
+                    new AgentTurnStartRequest(
+                        threadId,
+                        context.Settings.Workspace,
+                        route.WorkPrompt,
+                        context.WorkModel,
+                        DeveloperInstructions: WorkThreadDeveloperInstructions,
+                        ImageAttachments: imageAttachments,
+                        Configuration: context.WorkProviderConfiguration),
+                    cancellationToken)
+                .ConfigureAwait(false);
+            ConfirmStartingWorkerTurn(threadId, turn.SessionId, turn.TurnId);
+            startingThreadId = null;
+            var workerRunId = CreateId("worker-run");
+            _activeWorkerRunId = workerRunId;
+            _workerOriginContextByRun[workerRunId] = context;
+            _workTitleByTurn[turn.TurnId] = route.Title;
+            if (parentObservation is not null)
+            {
+                _workObservationByTurn[turn.TurnId] = parentObservation;
+            }
+
+            _workerTitle = string.IsNullOrWhiteSpace(route.Title) ? "WorkerAIの作業内容" : route.Title;
+            _workerStatus = "実行中";
+            _workerDetailText = string.Empty;
+            ResetWorkerProgressAggregation();
+            SetStatus("WorkerAIに作業を依頼しました。");
+            return WorkDispatchResult.StartedNewWork;
+        }
+        catch
+        {
+            if (startingThreadId is not null)
+            {
+                AbandonStartingWorkerTurn(startingThreadId);
+            }
+
+            throw;
+        }
+        finally
+        {
+            Interlocked.Decrement(ref _workerTurnStartInProgress);
+        }
+    }
+
+    private async Task<string> ResolveWorkerThreadAsync(
+        IAgentRuntime runtime,
+        ChatTurnContext context,
+        CancellationToken cancellationToken)
+    {
+        if (!string.IsNullOrWhiteSpace(_workThreadId))
+        {
+            return _workThreadId;
+        }
+
+        var conversation = _workChatSnapshot?.SelectedConversation;
+        if (conversation is not null &&
+            string.Equals(conversation.Id, context.Target.ConversationId, StringComparison.Ordinal) &&
+            !string.IsNullOrWhiteSpace(conversation.WorkerThreadId) &&
+            !IsWorkerProviderMismatch(conversation, runtime.ProviderId))
+        {
+            var resumed = await runtime.ResumeWorkSessionAsync(
+                    new AgentSessionResumeRequest(
+                        conversation.WorkerThreadId,
+                        context.Settings.Workspace,
+                        context.WorkModel,
+                        WorkThreadDeveloperInstructions,
+                        context.WorkProviderConfiguration),
+                    cancellationToken)
+                .ConfigureAwait(false);
+            return resumed.SessionId;
+        }
+
+        var session = await runtime.StartWorkSessionAsync(
+                new AgentSessionStartRequest(
+                    context.Settings.Workspace,
+                    context.WorkModel,
+                    "work",
+                    WorkThreadDeveloperInstructions,
+                    string.Empty,
+                    context.WorkProviderConfiguration),
+                cancellationToken)
+            .ConfigureAwait(false);
+        return session.SessionId;
+    }
 }
