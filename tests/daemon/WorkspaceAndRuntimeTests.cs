@@ -42,6 +42,24 @@ public sealed class WorkspaceAndRuntimeTests : IDisposable
     }
 
     [Fact]
+    public async Task Archive_MovesAnActiveChatToArchivedAndRejectsAnotherCharactersChat()
+    {
+        var store = new CharacterChatHistoryStore(Path.Combine(_directory, "chat.sqlite3"));
+        var conversation = await store.CreateConversationAsync(_directory, "alice", CharacterConversationKind.ProjectChat, "t", "openai-codex", CancellationToken.None);
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() => store.ArchiveConversationAsync(conversation.Id, "bob", CancellationToken.None));
+        var archived = await store.ArchiveConversationAsync(conversation.Id, "alice", CancellationToken.None);
+        var again = await store.ArchiveConversationAsync(conversation.Id, "alice", CancellationToken.None);
+
+        Assert.Equal(CharacterConversationLifecycleState.Archived, archived.LifecycleState);
+        Assert.True(archived.ImagesPurged);
+        Assert.Equal(CharacterConversationLifecycleState.Archived, again.LifecycleState);
+        var snapshot = await store.LoadWorkspaceSnapshotAsync("alice", _directory, conversation.Id, CancellationToken.None);
+        Assert.True(snapshot.IsReadOnlyArchive);
+        Assert.Empty(snapshot.ProjectChats);
+    }
+
+    [Fact]
     public async Task SettingsStore_SavesSettingsThatLoadBackAsLoaded()
     {
         var store = new AgentSettingsStore(Path.Combine(_directory, "settings", "agent-settings.json"));

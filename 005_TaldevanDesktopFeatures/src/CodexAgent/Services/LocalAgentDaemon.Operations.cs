@@ -124,6 +124,35 @@ public sealed partial class LocalAgentDaemon
         }
     }
 
+    /// <summary>
+    /// Archives a work chat after any worker turn running in it has stopped. The archived chat
+    /// stays selected and shows read-only.
+    /// </summary>
+    public async Task<WorkChatArchiveResult> ArchiveWorkConversationAsync(string conversationId, CancellationToken cancellationToken)
+    {
+        using var operationCancellation = await CreateUserSessionOperationCancellationAsync(cancellationToken).ConfigureAwait(false);
+        cancellationToken = operationCancellation.Token;
+        if (HasActiveWorkTurn() &&
+            string.Equals(_activeWorkConversationId, conversationId, StringComparison.Ordinal) &&
+            await DeferUntilWorkerStoppedAsync(
+                    PendingWorkOperation.ArchiveConversation(conversationId, _workThreadId, _workTurnId),
+                    "WorkerAIを停止してから会話をアーカイブします。",
+                    cancellationToken)
+                .ConfigureAwait(false) == WorkerStopDeferralResult.Failed)
+        {
+            throw new InvalidOperationException("WorkerAIを停止できなかったため、会話をアーカイブできませんでした。");
+        }
+
+        var result = await _chatHistoryStore
+            .ArchiveConversationAsync(conversationId, _selectedCharacter.Id, cancellationToken)
+            .ConfigureAwait(false);
+        await RefreshWorkChatSnapshotAsync(cancellationToken).ConfigureAwait(false);
+        SetStatus(result.LifecycleState == CharacterConversationLifecycleState.Archived
+            ? "会話をアーカイブしました。"
+            : result.ErrorMessage ?? "画像削除の完了を待っています。");
+        return result;
+    }
+
     public Task DeleteWorkConversationAsync(string conversationId, CancellationToken cancellationToken)
         => DeleteWorkChatItemAsync(
             PendingWorkOperation.DeleteConversation(conversationId, _workThreadId, _workTurnId),
