@@ -415,6 +415,27 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
             DateTimeOffset.UtcNow,
             context.Target.ConversationId,
             _conversationTurnIndex);
+        try
+        {
+            // Compaction already falls back internally. This second catch keeps any preflight
+            // failure from stopping the turn.
+            context = await PrepareConversationCompactionAsync(
+                    context,
+                    currentUserInput: prompt,
+                    memoryBlock: null!,
+                    imageAttachments?.Count ?? 0,
+                    cancellationToken)
+                .ConfigureAwait(false);
+        }
+        catch (OperationCanceledException)
+        {
+            throw;
+        }
+        catch (Exception exception)
+        {
+            Trace.TraceWarning("[conversation-compaction] Falling back to recent raw messages after preflight failure: " + exception.Message);
+        }
+
         var queuedAt = DateTimeOffset.UtcNow;
         var inputMessages = new[] { new LlmObservabilityMessage("user", prompt) };
         await RunBackendCharacterTurnAsync(

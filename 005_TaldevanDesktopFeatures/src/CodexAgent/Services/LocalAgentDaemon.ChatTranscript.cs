@@ -100,15 +100,6 @@ public sealed partial class LocalAgentDaemon
     }
 
     /// <summary>
-    /// The transcript is shown only for characters that are not work assistants; work assistants
-    /// show the work chat instead.
-    /// </summary>
-    private bool IsTranscriptAssistantVisible()
-    {
-        return _selectedCharacter.Purpose != CharacterPurpose.WorkAssistant;
-    }
-
-    /// <summary>
     /// Work chat turns show a pending response bubble; normal chat turns show a pending assistant
     /// entry in the transcript holding the text so far.
     /// </summary>
@@ -181,29 +172,6 @@ public sealed partial class LocalAgentDaemon
         }
 
         EmitSnapshot();
-    }
-
-    /// <summary>
-    /// Settles the pending entry as a finished reply: it keeps its text but is no longer pending.
-    /// </summary>
-    private void ClearPendingAssistantTranscriptForContext(ChatTurnContext? context)
-    {
-        if (context?.Target.SourceKind == ChatSourceKind.WorkChat)
-        {
-            RemovePendingWorkChatAssistantResponse(context, updateView: false);
-            return;
-        }
-
-        lock (_normalChatContextGate)
-        {
-            var index = FindPendingAssistantTranscriptIndex();
-            if (index >= 0)
-            {
-                _transcript[index] = _transcript[index] with { IsPending = false };
-            }
-
-            _pendingAssistantTranscriptId = null;
-        }
     }
 
     private void CompletePendingAssistantTranscriptForContext(

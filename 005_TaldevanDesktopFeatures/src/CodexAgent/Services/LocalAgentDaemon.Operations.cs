@@ -321,7 +321,8 @@ public sealed partial class LocalAgentDaemon
     /// <summary>
     /// Applies a device choice made by the user: the continuous capture is suspended, the routing
     /// is reconciled with the new preference and saved, and the capture resumes on the new route.
-    /// A failure keeps a preference that was already saved, or puts the previous one back.
+    /// While another owner holds the microphone the preference is only staged. A failure keeps a
+    /// preference that was already saved, or puts the previous one back.
     /// </summary>
     private async Task ApplyManualAudioRoutingAsync(
         Func<AudioDeviceRoutingPreference, AudioDeviceRoutingPreference> change,
@@ -344,16 +345,28 @@ public sealed partial class LocalAgentDaemon
                     try
                     {
                         EnsureRunningUserSessionGeneration(userSessionGeneration, cancellationToken);
+                        var stageOnly = IsExternalMicrophoneCaptureActive();
+                        var suspendedCapture = stageOnly
+                            ? null
+                            : await SuspendContinuousCaptureForAudioRoutingAsync(userSessionGeneration)
+                                .ConfigureAwait(false);
                         var previousPreference = CreateAudioRoutingPreference();
-                        var desiredPreference = change(previousPreference);
-                        var suspendedCapture = await SuspendContinuousCaptureForAudioRoutingAsync(userSessionGeneration)
-                            .ConfigureAwait(false);
-                        var attemptedState = _audioDeviceService.CurrentRoutingState with { Preference = desiredPreference };
+                        AudioDeviceRoutingState? attemptedState = null;
                         try
                         {
-                            attemptedState = _audioDeviceService.ReconcileRouting(desiredPreference, requireCaptureDevice);
+                            attemptedState = ReconcileManualAudioRouting(
+                                change,
+                                requireCaptureDevice,
+                                stageOnly,
+                                out previousPreference);
+                            if (stageOnly)
+                            {
+                                MarkAudioRoutingDeferredUntilMicrophoneAvailable();
+                            }
+
                             ApplyAudioRoutingStateInMemory(attemptedState);
-                            await CommitAudioRoutingPreferenceAsync(desiredPreference, cancellationToken).ConfigureAwait(false);
+                            await CommitAudioRoutingPreferenceAsync(attemptedState.Preference, cancellationToken)
+                                .ConfigureAwait(false);
                             await ResumeContinuousCaptureAfterAudioRoutingAsync(suspendedCapture, attemptedState)
                                 .ConfigureAwait(false);
                         }
@@ -361,7 +374,7 @@ public sealed partial class LocalAgentDaemon
                         {
                             var resolution = HandleFailedManualAudioRouting(
                                 previousPreference,
-                                attemptedState,
+                                attemptedState ?? _audioDeviceService.CurrentRoutingState,
                                 requireCaptureDevice);
                             if (!await CompleteFailedManualAudioRoutingAsync(resolution, suspendedCapture, exception)
                                     .ConfigureAwait(false))
