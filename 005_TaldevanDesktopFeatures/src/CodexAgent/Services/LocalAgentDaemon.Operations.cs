@@ -119,8 +119,7 @@ public sealed partial class LocalAgentDaemon
                 _workThreadId = null;
             }
 
-            _activeWorkConversationId = conversationId;
-            _workChatSelectionGeneration++;
+            SetActiveWorkConversationIdLocked(conversationId);
         }
     }
 
@@ -424,7 +423,18 @@ public sealed partial class LocalAgentDaemon
                 "再送対象のメッセージが見つかりません。");
         }
 
-        if (ResolveWorkChatRetryEnvelopeError(submission, envelope) is { } envelopeError)
+        if ((ResolveWorkChatRetryEnvelopeError(submission, envelope)
+                ?? await ResolveConversationLifecycleErrorAsync(
+                        submission.ConversationId!,
+                        context.Character.Id,
+                        cancellationToken)
+                    .ConfigureAwait(false)
+                ?? await ResolveConversationProviderMismatchErrorAsync(
+                        submission.ConversationId!,
+                        context.Character.Id,
+                        context.Settings.ResolvedRuntime.ProviderId,
+                        cancellationToken)
+                    .ConfigureAwait(false)) is { } envelopeError)
         {
             return new WorkChatSubmissionResult(
                 WorkChatSubmissionState.NotAccepted,

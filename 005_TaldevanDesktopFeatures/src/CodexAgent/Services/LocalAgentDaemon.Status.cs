@@ -79,12 +79,7 @@ public sealed partial class LocalAgentDaemon
 
     private void ResetActiveWorkConversation()
     {
-        lock (_workChatSelectionLock)
-        {
-            _activeWorkConversationId = null;
-            _workChatSelectionGeneration++;
-        }
-
+        SetActiveWorkConversationId(null);
         _workThreadId = null;
     }
 

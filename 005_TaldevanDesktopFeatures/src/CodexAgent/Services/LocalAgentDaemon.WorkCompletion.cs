@@ -89,7 +89,10 @@ public sealed partial class LocalAgentDaemon
         CancellationToken cancellationToken)
     {
         var runtime = _runtime ?? throw new InvalidOperationException("WorkerAIに接続していません。");
-        var imageAttachments = route.ShouldPassImagesToWork ? sourceImageAttachments : null;
+        var imageAttachments = ResolveWorkerImageAttachments(
+            route,
+            sourceImageAttachments ?? Array.Empty<AgentImageAttachment>(),
+            context);
         if (HasActiveWorkTurn() &&
             _workThreadId is { Length: > 0 } runningThreadId &&
             _workTurnId is { Length: > 0 } runningTurnId)
