@@ -436,6 +436,12 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
             Trace.TraceWarning("[conversation-compaction] Falling back to recent raw messages after preflight failure: " + exception.Message);
         }
 
+        // The backend reads images only as data URIs, so stored attachments are loaded first.
+        imageAttachments = await MaterializeImageAttachmentsAsync(
+                imageAttachments ?? Array.Empty<AgentImageAttachment>(),
+                includeDataUri: true,
+                cancellationToken)
+            .ConfigureAwait(false);
         var queuedAt = DateTimeOffset.UtcNow;
         var inputMessages = new[] { new LlmObservabilityMessage("user", prompt) };
         await RunBackendCharacterTurnAsync(
@@ -447,7 +453,7 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
                 sourceMessageId,
                 cancellationToken,
                 trace,
-                imageAttachments ?? Array.Empty<AgentImageAttachment>(),
+                imageAttachments,
                 CodexLlmObservationFactory.CreateSpanId(),
                 queuedAt,
                 inputMessages,

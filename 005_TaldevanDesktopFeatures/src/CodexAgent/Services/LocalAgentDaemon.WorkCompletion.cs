@@ -89,10 +89,15 @@ public sealed partial class LocalAgentDaemon
         CancellationToken cancellationToken)
     {
         var runtime = _runtime ?? throw new InvalidOperationException("WorkerAIに接続していません。");
-        var imageAttachments = ResolveWorkerImageAttachments(
-            route,
-            sourceImageAttachments ?? Array.Empty<AgentImageAttachment>(),
-            context);
+        // The worker reads stored images from their local files.
+        var imageAttachments = await MaterializeImageAttachmentsAsync(
+                ResolveWorkerImageAttachments(
+                    route,
+                    sourceImageAttachments ?? Array.Empty<AgentImageAttachment>(),
+                    context),
+                includeDataUri: false,
+                cancellationToken)
+            .ConfigureAwait(false);
         if (HasActiveWorkTurn() &&
             _workThreadId is { Length: > 0 } runningThreadId &&
             _workTurnId is { Length: > 0 } runningTurnId)
