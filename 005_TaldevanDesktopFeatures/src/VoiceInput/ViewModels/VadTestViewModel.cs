@@ -336,13 +336,13 @@ public sealed partial class VadTestViewModel : ObservableObject, IDisposable
                 catch (Exception exception)
                 {
                     // Clears the session and lease fields together so later stops and Dispose do
-                    // not act on a start that failed. The lease itself is disposed by the catch
-                    // below.
+                    // not act on a start that failed, and gives the lease back.
                     lock (_sessionStateGate)
                     {
                         _sessionId = null;
                         _captureLease = null;
                     }
+                    scopedCaptureLease?.Dispose();
                     // Only VadCaptureStartException carries user-facing text. Other exceptions get
                     // a prefix telling the user to update the voice module.
                     var message = exception is VadCaptureStartException
@@ -381,6 +381,7 @@ public sealed partial class VadTestViewModel : ObservableObject, IDisposable
         finally
         {
             Volatile.Write(ref _isStarting, 0);
+            _operationGate.Release();
         }
     }
 
