@@ -12,6 +12,7 @@ using System.Threading.Tasks;
 using Taldevan.Desktop.Features.Characters.Models;
 using Taldevan.Desktop.Features.Characters.Services;
 using Taldevan.Desktop.Features.CodexAgent.Models;
+using Taldevan.Desktop.Features.CodexAgent.ViewModels;
 using Taldevan.Shared.BackendDesktop;
 using Taldevan.Shared.BackendDesktop.Llm;
 using Microsoft.AspNetCore.Builder;
@@ -146,8 +147,7 @@ public sealed partial class LocalAgentDaemon
 
         try
         {
-            await BeginHistoryBackfillSkipAsync(cancellationToken).ConfigureAwait(false);
-            return true;
+            return await ResetNormalChatContextForFutureTurnsAsync(cancellationToken).ConfigureAwait(false);
         }
         catch (OperationCanceledException)
         {
@@ -355,8 +355,7 @@ public sealed partial class LocalAgentDaemon
             true,
             null).ConfigureAwait(false);
         var speakerFailure = await RefreshSpeakersCoreAsync(
-            cancellationToken,
-            throwOnEnumerationFailure: false).ConfigureAwait(false);
+            cancellationToken).ConfigureAwait(false);
         EmitSnapshot();
         // Both refreshes always run and the snapshot is emitted even when one fails; the failures
         // are wrapped only after both have been tried.

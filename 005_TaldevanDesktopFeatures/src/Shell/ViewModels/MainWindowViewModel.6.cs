@@ -82,7 +82,7 @@ public partial class MainWindowViewModel : ObservableObject, IShellNavigator, IU
         // cleared. Drags on other endpoints or from other sources survive the reset.
         if (presentation?.RendererDom is not { } binding
             || binding.Endpoint != reset.LostEndpoint
-            || presentation.Session.Source != PhysicalDragSource.RendererDom
+            || presentation.Session.Source != DragSource.RendererDom
             || _physicalDragSessions.CaptureState().ActiveSession != presentation.Session)
         {
             return false;
@@ -366,9 +366,7 @@ public partial class MainWindowViewModel : ObservableObject, IShellNavigator, IU
                                         NotificationType.Success);
                                 }
                                 break;
-                            case RendererLoadTerminalOutcome.AcceptedCurrentDesiredFailed
-                                or RendererLoadTerminalOutcome.AcceptedCurrentCloseFailed
-                                or RendererLoadTerminalOutcome.AcceptedCurrentPreemptFailed:
+                            case RendererLoadTerminalOutcome.AcceptedFailedBarrier:
                                 _pendingDesktopModelContextLifecycleVersion = null;
                                 // A failure also consumes the idle flag, so a later successful
                                 // terminal does not show a stale success notice.

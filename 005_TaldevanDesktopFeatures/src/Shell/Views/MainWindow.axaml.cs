@@ -7,15 +7,16 @@ using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 using Avalonia.Threading;
 using AvaloniaWindow = Avalonia.Controls.Window;
+using Taldevan.Desktop.Features.Shell.WindowOrchestration;
 using Taldevan.Desktop.Features.Shell.WindowOrchestration.Docking;
 using Taldevan.Desktop.Features.Shell.WindowOrchestration.Services;
 using Taldevan.Desktop.Features.Shell.WindowOrchestration.Views;
 using Taldevan.Desktop.Features.Shell.ViewModels;
 using Taldevan.Desktop.Features.CharacterRenderer.Models;
+using Taldevan.Desktop.Features.CharacterRenderer.Services;
 using Taldevan.Desktop.Features.Shell.Models;
 using Taldevan.Desktop.Features.Diagnostics.Analytics;
 using Taldevan.Desktop.Features.Diagnostics.Services;
-using AvalonDialogs = Taldevan.Desktop.Features.Shared.Helpers.AvaloniaDialogs;
 using System;
 using System.Buffers;
 using System.Collections.Concurrent;
@@ -28,8 +29,6 @@ using System.Text.Json;
 using System.Threading.Channels;
 using System.Threading.Tasks;
 using Velopack;
-using VelopackReleaseCheckResult = Taldevan.Desktop.Features.Shell.Services.VelopackReleaseCheckResult;
-using VelopackReleaseUpdateService = Taldevan.Desktop.Features.Shell.Services.VelopackReleaseUpdateService;
 
 namespace Taldevan.Desktop.Features.Shell.Views;
 
@@ -154,7 +153,7 @@ public partial class MainWindow : AvaloniaWindow
     private void OnCharacterContextMenuRequested(
         RendererCharacterContextMenuRequestEvent request)
     {
-        if (request.Target != RendererCharacterContextMenuTarget.Sprite)
+        if (request.Target != CharacterRendererTarget.Desktop)
         {
             return;
         }
@@ -878,7 +877,7 @@ public partial class MainWindow : AvaloniaWindow
         if (UsesMacFollowActiveDesktopPanel())
         {
             _controlDock.SyncFollowActiveDesktopFrame(
-                followsDuringDrag: hasLiveDragHoldState);
+                liveDrag: hasLiveDragHoldState);
         }
     }
 

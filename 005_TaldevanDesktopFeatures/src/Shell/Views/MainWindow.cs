@@ -6,9 +6,11 @@ using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Threading;
 using Taldevan.Desktop.Features.CharacterRenderer.Models;
+using Taldevan.Desktop.Features.CharacterRenderer.Services;
 using Taldevan.Desktop.Features.Diagnostics.Analytics;
 using Taldevan.Desktop.Features.Diagnostics.Services;
 using Taldevan.Desktop.Features.Shell.ViewModels;
+using Taldevan.Desktop.Features.Shell.WindowOrchestration;
 using Taldevan.Desktop.Features.Shell.WindowOrchestration.Docking;
 using Taldevan.Desktop.Features.Shell.WindowOrchestration.Services;
 using Taldevan.Desktop.Features.Shell.WindowOrchestration.Views;
@@ -100,7 +102,7 @@ public partial class MainWindow : Window
     private long _pushToTalkPressedScreenGeneration;
     private PixelRect? _pushToTalkPressedScreenBounds;
     private PushToTalkShortcut? _pushToTalkPressedShortcut;
-    private string _observedVoiceInputMode = VoiceInputModes.Hold;
+    private string _observedVoiceInputMode = VoiceInputModes.ClickToggle;
     private bool _observedGlobalShortcutEnabled;
     private int _pushToTalkUiShutdown;
 
@@ -536,7 +538,7 @@ public partial class MainWindow : Window
 
         if (_windowShutdownUiCompleted ||
             !UsesNativeWindowPresentation() ||
-            request.Target != DesktopWindowLandingTarget.Character)
+            request.Target != CharacterRendererTarget.Desktop)
         {
             // Requests that cannot be served are answered right away as unavailable instead of
             // being left pending.

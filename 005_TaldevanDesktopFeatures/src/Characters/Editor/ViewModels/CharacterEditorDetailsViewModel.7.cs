@@ -484,13 +484,13 @@ public sealed partial class CharacterEditorDetailsViewModel
                                             _previewLifecycleVersion,
                                             presentationId,
                                             correlation.Identity,
-                                            retryPendingModelContextWhenBlocked: false);
+                                            allowCurrentMotion: false);
                                     }
                                 }
                                 return;
                             }
                             if (terminal.Outcome
-                                is RendererLoadTerminalOutcome.AcceptedCurrentDesiredFailed
+                                is RendererLoadTerminalOutcome.AcceptedFailedBarrier
                                     or RendererLoadTerminalOutcome
                                         .AcceptedFailurePublicationUnavailable
                                     or RendererLoadTerminalOutcome
@@ -531,7 +531,7 @@ public sealed partial class CharacterEditorDetailsViewModel
                         is { } staleExpected)
                 {
                     if (terminal.Outcome
-                        is RendererLoadTerminalOutcome.AcceptedCurrentDesiredFailed
+                        is RendererLoadTerminalOutcome.AcceptedFailedBarrier
                             or RendererLoadTerminalOutcome.AcceptedFailureInterrupted
                             or RendererLoadTerminalOutcome
                                 .AcceptedFailurePublicationUnavailable)
@@ -679,7 +679,7 @@ public sealed partial class CharacterEditorDetailsViewModel
                         ownerLease,
                         _previewLifecycleVersion,
                         out var reservation,
-                        scheduleRetry: false))
+                        preserveBaseMotionRecovery: false))
                     {
                         return false;
                     }
