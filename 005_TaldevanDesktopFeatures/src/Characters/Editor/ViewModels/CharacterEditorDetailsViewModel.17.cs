@@ -9,6 +9,7 @@ using Taldevan.Desktop.Features.Auth.Models;
 using Taldevan.Desktop.Features.Characters.Authoring;
 using Taldevan.Desktop.Features.Characters.Models;
 using Taldevan.Desktop.Features.CharacterRenderer.Models;
+using Taldevan.Desktop.Features.Diagnostics.Services;
 using Taldevan.Desktop.Features.Vrm.Models;
 using Taldevan.Desktop.Features.Vrm.ViewModels;
 using Taldevan.Shared.BackendDesktop.Characters;
@@ -144,17 +145,9 @@ public sealed partial class CharacterEditorDetailsViewModel :
             {
                 await _dispatcher.DispatchAsync(() =>
                 {
-                    DiagnosticsLogger.Warning(
-                        "MarketplaceVrm.LocalSaveFailed",
-                        "公式モデルのローカル下書き保存に失敗しました",
-                        new
-                        {
-                            ex.GetType().FullName,
-                            Detail = DiagnosticFailureSafety.Summarize(ex),
-                        });
+                    DiagnosticsBootstrap.CaptureHandledException("MarketplaceVrm.LocalSaveFailed", ex);
                     VrmModelPicker.ShowLocalApplyFailure(
-                        BuildVrmPickerFailureMessage(
-                            "公式モデルの適用に失敗しました。時間をおいて再度お試しください。"));
+                        "公式モデルの適用に失敗しました。時間をおいて再度お試しください。");
                 }).ConfigureAwait(false);
             }
         }

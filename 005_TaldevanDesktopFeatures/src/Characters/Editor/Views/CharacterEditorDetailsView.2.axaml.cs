@@ -134,7 +134,7 @@ public partial class CharacterEditorDetailsView : UserControl
 
         // Registered before ShowDialog so push-to-talk input keeps working while the modal dialog
         // has focus.
-        LocalPushToTalkWindowInputRegistration.TryAttachOwnedWindow(owner, dialog);
+        LocalPushToTalkWindowInputRouter.TryAttachOwnedWindow(owner, dialog);
         await dialog.ShowDialog(owner).ConfigureAwait(true);
     }
 }

@@ -1,3 +1,4 @@
+using System.Runtime.CompilerServices;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -11,6 +12,7 @@ namespace Taldevan.Desktop.Features.Shell.WindowOrchestration.Services;
 /// </summary>
 internal sealed class LocalPushToTalkWindowInputRouter : IDisposable
 {
+    private static readonly ConditionalWeakTable<Window, LocalPushToTalkWindowInputRouter> RoutersByWindow = new();
     private readonly EventHandler<KeyEventArgs> _previewKeyDown;
     private readonly EventHandler<KeyEventArgs> _previewKeyUp;
     private readonly EventHandler _deactivated;
@@ -43,10 +45,26 @@ internal sealed class LocalPushToTalkWindowInputRouter : IDisposable
         }
 
         _windows.Add(window);
+        RoutersByWindow.AddOrUpdate(window, this);
         window.AddHandler(InputElement.KeyDownEvent, OnKeyDown, RoutingStrategies.Tunnel);
         window.AddHandler(InputElement.KeyUpEvent, OnKeyUp, RoutingStrategies.Tunnel);
         window.Deactivated += _deactivated;
         window.Closed += OnWindowClosed;
+    }
+
+    /// <summary>
+    /// Attaches a window (such as a dialog opened by a view) to the router its owner is attached
+    /// to. Returns false when the owner is not attached to any router.
+    /// </summary>
+    public static bool TryAttachOwnedWindow(Window owner, Window window)
+    {
+        if (!RoutersByWindow.TryGetValue(owner, out var router))
+        {
+            return false;
+        }
+
+        router.Attach(window);
+        return true;
     }
 
     public void Dispose()
@@ -82,6 +100,7 @@ internal sealed class LocalPushToTalkWindowInputRouter : IDisposable
             return;
         }
 
+        RoutersByWindow.Remove(window);
         window.RemoveHandler(InputElement.KeyDownEvent, OnKeyDown);
         window.RemoveHandler(InputElement.KeyUpEvent, OnKeyUp);
         window.Deactivated -= _deactivated;
