@@ -53,8 +53,18 @@ public sealed class CodexAgentRuntime : IAgentRuntime
             return new AgentRuntimeStatus(ProviderId, false, "unknown", "Codexに接続していません。");
         }
 
-        var auth = await client.GetAuthStatusAsync(cancellationToken).ConfigureAwait(false);
-        return new AgentRuntimeStatus(ProviderId, true, ReadAuthStatus(auth), "Codex app server");
+        // A server that cannot report its auth state is still connected; the state stays unknown.
+        string authStatus;
+        try
+        {
+            authStatus = ReadAuthStatus(await client.GetAuthStatusAsync(cancellationToken).ConfigureAwait(false));
+        }
+        catch (CodexAppServerRequestException)
+        {
+            authStatus = "unknown";
+        }
+
+        return new AgentRuntimeStatus(ProviderId, true, authStatus, "Codex app server");
     }
 
     /// <summary>
