@@ -275,10 +275,7 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
 
         void StartRenderer()
         {
-            _rendererSession.StartForUserSession(
-                generation,
-                sessionCancellation.Token,
-                cancellationToken);
+            _rendererSession.ActivateDesktop();
             rendererStarted = true;
         }
 
@@ -293,9 +290,7 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
             {
                 OnMicrophoneCaptureStateChanged(_microphoneCaptureCoordinator.CurrentState);
             }
-            await _rendererSession
-                .StartContainerForUserSessionAsync(generation, cancellationToken)
-                .ConfigureAwait(false);
+            await _rendererSession.StartAsync(cancellationToken).ConfigureAwait(false);
             StartRenderer();
             _daemonStatus = "Codex VM を準備中";
             PublishUserSessionSnapshot(generation);
