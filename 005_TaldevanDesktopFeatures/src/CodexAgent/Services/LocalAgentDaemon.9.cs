@@ -415,6 +415,33 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
             DateTimeOffset.UtcNow,
             context.Target.ConversationId,
             _conversationTurnIndex);
+        try
+        {
+            // Compaction already falls back internally. This second catch keeps any preflight
+            // failure from stopping the turn.
+            context = await PrepareConversationCompactionAsync(
+                    context,
+                    currentUserInput: prompt,
+                    memoryBlock: null!,
+                    imageAttachments?.Count ?? 0,
+                    cancellationToken)
+                .ConfigureAwait(false);
+        }
+        catch (OperationCanceledException)
+        {
+            throw;
+        }
+        catch (Exception exception)
+        {
+            Trace.TraceWarning("[conversation-compaction] Falling back to recent raw messages after preflight failure: " + exception.Message);
+        }
+
+        // The backend reads images only as data URIs, so stored attachments are loaded first.
+        imageAttachments = await MaterializeImageAttachmentsAsync(
+                imageAttachments ?? Array.Empty<AgentImageAttachment>(),
+                includeDataUri: true,
+                cancellationToken)
+            .ConfigureAwait(false);
         var queuedAt = DateTimeOffset.UtcNow;
         var inputMessages = new[] { new LlmObservabilityMessage("user", prompt) };
         await RunBackendCharacterTurnAsync(
@@ -426,7 +453,7 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
                 sourceMessageId,
                 cancellationToken,
                 trace,
-                imageAttachments ?? Array.Empty<AgentImageAttachment>(),
+                imageAttachments,
                 CodexLlmObservationFactory.CreateSpanId(),
                 queuedAt,
                 inputMessages,
@@ -787,8 +814,12 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
                 null,
                 cancellationToken);
         
-        SetStatus("作業指示を受け取りましたが、キャラクター本体は即答モードです。");
-        // In this mode the character answers directly and no worker is started here.
-        return WorkDispatchResult.None;
+        return await DispatchWorkerTurnAsync(
+                route,
+                sourceImageAttachments,
+                parentObservation,
+                context,
+                cancellationToken)
+            .ConfigureAwait(false);
     }
 }
