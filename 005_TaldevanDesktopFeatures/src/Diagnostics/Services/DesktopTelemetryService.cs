@@ -157,6 +157,24 @@ internal sealed class DesktopTelemetryService
         }
     }
 
+    internal int QueuedCount => _spool.CountQueued();
+
+    /// <summary>
+    /// Empties the queue between deliveries, so a running flush cannot write an envelope back.
+    /// </summary>
+    internal async Task ClearQueueAsync(CancellationToken cancellationToken)
+    {
+        await _flushGate.WaitAsync(cancellationToken).ConfigureAwait(false);
+        try
+        {
+            _spool.Clear();
+        }
+        finally
+        {
+            _flushGate.Release();
+        }
+    }
+
     /// <summary>
     /// 30 s after the first failure, doubling up to one hour.
     /// </summary>

@@ -110,6 +110,28 @@ internal sealed class DesktopTelemetrySpool
         }
     }
 
+    /// <summary>
+    /// The number of envelopes waiting on this device, whatever their account.
+    /// </summary>
+    internal int CountQueued()
+        => Directory.Exists(_directory) ? Directory.EnumerateFiles(_directory, "*.json").Count() : 0;
+
+    /// <summary>
+    /// Deletes every queued envelope; an I/O failure is thrown to the caller.
+    /// </summary>
+    internal void Clear()
+    {
+        if (!Directory.Exists(_directory))
+        {
+            return;
+        }
+
+        foreach (var path in Directory.EnumerateFiles(_directory, "*.json"))
+        {
+            File.Delete(path);
+        }
+    }
+
     private async Task WriteAsync(DesktopTelemetryEnvelope envelope, CancellationToken cancellationToken)
     {
         var path = Path.Combine(_directory, $"{envelope.EntryId:N}.json");

@@ -12,7 +12,7 @@ public partial class DiagnosticsSettingsView : UserControl
     /// </summary>
     public DiagnosticsSettingsView()
     {
-        // Loads the compiled XAML, binding against DiagnosticsSettingsViewModel through
+        // Loads the compiled XAML, binding against the main window's MainWindowViewModel through
         // x:DataType.
         InitializeComponent();
     }

@@ -240,6 +240,7 @@ public partial class MainWindowViewModel : ObservableObject, IShellNavigator, IU
     [NotifyPropertyChangedFor(nameof(IsVadSettingsScreen))]
     [NotifyPropertyChangedFor(nameof(IsUpdateSettingsScreen))]
     [NotifyPropertyChangedFor(nameof(IsDiagnosticsSettingsScreen))]
+    [NotifyPropertyChangedFor(nameof(QueuedTelemetrySummaryText))]
     public partial SettingsScreenKind SelectedSettingsScreen { get; set; } = SettingsScreenKind.Top;
 
     [ObservableProperty]
