@@ -312,6 +312,20 @@ public partial class MainWindowViewModel : ObservableObject,
     }
 
     [RelayCommand]
+    private async Task OpenDiagnosticsSettingsAsync()
+    {
+        if (!await NavigateAfterVadTestStoppedAsync(() =>
+            {
+                SelectedHomeScreen = HomeScreenKind.Settings;
+                SelectedSettingsScreen = SettingsScreenKind.Diagnostics;
+            }).ConfigureAwait(false))
+        {
+            return;
+        }
+        SetStatus("診断とプライバシーの設定を開きました。", NotificationType.Information);
+    }
+
+    [RelayCommand]
     private async Task OpenVadSettingsAsync()
     {
         await VadSettings.Test.EnterScreenAsync(_shutdown.Token).ConfigureAwait(false);
