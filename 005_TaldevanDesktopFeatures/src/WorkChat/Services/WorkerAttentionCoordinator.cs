@@ -91,28 +91,13 @@ public sealed class WorkerAttentionCoordinator
     /// </summary>
     internal static byte[] CreateChime(double frequency)
     {
-        var sampleCount = SoundSampleRate / 4;
-        using var stream = new MemoryStream();
-        using var writer = new BinaryWriter(stream);
-        writer.Write("RIFF"u8);
-        writer.Write(36 + sampleCount * 2);
-        writer.Write("WAVEfmt "u8);
-        writer.Write(16);
-        writer.Write((short)1);
-        writer.Write((short)1);
-        writer.Write(SoundSampleRate);
-        writer.Write(SoundSampleRate * 2);
-        writer.Write((short)2);
-        writer.Write((short)16);
-        writer.Write("data"u8);
-        writer.Write(sampleCount * 2);
-        for (var i = 0; i < sampleCount; i++)
+        var samples = new float[SoundSampleRate / 4];
+        for (var i = 0; i < samples.Length; i++)
         {
-            var envelope = 1d - i / (double)sampleCount;
-            writer.Write((short)(Math.Sin(2 * Math.PI * frequency * i / SoundSampleRate) * envelope * 0.3 * short.MaxValue));
+            var envelope = 1d - i / (double)samples.Length;
+            samples[i] = (float)(Math.Sin(2 * Math.PI * frequency * i / SoundSampleRate) * envelope * 0.3);
         }
 
-        writer.Flush();
-        return stream.ToArray();
+        return Pcm16WavAudio.ToMonoWav(samples, SoundSampleRate);
     }
 }
