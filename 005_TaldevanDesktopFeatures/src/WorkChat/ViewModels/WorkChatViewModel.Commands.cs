@@ -381,20 +381,24 @@ public sealed partial class WorkChatViewModel
         _suppressWorkerModelOptionUpdates = true;
         try
         {
-            var actualModel = _agent.CurrentWorkModel;
-            SelectedWorkerModelOption = FindOrCreateWorkerModelOption(actualModel);
-            SyncWorkerEffortOptions(SelectedWorkerModelOption.Model, actualModel.Effort);
-            // Fast mode shows as on only when the model supports it and the agent's service tier
-            // is "fast" (case-insensitive).
-            IsWorkerFastMode = SelectedWorkerModelOption.Model.SupportsFastMode &&
-                string.Equals(actualModel.ServiceTier, "fast", StringComparison.OrdinalIgnoreCase);
-            UpdateCurrentWorkerModelLabel();
-            NotifyWorkerModelCapabilityStateChanged();
+            SelectWorkerModel(_agent.CurrentWorkModel);
         }
         finally
         {
             _suppressWorkerModelOptionUpdates = false;
         }
+    }
+
+    private void SelectWorkerModel(WorkModelSettings settings)
+    {
+        SelectedWorkerModelOption = FindOrCreateWorkerModelOption(settings);
+        SyncWorkerEffortOptions(SelectedWorkerModelOption.Model, settings.Effort);
+        // Fast mode shows as on only when the model supports it and the agent's service tier
+        // is "fast" (case-insensitive).
+        IsWorkerFastMode = SelectedWorkerModelOption.Model.SupportsFastMode &&
+            string.Equals(settings.ServiceTier, "fast", StringComparison.OrdinalIgnoreCase);
+        UpdateCurrentWorkerModelLabel();
+        NotifyWorkerModelCapabilityStateChanged();
     }
 
     [RelayCommand(CanExecute = nameof(CanRetryAgentAvailability))]
@@ -605,13 +609,8 @@ public sealed partial class WorkChatViewModel
             IsWorkerModelCatalogAvailable = snapshot.WorkModelCatalogAvailable;
             WorkerModelCatalogMessage = ResolveWorkerConfigurationMessage(snapshot, configuration);
             SyncWorkerModelOptions(snapshot.WorkModelOptions, snapshot.WorkModel, includeCurrentFallback: true);
-            SelectedWorkerModelOption = FindOrCreateWorkerModelOption(snapshot.WorkModel);
-            SyncWorkerEffortOptions(SelectedWorkerModelOption.Model, snapshot.WorkModel.Effort);
-            IsWorkerFastMode = SelectedWorkerModelOption.Model.SupportsFastMode &&
-                string.Equals(snapshot.WorkModel.ServiceTier, "fast", StringComparison.OrdinalIgnoreCase);
             SyncWorkerConfigurationOptions(configuration);
-            UpdateCurrentWorkerModelLabel();
-            NotifyWorkerModelCapabilityStateChanged();
+            SelectWorkerModel(snapshot.WorkModel);
         }
         finally
         {
