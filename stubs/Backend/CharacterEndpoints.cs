@@ -1,0 +1,9 @@
+// Stand-in backend: to be written.
+namespace Taldevan.Stubs.Backend;
+
+public static class CharacterEndpoints
+{
+    public static void MapCharacterEndpoints(this WebApplication app)
+    {
+    }
+}
