@@ -190,7 +190,8 @@ internal static class DesktopCrashImmediateUploader
         {
             using var timeout = new CancellationTokenSource(UploadBudget);
             using var auth = new DesktopAuthService();
-            var session = await auth.GetValidSessionAsync(timeout.Token).ConfigureAwait(false);
+            // A fresh process holds no session in memory, so the stored one is restored.
+            var session = await auth.RestoreSessionAsync().WaitAsync(timeout.Token).ConfigureAwait(false);
             if (session is null)
             {
                 await TryPersistCrashForRetryAsync(journal, entry, request, accountScope)

@@ -437,9 +437,6 @@ public partial class MainWindowViewModel
         // shutdown.
         await _userSessionTransitionGate.WaitAsync(CancellationToken.None).ConfigureAwait(false);
         var failures = new List<Exception>();
-        // When credentials are being cleared, the auth service drives the UI change itself, so the
-        // auth UI reset below runs only on the no-clear path (session loss).
-        var shouldClearAuthUi = !clearCredentials;
         try
         {
             // Any startup still awaiting its agent task will see a changed generation and skip its
@@ -528,12 +525,11 @@ public partial class MainWindowViewModel
                 }
             }
 
-            if (shouldClearAuthUi)
-            {
-                await BestEffortStopAsync("auth-ui", () =>
-                        DispatchAsync(() => ApplyAuthSession(null, true)))
-                    .ConfigureAwait(false);
-            }
+            // The explicit logout's own session-lost event is suppressed above, so the auth UI is
+            // reset here on both paths.
+            await BestEffortStopAsync("auth-ui", () =>
+                    DispatchAsync(() => ApplyAuthSession(null, true)))
+                .ConfigureAwait(false);
 
             // The gate is released only after credentials and auth UI are handled, so a new start
             // cannot interleave with a half-finished logout.

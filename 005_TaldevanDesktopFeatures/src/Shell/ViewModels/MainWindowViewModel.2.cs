@@ -359,8 +359,16 @@ public partial class MainWindowViewModel : ObservableObject, IShellNavigator, IU
 
     private async Task RestoreAuthSessionAsync()
     {
-        var session = await _auth.RestoreSessionAsync().ConfigureAwait(false);
-        await DispatchAsync(() => ApplyAuthSession(session));
+        try
+        {
+            var session = await _auth.RestoreSessionAsync().ConfigureAwait(false);
+            await DispatchAsync(() => ApplyAuthSession(session));
+        }
+        finally
+        {
+            // The attempt ends whether or not a session came back, so the restoring state clears.
+            await DispatchAsync(CompleteStartupAuthenticationRestoreAttempt).ConfigureAwait(false);
+        }
     }
 
     private async Task<string?> GetBackendAccessTokenAsync(CancellationToken cancellationToken)

@@ -50,12 +50,17 @@ public partial class MainWindowViewModel : ObservableObject, IShellNavigator, IU
             await WorkerAttention.LoadAsync(_shutdown.Token).ConfigureAwait(false);
             await _updates.LoadSettingsAsync(_shutdown.Token).ConfigureAwait(false);
             await _updates.Monitor.StartAsync(_shutdown.Token).ConfigureAwait(false);
-            await InitializeEntitlementsAsync().ConfigureAwait(false);
+            // The cached entitlement applies only to the signed-in user, so the session is restored
+            // first.
             await RestoreAuthSessionAsync().ConfigureAwait(false);
+            await InitializeEntitlementsAsync().ConfigureAwait(false);
             await EnqueuePendingCrashReportsSafelyAsync(_shutdown.Token).ConfigureAwait(false);
             // The renderer starts only after settings, updates, entitlements and sign-in are in
             // place. The window settings that follow are queued for it to pick up.
-            await _renderer.StartAsync(_shutdown.Token).ConfigureAwait(false);
+            // The renderer navigates its web views, so it is started on the UI thread.
+            Task rendererStart = Task.CompletedTask;
+            await DispatchAsync(() => rendererStart = _renderer.StartAsync(_shutdown.Token)).ConfigureAwait(false);
+            await rendererStart.ConfigureAwait(false);
             QueueDisplaySettings();
             QueueDefaultWindowInteraction();
             await StartAgentAsync(_shutdown.Token).ConfigureAwait(false);

@@ -82,8 +82,9 @@ internal static class DaldalixDesktopProduct {
         return !Directory.Exists(currentPath) && Directory.Exists(legacyPath) ? legacyPath : currentPath;
     }
 
+    // Only the exact spelling "true" turns the debug tools on, so anything else fails closed.
     public static bool AreDebugToolsEnabled() {
-        return false;
+        return IsStrictlyEnabled(Environment.GetEnvironmentVariable(DebugToolsEnvironmentVariable));
     }
 
     private static string CombineWithLocalAppDataRoot(

@@ -48,6 +48,10 @@ public sealed partial class UpdatesViewModel : ObservableObject, IDisposable
     [ObservableProperty] private string _recoveryStatus = "";
     [ObservableProperty] private string _updateNoticeTitle = "アップデートがあります";
     [ObservableProperty] private string _updateNoticeSubtext = "確認済み";
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(HasUpdateError))]
+    private string _updateErrorMessage = "";
     [ObservableProperty] private bool _isUpdateAutoCheckEnabled = true;
     [ObservableProperty] private string _updateChannelText = "stable";
     [ObservableProperty] private string _updateChannelDescription = "安定版リリースを受け取ります。";
@@ -96,6 +100,7 @@ public sealed partial class UpdatesViewModel : ObservableObject, IDisposable
     public bool CanStartNewOperations => !_updates.Context.IsRestricted;
     public bool IsPreparingRestart => _updates.Context.IsPreparingRestart;
     public bool CanRestart => IsUpdateReady && !IsWorkBusy && !IsUpdateBusy && !IsPreparingRestart;
+    public bool HasUpdateError => UpdateErrorMessage.Length > 0;
 
     [RelayCommand]
     private Task SaveRecoveryAsync() => SaveDraftAsync?.Invoke() ?? Task.CompletedTask;
@@ -366,6 +371,14 @@ public sealed partial class UpdatesViewModel : ObservableObject, IDisposable
                     : "未確認";
                 UpdateSettingsStatusText = snapshot.Message;
                 UpdateNoticeTitle = ResolveUpdateNoticeTitle(snapshot);
+                // A failed policy read, a failed check or apply, or a required update with no
+                // package ready is an error the user can retry or solve from the download page.
+                UpdateErrorMessage = snapshot.PolicyError
+                    ?? (snapshot.Level == DaldalixUpdateStatusLevel.Error
+                        || snapshot.TransferState == DaldalixUpdateTransferState.Failed
+                        || snapshot.IsUpdateRequired && !snapshot.IsUpdateReady && !snapshot.IsChecking
+                            ? snapshot.Message
+                            : "");
                 // Subtext falls back to the snapshot message, then to "確認済み" when the message is
                 // blank.
                 UpdateNoticeSubtext = snapshot.IsUpdateReady
