@@ -39,6 +39,7 @@ public sealed class SessionTests
         Assert.False(viewModel.IsLoginInProgress);
         Assert.False(viewModel.IsAuthenticated);
         Assert.Equal("ログイン", viewModel.AuthActionText);
+        Assert.Equal("未ログイン", viewModel.AuthDisplayName);
         Assert.Equal("ログインを中断しました。", viewModel.StatusMessage);
     }
 

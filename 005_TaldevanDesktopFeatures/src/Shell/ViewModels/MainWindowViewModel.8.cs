@@ -477,6 +477,12 @@ public partial class MainWindowViewModel : IShellNavigator, IUserNotificationSer
             {
                 await CleanupCanceledLoginAsync(loginResult).ConfigureAwait(false);
             }
+            // Cancelled before the browser came back, nothing tears the session down, so the
+            // signed-out view replaces "ログイン中..." here.
+            else if (!IsAuthenticated)
+            {
+                await DispatchAsync(() => ApplyAuthSession(null)).ConfigureAwait(false);
+            }
             // The interruption notice appears only for a user cancel. Cancellation caused by
             // shutdown stays silent.
             if (loginCts?.IsCancellationRequested == true && !_shutdown.IsCancellationRequested)
