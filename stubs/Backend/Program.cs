@@ -16,6 +16,8 @@ var dataDirectory = builder.Configuration["DataDirectory"]
     ?? Path.Combine(AppContext.BaseDirectory, "data");
 builder.Services.AddSingleton(new StubStore(dataDirectory, Path.Combine(AppContext.BaseDirectory, "Seed")));
 builder.Services.AddSingleton<StubSessions>();
+// Uploads of VRM models go up to 256 MiB (DesktopCharacterClient.MaxVrmBytes).
+builder.WebHost.ConfigureKestrel(options => options.Limits.MaxRequestBodySize = null);
 
 var app = builder.Build();
 app.MapAuthEndpoints();

@@ -59,5 +59,16 @@ public sealed class StubStore
         }
     }
 
+    /// <summary>Adds text to the end of a file of the data folder (for example one NDJSON line).</summary>
+    public void Append(string name, string text)
+    {
+        lock (_gate)
+        {
+            var path = Path.Combine(DataDirectory, name);
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            File.AppendAllText(path, text);
+        }
+    }
+
     public string BlobPath(string id) => Path.Combine(DataDirectory, "blobs", id);
 }
