@@ -41,8 +41,11 @@ fail() {
 }
 
 if [ -z "${TALDEVAN_NO_BUILD:-}" ]; then
-    dotnet build "$repo/stubs/Backend/Backend.csproj" -nologo -v quiet "-clp:ErrorsOnly;NoSummary"
-    [ $# -gt 0 ] || dotnet build "$repo/005_TaldevanDesktopFeatures/Taldevan.Desktop.csproj" -nologo -v quiet "-clp:ErrorsOnly;NoSummary"
+    : >"$logs/build.log"
+    for project in stubs/Backend/Backend.csproj 005_TaldevanDesktopFeatures/Taldevan.Desktop.csproj; do
+        [ $# -gt 0 ] && [ "$project" != stubs/Backend/Backend.csproj ] && continue
+        dotnet build "$repo/$project" -nologo >>"$logs/build.log" 2>&1 || fail "the build of $project failed" "$logs/build.log"
+    done
 fi
 
 # Audio devices: PulseAudio with its own runtime folder and socket.
