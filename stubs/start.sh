@@ -7,7 +7,7 @@
 #   stubs/start.sh                 builds the backend stand-in and the program, then runs the program
 #   stubs/start.sh COMMAND [ARG…]  the same stand-ins, but runs COMMAND instead of the program
 #
-# Settings (environment): TALDEVAN_STUB_PORT (backend port, default: a free one),
+# Settings (environment): TALDEVAN_STUB_PORT, TALDEVAN_STUB_HTTPS_PORT (backend ports, default: free ones),
 # TALDEVAN_STUB_HOME (default ${XDG_DATA_HOME:-$HOME/.local/share}/taldevan-stubs: backend data in
 # backend/, unless BACKEND_STUB_DATA names another folder, and the logs of this start in logs/),
 # TALDEVAN_NO_BUILD=1 (use the last build), CODEX_BIN / COPILOT_BIN / OPENCODE_BIN (default: the
@@ -61,10 +61,17 @@ for _ in $(seq 100); do pactl info >/dev/null 2>&1 && break; sleep 0.1; done
 pactl set-default-sink speaker && pactl set-default-source microphone.monitor \
     || fail "PulseAudio did not start" "$logs/pulseaudio.log"
 
-# The backend stand-in on 127.0.0.1; its address is read from its own log.
+# The backend stand-in on 127.0.0.1, over http and, for the addresses the program takes over https
+# only, https with a certificate of this start that the program trusts through SSL_CERT_FILE.
+openssl req -x509 -newkey rsa:2048 -nodes -days 7 -subj /CN=127.0.0.1 \
+    -addext subjectAltName=IP:127.0.0.1,DNS:localhost -keyout "$run/stub.key" -out "$run/stub.crt" 2>/dev/null
+cat "${SSL_CERT_FILE:-/etc/ssl/certs/ca-certificates.crt}" "$run/stub.crt" >"$run/ca-bundle.crt" 2>/dev/null \
+    || cp "$run/stub.crt" "$run/ca-bundle.crt"
+export SSL_CERT_FILE=$run/ca-bundle.crt
 dotnet "$repo/stubs/Backend/bin/Debug/net10.0/backend-stub.dll" \
-    --urls "http://127.0.0.1:${TALDEVAN_STUB_PORT:-0}" --DataDirectory "$BACKEND_STUB_DATA" \
-    >"$logs/backend.log" 2>&1 &
+    --urls "http://127.0.0.1:${TALDEVAN_STUB_PORT:-0};https://127.0.0.1:${TALDEVAN_STUB_HTTPS_PORT:-0}" \
+    --Kestrel:Certificates:Default:Path="$run/stub.crt" --Kestrel:Certificates:Default:KeyPath="$run/stub.key" \
+    --DataDirectory "$BACKEND_STUB_DATA" >"$logs/backend.log" 2>&1 &
 pids+=($!)
 backend_url=
 for _ in $(seq 300); do
@@ -89,7 +96,7 @@ export DALDALIX_DESKTOP_BACKEND_URL=$backend_url/ DALDALIX_DESKTOP_FRONTEND_URL=
 export CODEX_BIN=${CODEX_BIN:-$repo/stubs/CodingAgent/codex}
 export COPILOT_BIN=${COPILOT_BIN:-$repo/stubs/CodingAgent/copilot}
 export OPENCODE_BIN=${OPENCODE_BIN:-$repo/stubs/CodingAgent/opencode}
-echo "start.sh: backend $backend_url, DISPLAY=$DISPLAY, PULSE_SERVER=$PULSE_SERVER, logs in $logs" >&2
+echo "start.sh: backend $backend_url and $(grep -o 'https://127\.0\.0\.1:[0-9]*' "$logs/backend.log" | head -n 1), DISPLAY=$DISPLAY, PULSE_SERVER=$PULSE_SERVER, logs in $logs" >&2
 
 status=0
 if [ $# -gt 0 ]; then
