@@ -2,6 +2,7 @@
 // request itself. A chat reply says back the user's last message; a requested JSON reply
 // (responseSchema) is filled from the request; character authoring answers are built from the
 // prompt's own sections; the card image is made from the image it is sent.
+using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Taldevan.Shared.BackendDesktop.Llm;
@@ -10,6 +11,8 @@ namespace Taldevan.Stubs.Backend;
 
 public static class LlmEndpoints
 {
+    private static readonly JsonSerializerOptions ReplyJson = new(JsonSerializerDefaults.Web) { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
+
     // The markers after which 005 puts the user's own words in a prompt it builds.
     private static readonly string[] UserTextMarkers = ["入力:\n", "今回のユーザー発話:"];
 
@@ -59,12 +62,17 @@ public static class LlmEndpoints
             var content = Answer(request);
             context.Response.ContentType = "text/event-stream";
             var historyId = Guid.NewGuid();
-            for (var start = 0; start < content.Length; start += 16)
+            for (var start = 0; start < content.Length;)
             {
+                var end = Math.Min(start + 16, content.Length);
+                if (end < content.Length && char.IsHighSurrogate(content[end - 1]))
+                    end++;
+                var delta = content[start..end];
+                start = end;
                 await WriteEventAsync(context, new LlmChatCompletionStreamChunk
                 {
                     Type = "delta",
-                    Delta = content.Substring(start, Math.Min(16, content.Length - start)),
+                    Delta = delta,
                     Provider = request.Provider,
                     Model = request.Model,
                     HistoryId = historyId
@@ -157,7 +165,7 @@ public static class LlmEndpoints
         {
             Provider = "stand-in",
             Model = request.Model ?? "stand-in",
-            Content = content.ToJsonString(),
+            Content = content.ToJsonString(ReplyJson),
             FinishReason = "stop"
         });
     }
@@ -220,7 +228,7 @@ public static class LlmEndpoints
             && !everything.Contains("shouldStartWorkとshouldPassImagesToWorkはfalse", StringComparison.Ordinal);
         var startWork = workOffered && WorkWords.Any(word => userText.Contains(word, StringComparison.OrdinalIgnoreCase));
         var fill = new Filler(userText, startWork, startWork && lastUser!.Images.Count > 0);
-        return fill.Value(schema, "reply").ToJsonString();
+        return fill.Value(schema, "reply").ToJsonString(ReplyJson);
     }
 
     private sealed record Filler(string UserText, bool StartWork, bool PassImages)
@@ -304,7 +312,7 @@ public static class LlmEndpoints
 
     private static async Task WriteEventAsync(HttpContext context, LlmChatCompletionStreamChunk chunk)
     {
-        await context.Response.WriteAsync("data: " + JsonSerializer.Serialize(chunk, StubStore.Json) + "\n\n");
+        await context.Response.WriteAsync("data: " + JsonSerializer.Serialize(chunk, ReplyJson) + "\n\n");
         await context.Response.Body.FlushAsync();
     }
 

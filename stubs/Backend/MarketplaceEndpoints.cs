@@ -2,10 +2,13 @@
 // marketplace/): free products that every signed-in account holds, each with one release whose
 // items are of the kinds the program installs (vrmModel, voicepacket, motion). Sizes and SHA-256
 // checksums are computed from the served files, and the manifest's hash from the manifest itself.
-// Replies carry every member (nulls included), as the program reads them strictly.
+// Replies carry every member (nulls included), as the program reads them strictly. Item read
+// URLs must be HTTPS: see HttpsUrl.
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using Microsoft.AspNetCore.Hosting.Server;
+using Microsoft.AspNetCore.Hosting.Server.Features;
 
 namespace Taldevan.Stubs.Backend;
 
@@ -63,7 +66,7 @@ public static class MarketplaceEndpoints
                     kind = item.Kind,
                     displayName = item.DisplayName,
                     groupName = item.GroupName,
-                    ttsKind = item.TtsKind ?? string.Empty,
+                    ttsKind = item.TtsKind,
                     ttsDisplayName = item.TtsDisplayName,
                     sampleAudioUrl = (string?)null,
                     sampleUnavailableReason = (string?)null,
@@ -149,7 +152,7 @@ public static class MarketplaceEndpoints
                     releaseId,
                     itemId,
                     method = "GET",
-                    url = ContentBlobs.Url(context.Request, item.ObjectKey),
+                    url = HttpsUrl(context, item.ObjectKey),
                     requiredHeaders = new Dictionary<string, string>(),
                     expiresAt = DateTimeOffset.UtcNow.AddMinutes(15),
                     contentType = item.ContentType,
@@ -192,6 +195,17 @@ public static class MarketplaceEndpoints
         }).ToList();
         var hash = Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new { product.ProductId, product.Release, items }, Json))));
         return new ManifestResponse(1, product.ProductId, Summary(product.Release), hash, items);
+    }
+
+    /// <summary>
+    /// The program takes a read URL over HTTPS only, so the blob is named on the stand-in's HTTPS
+    /// address when it listens on one (else on the request's own address, which the program refuses).
+    /// </summary>
+    private static string HttpsUrl(HttpContext context, string key)
+    {
+        var https = context.RequestServices.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()?.Addresses
+            .FirstOrDefault(address => address.StartsWith("https://", StringComparison.OrdinalIgnoreCase));
+        return https is null ? ContentBlobs.Url(context.Request, key) : $"{https.TrimEnd('/')}/stub-blobs/{key}";
     }
 
     private static object Summary(Release release) => new
