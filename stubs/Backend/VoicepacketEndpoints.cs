@@ -47,9 +47,16 @@ public static class VoicepacketEndpoints
                 return Results.Unauthorized();
             if (Validate(store, request.Name, request.TtsKind, request.SourceObjectKey) is { } problem)
                 return Results.BadRequest(new { message = problem });
+            // A create repeated with the same request id gives back the voicepacket it made.
+            var requests = store.Read("voicepacket-requests.json", () => new Dictionary<Guid, Guid>());
+            if (request.RequestId is { } requestId && requests.TryGetValue(requestId, out var madeId)
+                && Visible(store, owner).FirstOrDefault(item => item.Id == madeId) is { } made)
+                return Results.Ok(made);
             if (Build(store, owner, request.Name, request.TtsKind, request.SourceObjectKey, request.EnableVad) is not { } voicepacket)
                 return Results.BadRequest(new { message = "ZIPに読み取れるWAVファイルがありません。" });
             store.Update(VoicepacketsFile, () => new List<Voicepacket>(), list => { list.Add(voicepacket); return list.Count; });
+            if (request.RequestId is { } newRequestId)
+                store.Update("voicepacket-requests.json", () => new Dictionary<Guid, Guid>(), map => map[newRequestId] = voicepacket.Id);
             return Results.Ok(voicepacket);
         });
 
