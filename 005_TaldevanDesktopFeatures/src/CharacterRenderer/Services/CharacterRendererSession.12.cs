@@ -19,7 +19,16 @@ public sealed partial class CharacterRendererSession : IAsyncDisposable, IRender
         await _assetServer.StartAsync(cancellationToken).ConfigureAwait(true);
         foreach (var endpoint in _endpoints.Values)
         {
-            NavigateAttachedWebView(endpoint);
+            // A web view belongs to the UI thread, so a start from another thread (the agent's
+            // session start) navigates it there.
+            if (endpoint.WebView is null || Dispatcher.UIThread.CheckAccess())
+            {
+                NavigateAttachedWebView(endpoint);
+            }
+            else
+            {
+                await Dispatcher.UIThread.InvokeAsync(() => NavigateAttachedWebView(endpoint));
+            }
         }
     }
 

@@ -57,10 +57,7 @@ public partial class MainWindowViewModel : ObservableObject, IShellNavigator, IU
             await EnqueuePendingCrashReportsSafelyAsync(_shutdown.Token).ConfigureAwait(false);
             // The renderer starts only after settings, updates, entitlements and sign-in are in
             // place. The window settings that follow are queued for it to pick up.
-            // The renderer navigates its web views, so it is started on the UI thread.
-            Task rendererStart = Task.CompletedTask;
-            await DispatchAsync(() => rendererStart = _renderer.StartAsync(_shutdown.Token)).ConfigureAwait(false);
-            await rendererStart.ConfigureAwait(false);
+            await _renderer.StartAsync(_shutdown.Token).ConfigureAwait(false);
             QueueDisplaySettings();
             QueueDefaultWindowInteraction();
             await StartAgentAsync(_shutdown.Token).ConfigureAwait(false);
