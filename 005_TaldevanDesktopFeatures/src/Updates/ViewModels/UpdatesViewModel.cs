@@ -52,6 +52,7 @@ public sealed partial class UpdatesViewModel : ObservableObject, IDisposable
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(HasUpdateError))]
     private string _updateErrorMessage = "";
+
     [ObservableProperty] private bool _isUpdateAutoCheckEnabled = true;
     [ObservableProperty] private string _updateChannelText = "stable";
     [ObservableProperty] private string _updateChannelDescription = "安定版リリースを受け取ります。";
