@@ -145,6 +145,7 @@ public partial class MainWindow : Window
         _viewModel.NativeWindowLandingPresentationReceiptBridge.ReceiptRequested +=
             OnNativeWindowLandingPresentationReceiptRequested;
         Activated += OnWindowActivated;
+        InitializePushToTalkUi();
         _taskbarControlsRefreshTimer.Tick += OnTaskbarControlsRefreshTick;
         if (_macMenuBarControlSurfaceService is not null)
         {

@@ -367,14 +367,34 @@ public sealed partial class VoiceRecordingViewModel : ObservableObject, IAsyncDi
         // when recording started.
         if (!CanStartRecording || CurrentSentence is null) return;
         var startedSentence = CurrentSentence;
+        // A paused take keeps its lease and its segments, so "続ける" appends to them.
+        _microphoneCaptureLease ??= _microphoneCaptureCoordinator.TryAcquire(MicrophoneCaptureOwnerKind.VoiceRecording, "ボイス収録");
+        if (!_preserveCapturedSegmentsOnNextStart) ClearCapturedSegments();
+        _preserveCapturedSegmentsOnNextStart = false;
+        var devices = _audioDeviceService.GetCaptureDevices();
+        var device = devices.FirstOrDefault(item => item.DeviceId == _selectedMicrophoneDeviceIdProvider?.Invoke())
+            ?? devices.FirstOrDefault(item => item.IsDefault) ?? devices.FirstOrDefault();
+        VoiceCaptureSessionId? sessionId = null;
+        try
+        {
+            if (_microphoneCaptureLease is not null)
+                sessionId = await _captureService.StartAsync(new VoiceCaptureStartRequest(device?.DeviceId ?? string.Empty, VoiceCapturePurpose.VoiceRecording, VadProfile.VoiceRecording), _shutdownToken).ConfigureAwait(false);
+        }
+        catch (Exception exception)
+        {
+            FeatureLog.Warning($"DesktopVoiceRecorderPage capture start failed: {exception.Message}");
+        }
         var outcome = VoiceRecordingStartCoordinator.DecideOutcome(
-            true,
-            cancellationRequested: false,
-            captureStarted: true,
-            preservedCaptureSaved: false,
-            retryToken: new object());
+            _session?.Sentences.Any(sentence => sentence.Number == startedSentence.Number) == true,
+            cancellationRequested: _shutdownToken.IsCancellationRequested,
+            captureStarted: sessionId is not null,
+            preservedCaptureSaved: true,
+            retryToken: null);
         if (outcome is not VoiceRecordingStartOutcome.Started)
         {
+            if (sessionId is { } started)
+                await _captureService.StopAsync(started, VoiceCaptureStopMode.Discard, CancellationToken.None).ConfigureAwait(false);
+            ReleaseMicrophoneCaptureLease();
             await _uiDispatcher.DispatchAsync(() => SetStatus(outcome == VoiceRecordingStartOutcome.Cancelled
                     ? "録音開始を中止しました。"
                     : "この文のフレーズを読み込めませんでした。文章の情報を確認して、もう一度お試しください。", StatusKind.Error))
@@ -382,7 +402,15 @@ public sealed partial class VoiceRecordingViewModel : ObservableObject, IAsyncDi
             return;
         }
 
-        await _uiDispatcher.DispatchAsync(() => SetStatus($"録音中です。文 {CurrentSentence.Number} / {_session?.Sentences.Count}")).ConfigureAwait(false);
+        _captureSessionId = sessionId;
+        _recordingSentenceNumber = startedSentence.Number;
+        StartRecordingDurationLimit(sessionId!.Value);
+        await _uiDispatcher.DispatchAsync(() =>
+        {
+            IsRecording = true;
+            IsPaused = false;
+            SetStatus($"録音中です。文 {startedSentence.Number} / {_session?.Sentences.Count}");
+        }).ConfigureAwait(false);
     }
 
     public void RefreshRecordingAvailability()
@@ -716,7 +744,7 @@ public sealed partial class VoiceRecordingViewModel : ObservableObject, IAsyncDi
         try
         {
 
-            await _store.SaveRecordingAsync(session, recordingSentenceNumber, cancellationToken).ConfigureAwait(false);
+            if (!await RecordAsync(recordingSentenceNumber, session, cancellationToken).ConfigureAwait(false)) return false;
             FeatureLog.Info("録音保存処理完了 SessionKey={}, Number={}.", session.SessionId, recordingSentenceNumber);
             // Reloads from the store so the view shows the recording state as persisted, not the
             // copy taken before the save.
@@ -749,6 +777,7 @@ public sealed partial class VoiceRecordingViewModel : ObservableObject, IAsyncDi
                     SetStatus("文 " + recordingSentenceNumber + " を保存しました。文を選び直すと再度録音できます。");
                 }
             }).ConfigureAwait(false);
+            RecordingSaved?.Invoke(recordingSentenceNumber);
             return true;
         }
         catch (Exception exception)

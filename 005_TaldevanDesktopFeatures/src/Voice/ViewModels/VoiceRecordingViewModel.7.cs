@@ -102,7 +102,9 @@ public sealed partial class VoiceRecordingViewModel : ObservableObject, IDisposa
                 $"sentence-{recordingSentence.Number:00}.wav");
             var updatedSession = session with
             {
-                Sentences = Sentences.Select(sentence => sentence.ToState()).ToArray(),
+                Sentences = Sentences.Select(sentence => sentence.Number == recordingSentence.Number
+                    ? sentence.ToState() with { WavPath = destination, DurationMs = duration }
+                    : sentence.ToState()).ToArray(),
                 UpdatedAt = DateTimeOffset.UtcNow,
             };
             // An unchecked take is saved without the caller's token, so cancellation cannot drop

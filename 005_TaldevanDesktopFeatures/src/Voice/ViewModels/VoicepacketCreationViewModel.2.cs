@@ -339,7 +339,7 @@ public sealed partial class VoicepacketCreationViewModel : ObservableObject, IDi
     {
         _creationDispatcher.Dispatch(() =>
         {
-            // The completion prompt is raised only when the save matches the sentence currently
+            // The pending completion is cleared only when the save matches the sentence currently
             // being recorded in an active recording run with no playback; late or unrelated saves
             // are ignored.
             if (!IsVoicepacketCreateOpen
@@ -350,7 +350,7 @@ public sealed partial class VoicepacketCreationViewModel : ObservableObject, IDi
             {
                 return;
             }
-            IsSequentialRecordingCompletionPending = true;
+            IsSequentialRecordingCompletionPending = false;
         });
     }
 
