@@ -812,9 +812,7 @@ public sealed class DesktopVoiceCaptureService : IDesktopVoiceCaptureService
             message,
             Math.Clamp(level, 0, 1),
             SpeechProbability: Math.Clamp(_segmenter?.LastSpeechProbability ?? 0, 0, 1),
-            WaveformSamples: purpose is VoiceCapturePurpose.ConversationMessage
-                ? CreateWaveformSamples(waveformSource)
-                : null);
+            WaveformSamples: CreateWaveformSamples(waveformSource));
         var callback = StateChanged;
         if (callback is null)
             return;
