@@ -23,7 +23,7 @@ public partial class CharacterWizardView
         card.Classes.Add("wizard-card");
         // The command lives on the enclosing UserControl's DataContext, not on the choice item, so
         // it is looked up through the nearest UserControl ancestor.
-        card.Bind(Button.CommandProperty, new Binding("DataContext.Settings")
+        card.Bind(Button.CommandProperty, new Binding("DataContext.SelectCharacterWizardPresetCommand")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
             {
@@ -59,7 +59,7 @@ public partial class CharacterWizardView
             VerticalAlignment = VerticalAlignment.Center,
         };
         symbol.Classes.Add("taldevan-section-title");
-        symbol.Bind(TextBlock.TextProperty, new Binding("Symbol"));
+        symbol.Bind(TextBlock.TextProperty, new Binding("IconText"));
         symbol.Bind(TextBlock.ForegroundProperty, symbol.GetResourceObservable("TaldevanBrushMain"));
         badge.Child = symbol;
 
@@ -82,7 +82,7 @@ public partial class CharacterWizardView
             TextTrimming = TextTrimming.CharacterEllipsis,
         };
         hint.Classes.Add("taldevan-hint");
-        hint.Bind(TextBlock.TextProperty, new Binding("Title"));
+        hint.Bind(TextBlock.TextProperty, new Binding("Tagline"));
         texts.Children.Add(hint);
 
         return card;

@@ -39,7 +39,7 @@ namespace Taldevan.Desktop.Features.Characters.Wizard.Views
             // the item, so "active" follows that item's IsSelected.
             button.BindClass("active", new Binding("IsSelected"), null!);
             button.Margin = new Thickness(0, 0, 0, 8);
-            button.Bind(Button.CommandProperty, CreateViewModelBinding("ToggleOptionCommand"));
+            button.Bind(Button.CommandProperty, CreateViewModelBinding("SelectCharacterWizardOptionCommand"));
             // An empty Binding yields the DataContext itself, so the command receives the whole
             // item, not a property of it.
             button.Bind(Button.CommandParameterProperty, new Binding());
@@ -96,13 +96,13 @@ namespace Taldevan.Desktop.Features.Characters.Wizard.Views
             button.Classes.Add("wizard-scale");
             button.BindClass("active", new Binding("IsSelected"), null!);
             button.Margin = new Thickness(4, 0, 4, 0);
-            button.Bind(Button.CommandProperty, CreateViewModelBinding("SelectScaleCommand"));
+            button.Bind(Button.CommandProperty, CreateViewModelBinding("SelectCharacterWizardScaleStepCommand"));
             button.Bind(Button.CommandParameterProperty, new Binding());
 
             var label = new TextBlock();
             button.Content = label;
             label.Classes.Add("taldevan-field-label");
-            label.Bind(TextBlock.TextProperty, new Binding("Label"));
+            label.Bind(TextBlock.TextProperty, new Binding("Value"));
             // Takes the foreground of the enclosing Button from the visual tree, so the label
             // picks up the colour that the wizard-scale and active styles give the button.
             label.Bind(TextBlock.ForegroundProperty, new Binding("Foreground")

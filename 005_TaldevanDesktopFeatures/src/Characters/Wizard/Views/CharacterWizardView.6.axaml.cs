@@ -15,19 +15,19 @@ namespace Taldevan.Desktop.Features.Characters.Wizard.Views;
 public partial class CharacterWizardView : UserControl
 {
     /// <summary>
-    /// Builds one wizard step card; every binding is relative to the card's DataContext, which is
-    /// expected to be a step item exposing Title, Summary, StatusLabel, ErrorMessage, IsSaved and
-    /// IsFailed.
+    /// Builds one worker engine card; every binding is relative to the card's DataContext, a
+    /// provider option exposing DisplayName, Description, BadgeText, InstallationHelp, IsAvailable
+    /// and IsUnavailable.
     /// </summary>
     private static Button BuildSectionCard()
     {
         var card = new Button();
         card.Classes.Add("wizard-card");
-        // A card is clickable only while its step's IsSaved is true.
-        card.Bind(InputElement.IsEnabledProperty, new Binding("IsSaved"));
+        // A card is clickable only while its provider is available.
+        card.Bind(InputElement.IsEnabledProperty, new Binding("IsAvailable"));
         // The command lives on the view's DataContext, not the step item, so the binding climbs to
         // the nearest UserControl ancestor to reach it.
-        card.Bind(Button.CommandProperty, new Binding($"DataContext.OpenSectionCommand")
+        card.Bind(Button.CommandProperty, new Binding("DataContext.SelectCharacterWizardWorkerEngineCommand")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
             {
@@ -69,7 +69,7 @@ public partial class CharacterWizardView : UserControl
 
         var title = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
         title.Classes.Add("taldevan-section-title");
-        title.Bind(TextBlock.TextProperty, new Binding("Title"));
+        title.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
         header.Children.Add(title);
 
         var saveChip = new Border { VerticalAlignment = VerticalAlignment.Center };
@@ -77,26 +77,26 @@ public partial class CharacterWizardView : UserControl
         saveChip.Classes.Add("wizard-save-chip");
         // The chip can carry both "saved" and "failed" classes at once if both flags are true;
         // styles decide which wins.
-        saveChip.BindClass("saved", new Binding("IsSaved"), null);
-        saveChip.BindClass("failed", new Binding("IsFailed"), null);
+        saveChip.BindClass("saved", new Binding("IsAvailable"), null);
+        saveChip.BindClass("failed", new Binding("IsUnavailable"), null);
         header.Children.Add(saveChip);
 
         var saveLabel = new TextBlock();
         saveLabel.Classes.Add("taldevan-dialog-button-label");
-        saveLabel.Bind(TextBlock.TextProperty, new Binding("StatusLabel"));
+        saveLabel.Bind(TextBlock.TextProperty, new Binding("BadgeText"));
         saveChip.Child = saveLabel;
 
         var summary = new TextBlock { TextWrapping = TextWrapping.Wrap };
         summary.Classes.Add("taldevan-hint");
-        summary.Bind(TextBlock.TextProperty, new Binding("Summary"));
+        summary.Bind(TextBlock.TextProperty, new Binding("Description"));
         body.Children.Add(summary);
 
         var error = new TextBlock { TextWrapping = TextWrapping.Wrap };
         error.Classes.Add("taldevan-hint");
-        error.Bind(TextBlock.TextProperty, new Binding("ErrorMessage"));
+        error.Bind(TextBlock.TextProperty, new Binding("InstallationHelp"));
         error.Bind(TextBlock.ForegroundProperty, error.GetResourceObservable("TaldevanBrushDanger"));
-        // The error line takes up space only while IsFailed is true.
-        error.Bind(Visual.IsVisibleProperty, new Binding("IsFailed"));
+        // The installation help takes up space only while the provider is unavailable.
+        error.Bind(Visual.IsVisibleProperty, new Binding("IsUnavailable"));
         body.Children.Add(error);
 
         return card;

@@ -12,8 +12,8 @@ namespace Taldevan.Desktop.Features.Characters.Wizard.Views
     {
         /// <summary>
         /// One picker card: preview thumbnail (or a folder placeholder when
-        /// absent) above the name, the state label and, while processing, the
-        /// progress text. The "active" class marks the selected row.
+        /// absent) above the name, the size and, when known, the attribution.
+        /// The "active" class marks the selected row.
         /// </summary>
         private Control BuildPickerRow()
         {
@@ -27,7 +27,7 @@ namespace Taldevan.Desktop.Features.Characters.Wizard.Views
                 Height = 196,
                 Padding = new Thickness(10),
                 Margin = new Thickness(6),
-                [!Button.CommandProperty] = new Avalonia.Data.Binding("DataContext.PickRowCommand")
+                [!Button.CommandProperty] = new Avalonia.Data.Binding("DataContext.SelectCharacterWizardOfficialVrmModelCommand")
                 {
                     Mode = Avalonia.Data.BindingMode.OneWay,
                     RelativeSource = new Avalonia.Data.RelativeSource(Avalonia.Data.RelativeSourceMode.FindAncestor)
@@ -93,7 +93,7 @@ namespace Taldevan.Desktop.Features.Characters.Wizard.Views
                     {
                         [Grid.RowProperty] = 1,
                         Classes = { "taldevan-section-title" },
-                        [!TextBlock.TextProperty] = new Avalonia.Data.Binding("DisplayName"),
+                        [!TextBlock.TextProperty] = new Avalonia.Data.Binding("Name"),
                         [!TextBlock.ForegroundProperty] = new Avalonia.Data.Binding("Foreground")
                         {
                             RelativeSource = new Avalonia.Data.RelativeSource(Avalonia.Data.RelativeSourceMode.FindAncestor)
@@ -108,14 +108,14 @@ namespace Taldevan.Desktop.Features.Characters.Wizard.Views
                     {
                         [Grid.RowProperty] = 2,
                         Classes = { "taldevan-hint" },
-                        [!TextBlock.TextProperty] = new Avalonia.Data.Binding("StateLabel"),
+                        [!TextBlock.TextProperty] = new Avalonia.Data.Binding("SizeText"),
                     },
                     new TextBlock
                     {
                         [Grid.RowProperty] = 3,
                         Classes = { "taldevan-hint" },
-                        [!TextBlock.TextProperty] = new Avalonia.Data.Binding("ProgressText"),
-                        [!Avalonia.Visual.IsVisibleProperty] = new Avalonia.Data.Binding("IsProcessing"),
+                        [!TextBlock.TextProperty] = new Avalonia.Data.Binding("AttributionText"),
+                        [!Avalonia.Visual.IsVisibleProperty] = new Avalonia.Data.Binding("HasAttributionText"),
                         TextTrimming = TextTrimming.CharacterEllipsis,
                     }
                 }
@@ -148,7 +148,7 @@ namespace Taldevan.Desktop.Features.Characters.Wizard.Views
             chip.Child = new TextBlock
             {
                 Classes = { "taldevan-hint" },
-                [!TextBlock.TextProperty] = new Avalonia.Data.Binding("DisplayName"),
+                [!TextBlock.TextProperty] = new Avalonia.Data.Binding("Value"),
                 MaxWidth = 240,
                 MaxLines = 1,
                 TextTrimming = TextTrimming.CharacterEllipsis,

@@ -4,6 +4,8 @@ using System.IO;
 using System.Linq;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
+using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media;
@@ -35,6 +37,7 @@ public partial class CharacterWizardView : UserControl
     public CharacterWizardView()
     {
         InitializeComponent();
+        BuildCharacterWizardItemTemplates();
         _characterWizardVrmWebView = new NativeWebView
         {
             HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Stretch,
@@ -50,6 +53,39 @@ public partial class CharacterWizardView : UserControl
         DataContextChanged += OnDataContextChanged;
         AttachedToVisualTree += OnAttachedToVisualTree;
         DetachedFromVisualTree += OnDetachedFromVisualTree;
+    }
+
+    /// <summary>
+    /// Each list of the steps takes its items from the builders of the other parts of this view.
+    /// </summary>
+    private void BuildCharacterWizardItemTemplates()
+    {
+        CharacterWizardStageSummaryList.ItemsPanel = BuildChipPanel();
+        CharacterWizardStageSummaryList.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildChipRow());
+        CharacterWizardOfficialVrmList.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildPickerRow());
+        CharacterWizardPresetList.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildWizardCard());
+        CharacterWizardScaleList.ItemsPanel = new FuncTemplate<Panel?>(BuildScalePanel);
+        CharacterWizardScaleList.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildScaleButton());
+        CharacterWizardWorkerProviderList.ItemsPanel = new FuncTemplate<Panel?>(BuildSectionPanel);
+        CharacterWizardWorkerProviderList.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildSectionCard());
+        // An option that asks for text shows its box under the button; the text belongs to the
+        // question.
+        var otherText = CreateViewModelBinding("SelectedCharacterWizardQuestion.OtherText");
+        otherText.Mode = BindingMode.TwoWay;
+        CharacterWizardOptionList.ItemTemplate = new FuncDataTemplate<object>((_, _) => new StackPanel
+        {
+            Children =
+            {
+                BuildOptionButton(),
+                new TextBox
+                {
+                    Margin = new Thickness(0, 0, 0, 8),
+                    [!TextBox.TextProperty] = otherText,
+                    [!TextBox.PlaceholderTextProperty] = new Binding("InputPlaceholder"),
+                    [!IsVisibleProperty] = new Binding("IsOtherTextVisible"),
+                },
+            },
+        });
     }
 
     private void OnCharacterWizardVrmEnvironmentRequested(object? sender, WebViewEnvironmentRequestedEventArgs e)
