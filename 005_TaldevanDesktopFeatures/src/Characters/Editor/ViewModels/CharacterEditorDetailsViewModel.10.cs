@@ -142,6 +142,47 @@ public sealed partial class CharacterEditorDetailsViewModel : ObservableObject, 
         _notifications.SetStatus("ウィザードでSystem Promptを再生成します。前回の回答を保持しています。", NotificationType.Information);
     }
 
+    /// <summary>
+    /// Tries the prompt being edited, before it is saved: the typed message goes to the preview
+    /// with SystemPromptEditorText in place of the draft's prompt, and both turns are listed.
+    /// </summary>
+    [RelayCommand]
+    private async Task SendSystemPromptPreviewMessageAsync()
+    {
+        string message = SystemPromptAssistantDraft.Trim();
+        CharacterEditorDraftView? draft = CharacterEditorDraft;
+        if (IsSystemPromptAssistantBusy || message.Length == 0 || draft is null)
+        {
+            return;
+        }
+
+        CharacterPreviewChatMessage[] history = SystemPromptPreviewMessages
+            .Select(turn => new CharacterPreviewChatMessage(turn.IsAssistant ? TranscriptRole.Assistant : TranscriptRole.User, turn.Text))
+            .ToArray();
+        SystemPromptPreviewMessages.Add(new SystemPromptPreviewMessageView(PreviewUserSpeaker, message, false));
+        SystemPromptAssistantDraft = string.Empty;
+        IsSystemPromptAssistantBusy = true;
+        try
+        {
+            string reply = await _agent.PreviewCharacterResponseAsync(
+                string.IsNullOrWhiteSpace(SystemPromptEditorText) ? LocalAgentDefaults.CharacterSystemPrompt : SystemPromptEditorText,
+                draft.BuildFewShotExamples(),
+                history,
+                message,
+                ResolveCharacterEditorLlmSettings(draft),
+                _shutdownToken).ConfigureAwait(true);
+            SystemPromptPreviewMessages.Add(new SystemPromptPreviewMessageView(SystemPromptPreviewAssistantSpeaker, reply, true));
+        }
+        catch (Exception exception) when (exception is not OperationCanceledException)
+        {
+            SystemPromptEditMessage = exception.Message;
+        }
+        finally
+        {
+            IsSystemPromptAssistantBusy = false;
+        }
+    }
+
     [RelayCommand(CanExecute = nameof(CanClearResponseTestMessages))]
     private void ClearResponseTestMessages()
     {
