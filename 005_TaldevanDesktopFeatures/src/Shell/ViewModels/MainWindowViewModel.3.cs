@@ -620,6 +620,9 @@ public partial class MainWindowViewModel : ObservableObject,
         await CharacterEditor.LoadCharacterVoicepacketOptionsAsync(
             CharacterEditorDraft?.VoicepacketId)
             .ConfigureAwait(false);
+        // The live preview shows the stored VRM, as it does when the editor is entered from the
+        // wizard; grounding calibration and the expression catalog work on it.
+        await CharacterEditor.StartCharacterEditorPreviewIfReadyAsync().ConfigureAwait(false);
         SetStatus($"{profile.DisplayName} を編集します。", NotificationType.Information);
     }
 
