@@ -77,7 +77,12 @@ internal static class MiniAudioEngineDevices
         {
             if (playback is not null || capture is not null)
             {
-                devices.Duplex = engine.SwitchDevice(devices.Duplex, playback, capture);
+                // SoundFlow reopens the side not given from its old DeviceInfo, whose id points into
+                // a device list that UpdateDevicesInfo has since replaced; take it from the current list.
+                devices.Duplex = engine.SwitchDevice(
+                    devices.Duplex,
+                    playback ?? FindCurrent(engine.PlaybackDevices, devices.Duplex.PlaybackDevice.Info),
+                    capture ?? FindCurrent(engine.CaptureDevices, devices.Duplex.CaptureDevice.Info));
             }
 
             return;
@@ -115,6 +120,11 @@ internal static class MiniAudioEngineDevices
         var devices = GetDevices(engine);
         return devices.Duplex?.PlaybackDevice ?? devices.Playback;
     }
+
+    private static DeviceInfo? FindCurrent(IEnumerable<DeviceInfo> devices, DeviceInfo? kept)
+        => kept is { } info
+            ? devices.Where(device => device.Name == info.Name).Cast<DeviceInfo?>().FirstOrDefault() ?? kept
+            : null;
 
     private static ActiveDevices GetDevices(MiniAudioEngine engine)
         => Devices.TryGetValue(engine, out var devices)
