@@ -510,7 +510,7 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
         ArgumentNullException.ThrowIfNull(envelope);
         var target = envelope.Target
             ?? throw new InvalidOperationException("WorkChatの送信先が指定されていません。");
-        ValidateWorkChatTarget(target, allowMissingConversation: false);
+        ValidateWorkChatTarget(target, allowMissingConversation: true);
 
         // Capture the locked pet and outgoing runtime at send start. A subsequent
         // user selection changes mutable state but must not retarget this request.

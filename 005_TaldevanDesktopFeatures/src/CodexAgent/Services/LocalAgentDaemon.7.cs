@@ -347,6 +347,8 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
             {
                 EnsureRunningUserSessionGenerationLocked(userSessionGeneration, cancellationToken);
                 MarkProviderAvailable();
+                // Disposing the previous runtime closed the event intake; the new one reopens it.
+                SubscribeToRuntimeEvents();
                 // The handlers close over this generation and token, so events raised after a
                 // session change can be told apart and ignored.
                 var userSessionCancellationToken = _userSessionCancellation!.Token;

@@ -207,7 +207,7 @@ public sealed partial class LocalAgentDaemon
 
         await runtime.InterruptTurnAsync(new AgentTurnInterruptRequest(threadId, turnId), operationCancellation.Token)
             .ConfigureAwait(false);
-        _workerStatus = "停止要求中";
+        _workerStatus = _workTurnId == turnId ? "停止要求中" : _workerStatus;
         SetStatus("WorkerAIに停止を要求しました。");
     }
 

@@ -32,6 +32,8 @@ public sealed partial class LocalAgentDaemon
 
         _workTurnId = null;
         _isWorkRunning = false;
+        _pendingApprovalRequests.Clear();
+        _approvals.Clear();
         _activeWorkerRunId = null;
         _lastWorkTitle = string.IsNullOrWhiteSpace(title) ? _lastWorkTitle : title;
         _lastWorkSummary = succeeded ? finalText : errorMessage ?? finalText;
