@@ -42,7 +42,7 @@ fail() {
 
 if [ -z "${TALDEVAN_NO_BUILD:-}" ]; then
     : >"$logs/build.log"
-    for project in stubs/Backend/Backend.csproj 005_TaldevanDesktopFeatures/Taldevan.Desktop.csproj; do
+    for project in stubs/Backend/Backend.csproj stubs/CodingAgent/CodingAgent.csproj 005_TaldevanDesktopFeatures/Taldevan.Desktop.csproj; do
         [ $# -gt 0 ] && [ "$project" != stubs/Backend/Backend.csproj ] && continue
         dotnet build "$repo/$project" -nologo >>"$logs/build.log" 2>&1 || fail "the build of $project failed" "$logs/build.log"
     done
