@@ -19,7 +19,8 @@ public sealed partial class CharacterRendererSession : IAsyncDisposable, IRender
         await _assetServer.StartAsync(cancellationToken).ConfigureAwait(true);
         foreach (var endpoint in _endpoints.Values)
         {
-            NavigateAttachedWebView(endpoint);
+            // The agent starts the session off the UI thread; the web view is the UI thread's.
+            await Dispatcher.UIThread.InvokeAsync(() => NavigateAttachedWebView(endpoint));
         }
     }
 
