@@ -602,9 +602,12 @@ public sealed partial class CharacterEditorDetailsViewModel
             .SelectMany(group => group.Motions)
             .Select(motion => motion.BuildPreviewAssignment())
             .ToArray();
-        // GetFullPath resolves relative paths first, so the directory comes from an absolute path.
-        // A null directory, as for a root path, throws.
-        var directory = Path.GetDirectoryName(Path.GetFullPath(path))
+        // The motions of a stored character resolve against its folder (an official VRM lies in
+        // the shared model cache); otherwise against the VRM's folder. GetFullPath resolves
+        // relative paths first; a null directory, as for a root path, throws.
+        var directory = !string.IsNullOrWhiteSpace(draft.DirectoryPath)
+            ? draft.DirectoryPath
+            : Path.GetDirectoryName(Path.GetFullPath(path))
             ?? throw new InvalidOperationException(
                 "Preview VRM directory is unavailable.");
         return new RendererModelContextPublishRequest(

@@ -170,6 +170,9 @@ public sealed partial class CharacterEditorDraftView : ObservableObject
 
     public DateTimeOffset? OriginalServerUpdatedAt { get; set; }
 
+    /// <summary>The edited character's folder, which its motion paths are relative to.</summary>
+    public string? DirectoryPath { get; private init; }
+
     public string? VrmFileName => string.IsNullOrWhiteSpace(VrmPath) ? null : Path.GetFileName(VrmPath);
 
     /// <summary>
@@ -197,6 +200,7 @@ public sealed partial class CharacterEditorDraftView : ObservableObject
         var draft = new CharacterEditorDraftView(CharacterEditorMode.Edit, profile.Id, inheritedLighting)
         {
             OriginalServerUpdatedAt = profile.UpdatedAt,
+            DirectoryPath = profile.DirectoryPath,
         };
         draft.DisplayName = profile.DisplayName;
         draft.Description = profile.Description ?? string.Empty;
