@@ -398,6 +398,11 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
         }
     }
 
+    /// <summary>
+    /// The turn runs under its own cancellation, so voice input can talk over the character
+    /// (barge-in) and end the reply and its speech without cancelling the caller. An interrupted
+    /// turn ends quietly with the interruption notice.
+    /// </summary>
     private async Task StartCharacterTurnAsync(
         string prompt,
         string fallbackTitle,
@@ -407,6 +412,50 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
         string trigger = "user",
         IReadOnlyList<AgentImageAttachment>? imageAttachments = null,
         string? sourceMessageId = null)
+    {
+        using var turnCancellation = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+        lock (_characterTurnCancellationLock)
+        {
+            _characterTurnCancellation = turnCancellation;
+            _characterTurnInterrupted = false;
+            _characterTurnInterruptedByVoiceInput = false;
+            _characterTurnPlaybackStarted = false;
+            _characterTurnInterruptionMessage = null;
+        }
+
+        try
+        {
+            await StartCharacterTurnCoreAsync(prompt, fallbackTitle, context, turnCancellation.Token, trace, trigger, imageAttachments, sourceMessageId)
+                .ConfigureAwait(false);
+        }
+        catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested && _characterTurnInterruptedByVoiceInput)
+        {
+            RemovePendingAssistantTranscriptForContext(context);
+            SetStatus(_characterTurnInterruptionMessage ?? "キャラクターの応答を中断しました。");
+        }
+        finally
+        {
+            lock (_characterTurnCancellationLock)
+            {
+                if (ReferenceEquals(_characterTurnCancellation, turnCancellation))
+                {
+                    _characterTurnCancellation = null;
+                }
+            }
+
+            EmitSnapshot();
+        }
+    }
+
+    private async Task StartCharacterTurnCoreAsync(
+        string prompt,
+        string fallbackTitle,
+        ChatTurnContext context,
+        CancellationToken cancellationToken,
+        CodexLlmObservationTrace? trace,
+        string trigger,
+        IReadOnlyList<AgentImageAttachment>? imageAttachments,
+        string? sourceMessageId)
     {
         // A trace is created only when the caller did not supply one. Submissions pass their own
         // trace so the turn index matches.

@@ -172,6 +172,15 @@ public partial class MainWindowViewModel : ObservableObject, IShellNavigator, IU
                 return;
             }
 
+            // Display intent is turned on for this launch before its model loads, so the load's
+            // terminal and the commit checks below see an active display.
+            if (ActivateDesktopDisplayLifecycle(displayLaunch.Value) is not { } lifecycle)
+            {
+                return;
+            }
+
+            QueueCurrentDesktopMotionSourceRecovery(lifecycle);
+
             SetStatus($"{profile.DisplayName} をデスクトップに呼び出しています。");
             if (!IsCurrentDesktopDisplayLaunch(displayLaunch.Value))
             {
@@ -189,6 +198,9 @@ public partial class MainWindowViewModel : ObservableObject, IShellNavigator, IU
                 startReason,
                 profile.Id,
                 displayLaunch.Value);
+            // The character window hosts the desktop page, so it is requested before the model
+            // loads; the page presents the first frame in it, which commits the launch.
+            await DispatchAsync(() => CharacterWindowsRequested?.Invoke()).ConfigureAwait(false);
 
             var modelContextOutcome = await LoadVrmAsync(
                 profile,

@@ -900,6 +900,21 @@ public partial class MainWindowViewModel : ObservableObject, IShellNavigator, IU
             .ConfigureAwait(false);
     }
 
+    /// <summary>
+    /// True while a character is shown, or while its launch waits for the first frame that the
+    /// page presents in the character window.
+    /// </summary>
+    internal bool IsCharacterDisplayShowing
+    {
+        get
+        {
+            lock (_characterDisplayPresentationGate)
+            {
+                return IsCharacterDisplayActive || _pendingCharacterDisplayLaunch is not null;
+            }
+        }
+    }
+
     private void PrepareNextCharacterDisplayPresentation(
         string startReason,
         string? characterId,

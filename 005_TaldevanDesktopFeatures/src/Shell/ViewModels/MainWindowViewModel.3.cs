@@ -238,6 +238,8 @@ public partial class MainWindowViewModel : ObservableObject,
                 ActiveCharacterId = pending.CharacterId;
                 IsCharacterDisplayActive = true;
                 CharactersHome.SetRunningCharacterId(pending.CharacterId);
+                // The windows are placed and the chat overlay shown now that the display is active.
+                CharacterWindowsRequested?.Invoke();
                 TraceCharacterDisplayLaunch(
                     "active profile=" + pending.CharacterId);
             }).ConfigureAwait(false);

@@ -389,6 +389,7 @@ public partial class MainWindowViewModel
         _renderer.WindowInteractionStateChanged += SetWindowInteractionState;
         _renderer.VrmLoadStateChanged += OnVrmLoadStateChanged;
         _updates.StatusChanged += SetStatus;
+        _renderer.StatusChanged += SetStatus;
         _auth.SessionLost += OnAuthSessionLost;
 
         // The agent snapshot subscription comes last; snapshots arrive off the UI thread and are

@@ -561,9 +561,13 @@ public partial class MainWindowViewModel : ObservableObject, IShellNavigator, IU
 
         effectsSucceeded &= RunPhysicalDragBeginEffect(
             "renderer_presentation",
-            () => RendererPresentationStateChanged?.Invoke(
-                this,
-                new CharacterRendererPresentationState(visible)));
+            () =>
+            {
+                _renderer.SetNativeWindowDragActive(IsNativeCharacterWindowDragActive);
+                RendererPresentationStateChanged?.Invoke(
+                    this,
+                    new CharacterRendererPresentationState(visible));
+            });
         // Reports success only if this change is still current after the renderer event. Effect
         // failures are reported separately through effectsSucceeded.
         return IsCurrentPhysicalDragPresentation(change)

@@ -592,6 +592,7 @@ public partial class MainWindowViewModel : IShellNavigator, IUserNotificationSer
         _renderer.WindowInteractionStateChanged -= SetWindowInteractionState;
         _renderer.VrmLoadStateChanged -= OnVrmLoadStateChanged;
         _updates.StatusChanged -= SetStatus;
+        _renderer.StatusChanged -= SetStatus;
         DisposeActualThemeVariantTracking();
         _entitlements.PremiumActivated -= OnPremiumActivated;
         CharacterAuthoring.PropertyChanged -= OnCharacterAuthoringSessionPropertyChanged;

@@ -201,9 +201,18 @@ public partial class MainWindowViewModel : ObservableObject,
             return;
         }
 
-        await _agent.ToggleVoiceCaptureAsync(IsWorkAssistantCharacter
-            ? Taldevan.Desktop.Features.CodexAgent.Models.ChatSourceKind.WorkChat
-            : Taldevan.Desktop.Features.CodexAgent.Models.ChatSourceKind.NormalChat);
+        try
+        {
+            await _agent.ToggleVoiceCaptureAsync(IsWorkAssistantCharacter
+                ? Taldevan.Desktop.Features.CodexAgent.Models.ChatSourceKind.WorkChat
+                : Taldevan.Desktop.Features.CodexAgent.Models.ChatSourceKind.NormalChat);
+        }
+        catch (InvalidOperationException ex)
+        {
+            // Signed out (no user session) or restricted: the button reports why instead of
+            // throwing into the UI.
+            NotifyVoiceInputError("音声入力を開始できませんでした: " + ex.Message);
+        }
     }
 
     /// <summary>

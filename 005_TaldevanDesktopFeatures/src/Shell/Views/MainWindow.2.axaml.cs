@@ -621,9 +621,9 @@ public partial class MainWindow : Window
 
     private void SetChatOverlayVisibility(ChatWindowPresentationRequest request)
     {
-        // An inactive character display ends the control session and hides every overlay, whatever
-        // the request asked.
-        if (!_viewModel.IsCharacterDisplayActive)
+        // An inactive character display (neither shown nor launching) ends the control session
+        // and hides every overlay, whatever the request asked.
+        if (!_viewModel.IsCharacterDisplayShowing)
         {
             EndCharacterControlSurfaceSession();
             HideCharacterOverlayWindows(false);

@@ -330,7 +330,7 @@ public partial class MainWindow
 
     private void ShowCharacterWindows()
     {
-        if (!_viewModel.IsCharacterDisplayActive)
+        if (!_viewModel.IsCharacterDisplayShowing)
         {
             EndCharacterControlSurfaceSession();
             HideCharacterOverlayWindows(hideWorkChat: false);
