@@ -5,7 +5,7 @@ using System.Text;
 namespace Taldevan.Tests.Clients;
 
 /// <summary>
-/// A backend on 127.0.0.1 that answers every request with one fixed reply and keeps what it got.
+/// A backend on 127.0.0.1 that answers every request with one fixed reply (or one per path) and keeps what it got.
 /// </summary>
 internal sealed class LocalBackend : IDisposable
 {
@@ -13,6 +13,14 @@ internal sealed class LocalBackend : IDisposable
     private readonly Task _serving;
 
     public LocalBackend(int status, string body, string contentType = "application/json")
+        : this(_ => (status, Encoding.UTF8.GetBytes(body), contentType))
+    {
+    }
+
+    /// <summary>
+    /// Answers each request with the reply chosen for its path.
+    /// </summary>
+    public LocalBackend(Func<string, (int Status, byte[] Body, string ContentType)> reply)
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
@@ -21,14 +29,14 @@ internal sealed class LocalBackend : IDisposable
         BaseUri = new Uri($"http://127.0.0.1:{port}/");
         _listener.Prefixes.Add(BaseUri.ToString());
         _listener.Start();
-        _serving = ServeAsync(status, body, contentType);
+        _serving = ServeAsync(reply);
     }
 
     public Uri BaseUri { get; }
 
     public List<ReceivedRequest> Requests { get; } = [];
 
-    private async Task ServeAsync(int status, string body, string contentType)
+    private async Task ServeAsync(Func<string, (int Status, byte[] Body, string ContentType)> reply)
     {
         while (_listener.IsListening)
         {
@@ -53,7 +61,7 @@ internal sealed class LocalBackend : IDisposable
                     reader.ReadToEnd()));
             }
 
-            var bytes = Encoding.UTF8.GetBytes(body);
+            var (status, bytes, contentType) = reply(context.Request.Url!.AbsolutePath);
             context.Response.StatusCode = status;
             context.Response.ContentType = contentType;
             context.Response.ContentLength64 = bytes.Length;
