@@ -47,7 +47,9 @@ public sealed class CharacterChatTurnTests
         TemporaryDirectory directory,
         CharacterChatHistoryStore history,
         CharacterRendererSession? renderer = null,
-        IDesktopSpeechPlaybackService? playback = null)
+        IDesktopSpeechPlaybackService? playback = null,
+        IDesktopAudioDeviceService? audioDevices = null,
+        IDesktopVoiceCaptureService? capture = null)
         => new(
             renderer ?? new CharacterRendererSession(),
             settingsStore: new AgentSettingsStore(Path.Combine(directory.Path, "agent-settings.json")),
@@ -55,8 +57,8 @@ public sealed class CharacterChatTurnTests
             speechClient: new SpeechClient(new HttpClient(), backend.BaseUri),
             chatHistoryStore: history,
             voiceDebugStore: new VoiceDebugStore(Path.Combine(directory.Path, "voice-debug")),
-            audioDeviceService: new UnavailableDesktopAudioDeviceService(),
-            voiceCaptureService: new UnavailableDesktopVoiceCaptureService(),
+            audioDeviceService: audioDevices ?? new UnavailableDesktopAudioDeviceService(),
+            voiceCaptureService: capture ?? new UnavailableDesktopVoiceCaptureService(),
             speechPlaybackService: playback ?? new UnavailableDesktopSpeechPlaybackService(),
             llmChatClient: new DesktopLlmChatClient(backend.BaseUri),
             backendAccessTokenProvider: _ => Task.FromResult<string?>("token-1"));

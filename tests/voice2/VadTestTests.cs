@@ -194,7 +194,7 @@ public sealed class VadTestTests
         }
     }
 
-    private sealed class FakeAudioDevices(Func<IReadOnlyList<MicrophoneDeviceView>> microphones) : IDesktopAudioDeviceService
+    internal sealed class FakeAudioDevices(Func<IReadOnlyList<MicrophoneDeviceView>> microphones) : IDesktopAudioDeviceService
     {
         public string PreferredPlaybackDeviceName => string.Empty;
         public IReadOnlyList<MicrophoneDeviceView> GetCaptureDevices() => microphones();
@@ -203,7 +203,7 @@ public sealed class VadTestTests
         public void Dispose() { }
     }
 
-    private sealed class FakeCaptureService : IDesktopVoiceCaptureService
+    internal sealed class FakeCaptureService : IDesktopVoiceCaptureService
     {
         public List<VoiceCaptureStartRequest> Starts { get; } = [];
         public List<(VoiceCaptureSessionId, VoiceCaptureStopMode)> Stops { get; } = [];
@@ -211,9 +211,11 @@ public sealed class VadTestTests
         public Exception? StartFailure { get; set; }
 
         public event Action<DesktopVoiceCaptureState>? StateChanged;
-        public event Action<DesktopVoiceSegment>? SegmentCaptured { add { } remove { } }
+        public event Action<DesktopVoiceSegment>? SegmentCaptured;
 
         public void Raise(DesktopVoiceCaptureState state) => StateChanged?.Invoke(state);
+
+        public void Raise(DesktopVoiceSegment segment) => SegmentCaptured?.Invoke(segment);
 
         public Task<VoiceCaptureSessionId> StartAsync(VoiceCaptureStartRequest request, CancellationToken cancellationToken)
         {

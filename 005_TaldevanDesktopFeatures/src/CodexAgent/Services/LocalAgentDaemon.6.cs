@@ -298,9 +298,11 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
                 return false;
             }
 
+            // The microphone gate is already held here; taking it again would wait forever.
             var refreshFailure = await RefreshMicrophonesCoreAsync(
                     cancellationToken,
-                    emitSnapshot: true)
+                    emitSnapshot: true,
+                    acquireMicrophoneDeviceGate: false)
                 .ConfigureAwait(false);
             // A failed device refresh is surfaced as an error instead of starting on a possibly
             // stale device id.
