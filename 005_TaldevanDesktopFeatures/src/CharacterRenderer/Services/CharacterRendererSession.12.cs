@@ -16,11 +16,15 @@ public sealed partial class CharacterRendererSession : IAsyncDisposable, IRender
     /// </summary>
     public async Task StartAsync(CancellationToken cancellationToken)
     {
-        await _assetServer.StartAsync(cancellationToken).ConfigureAwait(true);
-        foreach (var endpoint in _endpoints.Values)
+        await _assetServer.StartAsync(cancellationToken).ConfigureAwait(false);
+        // The web views belong to the UI thread, which the caller may have left.
+        await Dispatcher.UIThread.InvokeAsync(() =>
         {
-            NavigateAttachedWebView(endpoint);
-        }
+            foreach (var endpoint in _endpoints.Values)
+            {
+                NavigateAttachedWebView(endpoint);
+            }
+        });
     }
 
     public async ValueTask DisposeAsync()
