@@ -304,9 +304,10 @@ public partial class MainWindowViewModel : ObservableObject, Taldevan.Desktop.Fe
 
     private void ApplyChatOverlayPresentation(AgentSnapshot snapshot)
     {
-        // The chat overlay is shown only while a character is on the desktop; a snapshot asking
-        // for chat while no character is displayed resolves to hidden.
-        var shouldBeVisible = IsCharacterDisplayActive && snapshot.IsChatVisible;
+        // The chat overlay is shown only while a character is on the desktop (or its window is
+        // presenting it); a snapshot asking for chat while no character is displayed resolves to
+        // hidden.
+        var shouldBeVisible = IsCharacterDisplayShowing && snapshot.IsChatVisible;
         ChatWindowPresentationRequest presentation;
         // Matching a pending request against visibility, user-session generation, display
         // lifecycle version and snapshot sequence must happen atomically with lifecycle changes
