@@ -7,6 +7,7 @@ using Taldevan.Tests.Foundation;
 
 namespace Taldevan.Tests.Desktop;
 
+[Collection(DaemonTurnCollection.Name)]
 public sealed class CharacterChatTurnTests
 {
     private const string StreamedReply =
@@ -62,4 +63,14 @@ public sealed class CharacterChatTurnTests
             speechPlaybackService: playback ?? new UnavailableDesktopSpeechPlaybackService(),
             llmChatClient: new DesktopLlmChatClient(backend.BaseUri),
             backendAccessTokenProvider: _ => Task.FromResult<string?>("token-1"));
+}
+
+/// <summary>
+/// The daemon turns run one at a time and apart from the parallel tests: each starts a whole agent
+/// with its own loopback backend.
+/// </summary>
+[CollectionDefinition(Name, DisableParallelization = true)]
+public sealed class DaemonTurnCollection
+{
+    public const string Name = "daemon turns";
 }

@@ -9,6 +9,7 @@ using Taldevan.Tests.Libraries;
 
 namespace Taldevan.Tests.Desktop;
 
+[Collection(DaemonTurnCollection.Name)]
 public sealed class SpeechOutTests
 {
     [Fact]

@@ -8,6 +8,7 @@ using Taldevan.Tests.Voice2;
 
 namespace Taldevan.Tests.Desktop;
 
+[Collection(DaemonTurnCollection.Name)]
 public sealed class VoiceInTests
 {
     [Fact]

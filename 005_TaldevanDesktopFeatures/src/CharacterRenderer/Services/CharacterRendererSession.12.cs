@@ -17,14 +17,18 @@ public sealed partial class CharacterRendererSession : IAsyncDisposable, IRender
     public async Task StartAsync(CancellationToken cancellationToken)
     {
         await _assetServer.StartAsync(cancellationToken).ConfigureAwait(false);
-        // The web views belong to the UI thread, which the caller may have left.
-        await Dispatcher.UIThread.InvokeAsync(() =>
+        // The web views belong to the UI thread, which the caller may have left; with none
+        // attached there is nothing to navigate (a view attached later navigates on attach).
+        if (_endpoints.Values.Any(endpoint => endpoint.WebView is not null))
         {
-            foreach (var endpoint in _endpoints.Values)
+            await Dispatcher.UIThread.InvokeAsync(() =>
             {
-                NavigateAttachedWebView(endpoint);
-            }
-        });
+                foreach (var endpoint in _endpoints.Values)
+                {
+                    NavigateAttachedWebView(endpoint);
+                }
+            });
+        }
     }
 
     public async ValueTask DisposeAsync()
