@@ -1611,6 +1611,14 @@ public sealed partial class CharacterRendererSession : IAsyncDisposable, IRender
     }
 
     /// <summary>
+    /// While the dock drags the window natively, the renderer's drag deltas are ignored.
+    /// </summary>
+    public void SetNativeWindowDragActive(bool active)
+    {
+        Volatile.Write(ref _nativeWindowDragActive, active);
+    }
+
+    /// <summary>
     /// The host's own window position becomes the anchor for later renderer drag deltas.
     /// </summary>
     public void UpdateDesktopWindowPosition(ScreenPoint position)
