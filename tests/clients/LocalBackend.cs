@@ -70,11 +70,9 @@ internal sealed class LocalBackend : IDisposable
         }
     }
 
-    public void Dispose()
-    {
-        _listener.Stop();
-        _listener.Close();
-    }
+    // Close alone: a Close after Stop looks the port up again and binds it anew, which fails
+    // when another test has taken that port in the meantime.
+    public void Dispose() => _listener.Close();
 }
 
 internal sealed record ReceivedRequest(string Method, string Path, string? Authorization, string? Version, string Body);
