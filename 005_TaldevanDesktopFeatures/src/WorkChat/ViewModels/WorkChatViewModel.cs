@@ -120,6 +120,7 @@ public sealed partial class WorkChatViewModel : ChatImageAttachmentComposerViewM
     private bool _isWorkerPanelOpen;
 
     [ObservableProperty]
+    [NotifyCanExecuteChangedFor(nameof(StopWorkerCommand))]
     private bool _canStopWorker;
 
     [ObservableProperty]
