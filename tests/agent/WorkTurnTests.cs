@@ -7,6 +7,8 @@ using Taldevan.Desktop.Features.Characters.Models;
 using Taldevan.Desktop.Features.Characters.Services;
 using Taldevan.Desktop.Features.CodexAgent.Models;
 using Taldevan.Desktop.Features.CodexAgent.Services;
+using Taldevan.Desktop.Features.WorkChat.ViewModels;
+using Taldevan.Tests.Characters4;
 
 namespace Taldevan.Tests.Agent;
 
@@ -92,9 +94,13 @@ public sealed class WorkTurnTests : IAsyncLifetime
     [Fact]
     public async Task StopDuringTheTurn_EndsItAsInterrupted_AndTheAcpProviderTakesTheNextTurn()
     {
+        var workChat = new WorkChatViewModel(_daemon, new CharacterDialogTests.InlineDispatcher(), new CharacterDialogTests.Notifications(), CancellationToken.None, static _ => Task.FromResult(true));
+        var stopEnabled = false;
+        workChat.StopWorkerCommand.CanExecuteChanged += (_, _) => stopEnabled = workChat.StopWorkerCommand.CanExecute(null);
         await SendAsync("止めてみて");
-        await WaitForAsync(snapshot => snapshot.Approvals.Count > 0);
-        await _daemon.StopWorkerAsync(CancellationToken.None);
+        workChat.ApplyAgentSnapshot(await WaitForAsync(snapshot => snapshot.Approvals.Count > 0 && snapshot.WorkChat.CanStopWorker), "workspace");
+        Assert.True(stopEnabled);
+        await workChat.StopWorkerCommand.ExecuteAsync(null);
         await WaitForAsync(snapshot => !snapshot.IsWorkRunning && snapshot.WorkChat.WorkerStatus == "停止" && snapshot.Approvals.Count == 0);
         Assert.False(File.Exists(Path.Combine(Workspace, "work-note-1.md")));
 
