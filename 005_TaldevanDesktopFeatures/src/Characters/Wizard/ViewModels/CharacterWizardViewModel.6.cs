@@ -730,10 +730,13 @@ public sealed partial class CharacterWizardViewModel : ObservableObject, IDispos
             .SelectMany(group => group.Motions)
             .Select(motion => motion.BuildPreviewAssignment())
             .ToArray();
-        // Normalized again because this builder is static and may be given a relative path; the
-        // directory is the motion source root.
+        // Normalized again because this builder is static and may be given a relative path. The
+        // motion source root is the saved character's folder (an official VRM lies in the shared
+        // model cache), otherwise the VRM's folder.
         var fullPath = Path.GetFullPath(path);
-        var directoryPath = Path.GetDirectoryName(fullPath)
+        var directoryPath = !string.IsNullOrWhiteSpace(draft.DirectoryPath)
+            ? draft.DirectoryPath
+            : Path.GetDirectoryName(fullPath)
             ?? throw new InvalidOperationException("Wizard VRM directory is unavailable.");
         return new RendererModelContextPublishRequest(
             ownerLease,
