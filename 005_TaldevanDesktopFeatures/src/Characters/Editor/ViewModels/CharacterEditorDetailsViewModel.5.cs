@@ -578,8 +578,8 @@ public sealed partial class CharacterEditorDetailsViewModel : ObservableObject, 
 
             await _dispatcher.DispatchAsync(() =>
             {
-                VoicepacketPicker.ApplyOptions(voicepackets);
-                VoicepacketPicker.SelectVoicepacketId(selectedVoicepacketId);
+                // The editor's own options (the voice tab's name) and the picker take one list.
+                SyncCharacterVoicepacketOptions(voicepackets, selectedVoicepacketId);
                 VoicepacketPicker.IsBusy = false;
             }).ConfigureAwait(false);
         }
