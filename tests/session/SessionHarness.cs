@@ -75,6 +75,8 @@ internal sealed class SessionBackend : IDisposable
                 "/api/billing/subscription" => (200,
                     """{"status":"none","isActive":false,"cancelAtPeriodEnd":false,"canManageBilling":false,"checkoutMode":"start_now"}"""),
                 "/api/observability/crashes" => (202, ""),
+                "/api/voice/voicepackets" => (200,
+                    """[{"id":"5b0e7a52-6a43-4c1e-9a51-0c3f00000001","scope":"PUBLIC","name":"みお (標準)","ttsKind":"mio","createdAt":"2026-01-01T00:00:00Z","updatedAt":"2026-01-01T00:00:00Z"}]"""),
                 _ => (404, ""),
             };
             var bytes = Encoding.UTF8.GetBytes(body);
