@@ -19,7 +19,8 @@ stub_home=${TALDEVAN_STUB_HOME:-${XDG_DATA_HOME:-$HOME/.local/share}/taldevan-st
 logs=$stub_home/logs
 export BACKEND_STUB_DATA=${BACKEND_STUB_DATA:-$stub_home/backend}
 run=$(mktemp -d "${TMPDIR:-/tmp}/taldevan-start.XXXXXX")
-mkdir -p "$logs" "$BACKEND_STUB_DATA"
+# The program keeps its data under the user data folder, which .NET names only when it exists.
+mkdir -p "$logs" "$BACKEND_STUB_DATA" "${XDG_DATA_HOME:-$HOME/.local/share}"
 pids=()
 
 # Ends what this start began, last first; what does not end within ten seconds is killed.
