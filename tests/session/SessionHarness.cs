@@ -24,7 +24,7 @@ public sealed class SessionCollection;
 
 /// <summary>
 /// A backend on 127.0.0.1 that signs one account in, refreshes and revokes its tokens, answers
-/// billing as unpaid, and keeps the path of every request.
+/// billing as unpaid (unless a test answers a path itself), and keeps the path of every request.
 /// </summary>
 internal sealed class SessionBackend : IDisposable
 {
@@ -45,6 +45,9 @@ internal sealed class SessionBackend : IDisposable
     public Uri BaseUri { get; }
 
     public List<string> Requests { get; } = [];
+
+    /// <summary>A test's own answers by path, taken before the ones above.</summary>
+    public Dictionary<string, string> Answers { get; } = [];
 
     private async Task ServeAsync()
     {
@@ -67,7 +70,7 @@ internal sealed class SessionBackend : IDisposable
             }
 
             var n = Interlocked.Increment(ref _issued);
-            var (status, body) = path switch
+            var (status, body) = Answers.TryGetValue(path, out var answer) ? (200, answer) : path switch
             {
                 "/api/auth/desktop/token" or "/api/auth/desktop/refresh" => (200,
                     $$"""{"user":{"id":"6a1f3c2e-0d4b-4f7a-9a51-2b8c7d6e5f40","cognitoSub":"sub-1","email":"a@example.com","displayName":"Aoi"},"tokenType":"Bearer","expiresIn":3600,"accessToken":"access-{{n}}","refreshToken":"refresh-{{n}}"}"""),
