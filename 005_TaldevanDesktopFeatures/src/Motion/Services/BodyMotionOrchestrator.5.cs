@@ -616,6 +616,7 @@ public sealed partial class BodyMotionOrchestrator
     {
         if (!_renderer.IsCurrentOwnerLease(ownerLease)) return;
         long generation;
+        var startSuccessor = false;
         lock (_gate)
         {
             var state = GetState(target);
@@ -628,7 +629,16 @@ public sealed partial class BodyMotionOrchestrator
             state.IsMotionIssuanceDeferred = false;
             state.IsMotionIssuanceResumeReady = false;
             generation = state.Generation;
+            // A stable convergence begun behind this deferral waits for it: its barrier is
+            // released now, and a successor it already committed starts in place of the resume.
+            if (state.ActiveStableConvergence is { } stable)
+            {
+                stable.IssuanceBarrierReleased = true;
+                startSuccessor = TryMarkStableSuccessorStartedLocked(state, stable);
+            }
         }
-        StartTracked(() => ResumeDesiredPostureOrBaseAsync(target, generation));
+        StartTracked(startSuccessor
+            ? () => ExecutePostureSuccessorAsync(target)
+            : () => ResumeDesiredPostureOrBaseAsync(target, generation));
     }
 }
