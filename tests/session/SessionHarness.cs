@@ -1,6 +1,4 @@
-using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Text;
 using Taldevan.Desktop.Features.Auth.Services;
 using Taldevan.Desktop.Features.Characters.Library.Services;
@@ -15,6 +13,7 @@ using Taldevan.Desktop.Features.Shell.ViewModels;
 using Taldevan.Desktop.Features.Updates.Services;
 using Taldevan.Desktop.Features.Voice.Services;
 using Taldevan.Desktop.Features.Vrm.Services;
+using Taldevan.Tests.Clients;
 using Taldevan.Tests.WindowOrchestration2;
 
 namespace Taldevan.Tests.Session;
@@ -28,70 +27,50 @@ public sealed class SessionCollection;
 /// </summary>
 internal sealed class SessionBackend : IDisposable
 {
-    private readonly HttpListener _listener = new();
+    private readonly LocalBackend _backend;
     private int _issued;
 
     public SessionBackend()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        BaseUri = new Uri($"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/");
-        probe.Stop();
-        _listener.Prefixes.Add(BaseUri.ToString());
-        _listener.Start();
-        _ = ServeAsync();
+        _backend = new LocalBackend(Answer);
     }
 
-    public Uri BaseUri { get; }
+    public Uri BaseUri => _backend.BaseUri;
 
-    public List<string> Requests { get; } = [];
+    /// <summary>Each request so far, as "METHOD path authorization".</summary>
+    public List<string> Requests
+    {
+        get
+        {
+            lock (_backend.Requests)
+            {
+                return _backend.Requests.Select(request => $"{request.Method} {request.Path.Split('?')[0]} {request.Authorization}").ToList();
+            }
+        }
+    }
 
     /// <summary>A test's own answers by path, taken before the ones above.</summary>
     public Dictionary<string, string> Answers { get; } = [];
 
-    private async Task ServeAsync()
+    private (int Status, byte[] Body, string ContentType) Answer(string path)
     {
-        while (_listener.IsListening)
+        var n = Interlocked.Increment(ref _issued);
+        var (status, body) = Answers.TryGetValue(path, out var answer) ? (200, answer) : path switch
         {
-            HttpListenerContext context;
-            try
-            {
-                context = await _listener.GetContextAsync();
-            }
-            catch (Exception exception) when (exception is HttpListenerException or ObjectDisposedException)
-            {
-                return;
-            }
-
-            var path = context.Request.Url!.AbsolutePath;
-            lock (Requests)
-            {
-                Requests.Add($"{context.Request.HttpMethod} {path} {context.Request.Headers["Authorization"]}");
-            }
-
-            var n = Interlocked.Increment(ref _issued);
-            var (status, body) = Answers.TryGetValue(path, out var answer) ? (200, answer) : path switch
-            {
-                "/api/auth/desktop/token" or "/api/auth/desktop/refresh" => (200,
-                    $$"""{"user":{"id":"6a1f3c2e-0d4b-4f7a-9a51-2b8c7d6e5f40","cognitoSub":"sub-1","email":"a@example.com","displayName":"Aoi"},"tokenType":"Bearer","expiresIn":3600,"accessToken":"access-{{n}}","refreshToken":"refresh-{{n}}"}"""),
-                "/api/auth/desktop/logout" => (204, ""),
-                "/api/billing/subscription" => (200,
-                    """{"status":"none","isActive":false,"cancelAtPeriodEnd":false,"canManageBilling":false,"checkoutMode":"start_now"}"""),
-                "/api/observability/crashes" => (202, ""),
-                "/api/voice/voicepackets" => (200,
-                    """[{"id":"5b0e7a52-6a43-4c1e-9a51-0c3f00000001","scope":"PUBLIC","name":"みお (標準)","ttsKind":"mio","createdAt":"2026-01-01T00:00:00Z","updatedAt":"2026-01-01T00:00:00Z"}]"""),
-                _ => (404, ""),
-            };
-            var bytes = Encoding.UTF8.GetBytes(body);
-            context.Response.StatusCode = status;
-            context.Response.ContentType = "application/json";
-            context.Response.ContentLength64 = bytes.Length;
-            await context.Response.OutputStream.WriteAsync(bytes);
-            context.Response.Close();
-        }
+            "/api/auth/desktop/token" or "/api/auth/desktop/refresh" => (200,
+                $$"""{"user":{"id":"6a1f3c2e-0d4b-4f7a-9a51-2b8c7d6e5f40","cognitoSub":"sub-1","email":"a@example.com","displayName":"Aoi"},"tokenType":"Bearer","expiresIn":3600,"accessToken":"access-{{n}}","refreshToken":"refresh-{{n}}"}"""),
+            "/api/auth/desktop/logout" => (204, ""),
+            "/api/billing/subscription" => (200,
+                """{"status":"none","isActive":false,"cancelAtPeriodEnd":false,"canManageBilling":false,"checkoutMode":"start_now"}"""),
+            "/api/observability/crashes" => (202, ""),
+            "/api/voice/voicepackets" => (200,
+                """[{"id":"5b0e7a52-6a43-4c1e-9a51-0c3f00000001","scope":"PUBLIC","name":"みお (標準)","ttsKind":"mio","createdAt":"2026-01-01T00:00:00Z","updatedAt":"2026-01-01T00:00:00Z"}]"""),
+            _ => (404, ""),
+        };
+        return (status, Encoding.UTF8.GetBytes(body), "application/json");
     }
 
-    public void Dispose() => _listener.Close();
+    public void Dispose() => _backend.Dispose();
 }
 
 /// <summary>

@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using Avalonia.Controls.Notifications;
 using Taldevan.Desktop.Features.Auth.Models;
@@ -8,13 +6,17 @@ using Taldevan.Desktop.Features.CodexAgent.Services;
 using Taldevan.Desktop.Features.Shell.Ports;
 using Taldevan.Desktop.Features.Voice.Services;
 using Taldevan.Desktop.Features.Voice.ViewModels;
+using Taldevan.Tests.Clients;
+using Taldevan.Tests.Voice2;
 
 namespace Taldevan.Tests.VoiceMarket;
 
 public sealed class VoicepacketRecordingTests : IDisposable
 {
     private readonly string _root = Path.Combine(Path.GetTempPath(), $"voicemarket-{Guid.NewGuid():N}");
-    private readonly HttpListener _backend = new();
+    private readonly LocalBackend _backend = new(path => path == "/api/voice/tts-kinds"
+        ? (200, Encoding.UTF8.GetBytes("""[{"kind":"mio","display_name":"Mio","is_public":true,"created_at":"2026-01-01T00:00:00Z","updated_at":"2026-01-01T00:00:00Z"}]"""), "application/json")
+        : (404, Encoding.UTF8.GetBytes("{}"), "application/json"));
     private readonly Capture _capture = new();
     private readonly MicrophoneCaptureCoordinator _microphone = new();
     private readonly Validation _validation = new();
@@ -22,24 +24,17 @@ public sealed class VoicepacketRecordingTests : IDisposable
 
     public VoicepacketRecordingTests()
     {
-        var tcp = new TcpListener(IPAddress.Loopback, 0);
-        tcp.Start();
-        var port = ((IPEndPoint)tcp.LocalEndpoint).Port;
-        tcp.Stop();
-        _backend.Prefixes.Add($"http://127.0.0.1:{port}/");
-        _backend.Start();
-        _ = ServeTtsKindsAsync();
         _creation = new VoicepacketCreationViewModel(
-            new DesktopVoicepacketClient(new Uri($"http://127.0.0.1:{port}/")),
+            new DesktopVoicepacketClient(_backend.BaseUri),
             new Auth(), new Inline(), new Notifications(), null!, CancellationToken.None, () => [],
-            null, _capture, new Devices(), _microphone, null,
+            null, _capture, new VadTestTests.FakeAudioDevices(() => [new("default", "既定", IsDefault: true), new("mic-sink", "マイク")]), _microphone, null,
             new VoiceRecordingSessionStore(Path.Combine(_root, "sessions")), () => "mic-sink",
             _validation, new VoiceSourceAcknowledgementSettingsStore(Path.Combine(_root, "ack.json")));
     }
 
     public void Dispose()
     {
-        _backend.Close();
+        _backend.Dispose();
         if (Directory.Exists(_root))
             Directory.Delete(_root, recursive: true);
     }
@@ -95,24 +90,6 @@ public sealed class VoicepacketRecordingTests : IDisposable
         _creation.IsVoiceSourceAcknowledgementChecked = true;
         await _creation.ConfirmVoiceSourceAcknowledgementCommand.ExecuteAsync(null);
         Assert.True(_creation.IsVoicepacketSequentialRecordingVisible);
-    }
-
-    private async Task ServeTtsKindsAsync()
-    {
-        while (_backend.IsListening)
-        {
-            HttpListenerContext context;
-            try { context = await _backend.GetContextAsync(); }
-            catch (Exception) { return; }
-            var found = context.Request.Url!.AbsolutePath == "/api/voice/tts-kinds";
-            var body = Encoding.UTF8.GetBytes(found
-                ? """[{"kind":"mio","display_name":"Mio","is_public":true,"created_at":"2026-01-01T00:00:00Z","updated_at":"2026-01-01T00:00:00Z"}]"""
-                : "{}");
-            context.Response.StatusCode = found ? 200 : 404;
-            context.Response.ContentType = "application/json";
-            await context.Response.OutputStream.WriteAsync(body);
-            context.Response.Close();
-        }
     }
 
     /// <summary>Hands back one take when a recording is finalized, as the VAD does at the end of speech.</summary>
@@ -172,15 +149,6 @@ public sealed class VoicepacketRecordingTests : IDisposable
 
         public Task<AuthSession> GetValidSessionAsync(CancellationToken cancellationToken) => Task.FromResult(new AuthSession(
             new AuthenticatedUser(UserId, "sub", null, null, null, null), "Bearer", "token", "refresh", DateTimeOffset.UtcNow.AddHours(1)));
-    }
-
-    private sealed class Devices : IDesktopAudioDeviceService
-    {
-        public string PreferredPlaybackDeviceName => string.Empty;
-        public IReadOnlyList<MicrophoneDeviceView> GetCaptureDevices() => [new("default", "既定", IsDefault: true), new("mic-sink", "マイク")];
-        public IReadOnlyList<SpeakerDeviceView> GetPlaybackDevices() => [];
-        public void SetPlaybackDevice(string? deviceName, int? deviceNameOrdinal = null) { }
-        public void Dispose() { }
     }
 
     private sealed class Inline : IUiDispatcher
