@@ -1,7 +1,6 @@
-// Stand-in backend: user-data assets (Characters/Services/DesktopCharacterClient.cs) and the plain
-// blob addresses that stand in for presigned storage URLs: an upload target names blobs/{id}, the
-// program PUTs the bytes there without a token, and a read URL is a plain GET of the same address.
-// The blobs are files under the data folder (StubStore.BlobPath).
+// Stand-in backend: user-data assets (Characters/Services/DesktopCharacterClient.cs). An upload
+// target and a read URL name the asset's blob address (ContentBlobs: a plain PUT without a token,
+// then a plain GET); the blobs are files under the data folder (StubStore.BlobPath).
 using Taldevan.Shared.BackendDesktop.Characters;
 
 namespace Taldevan.Stubs.Backend;
@@ -15,37 +14,8 @@ public static class AssetEndpoints
         ["characterMotion"] = 67_108_864L,
     };
 
-    /// <summary>
-    /// The absolute address of a blob on this stand-in, for an upload target (PUT, no token) and
-    /// for a read URL (GET). A blob id is a relative path of plain names, e.g. "motions/{guid}".
-    /// </summary>
-    public static string BlobUrl(HttpRequest request, string blobId)
-        => $"{request.Scheme}://{request.Host}/blobs/{blobId}";
-
     public static void MapAssetEndpoints(this WebApplication app)
     {
-        app.MapPut("blobs/{**blobId}", async (string blobId, HttpRequest request, StubStore store) =>
-        {
-            if (!IsPlainBlobId(blobId))
-            {
-                return Results.BadRequest();
-            }
-
-            var path = store.BlobPath(blobId);
-            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-            await using (var file = File.Create(path))
-            {
-                await request.Body.CopyToAsync(file);
-            }
-
-            return Results.Ok();
-        });
-
-        app.MapGet("blobs/{**blobId}", (string blobId, StubStore store) =>
-            IsPlainBlobId(blobId) && File.Exists(store.BlobPath(blobId))
-                ? Results.File(store.BlobPath(blobId), "application/octet-stream")
-                : Results.NotFound());
-
         app.MapPost("api/user-data/assets/upload-target", (CreateUserDataAssetUploadTargetRequest body, HttpContext context, StubStore store, StubSessions sessions) =>
         {
             if (sessions.UserOf(context) is not { } userId)
@@ -66,7 +36,7 @@ public static class AssetEndpoints
             var assetId = Guid.NewGuid();
             var asset = new StoredAsset(assetId, userId, body.Kind, Path.GetFileName(body.FileName), body.ContentType, body.ContentLength);
             store.Write($"assets/{assetId:D}.json", asset);
-            var url = BlobUrl(context.Request, BlobId(assetId));
+            var url = ContentBlobs.Url(context.Request, BlobId(assetId));
             return Results.Ok(new UserDataAssetUploadTargetResponse(
                 assetId,
                 body.Kind,
@@ -88,7 +58,7 @@ public static class AssetEndpoints
 
             var asset = store.Read<StoredAsset?>($"assets/{assetId:D}.json", () => null);
             return asset is not null && asset.UserId == userId && File.Exists(store.BlobPath(BlobId(assetId)))
-                ? Results.Ok(new UserDataAssetReadUrlResponse(assetId, BlobUrl(context.Request, BlobId(assetId)), DateTimeOffset.UtcNow.AddHours(1)))
+                ? Results.Ok(new UserDataAssetReadUrlResponse(assetId, ContentBlobs.Url(context.Request, BlobId(assetId)), DateTimeOffset.UtcNow.AddHours(1)))
                 : Results.NotFound();
         });
     }
@@ -98,15 +68,12 @@ public static class AssetEndpoints
         => assetId is { } id
            && store.Read<StoredAsset?>($"assets/{id:D}.json", () => null) is { } asset
            && IsPublic(asset.Kind)
-            ? BlobUrl(request, BlobId(id))
+            ? ContentBlobs.Url(request, BlobId(id))
             : null;
 
     private static string BlobId(Guid assetId) => $"assets/{assetId:D}";
 
     private static bool IsPublic(string kind) => string.Equals(kind, "characterPreview", StringComparison.OrdinalIgnoreCase);
-
-    private static bool IsPlainBlobId(string blobId)
-        => blobId.Split('/').All(part => part.Length > 0 && part != "." && part != ".." && !part.Contains('\\'));
 
     private sealed record StoredAsset(Guid AssetId, string UserId, string Kind, string FileName, string ContentType, long ContentLength);
 }

@@ -1,7 +1,7 @@
-// Stand-in backend: the plain blob addresses behind the content areas' upload targets and read
-// URLs (PUT and GET of stub-blobs/{key}, no token, as a storage service's signed URL would be), and
-// the owner id of a signed-in request. Blobs are kept under the data folder; seeded ones are read
-// from the seed folder.
+// Stand-in backend: the plain blob addresses behind every upload target and read URL (PUT and
+// GET of stub-blobs/{key}, no token, as a storage service's signed URL would be), and the owner id
+// of a signed-in request. Blobs are kept under the data folder; seeded ones are read from the seed
+// folder.
 using System.Security.Cryptography;
 using System.Text;
 

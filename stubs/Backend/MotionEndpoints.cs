@@ -16,8 +16,6 @@ public static class MotionEndpoints
 
     public static void MapMotionEndpoints(this WebApplication app)
     {
-        app.MapContentBlobs();
-
         app.MapGet("api/motions", (string? scope, string? motionKey, string? search, string? cursor, int? limit, HttpContext context, StubStore store) =>
         {
             var owner = ContentBlobs.OwnerOf(context);

@@ -24,6 +24,7 @@ app.MapAuthEndpoints();
 app.MapBillingEndpoints();
 app.MapUpdateEndpoints();
 app.MapCharacterEndpoints();
+app.MapContentBlobs();
 app.MapAssetEndpoints();
 app.MapMemoryEndpoints();
 app.MapObservabilityEndpoints();
