@@ -141,7 +141,7 @@ public sealed class VoicepacketRecordingTests : IDisposable
         }
     }
 
-    private sealed class Auth : IVoicepacketAuthService
+    internal sealed class Auth : IVoicepacketAuthService
     {
         private static readonly Guid UserId = Guid.NewGuid();
         public bool IsAuthenticated => true;
@@ -151,7 +151,7 @@ public sealed class VoicepacketRecordingTests : IDisposable
             new AuthenticatedUser(UserId, "sub", null, null, null, null), "Bearer", "token", "refresh", DateTimeOffset.UtcNow.AddHours(1)));
     }
 
-    private sealed class Inline : IUiDispatcher
+    internal sealed class Inline : IUiDispatcher
     {
         public void Dispatch(Action action) => action();
 
@@ -162,7 +162,7 @@ public sealed class VoicepacketRecordingTests : IDisposable
         }
     }
 
-    private sealed class Notifications : IUserNotificationService
+    internal sealed class Notifications : IUserNotificationService
     {
         public void SetStatus(string message) { }
         public void SetStatus(string message, NotificationType type) { }

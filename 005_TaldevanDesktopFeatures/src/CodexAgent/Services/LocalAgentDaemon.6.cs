@@ -126,6 +126,7 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
 
                 await StopVoiceCaptureCoreAsync(
                         CancellationToken.None,
+                        acquireMicrophoneDeviceGate: false,
                         emitSnapshot: false,
                         captureSessionId: null)
                     .ConfigureAwait(false);

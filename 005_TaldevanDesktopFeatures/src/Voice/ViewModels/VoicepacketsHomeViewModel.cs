@@ -127,6 +127,13 @@ public sealed partial class VoicepacketsHomeViewModel : ObservableObject, IDispo
     private bool _isVoicepacketDeleteConfirmOpen;
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(HasVoicepacketDeleteTarget))]
+    [NotifyPropertyChangedFor(nameof(VoicepacketDeleteTargetName))]
+    [NotifyPropertyChangedFor(nameof(IsRecordingSessionDeleteTarget))]
+    [NotifyPropertyChangedFor(nameof(VoicepacketDeleteDialogTitle))]
+    [NotifyPropertyChangedFor(nameof(VoicepacketDeleteDialogMessage))]
+    [NotifyPropertyChangedFor(nameof(VoicepacketDeleteImpactMessage))]
+    [NotifyCanExecuteChangedFor(nameof(DeleteVoicepacketCommand))]
     private VoicepacketCardView? _voicepacketDeleteTarget;
 
     [ObservableProperty]
