@@ -12,7 +12,7 @@ using Taldevan.Tests.Characters4;
 
 namespace Taldevan.Tests.Agent;
 
-public sealed class WorkTurnTests : IAsyncLifetime
+public sealed partial class WorkTurnTests : IAsyncLifetime
 {
     private readonly string _root = Path.Combine(Path.GetTempPath(), "agent-work-" + Guid.NewGuid().ToString("N"));
     private readonly HttpListener _backend = new();

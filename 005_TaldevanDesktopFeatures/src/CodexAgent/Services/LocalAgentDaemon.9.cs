@@ -401,7 +401,8 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
     /// <summary>
     /// The turn runs under its own cancellation, so voice input can talk over the character
     /// (barge-in) and end the reply and its speech without cancelling the caller. An interrupted
-    /// turn ends quietly with the interruption notice.
+    /// turn ends quietly with the interruption notice. The character counts as responding from
+    /// here until the turn ends, however it ends.
     /// </summary>
     private async Task StartCharacterTurnAsync(
         string prompt,
@@ -423,6 +424,8 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
             _characterTurnInterruptionMessage = null;
         }
 
+        _isCharacterResponding = true;
+        EmitSnapshot();
         try
         {
             await StartCharacterTurnCoreAsync(prompt, fallbackTitle, context, turnCancellation.Token, trace, trigger, imageAttachments, sourceMessageId)
@@ -443,6 +446,7 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
                 }
             }
 
+            _isCharacterResponding = false;
             EmitSnapshot();
         }
     }

@@ -10,7 +10,7 @@ public sealed partial class LocalAgentDaemon
     /// released. When relaying is on and the run remembers the chat it came from, the result goes
     /// back to the character as a relay; otherwise null.
     /// </summary>
-    private Task<WorkCompletionRelay?> CompleteWorkTurnCoreAsync(
+    private async Task<WorkCompletionRelay?> CompleteWorkTurnCoreAsync(
         string turnId,
         string status,
         string? errorMessage,
@@ -47,6 +47,12 @@ public sealed partial class LocalAgentDaemon
         if (workerRunId is not null)
         {
             _latestWorkerResult = new AgentWorkerResultView(workerRunId, succeeded);
+            await _chatHistoryStore.UpdateWorkerRunAsync(
+                    workerRunId,
+                    succeeded ? "completed" : interrupted ? "interrupted" : "failed",
+                    _workerDetailText,
+                    cancellationToken)
+                .ConfigureAwait(false);
         }
 
         ResetWorkerProgressAggregation();
@@ -55,7 +61,7 @@ public sealed partial class LocalAgentDaemon
             !_workerOriginContextByRun.TryRemove(workerRunId, out var originContext))
         {
             EmitSnapshot(expectedUserSessionGeneration);
-            return Task.FromResult<WorkCompletionRelay?>(null);
+            return null;
         }
 
         var relayTitle = string.IsNullOrWhiteSpace(title) ? "作業" : title;
@@ -68,13 +74,13 @@ public sealed partial class LocalAgentDaemon
             originContext.Target.ConversationId,
             _conversationTurnIndex);
         EmitSnapshot(expectedUserSessionGeneration);
-        return Task.FromResult<WorkCompletionRelay?>(new WorkCompletionRelay(
+        return new WorkCompletionRelay(
             relayPrompt,
             relayTitle,
             trace,
             originContext,
             workerRunId,
-            finalText));
+            finalText);
     }
 
     /// <summary>
@@ -139,6 +145,20 @@ public sealed partial class LocalAgentDaemon
             startingThreadId = null;
             var workerRunId = CreateId("worker-run");
             _activeWorkerRunId = workerRunId;
+            try
+            {
+                var startedAt = DateTimeOffset.UtcNow;
+                await _chatHistoryStore.AddWorkerRunAsync(
+                        new WorkerRunRecord(workerRunId, context.Target.ConversationId, runtime.ProviderId, turn.SessionId, turn.TurnId, "running", route.Title, startedAt, startedAt),
+                        cancellationToken)
+                    .ConfigureAwait(false);
+            }
+            catch (Exception exception) when (exception is not OperationCanceledException)
+            {
+                HandleWorkerRunRegistrationFailure(turn.TurnId, exception);
+                throw;
+            }
+
             _workerOriginContextByRun[workerRunId] = context;
             _workTitleByTurn[turn.TurnId] = route.Title;
             if (parentObservation is not null)
