@@ -6,9 +6,9 @@ public sealed partial class LocalAgentDaemon
 {
     /// <summary>
     /// Settles the running worker turn: its text, title and observation are taken off the per-turn
-    /// maps, the worker view shows the outcome, and a pending operation waiting for this turn is
-    /// released. When relaying is on and the run remembers the chat it came from, the result goes
-    /// back to the character as a relay; otherwise null.
+    /// maps, the worker view and the run's stored record show the outcome, and a pending operation
+    /// waiting for this turn is released. When relaying is on and the run remembers the chat it
+    /// came from, the result goes back to the character as a relay; otherwise null.
     /// </summary>
     private async Task<WorkCompletionRelay?> CompleteWorkTurnCoreAsync(
         string turnId,
@@ -86,8 +86,8 @@ public sealed partial class LocalAgentDaemon
     /// <summary>
     /// Hands the routed work to the WorkerAI. A running turn takes it as an added instruction when
     /// the runtime can steer; otherwise a turn starts on the conversation's worker thread (resumed,
-    /// or a new thread when there is none or it belongs to another provider). The run remembers the
-    /// chat it came from, so its result is relayed back there.
+    /// or a new thread when there is none or it belongs to another provider). The run is recorded in
+    /// the chat history and remembers the chat it came from, so its result is relayed back there.
     /// </summary>
     private async Task<WorkDispatchResult> DispatchWorkerTurnAsync(
         CharacterRoute route,
