@@ -6,11 +6,11 @@ public sealed partial class LocalAgentDaemon
 {
     /// <summary>
     /// Settles the running worker turn: its text, title and observation are taken off the per-turn
-    /// maps, the worker view shows the outcome, and a pending operation waiting for this turn is
-    /// released. When relaying is on and the run remembers the chat it came from, the result goes
-    /// back to the character as a relay; otherwise null.
+    /// maps, the worker view and the run's stored record show the outcome, and a pending operation
+    /// waiting for this turn is released. When relaying is on and the run remembers the chat it
+    /// came from, the result goes back to the character as a relay; otherwise null.
     /// </summary>
-    private Task<WorkCompletionRelay?> CompleteWorkTurnCoreAsync(
+    private async Task<WorkCompletionRelay?> CompleteWorkTurnCoreAsync(
         string turnId,
         string status,
         string? errorMessage,
@@ -47,6 +47,12 @@ public sealed partial class LocalAgentDaemon
         if (workerRunId is not null)
         {
             _latestWorkerResult = new AgentWorkerResultView(workerRunId, succeeded);
+            await _chatHistoryStore.UpdateWorkerRunAsync(
+                    workerRunId,
+                    succeeded ? "completed" : interrupted ? "interrupted" : "failed",
+                    _workerDetailText,
+                    cancellationToken)
+                .ConfigureAwait(false);
         }
 
         ResetWorkerProgressAggregation();
@@ -55,7 +61,7 @@ public sealed partial class LocalAgentDaemon
             !_workerOriginContextByRun.TryRemove(workerRunId, out var originContext))
         {
             EmitSnapshot(expectedUserSessionGeneration);
-            return Task.FromResult<WorkCompletionRelay?>(null);
+            return null;
         }
 
         var relayTitle = string.IsNullOrWhiteSpace(title) ? "作業" : title;
@@ -68,20 +74,20 @@ public sealed partial class LocalAgentDaemon
             originContext.Target.ConversationId,
             _conversationTurnIndex);
         EmitSnapshot(expectedUserSessionGeneration);
-        return Task.FromResult<WorkCompletionRelay?>(new WorkCompletionRelay(
+        return new WorkCompletionRelay(
             relayPrompt,
             relayTitle,
             trace,
             originContext,
             workerRunId,
-            finalText));
+            finalText);
     }
 
     /// <summary>
     /// Hands the routed work to the WorkerAI. A running turn takes it as an added instruction when
     /// the runtime can steer; otherwise a turn starts on the conversation's worker thread (resumed,
-    /// or a new thread when there is none or it belongs to another provider). The run remembers the
-    /// chat it came from, so its result is relayed back there.
+    /// or a new thread when there is none or it belongs to another provider). The run is recorded in
+    /// the chat history and remembers the chat it came from, so its result is relayed back there.
     /// </summary>
     private async Task<WorkDispatchResult> DispatchWorkerTurnAsync(
         CharacterRoute route,
@@ -139,6 +145,20 @@ public sealed partial class LocalAgentDaemon
             startingThreadId = null;
             var workerRunId = CreateId("worker-run");
             _activeWorkerRunId = workerRunId;
+            try
+            {
+                var startedAt = DateTimeOffset.UtcNow;
+                await _chatHistoryStore.AddWorkerRunAsync(
+                        new WorkerRunRecord(workerRunId, context.Target.ConversationId, runtime.ProviderId, turn.SessionId, turn.TurnId, "running", route.Title, startedAt, startedAt),
+                        cancellationToken)
+                    .ConfigureAwait(false);
+            }
+            catch (Exception exception) when (exception is not OperationCanceledException)
+            {
+                HandleWorkerRunRegistrationFailure(turn.TurnId, exception);
+                throw;
+            }
+
             _workerOriginContextByRun[workerRunId] = context;
             _workTitleByTurn[turn.TurnId] = route.Title;
             if (parentObservation is not null)
