@@ -583,6 +583,7 @@ public sealed partial class BodyMotionOrchestrator
         // during shutdown.
         _renderer.CharacterClicked -= OnCharacterClicked;
         _renderer.PreviewNormalMotionIssuanceReady -= OnPreviewNormalMotionIssuanceReady;
+        _renderer.MotionPlaybackStateChanged -= OnRendererMotionPlaybackStateChanged;
         _rendererMotionPlayer.PlaybackStarted -= OnRendererMotionPlaybackStarted;
         _rendererMotionPlayer.PlaybackTerminated -= OnRendererMotionPlaybackTerminated;
         _lifetimeCancellation.Cancel();

@@ -205,6 +205,12 @@ public sealed partial class BodyMotionOrchestrator
                     // see no transaction and incorrectly resume a temporary/posture.
                     state.ActiveBaseTransaction = transaction;
                     nextBaseFallback = new BaseMotionFallbackContinuation(transaction, nextTier);
+                } else if (ResolveBaseMotionFailureDisposition(failureCategory, failureReason) == BaseMotionFailureDisposition.Cleanup) {
+                    // The renderer canceled the base because a motion issued beside the orchestrator
+                    // (the editor's motion preview) replaced it: no failure, and the base resumes
+                    // when that motion ends (OnRendererMotionPlaybackStateChanged).
+                    ClearBaseTransactionLocked(state, playback.BaseTransaction);
+                    return;
                 }
                 else if (playback.BaseTransaction is { } baseTransaction && IsCurrentBaseIntent(state, baseTransaction.Intent)) {
                     state.ActiveBaseTransaction = baseTransaction;
@@ -275,6 +281,31 @@ public sealed partial class BodyMotionOrchestrator
         }
 
         TriggerClickReaction(target);
+    }
+
+    /// <summary>
+    /// A motion that the orchestrator did not issue ended while the target has no playback of its
+    /// own (it replaced the base): the base resumes.
+    /// </summary>
+    private void OnRendererMotionPlaybackStateChanged(MotionPlaybackStateEvent stateEvent)
+    {
+        if (stateEvent.State is not (MotionPlaybackState.Completed or MotionPlaybackState.Failed)
+            || !Enum.TryParse<CharacterRendererTarget>(stateEvent.Target, ignoreCase: true, out var target)
+            || !_states.ContainsKey(target)) {
+            return;
+        }
+
+        long generation;
+        lock (_gate) {
+            var state = GetState(target);
+            if (!state.IsActive || state.CurrentPlayback is not null || state.ActiveBaseTransaction is not null) {
+                return;
+            }
+
+            generation = state.Generation;
+        }
+
+        StartTracked(() => ResumeDesiredPostureOrBaseAsync(target, generation));
     }
 
     private void OnPreviewNormalMotionIssuanceReady(RendererNormalMotionIssuanceToken readyIssuance)

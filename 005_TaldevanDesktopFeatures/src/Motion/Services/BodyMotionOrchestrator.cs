@@ -111,6 +111,7 @@ public sealed partial class BodyMotionOrchestrator : IDisposable, IAsyncDisposab
         }
         _renderer.CharacterClicked += OnCharacterClicked;
         _renderer.PreviewNormalMotionIssuanceReady += OnPreviewNormalMotionIssuanceReady;
+        _renderer.MotionPlaybackStateChanged += OnRendererMotionPlaybackStateChanged;
         _rendererMotionPlayer.PlaybackStarted += OnRendererMotionPlaybackStarted;
         _rendererMotionPlayer.PlaybackTerminated += OnRendererMotionPlaybackTerminated;
         _specialWaitingTimer = new Timer(OnSpecialWaitingTimer, null, TimeSpan.FromSeconds(5), TimeSpan.FromSeconds(5));
