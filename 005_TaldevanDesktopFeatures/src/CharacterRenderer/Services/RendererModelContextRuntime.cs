@@ -543,7 +543,8 @@ public sealed class RendererModelContextRuntime : IRendererModelContextRuntime
         _failedSourceActivationProofs.Remove(target);
         _currentSourceActivations.Remove(target);
         _currentTerminalCorrelations.Remove(target);
-        _modelRecoveries.Remove(target);
+        // A pending model recovery is kept: its barrier stays open in the sink for the same owner
+        // and endpoint, and the next load under them takes it over.
         return coordinator.ClearActiveOwnerState(ownerLease.Generation.Value);
     }
 
