@@ -39,5 +39,7 @@ public sealed partial class WorkTurnTests
         var rows = WorkChatViewModel.BuildWorkerPanelMessages(workspace, string.Empty).Select(row => row.Text).ToArray();
         Assert.Contains("メモ" + Environment.NewLine + "完了", rows);
         Assert.Contains(rows, text => text.Contains("work-note-1.md に書き込みました"));
+        Assert.Equal(workspace.WorkerRuns.Single().WorkerThreadId, workspace.SelectedConversation!.WorkerThreadId);
+        Assert.Equal(workspace.SelectedConversation.WorkerThreadId, _snapshot!.WorkChat.Workspace.SelectedConversation!.WorkerThreadId);
     }
 }

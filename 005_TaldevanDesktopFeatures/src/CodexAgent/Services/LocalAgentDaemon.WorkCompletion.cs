@@ -152,6 +152,8 @@ public sealed partial class LocalAgentDaemon
                         new WorkerRunRecord(workerRunId, context.Target.ConversationId, runtime.ProviderId, turn.SessionId, turn.TurnId, "running", route.Title, startedAt, startedAt),
                         cancellationToken)
                     .ConfigureAwait(false);
+                if (CanApplyWorkChatCompletion(context))
+                    await RefreshWorkChatSnapshotAsync(cancellationToken).ConfigureAwait(false);
             }
             catch (Exception exception) when (exception is not OperationCanceledException)
             {
