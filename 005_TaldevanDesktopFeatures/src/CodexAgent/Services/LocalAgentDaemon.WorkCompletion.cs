@@ -153,7 +153,9 @@ public sealed partial class LocalAgentDaemon
                         cancellationToken)
                     .ConfigureAwait(false);
                 if (CanApplyWorkChatCompletion(context))
+                {
                     await RefreshWorkChatSnapshotAsync(cancellationToken).ConfigureAwait(false);
+                }
             }
             catch (Exception exception) when (exception is not OperationCanceledException)
             {
