@@ -402,7 +402,7 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
     /// The turn runs under its own cancellation, so voice input can talk over the character
     /// (barge-in) and end the reply and its speech without cancelling the caller. An interrupted
     /// turn ends quietly with the interruption notice. The character counts as responding from
-    /// here until the turn ends, however it ends.
+    /// here until the turn ends, however it ends, unless a newer turn has taken over.
     /// </summary>
     private async Task StartCharacterTurnAsync(
         string prompt,
@@ -443,10 +443,10 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
                 if (ReferenceEquals(_characterTurnCancellation, turnCancellation))
                 {
                     _characterTurnCancellation = null;
+                    _isCharacterResponding = false;
                 }
             }
 
-            _isCharacterResponding = false;
             EmitSnapshot();
         }
     }
