@@ -11,7 +11,7 @@ public sealed class StableConvergenceBehindActivationTests
     private const CharacterRendererTarget Preview = CharacterRendererTarget.Preview;
 
     /// <summary>The window side: every convergence asked for settles standing at once.</summary>
-    private sealed class StandingSink : IStableConvergenceSink
+    internal sealed class StandingSink : IStableConvergenceSink
     {
         public BodyMotionOrchestrator? Body { get; set; }
 

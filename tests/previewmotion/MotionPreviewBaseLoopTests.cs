@@ -5,23 +5,13 @@ using Taldevan.Desktop.Features.CodexAgent.Models;
 using Taldevan.Desktop.Features.Motion.Models;
 using Taldevan.Desktop.Features.Motion.Services;
 using Taldevan.Desktop.Features.Shell.WindowOrchestration.Docking;
+using Taldevan.Tests.Desktop2;
 
 namespace Taldevan.Tests.PreviewMotion;
 
 public sealed class MotionPreviewBaseLoopTests
 {
     private const CharacterRendererTarget Preview = CharacterRendererTarget.Preview;
-
-    /// <summary>The window side: every convergence asked for settles standing at once.</summary>
-    private sealed class StandingSink : IStableConvergenceSink
-    {
-        public BodyMotionOrchestrator? Body { get; set; }
-
-        public bool RequestConvergence(StableConvergenceRequest request) =>
-            Body!.CompleteStableConvergence(request.Target, request.Key!.Value, new StableStandingPlan());
-
-        public bool RequestStandingRecovery(StableStandingRecoveryRequest request) => false;
-    }
 
     [Fact]
     public async Task CalibrationStarts_AfterAMotionPreviewThatReplacedTheBaseHasEnded()
@@ -52,7 +42,7 @@ public sealed class MotionPreviewBaseLoopTests
             new MotionAssetRef("catalog", Path: "motions/standing/base/waiting/m1.vrma", MotionId: Guid.NewGuid()));
         var playback = new MotionPlaybackController(new MotionPlaybackService(session), new MotionAssetCatalog(folder));
         playback.SetCharacterMotionSource(Preview, new CharacterMotionSourceView("c1", folder, [assignment]));
-        var sink = new StandingSink();
+        var sink = new StableConvergenceBehindActivationTests.StandingSink();
         await using var orchestrator = new BodyMotionOrchestrator(session, playback,
             new RendererMotionPlayer(session, playback.PlaybackTransport), new SystemMotionWatchdogScheduler(), sink);
         sink.Body = orchestrator;
