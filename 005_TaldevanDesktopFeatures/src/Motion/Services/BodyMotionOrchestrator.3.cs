@@ -448,10 +448,11 @@ public sealed partial class BodyMotionOrchestrator : IDisposable, IAsyncDisposab
 
             // 成功或已處理的寫入清除門，但保留 token 所綁定的代次與 lease。
             state.ActivePreviewCalibrationOverride = null;
-            // Reasons that do not need recovery just clear the override, leaving the displayed
-            // motion as it is.
+            // Reasons that do not need recovery clear the override and let the deferral lift at the
+            // restored preview's next readiness, which resumes the base that calibration replaced.
             if (!RequiresNormalMotionRecovery(reason))
             {
+                state.IsMotionIssuanceResumeReady = true;
                 return PreviewCalibrationOverrideCompletionOutcome.CompletedWithoutRecovery;
             }
 
