@@ -281,9 +281,10 @@ public sealed partial class CharacterRendererSession : IAsyncDisposable, IRender
     }
 
     /// <summary>
-    /// This accepts a frame receipt at most once. Clearing the frame expectation under the same
-    /// lock means a duplicate receipt fails the expectation check on its next call and returns
-    /// false.
+    /// This accepts a frame receipt at most once. Clearing the expected issuance and playback under
+    /// the same lock means a duplicate receipt fails the expectation check on its next call and
+    /// returns false; the presentation stays expected, so the next fenced playback's frame (a new
+    /// issuance, as after a calibration) is accepted too.
     /// </summary>
     public bool TryAcceptPreviewFramePresentedReceipt(
         PreviewFramePresentedEvent presented)
@@ -321,7 +322,8 @@ public sealed partial class CharacterRendererSession : IAsyncDisposable, IRender
                 command,
                 NormalMotionIssuanceToken:
                     correlation.NormalMotionIssuanceToken));
-            endpoint.ClearPreviewFrameExpectation();
+            endpoint.PreviewFrameExpectationIssuance = null;
+            endpoint.ExpectedPreviewFramePlaybackId = null;
             // Whether to flush is decided inside the lock, but the queued event and the flush run
             // after it is released, so handlers and sends never execute while _gate is held.
             shouldFlush = endpoint.CanSend;
