@@ -8,12 +8,12 @@ using Taldevan.Tests.Desktop2;
 
 namespace Taldevan.Tests.Calib28;
 
-public sealed class CalibrationCancelBaseLoopTests
+public sealed class SecondCalibrationAfterCancelTests
 {
     private const CharacterRendererTarget Preview = CharacterRendererTarget.Preview;
 
     [Fact]
-    public async Task BasePlaysAgain_AfterACalibrationOverrideIsCancelled()
+    public async Task SecondCalibrationStarts_WithTheIssuanceOfTheFrameShownAfterACancel()
     {
         var session = new CharacterRendererSession();
         session.SetAssetServerBaseUriForTesting(new Uri("http://127.0.0.1:1/"));
@@ -24,16 +24,25 @@ public sealed class CalibrationCancelBaseLoopTests
         var proof = new RendererResidentContextProof(lease.Generation.Value, endpoint.Value, identity, 0, 0);
         session.RegisterPreviewResidentContextExpectation(lease, endpoint, identity);
         session.RestorePreviewNormal(lease, proof);
-        var played = new List<string>();
+        Assert.True(session.QueuePreparePreviewPresentation(lease, "p1"));
+        var played = new List<(string Id, string Revision)>();
         session.SetRendererDispatchForTesting(Preview, json =>
         {
             using var command = JsonDocument.Parse(json);
-            if (command.RootElement.GetProperty("type").GetString() == "playMotion")
+            var root = command.RootElement;
+            if (root.GetProperty("type").GetString() == "playMotion")
             {
-                lock (played) played.Add(command.RootElement.GetProperty("playbackId").GetString()!);
+                lock (played) played.Add((root.GetProperty("playbackId").GetString()!,
+                    root.GetProperty("normalMotionIssuanceRevision").GetString()!));
             }
             return Task.FromResult(true);
         });
+        // The editor keeps the issuance of the last frame receipt the session accepts.
+        RendererNormalMotionIssuanceToken? shown = null;
+        session.PreviewFramePresented += presented =>
+        {
+            if (session.TryAcceptPreviewFramePresentedReceipt(presented)) shown = presented.Correlation.NormalMotionIssuanceToken;
+        };
         var folder = Directory.CreateTempSubdirectory("calib28-").FullName;
         var motion = Path.Combine(folder, "motions", "standing", "base", "waiting", "m1.vrma");
         Directory.CreateDirectory(Path.GetDirectoryName(motion)!);
@@ -48,7 +57,9 @@ public sealed class CalibrationCancelBaseLoopTests
         sink.Body = orchestrator;
         void Report(string playbackId, string state) => session.HandleRendererEventForTesting(Preview,
             $$"""{"type":"motionPlaybackState","requestId":"{{playbackId}}","state":"{{state}}"}""");
-        async Task<string> NextPlayedAsync(int count)
+        void Present((string Id, string Revision) motion) => session.HandleRendererEventForTesting(Preview,
+            $$"""{"type":"previewFramePresented","presentationId":"p1","playbackId":"{{motion.Id}}","normalMotionIssuanceRevision":"{{motion.Revision}}","rendererEndpointToken":"{{session.GetRendererEndpointEventTokenForTesting(Preview)}}"}""");
+        async Task<(string Id, string Revision)> NextPlayedAsync(int count)
         {
             for (var i = 0; i < 100; i++, await Task.Delay(50))
             {
@@ -61,23 +72,23 @@ public sealed class CalibrationCancelBaseLoopTests
         var activation = new RendererMotionSourceActivationId(Guid.NewGuid());
         orchestrator.BeginMotionSourceActivation(Preview, activation, RendererMotionSourceActivationKind.MotionMapOnly, lease);
         orchestrator.CompleteMotionSourceActivation(Preview, activation, null);
-        Report(await NextPlayedAsync(1), "playing");
-        Report(played[0], "completed");
+        Report((await NextPlayedAsync(1)).Id, "playing");
+        Report(played[0].Id, "completed");
         var baseSegment = await NextPlayedAsync(2);
-        Report(baseSegment, "playing");
-        Assert.True(session.TryCaptureNormalMotionIssuance(lease, out var issuance));
+        Report(baseSegment.Id, "playing");
+        Present(baseSegment);
 
-        // The editor's 接地調整 hands the preview over to calibration, then キャンセル restores it.
-        Assert.True(orchestrator.TryBeginPreviewCalibrationOverride(issuance, out var token));
-        Assert.True(session.QueueCancelMotionPlayback(lease));
-        Report(baseSegment, "canceled");
-        Assert.Equal(PreviewCalibrationOverrideCompletionOutcome.CompletedWithoutRecovery,
-            orchestrator.CompletePreviewCalibrationOverride(token, PreviewCalibrationOverrideCompletionReason.Cancel));
+        // 接地調整 as the editor starts it, then キャンセル as the editor completes it.
+        Assert.True(orchestrator.TryBeginPreviewCalibrationOverride(shown!.Value, out var calibration));
+        Assert.Equal(RendererOwnerMutationOutcome.Applied, session.BeginPreviewCalibration(lease, proof, shown.Value));
+        Report(baseSegment.Id, "canceled");
+        orchestrator.CompletePreviewCalibrationOverride(calibration, PreviewCalibrationOverrideCompletionReason.Cancel);
         session.RestorePreviewNormalPendingModelContext(lease);
         session.MarkPreviewReady(lease, proof);
+        var resumed = await NextPlayedAsync(3);
+        Report(resumed.Id, "playing");
+        Present(resumed);
 
-        Report(await NextPlayedAsync(3), "playing");
-        Assert.True(session.TryCaptureNormalMotionIssuance(lease, out var restored));
-        Assert.True(orchestrator.TryBeginPreviewCalibrationOverride(restored, out _));
+        Assert.True(orchestrator.TryBeginPreviewCalibrationOverride(shown.Value, out _));
     }
 }
