@@ -300,7 +300,7 @@ public static class CerebrasCharacterModelCatalog
         // "none" and "minimal" are raised to "low", and any unrecognized value becomes "medium".
         return normalized switch
         {
-            null or "" => null!,
+            null or "" => GptOss120B.DefaultEffort,
             "none" or "minimal" or "low" => "low",
             "medium" => "medium",
             "high" or "xhigh" => "high",
