@@ -369,9 +369,17 @@ public sealed partial class PremiumGateViewModel : ObservableObject, IPremiumGat
             startInfo.ArgumentList.Add(url);
         }
 
-        // Start can return null without throwing, and this turns that case into an error.
-        using var process = Process.Start(startInfo)
-            ?? throw new InvalidOperationException("ブラウザを起動できませんでした。");
+        // Start can return null without throwing. With shell execute this means a running process
+        // took the URL; otherwise this turns that case into an error.
+        using var process = Process.Start(startInfo);
+        if (process is null)
+        {
+            if (startInfo.UseShellExecute)
+            {
+                return;
+            }
+            throw new InvalidOperationException("ブラウザを起動できませんでした。");
+        }
         // The exit code is checked only for the open and xdg-open commands. If a command is still
         // running after 5 seconds, it counts as success.
         if (!startInfo.UseShellExecute
