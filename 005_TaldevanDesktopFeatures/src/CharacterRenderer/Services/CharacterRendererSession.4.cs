@@ -284,7 +284,7 @@ public sealed partial class CharacterRendererSession : IAsyncDisposable, IRender
         {
             // The probe is abandoned if the document has changed since scheduling or if the
             // lifecycle refuses a new probe for this stamp.
-            if (endpoint.DocumentEndpoint != endpointStamp
+            if ((endpoint.DocumentEndpoint ?? endpoint.Lifecycle.CurrentEndpoint) != endpointStamp
                 || endpoint.WebView is null
                 || !endpoint.Lifecycle.TryBeginBridgeProbe(endpointStamp, out probe))
             {
