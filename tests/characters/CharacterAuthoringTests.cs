@@ -110,6 +110,8 @@ public sealed class CharacterAuthoringTests : IDisposable
 
         await store.CompleteAsync(scope, "someone-else", Guid.NewGuid(), CancellationToken.None);
         Assert.NotNull(await store.LoadAsync(scope, CancellationToken.None));
+        await store.CompleteAsync(scope, null, Guid.NewGuid(), CancellationToken.None);
+        Assert.NotNull(await store.LoadAsync(scope, CancellationToken.None));
         await store.CompleteAsync(scope, null, operation, CancellationToken.None);
         Assert.Null(await store.LoadAsync(scope, CancellationToken.None));
         await Assert.ThrowsAsync<ArgumentException>(() => store.LoadAsync("../x", CancellationToken.None));

@@ -136,7 +136,7 @@ public sealed class CharacterRecoveryStore
             // Deletes only when the backup belongs to this character or create operation;
             // otherwise another draft's backup is kept.
             if (snapshot is null ||
-                (snapshot.Draft.CharacterId != characterId &&
+                ((string.IsNullOrWhiteSpace(characterId) || snapshot.Draft.CharacterId != characterId) &&
                  (operationId is null || snapshot.Draft.CreateOperationId != operationId)))
                 return;
             // Removes the whole scope, including older checkpoint directories and copied files.
