@@ -460,8 +460,9 @@ public sealed partial class MotionSetApplyDialogViewModel : ObservableObject, ID
 
     /// <summary>
     /// Updates the visible list in place rather than rebuilding it. First it removes filtered-out
-    /// items, then it inserts or moves the rest into order. Item instances survive, so their loaded
-    /// details and IsSelected state stay, and the list is not reset. An empty or whitespace search
+    /// items, then it inserts or moves the rest into order. Item instances from the same load survive,
+    /// so their loaded details and IsSelected state stay, and the list is not reset. Items from an
+    /// earlier load are replaced by the new instances. An empty or whitespace search
     /// shows every set.
     /// </summary>
     private void SyncVisibleSets()
@@ -470,11 +471,11 @@ public sealed partial class MotionSetApplyDialogViewModel : ObservableObject, ID
         var filtered = string.IsNullOrWhiteSpace(search)
             ? _allSets
             : _allSets.Where(item => item.Set.Name.Contains(search, StringComparison.OrdinalIgnoreCase)).ToArray();
-        var desiredIds = filtered.Select(item => item.Set.Id).ToHashSet();
+        var desiredItems = new HashSet<MotionSetListItemView>(filtered, ReferenceEqualityComparer.Instance);
 
         for (var index = _sets.Count - 1; index >= 0; index--)
         {
-            if (!desiredIds.Contains(_sets[index].Set.Id))
+            if (!desiredItems.Contains(_sets[index]))
             {
                 _sets.RemoveAt(index);
             }
