@@ -29,7 +29,7 @@ public partial class CharacterEditorDetailsView : UserControl
             }
 
             // The "active" class toggles with the option's IsActive value.
-            button.BindClass("active", new Binding(nameof(IsActiveProperty)), null);
+            button.BindClass("active", new Binding(IsActiveProperty), null);
 
             // The button's DataContext is the option item, so the command is found on the nearest
             // enclosing UserControl's DataContext by walking the logical tree.
