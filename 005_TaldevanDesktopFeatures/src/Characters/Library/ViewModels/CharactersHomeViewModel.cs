@@ -137,7 +137,8 @@ public sealed partial class CharactersHomeViewModel : ObservableObject
             }
 
             // There are two keys. The tile key covers text and order, and the image key covers
-            // only the preview paths. A change to one starts only the matching sync.
+            // only the preview paths. A change to one starts only the matching sync, except that an
+            // image load still running is started again for the new snapshot.
             characterSnapshotChanged = !string.Equals(
                 _characterTileSnapshotKey,
                 characterSnapshotKey,
@@ -151,6 +152,7 @@ public sealed partial class CharactersHomeViewModel : ObservableObject
                 return;
             }
 
+            imageSnapshotChanged |= !_pendingCharacterTileImageSyncTask.IsCompleted;
             _characterTileSnapshotKey = characterSnapshotKey;
             _characterTileImageSnapshotKey = imageSnapshotKey;
             // Incremented under the lock, so every dispatched sync carries a version. Any work
@@ -269,7 +271,9 @@ public sealed partial class CharactersHomeViewModel : ObservableObject
             return;
         }
 
-        await EditCharacterAsync(character).ConfigureAwait(false);
+        var editTask = Task.CompletedTask;
+        await _dispatcher.DispatchAsync(() => editTask = EditCharacterAsync(character)).ConfigureAwait(false);
+        await editTask.ConfigureAwait(false);
     }
 
     public async Task<bool> ShowDeleteConfirmationAsync(string characterName)
