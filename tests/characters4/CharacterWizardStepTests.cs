@@ -13,6 +13,7 @@ public sealed class CharacterWizardStepTests : IDisposable
 {
     private readonly string _root = Path.Combine(Path.GetTempPath(), "wizard4-tests-" + Guid.NewGuid().ToString("N"));
     private readonly Notifications _notifications = new();
+    private readonly SignedOut _auth = new();
     private readonly CharacterWizardViewModel _wizard;
 
     public CharacterWizardStepTests()
@@ -35,7 +36,7 @@ public sealed class CharacterWizardStepTests : IDisposable
             null!,
             null!,
             new DesktopVoicepacketClient(backend),
-            new SignedOut(),
+            _auth,
             new DesktopMotionCatalogClient(backend),
             null!,
             null!,
@@ -103,13 +104,28 @@ public sealed class CharacterWizardStepTests : IDisposable
         Assert.True(_wizard.CompleteCharacterWizardCommand.CanExecute(null));
     }
 
+    [Fact]
+    public async Task Wizard_birth_save_cut_short_by_a_timeout_fails_so_it_can_be_retried()
+    {
+        var vrm = Path.Combine(_root, "yuu.vrm");
+        File.WriteAllBytes(vrm, [0]);
+        _wizard.SetCharacterWizardVrmPath(vrm);
+        _auth.Error = new TaskCanceledException();
+
+        await _wizard.RetrySaveCharacterWizardBirthCommand.ExecuteAsync(null);
+
+        Assert.Equal(CharacterWizardBirthSaveState.Failed, _wizard.CharacterWizardBirthSaveState);
+    }
+
     private sealed class SignedOut : IVoicepacketAuthService
     {
         public bool IsAuthenticated => false;
 
         public Guid? CurrentUserId => null;
 
+        public Exception Error { get; set; } = new InvalidOperationException("ログインしていません。");
+
         public Task<Taldevan.Desktop.Features.Auth.Models.AuthSession> GetValidSessionAsync(CancellationToken cancellationToken) =>
-            throw new InvalidOperationException("ログインしていません。");
+            throw Error;
     }
 }

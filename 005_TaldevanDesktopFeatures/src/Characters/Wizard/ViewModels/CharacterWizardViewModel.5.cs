@@ -290,7 +290,7 @@ public sealed partial class CharacterWizardViewModel : ObservableObject, IDispos
             // or its finally.
             _ = PlayCharacterWizardBirthGreetingAsync();
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (_shutdownToken.IsCancellationRequested)
         {
             RaiseCharacterCreationSaveCompleted(CharacterCreationSaveResult.Interrupted);
         }
