@@ -216,8 +216,10 @@ public sealed partial class CodexAppServerClient : IAsyncDisposable {
         }
 
         // Decoding each 64 KiB frame on its own can split a multi-byte UTF-8 character across
-        // reads.
+        // reads, so a stateful decoder carries partial characters over to the next read.
         var buffer = new byte[64 * 1024];
+        var chars = new char[Encoding.UTF8.GetMaxCharCount(buffer.Length)];
+        var decoder = Encoding.UTF8.GetDecoder();
         var builder = new StringBuilder();
 
         try {
@@ -233,7 +235,8 @@ public sealed partial class CodexAppServerClient : IAsyncDisposable {
                         return;
                     }
 
-                    builder.Append(Encoding.UTF8.GetString(buffer, 0, result.Count));
+                    var charCount = decoder.GetChars(buffer, 0, result.Count, chars, 0, result.EndOfMessage);
+                    builder.Append(chars, 0, charCount);
                 } while (!result.EndOfMessage);
 
                 HandleMessage(builder.ToString());
