@@ -471,7 +471,7 @@ public sealed class CodexProcessManager : IAsyncDisposable
                 RedirectStandardInput = string.Equals(endpoint, "stdio://", StringComparison.OrdinalIgnoreCase),
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
-                StandardInputEncoding = new UTF8Encoding(false),
+                StandardInputEncoding = string.Equals(endpoint, "stdio://", StringComparison.OrdinalIgnoreCase) ? new UTF8Encoding(false) : null,
                 StandardOutputEncoding = new UTF8Encoding(false),
                 StandardErrorEncoding = new UTF8Encoding(false)
             }
@@ -483,7 +483,7 @@ public sealed class CodexProcessManager : IAsyncDisposable
                 RedirectStandardInput = string.Equals(endpoint, "stdio://", StringComparison.OrdinalIgnoreCase),
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
-                StandardInputEncoding = new UTF8Encoding(false),
+                StandardInputEncoding = string.Equals(endpoint, "stdio://", StringComparison.OrdinalIgnoreCase) ? new UTF8Encoding(false) : null,
                 StandardOutputEncoding = new UTF8Encoding(false),
                 StandardErrorEncoding = new UTF8Encoding(false)
             };
