@@ -81,6 +81,23 @@ public sealed class CodexWorkerHarnessTests : IAsyncDisposable
     }
 
     [Fact]
+    public async Task ResumeSession_LeavesTheDefaultModelAndTierToTheServer()
+    {
+        var harness = new CodexWorkerHarness(_client);
+
+        var resume = harness.ResumeSessionAsync(
+            new WorkerSessionResumeRequest("thread-3", "/work", LocalAgentDefaults.DefaultWorkModel, "be brief"),
+            CancellationToken.None);
+        var request = await ReadRequestAsync();
+        await ReplyAsync(request, "\"result\":{\"thread\":{\"id\":\"thread-3\"}}");
+
+        Assert.Equal("thread-3", (await resume).ThreadId);
+        Assert.Equal("thread/resume", (string?)request["method"]);
+        Assert.Null(request["params"]!["model"]);
+        Assert.Null(request["params"]!["serviceTier"]);
+    }
+
+    [Fact]
     public async Task Client_FailsPendingRequestsWhenTheServerCloses()
     {
         var pending = _client.ThreadReadAsync(new { threadId = "t" }, CancellationToken.None);

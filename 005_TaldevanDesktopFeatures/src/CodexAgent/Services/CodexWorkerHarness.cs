@@ -133,8 +133,8 @@ public sealed class CodexWorkerHarness : IWorkerHarness
         JsonElement response;
         try
         {
-            // Unlike start and fork, resume passes model and service tier through as given,
-            // without mapping "default" or "standard" to null.
+            // Like start and fork, resume maps a "default" model and a "default" or "standard"
+            // service tier to null.
             response = await _client.ThreadResumeAsync(
                 new
                 {
@@ -143,9 +143,9 @@ public sealed class CodexWorkerHarness : IWorkerHarness
                     approvalPolicy = executionPolicy.ApprovalPolicy,
                     approvalsReviewer = "user",
                     sandbox = executionPolicy.Sandbox,
-                    model = request.Model.Model,
+                    model = ResolveModel(request.Model),
                     modelProvider = (string?)null,
-                    serviceTier = request.Model.ServiceTier,
+                    serviceTier = ResolveServiceTier(request.Model),
                     config = (object?)null,
                     baseInstructions = (string?)null,
                     developerInstructions = request.DeveloperInstructions,
