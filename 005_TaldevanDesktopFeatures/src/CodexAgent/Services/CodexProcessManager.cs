@@ -53,9 +53,9 @@ public sealed class CodexProcessManager : IAsyncDisposable
         {
             ThrowIfDisposeRequested();
             // The linked token cancels the startup steps when the caller cancels or dispose
-            // starts, while log pumping gets only the caller's token so dispose alone does not end
+            // starts, while log pumping gets no token so neither the caller nor dispose alone ends
             // the log readers.
-            return await StartCoreAsync(linkedCancellation.Token, cancellationToken).ConfigureAwait(false);
+            return await StartCoreAsync(linkedCancellation.Token, CancellationToken.None).ConfigureAwait(false);
         }
         catch (OperationCanceledException) when (IsDisposeRequested)
         {

@@ -58,10 +58,10 @@ public sealed class CopilotProcessManager : IAsyncDisposable
         try
         {
             ThrowIfDisposeRequested();
-            // The linked token aborts startup, but the stderr pump gets only the caller's token,
-            // so the pump is not cut short just because the linked source is disposed when this
-            // method returns.
-            return StartCore(linkedCancellation.Token, cancellationToken);
+            // The linked token aborts startup, but the stderr pump gets only the dispose token,
+            // so the pump is not cut short by the caller's token or because the linked source is
+            // disposed when this method returns.
+            return StartCore(linkedCancellation.Token, _disposeCancellation.Token);
         }
         catch (OperationCanceledException) when (IsDisposeRequested)
         {

@@ -59,7 +59,7 @@ public sealed class OpenCodeProcessManager : IAsyncDisposable
         try
         {
             ThrowIfDisposeRequested();
-            return StartCore(linkedCancellation.Token, cancellationToken);
+            return StartCore(linkedCancellation.Token, CancellationToken.None);
         }
         catch (OperationCanceledException) when (IsDisposeRequested)
         {
@@ -186,8 +186,8 @@ public sealed class OpenCodeProcessManager : IAsyncDisposable
         try
         {
             // Continuously reading stderr keeps the child from blocking on a full error pipe. The
-            // log loop uses the caller's own token rather than the linked one, so disposal stops
-            // it through stream closure instead of cancellation.
+            // log loop gets no token, so neither the caller's token nor disposal cancels it;
+            // disposal stops it through stream closure.
             _ = PumpLogAsync(errorStream!, logCancellationToken);
             // Stop or Dispose may run on another thread between publishing _process and this
             // point. Verifying identity here avoids handing out a connection to a process that has
