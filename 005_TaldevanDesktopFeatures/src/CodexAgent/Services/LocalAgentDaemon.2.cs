@@ -87,11 +87,12 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
     {
         lock (_userSessionLock)
         {
-            // Only an Active session with the same generation publishes. A caller from an older or
-            // stopping session is ignored.
+            // Only a Starting or Active session with the same generation publishes. A caller from
+            // an older or stopping session is ignored.
             if (
                 _userSessionGeneration != expectedGeneration
-                || _userSessionState != UserSessionState.Active
+                || (_userSessionState != UserSessionState.Active
+                    && _userSessionState != UserSessionState.Starting)
             )
             {
                 return;
