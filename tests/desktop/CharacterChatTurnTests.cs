@@ -50,7 +50,8 @@ public sealed class CharacterChatTurnTests
         CharacterRendererSession? renderer = null,
         IDesktopSpeechPlaybackService? playback = null,
         IDesktopAudioDeviceService? audioDevices = null,
-        IDesktopVoiceCaptureService? capture = null)
+        IDesktopVoiceCaptureService? capture = null,
+        MicrophoneCaptureCoordinator? microphone = null)
         => new(
             renderer ?? new CharacterRendererSession(),
             settingsStore: new AgentSettingsStore(Path.Combine(directory.Path, "agent-settings.json")),
@@ -62,7 +63,8 @@ public sealed class CharacterChatTurnTests
             voiceCaptureService: capture ?? new UnavailableDesktopVoiceCaptureService(),
             speechPlaybackService: playback ?? new UnavailableDesktopSpeechPlaybackService(),
             llmChatClient: new DesktopLlmChatClient(backend.BaseUri),
-            backendAccessTokenProvider: _ => Task.FromResult<string?>("token-1"));
+            backendAccessTokenProvider: _ => Task.FromResult<string?>("token-1"),
+            microphoneCaptureCoordinator: microphone);
 }
 
 /// <summary>

@@ -29,4 +29,32 @@ public sealed class PushToTalkAudioDeviceTests
 
         Assert.Equal(["mic-sink"], last!.Microphones.Select(microphone => microphone.DeviceId));
     }
+
+    [Fact]
+    public async Task A_press_dropped_by_a_mode_switch_frees_the_microphone()
+    {
+        using var backend = new LocalBackend(200, "{}");
+        using var directory = new TemporaryDirectory();
+        var microphone = new MicrophoneCaptureCoordinator();
+        LocalAgentDaemon? agent = null;
+        var switchModeOnRefresh = false;
+        var microphones = new VadTestTests.FakeAudioDevices(() =>
+        {
+            // The user switches away from push-to-talk while the press is still starting.
+            if (switchModeOnRefresh)
+                agent!.SetPushToTalkModeEnabled(false);
+            return [new("mic-sink", "マイク", IsDefault: true)];
+        });
+        await using var daemon = CharacterChatTurnTests.CreateDaemon(
+            backend, directory, new CharacterChatHistoryStore(Path.Combine(directory.Path, "history.db")), audioDevices: microphones, microphone: microphone);
+        agent = daemon;
+        await daemon.StartUserSessionAsync(CancellationToken.None);
+        daemon.SetPushToTalkModeEnabled(true);
+        await daemon.EnterPushToTalkModeAsync(() => true).WaitAsync(TimeSpan.FromSeconds(10));
+
+        switchModeOnRefresh = true;
+        Assert.False(await daemon.BeginPushToTalkAsync().WaitAsync(TimeSpan.FromSeconds(10)));
+
+        Assert.Null(microphone.CurrentOwner);
+    }
 }

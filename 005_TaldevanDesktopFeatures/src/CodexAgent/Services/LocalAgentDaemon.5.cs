@@ -348,15 +348,16 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
                 }
                 _microphoneCaptureLease = microphoneLease;
                 captureStartAttempted = true;
-                cancellationToken.ThrowIfCancellationRequested();
-                turn.CancellationToken.ThrowIfCancellationRequested();
                 // Mode, lifecycle and session are rechecked after every await, since each can
                 // change while the gates are being awaited.
-                if (!IsCurrentPushToTalkMode(modeGeneration) ||
+                if (cancellationToken.IsCancellationRequested ||
+                    turn.CancellationToken.IsCancellationRequested ||
+                    !IsCurrentPushToTalkMode(modeGeneration) ||
                     !IsCurrentCharacterDisplayVoiceInputGeneration(
                         turn.CharacterDisplayVoiceInputGeneration) ||
                     !IsRunningUserSessionGeneration(userSessionGeneration))
                 {
+                    ReleaseMicrophoneCaptureLease();
                     throw new OperationCanceledException(
                         "The authenticated user session is no longer current.");
                 }
