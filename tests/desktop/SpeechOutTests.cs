@@ -44,6 +44,14 @@ public sealed class SpeechOutTests
         Assert.Contains(commands, command => command.GetProperty("type").GetString() == "startLipSync");
     }
 
+    [Fact]
+    public void SpeechWav_EndsAtItsDataChunk_WhenAnotherChunkFollows()
+    {
+        var wav = Pcm16WavAudio.ToMonoWav([0.25f, -0.25f], 16000).Concat("LIST\u0004\0\0\0INFO"u8.ToArray()).ToArray();
+
+        Assert.Equal([0.25f, -0.25f], Pcm16WavAudio.FromWav(wav).MonoSamples.Select(sample => MathF.Round(sample, 3)));
+    }
+
     private sealed class RecordingPlayback : IDesktopSpeechPlaybackService
     {
         public List<byte[]> Played { get; } = [];
