@@ -45,6 +45,14 @@ public sealed class SpeechOutTests
     }
 
     [Fact]
+    public void SpeechText_ReadsTermsOutButLeavesWordsThatHoldThem()
+    {
+        Assert.Equal(
+            "エーピーアイの使い方はguideとdetailを見て、ユーアイはジェイソン形式で。",
+            TtsStreamAudioAssembler.NormalizeTextForSpeech("APIの使い方はguideとdetailを見て、uiはJSON形式で。"));
+    }
+
+    [Fact]
     public void SpeechWav_EndsAtItsDataChunk_WhenAnotherChunkFollows()
     {
         var wav = Pcm16WavAudio.ToMonoWav([0.25f, -0.25f], 16000).Concat("LIST\u0004\0\0\0INFO"u8.ToArray()).ToArray();

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Net.Http;
 
 namespace Taldevan.Desktop.Features.CodexAgent.Services;
@@ -288,10 +289,10 @@ internal static class TtsStreamAudioAssembler
             .Replace("最後まで", "さいごまで", StringComparison.Ordinal);
 
         // Replacements run in array order and ignore case, so Console.WriteLine must come before
-        // shorter terms and TTS before terms it contains. Matches also hit inside longer words, so
-        // API becomes エーピーアイ only if no earlier entry consumed part of it.
+        // shorter terms and TTS before terms it contains. Matches count only when not joined to
+        // other ASCII letters, digits or underscores, so ordinary words and links are left alone.
         foreach (var (source, target) in SpeechTextReplacements)
-            normalized = normalized.Replace(source, target, StringComparison.OrdinalIgnoreCase);
+            normalized = Regex.Replace(normalized, $"(?<![A-Za-z0-9_]){Regex.Escape(source)}(?![A-Za-z0-9_])", target, RegexOptions.IgnoreCase);
 
         return normalized;
     }
