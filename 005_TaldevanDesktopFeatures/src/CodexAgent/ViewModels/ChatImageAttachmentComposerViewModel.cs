@@ -557,6 +557,7 @@ public abstract partial class ChatImageAttachmentComposerViewModel : ObservableO
         }
 
         NotifyChatImageAttachmentStateChanged();
+        OnPropertyChanged(nameof(ChatImageAttachmentRouteText));
     }
 
     partial void OnChatImageAttachmentStatusChanged(string value)
