@@ -154,10 +154,10 @@ internal sealed class DesktopScreenAnalyticsCoordinator : IDisposable
             return;
         }
 
-        // Marking the flow terminal here stops a later "navigation" cancel. The editor flag keeps
-        // the flow attributed while the editor is open.
+        // Marking the flow terminal here stops a later "navigation" cancel. An editor exit leaves the
+        // flow open, and the editor flag keeps it attributed while the editor is open.
         _continueCreationInEditor = destination == CharacterCreationExitDestination.Editor;
-        _creationTerminal = true;
+        _creationTerminal = !_continueCreationInEditor;
         Publish(DesktopTelemetryEventFactory.CreateCharacterCreationExitSelected(
             creationSessionId,
             ToToken(destination)));
