@@ -138,6 +138,10 @@ public sealed class MarketplaceTests
         Assert.True(details.SelectRelease(details.Releases[1]));
         Assert.False(details.Releases[0].IsSelected);
         Assert.Equal("以前のバージョン", details.Releases[1].DownloadStateText);
+
+        details.BeginSelectedReleaseLoad(details.Releases[1]);
+        Assert.True(details.SelectRelease(details.Releases[0]));
+        Assert.True(details.CanDownloadSelectedRelease);
     }
 
     private static MarketplaceHomeViewModel CreateHome(FakeClient client, FakeDownloads downloads, bool signIn = true)

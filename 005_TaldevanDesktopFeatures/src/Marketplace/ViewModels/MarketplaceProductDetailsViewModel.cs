@@ -171,6 +171,7 @@ public sealed partial class MarketplaceProductDetailsViewModel : ObservableObjec
 
         SelectedRelease = release;
         SelectedReleaseLoadErrorText = string.Empty;
+        IsSelectedReleaseLoading = false;
         ApplySelectedReleaseContent();
         return true;
     }
