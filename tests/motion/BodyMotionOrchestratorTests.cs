@@ -63,6 +63,22 @@ public sealed class BodyMotionOrchestratorTests : IAsyncLifetime
         Assert.NotNull(Begin(Generation));
     }
 
+    [Fact]
+    public void ARejectedRecoveryActivation_LeavesTheNextModelRecoveryFree()
+    {
+        _session.TryGetCurrentOwnerLease(Preview, out var lease);
+        var endpoint = _session.GetEndpointLifecycleForTesting(Preview).Generation;
+        var recovery = new RendererModelRecoveryActivation(new(Guid.NewGuid()), lease.Generation, endpoint,
+            RendererModelRecoveryCause.ModelLoad, RendererModelRecoveryCommitMode.PreserveResidentSnapshot);
+
+        // The target is active with no model recovery pending, so the activation is refused.
+        Assert.Throws<InvalidOperationException>(() => _orchestrator.BeginMotionSourceActivation(
+            Preview, new(Guid.NewGuid()), RendererMotionSourceActivationKind.ResidentModelContext, lease, recovery));
+
+        Assert.Null(Record.Exception(() => _orchestrator.BeginModelRecovery(new RendererModelRecoveryRequest(
+            new(Guid.NewGuid()), Preview, lease.Generation, endpoint, RendererModelRecoveryCause.ModelLoad))));
+    }
+
     [Theory]
     [InlineData(MotionPlaybackFailureCategory.AssetUnavailable, null, BaseMotionFailureDisposition.AdvanceCandidate)]
     [InlineData(MotionPlaybackFailureCategory.StartTimedOut, null, BaseMotionFailureDisposition.AdvanceCandidate)]

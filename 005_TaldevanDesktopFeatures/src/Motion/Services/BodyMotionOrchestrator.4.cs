@@ -266,6 +266,8 @@ public sealed partial class BodyMotionOrchestrator : IDisposable, IAsyncDisposab
                 throw new InvalidOperationException(
                     "Motion-source activation does not match the pending model recovery barrier.");
             }
+            try
+            {
             lock (_gate)
             {
                 var crossedState = GetState(target);
@@ -327,6 +329,13 @@ public sealed partial class BodyMotionOrchestrator : IDisposable, IAsyncDisposab
                 crossedState.IsMotionIssuanceResumeReady = false;
                 crossedState.PendingPreviewIssuanceRecovery = null;
                 crossedState.ActivePreviewCalibrationOverride = null;
+            }
+            }
+            catch
+            {
+                // Closes the renderer barrier opened above when the activation is rejected.
+                _renderer.TryCompleteNormalMotionRecovery(transactionId);
+                throw;
             }
             return;
         }
