@@ -58,8 +58,10 @@ public class DesktopMotionCatalogException : Exception
 
         var detail = Detail;
         // With no Detail, recover it from Message. When the prefix is the stored operation text,
-        // this yields the inner part again; otherwise the whole Message is kept.
-        if (string.IsNullOrWhiteSpace(detail))
+        // this yields the inner part again; a Message equal to the operation text adds no detail;
+        // otherwise the whole Message is kept.
+        if (string.IsNullOrWhiteSpace(detail)
+            && !string.Equals(Message, operationMessage, StringComparison.Ordinal))
         {
             detail = StripOperationPrefix(Message, operationMessage);
         }
