@@ -294,10 +294,10 @@ public partial class MainWindowViewModel : ObservableObject, IShellNavigator, IU
                     return;
                 }
 
-                // A failure before commit has no committed leases and nothing revealed, so no
-                // rollback is needed. After commit, or when the attempt was already rolled back,
+                // A failure before commit may leave a claimed and prepared launch with a pending
+                // presentation. Before or after commit, or when the attempt was already rolled back,
                 // the launch is aborted and its state cleared.
-                if (commitStarted || failedAttemptWasRolledBack)
+                if (commitStarted || failedAttemptWasCurrent || failedAttemptWasRolledBack)
                 {
                     TryAbortDesktopDisplayLaunchSafely(failedLaunch, "launch-failure");
                     await ClearRolledBackDesktopDisplayStateAsync(failedLaunch).ConfigureAwait(false);
