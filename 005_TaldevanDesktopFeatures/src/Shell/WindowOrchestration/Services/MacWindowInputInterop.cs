@@ -94,7 +94,21 @@ public static class MacWindowInputInterop
     private static extern void objc_msgSend_UIntPtr_arg(nint receiver, nint selector, nuint value);
 
     [DllImport(ObjectiveCLibrary, EntryPoint = "objc_msgSend")]
-    private static extern CGRect objc_msgSend_CGRect(nint receiver, nint selector);
+    private static extern CGRect objc_msgSend_CGRect_direct(nint receiver, nint selector);
+
+    [DllImport(ObjectiveCLibrary, EntryPoint = "objc_msgSend_stret")]
+    private static extern void objc_msgSend_stret_CGRect(out CGRect result, nint receiver, nint selector);
+
+    private static CGRect objc_msgSend_CGRect(nint receiver, nint selector)
+    {
+        if (RuntimeInformation.ProcessArchitecture == Architecture.X64)
+        {
+            objc_msgSend_stret_CGRect(out var result, receiver, selector);
+            return result;
+        }
+
+        return objc_msgSend_CGRect_direct(receiver, selector);
+    }
 
     [DllImport(ObjectiveCLibrary, EntryPoint = "objc_msgSend")]
     private static extern CGPoint objc_msgSend_CGPoint(nint receiver, nint selector);
@@ -896,15 +910,14 @@ public static class MacWindowInputInterop
             var screenFrame = nativeScreen.Frame;
             var windowX = frame.Origin.X - screenFrame.Origin.X;
             var windowTopY = screenFrame.Origin.Y + screenFrame.Size.Height - frame.Origin.Y - frame.Size.Height;
-            // Only the Y fallback is flipped; X stays global, so the fallback point mixes a global
-            // X with a screen-local top Y.
+            // The fallback point stays global, with the top Y flipped against the primary screen.
             return ConvertNativeScreenLocalPointToAvaloniaPixels(
                 nativeScreen,
                 windowX,
                 windowTopY,
                 screens,
                 x,
-                windowTopY);
+                GetPrimaryScreenTop(screenFrame.Origin.Y + screenFrame.Size.Height) - frame.Origin.Y - frame.Size.Height);
         }
 
         // This branch runs when the screen exists but is not in the screens array; only Y is
@@ -954,7 +967,7 @@ public static class MacWindowInputInterop
                 localTopY,
                 screens,
                 x,
-                localTopY);
+                GetPrimaryScreenTop(screenFrame.Origin.Y + screenFrame.Size.Height) - point.Y);
         }
 
         return new PixelPoint((int)Math.Round(x), (int)Math.Round(y));
@@ -1072,6 +1085,14 @@ public static class MacWindowInputInterop
                point.X < frame.Origin.X + frame.Size.Width &&
                point.Y >= frame.Origin.Y &&
                point.Y < frame.Origin.Y + frame.Size.Height;
+    }
+
+    private static double GetPrimaryScreenTop(double fallbackTop)
+    {
+        return EnumerateNativeScreens(screen => screen.Index == 0 ? screen : null, out var primary) &&
+               primary is not null
+            ? primary.Frame.Origin.Y + primary.Frame.Size.Height
+            : fallbackTop;
     }
 
     private static byte ToObjCBool(bool value)
