@@ -68,11 +68,11 @@ public sealed class WindowsZOrderTests
     }
 
     [Fact]
-    public void Apply_ConfirmsTheDockOverTheCharacterAboveTheTaskbar()
+    public void Apply_ConfirmsTheCharacterOverTheDockAboveTheTaskbar()
     {
-        // Each window is moved to the top in turn, so the later one ends up higher.
+        // Each window is moved to the top in turn, lowest first, so the character ends up highest.
         var windows = new FakeWindows();
-        windows.ZOrder.AddRange(new nint[] { Dock, Character, Taskbar });
+        windows.ZOrder.AddRange(new nint[] { Character, Dock, Taskbar });
 
         var result = new WindowsCharacterZOrderCoordinator(windows).Apply(
             new PixelRect(0, 0, 1920, 1080),

@@ -37,8 +37,8 @@ internal sealed class WindowsCharacterZOrderCoordinator
             ApplyTopmost(WindowsDaldalixWindowRole.TaskbarControl, windows.TaskbarControl, isRequired: false)
         };
 
-        foreach (MutableWindowResult state in states)
-            ApplyZOrder(state);
+        for (int index = states.Length - 1; index >= 0; index--)
+            ApplyZOrder(states[index]);
 
         // This stays null when the taskbar or the Z order could not be read, so "unknown" is kept
         // apart from "wrong order".
@@ -242,7 +242,7 @@ internal sealed class WindowsCharacterZOrderCoordinator
             int currentIndex = IndexOf(zOrder, state.WindowHandle);
             if (currentIndex < 0)
                 return null;
-            if (previousIndex.HasValue && currentIndex >= previousIndex.Value)
+            if (previousIndex.HasValue && currentIndex <= previousIndex.Value)
                 return false;
             previousIndex = currentIndex;
         }
