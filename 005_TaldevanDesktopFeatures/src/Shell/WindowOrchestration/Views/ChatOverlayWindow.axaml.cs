@@ -15,6 +15,7 @@ public partial class ChatOverlayWindow : Window
 {
     private readonly StickToBottomScrollController _transcriptScrollController;
     private bool _allowClose;
+    private bool _pastingClipboardText;
     private static readonly FilePickerFileType ChatImageFileType = new("Images")
     {
         Patterns = ["*.png", "*.jpg", "*.jpeg"],
@@ -83,11 +84,12 @@ public partial class ChatOverlayWindow : Window
     {
         if (ChatComposerKeyboard.IsPasteShortcut(e))
         {
-            // Handled is only set when an image was attached; otherwise the key falls through and
-            // the TextBox pastes text as usual.
-            if (await TryPasteClipboardImageAsync().ConfigureAwait(true))
+            // Handled is set before the clipboard read; when no image was attached the TextBox is
+            // asked to paste text as usual.
+            e.Handled = true;
+            if (!await TryPasteClipboardImageAsync().ConfigureAwait(true))
             {
-                e.Handled = true;
+                PasteClipboardText();
             }
 
             return;
@@ -113,9 +115,28 @@ public partial class ChatOverlayWindow : Window
 
     private async void OnMessageTextBoxPastingFromClipboard(object? sender, RoutedEventArgs e)
     {
-        if (await TryPasteClipboardImageAsync().ConfigureAwait(true))
+        if (_pastingClipboardText)
         {
-            e.Handled = true;
+            return;
+        }
+
+        e.Handled = true;
+        if (!await TryPasteClipboardImageAsync().ConfigureAwait(true))
+        {
+            PasteClipboardText();
+        }
+    }
+
+    private void PasteClipboardText()
+    {
+        _pastingClipboardText = true;
+        try
+        {
+            ConversationDraftInput.Paste();
+        }
+        finally
+        {
+            _pastingClipboardText = false;
         }
     }
 
