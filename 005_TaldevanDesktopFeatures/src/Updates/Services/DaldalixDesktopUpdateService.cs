@@ -251,6 +251,13 @@ public sealed class DaldalixDesktopUpdateService : IDisposable, IAsyncDisposable
             // always applies the package this manager downloaded.
             lock (_gate)
             {
+                // A package fetched for a channel that has since been changed is not staged.
+                if (_settings.Channel != resolution.Channel)
+                {
+                    _transferState = DaldalixUpdateTransferState.Idle;
+                    return;
+                }
+
                 _manager = manager;
                 _pendingUpdate = update;
                 _pendingUpdateSourceUrl = resolution.Url;
