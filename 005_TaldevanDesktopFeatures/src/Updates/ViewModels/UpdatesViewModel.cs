@@ -262,7 +262,7 @@ public sealed partial class UpdatesViewModel : ObservableObject, IDisposable
 
             // Cleared before applying so the restart button cannot be pressed again while the
             // restart is underway.
-            IsUpdateReady = false;
+            _dispatcher.Dispatch(() => IsUpdateReady = false);
             // Not tied to the shutdown token: once started, applying the update is not cancelled
             // by shutdown.
             await _updates.ApplyPendingUpdateAndRestartAsync(CancellationToken.None).ConfigureAwait(false);
