@@ -132,6 +132,21 @@ public sealed class PushToTalkTests
             new PushToTalkShortcut(PushToTalkShortcutKey.F12, CtrlShift), out _, out _));
     }
 
+    [Fact]
+    public void RawInputTracker_TwoQuickTapsBeforeTheirHotKeysAreTwoTaps()
+    {
+        var tracker = new WindowsRawInputHotKeyPressTracker(CtrlShift);
+        var space = new WindowsRawInputPhysicalKeyId(1, 0x20, 0x39, 0);
+        // Both make/break pairs arrive before their hot key messages.
+        tracker.ObserveTargetMake(space, CtrlShift, 0);
+        tracker.ObserveTargetBreak(space, 10);
+        tracker.ObserveTargetMake(space, CtrlShift, 20);
+        tracker.ObserveTargetBreak(space, 30);
+
+        Assert.Equal(WindowsRawInputHotKeyTransition.Tapped, tracker.ObserveHotKey(40));
+        Assert.Equal(WindowsRawInputHotKeyTransition.Tapped, tracker.ObserveHotKey(50));
+    }
+
     private sealed class FakeRegistrar : IGlobalPushToTalkShortcutNativeRegistrar
     {
         public event Action<GlobalPushToTalkShortcutNativeEdge>? EdgeReceived;

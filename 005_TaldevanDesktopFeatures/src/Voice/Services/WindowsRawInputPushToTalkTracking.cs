@@ -201,7 +201,7 @@ internal sealed class WindowsRawInputHotKeyPressTracker
         for (var index = 0; index < _pendingTargetPresses.Count; index++)
         {
             var pendingPress = _pendingTargetPresses[index];
-            if (pendingPress.PhysicalKeyId != physicalKeyId)
+            if (pendingPress.PhysicalKeyId != physicalKeyId || pendingPress.IsReleased)
             {
                 continue;
             }
