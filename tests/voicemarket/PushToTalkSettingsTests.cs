@@ -38,4 +38,26 @@ public sealed class PushToTalkSettingsTests : IDisposable
         Assert.Equal(shortcut, restarted.CurrentState.Shortcut);
         Assert.Equal(["Ctrl", "Alt", "K"], restarted.ShortcutTokens.Select(token => token.Label));
     }
+
+    [Fact]
+    public async Task A_toggle_while_a_captured_shortcut_is_saved_keeps_the_new_shortcut()
+    {
+        using var settings = new PushToTalkSettingsViewModel(new PushToTalkSettingsStore(_path), CancellationToken.None);
+        var registration = new TaskCompletionSource<PushToTalkShortcutApplyResult>();
+        settings.AttachShortcutApplyHandler((_, _, _) => registration.Task);
+        settings.OpenShortcutCaptureCommand.Execute(null);
+        Assert.True(PushToTalkShortcutAvaloniaKeyConverter.TryCreate(Key.K, KeyModifiers.Control | KeyModifiers.Alt, out var shortcut).IsValid);
+        settings.SetShortcutCaptureCandidate(shortcut!);
+        var save = settings.SaveCapturedShortcutCommand.ExecuteAsync(null);
+
+        // The indicator is switched off while the shortcut's registration is still running.
+        settings.ShowIndicator = false;
+        registration.SetResult(PushToTalkShortcutApplyResult.Applied);
+        await save;
+        await settings.FlushPendingSavesAsync();
+
+        using var restarted = new PushToTalkSettingsViewModel(new PushToTalkSettingsStore(_path), CancellationToken.None);
+        Assert.Equal((shortcut, false), (restarted.CurrentState.Shortcut, restarted.CurrentState.ShowIndicator));
+        Assert.Equal(["Ctrl", "Alt", "K"], settings.ShortcutTokens.Select(token => token.Label));
+    }
 }

@@ -327,10 +327,11 @@ public sealed partial class PushToTalkSettingsViewModel : ObservableObject, IDis
         }
 
         var desiredSettings = CreateEditorSettings();
-        // The snapshot is taken now, not when the commit runs. Rapid toggles are each queued as
-        // the exact state the user saw at that moment.
+        // Mode and flags are snapshotted now, not when the commit runs. Rapid toggles are each queued as
+        // the exact state the user saw at that moment. The shortcut is read from the committed state
+        // when the commit runs, so a shortcut save queued earlier is carried forward.
         var version = Interlocked.Increment(ref _settingsOperationVersion);
-        _ = EnqueueSettingsOperationAsync(() => CommitSettingsAsync(desiredSettings, version));
+        _ = EnqueueSettingsOperationAsync(() => CommitSettingsAsync(desiredSettings with { Shortcut = CurrentState.Shortcut }, version));
     }
 
     private async Task<PushToTalkShortcutApplyResult> CommitCapturedShortcutAsync(PushToTalkShortcut candidate, int version)
