@@ -31,7 +31,9 @@ public sealed partial class VoiceRecordingViewModel : ObservableObject, IAsyncDi
             // and recordings are kept and the views rebuilt from the store's result.
             if (_session is not null)
             {
-                _session = await _store.UpdateMetadataAsync(_session, name, ttsKind, cancellationToken).ConfigureAwait(false);
+                var updatedSession = await _store.UpdateMetadataAsync(_session, name, ttsKind, cancellationToken).ConfigureAwait(false);
+                if (dialogVersion != Volatile.Read(ref _dialogVersion)) return;
+                _session = updatedSession;
                 await RebuildViewsAsync(cancellationToken).ConfigureAwait(false);
                 return;
             }
@@ -482,10 +484,13 @@ public sealed partial class VoiceRecordingViewModel : ObservableObject, IAsyncDi
         // start append to them and not start over.
         await StopActiveCaptureAsync(VoiceCaptureStopMode.Preserve, _shutdownToken).ConfigureAwait(false);
         _preserveCapturedSegmentsOnNextStart = true;
-        IsRecording = false;
-        IsPaused = true;
-        ResetLiveWaveform();
-        SetStatus("録音を一時停止しました。続けて録音するには「続ける」を押してください。");
+        await _uiDispatcher.DispatchAsync(() =>
+        {
+            IsRecording = false;
+            IsPaused = true;
+            ResetLiveWaveform();
+            SetStatus("録音を一時停止しました。続けて録音するには「続ける」を押してください。");
+        }).ConfigureAwait(false);
     }
 
     public async Task<bool> SaveAndCloseAsync(string name, string ttsKind, CancellationToken cancellationToken)
