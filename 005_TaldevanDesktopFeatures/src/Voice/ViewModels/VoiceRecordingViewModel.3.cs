@@ -359,10 +359,9 @@ public sealed partial class VoiceRecordingViewModel : ObservableObject, IDisposa
                 .ConfigureAwait(false);
             await _uiDispatcher.DispatchAsync(() =>
             {
-                // If the session changed or another sentence was selected during the await, the
-                // view is left alone. The file and store were still updated.
-                if (_session is null || _session.SessionId != session.SessionId
-                    || !ReferenceEquals(CurrentSentence, sentence))
+                // If the session changed during the await, the view is left alone. The file and
+                // store were still updated.
+                if (_session is null || _session.SessionId != session.SessionId)
                 {
                     return;
                 }
@@ -370,7 +369,7 @@ public sealed partial class VoiceRecordingViewModel : ObservableObject, IDisposa
                 OnPropertyChanged(nameof(IsCurrentSentenceRecorded));
                 OnPropertyChanged(nameof(CanUseCurrentSentenceAudio));
                 OnPropertyChanged(nameof(CurrentSentenceLabel));
-                // _session is replaced only here, after the save succeeded and the view still
+                // _session is replaced only here, after the save succeeded and the session still
                 // matches.
                 _session = updatedSession;
                 OnPropertyChanged(nameof(CanCreateBasicVoice));
