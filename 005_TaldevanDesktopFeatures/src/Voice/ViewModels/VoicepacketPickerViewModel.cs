@@ -81,9 +81,13 @@ public sealed partial class VoicepacketPickerViewModel : ObservableObject
         // A blank name shows "未設定"; other names are trimmed.
         CharacterName = string.IsNullOrWhiteSpace(characterName) ? "未設定" : characterName.Trim();
         _includeUnsetOption = includeUnsetOption;
-        // Open does not reset _missingVoicepacketId or the source list; they stay as the last
-        // SyncVoicepackets left them.
+        // Open keeps the source list the last SyncVoicepackets left and recomputes the missing
+        // entry against it for the new selection.
         _selectedVoicepacketId = NormalizeVoicepacketId(selectedVoicepacketId);
+        _missingVoicepacketId = _selectedVoicepacketId is Guid selectedId
+            && !_sourceVoicepackets.Any(voicepacket => voicepacket.Id == selectedId)
+                ? _selectedVoicepacketId
+                : null;
         _selectedMarketplaceVoice = selectedMarketplaceVoice;
         SearchText = string.Empty;
         // Open always starts on Default, even if the selection belongs to Mine; only
