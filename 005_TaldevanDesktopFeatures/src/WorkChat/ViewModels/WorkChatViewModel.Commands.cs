@@ -414,7 +414,7 @@ public sealed partial class WorkChatViewModel
         IsRetryingAgentAvailability = true;
         try
         {
-            await _agent.RetryRuntimeAsync(_shutdownToken).ConfigureAwait(false);
+            await _agent.RetryRuntimeAsync(_shutdownToken);
         }
         catch (OperationCanceledException)
         {
@@ -444,7 +444,7 @@ public sealed partial class WorkChatViewModel
         IsRefreshingWorkerModelCatalog = true;
         try
         {
-            await _agent.RefreshWorkModelCatalogAsync(_shutdownToken).ConfigureAwait(false);
+            await _agent.RefreshWorkModelCatalogAsync(_shutdownToken);
         }
         catch (OperationCanceledException)
         {
