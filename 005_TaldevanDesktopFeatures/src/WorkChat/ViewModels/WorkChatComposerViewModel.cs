@@ -126,6 +126,7 @@ public sealed partial class WorkChatConversationItemView : ObservableObject
     private CharacterConversationLifecycleState _lifecycleState;
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(SelectionAccentOpacity))]
     private bool _isSelected;
 
     public WorkChatConversationItemView(

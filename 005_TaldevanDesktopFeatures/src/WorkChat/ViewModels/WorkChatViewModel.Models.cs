@@ -42,6 +42,7 @@ public sealed partial class WorkChatProjectSectionView(
     public double SelectionAccentOpacity => IsSelected ? 1 : 0;
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(SelectionAccentOpacity))]
     private bool _isSelected = isSelected;
 
     [ObservableProperty]
