@@ -24,6 +24,7 @@ public partial class WorkChatView : UserControl
         MimeTypes = ["image/png", "image/jpeg"]
     };
     private INotifyCollectionChanged? _workerMarkdownImageCacheCollection;
+    private bool _pastingClipboardText;
 
     public WorkChatView()
     {
@@ -239,11 +240,12 @@ public partial class WorkChatView : UserControl
     {
         if (ChatComposerKeyboard.IsPasteShortcut(e))
         {
-            // Paste is consumed only when a clipboard image was attached; otherwise the event is
-            // left alone and the text box performs its normal text paste.
-            if (await TryPasteClipboardImageAsync())
+            // Paste is always consumed here; when no clipboard image was attached, the text box
+            // performs its normal text paste.
+            e.Handled = true;
+            if (!await TryPasteClipboardImageAsync())
             {
-                e.Handled = true;
+                PasteClipboardText(WorkChatDraftInput);
             }
 
             return;
@@ -267,9 +269,28 @@ public partial class WorkChatView : UserControl
 
     private async void OnMessageTextBoxPastingFromClipboard(object? sender, RoutedEventArgs e)
     {
-        if (await TryPasteClipboardImageAsync())
+        if (_pastingClipboardText)
         {
-            e.Handled = true;
+            return;
+        }
+
+        e.Handled = true;
+        if (!await TryPasteClipboardImageAsync())
+        {
+            PasteClipboardText(sender as TextBox ?? WorkChatDraftInput);
+        }
+    }
+
+    private void PasteClipboardText(TextBox textBox)
+    {
+        _pastingClipboardText = true;
+        try
+        {
+            textBox.Paste();
+        }
+        finally
+        {
+            _pastingClipboardText = false;
         }
     }
 
