@@ -8,7 +8,7 @@ using Taldevan.Desktop.Features.Characters.Services;
 using Taldevan.Desktop.Features.CodexAgent.Models;
 using Taldevan.Desktop.Features.CodexAgent.Services;
 using Taldevan.Desktop.Features.WorkChat.ViewModels;
-using Taldevan.Tests.Characters4;
+using Taldevan.Tests.Characters;
 
 namespace Taldevan.Tests.Agent;
 

@@ -4,7 +4,7 @@ using Taldevan.Desktop.Features.CodexAgent.Services;
 using Taldevan.Tests.Clients;
 using Taldevan.Tests.Foundation;
 using Taldevan.Tests.Libraries;
-using Taldevan.Tests.Voice2;
+using Taldevan.Tests.Voice;
 
 namespace Taldevan.Tests.Desktop;
 

@@ -4,7 +4,7 @@ using Taldevan.Desktop.Features.CharacterRenderer.Services;
 using Taldevan.Desktop.Features.CodexAgent.Models;
 using Taldevan.Desktop.Features.Motion.Models;
 using Taldevan.Desktop.Features.Motion.Services;
-using Taldevan.Tests.Desktop2;
+using Taldevan.Tests.Desktop;
 
 namespace Taldevan.Tests.PreviewMotion;
 

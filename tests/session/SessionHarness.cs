@@ -14,7 +14,7 @@ using Taldevan.Desktop.Features.Updates.Services;
 using Taldevan.Desktop.Features.Voice.Services;
 using Taldevan.Desktop.Features.Vrm.Services;
 using Taldevan.Tests.Clients;
-using Taldevan.Tests.WindowOrchestration2;
+using Taldevan.Tests.WindowOrchestration;
 
 namespace Taldevan.Tests.Session;
 

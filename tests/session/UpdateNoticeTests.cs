@@ -3,7 +3,7 @@ using Taldevan.Desktop.Features.Updates.Services;
 using Taldevan.Desktop.Features.Updates.ViewModels;
 using Taldevan.Tests.Clients;
 using Taldevan.Tests.Foundation;
-using Taldevan.Tests.WindowOrchestration2;
+using Taldevan.Tests.WindowOrchestration;
 
 namespace Taldevan.Tests.Session;
 

@@ -7,7 +7,7 @@ using Taldevan.Desktop.Features.Shell.Ports;
 using Taldevan.Desktop.Features.Voice.Services;
 using Taldevan.Desktop.Features.Voice.ViewModels;
 using Taldevan.Tests.Clients;
-using Taldevan.Tests.Voice2;
+using Taldevan.Tests.Voice;
 
 namespace Taldevan.Tests.VoiceMarket;
 

@@ -5,7 +5,7 @@ using Taldevan.Desktop.Features.VoiceInput.Models;
 using Taldevan.Desktop.Features.VoiceInput.Services;
 using Taldevan.Desktop.Features.VoiceInput.ViewModels;
 
-namespace Taldevan.Tests.Voice2;
+namespace Taldevan.Tests.Voice;
 
 public sealed class VadTestTests
 {

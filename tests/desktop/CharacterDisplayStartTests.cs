@@ -3,7 +3,7 @@ using Taldevan.Desktop.Features.Characters.Authoring;
 using Taldevan.Shared.BackendDesktop.Characters;
 using Taldevan.Tests.Session;
 
-namespace Taldevan.Tests.Desktop2;
+namespace Taldevan.Tests.Desktop;
 
 [Collection("session")]
 public sealed class CharacterDisplayStartTests

@@ -1,6 +1,6 @@
 using Taldevan.Desktop.Features.CharacterPreview.Services;
 
-namespace Taldevan.Tests.Characters3;
+namespace Taldevan.Tests.Characters;
 
 public sealed class CharacterPreviewTests
 {

@@ -1,6 +1,6 @@
 using Taldevan.Desktop;
 
-namespace Taldevan.Tests.Shell2;
+namespace Taldevan.Tests.Shell;
 
 public sealed class StartTests
 {

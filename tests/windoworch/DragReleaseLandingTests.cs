@@ -4,7 +4,7 @@ using Taldevan.Desktop.Features.CharacterRenderer.Models;
 using Taldevan.Desktop.Features.CharacterRenderer.Services;
 using Taldevan.Desktop.Features.Shell.WindowOrchestration.Docking;
 
-namespace Taldevan.Tests.WindowOrchestration2;
+namespace Taldevan.Tests.WindowOrchestration;
 
 public sealed class DragReleaseLandingTests
 {

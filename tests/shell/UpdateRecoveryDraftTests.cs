@@ -5,7 +5,7 @@ using Taldevan.Desktop.Features.Characters.Models;
 using Taldevan.Desktop.Features.Display.Models;
 using Taldevan.Desktop.Features.Motion.Models;
 
-namespace Taldevan.Tests.Shell2;
+namespace Taldevan.Tests.Shell;
 
 public sealed class UpdateRecoveryDraftTests
 {

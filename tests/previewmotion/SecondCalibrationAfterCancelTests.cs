@@ -1,9 +1,8 @@
 using Taldevan.Desktop.Features.CharacterRenderer.Models;
 using Taldevan.Desktop.Features.CharacterRenderer.Services;
 using Taldevan.Desktop.Features.Motion.Models;
-using Taldevan.Tests.PreviewMotion;
 
-namespace Taldevan.Tests.Calib28;
+namespace Taldevan.Tests.PreviewMotion;
 
 public sealed class SecondCalibrationAfterCancelTests
 {

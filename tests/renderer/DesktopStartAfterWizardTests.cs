@@ -4,7 +4,7 @@ using Taldevan.Desktop.Features.CharacterRenderer.Services;
 using Taldevan.Desktop.Features.Characters.Models;
 using Taldevan.Desktop.Features.Motion.Services;
 
-namespace Taldevan.Tests.Renderer23;
+namespace Taldevan.Tests.Renderer;
 
 public sealed class DesktopStartAfterWizardTests
 {

@@ -1,7 +1,7 @@
 using Avalonia;
 using Taldevan.Desktop.Features.Shell.WindowOrchestration.Services;
 
-namespace Taldevan.Tests.WindowOrchestration2;
+namespace Taldevan.Tests.WindowOrchestration;
 
 public sealed class ControlSurfaceTests
 {

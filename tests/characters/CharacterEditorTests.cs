@@ -2,7 +2,7 @@ using Taldevan.Desktop.Features.CharacterRenderer.Models;
 using Taldevan.Desktop.Features.Characters.Editor.ViewModels;
 using Taldevan.Desktop.Features.Characters.ExpressionEditor.ViewModels;
 
-namespace Taldevan.Tests.Characters3;
+namespace Taldevan.Tests.Characters;
 
 public sealed class CharacterEditorTests
 {

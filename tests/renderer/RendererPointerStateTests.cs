@@ -2,7 +2,7 @@ using System.Text.Json;
 using Taldevan.Desktop.Features.CharacterRenderer.Models;
 using Taldevan.Desktop.Features.CharacterRenderer.Services;
 
-namespace Taldevan.Tests.Renderer2;
+namespace Taldevan.Tests.Renderer;
 
 public sealed class RendererPointerStateTests
 {

@@ -3,9 +3,8 @@ using Taldevan.Desktop.Features.CodexAgent.Models;
 using Taldevan.Tests.Clients;
 using Taldevan.Tests.Desktop;
 using Taldevan.Tests.Foundation;
-using Taldevan.Tests.Voice2;
 
-namespace Taldevan.Tests.Voice24;
+namespace Taldevan.Tests.Voice;
 
 [Collection(DaemonTurnCollection.Name)]
 public sealed class PushToTalkAudioDeviceTests

@@ -2,7 +2,7 @@ using Taldevan.Desktop.Features.CharacterRenderer.Services;
 using Taldevan.Desktop.Features.Shell.Ports;
 using Taldevan.Desktop.Features.Shell.WindowOrchestration.Docking;
 
-namespace Taldevan.Tests.WindowOrchestration2;
+namespace Taldevan.Tests.WindowOrchestration;
 
 internal sealed class Lease : IPhysicalDragCaptureLease
 {

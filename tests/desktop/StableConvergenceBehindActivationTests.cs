@@ -4,7 +4,7 @@ using Taldevan.Desktop.Features.Motion.Models;
 using Taldevan.Desktop.Features.Motion.Services;
 using Taldevan.Desktop.Features.Shell.WindowOrchestration.Docking;
 
-namespace Taldevan.Tests.Desktop2;
+namespace Taldevan.Tests.Desktop;
 
 public sealed class StableConvergenceBehindActivationTests
 {

@@ -6,7 +6,7 @@ using Taldevan.Desktop.Features.CharacterRenderer.Services;
 using Taldevan.Desktop.Features.Marketplace.Models;
 using Taldevan.Desktop.Features.Marketplace.Services;
 
-namespace Taldevan.Tests.Marketplace2;
+namespace Taldevan.Tests.Marketplace;
 
 public sealed class MarketplaceDownloadTests : IDisposable
 {

@@ -5,9 +5,9 @@ using Taldevan.Desktop.Features.Characters.Wizard.ViewModels;
 using Taldevan.Desktop.Features.Display.Models;
 using Taldevan.Desktop.Features.Motion.Services;
 using Taldevan.Desktop.Features.Voice.Services;
-using static Taldevan.Tests.Characters4.CharacterDialogTests;
+using static Taldevan.Tests.Characters.CharacterDialogTests;
 
-namespace Taldevan.Tests.Characters4;
+namespace Taldevan.Tests.Characters;
 
 public sealed class CharacterWizardStepTests : IDisposable
 {

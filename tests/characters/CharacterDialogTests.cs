@@ -3,7 +3,7 @@ using Taldevan.Desktop.Features.Characters.Authoring;
 using Taldevan.Desktop.Features.Characters.Library.ViewModels;
 using Taldevan.Desktop.Features.Shell.Ports;
 
-namespace Taldevan.Tests.Characters4;
+namespace Taldevan.Tests.Characters;
 
 public sealed class CharacterDialogTests
 {

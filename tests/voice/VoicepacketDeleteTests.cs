@@ -6,7 +6,7 @@ using Taldevan.Tests.Clients;
 using Taldevan.Tests.Foundation;
 using Taldevan.Tests.VoiceMarket;
 
-namespace Taldevan.Tests.Voice24;
+namespace Taldevan.Tests.Voice;
 
 public sealed class VoicepacketDeleteTests
 {
