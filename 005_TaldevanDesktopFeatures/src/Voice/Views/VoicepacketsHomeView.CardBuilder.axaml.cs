@@ -18,14 +18,14 @@ namespace Taldevan.Desktop.Features.Voice.Views;
 
 public partial class VoicepacketsHomeView
 {
-    private partial class XamlClosure_16
+    private partial class VoicepacketCardBuilder
     {
         /// <summary>
         /// Builds one voice card whose DataContext is a single voice item; command bindings instead
         /// reach the home view's DataContext through the enclosing UserControl, so the card must
         /// sit inside one in the logical tree.
         /// </summary>
-        public static object Build_2(IServiceProvider provider)
+        public static object Build(IServiceProvider provider)
         {
             // Root is null when the card is built outside a VoicepacketsHomeView; the card then
             // still renders but ignores taps and keys.

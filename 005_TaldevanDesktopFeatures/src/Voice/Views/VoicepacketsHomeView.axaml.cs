@@ -272,7 +272,7 @@ public partial class VoicepacketsHomeView : UserControl
     /// root so taps and keys reach its handlers.
     /// </summary>
     private Control CreateVoicepacketCard(VoicepacketCardView card) =>
-        (Control)XamlClosure_16.Build_2(new RootObjectServiceProvider(this));
+        (Control)VoicepacketCardBuilder.Build(new RootObjectServiceProvider(this));
 
     private Control CreateAddVoicepacketCard(AddVoicepacketGridCardView card)
     {
