@@ -327,7 +327,7 @@ public sealed partial class VoicepacketCreationViewModel : ObservableObject, IDi
     {
         var createdId = _pendingMioVoicepacketId;
         var createdName = _pendingMioVoicepacketName;
-        await _creationDispatcher.DispatchAsync(ColonRefreshingVoicepackets).ConfigureAwait(false);
+        await _creationDispatcher.DispatchAsync(OnRefreshingVoicepackets).ConfigureAwait(false);
         IReadOnlyList<DesktopVoicepacket> voicepackets;
         try
         {
@@ -354,7 +354,7 @@ public sealed partial class VoicepacketCreationViewModel : ObservableObject, IDi
             VoicepacketCreateProgressText = string.Empty;
             VoicepacketsCreated?.Invoke(voicepackets, createdId);
             _notifications.SetStatus($"{createdName} を作成しました。", NotificationType.Success);
-            ColonCloseVoicepacketCreate();
+            OnCloseVoicepacketCreate();
         }).ConfigureAwait(false);
         return true;
     }
@@ -373,7 +373,7 @@ public sealed partial class VoicepacketCreationViewModel : ObservableObject, IDi
         await _creationDispatcher.DispatchAsync(() =>
         {
             JobsSubmitted?.Invoke([initialJob]);
-            ColonVoicepacketSubmitted();
+            OnVoicepacketSubmitted();
         }).ConfigureAwait(false);
 
         var job = initialJob;
@@ -423,7 +423,7 @@ public sealed partial class VoicepacketCreationViewModel : ObservableObject, IDi
             VoicepacketCreateProgressText = string.Empty;
             VoicepacketsCreated?.Invoke(voicepackets, completedJob.VoicepacketId);
             _notifications.SetStatus($"{completedJob.Name} を作成しました。", NotificationType.Success);
-            ColonCloseVoicepacketCreate();
+            OnCloseVoicepacketCreate();
         }).ConfigureAwait(false);
         return true;
     }
@@ -447,8 +447,8 @@ public sealed partial class VoicepacketCreationViewModel : ObservableObject, IDi
         var isListRefresh = pendingMioVoicepacketId is not null;
         // The preset failure text stays when the login check below does not get a session.
         await _creationDispatcher.DispatchAsync(isListRefresh
-                ? ColonPrepareVoicepacketListRefresh
-                : ColonPrepareVoicepacketJobCheck)
+                ? OnPrepareVoicepacketListRefresh
+                : OnPrepareVoicepacketJobCheck)
             .ConfigureAwait(false);
         string accessToken;
         try
@@ -464,8 +464,8 @@ public sealed partial class VoicepacketCreationViewModel : ObservableObject, IDi
         }
 
         await _creationDispatcher.DispatchAsync(isListRefresh
-                ? ColonStartingVoicepacketListRefresh
-                : ColonStartingVoicepacketJobCheck)
+                ? OnStartingVoicepacketListRefresh
+                : OnStartingVoicepacketJobCheck)
             .ConfigureAwait(false);
         try
         {
@@ -495,8 +495,8 @@ public sealed partial class VoicepacketCreationViewModel : ObservableObject, IDi
         finally
         {
             await _creationDispatcher.DispatchAsync(isListRefresh
-                    ? ColonFinishingVoicepacketListRefresh
-                    : ColonFinishingVoicepacketJobCheck)
+                    ? OnFinishingVoicepacketListRefresh
+                    : OnFinishingVoicepacketJobCheck)
                 .ConfigureAwait(false);
         }
     }

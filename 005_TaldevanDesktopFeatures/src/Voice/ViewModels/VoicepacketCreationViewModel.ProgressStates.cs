@@ -60,25 +60,25 @@ public sealed partial class VoicepacketCreationViewModel : ObservableObject,
     /// <summary>
     /// Reset the recording state before closing so the next dialog starts without leftover takes.
     /// </summary>
-    private void ColonCloseVoicepacketCreate()
+    private void OnCloseVoicepacketCreate()
     {
         _voiceRecording.ResetForNewDialog();
         IsVoicepacketCreateOpen = false;
     }
 
-    private void ColonChooseVoicepacketZip()
+    private void OnChooseVoicepacketZip()
     {
         // An archive is chosen only after the voice source is acknowledged; None means nothing
         // extra runs afterwards.
         RequestVoiceSourceAcknowledgement(VoiceSourceAcknowledgementContinuation.None);
     }
 
-    private void ColonChooseVoicepacketVoiceSample()
+    private void OnChooseVoicepacketVoiceSample()
     {
         EnterVoicepacketRecordingReview(true);
     }
 
-    private void ColonEnterVoicepacketSubmitting()
+    private void OnEnterVoicepacketSubmitting()
     {
         IsVoicepacketBusy = true;
         VoicepacketCreateDraft.ClearError();
@@ -89,64 +89,64 @@ public sealed partial class VoicepacketCreationViewModel : ObservableObject,
         VoicepacketCreationStage = VoicepacketCreationStage.Creating;
     }
 
-    private void ColonConfirmedVoicepacketUploadUrl()
+    private void OnConfirmedVoicepacketUploadUrl()
     {
         VoicepacketCreateProgressText = "ZIPをアップロードしています。";
     }
 
-    private void ColonFinishedVoicepacketUpload()
+    private void OnFinishedVoicepacketUpload()
     {
         IsVoicepacketBusy = false;
     }
 
-    private void ColonVoicepacketSaved()
+    private void OnVoicepacketSaved()
     {
         VoicepacketCreateProgressText = "一覧を更新しています。";
     }
 
-    private void ColonVoicepacketSubmitted()
+    private void OnVoicepacketSubmitted()
     {
         VoicepacketCreateProgressText = "ボイスを作成しています。完了すると一覧へ反映されます。";
     }
 
-    private void ColonRefreshingVoicepackets()
+    private void OnRefreshingVoicepackets()
     {
         VoicepacketCreateProgressText = "一覧へ反映しています。";
     }
 
-    private void ColonPrepareVoicepacketJobCheck()
+    private void OnPrepareVoicepacketJobCheck()
     {
         // Preset the message shown if the login check fails before the job check begins; starting
         // the check clears it.
         VoicepacketCreationFailureMessage = "ログイン状態を確認できませんでした。";
     }
 
-    private void ColonStartingVoicepacketJobCheck()
+    private void OnStartingVoicepacketJobCheck()
     {
         IsVoicepacketBusy = true;
         VoicepacketCreationFailureMessage = string.Empty;
         VoicepacketCreateProgressText = "作成状況を確認しています。";
     }
 
-    private void ColonFinishingVoicepacketJobCheck()
+    private void OnFinishingVoicepacketJobCheck()
     {
         IsVoicepacketBusy = false;
     }
 
-    private void ColonPrepareVoicepacketListRefresh()
+    private void OnPrepareVoicepacketListRefresh()
     {
         // Same preset as the job check, here for the list refresh.
         VoicepacketCreationFailureMessage = "ログイン状態を確認できませんでした。";
     }
 
-    private void ColonStartingVoicepacketListRefresh()
+    private void OnStartingVoicepacketListRefresh()
     {
         IsVoicepacketBusy = true;
         VoicepacketCreationFailureMessage = string.Empty;
         VoicepacketCreateProgressText = "一覧を更新しています。";
     }
 
-    private void ColonFinishingVoicepacketListRefresh()
+    private void OnFinishingVoicepacketListRefresh()
     {
         IsVoicepacketBusy = false;
     }
