@@ -21,7 +21,7 @@ public sealed partial class VoicepacketCreationViewModel
             nameof(CanCreateVoicepacketButton)
         });
         NotifyCreationCommandsCanExecuteChanged();
-        ((IRelayCommand)RetryVoicepacketCreationCommand).NotifyCanExecuteChanged();
+        RetryVoicepacketCreationCommand.NotifyCanExecuteChanged();
     }
 
     partial void OnIsVoicepacketCreateOpenChanged(bool value)
@@ -30,7 +30,7 @@ public sealed partial class VoicepacketCreationViewModel
         {
             ResetVoiceSourceAcknowledgementDialog();
         }
-        ((IRelayCommand)OpenVoicepacketCreateCommand).NotifyCanExecuteChanged();
+        OpenVoicepacketCreateCommand.NotifyCanExecuteChanged();
         WindowRequested?.Invoke(value);
     }
 
@@ -39,7 +39,7 @@ public sealed partial class VoicepacketCreationViewModel
         OnPropertyChanged(nameof(IsVoicepacketZipMethodSelected));
         OnPropertyChanged(nameof(IsNewVoicepacketRecordingSelected));
         UpdateVoicepacketCreationStepLabels();
-        ((IRelayCommand)GoToNextVoicepacketCreationStepCommand).NotifyCanExecuteChanged();
+        GoToNextVoicepacketCreationStepCommand.NotifyCanExecuteChanged();
     }
 
     partial void OnVoicepacketCreationStageChanged(VoicepacketCreationStage value)
@@ -79,30 +79,30 @@ public sealed partial class VoicepacketCreationViewModel
             nameof(IsVoicepacketCreationDetailsStepVisible),
             nameof(HasVoicepacketCreationGlobalStatus)
         });
-        ((IRelayCommand)GoToNextVoicepacketCreationStepCommand).NotifyCanExecuteChanged();
-        ((IRelayCommand)GoToPreviousVoicepacketCreationStepCommand).NotifyCanExecuteChanged();
+        GoToNextVoicepacketCreationStepCommand.NotifyCanExecuteChanged();
+        GoToPreviousVoicepacketCreationStepCommand.NotifyCanExecuteChanged();
     }
 
     partial void OnIsVoiceSourceAcknowledgementCheckedChanged(bool value)
     {
-        ((IRelayCommand)ConfirmVoiceSourceAcknowledgementCommand).NotifyCanExecuteChanged();
+        ConfirmVoiceSourceAcknowledgementCommand.NotifyCanExecuteChanged();
     }
 
     partial void OnIsVoiceSourceAcknowledgementOpenChanged(bool value)
     {
-        ((IRelayCommand)GoToNextVoicepacketCreationStepCommand).NotifyCanExecuteChanged();
-        ((IRelayCommand)ConfirmVoiceSourceAcknowledgementCommand).NotifyCanExecuteChanged();
+        GoToNextVoicepacketCreationStepCommand.NotifyCanExecuteChanged();
+        ConfirmVoiceSourceAcknowledgementCommand.NotifyCanExecuteChanged();
     }
 
     partial void OnIsSavingVoiceSourceAcknowledgementChanged(bool value)
     {
-        ((IRelayCommand)ConfirmVoiceSourceAcknowledgementCommand).NotifyCanExecuteChanged();
+        ConfirmVoiceSourceAcknowledgementCommand.NotifyCanExecuteChanged();
     }
 
     partial void OnIsVoiceSourceAcknowledgedForCurrentUserChanged(bool value)
     {
         NotifySequentialRecordingActionPropertiesChanged();
-        ((IRelayCommand)CreateVoicepacketCommand).NotifyCanExecuteChanged();
+        CreateVoicepacketCommand.NotifyCanExecuteChanged();
     }
 
     partial void OnVoicepacketCreateDraftChanged(VoicepacketCreateDraftView value)
@@ -121,7 +121,7 @@ public sealed partial class VoicepacketCreationViewModel
     {
         OnPropertyChanged(nameof(HasVoicepacketCreationFailure));
         OnPropertyChanged(nameof(ShouldShowVoicepacketCreationRetry));
-        ((IRelayCommand)RetryVoicepacketCreationCommand).NotifyCanExecuteChanged();
+        RetryVoicepacketCreationCommand.NotifyCanExecuteChanged();
     }
 
     partial void OnVoicepacketCloseErrorMessageChanged(string value)
