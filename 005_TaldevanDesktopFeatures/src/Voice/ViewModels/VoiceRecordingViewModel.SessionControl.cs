@@ -298,18 +298,18 @@ public sealed partial class VoiceRecordingViewModel : ObservableObject, IAsyncDi
             if (_session is null) return false;
             // A session already at 30 sentences counts as extended, so this returns true and makes
             // no change.
-            if (_session.TargetSentenceCount >= 30) return true;
+            if (_session.TargetSentenceCount >= VoiceRecordingCorpus.ExtendedSentenceCount) return true;
             // ToDictionary throws on duplicate sentence numbers; the catch below reports that as a
             // failed preparation.
             var existing = _session.Sentences.ToDictionary(item => item.Number);
             // Sentences already in the session keep their state and recordings; only numbers
             // missing from it are added, unrecorded, from the corpus.
-            var allSentences = VoiceRecordingCorpus.GetSentences(30)
+            var allSentences = VoiceRecordingCorpus.GetSentences(VoiceRecordingCorpus.ExtendedSentenceCount)
                 .Select(sentence => existing.TryGetValue(sentence.Number, out var current)
                     ? current
                     : new VoiceRecordingSentenceState(sentence.Number, sentence.Text, sentence.Reading, sentence.IsExtended, null, 0, false, sentence.SourceId))
                 .ToArray();
-            var extendedSession = _session with { TargetSentenceCount = 30, Sentences = allSentences, CorpusVersion = "ita-curated-v5" };
+            var extendedSession = _session with { TargetSentenceCount = VoiceRecordingCorpus.ExtendedSentenceCount, Sentences = allSentences, CorpusVersion = VoiceRecordingCorpus.CurrentVersion };
             // _session is replaced only after the save succeeds, so a failed save leaves the
             // in-memory session at its old size.
             await _store.SaveAsync(extendedSession, _shutdownToken).ConfigureAwait(false);
@@ -550,7 +550,7 @@ public sealed partial class VoiceRecordingViewModel : ObservableObject, IAsyncDi
             // Only recorded sentences are kept. ExtendedAllRecorded is true when each of the first
             // 10 sentences has a recording; with fewer than 10 sentences it checks only those
             // there.
-            var session = _session with { Name = safeName, TtsKind = ttsKind, BasicAndSupplementCompleted = true, ExtendedAllRecorded = _session.Sentences.Take(10).All(sentence => sentence.IsRecorded), Sentences = _session.Sentences.Where(sentence => sentence.IsRecorded).ToArray() };
+            var session = _session with { Name = safeName, TtsKind = ttsKind, BasicAndSupplementCompleted = true, ExtendedAllRecorded = _session.Sentences.Take(VoiceRecordingCorpus.BasicSentenceCount).All(sentence => sentence.IsRecorded), Sentences = _session.Sentences.Where(sentence => sentence.IsRecorded).ToArray() };
             var validation = await ValidateRecordingsAsync(true, cancellationToken).ConfigureAwait(false);
             // A failed validation returns before the save, so the store and _session stay
             // unchanged.
@@ -586,7 +586,7 @@ public sealed partial class VoiceRecordingViewModel : ObservableObject, IAsyncDi
                 await _store.CommitEditCheckpointAsync(_session.SessionId, cancellationToken).ConfigureAwait(false);
             // New sessions always start at 10 target sentences; AddExtendedSentences raises this
             // to 30.
-            _session = await _store.CreateAsync(name, ttsKind, 10, cancellationToken).ConfigureAwait(false);
+            _session = await _store.CreateAsync(name, ttsKind, VoiceRecordingCorpus.BasicSentenceCount, cancellationToken).ConfigureAwait(false);
             await _uiDispatcher.DispatchAsync(() => { IsResumedSession = false; IsPaused = false; }).ConfigureAwait(false);
             await RebuildViewsAsync(cancellationToken).ConfigureAwait(false);
             await RefreshSavedSessionsAsync(cancellationToken).ConfigureAwait(false);

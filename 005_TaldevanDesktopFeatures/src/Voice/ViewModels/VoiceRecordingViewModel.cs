@@ -325,36 +325,36 @@ public sealed partial class VoiceRecordingViewModel : ObservableObject, IDisposa
     /// The basic set is the first 10 sentences; extra sentences beyond 10 do not count toward it,
     /// so a 15-sentence list is basic-complete once sentences 1 to 10 are recorded.
     /// </summary>
-    public bool HasCompleteBasicRecordingSet => Sentences.Count >= 10 && Sentences.Take(10).All(item => item.IsRecorded);
+    public bool HasCompleteBasicRecordingSet => Sentences.Count >= VoiceRecordingCorpus.BasicSentenceCount && Sentences.Take(VoiceRecordingCorpus.BasicSentenceCount).All(item => item.IsRecorded);
     /// <summary>
     /// The extended set needs at least 30 sentences and every sentence recorded, not just the first
     /// 30.
     /// </summary>
-    public bool HasCompleteExtendedRecordingSet => Sentences.Count >= 30 && Sentences.All(item => item.IsRecorded);
+    public bool HasCompleteExtendedRecordingSet => Sentences.Count >= VoiceRecordingCorpus.ExtendedSentenceCount && Sentences.All(item => item.IsRecorded);
     /// <summary>
     /// The mode switches on sentence count alone: 30 or more means the extended rules apply, fewer
     /// means the basic rules, so a 29-sentence list is judged only on its first 10.
     /// </summary>
-    public bool HasCompleteRecordingSet => Sentences.Count >= 30 ? HasCompleteExtendedRecordingSet : HasCompleteBasicRecordingSet;
+    public bool HasCompleteRecordingSet => Sentences.Count >= VoiceRecordingCorpus.ExtendedSentenceCount ? HasCompleteExtendedRecordingSet : HasCompleteBasicRecordingSet;
     /// <summary>
     /// Creation needs both recording and a passed validation for each of the first 10 sentences; a
     /// recorded but unvalidated sentence blocks it.
     /// </summary>
     public bool CanCreateBasicVoice =>
-        HasCompleteBasicRecordingSet && Sentences.Take(10).All(IsCurrentValidationPassed);
+        HasCompleteBasicRecordingSet && Sentences.Take(VoiceRecordingCorpus.BasicSentenceCount).All(IsCurrentValidationPassed);
     public bool CanCreateExtendedVoice =>
         HasCompleteExtendedRecordingSet && Sentences.All(IsCurrentValidationPassed);
     /// <summary>
     /// Mirrors HasCompleteRecordingSet: the count threshold of 30 decides which creation rule is
     /// checked.
     /// </summary>
-    public bool CanCreateRecordingVoice => Sentences.Count >= 30 ? CanCreateExtendedVoice : CanCreateBasicVoice;
+    public bool CanCreateRecordingVoice => Sentences.Count >= VoiceRecordingCorpus.ExtendedSentenceCount ? CanCreateExtendedVoice : CanCreateBasicVoice;
     /// <summary>
     /// Extension is offered only when exactly 10 sentences exist, so it cannot be applied twice,
     /// and uses HasCurrentPassedValidation rather than IsCurrentValidationPassed for the first 10.
     /// </summary>
     public bool CanAddExtendedSentences =>
-        Sentences.Count == 10 && HasCompleteBasicRecordingSet && Sentences.Take(10).All(HasCurrentPassedValidation);
+        Sentences.Count == VoiceRecordingCorpus.BasicSentenceCount && HasCompleteBasicRecordingSet && Sentences.Take(VoiceRecordingCorpus.BasicSentenceCount).All(HasCurrentPassedValidation);
     public int RecordedSentenceCount => Sentences.Count(item => item.IsRecorded);
     public int TargetSentenceCount => Sentences.Count;
     public string ProgressLabel => $"収録済み {RecordedSentenceCount} / {TargetSentenceCount} フレーズ";

@@ -223,7 +223,7 @@ public sealed partial class VoicepacketCreationViewModel : ObservableObject, IDi
         {
             // The message follows the sentence count: 30 or more sentences ask for all 30 to be
             // reviewed, fewer ask for 10.
-            throw new InvalidOperationException(_voiceRecording.Sentences.Count >= 30
+            throw new InvalidOperationException(_voiceRecording.Sentences.Count >= VoiceRecordingCorpus.ExtendedSentenceCount
                 ? "30フレーズすべての録音内容を確認してから作成してください。"
                 : "10フレーズすべての録音内容を確認してから作成してください。");
         }

@@ -73,7 +73,7 @@ public sealed partial class VoicepacketCreationViewModel : ObservableObject, IDi
         if (snapshot.IsRecordingMode && !_voiceRecording.HasCompleteRecordingSet)
         {
             VoicepacketCreateDraft.SetError(
-                _voiceRecording.Sentences.Count >= 30
+                _voiceRecording.Sentences.Count >= VoiceRecordingCorpus.ExtendedSentenceCount
                     ? "30フレーズすべてを収録してから作成してください。"
                     : "10フレーズすべてを収録してから作成してください。",
                 VoicepacketCreateDraftErrorTarget.General);
