@@ -40,10 +40,10 @@ public sealed partial class VoicepacketCreationViewModel : ObservableObject,
                     draft.TtsKind,
                     null,
                     false,
-                    2.0f,
-                    12.0f,
-                    700,
-                    200)
+                    VoicepacketCreateDraftView.DefaultMinSec,
+                    VoicepacketCreateDraftView.DefaultMaxSec,
+                    VoicepacketCreateDraftView.DefaultMinSilenceDurMs,
+                    VoicepacketCreateDraftView.DefaultSpeechPadMs)
                 : new VoicepacketCreationSnapshot(
                     false,
                     draft.Name.Trim(),
