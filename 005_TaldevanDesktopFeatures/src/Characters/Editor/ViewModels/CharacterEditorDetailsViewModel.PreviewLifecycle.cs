@@ -23,7 +23,7 @@ public sealed partial class CharacterEditorDetailsViewModel
     {
         long lifecycleVersion;
         CancelMotionPreviewOperation();
-        var completedOperation = (false, string.Empty, null as GroundingCalibrationOperation);
+        var pageLeaveGroundingState = (Detached: false, PlaybackId: string.Empty, Calibration: null as GroundingCalibrationOperation);
         Task deactivationTask;
         try
         {
@@ -50,7 +50,7 @@ public sealed partial class CharacterEditorDetailsViewModel
                 // The calibration is detached inside the lock but completed in the finally block
                 // below. CancelPendingOperations and CompleteBodyCalibrationOverride then run
                 // outside the lifecycle gate, and they run even if the code under the lock throws.
-                completedOperation = DetachGroundingCalibrationForPageLeaveUnsafe();
+                pageLeaveGroundingState = DetachGroundingCalibrationForPageLeaveUnsafe();
                 // Each preview kind has its own version counter. Incrementing them makes preview
                 // work that is already in flight see a stale version and drop its result.
                 Interlocked.Increment(ref _expressionPreviewVersion);
@@ -64,7 +64,7 @@ public sealed partial class CharacterEditorDetailsViewModel
                     _previewOwnerDeactivationTask =
                         DeactivatePreviewOwnerAfterHostTransitionAsync(
                             capturedOwner,
-                            completedOperation.Item2,
+                            pageLeaveGroundingState.PlaybackId,
                             modelLoadRequestId,
                             () =>
                             {
@@ -84,17 +84,17 @@ public sealed partial class CharacterEditorDetailsViewModel
         }
         finally
         {
-            completedOperation.Item3?.CancelPendingOperations();
-            if (completedOperation.Item3 is not null)
+            pageLeaveGroundingState.Calibration?.CancelPendingOperations();
+            if (pageLeaveGroundingState.Calibration is not null)
             {
                 CompleteBodyCalibrationOverride(
-                    completedOperation.Item3,
+                    pageLeaveGroundingState.Calibration,
                     PreviewCalibrationOverrideCompletionReason.PageLeave);
             }
         }
         // ResetGroundingCalibrationViewState runs only when the detach reported that a calibration
         // was actually attached.
-        if (completedOperation.Item1)
+        if (pageLeaveGroundingState.Detached)
         {
             ResetGroundingCalibrationViewState();
         }
