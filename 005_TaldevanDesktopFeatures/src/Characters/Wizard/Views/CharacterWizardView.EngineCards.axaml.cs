@@ -47,7 +47,7 @@ public partial class CharacterWizardView : UserControl
 
         var icon = new SymbolIcon
         {
-            Symbol = (Symbol)45,
+            Symbol = Symbol.Bot,
             IconVariant = IconVariant.Regular,
             FontSize = 16,
             VerticalAlignment = VerticalAlignment.Top

@@ -13,7 +13,7 @@ namespace Taldevan.Desktop.Features.Characters.Wizard.Views
     public partial class CharacterWizardView : UserControl
     {
         private const string MainContentBrushKey = "TaldevanBrushMainContent";
-        private const Symbol OptionCheckSymbol = (Symbol)81;
+        private const Symbol OptionCheckSymbol = Symbol.Checkmark;
 
         /// <summary>
         /// Resolves against the DataContext of the nearest UserControl in the logical tree, so item
