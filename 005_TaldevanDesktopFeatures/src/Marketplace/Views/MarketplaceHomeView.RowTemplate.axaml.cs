@@ -40,7 +40,7 @@ public partial class MarketplaceHomeView : UserControl
 
             var icon = new SymbolIcon
             {
-                Symbol = (Symbol)118,
+                Symbol = Symbol.Document,
                 IconVariant = IconVariant.Regular,
                 FontSize = 16,
                 HorizontalAlignment = HorizontalAlignment.Center,
