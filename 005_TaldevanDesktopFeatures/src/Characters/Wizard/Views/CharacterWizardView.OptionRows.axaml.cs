@@ -4,7 +4,7 @@ namespace Taldevan.Desktop.Features.Characters.Wizard.Views
 
   public partial class CharacterWizardView : global::Avalonia.Controls.UserControl
   {
-    private partial class XamlClosure_4
+    private partial class OptionRowTemplates
     {
       /// <summary>
       /// Builds one option row as a two-column Grid: the option button spans both columns, and the
@@ -12,7 +12,7 @@ namespace Taldevan.Desktop.Features.Characters.Wizard.Views
       /// the same Grid and neither is nested in the other, so a press on the icon runs only its own
       /// command and never the option's.
       /// </summary>
-      public static object? Build_6(IServiceProvider? e)
+      public static object? BuildOptionRow(IServiceProvider? e)
       {
         var context = CreateContext(e);
         // The root must be the context's IntermediateRoot before any child binding is built, since
@@ -345,7 +345,7 @@ namespace Taldevan.Desktop.Features.Characters.Wizard.Views
       /// Builds the panel that holds the rows: a vertical StackPanel with 12 units between
       /// children.
       /// </summary>
-      public static object? Build_7(IServiceProvider? e)
+      public static object? BuildOptionRowsPanel(IServiceProvider? e)
       {
         var context = CreateContext(e);
         context.IntermediateRoot = new global::Avalonia.Controls.StackPanel();
