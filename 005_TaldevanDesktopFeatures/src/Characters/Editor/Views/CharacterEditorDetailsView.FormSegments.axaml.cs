@@ -11,11 +11,11 @@ namespace Taldevan.Desktop.Features.Characters.Editor.Views;
 
 public partial class CharacterEditorDetailsView : UserControl
 {
-    private partial class XamlClosure_1
+    private partial class ItemTemplates
     {
         // Segment option button: highlighted when its option is active,
         // selects the option through the details view model.
-        public static object Build_11(IServiceProvider serviceProvider)
+        public static object BuildSegmentOptionButton(IServiceProvider serviceProvider)
         {
             var button = new Button();
 

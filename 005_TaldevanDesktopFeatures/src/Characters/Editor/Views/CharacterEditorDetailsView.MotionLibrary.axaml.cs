@@ -15,14 +15,14 @@ namespace Taldevan.Desktop.Features.Characters.Editor.Views;
 
 public partial class CharacterEditorDetailsView : UserControl
 {
-    private partial class XamlClosure_1
+    private partial class ItemTemplates
     {
         /// <summary>
         /// Builds one list row: a button whose content is a five-column grid of checkbox, name, two
         /// chips and a label/hint pair. The row's data context is the entry itself, so bare
         /// bindings read the entry's properties.
         /// </summary>
-        public static object Build_16(IServiceProvider? e)
+        public static object BuildMotionLibraryRow(IServiceProvider? e)
         {
             var context = CreateContext(e);
 

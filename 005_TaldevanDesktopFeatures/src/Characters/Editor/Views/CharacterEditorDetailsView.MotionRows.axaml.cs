@@ -14,9 +14,9 @@ namespace Taldevan.Desktop.Features.Characters.Editor.Views;
 
 public partial class CharacterEditorDetailsView : UserControl
 {
-    private partial class XamlClosure_1
+    private partial class ItemTemplates
     {
-        public static object Build_7(IServiceProvider e)
+        public static object BuildStatusListItem(IServiceProvider e)
         {
             var button = new Button();
             button.Theme = new StaticResourceExtension("TaldevanListItemButton").ProvideValue(e) as ControlTheme;
@@ -99,7 +99,7 @@ public partial class CharacterEditorDetailsView : UserControl
             return button;
         }
 
-        public static object Build_8(IServiceProvider e)
+        public static object BuildHorizontalPanel(IServiceProvider e)
         {
             var panel = new StackPanel();
             // Template priority lets a style or local value on the panel override these defaults.
@@ -108,18 +108,18 @@ public partial class CharacterEditorDetailsView : UserControl
             return panel;
         }
 
-        public static object Build_9(IServiceProvider e)
+        public static object BuildMotionGroupList(IServiceProvider e)
         {
             var itemsControl = new ItemsControl();
             itemsControl.Bind(ItemsControl.ItemsSourceProperty, new Binding("Items"));
-            itemsControl.ItemsPanel = new FuncTemplate<Panel>(() => (Panel)Build_10(e));
-            // Each group gets its own template from Build_11, placed left to right by the
-            // horizontal panel from Build_10.
-            itemsControl.ItemTemplate = new FuncDataTemplate<CharacterMotionGroupView>((_, _) => (Control)Build_11(e));
+            itemsControl.ItemsPanel = new FuncTemplate<Panel>(() => (Panel)BuildMotionGroupsPanel(e));
+            // Each group gets its own template from BuildSegmentOptionButton, placed left to right by the
+            // horizontal panel from BuildMotionGroupsPanel.
+            itemsControl.ItemTemplate = new FuncDataTemplate<CharacterMotionGroupView>((_, _) => (Control)BuildSegmentOptionButton(e));
             return itemsControl;
         }
 
-        public static object Build_10(IServiceProvider e)
+        public static object BuildMotionGroupsPanel(IServiceProvider e)
         {
             var panel = new StackPanel();
             panel.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal, BindingPriority.Template);

@@ -19,9 +19,9 @@ namespace Taldevan.Desktop.Features.Characters.Editor.Views;
 
 public partial class CharacterEditorDetailsView : UserControl
 {
-    private partial class XamlClosure_1
+    private partial class ItemTemplates
     {
-        public static object Build_22(IServiceProvider e)
+        public static object BuildVoicepacketRow(IServiceProvider e)
         {
             CompiledAvaloniaXaml.XamlIlContext.Context<CharacterEditorDetailsView> context = CreateContext(e);
             Grid root = new Grid();
