@@ -268,68 +268,68 @@ public sealed partial class BodyMotionOrchestrator : IDisposable, IAsyncDisposab
             }
             try
             {
-            lock (_gate)
-            {
-                var crossedState = GetState(target);
-                var recovery = crossedState.PendingModelRecovery;
-                if (_stopping)
+                lock (_gate)
                 {
-                    throw new ObjectDisposedException(nameof(BodyMotionOrchestrator));
-                }
-                // Handles the case where the activation arrives before BeginModelRecovery has run
-                // locally. The barrier record is created here, but only while the target is idle
-                // and has no other pending activation.
-                if (recovery is null &&
-                    !crossedState.IsActive &&
-                    crossedState.PendingMotionSourceActivation is null)
-                {
-                    recovery = new BodyModelRecoveryOperation(
-                        transactionId,
-                        crossedState.Generation,
-                        ownerLeaseValue);
-                    crossedState.PendingModelRecovery = recovery;
-                }
-                if (recovery is null || recovery.Request != transactionId ||
-                    recovery.OwnerLease != ownerLeaseValue)
-                {
-                    throw new InvalidOperationException(
-                        "Activation does not match the pending model recovery operation.");
-                }
-                // Resident state is reset to Standing at most once per recovery. The
-                // ResidentStateReset flag makes repeated activations within the same recovery
-                // idempotent.
-                if (crossedRecovery.CommitMode ==
-                    RendererModelRecoveryCommitMode.ResetResidentState &&
-                    !recovery.ResidentStateReset)
-                {
-                    if (crossedState.CurrentPosture != MotionPosture.Standing)
+                    var crossedState = GetState(target);
+                    var recovery = crossedState.PendingModelRecovery;
+                    if (_stopping)
                     {
-                        EnqueuePostureChangedLocked(target, MotionPosture.Standing);
+                        throw new ObjectDisposedException(nameof(BodyMotionOrchestrator));
                     }
-                    crossedState.CurrentPosture = MotionPosture.Standing;
-                    if (crossedState.DesiredPosture != MotionPosture.Standing)
+                    // Handles the case where the activation arrives before BeginModelRecovery has run
+                    // locally. The barrier record is created here, but only while the target is idle
+                    // and has no other pending activation.
+                    if (recovery is null &&
+                        !crossedState.IsActive &&
+                        crossedState.PendingMotionSourceActivation is null)
                     {
-                        crossedState.PostureIntentRevision++;
+                        recovery = new BodyModelRecoveryOperation(
+                            transactionId,
+                            crossedState.Generation,
+                            ownerLeaseValue);
+                        crossedState.PendingModelRecovery = recovery;
                     }
-                    crossedState.DesiredPosture = MotionPosture.Standing;
-                    crossedState.CommittedGrounding =
-                        CommittedGroundingSnapshot.Initial(recovery.Generation);
-                    recovery.ResidentStateReset = true;
+                    if (recovery is null || recovery.Request != transactionId ||
+                        recovery.OwnerLease != ownerLeaseValue)
+                    {
+                        throw new InvalidOperationException(
+                            "Activation does not match the pending model recovery operation.");
+                    }
+                    // Resident state is reset to Standing at most once per recovery. The
+                    // ResidentStateReset flag makes repeated activations within the same recovery
+                    // idempotent.
+                    if (crossedRecovery.CommitMode ==
+                        RendererModelRecoveryCommitMode.ResetResidentState &&
+                        !recovery.ResidentStateReset)
+                    {
+                        if (crossedState.CurrentPosture != MotionPosture.Standing)
+                        {
+                            EnqueuePostureChangedLocked(target, MotionPosture.Standing);
+                        }
+                        crossedState.CurrentPosture = MotionPosture.Standing;
+                        if (crossedState.DesiredPosture != MotionPosture.Standing)
+                        {
+                            crossedState.PostureIntentRevision++;
+                        }
+                        crossedState.DesiredPosture = MotionPosture.Standing;
+                        crossedState.CommittedGrounding =
+                            CommittedGroundingSnapshot.Initial(recovery.Generation);
+                        recovery.ResidentStateReset = true;
+                    }
+                    // The final argument is false because this activation does not own a suspension.
+                    // Issuance is released by completing the recovery barrier.
+                    crossedState.PendingMotionSourceActivation = new(
+                        activationId,
+                        kind,
+                        recovery.Generation,
+                        ownerLeaseValue,
+                        crossedRecovery,
+                        false);
+                    crossedState.IsMotionIssuanceDeferred = true;
+                    crossedState.IsMotionIssuanceResumeReady = false;
+                    crossedState.PendingPreviewIssuanceRecovery = null;
+                    crossedState.ActivePreviewCalibrationOverride = null;
                 }
-                // The final argument is false because this activation does not own a suspension.
-                // Issuance is released by completing the recovery barrier.
-                crossedState.PendingMotionSourceActivation = new(
-                    activationId,
-                    kind,
-                    recovery.Generation,
-                    ownerLeaseValue,
-                    crossedRecovery,
-                    false);
-                crossedState.IsMotionIssuanceDeferred = true;
-                crossedState.IsMotionIssuanceResumeReady = false;
-                crossedState.PendingPreviewIssuanceRecovery = null;
-                crossedState.ActivePreviewCalibrationOverride = null;
-            }
             }
             catch
             {
