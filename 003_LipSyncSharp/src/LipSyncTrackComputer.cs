@@ -454,13 +454,13 @@ public static class LipSyncTrackComputer
         PowerToDb(melSpectrum);
 
         var mfcc = Dct(melSpectrum);
-        var out12 = new float[12];
-        for (var i = 0; i < out12.Length; i++)
+        var coefficients = new float[12];
+        for (var i = 0; i < coefficients.Length; i++)
         {
-            out12[i] = i + 1 < mfcc.Length ? mfcc[i + 1] : 0f;
+            coefficients[i] = i + 1 < mfcc.Length ? mfcc[i + 1] : 0f;
         }
 
-        return out12;
+        return coefficients;
     }
 
     private static void FftForward(float[] real, float[] imaginary)
