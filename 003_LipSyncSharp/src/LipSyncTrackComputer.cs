@@ -216,8 +216,7 @@ public static class LipSyncTrackComputer
             }
             else if (chunkId.SequenceEqual("data"u8))
             {
-                var dataStart = offset;
-                data = bytes.Slice(dataStart, nextOffset - dataStart);
+                data = bytes.Slice(offset, nextOffset - offset);
                 hasData = true;
             }
 
