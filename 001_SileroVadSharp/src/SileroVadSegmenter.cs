@@ -107,11 +107,11 @@ public sealed class SileroVadSegmenter
                     if (config.UseMaxPossibleSilenceAtMaxSpeech && possibleEnds.Count > 0)
                     {
                         var bestEnd = possibleEnds[0];
-                        for (var i2 = 1; i2 < possibleEnds.Count; i2++)
+                        for (var endIndex = 1; endIndex < possibleEnds.Count; endIndex++)
                         {
-                            if (possibleEnds[i2].SilenceSamples > bestEnd.SilenceSamples)
+                            if (possibleEnds[endIndex].SilenceSamples > bestEnd.SilenceSamples)
                             {
-                                bestEnd = possibleEnds[i2];
+                                bestEnd = possibleEnds[endIndex];
                             }
                         }
 
