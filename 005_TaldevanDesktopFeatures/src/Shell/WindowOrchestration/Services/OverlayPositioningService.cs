@@ -216,7 +216,7 @@ public static class OverlayPositioningService
 
     /// <summary>
     /// Final DIP-bounded feet-anchor clamp for moments when the selector has already
-    /// chosen a dock-adequate work area but no Phase 8 grounding context. That context
+    /// chosen a dock-adequate work area but no grounding context. That context
     /// deliberately belongs to the explicit physical chat/dock clamp API.
     /// </summary>
     public static PixelPoint ClampCharacterWindowForAutoGroundingWorkArea(
