@@ -30,7 +30,7 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
         using CancellationTokenSource operationCancellation = await CreateUserSessionOperationCancellationAsync(CancellationToken.None)
             .ConfigureAwait(false);
         operationCancellation.Token.ThrowIfCancellationRequested();
-        long snapshotGeneration2;
+        long showSnapshotGeneration;
         lock (_userSessionLock)
         {
             // Rechecked under the lock because cancellation may arrive between the await and
@@ -39,9 +39,9 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
             if (_userSessionState != UserSessionState.Active || _userSessionCancellation is null)
                 throw new InvalidOperationException("ログイン中のユーザーセッションがありません。");
             _isChatVisible = true;
-            snapshotGeneration2 = _userSessionGeneration;
+            showSnapshotGeneration = _userSessionGeneration;
         }
-        EmitSnapshot(snapshotGeneration2);
+        EmitSnapshot(showSnapshotGeneration);
     }
 
     public void SetPushToTalkModeEnabled(bool enabled)
