@@ -134,10 +134,10 @@ internal sealed class WindowsTaskbarWindowLocator
 
         var x = Math.Max(leftBounds.X, rightBounds.X);
         var y = Math.Max(leftBounds.Y, rightBounds.Y);
-        var right2 = Math.Min(leftBounds.Right, rightBounds.Right);
+        var overlapRight = Math.Min(leftBounds.Right, rightBounds.Right);
         var bottom = Math.Min(leftBounds.Bottom, rightBounds.Bottom);
 
-        return Math.Max(0, right2 - x) * Math.Max(0, bottom - y);
+        return Math.Max(0, overlapRight - x) * Math.Max(0, bottom - y);
     }
 
     private static bool IsValidPhysicalRect(PixelRect bounds)
