@@ -189,7 +189,7 @@ public static class LipSyncTrackComputer
             }
 
             offset += 8;
-            var next = (long)offset + chunkSize;
+            var next = offset + chunkSize;
             if (next > bytes.Length)
             {
                 break;
