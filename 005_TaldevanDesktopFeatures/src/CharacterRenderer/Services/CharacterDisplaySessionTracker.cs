@@ -321,7 +321,7 @@ internal sealed class CharacterDisplaySessionTracker
         // The millisecond value is rounded and capped at long.MaxValue before the cast, so checked
         // never overflows; 1500.6 ms becomes 1501.
         var durationMs = durationKnown
-            ? Math.Max(0L, checked((long)Math.Min((double)long.MaxValue, Math.Round(duration.TotalMilliseconds))))
+            ? Math.Max(0L, checked((long)Math.Min(long.MaxValue, Math.Round(duration.TotalMilliseconds))))
             : 0L;
         return new CharacterDisplaySessionStoppedEvent(
             displaySessionId,

@@ -44,7 +44,7 @@ public sealed class DesktopVoiceCaptureService : IDesktopVoiceCaptureService
         : this(new DesktopAudioEngineHost(Capability.Playback, null), true, null) { }
 
     public DesktopVoiceCaptureService(DesktopAudioEngineHost host, bool ownsHost = false, IDesktopAudioDeviceService? audioDeviceService = null)
-        : this((IDesktopAudioOperationHost)host, health: null, ownsHost, audioDeviceService) { }
+        : this(host, health: null, ownsHost, audioDeviceService) { }
 
     internal DesktopVoiceCaptureService(
         IDesktopAudioOperationHost host,

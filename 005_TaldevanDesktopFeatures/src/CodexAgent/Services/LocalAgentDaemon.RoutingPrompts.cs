@@ -189,7 +189,7 @@ public sealed partial class LocalAgentDaemon : IAsyncDisposable
 
     private string BuildBackendUserRoutingPrompt(string text)
     {
-        return BuildBackendUserRoutingPrompt(text, (IReadOnlyList<AgentImageAttachment>)[]);
+        return BuildBackendUserRoutingPrompt(text, []);
     }
 
     private string BuildBackendUserRoutingPrompt(string text, IReadOnlyList<AgentImageAttachment> imageAttachments)

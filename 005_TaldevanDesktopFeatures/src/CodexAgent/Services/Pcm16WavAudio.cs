@@ -39,7 +39,7 @@ public sealed record Pcm16WavAudio(int SampleRate, int Channels, float[] MonoSam
         var dataOffset = FindChunkOffset(wavBytes, "data");
         var pcmOffset = dataOffset.HasValue ? dataOffset.Value + 8 : 44;
         var dataEnd = dataOffset.HasValue
-            ? (int)Math.Min(wavBytes.Length, (long)pcmOffset + BinaryPrimitives.ReadUInt32LittleEndian(wavBytes.AsSpan(dataOffset.Value + 4, 4)))
+            ? (int)Math.Min(wavBytes.Length, pcmOffset + BinaryPrimitives.ReadUInt32LittleEndian(wavBytes.AsSpan(dataOffset.Value + 4, 4)))
             : wavBytes.Length;
         // Whole frames only: a trailing partial frame is dropped. For example, 1002 payload bytes
         // with 2 channels give 250 frames, since 1002/2 = 501 samples and 501/2 = 250.

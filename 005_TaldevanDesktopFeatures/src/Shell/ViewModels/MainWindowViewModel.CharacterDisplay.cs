@@ -936,7 +936,7 @@ public partial class MainWindowViewModel : ObservableObject,
     /// Uses the default toast duration and no recovery store.
     /// </summary>
     public MainWindowViewModel(DesktopRuntimeServices services)
-        : this(services, DefaultAuthoringInterruptionToastDuration, (CharacterRecoveryStore?)null)
+        : this(services, DefaultAuthoringInterruptionToastDuration, null)
     {
     }
 }

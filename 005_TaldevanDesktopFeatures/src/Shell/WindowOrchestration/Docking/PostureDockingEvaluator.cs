@@ -230,7 +230,7 @@ public sealed class PostureDockingEvaluator
         DockingWindowGeometrySnapshot window,
         SitSurfaceSnapshot surface)
     {
-        var windowCenterX2 = (long)window.Position.X * 2L + window.PhysicalSize.Width;
+        var windowCenterX2 = window.Position.X * 2L + window.PhysicalSize.Width;
         return windowCenterX2 >= surface.XStartPhysical * 2L
             && windowCenterX2 <= surface.XEndPhysical * 2L;
     }
