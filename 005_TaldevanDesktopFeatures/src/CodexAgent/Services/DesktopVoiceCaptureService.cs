@@ -12,7 +12,7 @@ public sealed class DesktopVoiceCaptureService : IDesktopVoiceCaptureService
     /// 48,000 samples; when the worker falls behind further than that, TryWrite fails and the
     /// callback counts the block as dropped.
     /// </summary>
-    private const int BufferedCaptureCapacitySamples = 16_000 * 3;
+    private const int BufferedCaptureCapacitySamples = DesktopAudioEngineHost.SampleRate * 3;
     private const int VadWorkerReadBufferSamples = 4096;
     private const int LiveWaveformSampleCount = 64;
     private static readonly TimeSpan WorkerIdleDelay = TimeSpan.FromMilliseconds(5);
