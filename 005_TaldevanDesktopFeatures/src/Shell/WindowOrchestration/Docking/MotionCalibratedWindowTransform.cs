@@ -142,12 +142,6 @@ internal readonly record struct MotionCalibratedWindowTransformResult
     /// <summary>Calibrated native frame top Y coordinate in physical pixels.</summary>
     public int NativeTopYPhysical { get; init; }
 
-    /// <summary>Grounding contact Y distance below the native frame top in physical pixels.</summary>
-    public int Cnative => ContactFromFramePhysical;
-
-    /// <summary>Calibrated native frame top Y coordinate in physical pixels.</summary>
-    public int V => NativeTopYPhysical;
-
     public void Deconstruct(
         out double ContactCssY,
         out double CssToPhysicalYScale,
@@ -164,7 +158,7 @@ internal readonly record struct MotionCalibratedWindowTransformResult
 }
 
 /// <summary>
-/// Computes Cnative and V from the co-contact Y to the native frame Y.
+/// Computes ContactFromFramePhysical and NativeTopYPhysical from the co-contact Y to the native frame Y.
 /// <para>
 /// This calculation is pure: it does not read or mutate runtime calibration state and has no side effects.
 /// </para>
@@ -177,7 +171,7 @@ internal static class MotionCalibratedWindowTransform
     /// <summary>Upper clamp for one accepted calibrated grounding offset.</summary>
     private const double MaximumGroundingOffsetMeters = 2;
 
-    /// <summary>Calculates Cnative and V when every co-contact input fits the supported full-client layout.</summary>
+    /// <summary>Calculates ContactFromFramePhysical and NativeTopYPhysical when every co-contact input fits the supported full-client layout.</summary>
     public static bool TryCalculate(
         MotionContactProjectionSnapshot projection,
         MotionCanvasMetricsSnapshot canvas,
