@@ -103,29 +103,25 @@ public sealed class DurableRendererDesiredState
     internal DurableRendererDesiredState WithPettingSettings(
         RendererPettingSettingsDesiredState value)
     {
-        var settings = value;
-        return Copy(pettingSettings: settings);
+        return Copy(pettingSettings: value);
     }
 
     internal DurableRendererDesiredState WithPettingCalibrationPreview(
         RendererPettingCalibrationPreviewDesiredState value)
     {
-        var settings = value;
-        return Copy(pettingCalibrationPreview: settings);
+        return Copy(pettingCalibrationPreview: value);
     }
 
     internal DurableRendererDesiredState WithWizardOverlay(
         RendererWizardOverlayDesiredState value)
     {
-        var overlay = value;
-        return Copy(wizardOverlay: overlay);
+        return Copy(wizardOverlay: value);
     }
 
     internal DurableRendererDesiredState WithPreviewPresentation(
         RendererPreviewPresentationDesiredState value)
     {
-        var presentation = value;
-        return Copy(previewPresentation: presentation);
+        return Copy(previewPresentation: value);
     }
 
     /// <summary>
