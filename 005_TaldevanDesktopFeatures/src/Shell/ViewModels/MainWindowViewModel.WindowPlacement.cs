@@ -628,12 +628,10 @@ public partial class MainWindowViewModel : ObservableObject
             throw new ArgumentOutOfRangeException(nameof(origin));
         }
 
-        int resolvedX = x;
-        int resolvedY = y;
         // Moves of less than half a pixel on both axes are treated as no change. This avoids
         // re-raising placement and persisting settings for rounding noise.
-        if (Math.Abs(WindowX - resolvedX) < 0.5
-            && Math.Abs(WindowY - resolvedY) < 0.5)
+        if (Math.Abs(WindowX - x) < 0.5
+            && Math.Abs(WindowY - y) < 0.5)
         {
             return;
         }
@@ -647,8 +645,8 @@ public partial class MainWindowViewModel : ObservableObject
         _suppressOverlayPlacementUpdates = true;
         try
         {
-            WindowX = resolvedX;
-            WindowY = resolvedY;
+            WindowX = x;
+            WindowY = y;
         }
         finally
         {
