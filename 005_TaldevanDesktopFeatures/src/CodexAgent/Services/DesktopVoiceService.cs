@@ -143,8 +143,7 @@ public sealed class VoiceDebugStore
 
     private static string ResolveDefaultDirectory()
     {
-        var localAppData = DaldalixDesktopProduct.ResolveLocalAppDataPath("VoiceDebug");
-        return localAppData;
+        return DaldalixDesktopProduct.ResolveLocalAppDataPath("VoiceDebug");
     }
 
     private static string SanitizeFileName(string value)
