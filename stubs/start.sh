@@ -43,7 +43,7 @@ fail() {
 
 if [ -z "${TALDEVAN_NO_BUILD:-}" ]; then
     : >"$logs/build.log"
-    for project in stubs/Backend/Backend.csproj stubs/CodingAgent/CodingAgent.csproj 005_TaldevanDesktopFeatures/Taldevan.Desktop.csproj; do
+    for project in stubs/Backend/Backend.csproj stubs/CodingAgent/CodingAgent.csproj Taldevan.Desktop/Taldevan.Desktop.csproj; do
         [ $# -gt 0 ] && [ "$project" != stubs/Backend/Backend.csproj ] && continue
         dotnet build "$repo/$project" -nologo >>"$logs/build.log" 2>&1 || fail "the build of $project failed" "$logs/build.log"
     done
@@ -104,7 +104,7 @@ if [ $# -gt 0 ]; then
     "$@" || status=$?
 else
     # In the background, so that a signal to this script stops the program too.
-    dotnet "$repo/005_TaldevanDesktopFeatures/bin/Debug/net10.0/daldalix-desktop.dll" &
+    dotnet "$repo/Taldevan.Desktop/bin/Debug/net10.0/daldalix-desktop.dll" &
     pids+=($!)
     wait "${pids[-1]}" || status=$?
 fi

@@ -1,5 +1,5 @@
 // Stand-in backend: the signed-in account's characters (Characters/Services/DesktopCharacterClient.cs,
-// 004 Characters DTOs), kept in characters/{userId}.json of the data folder. A create that repeats
+// Taldevan.Shared.BackendDesktop Characters DTOs), kept in characters/{userId}.json of the data folder. A create that repeats
 // an Idempotency-Key gives back the character the first one made.
 using System.Text.Json;
 using Taldevan.Shared.BackendDesktop.Characters;

@@ -13,7 +13,7 @@ public static class LlmEndpoints
 {
     private static readonly JsonSerializerOptions ReplyJson = new(JsonSerializerDefaults.Web) { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
-    // The markers after which 005 puts the user's own words in a prompt it builds.
+    // The markers after which the program puts the user's own words in a prompt it builds.
     private static readonly string[] UserTextMarkers = ["入力:\n", "今回のユーザー発話:"];
 
     private static readonly string[] WorkWords =
@@ -182,7 +182,7 @@ public static class LlmEndpoints
         };
     }
 
-    /// <summary>Five questions in the order 005 checks, each with three distinct choices naming the character.</summary>
+    /// <summary>Five questions in the order the program checks, each with three distinct choices naming the character.</summary>
     private static JsonObject FewShotChoices(string name)
     {
         var displayName = name.Length == 0 ? "私" : name;

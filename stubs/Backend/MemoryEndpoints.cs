@@ -1,4 +1,4 @@
-// Stand-in backend: character memory (CodexAgent/Services/DesktopMemoryClient.cs, 004 Memory DTOs).
+// Stand-in backend: character memory (CodexAgent/Services/DesktopMemoryClient.cs, Taldevan.Shared.BackendDesktop Memory DTOs).
 // No memory model runs here: the turns the program sends are kept in memory/{characterId}/turns.json,
 // the context is made of the kept turns that share a word with the query (else the latest ones), and
 // the settings are kept as they are put.

@@ -1,4 +1,4 @@
-// Stand-in backend: the desktop update policy (004 DesktopUpdateContract, DesktopUpdatePolicy). The
+// Stand-in backend: the desktop update policy (Taldevan.Shared.BackendDesktop DesktopUpdateContract, DesktopUpdatePolicy). The
 // policy is update-policy.json of the data folder, else one with no minimum version; a business call
 // from a version below the minimum is refused with 426 "desktop_update_required", as the program
 // expects.
