@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json.Nodes;
 using Taldevan.Desktop.Features.CharacterRenderer.Services;
@@ -9,6 +8,7 @@ using Taldevan.Desktop.Features.CodexAgent.Models;
 using Taldevan.Desktop.Features.CodexAgent.Services;
 using Taldevan.Desktop.Features.WorkChat.ViewModels;
 using Taldevan.Tests.Characters;
+using Taldevan.Tests.Clients;
 
 namespace Taldevan.Tests.Agent;
 
@@ -28,7 +28,7 @@ public sealed partial class WorkTurnTests : IAsyncLifetime
         Environment.SetEnvironmentVariable("CODEX_BIN", Path.Combine(stubs, "codex"));
         Environment.SetEnvironmentVariable("COPILOT_BIN", Path.Combine(stubs, "copilot"));
         Directory.CreateDirectory(Workspace);
-        var port = FreePort();
+        var port = LocalBackend.FreePort();
         _backend.Prefixes.Add($"http://127.0.0.1:{port}/");
         _backend.Start();
         _ = ServeRoutingAsync();
@@ -182,12 +182,5 @@ public sealed partial class WorkTurnTests : IAsyncLifetime
             await context.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(body));
             context.Response.Close();
         }
-    }
-
-    private static int FreePort()
-    {
-        using var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        return ((IPEndPoint)listener.LocalEndpoint).Port;
     }
 }

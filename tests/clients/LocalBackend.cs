@@ -22,17 +22,21 @@ internal sealed class LocalBackend : IDisposable
     /// </summary>
     public LocalBackend(Func<string, (int Status, byte[] Body, string ContentType)> reply)
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        BaseUri = new Uri($"http://127.0.0.1:{port}/");
+        BaseUri = new Uri($"http://127.0.0.1:{FreePort()}/");
         _listener.Prefixes.Add(BaseUri.ToString());
         _listener.Start();
         _serving = ServeAsync(reply);
     }
 
     public Uri BaseUri { get; }
+
+    /// <summary>A port on 127.0.0.1 that was free a moment ago.</summary>
+    public static int FreePort()
+    {
+        using var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        return ((IPEndPoint)probe.LocalEndpoint).Port;
+    }
 
     public List<ReceivedRequest> Requests { get; } = [];
 

@@ -1,9 +1,9 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
 using Taldevan.Desktop.Features.CodexAgent.Services;
+using Taldevan.Tests.Clients;
 
 namespace Taldevan.Tests.CodexAgent;
 
@@ -12,10 +12,7 @@ public sealed class CodexAppServerClientTests
     [Fact]
     public async Task WebSocket_DecodesACharacterSplitAcrossTwoFrames()
     {
-        using var portFinder = new TcpListener(IPAddress.Loopback, 0);
-        portFinder.Start();
-        var endpoint = $"127.0.0.1:{((IPEndPoint)portFinder.LocalEndpoint).Port}/";
-        portFinder.Stop();
+        var endpoint = $"127.0.0.1:{LocalBackend.FreePort()}/";
         using var listener = new HttpListener { Prefixes = { "http://" + endpoint } };
         listener.Start();
         await using var client = new CodexAppServerClient();

@@ -1,10 +1,10 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text.Json;
 using Taldevan.Desktop.Features.CharacterRenderer.Services;
 using Taldevan.Desktop.Features.Marketplace.Models;
 using Taldevan.Desktop.Features.Marketplace.Services;
+using Taldevan.Tests.Clients;
 
 namespace Taldevan.Tests.Marketplace;
 
@@ -148,10 +148,7 @@ public sealed class MarketplaceDownloadTests : IDisposable
         public Backend(byte[] vrm, byte[] voice)
         {
             _files = new() { [VrmId] = vrm, [VoiceId] = voice };
-            var tcp = new TcpListener(IPAddress.Loopback, 0);
-            tcp.Start();
-            _port = ((IPEndPoint)tcp.LocalEndpoint).Port;
-            tcp.Stop();
+            _port = LocalBackend.FreePort();
             _listener.Prefixes.Add($"http://127.0.0.1:{_port}/");
             _listener.Start();
             _manifest = new MarketplaceDesktopReleaseManifestResponse(
