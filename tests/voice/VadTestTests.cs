@@ -117,6 +117,23 @@ public sealed class VadTestTests
     }
 
     [Fact]
+    public async Task ErrorDuringARefusedStart_DoesNotStopTheNextStart()
+    {
+        using var settings = CreateSettings();
+        _capture.StartFailure = new InvalidOperationException("別の音声収録が実行中です。");
+        _capture.ErrorDuringStart = new DesktopVoiceCaptureState(
+            VoiceCaptureSessionId.New(), VoiceCapturePurpose.VadTest, DesktopVoiceCaptureStatus.Error, "音声検出でエラー", 0);
+        await settings.Test.StartCommand.ExecuteAsync(null);
+        (_capture.StartFailure, _capture.ErrorDuringStart) = (null, null);
+
+        await settings.Test.StartCommand.ExecuteAsync(null);
+
+        Assert.True(settings.Test.IsRecording);
+        Assert.Empty(_capture.Stops);
+        Assert.Equal(MicrophoneCaptureOwnerKind.VadTest, _coordinator.CurrentState.OwnerKind);
+    }
+
+    [Fact]
     public async Task LeaveScreen_StopsTheTest_AndARefusedNavigationAllowsStartAgain()
     {
         using var settings = CreateSettings();
@@ -209,6 +226,7 @@ public sealed class VadTestTests
         public List<(VoiceCaptureSessionId, VoiceCaptureStopMode)> Stops { get; } = [];
         public VoiceCaptureSessionId LastSessionId { get; private set; }
         public Exception? StartFailure { get; set; }
+        public DesktopVoiceCaptureState? ErrorDuringStart { get; set; }
 
         public event Action<DesktopVoiceCaptureState>? StateChanged;
         public event Action<DesktopVoiceSegment>? SegmentCaptured;
@@ -220,6 +238,8 @@ public sealed class VadTestTests
         public Task<VoiceCaptureSessionId> StartAsync(VoiceCaptureStartRequest request, CancellationToken cancellationToken)
         {
             Starts.Add(request);
+            if (ErrorDuringStart is not null)
+                Raise(ErrorDuringStart);
             if (StartFailure is not null)
                 return Task.FromException<VoiceCaptureSessionId>(StartFailure);
             LastSessionId = VoiceCaptureSessionId.New();

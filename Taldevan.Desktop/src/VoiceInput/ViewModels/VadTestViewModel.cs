@@ -253,6 +253,8 @@ public sealed partial class VadTestViewModel : ObservableObject, IDisposable
                         ?? inputDevices.FirstOrDefault(device => device.IsDefault)
                         ?? inputDevices.FirstOrDefault();
                     VoiceCaptureSessionId sessionId;
+                    // An error left by an earlier, refused start belongs to no session of this one.
+                    Volatile.Write(ref _pendingStartError, null);
                     try
                     {
                         sessionId = await _captureService.StartAsync(new VoiceCaptureStartRequest(
