@@ -1,3 +1,4 @@
+using Taldevan.Desktop.Features.Diagnostics.Models;
 using Taldevan.Desktop.Features.Diagnostics.Services;
 using Taldevan.Tests.Foundation;
 
@@ -26,5 +27,17 @@ public sealed class DiagnosticsSettingsTests
         await telemetry.ClearQueueAsync(CancellationToken.None);
 
         Assert.Equal(0, telemetry.QueuedCount);
+    }
+
+    [Fact]
+    public void PayloadPolicy_AcceptsTheHealthBatchesTheProgramBuilds()
+    {
+        var heartbeat = DesktopUiHeartbeatTelemetryFactory.CreateSnapshot(
+            DateTimeOffset.UtcNow, new DesktopUiHeartbeatSnapshot(3, 2, 0, 1, 12, null));
+        var http = DesktopTelemetryEventFactory.CreateHttpHealthSnapshot(
+            DateTimeOffset.UtcNow, [new DesktopHttpHealthAggregate("characters", "get", "2xx", "success", 4, 35.5, 80, 0, 0, 0)]);
+
+        Assert.True(DesktopTelemetryPayloadPolicy.IsAllowed(heartbeat, out var heartbeatFailure), heartbeatFailure.ToString());
+        Assert.True(DesktopTelemetryPayloadPolicy.IsAllowed(http, out var httpFailure), httpFailure.ToString());
     }
 }

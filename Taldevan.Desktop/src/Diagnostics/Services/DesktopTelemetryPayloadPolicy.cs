@@ -21,7 +21,22 @@ internal static class DesktopTelemetryPayloadPolicy
         new Dictionary<string, ValueKind>(StringComparer.Ordinal) { ["service"] = ValueKind.String, ["version"] = ValueKind.String, ["release_channel"] = ValueKind.String,
             ["os"] = ValueKind.String, ["rid"] = ValueKind.String, ["process_arch"] = ValueKind.String, ["host_arch"] = ValueKind.String,
             ["run_id"] = ValueKind.String, ["session_id"] = ValueKind.String, ["installation_id"] = ValueKind.String };
-    private static readonly IReadOnlyDictionary<string, EventSchema> DiagnosticEventSchemas = new Dictionary<string, EventSchema>(StringComparer.Ordinal);
+    private static readonly IReadOnlyDictionary<string, EventSchema> DiagnosticEventSchemas = new Dictionary<string, EventSchema>(StringComparer.Ordinal)
+    {
+        ["desktop.health.snapshot"] = CreateSchema(("subsystem", ValueKind.String), ("metric_name", ValueKind.String),
+            ("metric_value", ValueKind.Number), ("unit", ValueKind.String), ("duration_ms", ValueKind.Number)),
+        [DesktopHttpHealthContract.EventName] = CreateSchema(("endpoint_group", ValueKind.String), ("method", ValueKind.String),
+            ("status_class", ValueKind.String), ("result", ValueKind.String), ("request_count", ValueKind.Number),
+            ("latency_avg_ms", ValueKind.Number), ("latency_max_ms", ValueKind.Number), ("network_error_count", ValueKind.Number),
+            ("timeout_count", ValueKind.Number), ("in_flight", ValueKind.Number)),
+        [DesktopAudioHealthContract.EventName] = CreateSchema(("audio_mode", ValueKind.String), ("metric_name", ValueKind.String),
+            ("metric_value", ValueKind.Number)),
+        ["desktop.crash.reported"] = CreateSchema(("subsystem", ValueKind.String), ("severity", ValueKind.String),
+            ("crash_kind", ValueKind.String), ("exception_type", ValueKind.String), ("has_native_dump", ValueKind.Boolean),
+            ("is_recovery_mode", ValueKind.Boolean)),
+        ["desktop.agent.health"] = CreateSchema(("agent_kind", ValueKind.String), ("metric_name", ValueKind.String),
+            ("metric_value", ValueKind.Number), ("exit_code", ValueKind.Number))
+    };
     /// <summary>
     /// Every analytics schema also accepts the common properties. The first list on each entry
     /// names the keys that event must carry.
