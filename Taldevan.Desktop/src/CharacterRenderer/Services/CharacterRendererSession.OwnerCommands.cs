@@ -433,8 +433,8 @@ public sealed partial class CharacterRendererSession : IAsyncDisposable, IRender
         {
             var source = loadSpec.ResolvedSourcePathOrUri;
             string assetReference;
-            // Only absolute http or https URIs pass through unchanged. Anything else, including
-            // file URIs, is treated as a local path and served through the asset server.
+            // Only absolute http or https URIs pass through unchanged. Anything else is a local
+            // path (a file URI by its local path) and is served through the asset server.
             if (Uri.TryCreate(source, UriKind.Absolute, out var sourceUri) &&
                 sourceUri.Scheme is "http" or "https")
             {
@@ -442,7 +442,7 @@ public sealed partial class CharacterRendererSession : IAsyncDisposable, IRender
             }
             else
             {
-                var absoluteSourcePath = Path.GetFullPath(source);
+                var absoluteSourcePath = Path.GetFullPath(sourceUri is { IsFile: true } ? sourceUri.LocalPath : source);
                 assetReference = _assetServer.RegisterAsset(absoluteSourcePath).ToString();
             }
 
